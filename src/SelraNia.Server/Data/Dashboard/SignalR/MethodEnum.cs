@@ -1,0 +1,7 @@
+namespace SelraNia.Server.Data.Dashboard.SignalR
+{
+    public enum MethodEnum
+    {
+        UpdateItem
+    };
+}

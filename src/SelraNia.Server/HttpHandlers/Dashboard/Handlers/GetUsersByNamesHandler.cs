@@ -1,0 +1,25 @@
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.Data.Dashboard.DashboardModal;
+using SelraNia.Server.HttpHandlers;
+ using SelraNia.Server.Data.Dashboard.UserModal;
+using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Helpers;
+using System.Web;
+using Modal = SelraNia.Server.Data.Dashboard.UserModal.Modal;
+
+namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
+{
+	public class GetUsersByNamesHandler : HandlerBase
+	{
+		public override void HandleRequest(HttpContext context)
+		{
+			var names = context.GetValue("Names", "");
+
+			var users = Modal.GetUsersByNames(names);
+
+			var response = users.ToJSON();
+
+			context.Write(response);
+		}
+	}
+}

@@ -1,0 +1,54 @@
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.Data.Dashboard.DashboardModal;
+using SelraNia.Server.Data.Dashboard.Helpers;
+using SelraNia.Server.Data.Dashboard.SettingsModal;
+using SelraNia.Server.Logic;
+using SelraNia.Server.HttpHandlers;
+using System.Collections.Generic;
+using System.Web;
+using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Enums;
+using SelraNia.Shared.Web.Common.Helpers;
+using Modal = SelraNia.Server.Data.Dashboard.DashboardModal.Modal;
+using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal.Modal;
+
+namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
+{
+	public class GetViewItemsCountHandler : HandlerBase
+	{
+		public override void HandleRequest(HttpContext context)
+		{
+			var delegateID = context.GetValue("DelegateID", -1);
+			var viewID = context.GetValue("ViewID", -1);
+			long itemsCount = 0;
+
+			if (!Modal.IsDelegate(delegateID) || Modal.IsMyDelegate(delegateID))
+			{
+				var view = Modal.GetView(delegateID, viewID);
+				if (view != null)
+				{
+					List<long> docIDs = Logic.GridLogic.Modal.GetDocIDsByView(delegateID, view);
+				    bool archiveEnabled = SettingsModal.GetServerSettings("ArchiveEnabled", false);
+                    if (archiveEnabled && view.Query.ShowArchived != ArchiveEnum.None)
+                    {
+						string archiveDBName = SettingsModal.GetServerSettings("ArchiveDatabaseName", "");
+						if (!string.IsNullOrWhiteSpace(archiveDBName))
+						{
+							view.Query.ArchiveDB = archiveDBName + ".";
+							var archiveDocIds = Logic.GridLogic.Modal.GetDocIDsByView(delegateID, view);
+							docIDs.AddRange(archiveDocIds);
+						}
+					}
+					if (docIDs != null)
+						itemsCount = docIDs.Count;
+				}
+			}
+
+			var result = new { ItemsCount = itemsCount };
+
+			string resultString = result.ToJSONReadOnly();
+
+			context.Write(resultString);
+		}
+	}
+}

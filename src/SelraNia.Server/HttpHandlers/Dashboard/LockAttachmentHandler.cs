@@ -1,0 +1,25 @@
+using System.Web;
+using SelraNia.Common.Entities;
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.Data.Dashboard.WebModal;
+using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Base;
+using SelraNia.Shared.Web.Common.Helpers;
+
+namespace SelraNia.Server.HttpHandlers.Dashboard
+{
+    public class LockAttachmentHandler : HandlerBase
+    {
+        public override void HandleRequest(HttpContext context)
+        {
+            long value = HttpContextExtensions.GetValue(context, "AttachID", -1L);
+            long value2 = HttpContextExtensions.GetValue(context, "DelegateID", -1L);
+            long value3 = HttpContextExtensions.GetValue(context, "DocID", -1L);
+            PrincipalItem principal = PrincipalInfo.GetPrincipal(false, false);
+            Modal.LockAttachment(principal.PrincipalID, value2, value, value3);
+            AttachmentLock lockAttachment = Modal.GetLockAttachment(value);
+            string json = JSONHelper.ToJSON(lockAttachment);
+            context.Response.Write(json);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using SelraNia.Common.Types.XmlSerializers;
+
+namespace SelraNia.Server.Logic.AccessControl
+{
+    public interface IAccessControlItem
+    {
+         string Name { get; }
+         string Description { get; }
+         int SortIndex { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using SelraNia.Server.Data.Dashboard;
+
+namespace SelraNia.Server.Logic
+{
+    /// <summary>
+    /// Represents a method that handles logic events.
+    /// </summary>
+    /// <param name="sender">Sender of the event.</param>
+    /// <param name="e">Method parameters.</param>
+    public delegate void LogicCancelEventHandler(object sender, LogicCancelEventArgs e);
+}

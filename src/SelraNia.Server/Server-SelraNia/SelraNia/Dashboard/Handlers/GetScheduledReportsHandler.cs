@@ -1,0 +1,21 @@
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.Data.Dashboard.WebModal;
+using SelraNia.Server.Jobs;
+using SelraNia.Shared.Web.Common.Helpers;
+using System.Web;
+
+namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
+{
+    public class GetScheduledReportsHandler : HandlerBase
+    {
+        public override void HandleRequest(HttpContext context)
+        {
+            long delegateId = context.GetValue("DelegateID", -1);
+            if (delegateId == -1) { delegateId = PrincipalInfo.GetPrincipal(false).PrincipalID; }
+            var result = ReportsModal.GetScheduledReports(delegateId);
+
+            string finalResponse = JSONHelper.ToJSON(result);
+            context.Write(finalResponse);        
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace SelraNia.Server.Utilities.DirectoryTools
+{
+    public interface IDirectorySeeker
+    {
+        IList<DirectoryObject> Seek(string query, bool exact);
+    }
+}

@@ -1,0 +1,13 @@
+using Aspose.Words.Saving;
+
+namespace SelraNia.Server.Data.Dashboard
+{
+    public class HandleImageSaving : IImageSavingCallback
+    {
+        void IImageSavingCallback.ImageSaving(ImageSavingArgs e)
+        {
+            e.ImageStream = new System.IO.MemoryStream();
+            e.KeepImageStreamOpen = false;
+        }
+    }
+}

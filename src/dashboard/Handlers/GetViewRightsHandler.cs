@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.Web;
+using SelraNia.Server.Data.Dashboard;
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Shared.Web.Common.Entities.Base;
+using SelraNia.Shared.Web.Common.Entities.Views;
+using SelraNia.Shared.Web.Common.Helpers;
+
+namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
+{
+    public class GetViewRightsHandler : HandlerBase
+    {
+        public override void HandleRequest(HttpContext context)
+        {
+            long delegateID = context.GetValue("DelegateID", -1);
+            if (delegateID == -1)
+            {
+                delegateID = PrincipalInfo.GetPrincipal().PrincipalID;
+            }
+
+            List<ViewRight> result = DashboardModal.Modal.GetViewRights(delegateID);
+            string json = JSONHelper.ToJSON(result);
+
+            context.Write(json);
+        }
+    }
+}
