@@ -21,9 +21,11 @@ while True:
     other = re.findall(r'error (?:NU|MSB)\d+.*', log)
     if other:
         raise SystemExit('\n'.join(other))
-    print(f'{len(bad)} more files with errors')
+    print(f'{len(bad)} more files with errors', flush=True)
     if not bad:
         break
+    if bad <= out:
+        raise SystemExit('errors outside src/: ' + ' '.join(sorted(bad)))
     out |= bad
     write(out)
 print(f'{len(out)} files left out')

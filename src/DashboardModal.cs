@@ -1,7 +1,6 @@
 using SelraNia.Common;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Logging;
-using SelraNia.Server.Classes.Log;
 using SelraNia.Server.Data.CommonModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Data.ModalBase;

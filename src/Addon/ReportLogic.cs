@@ -20,10 +20,8 @@ using SelraNia.Common.Types;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Logic.Dashboard;
 
 using SelraNia.Shared.Resources;
-using SelraNia.Server.Logic.Dashboard.DataModal;
 
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;

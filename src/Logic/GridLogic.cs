@@ -6,7 +6,6 @@ using NPoco;
 
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Server.Common.Entities.Params;
 using SelraNia.Server.Common.Helpers;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard;
@@ -17,7 +16,6 @@ using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 
 
-using Params = SelraNia.Server.Common.Entities.Params;
 
 using Config = SelraNia.Shared.Web.Common.Config;
 

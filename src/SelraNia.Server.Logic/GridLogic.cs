@@ -1,7 +1,6 @@
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Metamodel;
-using SelraNia.Server.Logic.Handlers;
 using SelraNia.Shared.CallBack;
 using Aspose.Cells;
 using System;

@@ -1,6 +1,5 @@
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Server.SqlProcedures;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.TopSql;

@@ -8,7 +8,7 @@ using SelraNia.Common.Excel;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Data.Dashboard.FilesModal;
+using static SelraNia.Server.Data.Dashboard.FilesModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using Aspose.Cells;

@@ -29,7 +29,6 @@ using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using SelraNia;
 using SelraNia.Common.HTMLParser;
 using SelraNia.Shared;
-using Modules.eForms.EForms.Helpers;
 using SelraNia.Shared.Helpers;
 using SelraNia.Shared.Web.Resources;
 using System.Web.UI;

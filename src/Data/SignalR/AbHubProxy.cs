@@ -1,5 +1,4 @@
 using SelraNia.Common.Logging;
-using SelraNia.Server.AdminConsole.AdminModal.LicenseLogic;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;

@@ -1,14 +1,12 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.ExternalForms;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Report;
 using SelraNia.Shared.Web.Common.Helpers;
-using AdminModal;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -23,17 +21,17 @@ namespace SelraNia.Server.AdminConsole
         {
             AdminConfig config = new AdminConfig
             {
-                IsLicenseValid = LicenseLogic.IsValid,
+                IsLicenseValid = AdminModal.LicenseLogic.IsValid,
                 Principal = principal,
                 Modules = DashboardModal.Modal.GetSupportedModulesTypes(principal),
 
-                Roles = UsersLogic.UserRoles,
+                Roles = AdminModal.UsersLogic.UserRoles,
                 DefaultRole = SettingsModal.Modal.GetServerSettings("DefaultRole", UserRoleEnum.User.ToString()),
                 DefaultClientType = SettingsModal.Modal.GetServerSettings("DefaultClientType", (int)SelraNia.Common.Types.ClientType.Web),
-                SubDomains = UsersLogic.GetSubDomains(true),
+                SubDomains = AdminModal.UsersLogic.GetSubDomains(true),
                 Labels = DashboardModal.Modal.GetLabels(),
                 AllowNonTypeItems = SettingsModal.Modal.GetServerSettings(nameof(AdminConfig.AllowNonTypeItems), true),
-                IsLicenseExternalForms = LicenseLogic.IsLicenseExternalForms(principal.PrincipalID),
+                IsLicenseExternalForms = AdminModal.LicenseLogic.IsLicenseExternalForms(principal.PrincipalID),
                 MonitorUserActivity = SettingsModal.Modal.GetServerSettings(nameof(AdminConfig.MonitorUserActivity), true),
                 ADDataColumns = getADDataColumns()
             };

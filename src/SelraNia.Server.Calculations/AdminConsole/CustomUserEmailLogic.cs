@@ -1,16 +1,15 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Calculations;
-using SelraNia.Server.Common.StaticFields.StaticFields;
+using static SelraNia.Server.Common.StaticFields.StaticFields;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;
-using AdminModal;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
-using static SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
 
 namespace SelraNia.Server.AdminConsole
 {
@@ -52,7 +51,7 @@ namespace SelraNia.Server.AdminConsole
             Log.ServerLog.Debug("SendPasswordEmail PrincipalID: " + principalID);
 
             var currentUserPrincipal = PrincipalInfo.GetPrincipal(false, false);
-            var admUser = UsersLogic.GetFullPrincipal(principalID, true, currentUserPrincipal.SubDomainID);
+            var admUser = AdminModal.UsersLogic.GetFullPrincipal(principalID, true, currentUserPrincipal.SubDomainID);
             if (admUser != null)
             {
                 var user = new User(admUser);

@@ -1,10 +1,9 @@
 using SelraNia.Common.Config;
-using SelraNia.Common.Config.GlobalSettings.Logic;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Reporting.Server.Logic;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Helpers;
 using SelraNia.Server.Jobs;
 using SelraNia.Server.Logic;
@@ -1055,7 +1054,7 @@ WHERE A.AttachType = 11 OR A.AttachType = 12", par);
                     }
                 }
 
-                AdminLogic.SendSystemAlert(alert);
+                GlobalSettings.Logic.AdminLogic.SendSystemAlert(alert);
             }
             else
             {

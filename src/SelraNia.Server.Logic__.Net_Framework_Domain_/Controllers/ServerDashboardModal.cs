@@ -3,13 +3,7 @@ using SelraNia.Common.Types;
 using SelraNia.InteractionWithS4Logic;
 using SelraNia.ModalBase;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.GridLogic;
 using SelraNia.Server.Logic;
-using SelraNia.Server.Logic.MyTasklogic;
-using SelraNia.Server.Logic.SolutionTemplateLogic;
-using SelraNia.Server.Resources;
-using SelraNia.Server.Security;
-using SelraNia.Server.TemplateLogic;
 using SelraNia.Server.Web.Logic;
 using SelraNia.Server.Web.Protocol;
 using SelraNia.Shared.JobScheduler.Entities.Enums;
@@ -43,7 +37,6 @@ using System.Diagnostics;
 using System.Linq;
 using SelraNia.Server.Web.Common.Protocol;
 using SelraNia.Server.Calculations;
-using SelraNia.Server.P_SnapshotRegistration;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -12,7 +12,7 @@ using SelraNia.Server.License;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Common.Config.GlobalSettings.Logic;
+using GlobalSettings = SelraNia.Common.Config.GlobalSettings;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Helpers;
 using static SelraNia.Server.Common.StaticFields.StaticFields;
@@ -1224,12 +1224,12 @@ UPDATE ABUsers SET SubDomainID = @SubDomainToMigrate WHERE SubDomainID = @SubDom
 
 			if (!string.IsNullOrEmpty(replyToEmail) && !replyToEmail.Equals("dont@reply.me"))
 			{
-				AdminLogic.SendSystemAlert(supportMail, replyToEmail, subject, text);
+				GlobalSettings.Logic.AdminLogic.SendSystemAlert(supportMail, replyToEmail, subject, text);
 			}
 			text += "\r\nDomain: " + License.DomainName;
 			if (!string.IsNullOrEmpty(supportMail))
 			{
-				AdminLogic.SendSystemAlert(replyToEmail, supportMail, subject, text);
+				GlobalSettings.Logic.AdminLogic.SendSystemAlert(replyToEmail, supportMail, subject, text);
 			}
 		}
 

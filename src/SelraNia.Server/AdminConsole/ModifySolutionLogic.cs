@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SelraNia.Server.Data.Dashboard;
-using ABDATA;
-using Utils;
 using System.Data.SqlClient;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Helpers;

@@ -13,6 +13,7 @@ using System.Collections.Specialized;
 using SelraNia.Common;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Entities;
+using Activity = SelraNia.Common.Entities.Activity;
 using SelraNia.Common.Config;
 using SelraNia.Common.Types;
 using SelraNia.Common.Enums;

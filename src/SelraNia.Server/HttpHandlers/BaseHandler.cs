@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.SessionState;
 using SelraNia.Common;
 using SelraNia.Common.Config;
+using APIManager = SelraNia.Common.Config.APIManager;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Logic;

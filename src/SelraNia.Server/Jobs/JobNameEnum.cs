@@ -5,6 +5,6 @@ namespace SelraNia.Server.Jobs
     /// </summary>
     public enum JobNameEnum
     {
-        RecurrentItem, ScheduledReport
+        RecurrentItem, ScheduledReport, RecurrentTask
     }
 }

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using SelraNia.Commands;
 using SelraNia.Common;
 using SelraNia.Common.Config;
+using APIManager = SelraNia.Common.Config.APIManager;
 using SelraNia.Common.Entities;
 using SelraNia.Common.JobScheduler;
 using SelraNia.Common.Logging;

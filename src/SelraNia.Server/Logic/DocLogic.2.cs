@@ -14,7 +14,7 @@ using SelraNia.Common.DataSets;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Server.AdminConsole;
-using SelraNia.Common.Config.GlobalSettings.Logic;
+using GlobalSettings = SelraNia.Common.Config.GlobalSettings;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Server.Data.Dashboard;
 
@@ -96,7 +96,7 @@ namespace SelraNia.Server.Logic
                 if (row.PrincipalID == principalID)
                 {
                     var email = row.Email;
-                    var pr = PrincipalLogic.PrincipalByEmail(email, false);
+                    var pr = GlobalSettings.Logic.PrincipalLogic.PrincipalByEmail(email, false);
                     return pr.EntityID;
                 }
             }

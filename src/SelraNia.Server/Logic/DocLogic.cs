@@ -14,8 +14,6 @@ using SelraNia.Common.Exceptions;
 using SelraNia.Common.Types;
 using SelraNia.Common.Utilities;
 using SelraNia.Shared.StateMachines;
-using SelraNia.Server.Configuration;
-using SelraNia.Server.Attachments;
 using SelraNia.Server.Data;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common;
@@ -29,7 +27,6 @@ namespace SelraNia.Server.Logic
     /// </summary>
     public partial class DocLogic : StandAloneLogic, IDocLogic
     {
-        const long maxItemsCount = 1000; 
 
         #region Events
         /// <summary>

@@ -4,12 +4,6 @@ using SelraNia.Common.Types;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Repository.Common;
-using SelraNia.Server.Entities;
-using SelraNia.Server.Extensions;
-using SelraNia.Server.MethodBase.Calculations.Models;
-using SelraNia.Server.MethodBase.Grid.Export;
-using SelraNia.Server.MethodBase.Grid.StorageFlags;
-using SelraNia.Server.Services;
 using SelraNia.Shared.Enums;
 using SelraNia.Shared.FromServer;
  

@@ -4,7 +4,6 @@ using SelraNia.Server.Calculations.CalculationEngines;
 using SelraNia.Server.Data.Client;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Logic.Settings;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Charts.Dashlet;

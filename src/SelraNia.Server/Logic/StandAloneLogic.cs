@@ -9,6 +9,7 @@ using SelraNia.Common.API;
 using SelraNia.Common.Config;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
+using Activity = SelraNia.Common.Entities.Activity;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
@@ -21,7 +22,7 @@ using SelraNia.Shared.Web.Common.Helpers;
 
 namespace SelraNia.Server.Logic
 {
-	public class StandAloneLogic : IStandAloneLogic
+	public partial class StandAloneLogic : IStandAloneLogic
 	{
 		#region Defs
 

@@ -17,8 +17,7 @@ using SelraNia.Common.ClientDataSets;
 
 using SelraNia.Server.Data;
 using SelraNia.Server.Calculations.Engine;
-using SelraNia.Server.Cryptography;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Utilities;
 

@@ -8,8 +8,7 @@ using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Common.API;
 using SelraNia.Server.Data;
 using SelraNia.Server.Calculations;
-using SelraNia.Server.AdminConsole.AdminModal;
-using SelraNia.Server.Templates;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Resources;
 
 namespace SelraNia.Server.Logic

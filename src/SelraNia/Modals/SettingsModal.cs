@@ -1,6 +1,6 @@
 namespace SelraNia.Server.Data.Dashboard
 {
-    using SelraNia.Server.Common.StaticFields.StaticFields;
+    using static SelraNia.Server.Common.StaticFields.StaticFields;
     using System;
 
     using SelraNia.Shared.Web.Common.Entities.TopSql;

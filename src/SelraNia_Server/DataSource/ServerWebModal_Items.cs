@@ -5,12 +5,10 @@ using System.Web;
 
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
-using SRV_Data.BusinessLogic;
 using SelraNia.Common.Exceptions;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
-using SRV_Data.SelraNiaService;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Common.Types;
 using SelraNia.Common.Logging;
@@ -24,11 +22,12 @@ using Dapper;
 using SelraNia.Shared.Web.Common.Hubs;
 using Nest;
 using SelraNia.Utilities;
-using SelraNia.Server.Services;
 using SelraNia.Server.Common.Resources;
 using NPoco;
 using SelraNia.Server.Logic;
 using SessionValues = SelraNia.Server.Data.SessionValues;
+using Attachment = SelraNia.Shared.Web.Common.Entities.Attachment;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -1,15 +1,12 @@
-using AdminModal;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Entities.Objects;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Calculations.Domain;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Common.StaticFields.StaticFields;
-using SelraNia.Server.Common.StaticFields.StaticFields.AdminStaticFields;
+using static SelraNia.Server.Common.StaticFields.StaticFields;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;
@@ -442,12 +439,12 @@ where TemplateID = {externalpermission.ID}";
 			string guid = "";
 			ValidateFileExtension(file, new List<string>() { "xls", "xlsx" });
 
-			List<RoleLicense> roleLicenses = LicenseLogic.License.Roles.Where(r => r.Name == UserRoleEnum.External.ToString()).ToList();
+			List<RoleLicense> roleLicenses = AdminModal.LicenseLogic.License.Roles.Where(r => r.Name == UserRoleEnum.External.ToString()).ToList();
 			if (roleLicenses.Count > 0)
 			{
 				RoleLicense roleLicense = roleLicenses[0];
 				List<ABUser> totalExternalUsers = GetExternalUsers(null, false);
-				bool isMainDomain = (subDomainID == LicenseLogic.License.SubDomainID);
+				bool isMainDomain = (subDomainID == AdminModal.LicenseLogic.License.SubDomainID);
 				List<ABUser> subDomainExternalUsers = GetExternalUsers(subDomainID, isMainDomain);
 				if (overwrite)
 				{
@@ -499,7 +496,7 @@ where TemplateID = {externalpermission.ID}";
 							externalUser.Error = Strings.EmptyEmail;
 						}
 						Log.ServerLog.Debug("Checking if email is Valid");
-						if (validExternalUser && !UsersLogic.IsEmailValid(externalUser.Email))
+						if (validExternalUser && !AdminModal.UsersLogic.IsEmailValid(externalUser.Email))
 						{
 							Log.ServerLog.Debug("Email is invalid");
 							validExternalUser = false;
@@ -555,7 +552,7 @@ where TemplateID = {externalpermission.ID}";
 							Log.ServerLog.Debug("External user is valid, adding to import list");
 							externalUser.IsImported = true;
 							importedExternalUsers.Add(externalUser);
-							LicenseLogic.SubtractRole((UserRoleEnum.NotifyOnly).ToString(), subDomainID);
+							AdminModal.LicenseLogic.SubtractRole((UserRoleEnum.NotifyOnly).ToString(), subDomainID);
 						}
 						else
 						{
@@ -587,7 +584,7 @@ where TemplateID = {externalpermission.ID}";
 						{
 							subDomainName = AdminStaticFields.LicenseByIDDic[subDomainID].DomainName;
 						}
-						User user = UsersLogic.CreateUserOrGroup(new User()
+						User user = AdminModal.UsersLogic.CreateUserOrGroup(new User()
 						{
 							ClientType = defaultClientType,
 							Department = "",
@@ -727,7 +724,7 @@ where TemplateID = {externalpermission.ID}";
 			if (overwrite)
 			{
 				sql = "UPDATE ABUsers SET IsExternal = 0 WHERE IsExternal = 1";
-				if (subDomainID != -1 && subDomainID != LicenseLogic.License.SubDomainID)
+				if (subDomainID != -1 && subDomainID != AdminModal.LicenseLogic.License.SubDomainID)
 				{
 					sql += " AND SubDomainID = " + subDomainID;
 				}
@@ -894,7 +891,7 @@ where TemplateID = {externalpermission.ID}";
 
 			if (overwrite)
 			{ 
-				if (subDomainID == LicenseLogic.License.SubDomainID)
+				if (subDomainID == AdminModal.LicenseLogic.License.SubDomainID)
 				{
 					Log.ServerLog.Debug("Truncating ABManagerEmployee and ABManagerEmployeeRelations");
 					db.Execute(@"
@@ -915,7 +912,7 @@ where TemplateID = {externalpermission.ID}";
 
 			List<ManagerEmployee> rejectedManagerEmployees = new List<ManagerEmployee>();
 
-			if (subDomainID != LicenseLogic.License.SubDomainID)
+			if (subDomainID != AdminModal.LicenseLogic.License.SubDomainID)
 			{
 				list = RemoveNonSubDomainManagerEmployees(db, list, subDomainID, ref rejectedManagerEmployees);
 			}
@@ -1109,7 +1106,7 @@ where TemplateID = {externalpermission.ID}";
 			var db = GetDB(false);
 			if (overwrite)
 			{
-				if (subDomainID == LicenseLogic.License.SubDomainID)
+				if (subDomainID == AdminModal.LicenseLogic.License.SubDomainID)
 				{
 					Log.ServerLog.Debug("Truncating ABPrincipalRights");
 					db.Execute("TRUNCATE TABLE ABPrincipalRights");
@@ -1124,7 +1121,7 @@ where TemplateID = {externalpermission.ID}";
 			Log.ServerLog.Debug("Truncating ABPrincipalRightsInport");
 			db.Execute("TRUNCATE TABLE ABPrincipalRightsInport");
 			List<AdminModal.Delegate> rejectedDelegates = new List<AdminModal.Delegate>();
-			if (subDomainID != LicenseLogic.License.SubDomainID)
+			if (subDomainID != AdminModal.LicenseLogic.License.SubDomainID)
 			{
 				list = RemoveNonSubDomainDelegates(db, list, subDomainID, ref rejectedDelegates);
 			}
@@ -1133,7 +1130,7 @@ where TemplateID = {externalpermission.ID}";
 			db.InsertBulk(list);
 			Log.ServerLog.Debug("Importing Delegates");
 			List<AdminModal.Delegate> result = db.Fetch<AdminModal.Delegate>("EXEC ImportDelegates");
-			UsersLogic.UpdateGroupMemmbersRight(-1);
+			AdminModal.UsersLogic.UpdateGroupMemmbersRight(-1);
 			string errorGuid = "";
 			if (result.Exists(i => i.PrincipalID == -1 || i.DelegatePrincipalID == -1))
 			{
@@ -1328,7 +1325,7 @@ where TemplateID = {externalpermission.ID}";
 			var db = GetDB(false);
 			if (overwrite)
 			{
-				if (subDomainID == LicenseLogic.License.SubDomainID)
+				if (subDomainID == AdminModal.LicenseLogic.License.SubDomainID)
 				{
 					Log.ServerLog.Debug("Truncating ABVacations");
 					db.Execute("TRUNCATE TABLE ABVacations");
@@ -1379,7 +1376,7 @@ INSERT INTO ABVacations (PrincipalID, VacationDate, VacationDescription, SubDoma
 			if (!string.IsNullOrEmpty(row.AdditionalInfo))
 			{
 				List<string> additionalInfoPrincipals = row.AdditionalInfo.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList();
-				List<long> subDomainPrincipalIDs = UsersLogic.GetPrincipalIDsBySubDomain(subDomainID, false);
+				List<long> subDomainPrincipalIDs = AdminModal.UsersLogic.GetPrincipalIDsBySubDomain(subDomainID, false);
 				foreach (string principalKey in additionalInfoPrincipals)
 				{
 					long principalID;
@@ -1396,7 +1393,7 @@ INSERT INTO ABVacations (PrincipalID, VacationDate, VacationDescription, SubDoma
 						if (principal != null)
 						{
 							// If the import is done by the main sub domain the vacation are added to all sub domains
-							if (subDomainID == LicenseLogic.License.SubDomainID)
+							if (subDomainID == AdminModal.LicenseLogic.License.SubDomainID)
 							{
 								result.Add(new ABVacation() { PrincipalID = principalID, VacationDate = row.VacationDate, VacationDescription = row.VacationDescription, SubDomains = "" });
 							}
@@ -1422,7 +1419,7 @@ INSERT INTO ABVacations (PrincipalID, VacationDate, VacationDescription, SubDoma
 							row.Error += string.Format("{0} ({1}: '{2}'){3}", Strings.ValueNotValid, Strings.SubDomains, principalKey, Environment.NewLine);
 							continue;
 						}
-						if (subDomainID == LicenseLogic.License.SubDomainID)
+						if (subDomainID == AdminModal.LicenseLogic.License.SubDomainID)
 						{
 							result.Add(new ABVacation() { PrincipalID = 0, VacationDate = row.VacationDate, VacationDescription = row.VacationDescription, SubDomains = principalKey });
 						}
@@ -1450,14 +1447,14 @@ INSERT INTO ABVacations (PrincipalID, VacationDate, VacationDescription, SubDoma
 				{
 					subDomainName = AdminStaticFields.LicenseByIDDic[subDomainID].DomainName;
 				}
-				result.Add(new ABVacation() { PrincipalID = 0, VacationDate = row.VacationDate, VacationDescription = row.VacationDescription, SubDomains = (subDomainID == LicenseLogic.License.SubDomainID ? "" : subDomainName) });
+				result.Add(new ABVacation() { PrincipalID = 0, VacationDate = row.VacationDate, VacationDescription = row.VacationDescription, SubDomains = (subDomainID == AdminModal.LicenseLogic.License.SubDomainID ? "" : subDomainName) });
 			}
 			return result;
 		}
 
 		private bool SubDomainExists(string subDomain)
 		{
-			List<IDNameItem> subDomains = UsersLogic.GetSubDomains(false);
+			List<IDNameItem> subDomains = AdminModal.UsersLogic.GetSubDomains(false);
 			return subDomains.Where(sd => sd.Name == subDomain).ToList().Count > 0;
 		}
 		private string GetKey(ABVacation vacation)

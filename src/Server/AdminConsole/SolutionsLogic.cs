@@ -60,7 +60,6 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Enums;
 using SelraNia.Common.Logging;
 using SelraNia.Common.LogicExceptions;
-using SelraNia.Server.AdminConsole.Dtos;
 using SelraNia.Shared.Web.Resources.Helpers;
 using SelraNia.Shared.Web.Resources;
 using System.Xml.XPath;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data;
 using SelraNia.Common.Util;
-using SelraNia.Server.ConfigurationSettings;
 
 namespace SelraNia.Server.Data
 {

@@ -1,4 +1,4 @@
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Web.Common.Helpers;
 using System;
 using System.Collections.Generic;

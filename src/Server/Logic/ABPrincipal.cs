@@ -22,7 +22,7 @@ using SelraNia.Server.Logic.PrincipalValidators;
 
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Resources.Messages;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Logic.AccessControl;

@@ -14,8 +14,6 @@ using SelraNia.Common.StateMachines;
 using SelraNia.Common.Types;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data.Interfaces;
-using SelraNia.Server.Logic.Enums;
-using SelraNia.Server.Security;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities.Templates;
@@ -32,12 +30,6 @@ using SelraNia.Shared.JobScheduler;
 using SelraNia.Server.Data;
 using System.Data.Common;
 using System.Linq;
-using Contracts.Server.ActionBoard.Attachments.Search;
-using Contracts.Server.ActionBoard.Documents;
-using Contracts.Server.ActionBoard.Documents.Search;
-using Contracts.Server.ActionBoard.Meetings;
-using Contracts.Server.ActionBoard.Sms;
-using Contracts.Server.ActionBoard.Tasks;
 
 namespace SelraNia.Server.Logic
 {

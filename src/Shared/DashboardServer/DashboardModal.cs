@@ -1,7 +1,5 @@
 using SelraNia.Common.ExpressionParse.CodeRepresentation.Symbols;
 using SelraNia.Common.Logging;
-using SelraNia.Server.ApproverWindow.Logic;
-using SelraNia.Server.Common.Caching;
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Logic;

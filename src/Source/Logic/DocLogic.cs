@@ -20,7 +20,7 @@ using SelraNia.Shared.Web.Common.Helpers;
 #endregion
 
 namespace SelraNia.Server.Logic {
-    public partial class DocLogic : SelraNia.Shared.Web.Common.StandAloneLogic, IDocLogic {
+    public partial class DocLogic : StandAloneLogic, IDocLogic {
         private bool IsChangeElaborate(string newPropertiesJSON, string oldPropertiesJSON) {
             string oldElaborate = "";
             string newElaborate = "";

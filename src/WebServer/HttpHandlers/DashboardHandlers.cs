@@ -13,14 +13,10 @@ using SelraNia.Server.Logic;
 using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using SelraNia.Server;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Server.Resources;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Server.Data.Dashboard.WebModal;
-using SelraNia.Server.Game;
 using SelraNia.Shared.Web.Common.Helpers;
 using NetSqlAzMan.Interfaces;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

@@ -4,9 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Web;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Logic.GridLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Reports;
@@ -114,13 +113,13 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 int maxEntries = SettingsModal.Modal.GetServerSettings("DashboardMaxEntries", 0);
                 if (maxEntries > 0 && docIDs.Length == maxEntries)
                 {
-                    ms = ReportsModal.ExportReport(viewName, principal.PrincipalID, principalId, view, columns2, fieldsProperties, groups, sortField, sortOrder, reportDesign, exportType == ExportType.Pdf ? ExportFormat.Excel : ExportFormat.Data, false, viewID > 0 ? viewID : 0, AdditionalInfoData, viewID > 0, ignorePermissions, false);
+                    ms = WebModal.ReportsModal.ExportReport(viewName, principal.PrincipalID, principalId, view, columns2, fieldsProperties, groups, sortField, sortOrder, reportDesign, exportType == ExportType.Pdf ? ExportFormat.Excel : ExportFormat.Data, false, viewID > 0 ? viewID : 0, AdditionalInfoData, viewID > 0, ignorePermissions, false);
                 }
             }
 
             if (ms == null)
             {
-                ms = ReportsModal.ExportReport(viewName, principal.PrincipalID, principalId, docIDs, columns2, fieldsProperties, groups, sortField, sortOrder, reportDesign, exportType == ExportType.Pdf ? ExportFormat.Excel : ExportFormat.Data, false, viewID > 0 ? viewID : 0, AdditionalInfoData, viewID > 0, ignorePermissions, teamID);
+                ms = WebModal.ReportsModal.ExportReport(viewName, principal.PrincipalID, principalId, docIDs, columns2, fieldsProperties, groups, sortField, sortOrder, reportDesign, exportType == ExportType.Pdf ? ExportFormat.Excel : ExportFormat.Data, false, viewID > 0 ? viewID : 0, AdditionalInfoData, viewID > 0, ignorePermissions, teamID);
             }
 
             // save it for future use

@@ -1,6 +1,6 @@
 using System.Web;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 

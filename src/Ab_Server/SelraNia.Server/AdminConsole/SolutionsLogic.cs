@@ -14,7 +14,6 @@ using System.IO.Compression;
 using SelraNia.Shared.Web.Common.Helpers;
 using Newtonsoft.Json.Linq;
 using SelraNia.Shared.Resources;
-using SelraNia.Server.DataServices.Complex;
 using Newtonsoft.Json;
 using ICSharpCode.SharpZipLib.Zip;
 

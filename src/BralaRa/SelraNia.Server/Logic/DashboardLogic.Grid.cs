@@ -1,7 +1,5 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Logic.WorkFlow;
-using SelraNia.Server.ObjectModel;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.StateMachines.DocHandling;
 using SelraNia.Shared.Web.Common.Entities;

@@ -10,7 +10,6 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
     using SelraNia.Server.Data.Dashboard.BusinessLogic;
     using SelraNia.Common.Types;
     using SelraNia.Server.HttpHandlers.Dashboard;
-    using SelraNia.Server.Data.Dashboard.WebModal;
     using SelraNia.Shared.Web.Resources;
 
     [HandlerEntityKey("GetAttachmentHtml.handler")]

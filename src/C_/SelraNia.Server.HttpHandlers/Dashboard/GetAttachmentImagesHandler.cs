@@ -9,7 +9,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
     using SelraNia.Server.Data.Dashboard.BusinessLogic;
     using SelraNia.Common.Types;
     using SelraNia.Server.HttpHandlers.Dashboard;
-    using SelraNia.Server.Data.Dashboard.FilesModal;
+    using static SelraNia.Server.Data.Dashboard.FilesModal;
 
     [HandlerEntityKey("GetAttachmentImages.handler")]
     public class GetAttachmentImagesHandler : HandlerBase

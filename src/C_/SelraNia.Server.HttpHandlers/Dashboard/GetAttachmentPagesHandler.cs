@@ -8,7 +8,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
     using SelraNia.Server.HttpHandlers.Dashboard;
     using System.Collections.Generic;
     using SelraNia.Common.Logging;
-    using SelraNia.Server.Data.Dashboard.WebModal;
+    using static SelraNia.Server.Data.Dashboard.WebModal;
     using SelraNia.Shared.Web.Resources;
 
     [HandlerEntityKey("GetAttachmentPages.handler")]

@@ -5,7 +5,7 @@ using System.Web;
 using SelraNia.Common;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common.Extensions;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
+using static SelraNia.Server.Data.Dashboard.SettingsModal;
 
 namespace SelraNia.Server.Utilities
 {

@@ -3,7 +3,7 @@ namespace SelraNia.Server.AdminConsole
     /// <summary>
     /// Defines the <see cref="AdminModal" />
     /// </summary>
-    public class AdminModal : Data.Dashboard.BaseModal
+    public partial class AdminModal : Data.Dashboard.BaseModal
     {
         /// <summary>
         /// Defines the _licenseLogic

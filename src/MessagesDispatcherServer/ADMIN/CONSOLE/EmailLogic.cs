@@ -7,7 +7,6 @@ using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Logic;
-using SelraNia.Server.Struct;
 using SelraNia.Shared.Web.Common.Common;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
@@ -17,15 +16,13 @@ using SelraNia.Common.Helpers;
 using NPoco;
 using System.Globalization;
 using SelraNia.Common.Types;
-using SelraNia.Server.Data.DitributionCommands;
+using static SelraNia.Server.Data.DitributionCommands;
 using System.IO;
 using SelraNia.Common.Tools;
-using Exp=SelraNia.Server.Logic.Expression;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Runtime.CompilerServices;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Xml.Schema;
-using SelraNia.Server.Logic.Notifications.Templates;
 using SelraNia.Shared.Web.Common.Entities.TopSql.Auto;
 
 namespace SelraNia.Server.AdminConsole

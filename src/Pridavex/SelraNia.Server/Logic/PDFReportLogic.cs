@@ -3,7 +3,6 @@ using SelraNia.Common.Entities;
 using SelraNia.Common.Helpers;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Server.Common.Entities.Caches;
 using SelraNia.Server.Common.Helpers;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard;

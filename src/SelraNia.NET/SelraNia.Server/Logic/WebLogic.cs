@@ -22,7 +22,7 @@ using SelraNia.Common.Config;
 using SelraNia.Common.ReportService;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DocPreview;
-using SelraNia.Common.Search.CriteriaInformation;
+using static SelraNia.Common.Search.CriteriaInformation;
 using Aspose.Words;
 using SelraNia.Common.Search;
 using SelraNia.Server.Data;

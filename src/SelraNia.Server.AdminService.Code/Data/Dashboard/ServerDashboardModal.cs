@@ -14,7 +14,6 @@ using SelraNia.Common.Utilities.ModalBase.NPoco;
 using SelraNia.Server.Common.Resources;
 using static SelraNia.Shared.Web.Common.Entities.EntityBaseCache;
 using SelraNia.Server.AdminConsole;
-using SelraNia.Server.DataAccess;
 using SelraNia.Shared.Web.Common.Enums;
 
 namespace SelraNia.Server.Data.Dashboard

@@ -1,6 +1,5 @@
 using System;
-using SelraNia.Server.Common.Licensing;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
+using static SelraNia.Server.Data.Dashboard.SettingsModal;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using Microsoft.AspNet.SignalR.Client;

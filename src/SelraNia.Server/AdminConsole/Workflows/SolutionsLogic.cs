@@ -4,7 +4,6 @@ namespace SelraNia.Server.AdminConsole
     using SelraNia.Common.Enums;
     using SelraNia.Common.Logging;
     using SelraNia.Common.Types;
-    using SelraNia.Server.Attachments;
     using SelraNia.Server.Calculations;
     using SelraNia.Server.Data.Dashboard;
     using SelraNia.Server.Data.Dashboard.UsersAndSecurityModal;
@@ -29,8 +28,6 @@ namespace SelraNia.Server.AdminConsole
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
-    using SAuthTypesPromis = Promis.BusinessLogic.SharedAuth.AuthTypes;
-    using SharedAuthClassesPromis = Promis.BusinessLogic.SharedAuth;
 
     public partial class SolutionsLogic : BaseModal
     {

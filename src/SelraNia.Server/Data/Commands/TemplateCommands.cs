@@ -1,4 +1,4 @@
-using SelraNia.Server.Data.Dashboard.TemplateModal;
+using static SelraNia.Server.Data.Dashboard.TemplateModal;
 
 using System;
 using System.Data;

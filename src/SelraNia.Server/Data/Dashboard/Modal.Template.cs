@@ -1,7 +1,6 @@
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Common.StaticFields.StaticFields;
 using SelraNia.Server.Data.OrgTree;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Resources.Messages;
@@ -34,6 +33,7 @@ using Newtonsoft.Json;
 using fastJSON;
 using SelraNia.Shared.Web.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.Common.StaticFields;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -1,6 +1,4 @@
 using Dapper;
-using SelraNia.Common.Config.GlobalSettings;
-using SelraNia.Common.Config.GlobalSettings.Logic;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.ExitPoints.Fields;
 using SelraNia.Common.Logging;
@@ -9,9 +7,7 @@ using SelraNia.Server.Data.AccessControl.BusinessLogic.Federations;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Data.DBHandler;
 using SelraNia.Server.Data.Table;
-using SelraNia.Server.FormActivities;
 using SelraNia.Server.JsExitPoints;
-using SelraNia.Server.Report;
 using SelraNia.Shared.Interfaces;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Assets;
@@ -64,7 +60,6 @@ using SelraNia.Shared.Web.Common.Entities.Services;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Geo;
 using SelraNia.Server.Logic;
-using SelraNia.Server.Localization;
 using SelraNia.Server.Web;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Shared.Structures;
@@ -79,7 +74,6 @@ using SelraNia.Server.Data.AccessControl.BusinessLogic;
 
 namespace SelraNia.Server.Data.Dashboard {
     public partial class ServerDashboardModal:BaseModal {
-        Log.InnerLog Log;
         public UsersTreeItem GetEmployeeTree(long delegateID, long viewID, string query, List<long> DocIDs = null) {
             Log.Debug("Entering GetEmployeeTree " + "parameters are: " + "delegateID: " + delegateID + ", " + "viewID: " + viewID);
             bool refreshOnEdit = IsRefreshOnEdit();

@@ -7,7 +7,6 @@ namespace SelraNia.Server.Data.Dashboard
     using System.Linq;
     using SelraNia.Common.Logging;
     using SelraNia.Common.Types;
-    using SelraNia.Server.AdminConsole;
     using SelraNia.Shared.Web.Common;
     using SelraNia.Shared.Web.Common.Entities;
     using SelraNia.Shared.Web.Common.Entities.Enums;

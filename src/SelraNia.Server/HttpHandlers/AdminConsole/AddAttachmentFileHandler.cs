@@ -6,7 +6,7 @@ using SelraNia.Common.Logging;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Common.Types;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Common.Helpers;
 using SelraNia.Shared.Web.Resources;
 using SelraNia.Shared.Resources;

@@ -1,7 +1,6 @@
 using System.Web;
 using SelraNia.Common.Logging;
-using SelraNia.Server.AdminConsole;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;

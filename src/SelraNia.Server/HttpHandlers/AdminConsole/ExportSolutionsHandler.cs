@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using SelraNia.Common.Logging;
-using SelraNia.Server.AdminConsole;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.HttpHandlers.Dashboard;

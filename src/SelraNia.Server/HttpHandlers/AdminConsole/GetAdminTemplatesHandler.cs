@@ -4,7 +4,7 @@ using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Server.Data.Dashboard.TemplateModal;
+using static SelraNia.Server.Data.Dashboard.TemplateModal;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

@@ -3,7 +3,7 @@ using System.Web;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Server.HttpHandlers.Dashboard;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Helpers;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole

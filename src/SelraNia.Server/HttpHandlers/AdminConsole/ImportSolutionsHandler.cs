@@ -1,10 +1,9 @@
 using System.Web;
-using SelraNia.Server.AdminConsole;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Common.Helpers;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;

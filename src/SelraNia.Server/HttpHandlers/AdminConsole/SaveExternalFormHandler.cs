@@ -1,5 +1,5 @@
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;

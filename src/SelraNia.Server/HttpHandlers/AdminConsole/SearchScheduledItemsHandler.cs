@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Server.Common.Settings;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

@@ -1,5 +1,5 @@
 using System.Web;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.AdminConsole.Security;

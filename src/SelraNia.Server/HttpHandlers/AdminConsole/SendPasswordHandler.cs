@@ -3,7 +3,7 @@ using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Helpers;
 using BoolResult = SelraNia.Server.DataResult<bool>;
 using fastJSON;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Shared.Web.Common.Entities;

@@ -1,8 +1,7 @@
 using SelraNia.Server.AdminConsole;
-using SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;

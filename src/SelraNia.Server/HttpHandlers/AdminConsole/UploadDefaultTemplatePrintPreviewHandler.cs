@@ -1,9 +1,6 @@
 using SelraNia.Server.AdminConsole;
-using SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Data.Dashboard.TemplateModal;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using System.Web;

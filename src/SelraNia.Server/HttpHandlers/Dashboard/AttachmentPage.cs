@@ -4,7 +4,7 @@ using System.Threading;
 using System.Web;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;

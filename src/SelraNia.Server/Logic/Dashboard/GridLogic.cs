@@ -1,10 +1,8 @@
-using SelraNia.Server.BL;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Calendar;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.CustomViews;
 using SelraNia.Common.Data.Org;
-using SelraNia.Server.Master.ServerService;
 using Newtonsoft.Json;
 using SelraNia.Common;
 using SelraNia.Shared.Web.Common;
@@ -24,7 +22,6 @@ using System.Linq;
 using System.Web.UI;
 using SelraNia.Shared.JobScheduler;
 using Microsoft.AspNet.SignalR;
-using SelraNia.Server.Hubs;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Common.Logging;
 using SelraNia.Common.BL;

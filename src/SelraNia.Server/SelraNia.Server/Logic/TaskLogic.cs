@@ -19,7 +19,6 @@ using SelraNia.Server.Common;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Java;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Shared.JobScheduler.Base;
 using SelraNia.Shared.Resources;

@@ -1,6 +1,6 @@
 using SelraNia.Common.LogMessage;
 using SelraNia.Common.Logging;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Shared.JobScheduler.Objects;
 using SelraNia.Shared.Web.Common.Entities;
@@ -19,9 +19,8 @@ using System.Linq;
 
 namespace SelraNia.Server.Data.Dashboard
 {
-    public class ServerDashboardModal : BaseModal
+    public partial class ServerDashboardModal : BaseModal
     {
-        private Log.InnerLog Log;
         #region LoadPrincipal
         public string GetPrincipalBaseSql(bool isAdminConsole = false)
         {

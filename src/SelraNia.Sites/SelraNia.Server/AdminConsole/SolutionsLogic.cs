@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using SelraNia.Common.Logging;
-using SelraNia.Server.Extentions;
 using SelraNia.Server.Web.CacheHandlers;
 using SelraNia.Server.Web.Handlers;
 using SelraNia.Shared.JobScheduler.TaskHandler;
@@ -21,9 +20,6 @@ using SelraNia.Server.Data;
 using SelraNia.Shared.Web.Common.Entities.DataSources;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Scripting;
-using SelraNia.Server.Layout;
-using SelraNia.Server.ScheduledTasks;
-using SelraNia.Server.Security;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Shared.JobScheduler.Jobs;
 using SelraNia.Shared.JobScheduler.ScheduledTasks;
@@ -36,9 +32,7 @@ using File = System.IO.File;
 using SelraNia.Shared.Web.Common.Entities.ReadonlyTemplate;
 using SelraNia.Server.Data.ReadonlyTemplates;
 using SelraNia.Shared.Web.Common.Entities.InboundMailProcessor;
-using SelraNia.Server.Communications;
 using SelraNia.Shared.Web.Common.Entities.Communication.Emails.Inbox;
-using SelraNia.Server.InboundEmailProcessor;
 
 namespace SelraNia.Server.AdminConsole
 {

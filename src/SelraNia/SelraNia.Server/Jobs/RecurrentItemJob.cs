@@ -13,7 +13,6 @@ using SelraNia.Server.Data.DataAccess;
 
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Common;
 using SelraNia.Common.Enums;
 using SelraNia.Common.Logging;
@@ -29,7 +28,6 @@ using SelraNia.Common.Types;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Common.ClientDataSets;
-using SelraNia.Server.HttpHandlers.Filter;
 
 namespace SelraNia.Server.Jobs
 {

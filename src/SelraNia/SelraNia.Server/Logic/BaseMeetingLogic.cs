@@ -17,6 +17,7 @@ using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.ClientDataSets.WordSerialization;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
+using Activity = SelraNia.Common.Entities.Activity;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Meeting;
 using SelraNia.Common.Meeting.DocumentVariables;

@@ -10,7 +10,6 @@ using SelraNia.Common.JobScheduler;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common;
-using SelraNia.Server.DataAccessHelper.Sql;
 using SelraNia.Shared.StateMachines;
 using SelraNia.Shared.Web.Common.Cache;
 using SelraNia.Shared.Web.Common.Converters;

@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 
-using SelraNia.Server.Action;
 using SelraNia.Common.Types;
 using SelraNia.Common.DataSets;
 

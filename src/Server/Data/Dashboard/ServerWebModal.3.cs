@@ -15,9 +15,8 @@ using SelraNia.Shared.Web.Common.Helpers;
 
 namespace SelraNia.Server.Data.Dashboard
 {
-    public class ServerWebModal : BaseModal
+    public partial class ServerWebModal : BaseModal
     {
-        Log.InnerLog Log;
 
         private List<Item> GetItemsFromSql(
              string sql, DynamicParameters p, List<long> docIDs, long userID, PrincipalItem principal,

@@ -26,8 +26,6 @@ using SelraNia.Server.Common.Helpers;
 using SelraNia.Common.Helpers;
 using System.Security.Cryptography;
 using SelraNia.Common.Utilities.Compressors;
-using SelraNia.Server.Plugins;
-using SelraNia.Server.Plugins.Interfaces;
 namespace SelraNia.Server.Data.Dashboard
 {
     public partial class ServerWebModal : BaseModal

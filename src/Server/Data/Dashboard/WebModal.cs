@@ -9,8 +9,6 @@ using SelraNia.Common.Logging;
 using SelraNia.Common.Objects;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common;
-using SelraNia.Server.Common.Interfaces.Logic;
-using SelraNia.Server.Core.Interfaces.Logic;
 using SelraNia.Server.Data.Common;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Shared.Web.Common;

@@ -32,7 +32,6 @@ using NetSqlAzMan;
 using NetSqlAzMan.Cache;
 using NetSqlAzMan.Interfaces;
 using NetSqlAzMan.Security;
-using ProcedureAction = SelraNia.Server.Entities.ProcedureAction;
 using SelraNia.Shared.StateMachines.Extentions;
 using SelraNia.Shared.JobScheduler.Extensions;
 using SelraNia.Shared.StateMachines;
@@ -40,9 +39,7 @@ using SelraNia.Shared.StateMachines.Jint;
 using ICSharpCode.SharpZipLib.Zip;
 using SelraNia.Shared.Web.Common.DAL.ABJobSchedulerMethods;
 using SelraNia.Shared.Resources;
-using SelraNia.Server.Modules.Planner;
 using SelraNia.Shared.Web.Common.Entities.Tree;
-using SelraNia.Server.EntityDB;
 using static SelraNia.Shared.StateMachines.EntitiesDB.Consts;
 using Nest;
 using SelraNia.Server.Data.Graph.GraphModel;
@@ -52,16 +49,8 @@ using SelraNia.Shared.Web.Common.Entities.TopSql;
 using global::SelraNia.Shared.Web.Common.DAL.ABJobSchedulerMethods;
 using global::SelraNia.Shared.Web.Common.Entities.TopSql;
 
-using ABUser = SelraNia.Server.Entities.IntegrationResults.UsersIntegration.ABUser;
 using SelraNia.Common.Data;
-using SelraNia.Server.EntityDB.Factories;
-using MembersList = SelraNia.Server.Blockchain.MemberList;
-using SelraNia.Server.Blockchain;
-using SelraNia.Server.Blockchain.Packet;
 using SelraNia.Shared.Web.Common.DAL.ABJobSchedulerMethods;
-using SelraNia.Server.EntityDB.Calendar;
-using SelraNia.Server.Entities.IntegrationResults.UsersIntegration;
-using global::SelraNia.Server.DataBaseReverseEngineering;
 
 namespace SelraNia.Server.AdminConsole
 {

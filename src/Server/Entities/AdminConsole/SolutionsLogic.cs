@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using NPoco;
 using SelraNia.Shared;
 using SelraNia.Server.Calculations;
-using SelraNia.Server.Entities.NotificationLog;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.TopSql;

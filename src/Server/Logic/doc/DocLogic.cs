@@ -23,23 +23,16 @@ namespace SelraNia.Server.Logic
 
     using NPoco;
 
-    using Services;
     using SelraNia.Server.Data.Dashboard;
-    using SelraNia.Server.Security;
     using SelraNia.Shared.Web.Common.Entities;
     using SelraNia.Shared.Web.Common.Entities.Enums;
-    using SelraNia.Server.Data.Dashboard.WebModal;
     using SelraNia.Server.Data.Dashboard.StaticResource;
     using SelraNia.Shared.Web.Common.Entities.Templates;
-    using SelraNia.Server.Data.Dashboard.TemplateModal;
     using SelraNia.Common.ExitPoints;
     using SelraNia.Server.Data.Dashboard.BusinessLogic;
     using SelraNia.Server.Calculations;
-    using SelraNia.Server.Logic.reportCalculatorLogic;
     using SelraNia.Shared.Web.Common;
-    using SelraNia.Server.Logic.ExitPointsLogic;
     using SelraNia.Common.Import;
-    using SelraNia.Server.Import;
     using SelraNia.Server.Data.BusinessLogic.ImportData;
     using SelraNia.Common.Contracts.Objects;
     using SelraNia.Shared.Web.Common.Converters;

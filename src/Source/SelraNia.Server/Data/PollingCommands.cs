@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Server.Tasks;
 
 namespace SelraNia.Server.Data
 {

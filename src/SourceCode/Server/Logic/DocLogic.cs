@@ -20,9 +20,8 @@ using SelraNia.Common.Validation.User;
 using SelraNia.Common.Validation.Document;
 using SelraNia.Common.ViewConstants;
 
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 
-using SelraNia.Server.Archive.ArchiveLogic;
 
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
@@ -34,19 +33,14 @@ using SelraNia.Server.Data.Dashboard.InternalHtml;
 using SelraNia.Server.Data.Dashboard.Layouts;
 using SelraNia.Server.Data.Dashboard.ReportTree;
 using SelraNia.Server.Data.Dashboard.ResponseSheet;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
 using SelraNia.Server.Data.Dashboard.TableFormat;
 using SelraNia.Server.Data.Dashboard.UserSettings;
 using SelraNia.Server.Data.Dashboard.Meta;
 using SelraNia.Server.Data.Dashboard.WorkFlow;
 using SelraNia.Server.Data.TopSql;
-using SelraNia.Server.Data.UserCommands;
 
-using SelraNia.Server.Diagnostics;
 
-using SelraNia.Server.Failover;
 
-using SelraNia.Server.Helpers;
 
 using SelraNia.Server.License;
 
@@ -66,6 +60,7 @@ using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 
 using Newtonsoft.Json;
+using SelraNia.Server.Archive;
 
 using AttendanceTypesEnum = SelraNia.Common.Types.AttendanceTypesEnum;
 

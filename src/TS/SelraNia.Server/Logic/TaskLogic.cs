@@ -10,13 +10,11 @@ using SelraNia.Common.Types;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Extensions;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Resources.Messages;
 using SelraNia.Common.Entities.Extensions;
-using SelraNia.Server.Configuration.Audit;
 using SelraNia.Server.Archive;
-using SelraNia.Server.ML;
 
 namespace SelraNia.Server.Logic
 {
@@ -381,7 +379,7 @@ namespace SelraNia.Server.Logic
                         Log.GetLog().Debug("ReopenTask - After RaiseEntityUpdated");
 
                         Log.GetLog().Debug("ReopenTask - Before EnableScheduledItemIfneeded");
-                        ScheduledItemsModal.EnableScheduledItemIfneeded(currentTask);
+                        WebModal.ScheduledItemsModal.EnableScheduledItemIfneeded(currentTask);
                         Log.GetLog().Debug("ReopenTask - After EnableScheduledItemIfneeded");
 
                         Log.GetLog().Debug("ReopenTask - before Add new instance of parent docs to cache");

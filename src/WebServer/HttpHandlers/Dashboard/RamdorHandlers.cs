@@ -2,10 +2,7 @@ using SelraNia.Common.Entities.Item.Ramdor;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server;
-using SelraNia.Server.Data.Dashboard.WebModal;
-using SelraNia.Server.Game;
 using SelraNia.Server.Logic;
-using SelraNia.Server.Resources;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
@@ -16,9 +13,7 @@ using System.Security.Cryptography;
 using System.Web;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Common.Config.GlobalSettings.Logic;
 using SelraNia.Shared.Web.Common.Entities.Document;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

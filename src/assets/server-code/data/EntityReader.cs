@@ -8,7 +8,7 @@ using SelraNia.Common.Cache;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Archive;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
+using static SelraNia.Server.Data.Dashboard.SettingsModal;
 
 namespace SelraNia.Server.Data
 {

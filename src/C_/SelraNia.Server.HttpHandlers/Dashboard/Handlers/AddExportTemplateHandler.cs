@@ -9,7 +9,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
     using SelraNia.Shared.Web.Common.Utilities;
     using SelraNia.Shared.Web.Common.Entities.DashboardCommands;
     using SelraNia.Shared.Web.Common.Helpers;
-    using SelraNia.Server.Data.Dashboard.WebModal;
+    using static SelraNia.Server.Data.Dashboard.WebModal;
     using SelraNia.Common.Types;
     using SelraNia.Server.HttpHandlers.Dashboard;
     using SelraNia.Shared.Web.Common.Entities.Reports;

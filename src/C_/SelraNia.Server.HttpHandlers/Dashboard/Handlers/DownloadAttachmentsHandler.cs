@@ -10,17 +10,17 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
     using System.Data.SqlClient;
     using System.IO;
     using SelraNia.Shared.Web.Common.Helpers;
-    using SelraNia.Server.Logic.GridLogic;
     using SelraNia.Shared.Web.Common.Entities.Templates;
     using SelraNia.Shared.Web.Common.Entities;
     using ICSharpCode.SharpZipLib.Zip;
-    using SelraNia.Server.Data.Dashboard.WebModal;
+    using static SelraNia.Server.Data.Dashboard.WebModal;
     using SelraNia.Server.Data.Dashboard;
     using SelraNia.Common.Types;
     using SelraNia.Shared.Web.Common.Entities.Views;
     using SelraNia.Server.Common.Helpers;
     using SelraNia.Shared.Web.Common.Entities.Database;
     using SelraNia.Server.Calculations.Utilities;
+    using SelraNia.Server.Logic;
 
     class DownloadAttachmentsHandler : HandlerBase
     {

@@ -1,13 +1,9 @@
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.ExitPoints.Fields;
-using SelraNia.Common.Logging.Log;
 using SelraNia.Common.Types;
-using SelraNia.Server.AdminConsole.AdminModal;
-using SelraNia.Server.Common.Parameters;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Data.Templates;
 using SelraNia.Server.JsExitPoints;
-using SelraNia.Server.Report;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Modals;
 using SelraNia.Shared.Modals.Dashboard;

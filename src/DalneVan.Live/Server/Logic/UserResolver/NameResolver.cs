@@ -3,7 +3,6 @@ using System;
 using SelraNia.Common;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Config;
-using SelraNia.Server.ReportManagement.Templates.ReportDataSource;
 
 namespace SelraNia.Server.Logic.UserResolver
 {

@@ -3,7 +3,6 @@ using SelraNia.Common.Constants;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Common.Types;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.StateMachines;

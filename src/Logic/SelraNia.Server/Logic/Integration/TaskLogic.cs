@@ -18,7 +18,7 @@ using System.Globalization;
 using SelraNia.Common;
 using SelraNia.Common.API;
 using SelraNia.Common.ClientDataSets;
-using SelraNia.Server.AdminConsole.AdminModal.LicenseLogic;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Web.Common.Entities;
 using CDocDataSet = SelraNia.Common.ClientDataSets.CDocDataSet;
 

@@ -2,7 +2,7 @@ using SelraNia.Common.API;
 using SelraNia.Common.Config;
 
 namespace SelraNia.Server.Logic {
-	public class APIManager : IAPIManager {
+	public partial class APIManager : IAPIManager {
 
 		private SettingsLogic m_SettingsLogic;
 		public ISettingsLogic SettingsLogic {

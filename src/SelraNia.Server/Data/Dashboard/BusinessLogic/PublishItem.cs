@@ -1,5 +1,6 @@
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Entities;
+using Group = SelraNia.Common.Entities.Group;
 using SelraNia.Common.Utilities;
 using SelraNia.Common.Types;
 using SelraNia.Common.Logging;
@@ -9,11 +10,8 @@ using SelraNia.Server.Common;
 using SelraNia.Server.Common.Helpers;
 using SelraNia.Server.Common.CDocUtils;
 using SelraNia.Server.Logic;
-using SelraNia.Server.Archive.ArchiveLogic;
-using SelraNia.Server.AsposeUtils;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Utilities;
-using SelraNia.Server.Utilities.Extentions;
 using SelraNia.Server.Calculations.CalcSelraNia;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
@@ -35,7 +33,6 @@ using System.Data;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using SelraNia.Server.Utilities.Enums;
 
 namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 {

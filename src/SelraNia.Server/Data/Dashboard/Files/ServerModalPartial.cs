@@ -34,8 +34,6 @@ using SelraNia.Server.Data.Templates;
 using SelraNia.Shared.Web.Common.Entities.Admin.Server;
 using SelraNia.Shared.Web.Common.Entities.Daltedex;
 using SelraNia.Server.Web.Resources;
-using Daltedex.Monitor;
-using Daltedex.Monitor.Entities;
 using SelraNia.Shared.Web.Common.Entities.Reports.Server;
 using ICSharpCode.SharpZipLib.Zip;
 using NetSqlAzMan;
@@ -50,8 +48,6 @@ using Nest;
 using SelraNia.Shared.Web.Common.Entities.Stapling;
 using SelraNia.Shared.Web.Common.Utils.DisplayRules;
 using SelraNia.Server.Data.Templates.Import.ExportCenter;
-using StateMachine;
-using StateMachine.Interface;
 using SelraNia.Server.Data.Views;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using Aspose.Slides;
@@ -70,6 +66,7 @@ using SelraNia.Shared.Web.Common.Entities.Views.Kanban;
 using SelraNia.Shared.Web.Common.Entities.Views.Gantts;
 using SelraNia.Server.Data.Templates.Import;
 using SelraNia.Shared.Web.Common.Entities.Social;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 
 namespace SelraNia.Server.Data.Dashboard
 {

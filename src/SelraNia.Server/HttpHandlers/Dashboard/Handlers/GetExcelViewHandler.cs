@@ -1,6 +1,6 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
+using WebModal = SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.HttpHandlers;
  using SelraNia.Shared.Web.Common.Helpers;
 using System;
@@ -13,7 +13,6 @@ using SelraNia.Server.Common.Resources;
 using SelraNia.Shared.Web.Common.Entities.Reports;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Common.Logging;
-using Modal = SelraNia.Server.Data.Dashboard.DashboardModal.Modal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {
@@ -86,7 +85,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 				}
 
 
-				var file = ReportsModal.ExportReport(reportName, principal.PrincipalID, userId, items.Select(i => i.DocID).ToArray(),
+				var file = WebModal.ReportsModal.ExportReport(reportName, principal.PrincipalID, userId, items.Select(i => i.DocID).ToArray(),
 					view.Columns, view.Query.FieldsProperties, view.Query.Grouping, view.Query.Sort[0],
 					view.Query.SortOrder, reportDesign, ExportFormat.EXCEL, false, (viewId > 0) ? viewId : 0, "", viewId > 0, false, -1L);
 

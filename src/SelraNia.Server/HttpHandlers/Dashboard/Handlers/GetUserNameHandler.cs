@@ -1,8 +1,8 @@
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Server.HttpHandlers;
 using System.Web;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Shared.Web.Common.Entities;
 

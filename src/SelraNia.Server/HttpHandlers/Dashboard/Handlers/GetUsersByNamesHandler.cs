@@ -1,11 +1,9 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Server.HttpHandlers;
- using SelraNia.Server.Data.Dashboard.UserModal;
+ using static SelraNia.Server.Data.Dashboard.UserModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Web;
-using Modal = SelraNia.Server.Data.Dashboard.UserModal.Modal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

@@ -1,7 +1,6 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Server.Data.Dashboard.Helpers;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
 using SelraNia.Server.Logic;
 using SelraNia.Server.HttpHandlers;
 using System.Collections.Generic;
@@ -9,8 +8,7 @@ using System.Web;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
-using Modal = SelraNia.Server.Data.Dashboard.DashboardModal.Modal;
-using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal.Modal;
+using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {
@@ -28,10 +26,10 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 				if (view != null)
 				{
 					List<long> docIDs = Logic.GridLogic.Modal.GetDocIDsByView(delegateID, view);
-				    bool archiveEnabled = SettingsModal.GetServerSettings("ArchiveEnabled", false);
+				    bool archiveEnabled = SettingsModal.Modal.GetServerSettings("ArchiveEnabled", false);
                     if (archiveEnabled && view.Query.ShowArchived != ArchiveEnum.None)
                     {
-						string archiveDBName = SettingsModal.GetServerSettings("ArchiveDatabaseName", "");
+						string archiveDBName = SettingsModal.Modal.GetServerSettings("ArchiveDatabaseName", "");
 						if (!string.IsNullOrWhiteSpace(archiveDBName))
 						{
 							view.Query.ArchiveDB = archiveDBName + ".";

@@ -1,4 +1,3 @@
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;

@@ -1,4 +1,4 @@
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Server.HttpHandlers;
  using SelraNia.Shared.Web.Common.Helpers;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System.Web;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 

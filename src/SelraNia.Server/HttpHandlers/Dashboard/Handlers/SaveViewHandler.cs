@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Web;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DuplicateViewLogic;
+using static SelraNia.Server.Data.Dashboard.DuplicateViewLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;

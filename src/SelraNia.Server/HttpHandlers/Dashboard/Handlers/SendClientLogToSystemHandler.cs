@@ -1,18 +1,16 @@
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Server.HttpHandlers;
  using SelraNia.Shared.Web.Common.Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Web;
-using Modal = SelraNia.Server.Data.Dashboard.DashboardModal.Modal;
-using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal.Modal;
+using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {
@@ -26,7 +24,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 			// clean the base64 string 
 			clientLog = clientLog.Replace(" ", "+");
 
-			var systemEmail = SettingsModal.GetServerSettings("SystemEmail", "");
+			var systemEmail = SettingsModal.Modal.GetServerSettings("SystemEmail", "");
 
 			PrincipalItem principal = Modal.GetPrincipal(principalID);
 

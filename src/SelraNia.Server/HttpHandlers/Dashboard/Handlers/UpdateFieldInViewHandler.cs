@@ -1,5 +1,5 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.UpdateFieldInViewLogic;
+using static SelraNia.Server.Data.Dashboard.UpdateFieldInViewLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;

@@ -1,5 +1,4 @@
 using SelraNia.Common.Config;
-using SelraNia.Server.Logic.DynamicLogic;
 using SelraNia.Shared.JobScheduler;
 
 namespace SelraNia.Server.Jobs

@@ -26,7 +26,6 @@ using SelraNia.Server.Common.StaticFields;
 using SelraNia.Common.Types.ActiveEntities;
 using SelraNia.Common.Types.ActiveEntities.Property;
 using SelraNia.Server.Logic;
-using static SelraNia.Server.Common.Enums.Permissions;
 using SelraNia.Server.Utilities;
 
 namespace SelraNia.Server.Data.Dashboard

@@ -1,11 +1,8 @@
 using System.Linq;
 using System.Web;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.TemplateModal;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.Data.Dashboard.DocumentModal;
 using SelraNia.Server.Data.Dashboard.SolutionModal;
-using SelraNia.Server.Data.Dashboard.UserModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Helpers;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Web;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.UserModal;
+using static SelraNia.Server.Data.Dashboard.UserModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 

@@ -4,7 +4,7 @@ using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Dashboard.UserModal;
+using static SelraNia.Server.Data.Dashboard.UserModal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Web;
 using SelraNia.Common;
 using SelraNia.Common.Logging;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;

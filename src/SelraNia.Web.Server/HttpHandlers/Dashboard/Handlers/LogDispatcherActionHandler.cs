@@ -1,8 +1,7 @@
 using System.Web;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Server.Data.Dashboard.WebModal;
-using DispatcherModal = SelraNia.Server.Data.Dashboard.WebModal.DispatcherModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {
     public class LogDispatcherActionHandler : HandlerBase

@@ -4,10 +4,9 @@ using System.Linq;
 using System.Web;
 using System.DirectoryServices.ActiveDirectory;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.TemplateModal;
-using SelraNia.Server.Data.Dashboard.UserModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
+using SelraNia.Server.Data.Dashboard;
 using DashboardModal = SelraNia.Server.Data.Dashboard.DashboardModal;
 using TemplateModal = SelraNia.Server.Data.Dashboard.TemplateModal;
 

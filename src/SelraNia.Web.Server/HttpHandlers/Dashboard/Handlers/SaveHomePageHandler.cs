@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Data.Dashboard;

@@ -9,7 +9,6 @@ using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Common.Logging;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Server.Settings;
 using SelraNia.Shared.Web.Resources;
 
 namespace SelraNia.Server.Data.Dashboard

@@ -12,12 +12,12 @@ using Log = SelraNia.Common.Logging.Log;
 
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.AdminConsole.AdminModal;
 using AdminModal = SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Utilities.DirectoryTools;
 using SelraNia.Shared.Web.Common.Helpers;
+using SelraNia.Server.AdminConsole;
 using LicenseItem = SelraNia.Shared.Web.Common.Entities.Admin.LicenseItem;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole

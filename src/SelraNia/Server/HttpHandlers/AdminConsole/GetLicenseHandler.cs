@@ -8,11 +8,11 @@ using LicenseItem = SelraNia.Shared.Web.Common.Entities.Admin.LicenseItem;
 using PrincipalItem = SelraNia.Shared.Web.Common.Entities.PrincipalItem;
 
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.AdminConsole.AdminModal;
 using AdminModal = SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Helpers;
+using SelraNia.Server.AdminConsole;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

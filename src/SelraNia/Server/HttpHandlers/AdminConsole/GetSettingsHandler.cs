@@ -3,7 +3,7 @@ using System.Web;
 using SelraNia.Common.Entities.Objects;
 
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Helpers;
 

@@ -3,13 +3,13 @@ using System.IO;
 using System.Web;
 using SelraNia.Common.Entities.Objects;
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.AdminConsole.AdminModal;
 using AdminModal = SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
+using SelraNia.Server.AdminConsole;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

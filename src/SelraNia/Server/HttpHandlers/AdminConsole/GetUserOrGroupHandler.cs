@@ -5,11 +5,11 @@ using SelraNia.Common.Entities.Objects;
 using PrincipalItem = SelraNia.Shared.Web.Common.Entities.PrincipalItem;
 
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.AdminConsole.AdminModal;
 using AdminModal = SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Helpers;
+using SelraNia.Server.AdminConsole;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

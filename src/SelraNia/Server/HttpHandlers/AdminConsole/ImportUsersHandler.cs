@@ -5,12 +5,12 @@ using SelraNia.Common.Logging;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.AdminConsole.AdminModal;
 using AdminModal = SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
+using SelraNia.Server.AdminConsole;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

@@ -17,7 +17,7 @@ using SelraNia.Common.Formulas;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Common.Utilities.Compressors;
-using SelraNia.Common.Config.GlobalSettings.Logic;
+using GlobalSettings = SelraNia.Common.Config.GlobalSettings;
 using SelraNia.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
@@ -331,7 +331,7 @@ namespace SelraNia.Server.Logic
 
 			// sender...
 			alert.From = string.IsNullOrEmpty(recipients) ? principal.PrettyEmailAddress 
-                : SettingsLogic.Read<string>(SettingsKey.EmailUserName);
+                : GlobalSettings.Logic.SettingsLogic.Read<string>(SettingsKey.EmailUserName);
 			// ReplyTo...
 			if (sessionInfo.AccountID != sessionInfo.UserID)
 			{
@@ -358,7 +358,7 @@ namespace SelraNia.Server.Logic
 				{
 					// Get data...
 					string name = att.Name;
-					byte[] data = (att.AttachID > 0) ? DocLogic.GetAttachmentData(att.AttachID) 
+					byte[] data = (att.AttachID > 0) ? GlobalSettings.Logic.DocLogic.GetAttachmentData(att.AttachID) 
 						: att.BinaryData;
 					// check data is zipped and unzip if needed...
 					if (ABCompressor.Instance.IsCompressed(data))
@@ -379,14 +379,14 @@ namespace SelraNia.Server.Logic
 					c.BeginTransaction("SendItemByEmail");
 
 					// send email...
-					bool sent = AdminLogic.SendSystemAlert(alert);
+					bool sent = GlobalSettings.Logic.AdminLogic.SendSystemAlert(alert);
 
 					// send copy to sender...
 					if (sent && EmailOptions.SendCopyToSender)
 					{
 						alert.To = principal.PrettyEmailAddress;
 						alert.CC = string.Empty;
-                        AdminLogic.SendSystemAlert(alert);
+                        GlobalSettings.Logic.AdminLogic.SendSystemAlert(alert);
 					}
 
 					if ((int)(options & SendEmailOptions.ActLog) != 0)

@@ -1,8 +1,6 @@
 using SelraNia.Common.Logging;
-using SelraNia.Server.AdminConsole;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Logic;
-using SelraNia.Server.Utility;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Constants;

@@ -1,9 +1,7 @@
 using SelraNia.Common.Logging;
 using SelraNia.Common.Utilities;
-using SelraNia.Server.Common.Controllers;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Modules;
-using SelraNia.Server.Resources;
 using SelraNia.Shared.JobScheduler.Tasks;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;

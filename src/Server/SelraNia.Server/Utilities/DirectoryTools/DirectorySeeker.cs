@@ -1,5 +1,5 @@
 using SelraNia.Common.Logging;
-using SelraNia.Server.AdminConsole.AdminModal;
+using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Server.Logic.PrincipalValidators;
 using SelraNia.Shared.Web.Common.Entities.Admin;

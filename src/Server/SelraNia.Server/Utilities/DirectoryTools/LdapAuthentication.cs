@@ -10,12 +10,12 @@ namespace SelraNia.Server.Utilities.DirectoryTools
     {
         SelraNia.Shared.Web.Common.Entities.User User { get; set; }
         SelraNia.Shared.Web.Common.Entities.LoginDomainItem Domain { get; set; }
-        Log Log { get; set; }
+        Log.InnerLog Log { get; set; }
         public LdapAuthentication(SelraNia.Shared.Web.Common.Entities.User user, SelraNia.Shared.Web.Common.Entities.LoginDomainItem domain)
         {
             User = user;
             Domain = domain;
-            Log = Log.GetLog();
+            Log = SelraNia.Common.Logging.Log.GetLog();
         }
         public bool IsAuthenticated()
         {

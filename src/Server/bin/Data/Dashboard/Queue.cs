@@ -14,7 +14,7 @@ using NPoco;
 
 namespace SelraNia.Server.Data.Dashboard
 {
-	public class UpdateFieldInViewLogic : Logic.QueueLogic
+	public class UpdateFieldInViewLogic : QueueLogic
 	{
 		#region Singleton
 

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Server.Common.StaticFields;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using System.Linq;

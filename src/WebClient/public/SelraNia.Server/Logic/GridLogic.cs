@@ -2,7 +2,6 @@ using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.DB;
-using SelraNia.Server.Logic.Reports;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Handlers;
 using SelraNia.Shared.Web.Common.Entities.Settings;

@@ -7,7 +7,7 @@ using SelraNia.Common.Api;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
+using static SelraNia.Server.Data.Dashboard.SettingsModal;
 using NPoco;
 using System.Security.Principal;
 using SelraNia.Server.Logic.PrincipalValidators;

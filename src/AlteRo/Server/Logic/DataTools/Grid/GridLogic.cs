@@ -24,7 +24,6 @@ using System.Data.SqlClient;
 using System.Data;
 using SelraNia.Shared.Web.Common.Entities.Collaborations;
 using SelraNia.Common.DocUploader;
-using SelraNia.Server.Logic.DataTools.Documents;
 using System.IO.Compression;
 using Aspose.Pdf;
 using Aspose.Words.Reporting;

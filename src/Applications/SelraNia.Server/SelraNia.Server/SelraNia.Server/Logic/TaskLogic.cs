@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using SelraNia.Common.API;
 using SelraNia.Common.Types;
 using SelraNia.Common.Entities;
+using Task = SelraNia.Common.Entities.Task;
 using SelraNia.Common.Config;
 using SelraNia.Common.StateMachines;
 using SelraNia.Common.Logging;
@@ -20,8 +21,6 @@ using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Objects.Reports;
 using SelraNia.Logging.Targets;
 using Newtonsoft.Json;
-using SelraNia.Server.Logic.Memory;
-using SelraNia.Server.Logic.StandAlone;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using Nest;
@@ -32,14 +31,10 @@ using SelraNia.Shared.Web.Common.Objects;
 using SelraNia.Server.Data.Updates;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Resources.TopSqlObjects;
-using SelraNia.Server.Logic.EvalMethodParser;
-using SelraNia.Server.Scheduler;
 using SelraNia.Server.Calculations.Helpers;
 using Aspose.Email.Exchange;
-using EmailProcessor;
-using SelraNia.Server.DataCube;
 using SelraNia.Server.Data.DataDictionary;
 using SelraNia.Common.Entities.DataDictionary.Entities;
 using SelraNia.Server.Data.Dashboard.Objects;
@@ -49,6 +44,8 @@ using SelraNia.Shared.Resources.ConstParams;
 using SelraNia.Server.Calculations.Objects;
 using FlowControlLogic = SelraNia.Server.Calculations.FlowControlLogic;
 using SelraNia.Common.Entities.EvalMethods;
+using Template = SelraNia.Common.Entities.Template;
+using Decision = SelraNia.Common.Entities.Decision;
 
 namespace SelraNia.Server.Logic
 {
@@ -371,7 +368,7 @@ namespace SelraNia.Server.Logic
 									distCol.Add(taskID, sess.AccountID, DistributionEventTypeEnum.EntityMovedToTrash, task0.Status);
 								}
 								distCol.Add(taskID, DistributionEventTypeEnum.EntityCompleted, task0.Status);
-								ScheduledItemsModal.DisableScheduledItemIfneeded(task);
+								WebModal.ScheduledItemsModal.DisableScheduledItemIfneeded(task);
 							}
 						}
 

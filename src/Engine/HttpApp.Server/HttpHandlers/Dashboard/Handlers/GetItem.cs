@@ -1,7 +1,7 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
@@ -53,16 +53,16 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             {
                 if (prevDocID != -1)
                 {
-                    DispatcherModal.ReleaseLock(prevDocID);
+                    WebModal.DispatcherModal.ReleaseLock(prevDocID);
                 }
                 if (docID == -1)
                 {
-                    DispatcherModal.ReleaseCurrentUserLocks();
+                    WebModal.DispatcherModal.ReleaseCurrentUserLocks();
                     context.Write(JSONHelper.ToJSON((object)null));
                     return;
                 }
                 string lockedBy;
-                LockResult lockResult = DispatcherModal.LockItem(docID, out lockedBy);
+                LockResult lockResult = WebModal.DispatcherModal.LockItem(docID, out lockedBy);
                 if (lockResult == LockResult.Locked)
                 {
                     context.Write(JSONHelper.ToJSON((object)("Locked_" + lockedBy)));

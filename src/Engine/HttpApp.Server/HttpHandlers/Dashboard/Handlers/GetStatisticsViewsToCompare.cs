@@ -1,6 +1,5 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;

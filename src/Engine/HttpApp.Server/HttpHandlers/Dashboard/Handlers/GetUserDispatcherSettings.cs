@@ -1,5 +1,5 @@
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
@@ -13,7 +13,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
         {
             long delegateID = context.GetValue("DelegateID", (int)-1);
             
-            UserDispatcherSettings settings =DispatcherModal.GetUserDispatcherSettings(delegateID);
+            UserDispatcherSettings settings =WebModal.DispatcherModal.GetUserDispatcherSettings(delegateID);
 
             string json = JSONHelper.ToJSON(settings);
             context.Write(json);

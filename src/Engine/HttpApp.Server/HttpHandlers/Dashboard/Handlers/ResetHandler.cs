@@ -1,7 +1,6 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Collections.Generic;

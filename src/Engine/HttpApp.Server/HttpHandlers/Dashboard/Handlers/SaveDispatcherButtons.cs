@@ -1,10 +1,10 @@
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Web;
+using SelraNia.Server.Data.Dashboard;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

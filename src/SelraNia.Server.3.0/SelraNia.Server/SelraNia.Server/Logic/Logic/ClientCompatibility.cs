@@ -4,7 +4,7 @@ using System.Security.Principal;
 using System.Web;
 using SelraNia.Common.Logging;
 using SelraNia.Common.ServerAvailability;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
+using static SelraNia.Server.Data.Dashboard.SettingsModal;
 using Version = System.Version;
 
 namespace SelraNia.Server.Logic

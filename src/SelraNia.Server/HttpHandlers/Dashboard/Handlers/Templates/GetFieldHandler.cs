@@ -1,5 +1,5 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.TemplateModal;
+using static SelraNia.Server.Data.Dashboard.TemplateModal;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Web;

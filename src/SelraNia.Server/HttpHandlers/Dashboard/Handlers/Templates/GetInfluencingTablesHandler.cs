@@ -1,5 +1,5 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.InfluencingModal;
+using static SelraNia.Server.Data.Dashboard.InfluencingModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.InfluencingTables;
 using SelraNia.Shared.Web.Common.Helpers;

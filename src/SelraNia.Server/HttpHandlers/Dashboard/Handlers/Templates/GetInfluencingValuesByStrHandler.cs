@@ -1,6 +1,6 @@
 using SelraNia.Common.Entities;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.InfluencingModal;
+using static SelraNia.Server.Data.Dashboard.InfluencingModal;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Collections.Generic;
 using System.Web;

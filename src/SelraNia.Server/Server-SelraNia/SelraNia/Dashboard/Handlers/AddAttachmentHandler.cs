@@ -12,8 +12,6 @@ using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Data.Dashboard.WebModal;
-using SelraNia.Server.HttpHandlers.WebExtensions;
 using SelraNia.Shared.Resources.Messages;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
@@ -21,11 +19,9 @@ using SelraNia.Server.Utilities;
 using SelraNia.Common.Helpers;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Common.Utils;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.ConnectionPoolers;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.SettingsModal;
 using SelraNia.Common.Types;
 using SelraNia.Shared.Resources.Messages;
 using SelraNia.Shared.Web.Common.Entities;
@@ -35,16 +31,14 @@ using SelraNia.Shared.Web.Common.HtmlMessages;
 using SelraNia.Shared.Web.Resources;
 using SelraNia.Server.Common;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Data.Dashboard.WebModal;
-using SelraNia.Server.HttpHandlers.WebExtensions;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Data;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 using SelraNia.Shared.Web.Common.Entities.Web.Base;
-using WebModal = SelraNia.Server.Data.Dashboard.WebModal.Modal;
-using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal.Modal;
+using WebModal = SelraNia.Server.Data.Dashboard.WebModal;
+using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {
@@ -72,7 +66,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
             if (!isFromViewer && !String.IsNullOrEmpty(name) && !String.IsNullOrEmpty(url))
             {
-                var forbidenPrefix = SettingsModal.GetServerSettings("LinkAttachmentPrefix", "").Trim();
+                var forbidenPrefix = SettingsModal.Modal.GetServerSettings("LinkAttachmentPrefix", "").Trim();
                 if (!String.IsNullOrEmpty(forbidenPrefix) && !url.StartsWith(forbidenPrefix))
                 {
                     throw new LogicException(Strings.ValidFormatURL, ServerErrorCodes.RequestPreValidationFailed);
@@ -120,7 +114,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 }
 
 
-                if (!WebModal.IsLegalAttachment(fileName))
+                if (!WebModal.Modal.IsLegalAttachment(fileName))
                 {
                     illegalAttachmentNames.Add(fileName);
 
@@ -134,13 +128,13 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 byte[] uploadedBinaryData = this.GetBinaryData(file.InputStream, file.ContentLength);
                 var fileSize = uploadedBinaryData.Length;
 
-                if (fileSize > WebModal.MaximumAttachmentSize())
+                if (fileSize > WebModal.Modal.MaximumAttachmentSize())
                 {
                     throw new LogicException(string.Format(Validations.AttachmentSizeLimitExceeded,
                         fileName,
                         BytesHelper.FormatBytes(fileSize),
-                        BytesHelper.FormatBytes(WebModal.MaximumAttachmentSize()),
-                        BytesHelper.FormatBytes(fileSize - WebModal.MaximumAttachmentSize())),
+                        BytesHelper.FormatBytes(WebModal.Modal.MaximumAttachmentSize()),
+                        BytesHelper.FormatBytes(fileSize - WebModal.Modal.MaximumAttachmentSize())),
                         ServerErrorCodes.BizLogicError);
                 }
 
@@ -154,17 +148,17 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 Log.GetLog().Debug("AddAttachmentHandler, isFromViewer");
                 var binary = context.Request.BinaryRead(context.Request.TotalBytes);
 
-                if (binary.Length > WebModal.MaximumAttachmentSize())
+                if (binary.Length > WebModal.Modal.MaximumAttachmentSize())
                 {
                     throw new LogicException(string.Format(Validations.AttachmentSizeLimitExceeded,
                         name,
                         BytesHelper.FormatBytes(binary.Length),
-                        BytesHelper.FormatBytes(WebModal.MaximumAttachmentSize()),
-                        BytesHelper.FormatBytes(binary.Length - WebModal.MaximumAttachmentSize())),
+                        BytesHelper.FormatBytes(WebModal.Modal.MaximumAttachmentSize()),
+                        BytesHelper.FormatBytes(binary.Length - WebModal.Modal.MaximumAttachmentSize())),
                         ServerErrorCodes.BizLogicError);
                 }
 
-                if (!WebModal.IsLegalAttachment(name))
+                if (!WebModal.Modal.IsLegalAttachment(name))
                 {
                     throw new LogicException(WebCaptions.AttachmentsNotAllowed + " " + name, ServerErrorCodes.RequestPreValidationFailed);
                 }
@@ -177,11 +171,11 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
             if (!int.TryParse(attachId, out int id) || id < 0)
             {
-                result = WebModal.AddAttachments(delegateId, docId, attachments, reference, fieldId);
+                result = WebModal.Modal.AddAttachments(delegateId, docId, attachments, reference, fieldId);
             }
             else
             {
-                result = WebModal.EditURLAttachment(delegateId, docId, id, name, url);
+                result = WebModal.Modal.EditURLAttachment(delegateId, docId, id, name, url);
             }
 
             if (illegalAttachmentNames.Count > 0)

@@ -1,6 +1,6 @@
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Shared.Web.Resources;

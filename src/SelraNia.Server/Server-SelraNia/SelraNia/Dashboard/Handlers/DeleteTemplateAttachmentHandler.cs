@@ -1,6 +1,6 @@
 using System.Web;
 using SelraNia.Common.Types;
-using SelraNia.Server.Data.Dashboard.TemplateModal;
+using static SelraNia.Server.Data.Dashboard.TemplateModal;
 using SelraNia.Shared.Web.Common.Helpers;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers

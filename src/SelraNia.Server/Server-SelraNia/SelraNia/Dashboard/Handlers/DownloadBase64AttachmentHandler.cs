@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using SelraNia.Server.Http.Handlers;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.IO;

@@ -2,7 +2,7 @@ using System.Web;
 using SelraNia.Server.Common;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.DocumentStore;
 using SelraNia.Shared.Web.Common.Helpers;

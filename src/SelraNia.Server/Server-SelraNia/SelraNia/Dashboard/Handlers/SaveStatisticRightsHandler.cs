@@ -1,7 +1,7 @@
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using System.Collections.Generic;
 using System.Web;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using SelraNia.Server.Data.Dashboard.TemplateModal;
+using static SelraNia.Server.Data.Dashboard.TemplateModal;
 using SelraNia.Shared.Web.Common.Helpers;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers

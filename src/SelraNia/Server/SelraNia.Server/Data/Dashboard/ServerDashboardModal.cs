@@ -16,9 +16,8 @@ using System.Web;
 
 namespace SelraNia.Server.Data.Dashboard
 {
-    public class ServerDashboardModal : BaseModal
+    public partial class ServerDashboardModal : BaseModal
     {
-        private Log.InnerLog Log;
 
         public TileData GetMultiDashboardOneTileData(long delegateID, ScreenItem screen, long solutionID = -1, long teamID = -1)
         {

@@ -3,11 +3,9 @@ using System.Security.Principal;
 using System.Web;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Data.Dashboard.UnitOfWork;
-using SelraNia.Server.HttpHandlers.AdminConsole.Entities;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.HttpHandlers.Dashboard.Handlers;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using AdminModal = SelraNia.Server.AdminConsole.Modal.WebModal.Modal;
 

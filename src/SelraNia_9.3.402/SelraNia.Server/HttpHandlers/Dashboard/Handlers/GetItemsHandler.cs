@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Threading;
 using System.Web;
 using System.Web.SessionState;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using fastJSON;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Dashboard.AddSubItemsToViewLogic;
+using static SelraNia.Server.Data.Dashboard.AddSubItemsToViewLogic;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities.Views;

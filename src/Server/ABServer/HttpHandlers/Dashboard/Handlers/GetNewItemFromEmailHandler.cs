@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using SelraNia.Common.Logging;
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.Data.Dashboard.FilesModal;
+using static SelraNia.Server.Data.Dashboard.FilesModal;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;

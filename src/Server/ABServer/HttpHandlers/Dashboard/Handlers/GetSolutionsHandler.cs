@@ -1,4 +1,4 @@
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Utilities;

@@ -1,4 +1,4 @@
-using SelraNia.Server.Data.Dashboard.TemplateModal;
+using static SelraNia.Server.Data.Dashboard.TemplateModal;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Helpers;

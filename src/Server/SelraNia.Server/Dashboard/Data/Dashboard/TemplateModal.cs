@@ -16,9 +16,6 @@ namespace SelraNia.Server.Data.Dashboard
     using SelraNia.Server.Data.TopSql.Queries;
     using SelraNia.Server.Jobs;
     using SelraNia.Server.Logic;
-    using SelraNia.Server.Logic.Comments;
-    using SelraNia.Server.Logic.Security;
-    using SelraNia.Server.Serialization;
     using SelraNia.Shared.Web.Common.ClientServer;
     using SelraNia.Shared.Web.Common.Entities;
     using SelraNia.Shared.Web.Common.Entities.Base;
@@ -27,7 +24,6 @@ namespace SelraNia.Server.Data.Dashboard
     using SelraNia.Shared.Web.Common.Entities.Informers;
     using SelraNia.Shared.Web.Common.Entities.Templates;
     using SelraNia.Shared.Web.Common.Entities.TopSql;
-    using SelraNia.Shared.Web.Common.Entities.TopSql.StoredProcedures;
     using SelraNia.Shared.Web.Common.Entities.V3.Documents;
     using SelraNia.Shared.Web.Common.Utility.Json;
     using SelraNia.Shared.Web.Resources.JsonIDs;

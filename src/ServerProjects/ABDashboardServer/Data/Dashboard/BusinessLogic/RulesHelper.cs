@@ -10,6 +10,7 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Common.Entities;
+using Activity = SelraNia.Common.Entities.Activity;
 using SelraNia.Common.Types;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Data;

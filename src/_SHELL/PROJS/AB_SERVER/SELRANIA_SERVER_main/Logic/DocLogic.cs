@@ -24,16 +24,12 @@ using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.StateMachines;
 using SelraNia.Shared.Web.Common;
 
-using TopSqlParser;
 using NPoco;
 using SelraNia.Common.ClientDataSets;
 using NetSqlAzMan;
-using SelraNia.Server.WebinarManager;
 using System.Text.RegularExpressions;
 using SelraNia.Server.Data.Logging;
-using SelraNia.Server.Data.Dashboard.WebModal;
-using SelraNia.Server.AdminConsole.AdminModal;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Calculations;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Shared.EncryptDecrypt;
@@ -52,7 +48,6 @@ using NetSqlAzMan.Interfaces;
 using Newtonsoft.Json;
 using SelraNia.Shared.Web.Common.Entities.Intune;
 using SelraNia.Common.Intune;
-using SelraNia.Server.Extensions;
 
 namespace SelraNia.Server.Logic
 {

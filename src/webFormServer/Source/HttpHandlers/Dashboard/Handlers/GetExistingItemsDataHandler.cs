@@ -1,5 +1,4 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
@@ -10,6 +9,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq.Expressions;
 using System.Web;
+using SelraNia.Server.Data.Dashboard;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

@@ -1,4 +1,4 @@
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Web;
 

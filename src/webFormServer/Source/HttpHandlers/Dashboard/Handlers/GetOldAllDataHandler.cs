@@ -1,6 +1,4 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DashboardModal;
-using SelraNia.Server.Data.Dashboard.ItemModal;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
@@ -12,6 +10,7 @@ using SelraNia.Shared.Web.Common.Helpers;
 using fastJSON;
 using System.Linq.Expressions;
 using System.Web;
+using SelraNia.Server.Data.Dashboard;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard.Entities.ApiGateway;
-using SelraNia.Server.Data.Dashboard.WebModal;
+using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Common.Extensions.Json;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities.Base;

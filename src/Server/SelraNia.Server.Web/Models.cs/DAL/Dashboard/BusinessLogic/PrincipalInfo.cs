@@ -1,9 +1,9 @@
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Mobile.WebLogic;
-using SelraNia.Server.AdminConsole.AdminModal;
+using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.StaticFields;
-using SelraNia.Server.Common.StaticFields.StaticFields;
+using static SelraNia.Server.Common.StaticFields.StaticFields;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;

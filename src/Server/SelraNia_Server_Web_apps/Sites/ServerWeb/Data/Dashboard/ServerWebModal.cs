@@ -5,7 +5,6 @@ using System.DirectoryServices;
 using SelraNia.Common.Core;
 using SelraNia.Common.DataAccess;
 using SelraNia.Common.Logging;
-using SelraNia.Server.Services;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Statistics;

@@ -1,0 +1,38 @@
+#!/usr/bin/env bash
+# Starts SelraNia.Server: mono-fastcgi-server4 runs the web application (web/) and nginx serves it on
+# 127.0.0.1:${PORT:-8080}. Ctrl-C or a kill stops both. Builds first when web/bin is empty.
+set -eu
+root=$(cd "$(dirname "$0")" && pwd)
+port=${PORT:-8080}
+fcgi=${FCGI_PORT:-9000}
+[ -f "$root/web/bin/SelraNia.Server.dll" ] || dotnet build "$root/src/SelraNia.Server.csproj" -nologo -v q
+run=$(mktemp -d)
+cat > "$run/nginx.conf" <<CONF
+daemon off;
+pid $run/nginx.pid;
+error_log $run/error.log;
+events {}
+http {
+  access_log off;
+  client_body_temp_path $run/body; fastcgi_temp_path $run/fastcgi; proxy_temp_path $run/proxy;
+  uwsgi_temp_path $run/uwsgi; scgi_temp_path $run/scgi;
+  server {
+    listen 127.0.0.1:$port;
+    root $root/web;
+    location / {
+      fastcgi_pass 127.0.0.1:$fcgi;
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+    }
+  }
+}
+CONF
+fastcgi-mono-server4 /applications=/:"$root/web" /socket=tcp:127.0.0.1:$fcgi &
+fastcgi=$!
+nginx -c "$run/nginx.conf" &
+web=$!
+trap 'kill $web $fastcgi 2>/dev/null; wait; rm -rf "$run"' EXIT
+trap 'exit 0' INT TERM
+echo "SelraNia.Server on http://127.0.0.1:$port/"
+wait

@@ -1,0 +1,77 @@
+using System;
+using System.Data;
+
+namespace SelraNia.Common.DataSets
+{
+	/// <summary>Cache data set of one folder (ABFolders, keyed by FolderID).</summary>
+	[Serializable]
+	public partial class FolderDataSet : DataSet
+	{
+		public FolderDataSet()
+		{
+			DataSetName = "FolderDataSet";
+			Tables.Add(new ABFoldersDataTable());
+		}
+
+		public ABFoldersDataTable ABFolders
+		{
+			get { return (ABFoldersDataTable)Tables["ABFolders"]; }
+		}
+
+		public class ABFoldersDataTable : TypedDataTable<ABFoldersRow>
+		{
+			public ABFoldersDataTable() : base("ABFolders")
+			{
+				AddColumn("FolderID", typeof(long));
+				AddColumn("TStamp", typeof(int));
+				AddColumn("Name", typeof(string));
+				AddColumn("ParentFolder", typeof(long));
+				AddColumn("PrincipalID", typeof(long));
+				SetKey("FolderID");
+			}
+
+			public DataColumn TStampColumn { get { return Columns["TStamp"]; } }
+			public DataColumn NameColumn { get { return Columns["Name"]; } }
+			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
+
+			public void AddABFoldersRow(ABFoldersRow row)
+			{
+				Rows.Add(row);
+			}
+
+			public ABFoldersRow NewABFoldersRow()
+			{
+				return (ABFoldersRow)NewRow();
+			}
+
+			public void RemoveABFoldersRow(ABFoldersRow row)
+			{
+				Rows.Remove(row);
+			}
+
+			public ABFoldersRow FindByFolderID(long folderID)
+			{
+				return FindByKey(folderID);
+			}
+		}
+
+		public class ABFoldersRow : TypedDataRow
+		{
+			internal ABFoldersRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+
+			public long FolderID { get { return GetValue<long>("FolderID"); } set { this["FolderID"] = value; } }
+			public bool IsFolderIDNull() { return IsNull("FolderID"); }
+
+			public int TStamp { get { return GetValue<int>("TStamp"); } set { this["TStamp"] = value; } }
+
+			public string Name { get { return GetValue<string>("Name", null); } set { this["Name"] = value; } }
+			public bool IsNameNull() { return IsNull("Name"); }
+
+			public long ParentFolder { get { return GetValue<long>("ParentFolder"); } set { this["ParentFolder"] = value; } }
+
+			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
+		}
+	}
+}

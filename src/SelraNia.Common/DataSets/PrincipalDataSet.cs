@@ -1,0 +1,309 @@
+using System;
+using System.Data;
+
+namespace SelraNia.Common.DataSets
+{
+	/// <summary>Cache data set of one principal (user or group): the ABPrincipals record, its e-mail addresses, group members, delegates and folders; every table keyed by PrincipalID for the entity reader.</summary>
+	[Serializable]
+	public partial class PrincipalDataSet : DataSet
+	{
+		public PrincipalDataSet()
+		{
+			DataSetName = "PrincipalDataSet";
+			Tables.Add(new ABPrincipalsDataTable());
+			Tables.Add(new ABPrincipalEmailsDataTable());
+			Tables.Add(new ABGroupMembersDataTable());
+			Tables.Add(new ABUserDelegatesDataTable());
+			Tables.Add(new ABFoldersDataTable());
+		}
+
+		public ABPrincipalsDataTable ABPrincipals
+		{
+			get { return (ABPrincipalsDataTable)Tables["ABPrincipals"]; }
+		}
+
+		public ABPrincipalEmailsDataTable ABPrincipalEmails
+		{
+			get { return (ABPrincipalEmailsDataTable)Tables["ABPrincipalEmails"]; }
+		}
+
+		public ABGroupMembersDataTable ABGroupMembers
+		{
+			get { return (ABGroupMembersDataTable)Tables["ABGroupMembers"]; }
+		}
+
+		public ABUserDelegatesDataTable ABUserDelegates
+		{
+			get { return (ABUserDelegatesDataTable)Tables["ABUserDelegates"]; }
+		}
+
+		public ABFoldersDataTable ABFolders
+		{
+			get { return (ABFoldersDataTable)Tables["ABFolders"]; }
+		}
+
+		public class ABPrincipalsDataTable : TypedDataTable<ABPrincipalsRow>
+		{
+			public ABPrincipalsDataTable() : base("ABPrincipals")
+			{
+				AddColumn("PrincipalID", typeof(long));
+				AddColumn("TStamp", typeof(int));
+				AddColumn("PrincipalType", typeof(int));
+				AddColumn("PrincipalName", typeof(string));
+				AddColumn("EmailPrimary", typeof(string));
+				AddColumn("Owner", typeof(long));
+				AddColumn("InheritsFrom", typeof(long));
+				AddColumn("CreatedOn", typeof(DateTime));
+				AddColumn("CreatedBy", typeof(long));
+				AddColumn("LdapID", typeof(string));
+				AddColumn("Interface", typeof(string));
+				AddColumn("DateFormat", typeof(string));
+				AddColumn("Signature", typeof(string));
+				AddColumn("Properties", typeof(string));
+				AddColumn("UserType", typeof(int));
+				AddColumn("UserClient", typeof(int));
+				AddColumn("JobTitle", typeof(string));
+				AddColumn("Department", typeof(string));
+				AddColumn("ExchangeAddress", typeof(string));
+				AddColumn("MailNickname", typeof(string));
+				AddColumn("Authentication", typeof(int));
+				AddColumn("CanImpersonate", typeof(bool));
+				AddColumn("HasWebAccess", typeof(bool));
+				SetKey("PrincipalID");
+			}
+
+			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
+			public DataColumn TStampColumn { get { return Columns["TStamp"]; } }
+			public DataColumn PrincipalNameColumn { get { return Columns["PrincipalName"]; } }
+
+			public void AddABPrincipalsRow(ABPrincipalsRow row)
+			{
+				Rows.Add(row);
+			}
+
+			public ABPrincipalsRow NewABPrincipalsRow()
+			{
+				return (ABPrincipalsRow)NewRow();
+			}
+
+			public void RemoveABPrincipalsRow(ABPrincipalsRow row)
+			{
+				Rows.Remove(row);
+			}
+
+			public ABPrincipalsRow FindByPrincipalID(long principalID)
+			{
+				return FindByKey(principalID);
+			}
+		}
+
+		public class ABPrincipalsRow : TypedDataRow
+		{
+			internal ABPrincipalsRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+
+			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
+
+			public int TStamp { get { return GetValue<int>("TStamp"); } set { this["TStamp"] = value; } }
+
+			public int PrincipalType { get { return GetValue<int>("PrincipalType"); } set { this["PrincipalType"] = value; } }
+
+			public string PrincipalName { get { return GetValue<string>("PrincipalName", null); } set { this["PrincipalName"] = value; } }
+			public bool IsPrincipalNameNull() { return IsNull("PrincipalName"); }
+
+			public string EmailPrimary { get { return GetValue<string>("EmailPrimary", null); } set { this["EmailPrimary"] = value; } }
+
+			public long Owner { get { return GetValue<long>("Owner"); } set { this["Owner"] = value; } }
+
+			public long InheritsFrom { get { return GetValue<long>("InheritsFrom"); } set { this["InheritsFrom"] = value; } }
+
+			public DateTime CreatedOn { get { return GetValue<DateTime>("CreatedOn"); } set { this["CreatedOn"] = value; } }
+
+			public long CreatedBy { get { return GetValue<long>("CreatedBy"); } set { this["CreatedBy"] = value; } }
+
+			public string LdapID { get { return GetValue<string>("LdapID", null); } set { this["LdapID"] = value; } }
+
+			public string Interface { get { return GetValue<string>("Interface", null); } set { this["Interface"] = value; } }
+
+			public string DateFormat { get { return GetValue<string>("DateFormat", null); } set { this["DateFormat"] = value; } }
+
+			public string Signature { get { return GetValue<string>("Signature", null); } set { this["Signature"] = value; } }
+
+			public string Properties { get { return GetValue<string>("Properties", null); } set { this["Properties"] = value; } }
+
+			public int UserType { get { return GetValue<int>("UserType"); } set { this["UserType"] = value; } }
+			public bool IsUserTypeNull() { return IsNull("UserType"); }
+
+			public int UserClient { get { return GetValue<int>("UserClient"); } set { this["UserClient"] = value; } }
+
+			public string JobTitle { get { return GetValue<string>("JobTitle", null); } set { this["JobTitle"] = value; } }
+			public bool IsJobTitleNull() { return IsNull("JobTitle"); }
+
+			public string Department { get { return GetValue<string>("Department", null); } set { this["Department"] = value; } }
+			public bool IsDepartmentNull() { return IsNull("Department"); }
+
+			public string ExchangeAddress { get { return GetValue<string>("ExchangeAddress", null); } set { this["ExchangeAddress"] = value; } }
+			public bool IsExchangeAddressNull() { return IsNull("ExchangeAddress"); }
+
+			public string MailNickname { get { return GetValue<string>("MailNickname", null); } set { this["MailNickname"] = value; } }
+			public bool IsMailNicknameNull() { return IsNull("MailNickname"); }
+
+			public int Authentication { get { return GetValue<int>("Authentication"); } set { this["Authentication"] = value; } }
+
+			public bool CanImpersonate { get { return GetValue<bool>("CanImpersonate"); } set { this["CanImpersonate"] = value; } }
+
+			public bool HasWebAccess { get { return GetValue<bool>("HasWebAccess"); } set { this["HasWebAccess"] = value; } }
+		}
+
+		public class ABPrincipalEmailsDataTable : TypedDataTable<ABPrincipalEmailsRow>
+		{
+			public ABPrincipalEmailsDataTable() : base("ABPrincipalEmails")
+			{
+				AddColumn("PrincipalID", typeof(long));
+				AddColumn("Email", typeof(string));
+			}
+
+			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
+			public DataColumn EmailColumn { get { return Columns["Email"]; } }
+
+			public void AddABPrincipalEmailsRow(ABPrincipalEmailsRow row)
+			{
+				Rows.Add(row);
+			}
+
+			public ABPrincipalEmailsRow NewABPrincipalEmailsRow()
+			{
+				return (ABPrincipalEmailsRow)NewRow();
+			}
+
+			public void RemoveABPrincipalEmailsRow(ABPrincipalEmailsRow row)
+			{
+				Rows.Remove(row);
+			}
+		}
+
+		public class ABPrincipalEmailsRow : TypedDataRow
+		{
+			internal ABPrincipalEmailsRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+
+			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
+
+			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
+		}
+
+		public class ABGroupMembersDataTable : TypedDataTable<ABGroupMembersRow>
+		{
+			public ABGroupMembersDataTable() : base("ABGroupMembers")
+			{
+				AddColumn("PrincipalID", typeof(long));
+				AddColumn("MemberID", typeof(long));
+			}
+
+			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
+
+			public void AddABGroupMembersRow(ABGroupMembersRow row)
+			{
+				Rows.Add(row);
+			}
+
+			public ABGroupMembersRow NewABGroupMembersRow()
+			{
+				return (ABGroupMembersRow)NewRow();
+			}
+
+			public void RemoveABGroupMembersRow(ABGroupMembersRow row)
+			{
+				Rows.Remove(row);
+			}
+		}
+
+		public class ABGroupMembersRow : TypedDataRow
+		{
+			internal ABGroupMembersRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+
+			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
+
+			public long MemberID { get { return GetValue<long>("MemberID"); } set { this["MemberID"] = value; } }
+		}
+
+		public class ABUserDelegatesDataTable : TypedDataTable<ABUserDelegatesRow>
+		{
+			public ABUserDelegatesDataTable() : base("ABUserDelegates")
+			{
+				AddColumn("PrincipalID", typeof(long));
+				AddColumn("DelegateID", typeof(long));
+			}
+
+			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
+
+			public void AddABUserDelegatesRow(ABUserDelegatesRow row)
+			{
+				Rows.Add(row);
+			}
+
+			public ABUserDelegatesRow NewABUserDelegatesRow()
+			{
+				return (ABUserDelegatesRow)NewRow();
+			}
+
+			public void RemoveABUserDelegatesRow(ABUserDelegatesRow row)
+			{
+				Rows.Remove(row);
+			}
+		}
+
+		public class ABUserDelegatesRow : TypedDataRow
+		{
+			internal ABUserDelegatesRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+
+			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
+
+			public long DelegateID { get { return GetValue<long>("DelegateID"); } set { this["DelegateID"] = value; } }
+		}
+
+		public class ABFoldersDataTable : TypedDataTable<ABFoldersRow>
+		{
+			public ABFoldersDataTable() : base("ABFolders")
+			{
+				AddColumn("PrincipalID", typeof(long));
+				AddColumn("FolderID", typeof(long));
+			}
+
+			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
+
+			public void AddABFoldersRow(ABFoldersRow row)
+			{
+				Rows.Add(row);
+			}
+
+			public ABFoldersRow NewABFoldersRow()
+			{
+				return (ABFoldersRow)NewRow();
+			}
+
+			public void RemoveABFoldersRow(ABFoldersRow row)
+			{
+				Rows.Remove(row);
+			}
+		}
+
+		public class ABFoldersRow : TypedDataRow
+		{
+			internal ABFoldersRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+
+			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
+
+			public long FolderID { get { return GetValue<long>("FolderID"); } set { this["FolderID"] = value; } }
+			public bool IsFolderIDNull() { return IsNull("FolderID"); }
+		}
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Data;
+using SelraNia.Common.Types;
+
+namespace SelraNia.Common.Entities
+{
+	/// <summary>A principal's notification settings on an item (its ABDocSettings record).</summary>
+	public class DocSetting
+	{
+		public DocSetting(DataRow row)
+		{
+			PrincipalID = Convert.ToInt64(row["PrincipalID"]);
+			NotifyModified = ToTriState(row["NotifyModified"]);
+			NotifyClosed = ToTriState(row["NotifyClosed"]);
+			NotifyClosedByOtherRecipients = ToTriState(row["NotifyClosedByOtherRecipients"]);
+			NotifyTypes = row["NotifyTypes"] as string;
+			ScheduledTo = row.IsNull("ScheduledTo") ? Entity.NULL_DATE : (DateTime)row["ScheduledTo"];
+			IsDirty = !row.IsNull("IsDirty") && (bool)row["IsDirty"];
+		}
+
+		private static TriStateBool ToTriState(object value)
+		{
+			return value == null || value == DBNull.Value ? TriStateBool.Null : (TriStateBool)Convert.ToInt32(value);
+		}
+
+		public long PrincipalID { get; private set; }
+		public TriStateBool NotifyModified { get; set; }
+		public TriStateBool NotifyClosed { get; set; }
+		public TriStateBool NotifyClosedByOtherRecipients { get; set; }
+		public string NotifyTypes { get; set; }
+		public DateTime ScheduledTo { get; set; }
+		public bool IsDirty { get; set; }
+	}
+}

@@ -1,0 +1,17 @@
+namespace SelraNia.Common.Entities
+{
+	/// <summary>How the sub items of an item progress.</summary>
+	public enum FlowType
+	{
+		None = 0,
+		Regular,
+		Linear,
+		Sequential,
+		NonLinear,
+		LinearlyDepended,
+		ParentDepended,
+		BackOffice,
+		NoProgress,
+		Unspecify
+	}
+}

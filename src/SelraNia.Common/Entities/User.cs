@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SelraNia.Common.DataSets;
+using SelraNia.Common.Types;
+
+namespace SelraNia.Common.Entities
+{
+	/// <summary>A user principal.</summary>
+	public class User : Principal
+	{
+		public User(PrincipalDataSet data) : base(data)
+		{
+		}
+
+		public long PrincipalID
+		{
+			get { return EntityID; }
+		}
+
+		public UserTypesEnum UserType { get { return Get("UserType", default(UserTypesEnum)); } set { Set("UserType", value); } }
+		public ClientType UserClient { get { return Get("UserClient", default(ClientType)); } set { Set("UserClient", value); } }
+		public string JobTitle { get { return Get("JobTitle", (string)null); } set { Set("JobTitle", value); } }
+		public string Department { get { return Get("Department", (string)null); } set { Set("Department", value); } }
+		public string ExchangeAddress { get { return Get("ExchangeAddress", (string)null); } set { Set("ExchangeAddress", value); } }
+		public string MailNickname { get { return Get("MailNickname", (string)null); } set { Set("MailNickname", value); } }
+		public bool CanImpersonate { get { return Get("CanImpersonate", false); } set { Set("CanImpersonate", value); } }
+		public bool HasWebAccess { get { return Get("HasWebAccess", true); } set { Set("HasWebAccess", value); } }
+
+		/// <summary>The principals this user delegates to.</summary>
+		public List<Principal> Delegates
+		{
+			get
+			{
+				if (PrincipalData == null)
+					return new List<Principal>();
+				return PrincipalCache.GetPrincipals(PrincipalData.ABUserDelegates.Select(r => r.DelegateID).ToArray());
+			}
+		}
+	}
+}

@@ -1,0 +1,15 @@
+namespace SelraNia.Common.ExitPoints
+{
+    public enum EntityEvent
+    {
+        Create,
+        Created,
+        Update,
+        PreAdd,
+        PreEdit,
+        ReportCreated,
+        ReportUpdated,
+        TemplateDisable,
+        UpdateTemplateAndFields
+    }
+}

@@ -1,0 +1,8 @@
+namespace SelraNia.Common.ExitPoints
+{
+    public enum FolderEvent
+    {
+        AfterFolderChange,
+        BeforeFolderChangeArray
+    }
+}

@@ -1,0 +1,9 @@
+namespace SelraNia.Common.JobScheduler
+{
+    public enum RecurrenceType
+    {
+        Weekly,
+        Monthly,
+        MonthlyDay
+    }
+}

@@ -1,0 +1,11 @@
+namespace SelraNia.Common.ReportService
+{
+    public enum CellDataType
+    {
+        String,
+        Number,
+        DateTime,
+        Boolean,
+        Header
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Concurrent;
+using System.Data;
+
+using SelraNia.Common.Types;
+
+namespace SelraNia.Common.StateMachines
+{
+    /// <summary>
+    /// Gives the state machine of a template: machine 0 is the standard life cycle; other machines are read,
+    /// once, from the table that the registered loader returns (the GetStateMachine procedure: one row per
+    /// transition with the columns Action, Right, FromItemStatus, FromUserStatus, ToItemStatus, ToUserStatus,
+    /// status and action names or numbers, empty for any / unchanged).
+    /// </summary>
+    public static class StateMachineFactory
+    {
+        private static readonly ConcurrentDictionary<long, StateMachine> _machines = new ConcurrentDictionary<long, StateMachine>();
+
+        public static Func<long, DataTable> MachineLoader { get; set; }
+
+        public static StateMachine LoadMachine(long stateMachineID)
+        {
+            if (stateMachineID <= 0)
+            {
+                return _machines.GetOrAdd(0, id => CreateStandardMachine());
+            }
+
+            return _machines.GetOrAdd(stateMachineID, LoadFromTable);
+        }
+
+        public static void Clear()
+        {
+            _machines.Clear();
+        }
+
+        public static StateMachine CreateStandardMachine()
+        {
+            var machine = new StateMachine(0);
+            machine.Add(ActionName.Publish, null, null, null, StatusEnum.Open, StatusEnum.New)
+                .Add(ActionName.Publish, DocRightsEnum.Owner, null, null, StatusEnum.Open, StatusEnum.Open)
+                .Add(ActionName.Complete, null, null, null, null, StatusEnum.Completed)
+                .Add(ActionName.Complete, DocRightsEnum.Owner, null, null, StatusEnum.Completed, StatusEnum.Completed)
+                .Add(ActionName.Reject, null, null, null, null, StatusEnum.Rejected)
+                .Add(ActionName.Cancel, null, null, null, StatusEnum.Cancelled, StatusEnum.Cancelled)
+                .Add(ActionName.Freeze, null, null, null, StatusEnum.Frozen, StatusEnum.Frozen)
+                .Add(ActionName.Reopen, null, null, null, StatusEnum.Open, StatusEnum.Open)
+                .Add(ActionName.Close, null, null, null, StatusEnum.Closed, StatusEnum.Closed);
+            return machine;
+        }
+
+        private static StateMachine LoadFromTable(long stateMachineID)
+        {
+            Func<long, DataTable> loader = MachineLoader;
+            DataTable table = loader == null ? null : loader(stateMachineID);
+            if (table == null || table.Rows.Count == 0)
+            {
+                StateMachine standard = CreateStandardMachine();
+                var copy = new StateMachine(stateMachineID);
+                foreach (StateMachine.Transition t in standard.Transitions)
+                {
+                    copy.Transitions.Add(t);
+                }
+
+                return copy;
+            }
+
+            var machine = new StateMachine(stateMachineID);
+            foreach (DataRow row in table.Rows)
+            {
+                ActionName? action = Parse<ActionName>(row, "Action");
+                if (!action.HasValue)
+                {
+                    continue;
+                }
+
+                machine.Add(action.Value, Parse<DocRightsEnum>(row, "Right"), Parse<StatusEnum>(row, "FromItemStatus"),
+                    Parse<StatusEnum>(row, "FromUserStatus"), Parse<StatusEnum>(row, "ToItemStatus"), Parse<StatusEnum>(row, "ToUserStatus"));
+            }
+
+            return machine;
+        }
+
+        private static T? Parse<T>(DataRow row, string column) where T : struct
+        {
+            if (!row.Table.Columns.Contains(column) || row.IsNull(column))
+            {
+                return null;
+            }
+
+            string text = Convert.ToString(row[column]).Trim();
+            if (text.Length == 0)
+            {
+                return null;
+            }
+
+            T value;
+            if (Enum.TryParse(text, true, out value))
+            {
+                return value;
+            }
+
+            return null;
+        }
+    }
+}

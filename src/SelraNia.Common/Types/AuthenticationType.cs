@@ -1,0 +1,7 @@
+namespace SelraNia.Common.Types
+{
+	public enum AuthenticationType
+	{
+		Default,
+	}
+}

@@ -1,0 +1,11 @@
+namespace SelraNia.Common.Types
+{
+	public enum ClientType
+	{
+		Controller,
+		LDAP,
+		Project,
+		Smart,
+		Web,
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace SelraNia.Common.Types
+{
+	/// <summary>How a decision is deleted (DecisionLogic.DeleteDecision).</summary>
+	[Serializable]
+	public class DecisionDelete
+	{
+		public string Comment { get; set; }
+		public bool ChangeStatusToCancel { get; set; }
+		public bool MoveToRecycle { get; set; }
+	}
+}

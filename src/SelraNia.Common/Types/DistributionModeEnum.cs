@@ -1,0 +1,10 @@
+namespace SelraNia.Common.Types
+{
+	public enum DistributionModeEnum
+	{
+		AssignedMail,
+		Caller,
+		Direct,
+		Immediate,
+	}
+}

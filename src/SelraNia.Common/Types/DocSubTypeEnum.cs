@@ -1,0 +1,9 @@
+namespace SelraNia.Common.Types
+{
+	public enum DocSubTypeEnum
+	{
+		GeneralMeetingOffice,
+		QuickMeeting,
+		RuleBase,
+	}
+}

@@ -1,0 +1,32 @@
+namespace SelraNia.Common.Types
+{
+	public enum FieldUsageEnum
+	{
+		ByDocCreator,
+		ByDocCreatorReadOnly,
+		CC,
+		Common,
+		Creator,
+		CustomField,
+		Factor,
+		FactorRangesOnly,
+		ForViewersOnly,
+		ForViewersOnlyReadOnly,
+		InputEditable,
+		InputMandatory,
+		NoRating,
+		ObjectivesField,
+		Personal,
+		Recepient,
+		Recipient,
+		RecipientResponse,
+		ResponsibleUser1,
+		ResponsibleUser2,
+		Shared,
+		StressfreeClient,
+		TaskResponse,
+		TaskSend,
+		ValueRange,
+		Verifier,
+	}
+}

@@ -1,0 +1,11 @@
+namespace SelraNia.Common.Types
+{
+	public enum FindPrincipalTypeEnum
+	{
+		All,
+		AllUsers,
+		GetOnlyGroups,
+		GetOnlyUsers,
+		GetOnlyUsersAndGroups,
+	}
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace SelraNia.Common.Types
+{
+	/// <summary>One row of a grid: the item and what the user may do with it.</summary>
+	[Serializable]
+	public class GridItemDetails
+	{
+		public long ItemID { get; set; }
+		public int ItemType { get; set; }
+		public long TypeID { get; set; }
+		public int Status { get; set; }
+		public int Right { get; set; }
+		public DateTime DueDate { get; set; }
+		public DateTime ModifiedOnDate { get; set; }
+		public bool Read { get; set; }
+		public bool IsQuickDoc { get; set; }
+	}
+}

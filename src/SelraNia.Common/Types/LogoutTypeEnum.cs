@@ -1,0 +1,9 @@
+namespace SelraNia.Common.Types
+{
+	public enum LogoutTypeEnum
+	{
+		Manual,
+		Timeout,
+		UserInitiated,
+	}
+}

@@ -1,0 +1,9 @@
+namespace SelraNia.Common.Types
+{
+	public enum RoleFlags
+	{
+		None = 0,
+		All,
+		SenderReceiverApproverWatcher,
+	}
+}

@@ -1,0 +1,6 @@
+namespace SelraNia.Common.Types
+{
+	public enum SaasUserStatus
+	{
+	}
+}

@@ -1,0 +1,12 @@
+namespace SelraNia.Common.Types
+{
+	public enum SendMailEnum
+	{
+		AsSettings = 0,
+		Always,
+		DontSend,
+		No,
+		NoMail,
+		None,
+	}
+}

@@ -1,0 +1,66 @@
+using System;
+
+namespace SelraNia.Common.Types
+{
+	/// <summary>Changes to a task: only the fields whose bit DetailMask holds are applied.</summary>
+	[Serializable]
+	public class TaskDetails : DetailsBase<TaskDetailsValidFields>
+	{
+		public string CalendarReference { get; set; }
+		public long[] CcRecipients { get; set; }
+		public string Comment { get; set; }
+		public DateTime DatePlannedComplete { get; set; }
+		public DateTime DateStart { get; set; }
+		public bool DelegatePrivacy { get; set; }
+		public string DescriptionHtml { get; set; }
+		public string DescriptionText { get; set; }
+		public long[] DocParentIDs { get; set; }
+		public bool DuplicatesIncludeSubject { get; set; }
+		public bool DuplicatesSearchXDaysBefore { get; set; }
+		public int Flags { get; set; }
+		public long FolderID { get; set; }
+		public long From { get; set; }
+		public bool HideFromAncestors { get; set; }
+		public bool HideFromParentRecipient { get; set; }
+		public SendMailEnum MailOptionsKeys { get; set; }
+		public bool NotifyClosed { get; set; }
+		public bool NotifyClosedByOtherRecipient { get; set; }
+		public bool NotifyModified { get; set; }
+		public long[] NotifyTypes { get; set; }
+		public long[] ParentReferences { get; set; }
+		public bool PerformDuplicationCheck { get; set; }
+		public int Priority { get; set; }
+		public string Properties { get; set; }
+		public string Reference { get; set; }
+		public bool ReminderForMe { get; set; }
+		public long[] ReminderForRecipients { get; set; }
+		public long[] RemindersExtra { get; set; }
+		public string RichComment { get; set; }
+		public bool Routed { get; set; }
+		public bool SaveAsDraft { get; set; }
+		public DateTime ScheduledTo { get; set; }
+		public string Subject { get; set; }
+		public long TemplateID { get; set; }
+		public long[] ToRecipients { get; set; }
+		public string UserProperties { get; set; }
+
+		/// <summary>The fields the client form shows.</summary>
+		[Flags]
+		public enum DetailMaskEnum
+		{
+			None = 0,
+			Subject = 1,
+			Description = 2,
+			StartDate = 4,
+			DatePlannedComplete = 8,
+			Originator = 16,
+			Atachments = 32
+		}
+
+		public TaskDetailsValidFields DetailMask
+		{
+			get { return Mask; }
+			set { Mask = value; }
+		}
+	}
+}

@@ -1,0 +1,52 @@
+using System;
+
+namespace SelraNia.Common.Types
+{
+	[Flags]
+	public enum TaskDetailsValidFields : long
+	{
+		None = 0,
+		Body = 1L << 0,
+		CcRecipients = 1L << 1,
+		DatePlannedComplete = 1L << 2,
+		DateStart = 1L << 3,
+		DelegatePrivacy = 1L << 4,
+		Description = 1L << 5,
+		DescriptionHtml = 1L << 6,
+		DescriptionText = 1L << 7,
+		DescriptionTextGenerated = 1L << 8,
+		DueDate = 1L << 9,
+		Flags = 1L << 10,
+		From = 1L << 11,
+		FromUser = 1L << 12,
+		HideFromAncestors = 1L << 13,
+		HideFromParentRecipient = 1L << 14,
+		HideFromParentRecipients = 1L << 15,
+		HtmlBody = 1L << 16,
+		HtmlDescription = 1L << 17,
+		InitiatorReminder = 1L << 18,
+		MailOptionKey = 1L << 19,
+		MailOptions = 1L << 20,
+		MailOptionsKey = 1L << 21,
+		NotifyClosed = 1L << 22,
+		NotifyClosedByOtherRecipient = 1L << 23,
+		NotifyModified = 1L << 24,
+		NotifyTypes = 1L << 25,
+		PlannedComplete = 1L << 26,
+		Priority = 1L << 27,
+		Properties = 1L << 28,
+		RecipientReminder = 1L << 29,
+		Recipients = 1L << 30,
+		Reference = 1L << 31,
+		ReferenceNo = 1L << 32,
+		ReminderForMe = 1L << 33,
+		RemindersExtra = 1L << 34,
+		ScheduledTo = 1L << 35,
+		Send = 1L << 36,
+		StartDate = 1L << 37,
+		Subject = 1L << 38,
+		ToRecipients = 1L << 39,
+		Viewers = 1L << 40,
+		All = -1L,
+	}
+}

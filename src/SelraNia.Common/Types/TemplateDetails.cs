@@ -1,0 +1,44 @@
+using System;
+
+namespace SelraNia.Common.Types
+{
+	/// <summary>Changes to a template: only the fields whose bit DetailsMask holds are applied.</summary>
+	[Serializable]
+	public class TemplateDetails : DetailsBase<TemplateDetailsValidFields>
+	{
+		public bool AllowForward { get; set; }
+		public bool AllowModifyCCList { get; set; }
+		public bool AllowReject { get; set; }
+		public bool AllowSkipPendingApproval { get; set; }
+		public long[] AttachmentIDs { get; set; }
+		public long[] DecisionCC { get; set; }
+		public long[] DecisionTo { get; set; }
+		public string DefaultDescription { get; set; }
+		public int DefaultDuration { get; set; }
+		public string DefaultSubject { get; set; }
+		public string Description { get; set; }
+		public bool Disabled { get; set; }
+		public int DocType { get; set; }
+		public bool HasDescription { get; set; }
+		public bool HasDueDate { get; set; }
+		public bool IsCorrespondence { get; set; }
+		public bool IsParentItem { get; set; }
+		public bool IsRecurrent { get; set; }
+		public long[] MeetingAbsents { get; set; }
+		public long[] MeetingDistribution { get; set; }
+		public long[] MeetingParticipants { get; set; }
+		public string Name { get; set; }
+		public long RecurrenceSubTypeID { get; set; }
+		public string RequireResponseOnComplete { get; set; }
+		public long StateMachineID { get; set; }
+		public long[] TaskCC { get; set; }
+		public long[] TaskTo { get; set; }
+		public long TemplateID { get; set; }
+
+		public TemplateDetailsValidFields DetailsMask
+		{
+			get { return Mask; }
+			set { Mask = value; }
+		}
+	}
+}

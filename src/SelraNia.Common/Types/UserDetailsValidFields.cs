@@ -1,0 +1,16 @@
+using System;
+
+namespace SelraNia.Common.Types
+{
+	[Flags]
+	public enum UserDetailsValidFields : long
+	{
+		None = 0,
+		Department = 1L << 0,
+		JobTitle = 1L << 1,
+		PrincipalDetails = 1L << 2,
+		UserDelegates = 1L << 3,
+		UserType = 1L << 4,
+		All = -1L,
+	}
+}

@@ -1,0 +1,37 @@
+namespace SelraNia.Common.Types
+{
+	public enum UserTypesEnum
+	{
+		ADGroup,
+		ADUser,
+		API,
+		Anonymous,
+		Application,
+		ApplicationRole,
+		ApplicationUser,
+		AuthProvider,
+		AuthProviderGroup,
+		CloneDisabled,
+		DLGroup,
+		DLUser,
+		DelegationOnly,
+		Disabled,
+		Execption,
+		External,
+		Group,
+		IndividualDisabled,
+		InlineUser,
+		Manager,
+		None,
+		Normal,
+		Process,
+		RegularUser,
+		RegularUserNoNotify,
+		SelfDelegate,
+		Server,
+		SharedMailbox,
+		SuperUser,
+		SystemRequests,
+		User,
+	}
+}

@@ -1,0 +1,13 @@
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public enum ActivityBatchAction
+	{
+		ADD,
+		UPD,
+		DEL,
+		Create,
+		Add,
+		Update,
+		Delete,
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Admin
+{
+	public class LicenseItem
+	{
+		public List<object> Addins { get; set; }
+		public string DomainName { get; set; }
+		public List<string> Domains { get; set; }
+		public List<string> EmailDomains { get; set; }
+		public bool IsPeriodValid { get; set; }
+		public bool IsSubDomain { get; set; }
+		public bool IsValid { get; set; }
+		public List<Admin.RoleLicense> Roles { get; set; }
+		public long SubDomainID { get; set; }
+		public List<Admin.LicenseItem> SubLicenses { get; set; }
+		public DateTime ValidFrom { get; set; }
+		public DateTime ValidTill { get; set; }
+	}
+}

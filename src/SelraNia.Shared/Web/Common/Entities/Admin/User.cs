@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Admin
+{
+	public class User
+	{
+		public int ClientType { get; set; }
+		public string Department { get; set; }
+		public string DisplayName { get; set; }
+		public string DomainName { get; set; }
+		public List<string> Emails { get; set; }
+		public string ErrorEnum { get; set; }
+		public bool IsDisabled { get; set; }
+		public bool IsGroup { get; set; }
+		public bool IsNT { get; set; }
+		public string JobTitle { get; set; }
+		public string LoginName { get; set; }
+		public List<Admin.User> Members { get; set; }
+		public char Password { get; set; }
+		public long PrincipalID { get; set; }
+		public string Role { get; set; }
+		public long SubDomainID { get; set; }
+		public string SubDomains { get; set; }
+		public int Type { get; set; }
+		public string UserName { get; set; }
+	}
+}

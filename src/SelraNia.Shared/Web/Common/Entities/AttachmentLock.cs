@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class AttachmentLock
+	{
+		public long AttachID { get; set; }
+		public long DelegateID { get; set; }
+		public long LockID { get; set; }
+		public DateTime? LockedOn { get; set; }
+		public long PrincipalID { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class AutoInsertion
+	{
+		public bool Allowed { get; set; }
+		public string AutoInsertionData { get; set; }
+		public int Status { get; set; }
+		public long TemplateID { get; set; }
+	}
+}

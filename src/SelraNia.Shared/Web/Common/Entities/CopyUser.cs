@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class CopyUser
+	{
+		public string Field { get; set; }
+		public int? RemoveUsers { get; set; }
+		public List<int> When { get; set; }
+	}
+}

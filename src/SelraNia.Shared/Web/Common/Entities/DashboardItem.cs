@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class DashboardItem
+	{
+		public List<object> AffectingPanes { get; set; }
+		public string Name { get; set; }
+		public List<ScreenItem> Screens { get; set; }
+	}
+}

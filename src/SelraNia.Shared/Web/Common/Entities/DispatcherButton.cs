@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class DispatcherButton
+	{
+		public string ActionData { get; set; }
+		public string ActionItem { get; set; }
+		public int ButtonIndex { get; set; }
+		public string ButtonText { get; set; }
+		public string Color { get; set; }
+		public long DispatcherButtonID { get; set; }
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class DocLock
+	{
+		public long DocID { get; set; }
+		public int LockType { get; set; }
+	}
+}

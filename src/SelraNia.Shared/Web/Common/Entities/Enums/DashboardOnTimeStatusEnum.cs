@@ -1,0 +1,11 @@
+namespace SelraNia.Shared.Web.Common.Entities.Enums
+{
+	public enum DashboardOnTimeStatusEnum
+	{
+		DoneWithinTarget,
+		InJeopardy,
+		InTarget,
+		Late,
+		NotApplicable,
+	}
+}

@@ -1,0 +1,37 @@
+namespace SelraNia.Shared.Web.Common.Entities.Enums
+{
+	public enum OptionsFlags
+	{
+		AllowAttach,
+		AllowForward,
+		AllowReject,
+		ArbitraryComments,
+		AssociateRelatedItem,
+		AttachDocument,
+		DefaultTaskOwnerCanClose,
+		DefaultTaskOwnerCanEditCC,
+		DefaultTaskOwnerCanForward,
+		DefaultTaskOwnerCanReject,
+		DefaultTaskSubjectFromParentOff,
+		Forward,
+		HideClosed,
+		MeetingDontAddDistributionListToToList,
+		ModifyCC,
+		NoNotification,
+		None,
+		PublishStatus,
+		Reject,
+		RequireResponseOnComplete,
+		SetExternalData,
+		Skip,
+		TaskDontCopySubjectFromParent,
+		TaskOwnerCanClose,
+		TaskOwnerCanEditCC,
+		TaskOwnerCanForward,
+		TaskOwnerCanReject,
+		WithAttachments,
+		WithCViewDue,
+		WithResponse,
+		WithViewDue,
+	}
+}

@@ -1,0 +1,11 @@
+namespace SelraNia.Shared.Web.Common.Entities.Enums
+{
+	public enum QueueTypeEnum
+	{
+		AddSubItemsToView,
+		BindView,
+		DuplicateView,
+		SubItemsAutoInsertion,
+		UpdateFieldInView,
+	}
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class FieldProperties
+	{
+		public int AggregateType { get; set; }
+		public string EnglishAggregateTitle { get; set; }
+		public string EnglishTitle { get; set; }
+		public int FieldID { get; set; }
+		public string HebrewAggregateTitle { get; set; }
+		public string HebrewTitle { get; set; }
+		public string Name { get; set; }
+		public Enums.ColumnEnum Type { get; set; }
+		public string Width { get; set; }
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Forms
+{
+	public class ExternalFormsData
+	{
+		public Views.MainConfig Config { get; set; }
+		public List<object> DraftItemsList { get; set; }
+		public Attachment Footer { get; set; }
+		public ExternalForm Form { get; set; }
+		public Attachment Header { get; set; }
+		public Templates.FullTemplate Template { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class GroupMember
+	{
+		public long GroupID { get; set; }
+		public long MemberID { get; set; }
+		public string Role { get; set; }
+	}
+}

@@ -1,0 +1,327 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using Newtonsoft.Json;
+using SelraNia.Shared.Web.Common.Entities.Enums;
+using SelraNia.Shared.Web.Common.Entities.Templates;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	// An item (document, task, meeting, ...) as the web client shows and edits it; travels as JSON.
+	public class Item
+	{
+		public Item()
+		{
+			FieldsValues = new List<FieldValue>();
+			ParentItems = new List<ParentItem>();
+			SubItems = new List<Item>();
+			Attachments = new List<Attachment>();
+			TO = new List<IDNameItemWithStatus>();
+			CC = new List<IDNameItem>();
+			Properties = new Dictionary<string, string>();
+		}
+
+		public Item(long templateID)
+			: this()
+		{
+			TemplateID = templateID;
+			Template = new IDNameItem(templateID, "");
+		}
+
+		public List<SelraNia.Common.Entities.Activity> Activities { get; set; }
+		public double? ActualWorkDuration { get; set; }
+		public string AppearsIn { get; set; }
+		public int ApprovalStep { get; set; }
+		public List<Attachment> Attachments { get; set; }
+		public List<IDNameItem> CC { get; set; }
+		public int ChartType { get; set; }
+		public IDNameItem CreatedBy { get; set; }
+		public IDNameItem CreatedByDelegate { get; set; }
+		public DateTime? CreatedOn { get; set; }
+		public int CurrentApprovalStep { get; set; }
+		public string Description { get; set; }
+		public string DescriptionText { get; set; }
+		public long DocID { get; set; }
+		public int DocType { get; set; }
+		public DateTime? DueDate { get; set; }
+		public DateTime? EndDate { get; set; }
+		public List<FieldValue> FieldsValues { get; set; }
+		public IDNameItem Folder { get; set; }
+		public IDNameItem From { get; set; }
+		public bool IsDraft { get; set; }
+		public bool IsRead { get; set; }
+		public int ItemStatus { get; set; }
+		public List<ItemUserInfo> ItemUserInfo { get; set; }
+		public DateTime? ModifiedOn { get; set; }
+		public int OnTimeStatus { get; set; }
+		public DateTime? OriginalDueDate { get; set; }
+		public List<long> ParentIDs { get; set; }
+		public List<ParentItem> ParentItems { get; set; }
+		public List<IDNameItemNested> PerformingDelegate { get; set; }
+		public int Priority { get; set; }
+		public Dictionary<string, string> Properties { get; set; }
+		public DateTime? PublishedDate { get; set; }
+		public string Reference { get; set; }
+		public DateTime? ReminderAll { get; set; }
+		public DateTime? ReminderMe { get; set; }
+		public List<TopSql.Reminder> Reminders { get; set; }
+		public List<IDNameItemWithAccessRight> Rights { get; set; }
+		public DateTime? ScheduledTo { get; set; }
+		public DateTime? StartDate { get; set; }
+		public int Status { get; set; }
+		public DateTime? StatusDate { get; set; }
+		public List<Item> SubItems { get; set; }
+		public string SubItemsJSON { get; set; }
+		public string Subject { get; set; }
+		public List<IDNameItemWithStatus> TO { get; set; }
+		public DateTime CurrentUtcOffset { get; set; }
+		public int TStamp { get; set; }
+		public IDNameItem Template { get; set; }
+		public long TemplateID { get; set; }
+		public List<TopSql.ABTrackChange> TrackedFieldsData { get; set; }
+		public string UserActualWorkDuration { get; set; }
+		public List<UserStatus> UsersStatus { get; set; }
+
+		public bool GetProperty(ItemPropertiesEnum property)
+		{
+			return GetProperty(property, false);
+		}
+
+		public bool GetProperty(ItemPropertiesEnum property, bool defaultValue)
+		{
+			string value = GetProperty(property, (string)null);
+			bool result;
+			return value != null && bool.TryParse(value, out result) ? result : defaultValue;
+		}
+
+		public string GetProperty(ItemPropertiesEnum property, string defaultValue)
+		{
+			string value;
+			if (Properties != null && Properties.TryGetValue(property.ToString(), out value))
+			{
+				return value;
+			}
+			return defaultValue;
+		}
+
+		public void SetProperty(ItemPropertiesEnum property, string value)
+		{
+			if (Properties == null)
+			{
+				Properties = new Dictionary<string, string>();
+			}
+			Properties[property.ToString()] = value;
+		}
+
+		public void SetProperty(ItemPropertiesEnum property, object value)
+		{
+			if (value == null || value is string || value.GetType().IsPrimitive || value is Enum)
+			{
+				SetProperty(property, value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
+			}
+			else
+			{
+				SetProperty(property, JsonConvert.SerializeObject(value));
+			}
+		}
+
+		public string GetCustomFieldValue(long fieldID)
+		{
+			return GetCustomFieldValue(fieldID, 0);
+		}
+
+		// The value of a custom field of the item; getKey returns the stored key (lookup / user ids) instead of the shown value.
+		public string GetCustomFieldValue(long fieldID, long delegateID, bool getKey = false, Dictionary<long, Field> fieldsDic = null, string culture = "he-IL")
+		{
+			if (FieldsValues == null)
+			{
+				return string.Empty;
+			}
+			List<FieldValue> values = FieldsValues.Where(f => f.FieldID == fieldID && (delegateID == 0 || f.PrincipalID == 0 || f.PrincipalID == delegateID)).ToList();
+			if (values.Count == 0)
+			{
+				return string.Empty;
+			}
+			if (values.Count > 1)
+			{
+				return string.Join(", ", values.Select(v => getKey ? v.Key : v.Value));
+			}
+			return (getKey ? values[0].Key : values[0].Value) ?? string.Empty;
+		}
+
+		public bool IsInFrom(long principalID)
+		{
+			return From != null && From.ID == principalID;
+		}
+
+		public bool IsOpen()
+		{
+			return Status != (int)ItemStatusEnum.Completed && Status != (int)ItemStatusEnum.Cancelled && Status != (int)ItemStatusEnum.Closed && Status != (int)ItemStatusEnum.Draft;
+		}
+
+		public Item Copy()
+		{
+			return Copy(true, true);
+		}
+
+		// A deep copy; without sub items unless withSubItems, without field values unless withFieldsValues.
+		public Item Copy(bool withSubItems, bool withFieldsValues = true)
+		{
+			List<Item> subItems = SubItems;
+			List<FieldValue> values = FieldsValues;
+			if (!withSubItems)
+			{
+				SubItems = null;
+			}
+			if (!withFieldsValues)
+			{
+				FieldsValues = null;
+			}
+			try
+			{
+				Item copy = JsonConvert.DeserializeObject<Item>(JsonConvert.SerializeObject(this));
+				if (copy.SubItems == null)
+				{
+					copy.SubItems = new List<Item>();
+				}
+				if (copy.FieldsValues == null)
+				{
+					copy.FieldsValues = new List<FieldValue>();
+				}
+				return copy;
+			}
+			finally
+			{
+				SubItems = subItems;
+				FieldsValues = values;
+			}
+		}
+
+		public void CopyDataFromItem(Item source)
+		{
+			CopyDataFromItem(source, false);
+		}
+
+		// Takes over the data of source (keeping this item's identity); with subItems also its sub items.
+		public void CopyDataFromItem(Item source, bool subItems)
+		{
+			if (source == null)
+			{
+				return;
+			}
+			Item copy = source.Copy(subItems, true);
+			Subject = copy.Subject;
+			Description = copy.Description;
+			DescriptionText = copy.DescriptionText;
+			Status = copy.Status;
+			Priority = copy.Priority;
+			DueDate = copy.DueDate;
+			StartDate = copy.StartDate;
+			EndDate = copy.EndDate;
+			Reference = copy.Reference;
+			TO = copy.TO;
+			CC = copy.CC;
+			From = copy.From;
+			Folder = copy.Folder;
+			Template = copy.Template;
+			TemplateID = copy.TemplateID;
+			DocType = copy.DocType;
+			FieldsValues = copy.FieldsValues;
+			Attachments = copy.Attachments;
+			Properties = copy.Properties;
+			if (subItems)
+			{
+				SubItems = copy.SubItems;
+			}
+		}
+
+		// Recalculates the values derived from the item's data.
+		public void ReCalc()
+		{
+			if (Template != null && TemplateID == 0)
+			{
+				TemplateID = Template.ID;
+			}
+			if (DueDate.HasValue && IsOpen())
+			{
+				OnTimeStatus = DueDate.Value < DateTime.Now ? 1 : 0;
+			}
+			else
+			{
+				OnTimeStatus = 0;
+			}
+			if (SubItems != null)
+			{
+				foreach (Item subItem in SubItems)
+				{
+					if (subItem != null)
+					{
+						subItem.ReCalc();
+					}
+				}
+			}
+			ReCalcPersonalInfo();
+		}
+
+		// Recalculates the values that depend on the current user's info.
+		public void ReCalcPersonalInfo()
+		{
+			if (ItemUserInfo != null && ItemUserInfo.Count > 0)
+			{
+				IsRead = ItemUserInfo.All(u => u.IsRead);
+			}
+		}
+
+		public void ReplaceIllegalCharacters()
+		{
+			Subject = ReplaceIllegal(Subject);
+			Reference = ReplaceIllegal(Reference);
+			if (FieldsValues != null)
+			{
+				foreach (FieldValue value in FieldsValues)
+				{
+					value.Value = ReplaceIllegal(value.Value);
+				}
+			}
+		}
+
+		public void DecodeHtml(List<Field> fields)
+		{
+			Subject = Decode(Subject);
+			Description = Decode(Description);
+			if (FieldsValues == null)
+			{
+				return;
+			}
+			HashSet<long> ids = fields == null ? null : new HashSet<long>(fields.Select(f => f.FieldID));
+			foreach (FieldValue value in FieldsValues)
+			{
+				if (ids == null || ids.Contains(value.FieldID))
+				{
+					value.Value = Decode(value.Value);
+				}
+			}
+		}
+
+		public string ToJSON()
+		{
+			return JsonConvert.SerializeObject(this);
+		}
+
+		private static string Decode(string value)
+		{
+			return string.IsNullOrEmpty(value) ? value : WebUtility.HtmlDecode(value);
+		}
+
+		private static string ReplaceIllegal(string value)
+		{
+			if (string.IsNullOrEmpty(value))
+			{
+				return value;
+			}
+			return new string(value.Where(c => c == '\t' || c == '\n' || c == '\r' || c >= ' ').ToArray()).Replace("\"", "”").Replace("'", "’");
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class KeyFieldsContainer
+	{
+		public List<object> Items { get; set; }
+		public string KeyFields { get; set; }
+	}
+}

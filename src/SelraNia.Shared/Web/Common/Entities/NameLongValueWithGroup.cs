@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class NameLongValueWithGroup
+	{
+		public string Group { get; set; }
+		public string Name { get; set; }
+		public string Value { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Reports
+{
+	public class ReportItem
+	{
+		public long ID { get; set; }
+		public string Name { get; set; }
+		public int ReportType { get; set; }
+	}
+}

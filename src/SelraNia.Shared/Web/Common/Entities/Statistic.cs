@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class Statistic
+	{
+		public string AxisXField { get; set; }
+		public string AxisYField { get; set; }
+		public string Colors { get; set; }
+		public long CreatedBy { get; set; }
+		public DateTime? CreatedOn { get; set; }
+		public bool IsDefaultColors { get; set; }
+		public bool IsPublic { get; set; }
+		public string Lang { get; set; }
+		public string Name { get; set; }
+		public string Properties { get; set; }
+		public string Section { get; set; }
+		public string SeriesField { get; set; }
+		public bool ShowLabels { get; set; }
+		public bool ShowTotalColumn { get; set; }
+		public string Sort { get; set; }
+		public long StatisticID { get; set; }
+		public int StatisticType { get; set; }
+		public long ViewID { get; set; }
+	}
+}

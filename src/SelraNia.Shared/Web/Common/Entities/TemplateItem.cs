@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class TemplateItem
+	{
+		public List<object> FieldItems { get; set; }
+		public long ID { get; set; }
+		public bool IsActive { get; set; }
+		public List<long> SubTemplateIDs { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Templates
+{
+	public class AllowModifyDate
+	{
+		public bool Allow { get; set; }
+		public int Field { get; set; }
+		public List<object> Values { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Templates
+{
+	public class AllowModifyDates
+	{
+		public bool Allow { get; set; }
+		public long Field { get; set; }
+		public List<long> Values { get; set; }
+	}
+}

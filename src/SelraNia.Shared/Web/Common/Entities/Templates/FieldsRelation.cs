@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Templates
+{
+	public class FieldsRelation
+	{
+		public bool Enabled { get; set; }
+		public long FieldID { get; set; }
+		public string Formula { get; set; }
+		public bool IsCalculator { get; set; }
+		public bool IsInfluencing { get; set; }
+		public int IsKey { get; set; }
+		public bool IsTracked { get; set; }
+		public bool Required { get; set; }
+		public int SortIndex { get; set; }
+		public string TemplateExtra { get; set; }
+		public long TemplateID { get; set; }
+		public int Usage { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class TileData
+	{
+		public string ID { get; set; }
+		public List<LightItem> Items { get; set; }
+		public int Type { get; set; }
+	}
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABCustomField
+	{
+		public string DateValue { get; set; }
+		public long DocID { get; set; }
+		public string Extra { get; set; }
+		public long FieldID { get; set; }
+		public string FloatValue { get; set; }
+		public string IntValue { get; set; }
+		public bool IsManualCalc { get; set; }
+		public long PrincipalID { get; set; }
+		public string PropertiesJSON { get; set; }
+		public string StringValue { get; set; }
+	}
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABDispatcherActivity
+	{
+		public string ActionData { get; set; }
+		public string ActionName { get; set; }
+		public long ButtonID { get; set; }
+		public DateTime? CreatedOn { get; set; }
+		public long DelegateID { get; set; }
+		public long DocID { get; set; }
+		public long PrincipalID { get; set; }
+	}
+}

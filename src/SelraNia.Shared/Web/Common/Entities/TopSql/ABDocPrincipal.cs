@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABDocPrincipal
+	{
+		public double? ActualWorkDuration { get; set; }
+		public long DocID { get; set; }
+		public long FolderID { get; set; }
+		public long PrincipalID { get; set; }
+		public int? UserStatus { get; set; }
+	}
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABField
+	{
+		public string CopyUser { get; set; }
+		public string CreatedBy { get; set; }
+		public DateTime? CreatedOn { get; set; }
+		public int DataType { get; set; }
+		public string Description { get; set; }
+		public string Extra { get; set; }
+		public string FieldID { get; set; }
+		public string ForceComment { get; set; }
+		public string Format { get; set; }
+		public string GlobalData { get; set; }
+		public string GridFormat { get; set; }
+		public int? InheritsFrom { get; set; }
+		public bool IsNumerator { get; set; }
+		public bool? IsPrivate { get; set; }
+		public bool IsReadOnly { get; set; }
+		public long? LookupParentID { get; set; }
+		public string Name { get; set; }
+		public long OwnerID { get; set; }
+		public string PropertiesJSON { get; set; }
+		public int TStamp { get; set; }
+		public string TooltipFormat { get; set; }
+	}
+}

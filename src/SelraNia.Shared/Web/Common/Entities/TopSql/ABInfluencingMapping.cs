@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABInfluencingMapping
+	{
+		public string ColumnName { get; set; }
+		public long FieldID { get; set; }
+		public long ID { get; set; }
+		public long InfluencingFieldID { get; set; }
+		public long TableID { get; set; }
+		public long TemplateID { get; set; }
+	}
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABListItem
+	{
+		public string CreatedBy { get; set; }
+		public DateTime? CreatedOn { get; set; }
+		public string Enabled { get; set; }
+		public string Extra { get; set; }
+		public string Format { get; set; }
+		public string GridFormat { get; set; }
+		public long ListID { get; set; }
+		public List<Templates.LookupValue> LookupValues { get; set; }
+		public string Name { get; set; }
+		public long ParentID { get; set; }
+		public string TooltipFormat { get; set; }
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABQueue
+	{
+		public long CreatedBy { get; set; }
+		public long CreatedByDelegate { get; set; }
+		public DateTime? CreatedOn { get; set; }
+		public string Info { get; set; }
+		public DateTime ModifiedOn { get; set; }
+		public string QueueID { get; set; }
+		public int Status { get; set; }
+		public int Type { get; set; }
+	}
+}

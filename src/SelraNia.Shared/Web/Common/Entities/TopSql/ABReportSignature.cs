@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABReportSignature
+	{
+		public string PrecedentText { get; set; }
+		public long PrincipalID { get; set; }
+		public long ReportIdentifyUnique { get; set; }
+		public string Subject { get; set; }
+		public long reportID { get; set; }
+	}
+}

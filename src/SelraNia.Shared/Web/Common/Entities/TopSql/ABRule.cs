@@ -1,0 +1,6 @@
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABRule
+	{
+	}
+}

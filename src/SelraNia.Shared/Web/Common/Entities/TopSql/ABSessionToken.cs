@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABSessionToken
+	{
+		public DateTime CreationTime { get; set; }
+		public int NumberOfConcurrentRequests { get; set; }
+		public long PrincipalID { get; set; }
+		public string SessionID { get; set; }
+		public string Token { get; set; }
+		public DateTime TokenExpirationTime { get; set; }
+		public DateTime UpdateTime { get; set; }
+	}
+}

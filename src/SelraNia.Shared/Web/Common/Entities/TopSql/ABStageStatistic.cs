@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABStageStatistic
+	{
+		public bool? IsDefault { get; set; }
+		public long StageID { get; set; }
+		public long StatisticID { get; set; }
+	}
+}

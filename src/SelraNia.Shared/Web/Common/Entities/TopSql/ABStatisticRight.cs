@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABStatisticRight
+	{
+		public int AccessRight { get; set; }
+		public long PrincipalID { get; set; }
+		public long StatisticID { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABVacation
+	{
+		public int PrincipalID { get; set; }
+		public string SubDomains { get; set; }
+		public DateTime VacationDate { get; set; }
+		public string VacationDescription { get; set; }
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class ABView
+	{
+		public bool? Active { get; set; }
+		public string Columns { get; set; }
+		public int? CopyItemsType { get; set; }
+		public long? CreatedBy { get; set; }
+		public DateTime? CreatedOn { get; set; }
+		public bool? IsCopyItems { get; set; }
+		public bool? IsPublic { get; set; }
+		public bool IsSolutionsOnly { get; set; }
+		public string Lang { get; set; }
+		public string Name { get; set; }
+		public string ViewID { get; set; }
+		public string _Query { get; set; }
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.TopSql
+{
+	public class PublishMeetingReturnData
+	{
+		public string OptimisticLockingMessage { get; set; }
+		public List<SelraNia.Common.ClientDataSets.CDocDataSet> UpdatedDocs { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Users
+{
+	public class UsersTreeItem
+	{
+		public string ID { get; set; }
+		public string Name { get; set; }
+		public string Title { get; set; }
+		public List<object> UsersTreeItems { get; set; }
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Views
+{
+	public class MainData
+	{
+		public List<Tables.ABTable> ABTables { get; set; }
+		public List<DispatcherButton> Buttons { get; set; }
+		public List<Reports.CrossViewReport> CrossViewReports { get; set; }
+		public DispatcherSettings DispatcherSettings { get; set; }
+		public int DocumentsNotificationOptions { get; set; }
+		public string Error { get; set; }
+		public GroupItem Groups { get; set; }
+		public bool HideDashboard { get; set; }
+		public List<EmployeeItem> HierarchyEmployees { get; set; }
+		public DashboardItem HomePage { get; set; }
+		public bool IsView { get; set; }
+		public List<Item> Items { get; set; }
+		public List<DispatcherItemsQueue> ItemsQueues { get; set; }
+		public List<DocLock> LockedItemObjectList { get; set; }
+		public List<long> LockedItems { get; set; }
+		public Views.MainConfig MainConfig { get; set; }
+		public int NotificationOptions { get; set; }
+		public PrincipalItem Principal { get; set; }
+		public long PrincipalID { get; set; }
+		public string Role { get; set; }
+		public string Roles { get; set; }
+		public Selected Selected { get; set; }
+		public List<SolutionItem> Solutions { get; set; }
+		public List<Statistic> Statistics { get; set; }
+		public List<Views.ViewItem> Views { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Views
+{
+	public class StatisticRight
+	{
+		public string AccessRight { get; set; }
+		public long MemberID { get; set; }
+		public long StatisticID { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelraNia.Shared.Web.Common.Entities.Views
+{
+	public class SubItemsAutoInsertionInfo
+	{
+		public Templates.FullTemplate AutoInsertionData { get; set; }
+		public long DocID { get; set; }
+		public int ViewID { get; set; }
+	}
+}

@@ -1,0 +1,216 @@
+// Stand-in for Aspose.Cells, which is not to be had here (paid licence): the workbook the code builds is a real one, made and
+// saved through NPOI (xlsx, or xls for a workbook read from an xls file). As PDF it writes the cells' text without layout;
+// sheets are not rendered as images.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+
+namespace Aspose.Cells
+{
+	public class Workbook : IDisposable
+	{
+		public Workbook()
+		{
+			Init(new XSSFWorkbook());
+			Book.CreateSheet("Sheet1");
+		}
+
+		public Workbook(Stream stream)
+		{
+			Init(Open(stream));
+		}
+
+		public Workbook(string file)
+		{
+			using (FileStream stream = File.OpenRead(file))
+			{
+				Init(Open(stream));
+			}
+		}
+
+		public Workbook(Stream stream, LoadOptions loadOptions)
+		{
+			if (loadOptions != null && loadOptions.LoadFormat == LoadFormat.Csv)
+			{
+				Init(new XSSFWorkbook());
+				ReadCsv(stream, Book.CreateSheet("Sheet1"));
+			}
+			else
+			{
+				Init(Open(stream));
+			}
+		}
+
+		internal IWorkbook Book { get; private set; }
+
+		internal StyleMap Styles { get; private set; }
+
+		public WorksheetCollection Worksheets { get; private set; }
+
+		public Style CreateStyle()
+		{
+			return new Style();
+		}
+
+		public void Save(string fileName, SaveFormat saveFormat)
+		{
+			using (FileStream stream = File.Create(fileName))
+			{
+				Save(stream, saveFormat);
+			}
+		}
+
+		public void Save(Stream stream, SaveFormat saveFormat)
+		{
+			foreach (Worksheet sheet in Worksheets)
+			{
+				sheet.BeforeSave();
+			}
+			switch (saveFormat)
+			{
+				case SaveFormat.Xlsx:
+				case SaveFormat.Auto:
+					WriteTo(Book is XSSFWorkbook ? Book : WorkbookCopy.Copy(Book, new XSSFWorkbook()), stream);
+					break;
+				case SaveFormat.Excel97To2003:
+					WriteTo(Book is HSSFWorkbook ? Book : WorkbookCopy.Copy(Book, new HSSFWorkbook()), stream);
+					break;
+				case SaveFormat.Csv:
+					WriteCsv(stream);
+					break;
+				case SaveFormat.Pdf:
+					PlainPdfWriter.Write(Book, stream);
+					break;
+				case SaveFormat.Tiff:
+					PlaceholderImage.Write(stream, 1240, 1754, System.Drawing.Imaging.ImageFormat.Tiff);
+					break;
+				default:
+					throw new NotSupportedException("Workbooks cannot be saved as " + saveFormat + " by this stand-in.");
+			}
+		}
+
+		public void Save(Stream stream, SaveOptions saveOptions)
+		{
+			Save(stream, saveOptions.SaveFormat);
+		}
+
+		public void Dispose()
+		{
+			Book.Close();
+		}
+
+		private void Init(IWorkbook book)
+		{
+			Book = book;
+			Styles = new StyleMap(book);
+			Worksheets = new WorksheetCollection(this);
+		}
+
+		private static IWorkbook Open(Stream stream)
+		{
+			MemoryStream copy = new MemoryStream();
+			stream.CopyTo(copy);
+			copy.Position = 0;
+			return WorkbookFactory.Create(copy);
+		}
+
+		private static void WriteTo(IWorkbook book, Stream stream)
+		{
+			// NPOI closes the stream it writes to: write to a buffer first.
+			using (MemoryStream buffer = new MemoryStream())
+			{
+				book.Write(buffer, true);
+				byte[] bytes = buffer.ToArray();
+				stream.Write(bytes, 0, bytes.Length);
+			}
+		}
+
+		private static void ReadCsv(Stream stream, ISheet sheet)
+		{
+			string text = new StreamReader(stream, Encoding.UTF8, true).ReadToEnd();
+			int rowIndex = 0;
+			List<string> fields = new List<string>();
+			StringBuilder field = new StringBuilder();
+			bool quoted = false;
+			for (int i = 0; i <= text.Length; i++)
+			{
+				char c = i < text.Length ? text[i] : '\n';
+				if (quoted)
+				{
+					if (c == '"' && i + 1 < text.Length && text[i + 1] == '"')
+					{
+						field.Append('"');
+						i++;
+					}
+					else if (c == '"')
+					{
+						quoted = false;
+					}
+					else
+					{
+						field.Append(c);
+					}
+				}
+				else if (c == '"')
+				{
+					quoted = true;
+				}
+				else if (c == ',')
+				{
+					fields.Add(field.ToString());
+					field.Clear();
+				}
+				else if (c == '\n')
+				{
+					fields.Add(field.ToString().TrimEnd('\r'));
+					field.Clear();
+					if (i < text.Length || fields.Count > 1 || fields[0].Length > 0)
+					{
+						IRow row = sheet.CreateRow(rowIndex++);
+						for (int col = 0; col < fields.Count; col++)
+						{
+							double number;
+							if (double.TryParse(fields[col], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number))
+							{
+								row.CreateCell(col).SetCellValue(number);
+							}
+							else
+							{
+								row.CreateCell(col).SetCellValue(fields[col]);
+							}
+						}
+					}
+					fields.Clear();
+				}
+				else
+				{
+					field.Append(c);
+				}
+			}
+		}
+
+		private void WriteCsv(Stream stream)
+		{
+			ISheet sheet = Book.GetSheetAt(0);
+			DataFormatter formatter = new DataFormatter();
+			StringBuilder text = new StringBuilder();
+			for (int r = 0; r <= sheet.LastRowNum; r++)
+			{
+				IRow row = sheet.GetRow(r);
+				List<string> values = new List<string>();
+				for (int c = 0; row != null && c < row.LastCellNum; c++)
+				{
+					string value = formatter.FormatCellValue(row.GetCell(c));
+					values.Add(value.IndexOfAny(new[] { ',', '"', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value);
+				}
+				text.Append(string.Join(",", values)).Append("\r\n");
+			}
+			byte[] bytes = Encoding.UTF8.GetBytes(text.ToString());
+			stream.Write(bytes, 0, bytes.Length);
+		}
+	}
+}

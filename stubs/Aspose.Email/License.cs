@@ -1,0 +1,14 @@
+// Stand-in for Aspose.Email, which is not to be had here (paid licence): reads MIME messages (.eml) with a small reader of its
+// own; Outlook .msg files (OLE compound files) cannot be read and give a NotSupportedException.
+using System.IO;
+
+namespace Aspose.Email
+{
+	// Accepts the call; it unlocks nothing (the stand-in has no evaluation limits, and SelraNia's own licence is not touched).
+	public class License
+	{
+		public void SetLicense(Stream stream)
+		{
+		}
+	}
+}

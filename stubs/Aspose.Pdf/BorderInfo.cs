@@ -1,0 +1,30 @@
+// Stand-in for Aspose.Pdf, which is not to be had here (paid licence). It keeps the document model the code builds; Save
+// writes a plain PDF that lists the text of each page (header, paragraphs, table rows, footer) in one font, without layout.
+// Pages are not rendered: JpegDevice gives a placeholder page that says so.
+namespace Aspose.Pdf
+{
+	public class BorderInfo
+	{
+		public BorderInfo()
+		{
+		}
+
+		public BorderInfo(BorderSide borderSide, float borderWidth, Color borderColor)
+		{
+			GraphInfo side = new GraphInfo { LineWidth = borderWidth, Color = borderColor };
+			bool all = borderSide == BorderSide.All || borderSide == BorderSide.Box;
+			Left = all || borderSide == BorderSide.Left ? side : null;
+			Right = all || borderSide == BorderSide.Right ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
+			Top = all || borderSide == BorderSide.Top ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
+			Bottom = all || borderSide == BorderSide.Bottom ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
+		}
+
+		public GraphInfo Left { get; set; }
+
+		public GraphInfo Right { get; set; }
+
+		public GraphInfo Top { get; set; }
+
+		public GraphInfo Bottom { get; set; }
+	}
+}

@@ -1,0 +1,18 @@
+// Stand-in for Aspose.Pdf, which is not to be had here (paid licence). It keeps the document model the code builds; Save
+// writes a plain PDF that lists the text of each page (header, paragraphs, table rows, footer) in one font, without layout.
+// Pages are not rendered: JpegDevice gives a placeholder page that says so.
+namespace Aspose.Pdf.Devices
+{
+	public sealed class Resolution
+	{
+		public Resolution(int value)
+		{
+			X = value;
+			Y = value;
+		}
+
+		public int X { get; private set; }
+
+		public int Y { get; private set; }
+	}
+}

@@ -1,0 +1,31 @@
+// Stand-in for Aspose.Pdf, which is not to be had here (paid licence). It keeps the document model the code builds; Save
+// writes a plain PDF that lists the text of each page (header, paragraphs, table rows, footer) in one font, without layout.
+// Pages are not rendered: JpegDevice gives a placeholder page that says so.
+namespace Aspose.Pdf.Text
+{
+	public class TextFragment : BaseParagraph
+	{
+		public TextFragment()
+		{
+			TextState = new TextState();
+			Text = "";
+		}
+
+		public TextFragment(string text)
+			: this()
+		{
+			Text = text ?? "";
+		}
+
+		public string Text { get; set; }
+
+		public TextState TextState { get; private set; }
+
+		public Hyperlink Hyperlink { get; set; }
+
+		internal override string GetText()
+		{
+			return Text;
+		}
+	}
+}

@@ -1,0 +1,27 @@
+// Stand-in for Aspose.Pdf, which is not to be had here (paid licence). It keeps the document model the code builds; Save
+// writes a plain PDF that lists the text of each page (header, paragraphs, table rows, footer) in one font, without layout.
+// Pages are not rendered: JpegDevice gives a placeholder page that says so.
+namespace Aspose.Pdf.Text
+{
+	public sealed class TextState
+	{
+		public TextState()
+		{
+			FontSize = 12;
+		}
+
+		public float FontSize { get; set; }
+
+		public Font Font { get; set; }
+
+		public FontStyles FontStyle { get; set; }
+
+		public Color ForegroundColor { get; set; }
+
+		public bool Underline { get; set; }
+
+		public float LineSpacing { get; set; }
+
+		public float CharacterSpacing { get; set; }
+	}
+}

@@ -1,0 +1,30 @@
+// Stand-in for Aspose.Words, which is not to be had here (paid licence). Documents are Office Open XML packages handled through
+// DocumentFormat.OpenXml: each node wraps an element of the document, so that a document read and saved keeps what it had;
+// HTML is read through HtmlAgilityPack. Saving as PDF writes the text only; a page asked for as an image is a placeholder.
+using W = DocumentFormat.OpenXml.Wordprocessing;
+
+namespace Aspose.Words
+{
+	public class BookmarkStart : Node
+	{
+		internal BookmarkStart(DocumentBase document, W.BookmarkStart element)
+			: base(document, element)
+		{
+		}
+
+		public override NodeType NodeType
+		{
+			get { return NodeType.BookmarkStart; }
+		}
+
+		public string Name
+		{
+			get { return ((W.BookmarkStart)Element).Name; }
+		}
+
+		public override string GetText()
+		{
+			return "";
+		}
+	}
+}

@@ -1,0 +1,26 @@
+// Stand-in for Aspose.Words, which is not to be had here (paid licence). Documents are Office Open XML packages handled through
+// DocumentFormat.OpenXml: each node wraps an element of the document, so that a document read and saved keeps what it had;
+// HTML is read through HtmlAgilityPack. Saving as PDF writes the text only; a page asked for as an image is a placeholder.
+using DocumentFormat.OpenXml;
+
+namespace Aspose.Words
+{
+	// The start of a field (a w:fldChar of type begin).
+	internal class FieldStart : Node
+	{
+		public FieldStart(DocumentBase document, OpenXmlElement element)
+			: base(document, element)
+		{
+		}
+
+		public override NodeType NodeType
+		{
+			get { return NodeType.FieldStart; }
+		}
+
+		public override string GetText()
+		{
+			return "\u0013";
+		}
+	}
+}

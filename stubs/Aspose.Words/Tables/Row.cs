@@ -1,0 +1,41 @@
+// Stand-in for Aspose.Words, which is not to be had here (paid licence). Documents are Office Open XML packages handled through
+// DocumentFormat.OpenXml: each node wraps an element of the document, so that a document read and saved keeps what it had;
+// HTML is read through HtmlAgilityPack. Saving as PDF writes the text only; a page asked for as an image is a placeholder.
+using System.Linq;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+
+namespace Aspose.Words.Tables
+{
+	public class Row : CompositeNode
+	{
+		internal Row(DocumentBase document, W.TableRow element)
+			: base(document, element)
+		{
+		}
+
+		public override NodeType NodeType
+		{
+			get { return NodeType.Row; }
+		}
+
+		public CellCollection Cells
+		{
+			get { return new CellCollection(this); }
+		}
+
+		public Cell FirstCell
+		{
+			get { return Children.OfType<Cell>().FirstOrDefault(); }
+		}
+
+		public Table ParentTable
+		{
+			get { return ParentNode as Table; }
+		}
+
+		public override string GetText()
+		{
+			return base.GetText() + "\a";
+		}
+	}
+}

@@ -1,0 +1,9 @@
+// Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core), which is not to be had here (its Owin parts are not served).
+// Hubs and broadcasters run in-process: calls on client proxies are recorded and handed to the in-process listeners.
+namespace Microsoft.AspNet.SignalR
+{
+	public interface IUserIdProvider
+	{
+		string GetUserId(IRequest request);
+	}
+}

@@ -1,0 +1,27 @@
+// Stand-in for VSTO's Microsoft.VisualStudio.Tools.Applications.Runtime, which is not to be had here. The cached data of a
+// document is kept, as VSTO does for Office Open XML files, in a custom XML part of the document (through DocumentFormat.OpenXml).
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+namespace Microsoft.VisualStudio.Tools.Applications.Runtime
+{
+	public sealed class CachedDataHostItemCollection : Collection<CachedDataHostItem>
+	{
+		internal CachedDataHostItemCollection()
+		{
+		}
+
+		public CachedDataHostItem this[string id]
+		{
+			get { return this.FirstOrDefault(h => h.Id == id); }
+		}
+
+		public CachedDataHostItem Add(string id)
+		{
+			CachedDataHostItem host = new CachedDataHostItem(id);
+			Add(host);
+			return host;
+		}
+	}
+}

@@ -1,0 +1,12 @@
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
+// as a plain record of what was drawn; nothing is rendered.
+namespace Syncfusion.Pdf.Graphics
+{
+	public abstract class PdfImage
+	{
+		// Pixels.
+		public abstract int Width { get; }
+
+		public abstract int Height { get; }
+	}
+}

@@ -1,0 +1,14 @@
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
+// as a plain record of what was drawn; nothing is rendered.
+namespace Syncfusion.Pdf.Graphics
+{
+	public class PdfSolidBrush : PdfBrush
+	{
+		public PdfSolidBrush(System.Drawing.Color color)
+		{
+			Color = color;
+		}
+
+		public System.Drawing.Color Color { get; set; }
+	}
+}

@@ -1,0 +1,28 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+
+namespace Syncfusion.XlsIO
+{
+	public interface IDataValidation
+	{
+		ExcelDataType AllowType { get; set; }
+
+		string[] ListOfValues { get; set; }
+
+		string FirstFormula { get; set; }
+
+		string SecondFormula { get; set; }
+
+		bool IsListInFormula { get; set; }
+
+		bool IsPromptBoxVisible { get; set; }
+
+		bool ShowPromptBox { get; set; }
+
+		bool ShowErrorBox { get; set; }
+
+		string PromptBoxText { get; set; }
+
+		string ErrorBoxText { get; set; }
+	}
+}

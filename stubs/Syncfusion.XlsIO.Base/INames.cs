@@ -1,0 +1,22 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+
+namespace Syncfusion.XlsIO
+{
+	public interface INames
+	{
+		int Count { get; }
+
+		IName this[string name] { get; }
+
+		IName this[int index] { get; }
+
+		bool Contains(string name);
+
+		IName Add(string name);
+
+		void RemoveAt(int index);
+
+		void Remove(string name);
+	}
+}

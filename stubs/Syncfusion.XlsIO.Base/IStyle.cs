@@ -1,0 +1,24 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+
+namespace Syncfusion.XlsIO
+{
+	public interface IStyle
+	{
+		IFont Font { get; }
+
+		IBorders Borders { get; }
+
+		ExcelHAlign HorizontalAlignment { get; set; }
+
+		ExcelVAlign VerticalAlignment { get; set; }
+
+		System.Drawing.Color Color { get; set; }
+
+		string NumberFormat { get; set; }
+
+		ExcelReadingOrderType ReadingOrder { get; set; }
+
+		bool WrapText { get; set; }
+	}
+}

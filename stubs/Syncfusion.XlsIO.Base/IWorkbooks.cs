@@ -1,0 +1,21 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+using System.IO;
+
+namespace Syncfusion.XlsIO
+{
+	public interface IWorkbooks
+	{
+		IWorkbook Create(string[] names);
+
+		IWorkbook Create(int worksheetsQuantity);
+
+		IWorkbook Create();
+
+		IWorkbook Open(Stream stream);
+
+		IWorkbook Open(string fileName);
+
+		int Count { get; }
+	}
+}

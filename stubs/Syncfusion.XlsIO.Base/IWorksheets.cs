@@ -1,0 +1,17 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+using System.Collections.Generic;
+
+namespace Syncfusion.XlsIO
+{
+	public interface IWorksheets : IEnumerable<IWorksheet>
+	{
+		int Count { get; }
+
+		IWorksheet this[int index] { get; }
+
+		IWorksheet this[string sheetName] { get; }
+
+		IWorksheet Create(string sheetName);
+	}
+}

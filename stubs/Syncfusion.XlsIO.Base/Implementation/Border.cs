@@ -1,0 +1,34 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+namespace Syncfusion.XlsIO.Implementation
+{
+	internal class Border : IBorder
+	{
+		private readonly Borders borders;
+		private readonly ExcelBordersIndex index;
+
+		public Border(Borders borders, ExcelBordersIndex index)
+		{
+			this.borders = borders;
+			this.index = index;
+		}
+
+		public ExcelLineStyle LineStyle
+		{
+			get { return borders.Read(index).Key; }
+			set { borders.SetEdges(new[] { index }, value, null); }
+		}
+
+		public ExcelKnownColors Color
+		{
+			get { return ExcelKnownColors.None; }
+			set { borders.SetColor(new[] { index }, KnownColors.ToColor(value)); }
+		}
+
+		public System.Drawing.Color ColorRGB
+		{
+			get { return borders.Read(index).Value; }
+			set { borders.SetColor(new[] { index }, value); }
+		}
+	}
+}

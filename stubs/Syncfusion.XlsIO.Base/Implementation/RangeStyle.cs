@@ -1,0 +1,145 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+using NPOI.SS.UserModel;
+
+namespace Syncfusion.XlsIO.Implementation
+{
+	// The format of a range: reading gives the top left cell's, setting changes every cell's.
+	internal class RangeStyle : IStyle
+	{
+		public RangeStyle(Range range)
+		{
+			Range = range;
+		}
+
+		internal Range Range { get; private set; }
+
+		public IFont Font
+		{
+			get { return new RangeFont(Range); }
+		}
+
+		public IBorders Borders
+		{
+			get { return new Borders(Range, true); }
+		}
+
+		public ExcelHAlign HorizontalAlignment
+		{
+			get { return FromNpoi(Range.Read().Horizontal); }
+			set { Range.Edit(f => f.Horizontal = ToNpoi(value)); }
+		}
+
+		public ExcelVAlign VerticalAlignment
+		{
+			get { return FromNpoi(Range.Read().Vertical); }
+			set { Range.Edit(f => f.Vertical = ToNpoi(value)); }
+		}
+
+		// The fill colour.
+		public System.Drawing.Color Color
+		{
+			get { return Range.Read().Fill ?? System.Drawing.Color.Empty; }
+			set { Range.Edit(f => f.Fill = value.IsEmpty ? (System.Drawing.Color?)null : value); }
+		}
+
+		public string NumberFormat
+		{
+			get { return Range.Read().NumberFormat ?? "General"; }
+			set { Range.Edit(f => f.NumberFormat = value); }
+		}
+
+		// Kept with the format; the file is written with the sheet's direction.
+		public ExcelReadingOrderType ReadingOrder
+		{
+			get { return Range.Read().ReadingOrder; }
+			set { Range.Edit(f => f.ReadingOrder = value); }
+		}
+
+		public bool WrapText
+		{
+			get { return Range.Read().Wrap; }
+			set { Range.Edit(f => f.Wrap = value); }
+		}
+
+		internal static HorizontalAlignment ToNpoi(ExcelHAlign alignment)
+		{
+			switch (alignment)
+			{
+				case ExcelHAlign.HAlignLeft:
+					return NPOI.SS.UserModel.HorizontalAlignment.Left;
+				case ExcelHAlign.HAlignCenter:
+					return NPOI.SS.UserModel.HorizontalAlignment.Center;
+				case ExcelHAlign.HAlignRight:
+					return NPOI.SS.UserModel.HorizontalAlignment.Right;
+				case ExcelHAlign.HAlignFill:
+					return NPOI.SS.UserModel.HorizontalAlignment.Fill;
+				case ExcelHAlign.HAlignJustify:
+					return NPOI.SS.UserModel.HorizontalAlignment.Justify;
+				case ExcelHAlign.HAlignCenterAcrossSelection:
+					return NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
+				case ExcelHAlign.HAlignDistributed:
+					return NPOI.SS.UserModel.HorizontalAlignment.Distributed;
+				default:
+					return NPOI.SS.UserModel.HorizontalAlignment.General;
+			}
+		}
+
+		internal static ExcelHAlign FromNpoi(HorizontalAlignment alignment)
+		{
+			switch (alignment)
+			{
+				case NPOI.SS.UserModel.HorizontalAlignment.Left:
+					return ExcelHAlign.HAlignLeft;
+				case NPOI.SS.UserModel.HorizontalAlignment.Center:
+					return ExcelHAlign.HAlignCenter;
+				case NPOI.SS.UserModel.HorizontalAlignment.Right:
+					return ExcelHAlign.HAlignRight;
+				case NPOI.SS.UserModel.HorizontalAlignment.Fill:
+					return ExcelHAlign.HAlignFill;
+				case NPOI.SS.UserModel.HorizontalAlignment.Justify:
+					return ExcelHAlign.HAlignJustify;
+				case NPOI.SS.UserModel.HorizontalAlignment.CenterSelection:
+					return ExcelHAlign.HAlignCenterAcrossSelection;
+				case NPOI.SS.UserModel.HorizontalAlignment.Distributed:
+					return ExcelHAlign.HAlignDistributed;
+				default:
+					return ExcelHAlign.HAlignGeneral;
+			}
+		}
+
+		internal static VerticalAlignment ToNpoi(ExcelVAlign alignment)
+		{
+			switch (alignment)
+			{
+				case ExcelVAlign.VAlignTop:
+					return NPOI.SS.UserModel.VerticalAlignment.Top;
+				case ExcelVAlign.VAlignCenter:
+					return NPOI.SS.UserModel.VerticalAlignment.Center;
+				case ExcelVAlign.VAlignJustify:
+					return NPOI.SS.UserModel.VerticalAlignment.Justify;
+				case ExcelVAlign.VAlignDistributed:
+					return NPOI.SS.UserModel.VerticalAlignment.Distributed;
+				default:
+					return NPOI.SS.UserModel.VerticalAlignment.Bottom;
+			}
+		}
+
+		internal static ExcelVAlign FromNpoi(VerticalAlignment alignment)
+		{
+			switch (alignment)
+			{
+				case NPOI.SS.UserModel.VerticalAlignment.Top:
+					return ExcelVAlign.VAlignTop;
+				case NPOI.SS.UserModel.VerticalAlignment.Center:
+					return ExcelVAlign.VAlignCenter;
+				case NPOI.SS.UserModel.VerticalAlignment.Justify:
+					return ExcelVAlign.VAlignJustify;
+				case NPOI.SS.UserModel.VerticalAlignment.Distributed:
+					return ExcelVAlign.VAlignDistributed;
+				default:
+					return ExcelVAlign.VAlignBottom;
+			}
+		}
+	}
+}

@@ -1,0 +1,81 @@
+// Stand-in for Syncfusion.XlsIO, which is not to be had here (paid licence): the workbook the code builds or reads is a real one,
+// made, read and saved through NPOI (xlsx, or xls for Excel97to2003). Rows and columns count from 1, as in XlsIO.
+using NPOI.SS.UserModel;
+using NPOI.SS.Util;
+
+namespace Syncfusion.XlsIO.Implementation
+{
+	// Copies sheets, values, column widths, row heights and merged regions from one NPOI workbook into another of the other
+	// file format (xls to xlsx or back). Cell formats other than number formats are not carried over.
+	internal static class WorkbookCopy
+	{
+		public static NPOI.SS.UserModel.IWorkbook Copy(NPOI.SS.UserModel.IWorkbook source, NPOI.SS.UserModel.IWorkbook target)
+		{
+			IDataFormat formats = target.CreateDataFormat();
+			for (int s = 0; s < source.NumberOfSheets; s++)
+			{
+				ISheet from = source.GetSheetAt(s);
+				ISheet to = target.CreateSheet(from.SheetName);
+				to.IsRightToLeft = from.IsRightToLeft;
+				for (int r = from.FirstRowNum; r <= from.LastRowNum; r++)
+				{
+					IRow fromRow = from.GetRow(r);
+					if (fromRow == null)
+					{
+						continue;
+					}
+					IRow toRow = to.CreateRow(r);
+					toRow.Height = fromRow.Height;
+					for (int c = 0; c < fromRow.LastCellNum; c++)
+					{
+						ICell fromCell = fromRow.GetCell(c);
+						if (fromCell == null)
+						{
+							continue;
+						}
+						ICell toCell = toRow.CreateCell(c);
+						CellType type = fromCell.CellType == CellType.Formula ? fromCell.CachedFormulaResultType : fromCell.CellType;
+						switch (type)
+						{
+							case CellType.Numeric:
+								toCell.SetCellValue(fromCell.NumericCellValue);
+								if (fromCell.CellStyle != null && fromCell.CellStyle.DataFormat != 0)
+								{
+									ICellStyle style = target.CreateCellStyle();
+									style.DataFormat = formats.GetFormat(fromCell.CellStyle.GetDataFormatString());
+									toCell.CellStyle = style;
+								}
+								break;
+							case CellType.Boolean:
+								toCell.SetCellValue(fromCell.BooleanCellValue);
+								break;
+							case CellType.String:
+								toCell.SetCellValue(fromCell.StringCellValue);
+								break;
+						}
+					}
+				}
+				int lastColumn = 0;
+				for (int r = from.FirstRowNum; r <= from.LastRowNum; r++)
+				{
+					IRow row = from.GetRow(r);
+					if (row != null && row.LastCellNum > lastColumn)
+					{
+						lastColumn = row.LastCellNum;
+					}
+				}
+				for (int c = 0; c < lastColumn; c++)
+				{
+					to.SetColumnWidth(c, from.GetColumnWidth(c));
+					to.SetColumnHidden(c, from.IsColumnHidden(c));
+				}
+				for (int m = 0; m < from.NumMergedRegions; m++)
+				{
+					CellRangeAddress region = from.GetMergedRegion(m);
+					to.AddMergedRegion(region.Copy());
+				}
+			}
+			return target;
+		}
+	}
+}

@@ -1,0 +1,1 @@
+<%@ Application Inherits="SelraNia.Server.AdminConsoleGlobal" Language="C#" %>

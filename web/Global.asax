@@ -1,0 +1,1 @@
+<%@ Application Inherits="SelraNia.Server.Global" Language="C#" %>
