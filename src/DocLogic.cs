@@ -20,6 +20,7 @@ using SelraNia.Server.Data;
 using SelraNia.Server.Archive;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data.Dashboard;
+using Messages = SelraNia.Shared.Resources.Messages;
 #endregion ================== Imports
 namespace SelraNia.Server.Logic
 {

@@ -30,6 +30,7 @@ using SelraNia.Shared.Web.Common.Entities.Reports;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using System.Data.SqlClient;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 
 namespace SelraNia.Server.Logic

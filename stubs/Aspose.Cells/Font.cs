@@ -46,7 +46,7 @@ namespace Aspose.Cells
 			set { underline = value; OnChanged(); }
 		}
 
-		public string Name
+		internal string Name
 		{
 			get { return name; }
 			set { name = value; OnChanged(); }

@@ -18,23 +18,13 @@ namespace Aspose.Cells
 			LastColumn = lastColumn;
 		}
 
-		public int FirstRow { get; private set; }
+		internal int FirstRow { get; private set; }
 
-		public int FirstColumn { get; private set; }
+		internal int FirstColumn { get; private set; }
 
 		internal int LastRow { get; private set; }
 
 		internal int LastColumn { get; private set; }
-
-		public int RowCount
-		{
-			get { return LastRow - FirstRow + 1; }
-		}
-
-		public int ColumnCount
-		{
-			get { return LastColumn - FirstColumn + 1; }
-		}
 
 		// "='Sheet'!$A$1:$B$4".
 		public string RefersTo
@@ -80,11 +70,6 @@ namespace Aspose.Cells
 					worksheet.Cells[r, c].SetStyle(style);
 				}
 			}
-		}
-
-		public void Merge()
-		{
-			worksheet.Cells.Merge(FirstRow, FirstColumn, RowCount, ColumnCount);
 		}
 	}
 }

@@ -17,7 +17,7 @@ namespace Aspose.Cells
 			Index = index;
 		}
 
-		public int Index { get; private set; }
+		internal int Index { get; private set; }
 
 		public Cell this[int column]
 		{

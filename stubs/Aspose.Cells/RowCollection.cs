@@ -26,10 +26,5 @@ namespace Aspose.Cells
 				return row;
 			}
 		}
-
-		public int Count
-		{
-			get { return worksheet.Sheet.PhysicalNumberOfRows; }
-		}
 	}
 }

@@ -6,15 +6,15 @@ namespace Aspose.Cells
 	// Which parts of a style Row.ApplyStyle copies.
 	public class StyleFlag
 	{
-		public bool All { get; set; }
+		internal bool All { get; set; }
 
 		public bool CellShading { get; set; }
 
-		public bool Font { get; set; }
+		internal bool Font { get; set; }
 
-		public bool Borders { get; set; }
+		internal bool Borders { get; set; }
 
-		public bool Alignments { get; set; }
+		internal bool Alignments { get; set; }
 
 		internal bool NumberFormat { get; set; }
 

@@ -20,8 +20,6 @@ namespace Aspose.Cells
 
 		public string Formula1 { get; set; }
 
-		public string Formula2 { get; set; }
-
 		public OperatorType Operator { get; set; }
 	}
 }

@@ -63,16 +63,15 @@ namespace Aspose.Cells
 		private static IDataValidationConstraint Constraint(IDataValidationHelper helper, Validation validation)
 		{
 			string formula1 = Formula(validation.Formula1);
-			string formula2 = Formula(validation.Formula2);
 			int op = Operator(validation.Operator);
 			switch (validation.Type)
 			{
 				case ValidationType.List:
 					return formula1 == null ? null : helper.CreateFormulaListConstraint(formula1);
 				case ValidationType.Date:
-					return helper.CreateDateConstraint(op, formula1 ?? "0", formula2, null);
+					return helper.CreateDateConstraint(op, formula1 ?? "0", null, null);
 				case ValidationType.Decimal:
-					return helper.CreateDecimalConstraint(op, formula1 ?? "0", formula2);
+					return helper.CreateDecimalConstraint(op, formula1 ?? "0", null);
 				case ValidationType.Custom:
 					return formula1 == null ? null : helper.CreateCustomConstraint(formula1);
 				default:

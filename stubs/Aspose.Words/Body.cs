@@ -50,11 +50,6 @@ namespace Aspose.Words
 			get { return Children.OfType<Table>().ToList(); }
 		}
 
-		public IEnumerable Paragraphs
-		{
-			get { return Children.OfType<Paragraph>().ToList(); }
-		}
-
 		// At the end of the section: before the paragraph that ends it (it carries the section's properties), or before the
 		// body's own section properties for the last section.
 		public override Node AppendChild(Node newChild)

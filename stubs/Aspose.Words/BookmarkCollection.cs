@@ -27,12 +27,6 @@ namespace Aspose.Words
 			get { return bookmarks[index]; }
 		}
 
-		// null when there is no bookmark of that name.
-		public Bookmark this[string name]
-		{
-			get { return bookmarks.FirstOrDefault(b => string.Equals(b.Name, name, System.StringComparison.OrdinalIgnoreCase)); }
-		}
-
 		public IEnumerator GetEnumerator()
 		{
 			return bookmarks.GetEnumerator();

@@ -31,16 +31,6 @@ namespace Aspose.Words
 			get { return Children.FirstOrDefault(); }
 		}
 
-		public Node LastChild
-		{
-			get { return Children.LastOrDefault(); }
-		}
-
-		public bool HasChildNodes
-		{
-			get { return Children.Any(); }
-		}
-
 		public NodeCollection GetChildNodes(NodeType nodeType, bool isDeep)
 		{
 			IEnumerable<Node> nodes = isDeep ? Descendants() : Children;
@@ -70,7 +60,7 @@ namespace Aspose.Words
 			return newChild;
 		}
 
-		public virtual Node PrependChild(Node newChild)
+		internal Node PrependChild(Node newChild)
 		{
 			Node first = FirstChild;
 			return first == null ? AppendChild(newChild) : InsertBefore(newChild, first);

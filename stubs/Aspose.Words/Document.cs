@@ -131,9 +131,18 @@ namespace Aspose.Words
 			get { return null; }
 		}
 
+		// The sections' text, then the headers' and footers'.
 		public override string GetText()
 		{
-			return string.Concat(SectionList().Select(s => s.GetText()));
+			StringBuilder text = new StringBuilder(string.Concat(SectionList().Select(s => s.GetText())));
+			foreach (OpenXmlCompositeElement root in HeaderFooterRoots())
+			{
+				foreach (W.Paragraph paragraph in root.Descendants<W.Paragraph>())
+				{
+					text.Append(((Paragraph)Wrap(paragraph)).GetText());
+				}
+			}
+			return text.ToString();
 		}
 
 		public override Node Clone(bool isCloneChildren)
@@ -149,14 +158,6 @@ namespace Aspose.Words
 			{
 				Save(stream, saveFormat);
 			}
-		}
-
-		public void Save(string fileName)
-		{
-			string extension = Path.GetExtension(fileName).ToLowerInvariant();
-			SaveFormat format = extension == ".pdf" ? SaveFormat.Pdf : extension == ".html" || extension == ".htm" ? SaveFormat.Html
-				: extension == ".txt" ? SaveFormat.Text : SaveFormat.Docx;
-			Save(fileName, format);
 		}
 
 		public void Save(Stream stream, SaveFormat saveFormat)
@@ -218,6 +219,16 @@ namespace Aspose.Words
 			}
 			sections.Add((Section)Wrap(body.GetFirstChild<W.SectionProperties>()));
 			return sections;
+		}
+
+		// The roots of the headers and footers, whose text, bookmarks and placeholders belong to the document's range too.
+		internal List<OpenXmlCompositeElement> HeaderFooterRoots()
+		{
+			MainDocumentPart main = word.MainDocumentPart;
+			List<OpenXmlCompositeElement> roots = new List<OpenXmlCompositeElement>();
+			roots.AddRange(main.HeaderParts.Where(h => h.Header != null).Select(h => (OpenXmlCompositeElement)h.Header));
+			roots.AddRange(main.FooterParts.Where(f => f.Footer != null).Select(f => (OpenXmlCompositeElement)f.Footer));
+			return roots;
 		}
 
 		internal Section SectionOf(OpenXmlElement element)

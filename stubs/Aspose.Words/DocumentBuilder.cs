@@ -27,7 +27,8 @@ namespace Aspose.Words
 		public DocumentBuilder(Document doc)
 		{
 			document = doc;
-			Paragraph first = doc.FirstSection.Body.FirstParagraph;
+			W.Paragraph firstElement = doc.WordBody.Descendants<W.Paragraph>().FirstOrDefault();
+			Paragraph first = firstElement == null ? null : (Paragraph)doc.Wrap(firstElement);
 			if (first == null)
 			{
 				first = new Paragraph(doc);
@@ -45,16 +46,6 @@ namespace Aspose.Words
 		public Section CurrentSection
 		{
 			get { return document.SectionOf(paragraph.Element); }
-		}
-
-		public Paragraph CurrentParagraph
-		{
-			get { return paragraph; }
-		}
-
-		public Node CurrentNode
-		{
-			get { return node; }
 		}
 
 		// The format of the text written next.
@@ -99,15 +90,6 @@ namespace Aspose.Words
 			return true;
 		}
 
-		public void MoveToDocumentEnd()
-		{
-			Paragraph last = document.LastSection.Body.LastParagraph;
-			if (last != null)
-			{
-				MoveTo(last);
-			}
-		}
-
 		// "\r" starts a new paragraph.
 		public void Write(string text)
 		{
@@ -127,13 +109,7 @@ namespace Aspose.Words
 			}
 		}
 
-		public void Writeln(string text)
-		{
-			Write(text);
-			InsertParagraph();
-		}
-
-		public Paragraph InsertParagraph()
+		internal Paragraph InsertParagraph()
 		{
 			W.Paragraph current = paragraph.ParagraphElement;
 			W.Paragraph tail = new W.Paragraph();

@@ -32,7 +32,8 @@ namespace Aspose.Words
 		public static string ToHtml(Document document, HtmlSaveOptions options)
 		{
 			HtmlWriter writer = new HtmlWriter(document, options);
-			writer.html.Append("<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\" /></head><body>");
+			string charset = options.Encoding != null ? options.Encoding.WebName : "utf-8";
+			writer.html.Append("<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=").Append(charset).Append("\" /></head><body>");
 			writer.Blocks(document.WordBody);
 			writer.html.Append("</body></html>");
 			return writer.html.ToString();

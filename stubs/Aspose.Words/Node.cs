@@ -67,26 +67,6 @@ namespace Aspose.Words
 			}
 		}
 
-		public virtual Node PreviousSibling
-		{
-			get
-			{
-				for (OpenXmlElement previous = Element.PreviousSibling(); previous != null; previous = previous.PreviousSibling())
-				{
-					Node node = Document.Wrap(previous);
-					if (node != null)
-					{
-						if (Element.Parent is W.Body && Section.EndsSection(previous))
-						{
-							return null;
-						}
-						return node;
-					}
-				}
-				return null;
-			}
-		}
-
 		public Range Range
 		{
 			get { return new Range(this); }

@@ -33,12 +33,6 @@ namespace Aspose.Words
 			nodes.RemoveAt(index);
 		}
 
-		public void Remove(Node node)
-		{
-			node.Remove();
-			nodes.Remove(node);
-		}
-
 		public void Clear()
 		{
 			foreach (Node node in nodes)
@@ -46,16 +40,6 @@ namespace Aspose.Words
 				node.Remove();
 			}
 			nodes.Clear();
-		}
-
-		public void Add(Node node)
-		{
-			CompositeNode parent = nodes.Count > 0 ? nodes[nodes.Count - 1].ParentNode : null;
-			if (parent != null)
-			{
-				parent.InsertAfter(node, nodes[nodes.Count - 1]);
-			}
-			nodes.Add(node);
 		}
 
 		public IEnumerator GetEnumerator()

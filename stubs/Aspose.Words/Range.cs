@@ -30,7 +30,7 @@ namespace Aspose.Words
 			get
 			{
 				IEnumerable<W.BookmarkStart> starts = node is Document
-					? ((Document)node).WordBody.Descendants<W.BookmarkStart>()
+					? ((Document)node).WordBody.Descendants<W.BookmarkStart>().Concat(((Document)node).HeaderFooterRoots().SelectMany(r => r.Descendants<W.BookmarkStart>()))
 					: node.Element.Descendants<W.BookmarkStart>();
 				return new BookmarkCollection(node.Document, starts.Where(b => b.Name != null).ToList());
 			}
@@ -99,7 +99,9 @@ namespace Aspose.Words
 			{
 				return new List<Paragraph> { (Paragraph)node };
 			}
-			IEnumerable<W.Paragraph> elements = node is Document ? ((Document)node).WordBody.Descendants<W.Paragraph>() : node.Element.Descendants<W.Paragraph>();
+			IEnumerable<W.Paragraph> elements = node is Document
+				? ((Document)node).WordBody.Descendants<W.Paragraph>().Concat(((Document)node).HeaderFooterRoots().SelectMany(r => r.Descendants<W.Paragraph>()))
+				: node.Element.Descendants<W.Paragraph>();
 			if (node is Body)
 			{
 				elements = ((Body)node).ChildNodes.Cast<Node>().SelectMany(n => n is Paragraph ? new[] { (W.Paragraph)n.Element } : n.Element.Descendants<W.Paragraph>());

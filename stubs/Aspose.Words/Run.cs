@@ -15,15 +15,10 @@ namespace Aspose.Words
 		{
 		}
 
-		public Run(DocumentBase doc)
+		public Run(DocumentBase doc, string text)
 			: this(doc, new W.Run())
 		{
 			doc.Remember(this);
-		}
-
-		public Run(DocumentBase doc, string text)
-			: this(doc)
-		{
 			Text = text;
 		}
 

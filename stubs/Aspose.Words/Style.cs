@@ -15,11 +15,6 @@ namespace Aspose.Words
 			this.style = style;
 		}
 
-		public string Name
-		{
-			get { return style != null && style.StyleName != null ? style.StyleName.Val.Value : "Normal"; }
-		}
-
 		// The style's character format (an empty one for a document without styles).
 		public Font Font
 		{

@@ -65,15 +65,6 @@ namespace Aspose.Words
 			}
 		}
 
-		public void Clear()
-		{
-			W.DocumentVariables variables = Variables(false);
-			if (variables != null)
-			{
-				variables.RemoveAllChildren<W.DocumentVariable>();
-			}
-		}
-
 		// Each variable as a DictionaryEntry (name, value).
 		public IEnumerator GetEnumerator()
 		{

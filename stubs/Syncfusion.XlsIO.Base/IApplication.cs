@@ -6,7 +6,5 @@ namespace Syncfusion.XlsIO
 	public interface IApplication
 	{
 		IWorkbooks Workbooks { get; }
-
-		ExcelVersion DefaultVersion { get; set; }
 	}
 }

@@ -8,7 +8,5 @@ namespace Syncfusion.XlsIO
 		ExcelLineStyle LineStyle { get; set; }
 
 		ExcelKnownColors Color { get; set; }
-
-		System.Drawing.Color ColorRGB { get; set; }
 	}
 }

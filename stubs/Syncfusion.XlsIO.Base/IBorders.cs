@@ -8,7 +8,5 @@ namespace Syncfusion.XlsIO
 		IBorder this[ExcelBordersIndex index] { get; }
 
 		ExcelKnownColors Color { get; set; }
-
-		ExcelLineStyle LineStyle { get; set; }
 	}
 }

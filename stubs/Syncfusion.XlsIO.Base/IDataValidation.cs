@@ -11,8 +11,6 @@ namespace Syncfusion.XlsIO
 
 		string FirstFormula { get; set; }
 
-		string SecondFormula { get; set; }
-
 		bool IsListInFormula { get; set; }
 
 		bool IsPromptBoxVisible { get; set; }
@@ -20,9 +18,5 @@ namespace Syncfusion.XlsIO
 		bool ShowPromptBox { get; set; }
 
 		bool ShowErrorBox { get; set; }
-
-		string PromptBoxText { get; set; }
-
-		string ErrorBoxText { get; set; }
 	}
 }

@@ -7,8 +7,6 @@ namespace Syncfusion.XlsIO
 	{
 		bool Bold { get; set; }
 
-		bool Italic { get; set; }
-
 		double Size { get; set; }
 
 		ExcelKnownColors Color { get; set; }
@@ -16,7 +14,5 @@ namespace Syncfusion.XlsIO
 		System.Drawing.Color RGBColor { get; set; }
 
 		ExcelUnderline Underline { get; set; }
-
-		string FontName { get; set; }
 	}
 }

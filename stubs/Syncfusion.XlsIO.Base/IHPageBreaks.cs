@@ -5,8 +5,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IHPageBreaks
 	{
-		int Count { get; }
-
 		void Add(IRange location);
 	}
 }

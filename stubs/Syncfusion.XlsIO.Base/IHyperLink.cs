@@ -10,9 +10,5 @@ namespace Syncfusion.XlsIO
 		string Address { get; set; }
 
 		string TextToDisplay { get; set; }
-
-		string ScreenTip { get; set; }
-
-		IRange Range { get; }
 	}
 }

@@ -5,10 +5,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IName
 	{
-		string Name { get; }
-
 		IRange RefersToRange { get; set; }
-
-		string Value { get; set; }
 	}
 }

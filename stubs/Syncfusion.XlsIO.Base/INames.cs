@@ -9,14 +9,10 @@ namespace Syncfusion.XlsIO
 
 		IName this[string name] { get; }
 
-		IName this[int index] { get; }
-
 		bool Contains(string name);
 
 		IName Add(string name);
 
 		void RemoveAt(int index);
-
-		void Remove(string name);
 	}
 }

@@ -5,8 +5,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IPictures
 	{
-		int Count { get; }
-
 		void AddPicture(int topRow, int leftColumn, System.Drawing.Image image);
 	}
 }

@@ -32,8 +32,6 @@ namespace Syncfusion.XlsIO
 
 		string AddressGlobal { get; }
 
-		string AddressLocal { get; }
-
 		int Row { get; }
 
 		int Column { get; }
@@ -44,8 +42,6 @@ namespace Syncfusion.XlsIO
 
 		IRange EntireRow { get; }
 
-		IRange EntireColumn { get; }
-
 		IBorders Borders { get; }
 
 		IDataValidation DataValidation { get; }
@@ -54,13 +50,9 @@ namespace Syncfusion.XlsIO
 
 		IRichTextString RichText { get; }
 
-		IWorksheet Worksheet { get; }
-
 		bool WrapText { get; set; }
 
 		ExcelVAlign VerticalAlignment { get; set; }
-
-		ExcelHAlign HorizontalAlignment { get; set; }
 
 		void Merge();
 
@@ -79,7 +71,5 @@ namespace Syncfusion.XlsIO
 		void FreezePanes();
 
 		void AutofitRows();
-
-		void AutofitColumns();
 	}
 }

@@ -5,8 +5,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IRichTextString
 	{
-		string Text { get; }
-
 		void SetFont(int startIndex, int endIndex, IFont font);
 	}
 }

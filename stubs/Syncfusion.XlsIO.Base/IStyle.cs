@@ -18,7 +18,5 @@ namespace Syncfusion.XlsIO
 		string NumberFormat { get; set; }
 
 		ExcelReadingOrderType ReadingOrder { get; set; }
-
-		bool WrapText { get; set; }
 	}
 }

@@ -20,8 +20,6 @@ namespace Syncfusion.XlsIO
 
 		void SaveAs(string fileName, ExcelSaveType saveType);
 
-		void SaveAs(Stream stream);
-
 		void Close();
 	}
 }

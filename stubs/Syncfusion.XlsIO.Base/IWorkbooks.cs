@@ -10,12 +10,8 @@ namespace Syncfusion.XlsIO
 
 		IWorkbook Create(int worksheetsQuantity);
 
-		IWorkbook Create();
-
 		IWorkbook Open(Stream stream);
 
 		IWorkbook Open(string fileName);
-
-		int Count { get; }
 	}
 }

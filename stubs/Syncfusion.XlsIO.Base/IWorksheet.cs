@@ -31,22 +31,12 @@ namespace Syncfusion.XlsIO
 
 		WorksheetVisibility Visibility { get; set; }
 
-		bool IsRightToLeft { get; set; }
-
 		void InsertRow(int rowIndex);
-
-		void InsertRow(int rowIndex, int rowCount);
-
-		void DeleteRow(int index);
 
 		void ShowColumn(int columnIndex, bool isVisible);
 
 		void ShowRow(int rowIndex, bool isVisible);
 
 		int ColumnWidthToPixels(double widthInChars);
-
-		void SetColumnWidth(int columnIndex, double value);
-
-		void SetRowHeight(int rowIndex, double value);
 	}
 }

@@ -11,7 +11,5 @@ namespace Syncfusion.XlsIO
 		IWorksheet this[int index] { get; }
 
 		IWorksheet this[string sheetName] { get; }
-
-		IWorksheet Create(string sheetName);
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using System.Globalization;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
@@ -13,6 +14,20 @@ namespace SelraNia.Common.ClientDataSets
 	public partial class CDocDataSet : DataSet
 	{
 		public CDocDataSet()
+		{
+			InitTables();
+		}
+
+		protected CDocDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "CDocDataSet";
 			Tables.Add(new DocsDataTable());
@@ -65,8 +80,13 @@ namespace SelraNia.Common.ClientDataSets
 			get { return (AttachmentPermissionsDataTable)Tables["AttachmentPermissions"]; }
 		}
 
+		[Serializable]
 		public class DocsDataTable : TypedDataTable<DocsRow>
 		{
+			protected DocsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public DocsDataTable() : base("Docs")
 			{
 				AddColumn("DocID", typeof(long));
@@ -428,8 +448,13 @@ namespace SelraNia.Common.ClientDataSets
 			private static readonly DateTime SqlMinDate = new DateTime(1753, 1, 1);
 		}
 
+		[Serializable]
 		public class UsersDataTable : TypedDataTable<UsersRow>
 		{
+			protected UsersDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public UsersDataTable() : base("Users")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -497,8 +522,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
 		}
 
+		[Serializable]
 		public class RightsDataTable : TypedDataTable<RightsRow>
 		{
+			protected RightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public RightsDataTable() : base("Rights")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -592,8 +622,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class ActivitiesDataTable : TypedDataTable<ActivitiesRow>
 		{
+			protected ActivitiesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ActivitiesDataTable() : base("Activities")
 			{
 				AddColumn("ActivityID", typeof(long));
@@ -681,8 +716,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class AttachmentsDataTable : TypedDataTable<AttachmentsRow>
 		{
+			protected AttachmentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public AttachmentsDataTable() : base("Attachments")
 			{
 				AddColumn("AttachID", typeof(long));
@@ -783,8 +823,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool CanEdit { get { return GetValue<bool>("CanEdit"); } set { this["CanEdit"] = value; } }
 		}
 
+		[Serializable]
 		public class CustomFieldsDataTable : TypedDataTable<CustomFieldsRow>
 		{
+			protected CustomFieldsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public CustomFieldsDataTable() : base("CustomFields")
 			{
 				AddColumn("DocID", typeof(long));
@@ -863,8 +908,13 @@ namespace SelraNia.Common.ClientDataSets
 			public DbType FieldDataType { get { return (DbType)GetValue<int>("FieldDataType"); } set { this["FieldDataType"] = (int)value; } }
 		}
 
+		[Serializable]
 		public class DocParentsDataTable : TypedDataTable<DocParentsRow>
 		{
+			protected DocParentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public DocParentsDataTable() : base("DocParents")
 			{
 				AddColumn("ParentID", typeof(long));
@@ -927,8 +977,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsReferenceNull() { return IsNull("Reference"); }
 		}
 
+		[Serializable]
 		public class AttachmentPermissionsDataTable : TypedDataTable<AttachmentPermissionsRow>
 		{
+			protected AttachmentPermissionsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public AttachmentPermissionsDataTable() : base("AttachmentPermissions")
 			{
 				AddColumn("AttachID", typeof(long));
@@ -1060,9 +1115,11 @@ namespace SelraNia.Common.ClientDataSets
 			return doc != null && !doc.IsIsQuickDocNull() && doc.IsQuickDoc;
 		}
 
+		/// <summary>The rights rows of the item's recipients (To, or Recipient in the older rights model).</summary>
 		public RightsRow[] GetTOUsersRows()
 		{
-			return Rights.GetRowsByRight(DocRightsEnum.Recipient);
+			return (RightsRow[])Rights.Select(string.Format("{0} = {1} OR {0} = {2}", Rights.RightColumn.ColumnName, (int)DocRightsEnum.To, (int)DocRightsEnum.Recipient),
+				Rights.SortIndexColumn.ColumnName);
 		}
 
 		public int GetUsersCountWithRight(DocRightsEnum right)

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using SelraNia.Common.DataSets;
 
 namespace SelraNia.Common.ClientDataSets
@@ -10,6 +11,20 @@ namespace SelraNia.Common.ClientDataSets
 	{
 		public CEntityList()
 		{
+			InitTables();
+		}
+
+		protected CEntityList(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
+		{
 			DataSetName = "CEntityList";
 			Tables.Add(new ListDataTable());
 		}
@@ -19,8 +34,13 @@ namespace SelraNia.Common.ClientDataSets
 			get { return (ListDataTable)Tables["List"]; }
 		}
 
+		[Serializable]
 		public class ListDataTable : TypedDataTable<ListRow>
 		{
+			protected ListDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ListDataTable() : base("List")
 			{
 				AddColumn("EntityID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using SelraNia.Common.DataSets;
 
 namespace SelraNia.Common.ClientDataSets
@@ -9,6 +10,20 @@ namespace SelraNia.Common.ClientDataSets
 	public partial class CSearchCriteriasDataSet : DataSet
 	{
 		public CSearchCriteriasDataSet()
+		{
+			InitTables();
+		}
+
+		protected CSearchCriteriasDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "CSearchCriteriasDataSet";
 			Tables.Add(new CriteriasDataTable());
@@ -26,8 +41,13 @@ namespace SelraNia.Common.ClientDataSets
 			get { return (ValuesDataTable)Tables["Values"]; }
 		}
 
+		[Serializable]
 		public class CriteriasDataTable : TypedDataTable<CriteriasRow>
 		{
+			protected CriteriasDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public CriteriasDataTable() : base("Criterias")
 			{
 				AddColumn("CriteriaID", typeof(int));
@@ -90,8 +110,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class ValuesDataTable : TypedDataTable<ValuesRow>
 		{
+			protected ValuesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ValuesDataTable() : base("Values")
 			{
 				AddColumn("CriteriaID", typeof(int));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using System.Globalization;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Logging;
@@ -12,6 +13,20 @@ namespace SelraNia.Common.ClientDataSets
 	public partial class CSearchDataSet : DataSet
 	{
 		public CSearchDataSet()
+		{
+			InitTables();
+		}
+
+		protected CSearchDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "CSearchDataSet";
 			Tables.Add(new SearchDataTable());
@@ -46,8 +61,13 @@ namespace SelraNia.Common.ClientDataSets
 			get { return (HierarchyFilterDataTable)Tables["HierarchyFilter"]; }
 		}
 
+		[Serializable]
 		public class SearchDataTable : TypedDataTable<SearchRow>
 		{
+			protected SearchDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public SearchDataTable() : base("Search")
 			{
 				AddColumn("SearchID", typeof(long));
@@ -136,8 +156,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool CanUse { get { return GetValue<bool>("CanUse"); } set { this["CanUse"] = value; } }
 		}
 
+		[Serializable]
 		public class PrincipalsDataTable : TypedDataTable<PrincipalsRow>
 		{
+			protected PrincipalsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public PrincipalsDataTable() : base("Principals")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -205,8 +230,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
 		}
 
+		[Serializable]
 		public class RightsDataTable : TypedDataTable<RightsRow>
 		{
+			protected RightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public RightsDataTable() : base("Rights")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -249,8 +279,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsRightNull() { return IsNull("Right"); }
 		}
 
+		[Serializable]
 		public class FolderFilterDataTable : TypedDataTable<FolderFilterRow>
 		{
+			protected FolderFilterDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FolderFilterDataTable() : base("FolderFilter")
 			{
 				AddColumn("FolderID", typeof(long));
@@ -294,8 +329,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsFolderIDNull() { return IsNull("FolderID"); }
 		}
 
+		[Serializable]
 		public class HierarchyFilterDataTable : TypedDataTable<HierarchyFilterRow>
 		{
+			protected HierarchyFilterDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public HierarchyFilterDataTable() : base("HierarchyFilter")
 			{
 				AddColumn("PrincipalID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using System.Globalization;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Types;
@@ -11,6 +12,20 @@ namespace SelraNia.Common.ClientDataSets
 	public partial class CSettingsDataSet : DataSet
 	{
 		public CSettingsDataSet()
+		{
+			InitTables();
+		}
+
+		protected CSettingsDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "CSettingsDataSet";
 			Tables.Add(new UIDataTable());
@@ -87,8 +102,13 @@ namespace SelraNia.Common.ClientDataSets
 			get { return (MyDelegatesDataTable)Tables["MyDelegates"]; }
 		}
 
+		[Serializable]
 		public class UIDataTable : TypedDataTable<UIRow>
 		{
+			protected UIDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public UIDataTable() : base("UI")
 			{
 				AddColumn("Language", typeof(string));
@@ -131,8 +151,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool UseHTMLEditor { get { return GetValue<bool>("UseHTMLEditor"); } set { this["UseHTMLEditor"] = value; } }
 		}
 
+		[Serializable]
 		public class DocumentsDataTable : TypedDataTable<DocumentsRow>
 		{
+			protected DocumentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public DocumentsDataTable() : base("Documents")
 			{
 				AddColumn("CopyParentVals", typeof(bool));
@@ -241,8 +266,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool MeetingDistributionCanEditDistribution { get { return GetValue<bool>("MeetingDistributionCanEditDistribution"); } set { this["MeetingDistributionCanEditDistribution"] = value; } }
 		}
 
+		[Serializable]
 		public class StatusFilterDataTable : TypedDataTable<StatusFilterRow>
 		{
+			protected StatusFilterDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public StatusFilterDataTable() : base("StatusFilter")
 			{
 				AddColumn("Status", typeof(int));
@@ -281,8 +311,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsStatusNull() { return IsNull("Status"); }
 		}
 
+		[Serializable]
 		public class PermissionsDataTable : TypedDataTable<PermissionsRow>
 		{
+			protected PermissionsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public PermissionsDataTable() : base("Permissions")
 			{
 				AddColumn("AllowChangeInheritFrom", typeof(bool));
@@ -329,8 +364,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsModulesNull() { return IsNull("Modules"); }
 		}
 
+		[Serializable]
 		public class UserDetailsDataTable : TypedDataTable<UserDetailsRow>
 		{
+			protected UserDetailsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public UserDetailsDataTable() : base("UserDetails")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -411,8 +451,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string Signature { get { return GetValue<string>("Signature", null); } set { this["Signature"] = value; } }
 		}
 
+		[Serializable]
 		public class AdditionalEmailsDataTable : TypedDataTable<AdditionalEmailsRow>
 		{
+			protected AdditionalEmailsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public AdditionalEmailsDataTable() : base("AdditionalEmails")
 			{
 				AddColumn("Email", typeof(string));
@@ -450,8 +495,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
 		}
 
+		[Serializable]
 		public class EmailNotificationDataTable : TypedDataTable<EmailNotificationRow>
 		{
+			protected EmailNotificationDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public EmailNotificationDataTable() : base("EmailNotification")
 			{
 				AddColumn("NotifyNewItem", typeof(bool));
@@ -522,8 +572,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsNotificationOptionsNull() { return IsNull("NotificationOptions"); }
 		}
 
+		[Serializable]
 		public class FavoriteTemplatesDataTable : TypedDataTable<FavoriteTemplatesRow>
 		{
+			protected FavoriteTemplatesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FavoriteTemplatesDataTable() : base("FavoriteTemplates")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -582,8 +637,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool CanEdit { get { return GetValue<bool>("CanEdit"); } set { this["CanEdit"] = value; } }
 		}
 
+		[Serializable]
 		public class FavoriteSearchesDataTable : TypedDataTable<FavoriteSearchesRow>
 		{
+			protected FavoriteSearchesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FavoriteSearchesDataTable() : base("FavoriteSearches")
 			{
 				AddColumn("SearchID", typeof(long));
@@ -635,8 +695,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsNameNull() { return IsNull("Name"); }
 		}
 
+		[Serializable]
 		public class FavoriteReportsDataTable : TypedDataTable<FavoriteReportsRow>
 		{
+			protected FavoriteReportsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FavoriteReportsDataTable() : base("FavoriteReports")
 			{
 				AddColumn("ReportID", typeof(long));
@@ -688,8 +753,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsNameNull() { return IsNull("Name"); }
 		}
 
+		[Serializable]
 		public class DelegateOfDataTable : TypedDataTable<DelegateOfRow>
 		{
+			protected DelegateOfDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public DelegateOfDataTable() : base("DelegateOf")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -749,8 +819,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool AllowManageFolders { get { return GetValue<bool>("AllowManageFolders"); } set { this["AllowManageFolders"] = value; } }
 		}
 
+		[Serializable]
 		public class MyDelegatesDataTable : TypedDataTable<MyDelegatesRow>
 		{
+			protected MyDelegatesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public MyDelegatesDataTable() : base("MyDelegates")
 			{
 				AddColumn("PrincipalID", typeof(long));

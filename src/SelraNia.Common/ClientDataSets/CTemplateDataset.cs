@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using SelraNia.Common.DataSets;
 
 namespace SelraNia.Common.ClientDataSets
@@ -9,6 +10,20 @@ namespace SelraNia.Common.ClientDataSets
 	public partial class CTemplateDataset : DataSet
 	{
 		public CTemplateDataset()
+		{
+			InitTables();
+		}
+
+		protected CTemplateDataset(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "CTemplateDataset";
 			Tables.Add(new TemplateDataTable());
@@ -90,8 +105,13 @@ namespace SelraNia.Common.ClientDataSets
 			get { return (BestPracticeParamsDataTable)Tables["BestPracticeParams"]; }
 		}
 
+		[Serializable]
 		public class TemplateDataTable : TypedDataTable<TemplateRow>
 		{
+			protected TemplateDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public TemplateDataTable() : base("Template")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -261,8 +281,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool CanUse { get { return GetValue<bool>("CanUse"); } set { this["CanUse"] = value; } }
 		}
 
+		[Serializable]
 		public class PrincipalsDataTable : TypedDataTable<PrincipalsRow>
 		{
+			protected PrincipalsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public PrincipalsDataTable() : base("Principals")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -330,8 +355,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
 		}
 
+		[Serializable]
 		public class TemplateRightsDataTable : TypedDataTable<TemplateRightsRow>
 		{
+			protected TemplateRightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public TemplateRightsDataTable() : base("TemplateRights")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -380,8 +410,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsRightNull() { return IsNull("Right"); }
 		}
 
+		[Serializable]
 		public class FieldsDataTable : TypedDataTable<FieldsRow>
 		{
+			protected FieldsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FieldsDataTable() : base("Fields")
 			{
 				AddColumn("FieldID", typeof(long));
@@ -528,8 +563,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class FieldRightsDataTable : TypedDataTable<FieldRightsRow>
 		{
+			protected FieldRightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FieldRightsDataTable() : base("FieldRights")
 			{
 				AddColumn("FieldID", typeof(long));
@@ -582,8 +622,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class FieldPropertiesDataTable : TypedDataTable<FieldPropertiesRow>
 		{
+			protected FieldPropertiesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FieldPropertiesDataTable() : base("FieldProperties")
 			{
 				AddColumn("FieldID", typeof(long));
@@ -635,8 +680,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class LookupValuesDataTable : TypedDataTable<LookupValuesRow>
 		{
+			protected LookupValuesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public LookupValuesDataTable() : base("LookupValues")
 			{
 				AddColumn("LookupID", typeof(long));
@@ -722,8 +772,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class FieldsDefaultsDataTable : TypedDataTable<FieldsDefaultsRow>
 		{
+			protected FieldsDefaultsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public FieldsDefaultsDataTable() : base("FieldsDefaults")
 			{
 				AddColumn("ID", typeof(long));
@@ -782,8 +837,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string Value { get { return GetValue<string>("Value", null); } set { this["Value"] = value; } }
 		}
 
+		[Serializable]
 		public class TemplateAttachmentsDataTable : TypedDataTable<TemplateAttachmentsRow>
 		{
+			protected TemplateAttachmentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public TemplateAttachmentsDataTable() : base("TemplateAttachments")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -846,8 +906,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsDisplayTextNull() { return IsNull("DisplayText"); }
 		}
 
+		[Serializable]
 		public class TemplateBestPracticeDataTable : TypedDataTable<TemplateBestPracticeRow>
 		{
+			protected TemplateBestPracticeDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public TemplateBestPracticeDataTable() : base("TemplateBestPractice")
 			{
 				AddColumn("PracticeID", typeof(long));
@@ -908,8 +973,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class BestPracticeActionsDataTable : TypedDataTable<BestPracticeActionsRow>
 		{
+			protected BestPracticeActionsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public BestPracticeActionsDataTable() : base("BestPracticeActions")
 			{
 				AddColumn("PracticeID", typeof(long));
@@ -959,8 +1029,13 @@ namespace SelraNia.Common.ClientDataSets
 			}
 		}
 
+		[Serializable]
 		public class BestPracticeParamsDataTable : TypedDataTable<BestPracticeParamsRow>
 		{
+			protected BestPracticeParamsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public BestPracticeParamsDataTable() : base("BestPracticeParams")
 			{
 				AddColumn("ActionGUID", typeof(string));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using SelraNia.Common.DataSets;
 
 namespace SelraNia.Common.ClientDataSets
@@ -9,6 +10,20 @@ namespace SelraNia.Common.ClientDataSets
 	public partial class ReportDataSet : DataSet
 	{
 		public ReportDataSet()
+		{
+			InitTables();
+		}
+
+		protected ReportDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "ReportDataSet";
 			Tables.Add(new ABReportsDataTable());
@@ -37,8 +52,13 @@ namespace SelraNia.Common.ClientDataSets
 			get { return (ReportFieldsDataTable)Tables["ReportFields"]; }
 		}
 
+		[Serializable]
 		public class ABReportsDataTable : TypedDataTable<ABReportsRow>
 		{
+			protected ABReportsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABReportsDataTable() : base("ABReports")
 			{
 				AddColumn("ReportID", typeof(long));
@@ -120,8 +140,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string StatusColumn { get { return GetValue<string>("StatusColumn", null); } set { this["StatusColumn"] = value; } }
 		}
 
+		[Serializable]
 		public class PrincipalsDataTable : TypedDataTable<PrincipalsRow>
 		{
+			protected PrincipalsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public PrincipalsDataTable() : base("Principals")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -189,8 +214,13 @@ namespace SelraNia.Common.ClientDataSets
 			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
 		}
 
+		[Serializable]
 		public class RightsDataTable : TypedDataTable<RightsRow>
 		{
+			protected RightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public RightsDataTable() : base("Rights")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -233,8 +263,13 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsRightNull() { return IsNull("Right"); }
 		}
 
+		[Serializable]
 		public class ReportFieldsDataTable : TypedDataTable<ReportFieldsRow>
 		{
+			protected ReportFieldsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ReportFieldsDataTable() : base("ReportFields")
 			{
 				AddColumn("FieldID", typeof(long));

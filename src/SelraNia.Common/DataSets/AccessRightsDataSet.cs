@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,19 @@ namespace SelraNia.Common.DataSets
 	public partial class AccessRightsDataSet : DataSet
 	{
 		public AccessRightsDataSet()
+		{
+			InitTables();
+		}
+
+		protected AccessRightsDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "AccessRightsDataSet";
 			Tables.Add(new RightsDataTable());
@@ -18,8 +32,13 @@ namespace SelraNia.Common.DataSets
 			get { return (RightsDataTable)Tables["Rights"]; }
 		}
 
+		[Serializable]
 		public class RightsDataTable : TypedDataTable<RightsRow>
 		{
+			protected RightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public RightsDataTable() : base("Rights")
 			{
 				AddColumn("EntityID", typeof(long));

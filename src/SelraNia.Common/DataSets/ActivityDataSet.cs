@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class ActivityDataSet : DataSet
 	{
 		public ActivityDataSet()
+		{
+			InitTables();
+		}
+
+		protected ActivityDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "ActivityDataSet";
 			Tables.Add(new ABActivitiesDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABActivitiesDataTable)Tables["ABActivities"]; }
 		}
 
+		[Serializable]
 		public class ABActivitiesDataTable : TypedDataTable<ABActivitiesRow>
 		{
+			protected ABActivitiesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABActivitiesDataTable() : base("ABActivities")
 			{
 				AddColumn("ActivityID", typeof(long));

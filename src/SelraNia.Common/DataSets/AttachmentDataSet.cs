@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class AttachmentDataSet : DataSet
 	{
 		public AttachmentDataSet()
+		{
+			InitTables();
+		}
+
+		protected AttachmentDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "AttachmentDataSet";
 			Tables.Add(new ABAttachmentsDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABAttachmentsDataTable)Tables["ABAttachments"]; }
 		}
 
+		[Serializable]
 		public class ABAttachmentsDataTable : TypedDataTable<ABAttachmentsRow>
 		{
+			protected ABAttachmentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABAttachmentsDataTable() : base("ABAttachments")
 			{
 				AddColumn("AttachID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -11,6 +12,19 @@ namespace SelraNia.Common.DataSets
 	public partial class DocDataSet : DataSet
 	{
 		public DocDataSet()
+		{
+			InitTables();
+		}
+
+		protected DocDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "DocDataSet";
 			Tables.Add(new ABDocsDataTable());
@@ -34,8 +48,13 @@ namespace SelraNia.Common.DataSets
 		public ABActivitiesDataTable ABActivities { get { return (ABActivitiesDataTable)Tables["ABActivities"]; } }
 		public ABAttachmentsDataTable ABAttachments { get { return (ABAttachmentsDataTable)Tables["ABAttachments"]; } }
 
+		[Serializable]
 		public class ABDocsDataTable : TypedDataTable<ABDocsRow>
 		{
+			protected ABDocsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABDocsDataTable() : base("ABDocs")
 			{
 				AddColumn("DocID", typeof(long));
@@ -100,8 +119,13 @@ namespace SelraNia.Common.DataSets
 			}
 		}
 
+		[Serializable]
 		public class ABDocPrincipalsDataTable : TypedDataTable<ABDocPrincipalsRow>
 		{
+			protected ABDocPrincipalsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABDocPrincipalsDataTable() : base("ABDocPrincipals")
 			{
 				AddColumn("DocID", typeof(long));
@@ -131,8 +155,13 @@ namespace SelraNia.Common.DataSets
 			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
 		}
 
+		[Serializable]
 		public class ABDocRightsDataTable : TypedDataTable<ABDocRightsRow>
 		{
+			protected ABDocRightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABDocRightsDataTable() : base("ABDocRights")
 			{
 				AddColumn("DocID", typeof(long));
@@ -154,8 +183,13 @@ namespace SelraNia.Common.DataSets
 			public int SortIndex { get { return GetValue<int>("SortIndex", 0); } set { this["SortIndex"] = value; } }
 		}
 
+		[Serializable]
 		public class ABCustomFieldsDataTable : TypedDataTable<ABCustomFieldsRow>
 		{
+			protected ABCustomFieldsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABCustomFieldsDataTable() : base("ABCustomFields")
 			{
 				AddColumn("DocID", typeof(long));
@@ -205,8 +239,13 @@ namespace SelraNia.Common.DataSets
 			public void SetDateValueNull() { this["DateValue"] = DBNull.Value; }
 		}
 
+		[Serializable]
 		public class V_DocParentsDataTable : TypedDataTable<V_DocParentsRow>
 		{
+			protected V_DocParentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public V_DocParentsDataTable() : base("V_DocParents")
 			{
 				AddColumn("DocID", typeof(long));
@@ -225,8 +264,13 @@ namespace SelraNia.Common.DataSets
 			public long ParentID { get { return GetValue<long>("ParentID"); } set { this["ParentID"] = value; } }
 		}
 
+		[Serializable]
 		public class V_DocChildrenDataTable : TypedDataTable<V_DocChildrenRow>
 		{
+			protected V_DocChildrenDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public V_DocChildrenDataTable() : base("V_DocChildren")
 			{
 				AddColumn("DocID", typeof(long));
@@ -247,8 +291,13 @@ namespace SelraNia.Common.DataSets
 			public int Ordinal { get { return GetValue<int>("Ordinal", 0); } set { this["Ordinal"] = value; } }
 		}
 
+		[Serializable]
 		public class ABDocSettingsDataTable : TypedDataTable<ABDocSettingsRow>
 		{
+			protected ABDocSettingsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABDocSettingsDataTable() : base("ABDocSettings")
 			{
 				AddColumn("DocID", typeof(long));
@@ -269,8 +318,13 @@ namespace SelraNia.Common.DataSets
 			}
 		}
 
+		[Serializable]
 		public class ABActivitiesDataTable : TypedDataTable<ABActivitiesRow>
 		{
+			protected ABActivitiesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABActivitiesDataTable() : base("ABActivities")
 			{
 				AddColumn("DocID", typeof(long));
@@ -285,8 +339,13 @@ namespace SelraNia.Common.DataSets
 			}
 		}
 
+		[Serializable]
 		public class ABAttachmentsDataTable : TypedDataTable<ABAttachmentsRow>
 		{
+			protected ABAttachmentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABAttachmentsDataTable() : base("ABAttachments")
 			{
 				AddColumn("DocID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,19 @@ namespace SelraNia.Common.DataSets
 	public partial class EntityIDDataSet : DataSet
 	{
 		public EntityIDDataSet()
+		{
+			InitTables();
+		}
+
+		protected EntityIDDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "EntityIDDataSet";
 			Tables.Add(new IDSDataTable());
@@ -18,8 +32,13 @@ namespace SelraNia.Common.DataSets
 			get { return (IDSDataTable)Tables["IDS"]; }
 		}
 
+		[Serializable]
 		public class IDSDataTable : TypedDataTable<IDSRow>
 		{
+			protected IDSDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public IDSDataTable() : base("IDS")
 			{
 				AddColumn("EntityID", typeof(long));

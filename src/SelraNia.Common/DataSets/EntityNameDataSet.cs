@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,19 @@ namespace SelraNia.Common.DataSets
 	public partial class EntityNameDataSet : DataSet
 	{
 		public EntityNameDataSet()
+		{
+			InitTables();
+		}
+
+		protected EntityNameDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "EntityNameDataSet";
 			Tables.Add(new ListDataTable());
@@ -18,8 +32,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ListDataTable)Tables["List"]; }
 		}
 
+		[Serializable]
 		public class ListDataTable : TypedDataTable<ListRow>
 		{
+			protected ListDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ListDataTable() : base("List")
 			{
 				AddColumn("EntityID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class FieldDataSet : DataSet
 	{
 		public FieldDataSet()
+		{
+			InitTables();
+		}
+
+		protected FieldDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "FieldDataSet";
 			Tables.Add(new ABFieldsDataTable());
@@ -30,8 +45,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABLookupValuesDataTable)Tables["ABLookupValues"]; }
 		}
 
+		[Serializable]
 		public class ABFieldsDataTable : TypedDataTable<ABFieldsRow>
 		{
+			protected ABFieldsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABFieldsDataTable() : base("ABFields")
 			{
 				AddColumn("FieldID", typeof(long));
@@ -129,8 +149,13 @@ namespace SelraNia.Common.DataSets
 			public string Properties { get { return GetValue<string>("Properties", null); } set { this["Properties"] = value; } }
 		}
 
+		[Serializable]
 		public class ABFieldRightsDataTable : TypedDataTable<ABFieldRightsRow>
 		{
+			protected ABFieldRightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABFieldRightsDataTable() : base("ABFieldRights")
 			{
 				AddColumn("FieldID", typeof(long));
@@ -178,8 +203,13 @@ namespace SelraNia.Common.DataSets
 			public bool IsAccessRightNull() { return IsNull("AccessRight"); }
 		}
 
+		[Serializable]
 		public class ABLookupValuesDataTable : TypedDataTable<ABLookupValuesRow>
 		{
+			protected ABLookupValuesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABLookupValuesDataTable() : base("ABLookupValues")
 			{
 				AddColumn("FieldID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class FolderDataSet : DataSet
 	{
 		public FolderDataSet()
+		{
+			InitTables();
+		}
+
+		protected FolderDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "FolderDataSet";
 			Tables.Add(new ABFoldersDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABFoldersDataTable)Tables["ABFolders"]; }
 		}
 
+		[Serializable]
 		public class ABFoldersDataTable : TypedDataTable<ABFoldersRow>
 		{
+			protected ABFoldersDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABFoldersDataTable() : base("ABFolders")
 			{
 				AddColumn("FolderID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class LookupValueDataSet : DataSet
 	{
 		public LookupValueDataSet()
+		{
+			InitTables();
+		}
+
+		protected LookupValueDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "LookupValueDataSet";
 			Tables.Add(new ABLookupValuesDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABLookupValuesDataTable)Tables["ABLookupValues"]; }
 		}
 
+		[Serializable]
 		public class ABLookupValuesDataTable : TypedDataTable<ABLookupValuesRow>
 		{
+			protected ABLookupValuesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABLookupValuesDataTable() : base("ABLookupValues")
 			{
 				AddColumn("LookupID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class PollingDataSet : DataSet
 	{
 		public PollingDataSet()
+		{
+			InitTables();
+		}
+
+		protected PollingDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "PollingDataSet";
 			Tables.Add(new ABPollingQueueDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABPollingQueueDataTable)Tables["ABPollingQueue"]; }
 		}
 
+		[Serializable]
 		public class ABPollingQueueDataTable : TypedDataTable<ABPollingQueueRow>
 		{
+			protected ABPollingQueueDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABPollingQueueDataTable() : base("ABPollingQueue")
 			{
 				AddColumn("PrincipalID", typeof(long));

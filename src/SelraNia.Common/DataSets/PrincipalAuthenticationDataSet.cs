@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 using SelraNia.Common.DataSets;
 
 namespace SelraNia.Common.Types
@@ -9,6 +10,20 @@ namespace SelraNia.Common.Types
 	public partial class PrincipalAuthenticationDataSet : DataSet
 	{
 		public PrincipalAuthenticationDataSet()
+		{
+			InitTables();
+		}
+
+		protected PrincipalAuthenticationDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "PrincipalAuthenticationDataSet";
 			Tables.Add(new ABPrincipalAuthenticationDataTable());
@@ -25,8 +40,13 @@ namespace SelraNia.Common.Types
 			get { return (ABDelegatesDataTable)Tables["ABDelegates"]; }
 		}
 
+		[Serializable]
 		public class ABPrincipalAuthenticationDataTable : TypedDataTable<ABPrincipalAuthenticationRow>
 		{
+			protected ABPrincipalAuthenticationDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABPrincipalAuthenticationDataTable() : base("ABPrincipalAuthentication")
 			{
 				AddColumn("UniqueID", typeof(string));
@@ -100,8 +120,13 @@ namespace SelraNia.Common.Types
 			public bool IsPIN2Null() { return IsNull("PIN2"); }
 		}
 
+		[Serializable]
 		public class ABDelegatesDataTable : TypedDataTable<ABDelegatesRow>
 		{
+			protected ABDelegatesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABDelegatesDataTable() : base("ABDelegates")
 			{
 				AddColumn("UniqueID", typeof(string));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class PrincipalDataSet : DataSet
 	{
 		public PrincipalDataSet()
+		{
+			InitTables();
+		}
+
+		protected PrincipalDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "PrincipalDataSet";
 			Tables.Add(new ABPrincipalsDataTable());
@@ -42,8 +57,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABFoldersDataTable)Tables["ABFolders"]; }
 		}
 
+		[Serializable]
 		public class ABPrincipalsDataTable : TypedDataTable<ABPrincipalsRow>
 		{
+			protected ABPrincipalsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABPrincipalsDataTable() : base("ABPrincipals")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -156,8 +176,13 @@ namespace SelraNia.Common.DataSets
 			public bool HasWebAccess { get { return GetValue<bool>("HasWebAccess"); } set { this["HasWebAccess"] = value; } }
 		}
 
+		[Serializable]
 		public class ABPrincipalEmailsDataTable : TypedDataTable<ABPrincipalEmailsRow>
 		{
+			protected ABPrincipalEmailsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABPrincipalEmailsDataTable() : base("ABPrincipalEmails")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -194,8 +219,13 @@ namespace SelraNia.Common.DataSets
 			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
 		}
 
+		[Serializable]
 		public class ABGroupMembersDataTable : TypedDataTable<ABGroupMembersRow>
 		{
+			protected ABGroupMembersDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABGroupMembersDataTable() : base("ABGroupMembers")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -231,8 +261,13 @@ namespace SelraNia.Common.DataSets
 			public long MemberID { get { return GetValue<long>("MemberID"); } set { this["MemberID"] = value; } }
 		}
 
+		[Serializable]
 		public class ABUserDelegatesDataTable : TypedDataTable<ABUserDelegatesRow>
 		{
+			protected ABUserDelegatesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABUserDelegatesDataTable() : base("ABUserDelegates")
 			{
 				AddColumn("PrincipalID", typeof(long));
@@ -268,8 +303,13 @@ namespace SelraNia.Common.DataSets
 			public long DelegateID { get { return GetValue<long>("DelegateID"); } set { this["DelegateID"] = value; } }
 		}
 
+		[Serializable]
 		public class ABFoldersDataTable : TypedDataTable<ABFoldersRow>
 		{
+			protected ABFoldersDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABFoldersDataTable() : base("ABFolders")
 			{
 				AddColumn("PrincipalID", typeof(long));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class ReportDBDataSet : DataSet
 	{
 		public ReportDBDataSet()
+		{
+			InitTables();
+		}
+
+		protected ReportDBDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "ReportDBDataSet";
 			Tables.Add(new ABReportsDataTable());
@@ -24,8 +39,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABReportPrincipalsDataTable)Tables["ABReportPrincipals"]; }
 		}
 
+		[Serializable]
 		public class ABReportsDataTable : TypedDataTable<ABReportsRow>
 		{
+			protected ABReportsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABReportsDataTable() : base("ABReports")
 			{
 				AddColumn("ReportID", typeof(long));
@@ -99,8 +119,13 @@ namespace SelraNia.Common.DataSets
 			public bool IsOwnerIDNull() { return IsNull("OwnerID"); }
 		}
 
+		[Serializable]
 		public class ABReportPrincipalsDataTable : TypedDataTable<ABReportPrincipalsRow>
 		{
+			protected ABReportPrincipalsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABReportPrincipalsDataTable() : base("ABReportPrincipals")
 			{
 				AddColumn("ReportID", typeof(long));

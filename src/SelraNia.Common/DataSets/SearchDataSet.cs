@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class SearchDataSet : DataSet
 	{
 		public SearchDataSet()
+		{
+			InitTables();
+		}
+
+		protected SearchDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "SearchDataSet";
 			Tables.Add(new ABSearchesDataTable());
@@ -24,8 +39,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABSearchPrincipalsDataTable)Tables["ABSearchPrincipals"]; }
 		}
 
+		[Serializable]
 		public class ABSearchesDataTable : TypedDataTable<ABSearchesRow>
 		{
+			protected ABSearchesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABSearchesDataTable() : base("ABSearches")
 			{
 				AddColumn("SearchID", typeof(long));
@@ -94,8 +114,13 @@ namespace SelraNia.Common.DataSets
 			public bool IsOwnerIDNull() { return IsNull("OwnerID"); }
 		}
 
+		[Serializable]
 		public class ABSearchPrincipalsDataTable : TypedDataTable<ABSearchPrincipalsRow>
 		{
+			protected ABSearchPrincipalsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABSearchPrincipalsDataTable() : base("ABSearchPrincipals")
 			{
 				AddColumn("SearchID", typeof(long));

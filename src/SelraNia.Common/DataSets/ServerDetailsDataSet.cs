@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class ServerDetailsDataSet : DataSet
 	{
 		public ServerDetailsDataSet()
+		{
+			InitTables();
+		}
+
+		protected ServerDetailsDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "ServerDetailsDataSet";
 			Tables.Add(new ABServerDetailsDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABServerDetailsDataTable)Tables["ABServerDetails"]; }
 		}
 
+		[Serializable]
 		public class ABServerDetailsDataTable : TypedDataTable<ABServerDetailsRow>
 		{
+			protected ABServerDetailsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABServerDetailsDataTable() : base("ABServerDetails")
 			{
 				AddColumn("ServerID", typeof(long));

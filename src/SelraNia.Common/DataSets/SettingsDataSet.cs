@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class SettingsDataSet : DataSet
 	{
 		public SettingsDataSet()
+		{
+			InitTables();
+		}
+
+		protected SettingsDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "SettingsDataSet";
 			Tables.Add(new ABSettingsDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABSettingsDataTable)Tables["ABSettings"]; }
 		}
 
+		[Serializable]
 		public class ABSettingsDataTable : TypedDataTable<ABSettingsRow>
 		{
+			protected ABSettingsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABSettingsDataTable() : base("ABSettings")
 			{
 				AddColumn("SettingSection", typeof(string));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class TemplateDataSet : DataSet
 	{
 		public TemplateDataSet()
+		{
+			InitTables();
+		}
+
+		protected TemplateDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "TemplateDataSet";
 			Tables.Add(new ABTemplatesDataTable());
@@ -48,8 +63,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABTemplatePracticesDataTable)Tables["ABTemplatePractices"]; }
 		}
 
+		[Serializable]
 		public class ABTemplatesDataTable : TypedDataTable<ABTemplatesRow>
 		{
+			protected ABTemplatesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABTemplatesDataTable() : base("ABTemplates")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -148,8 +168,13 @@ namespace SelraNia.Common.DataSets
 			public string MeetingDistribution { get { return GetValue<string>("MeetingDistribution", null); } set { this["MeetingDistribution"] = value; } }
 		}
 
+		[Serializable]
 		public class ABTemplateFieldsDataTable : TypedDataTable<ABTemplateFieldsRow>
 		{
+			protected ABTemplateFieldsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABTemplateFieldsDataTable() : base("ABTemplateFields")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -219,8 +244,13 @@ namespace SelraNia.Common.DataSets
 			public bool IsIsInfluencingNull() { return IsNull("IsInfluencing"); }
 		}
 
+		[Serializable]
 		public class ABTemplateFieldDefaultsDataTable : TypedDataTable<ABTemplateFieldDefaultsRow>
 		{
+			protected ABTemplateFieldDefaultsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABTemplateFieldDefaultsDataTable() : base("ABTemplateFieldDefaults")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -274,8 +304,13 @@ namespace SelraNia.Common.DataSets
 			public string Value { get { return GetValue<string>("Value", null); } set { this["Value"] = value; } }
 		}
 
+		[Serializable]
 		public class ABTemplateRightsDataTable : TypedDataTable<ABTemplateRightsRow>
 		{
+			protected ABTemplateRightsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABTemplateRightsDataTable() : base("ABTemplateRights")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -322,8 +357,13 @@ namespace SelraNia.Common.DataSets
 			public bool IsAccessRightNull() { return IsNull("AccessRight"); }
 		}
 
+		[Serializable]
 		public class ABTemplateAttachmentsDataTable : TypedDataTable<ABTemplateAttachmentsRow>
 		{
+			protected ABTemplateAttachmentsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABTemplateAttachmentsDataTable() : base("ABTemplateAttachments")
 			{
 				AddColumn("TemplateID", typeof(long));
@@ -358,8 +398,13 @@ namespace SelraNia.Common.DataSets
 			public long AttachID { get { return GetValue<long>("AttachID"); } set { this["AttachID"] = value; } }
 		}
 
+		[Serializable]
 		public class ABTemplatePracticesDataTable : TypedDataTable<ABTemplatePracticesRow>
 		{
+			protected ABTemplatePracticesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABTemplatePracticesDataTable() : base("ABTemplatePractices")
 			{
 				AddColumn("TemplateID", typeof(long));

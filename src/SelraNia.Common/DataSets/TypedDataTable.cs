@@ -2,7 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Reflection;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -10,9 +12,14 @@ namespace SelraNia.Common.DataSets
 	/// Shared base of the typed tables of the data sets: rows of type TRow, indexer, Count,
 	/// enumeration and the helpers the generated-style Add...Row / Find...By... methods use.
 	/// </summary>
+	[Serializable]
 	public class TypedDataTable<TRow> : DataTable, IEnumerable<TRow> where TRow : DataRow
 	{
 		public TypedDataTable()
+		{
+		}
+
+		protected TypedDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
 		}
 
@@ -122,6 +129,36 @@ namespace SelraNia.Common.DataSets
 		protected void SetColumnNull(string column)
 		{
 			this[column] = DBNull.Value;
+		}
+	}
+
+	/// <summary>Restores what the typed data sets keep beside their tables (the set's extended properties) after deserialization.</summary>
+	public static class TypedDataSetSerialization
+	{
+		public static void RestoreExtendedProperties(DataSet ds, SerializationInfo info)
+		{
+			foreach (SerializationEntry entry in info)
+			{
+				PropertyCollection properties = entry.Value as PropertyCollection;
+				if (entry.Name == "DataSet.ExtendedProperties" && properties != null)
+				{
+					Copy(properties, ds);
+					return;
+				}
+				if (entry.Name == "XmlSchema" && entry.Value is string)
+				{
+					DataSet schema = new DataSet();
+					schema.ReadXmlSchema(new StringReader((string)entry.Value));
+					Copy(schema.ExtendedProperties, ds);
+					return;
+				}
+			}
+		}
+
+		private static void Copy(PropertyCollection properties, DataSet ds)
+		{
+			foreach (object key in properties.Keys)
+				ds.ExtendedProperties[key] = properties[key];
 		}
 	}
 }

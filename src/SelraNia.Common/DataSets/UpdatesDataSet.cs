@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
@@ -8,6 +9,20 @@ namespace SelraNia.Common.DataSets
 	public partial class UpdatesDataSet : DataSet
 	{
 		public UpdatesDataSet()
+		{
+			InitTables();
+		}
+
+		protected UpdatesDataSet(SerializationInfo info, StreamingContext context) : base(info, context, false)
+		{
+			if (IsBinarySerialized(info, context))
+				return;
+			InitTables();
+			GetSerializationData(info, context);
+			TypedDataSetSerialization.RestoreExtendedProperties(this, info);
+		}
+
+		private void InitTables()
 		{
 			DataSetName = "UpdatesDataSet";
 			Tables.Add(new ABUpdatesDataTable());
@@ -18,8 +33,13 @@ namespace SelraNia.Common.DataSets
 			get { return (ABUpdatesDataTable)Tables["ABUpdates"]; }
 		}
 
+		[Serializable]
 		public class ABUpdatesDataTable : TypedDataTable<ABUpdatesRow>
 		{
+			protected ABUpdatesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
 			public ABUpdatesDataTable() : base("ABUpdates")
 			{
 				AddColumn("UpdateID", typeof(long));

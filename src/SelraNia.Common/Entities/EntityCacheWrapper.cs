@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using SelraNia.Common.Cache;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Types;
 
@@ -116,12 +117,20 @@ namespace SelraNia.Common.Entities
 			return Get(Entity.GetEntityIDs(ids), refresh);
 		}
 
+		private static readonly Lazy<IEntityReader> reader = new Lazy<IEntityReader>(() => (IEntityReader)ServerBridge.Create("SelraNia.Server.Data.EntityReader"));
+
+		/// <summary>The server's entity reader (SelraNia.Server.Data.EntityReader).</summary>
+		private static IEntityReader Reader
+		{
+			get { return reader.Value; }
+		}
+
 		private TEntity Read(long id)
 		{
 			TData data = new TData();
 			CommonSessionInfo session = CommonSessionInfo.GetThreadSession();
 			long accountID = session == null ? 0 : session.AccountID;
-			new SelraNia.Server.Data.EntityReader().GetEntities(accountID, new[] { id }, data);
+			Reader.GetEntities(accountID, new[] { id }, data);
 			if (data.Tables.Count == 0 || data.Tables[0].Rows.Count == 0)
 				return null;
 			data.AcceptChanges();

@@ -17,6 +17,8 @@ namespace SelraNia.Common.Entities
 		public static readonly StatusEnum[] ALL_TASK_FILTER_STATUSES = (StatusEnum[])Enum.GetValues(typeof(StatusEnum));
 
 		private SettingsCollection properties;
+		private long[] nestedGroups;
+		private long[] directGroups;
 
 		public Principal(PrincipalDataSet data) : base(data)
 		{
@@ -174,15 +176,19 @@ namespace SelraNia.Common.Entities
 		/// <summary>The groups that hold this principal, directly or (with recursive) through nested groups.</summary>
 		public long[] GetContainingGroups(bool recursive = true, bool includeSelf = false)
 		{
-			List<long> result = new List<long>();
-			if (includeSelf)
-				result.Add(EntityID);
-			EntityIDDataSet groups = SelraNia.Server.Data.PrincipalCommands.GetContainingGroups(EntityID, recursive);
-			if (groups != null)
-				foreach (EntityIDDataSet.IDSRow row in groups.IDS)
-					if (!result.Contains(row.EntityID))
-						result.Add(row.EntityID);
+			long[] groups = recursive ? (nestedGroups ?? (nestedGroups = ReadContainingGroups(true))) : (directGroups ?? (directGroups = ReadContainingGroups(false)));
+			if (!includeSelf)
+				return (long[])groups.Clone();
+			List<long> result = new List<long> { EntityID };
+			result.AddRange(groups.Where(g => g != EntityID));
 			return result.ToArray();
+		}
+
+		/// <summary>Reads the groups once per cached principal (the cache drops the principal when it changes).</summary>
+		private long[] ReadContainingGroups(bool recursive)
+		{
+			EntityIDDataSet groups = ServerBridge.CallStatic<EntityIDDataSet>("SelraNia.Server.Data.PrincipalCommands", "GetContainingGroups", EntityID, recursive);
+			return groups == null ? new long[0] : groups.IDS.Select(r => r.EntityID).Distinct().ToArray();
 		}
 
 		/// <summary>

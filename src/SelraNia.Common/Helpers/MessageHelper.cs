@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Web;
-using SelraNia.Common.Config;
 using SelraNia.Common.Types;
 
 namespace SelraNia.Common.Helpers
@@ -10,14 +9,11 @@ namespace SelraNia.Common.Helpers
 	public static class MessageHelper
 	{
 		/// <summary>
-		/// The HTML header of an item's mail: a link that opens the item for the principal, made of the settings
-		/// SelraNia.Server/WebUrl and SelraNia.Server/DocumentHandler.
+		/// The HTML header of an item's mail: a link that opens the item for the principal (LinkHelper.CreateItemHref).
 		/// </summary>
 		public static string CreateRegularEmailHeader(long principalID, long docID)
 		{
-			string webUrl = GlobalSettings.ServerSettings[GlobalSettings.ServerCategory].AsString("WebUrl", string.Empty).TrimEnd('/');
-			string handler = GlobalSettings.ServerSettings[GlobalSettings.ServerCategory].AsString("DocumentHandler", "DocumentHandler.ashx").TrimStart('/');
-			string url = string.Format(CultureInfo.InvariantCulture, "{0}/{1}?docID={2}&accountID={3}", webUrl, handler, docID, principalID);
+			string url = LinkHelper.CreateItemHref(principalID, docID);
 			return string.Format(CultureInfo.InvariantCulture,
 				"<div class=\"ab-mail-header\"><a href=\"{0}\">{1}</a></div>",
 				HttpUtility.HtmlAttributeEncode(url), HttpUtility.HtmlEncode("Open item " + docID.ToString(CultureInfo.InvariantCulture)));

@@ -32,13 +32,13 @@ namespace SelraNia.Common.Logging
 		public LogicException(string message, ServerErrorCodes errorCode, Exception innerException)
 			: base(message, innerException)
 		{
-			this.errorCode = errorCode;
+			this.errorCode = errorCode ?? ServerErrorCodes.GeneralError;
 		}
 
 		protected LogicException(SerializationInfo info, StreamingContext context)
 			: base(info, context)
 		{
-			errorCode = (ServerErrorCodes)info.GetInt32("ErrorCode");
+			errorCode = ServerErrorCodes.FromCode(info.GetInt32("ErrorCode"));
 		}
 
 		public ServerErrorCodes ErrorCode
@@ -49,7 +49,7 @@ namespace SelraNia.Common.Logging
 		public override void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			base.GetObjectData(info, context);
-			info.AddValue("ErrorCode", (int)errorCode);
+			info.AddValue("ErrorCode", errorCode == null ? 0 : errorCode.Code);
 		}
 	}
 }

@@ -47,6 +47,9 @@ namespace SelraNia.Common.Types
 		Subject = 1L << 38,
 		ToRecipients = 1L << 39,
 		Viewers = 1L << 40,
+		CustomTemplateID = 1L << 41,
+		UpdateReminderForRecipients = 1L << 42,
+		TaskParent = 1L << 43,
 		All = -1L,
 	}
 }

@@ -7,6 +7,7 @@ using SelraNia.Common.Entities.Objects;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.Utilities;
 using SelraNia.Server.Utilities.DirectoryTools;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;
@@ -36,6 +37,7 @@ namespace SelraNia.Server.AdminConsole
 
 		private static readonly object rolesLock = new object();
 		private static List<IDNameItem> userRoles;
+		private static readonly Dictionary<long, List<IDNameItem>> rolesByRoleID = new Dictionary<long, List<IDNameItem>>();
 
 		private readonly Log.InnerLog Log = SelraNia.Common.Logging.Log.ServerLog;
 
@@ -82,9 +84,45 @@ namespace SelraNia.Server.AdminConsole
 			}
 		}
 
+		/// <summary>
+		/// The roles a principal of the role has: the role and the roles it contains (netsqlazman_ItemsHierarchyTable),
+		/// NotifyOnly for a principal without a role (0) and Group for a group (-1).
+		/// </summary>
 		public List<IDNameItem> GetRolesByRoleID(long roleID)
 		{
-			return UserRoles.FindAll(i => i.ID == roleID);
+			if (roleID == 0 || roleID == NotifyOnlyRoleID)
+			{
+				return new List<IDNameItem> { new IDNameItem { ID = NotifyOnlyRoleID, Name = UserRoleEnum.NotifyOnly.ToString() } };
+			}
+			if (roleID < 0)
+			{
+				return new List<IDNameItem> { new IDNameItem { ID = roleID, Name = "Group" } };
+			}
+			lock (rolesLock)
+			{
+				List<IDNameItem> roles;
+				if (rolesByRoleID.TryGetValue(roleID, out roles))
+				{
+					return roles;
+				}
+			}
+			var db = GetDB(true);
+			var result = db.Fetch<IDNameItem>(@"
+WITH R (ItemId) AS
+(
+	SELECT @0
+	UNION ALL
+	SELECT H.ItemId FROM netsqlazman_ItemsHierarchyTable H INNER JOIN R ON H.MemberOfItemId = R.ItemId
+)
+SELECT DISTINCT I.ItemId AS ID, I.Name
+FROM R
+INNER JOIN netsqlazman_ItemsTable I ON I.ItemId = R.ItemId
+WHERE I.ItemType = 0", roleID);
+			lock (rolesLock)
+			{
+				rolesByRoleID[roleID] = result;
+			}
+			return result;
 		}
 
 		private long GetRoleID(string role)
@@ -103,7 +141,7 @@ namespace SelraNia.Server.AdminConsole
 			if (roleID > 0 && !user.IsDisabled)
 			{
 				db.Execute(@"INSERT INTO netsqlazman_AuthorizationsTable (ItemId, ownerSid, ownerSidWhereDefined, objectSid, objectSidWhereDefined, AuthorizationType)
-					VALUES (@0, CAST(@1 AS VARBINARY(85)), 0, CAST(@2 AS VARBINARY(85)), 0, 1)", roleID, PrincipalInfo.GetPrincipal(false, false).PrincipalID, user.PrincipalID);
+					VALUES (@0, CAST(@1 AS VARBINARY(85)), 2, CAST(@2 AS VARBINARY(85)), 2, 1)", roleID, PrincipalInfo.GetPrincipal(false, false).PrincipalID, user.PrincipalID);
 			}
 			if (recalculateSecurity)
 			{
@@ -111,7 +149,10 @@ namespace SelraNia.Server.AdminConsole
 			}
 		}
 
-		/// <summary>Dispatchers (and administrators) may act on items they do not own.</summary>
+		/// <summary>
+		/// Dispatchers may act on items they do not own: principals the dispatcher console is set up for
+		/// (ABDispatcherSettings / ABDispatcherButtons) and administrators.
+		/// </summary>
 		public bool IsUserDispatcherRights(long principalID)
 		{
 			var principal = DashboardModal.Modal.GetPrincipal(principalID, false, false);
@@ -119,9 +160,13 @@ namespace SelraNia.Server.AdminConsole
 			{
 				return false;
 			}
-			return principal.Role == UserRoleEnum.Administrator.ToString()
-				|| principal.Role == UserRoleEnum.SubDomainAdmin.ToString()
-				|| string.Equals(principal.Role, "Dispatcher", StringComparison.OrdinalIgnoreCase);
+			if (principal.Role == UserRoleEnum.Administrator.ToString() || principal.Role == UserRoleEnum.SubDomainAdmin.ToString())
+			{
+				return true;
+			}
+			var db = GetDB(true);
+			return db.ExecuteScalar<int>(@"SELECT CASE WHEN EXISTS (SELECT 1 FROM ABDispatcherSettings WHERE PrincipalID = @0)
+				OR EXISTS (SELECT 1 FROM ABDispatcherButtons WHERE PrincipalID = @0) THEN 1 ELSE 0 END", principalID) == 1;
 		}
 
 		#endregion
@@ -175,7 +220,7 @@ WHERE P.PrincipalID = @0", principalID);
 		public List<long> GetPrincipalIDs(User user)
 		{
 			var db = GetDB(false);
-			var emails = (user.Emails ?? new List<string>()).Where(e => !string.IsNullOrWhiteSpace(e)).ToList();
+			var emails = EmailsOf(user);
 			var sql = new Sql("SELECT P.PrincipalID FROM ABPrincipals (NOLOCK) P WHERE P.PrincipalType = @0", user.IsGroup ? PrincipalTypeGroup : PrincipalTypeUser);
 			if (!string.IsNullOrWhiteSpace(user.LoginName) && emails.Count > 0)
 			{
@@ -453,7 +498,7 @@ WHERE P.PrincipalID = @0", principalID);
 				{
 					user.PrincipalID = InsertPrincipal(db, user);
 				}
-				SaveEmails(db, user.PrincipalID, user.Emails);
+				SaveEmails(db, user.PrincipalID, EmailsOf(user));
 				if (user.IsGroup && addMembers && user.Members != null)
 				{
 					var memberIDs = new List<long>();
@@ -515,9 +560,14 @@ WHERE P.PrincipalID = @0", principalID);
 				user.PrincipalID, user.Department ?? "", user.JobTitle ?? "", user.SubDomainID, user.IsDisabled ? UserTypeDisabled : (int)user.Type);
 		}
 
+		private static List<string> EmailsOf(User user)
+		{
+			return (user.Emails ?? new List<EmailItem>()).Select(e => e == null ? null : e.Email).Where(e => !string.IsNullOrWhiteSpace(e)).ToList();
+		}
+
 		private static string PrimaryEmail(User user)
 		{
-			return user.Emails != null && user.Emails.Count > 0 ? user.Emails[0] : "";
+			return EmailsOf(user).FirstOrDefault() ?? "";
 		}
 
 		private static void SaveEmails(Database db, long principalID, List<string> emails)
@@ -575,6 +625,33 @@ WHERE P.PrincipalID = @0", principalID);
 				}
 			}
 			UpdateGroupMemmbersRight(principal.PrincipalID);
+		}
+
+		/// <summary>
+		/// Saves the user's name, login, department, job title and e-mails, and when a password is given, its salted
+		/// hash (ABPrincipalAuthentication.PIN2, what the login compares against).
+		/// </summary>
+		public void UpdateUserOrGroupInfo(User user)
+		{
+			var db = GetDB(false);
+			using (var tr = db.GetTransaction())
+			{
+				UpdatePrincipal(db, user);
+				var emails = EmailsOf(user);
+				if (emails.Count > 0)
+				{
+					SaveEmails(db, user.PrincipalID, emails);
+				}
+				if (!string.IsNullOrEmpty(user.Password))
+				{
+					string hash = SaltedHash.ComputeHash(user.Password);
+					db.Execute(@"IF EXISTS (SELECT 1 FROM ABPrincipalAuthentication WHERE PrincipalID = @0)
+						UPDATE ABPrincipalAuthentication SET PIN2 = @1 WHERE PrincipalID = @0
+					ELSE
+						INSERT INTO ABPrincipalAuthentication (PrincipalID, PIN2) VALUES (@0, @1)", user.PrincipalID, hash);
+				}
+				tr.Complete();
+			}
 		}
 
 		/// <summary>Replaces the direct delegates of the principal (ABPrincipalRights).</summary>
@@ -774,7 +851,11 @@ LEFT JOIN ABPrincipals C ON C.PrincipalID = T.CreatedBy ";
 		public void AddToTransferQueue(ABTransferQueue queueData)
 		{
 			var db = GetDB(false);
-			db.Insert(queueData);
+			db.Execute(@"INSERT INTO ABTransferQueue (CreatedOn, ModifiedOn, CreatedBy, SourceUser, TargetUser, MoveReminders, AddActivity, CreateFolder, MoveDelegates, IsDelayed, Status, TransferType, ExtraInfo)
+				VALUES (@0, @1, @2, @3, @4, @5, @6, @7, @8, @9, @10, @11, @12)",
+				queueData.CreatedOn, queueData.ModifiedOn, queueData.CreatedBy, queueData.SourceUser, queueData.TargetUser,
+				queueData.MoveReminders, queueData.AddActivity, queueData.CreateFolder, queueData.MoveDelegates, queueData.IsDelayed, queueData.Status,
+				queueData.TransferType, queueData.ExtraInfo ?? "");
 			Log.Info("AddToTransferQueue, from " + queueData.SourceUser + " to " + queueData.TargetUser);
 		}
 

@@ -42,6 +42,7 @@ using SelraNia.Server.Data.SqlClient;
 using SelraNia.Server.Archive;
 using SelraNia.Shared.Web.Common.Converters;
 using SelraNia.Shared.Web.Common.Common.Utilities;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic
 {

@@ -19,6 +19,7 @@ using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common;
 
 using SelraNia.Shared.Resources.Messages;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic
 {

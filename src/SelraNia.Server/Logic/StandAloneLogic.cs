@@ -19,6 +19,7 @@ using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.ExitPoints;
 using SelraNia.Shared.Web.Common.Helpers;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic
 {

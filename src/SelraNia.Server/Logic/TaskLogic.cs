@@ -10,6 +10,7 @@ using SelraNia.Server.Data;
 using SelraNia.Server.Calculations;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Resources;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic
 {

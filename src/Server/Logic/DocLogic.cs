@@ -29,6 +29,7 @@ using Aspose.Words;
 
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Client;
+using StatusEnum = SelraNia.Common.Types.StatusEnum;
 
 
 

@@ -17,11 +17,6 @@ namespace Aspose.Cells.Drawing
 			this.worksheet = worksheet;
 		}
 
-		public int Count
-		{
-			get { return count; }
-		}
-
 		// The picture's top left corner at the cell, in its own size. The whole stream is read, from its start.
 		public int Add(int upperLeftRow, int upperLeftColumn, Stream stream)
 		{

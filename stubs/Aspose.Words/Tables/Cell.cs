@@ -2,7 +2,6 @@
 // DocumentFormat.OpenXml: each node wraps an element of the document, so that a document read and saved keeps what it had;
 // HTML is read through HtmlAgilityPack. Saving as PDF writes the text only; a page asked for as an image is a placeholder.
 using System.Linq;
-using DocumentFormat.OpenXml;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Aspose.Words.Tables
@@ -22,11 +21,6 @@ namespace Aspose.Words.Tables
 		public Paragraph FirstParagraph
 		{
 			get { return Children.OfType<Paragraph>().FirstOrDefault(); }
-		}
-
-		public Paragraph LastParagraph
-		{
-			get { return Children.OfType<Paragraph>().LastOrDefault(); }
 		}
 
 		public CellFormat CellFormat

@@ -31,11 +31,6 @@ namespace Aspose.Words.Tables
 			get { return Cells[index]; }
 		}
 
-		public void RemoveAt(int index)
-		{
-			Cells[index].Remove();
-		}
-
 		public IEnumerator GetEnumerator()
 		{
 			return Cells.GetEnumerator();

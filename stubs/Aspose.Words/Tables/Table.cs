@@ -1,8 +1,6 @@
 // Stand-in for Aspose.Words, which is not to be had here (paid licence). Documents are Office Open XML packages handled through
 // DocumentFormat.OpenXml: each node wraps an element of the document, so that a document read and saved keeps what it had;
 // HTML is read through HtmlAgilityPack. Saving as PDF writes the text only; a page asked for as an image is a placeholder.
-using System.Collections.Generic;
-using System.Linq;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Aspose.Words.Tables
@@ -22,16 +20,6 @@ namespace Aspose.Words.Tables
 		public RowCollection Rows
 		{
 			get { return new RowCollection(this); }
-		}
-
-		public Row FirstRow
-		{
-			get { return Children.OfType<Row>().FirstOrDefault(); }
-		}
-
-		public Row LastRow
-		{
-			get { return Children.OfType<Row>().LastOrDefault(); }
 		}
 	}
 }

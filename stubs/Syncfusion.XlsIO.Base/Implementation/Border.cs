@@ -24,11 +24,5 @@ namespace Syncfusion.XlsIO.Implementation
 			get { return ExcelKnownColors.None; }
 			set { borders.SetColor(new[] { index }, KnownColors.ToColor(value)); }
 		}
-
-		public System.Drawing.Color ColorRGB
-		{
-			get { return borders.Read(index).Value; }
-			set { borders.SetColor(new[] { index }, value); }
-		}
 	}
 }

@@ -32,12 +32,6 @@ namespace Syncfusion.XlsIO.Implementation
 			set { SetColor(Edges, KnownColors.ToColor(value)); }
 		}
 
-		public ExcelLineStyle LineStyle
-		{
-			get { return Read(ExcelBordersIndex.EdgeTop).Key; }
-			set { SetEdges(Edges, value, null); }
-		}
-
 		internal KeyValuePair<ExcelLineStyle, System.Drawing.Color> Read(ExcelBordersIndex index)
 		{
 			KeyValuePair<ExcelLineStyle, System.Drawing.Color> border;

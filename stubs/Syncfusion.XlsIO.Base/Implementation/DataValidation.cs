@@ -46,8 +46,6 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public string FirstFormula { get; set; }
 
-		public string SecondFormula { get; set; }
-
 		public bool IsListInFormula { get; set; }
 
 		public bool IsPromptBoxVisible { get; set; }
@@ -55,10 +53,6 @@ namespace Syncfusion.XlsIO.Implementation
 		public bool ShowPromptBox { get; set; }
 
 		public bool ShowErrorBox { get; set; }
-
-		public string PromptBoxText { get; set; }
-
-		public string ErrorBoxText { get; set; }
 
 		internal static void Apply(Worksheet worksheet)
 		{
@@ -80,14 +74,6 @@ namespace Syncfusion.XlsIO.Implementation
 				}
 				npoi.ShowErrorBox = validation.ShowErrorBox;
 				npoi.ShowPromptBox = validation.ShowPromptBox || validation.IsPromptBoxVisible;
-				if (!string.IsNullOrEmpty(validation.PromptBoxText))
-				{
-					npoi.CreatePromptBox("", validation.PromptBoxText);
-				}
-				if (!string.IsNullOrEmpty(validation.ErrorBoxText))
-				{
-					npoi.CreateErrorBox("", validation.ErrorBoxText);
-				}
 				worksheet.Sheet.AddValidationData(npoi);
 			}
 		}
@@ -95,7 +81,6 @@ namespace Syncfusion.XlsIO.Implementation
 		private IDataValidationConstraint Constraint(IDataValidationHelper helper)
 		{
 			string formula = string.IsNullOrEmpty(FirstFormula) ? null : FirstFormula.TrimStart('=');
-			string formula2 = string.IsNullOrEmpty(SecondFormula) ? null : SecondFormula.TrimStart('=');
 			switch (AllowType)
 			{
 				case ExcelDataType.User:
@@ -108,10 +93,10 @@ namespace Syncfusion.XlsIO.Implementation
 				case ExcelDataType.Formula:
 					return formula == null ? null : helper.CreateCustomConstraint(formula);
 				case ExcelDataType.Date:
-					// Any date from 1/1/1900 to 31/12/9999 unless formulas say otherwise.
-					return helper.CreateDateConstraint(NPOI.SS.UserModel.OperatorType.BETWEEN, "=" + (formula ?? "1"), "=" + (formula2 ?? "2958465"), null);
+					// Any date from 1/1/1900 to 31/12/9999 (from the first formula on, if there is one).
+					return helper.CreateDateConstraint(NPOI.SS.UserModel.OperatorType.BETWEEN, "=" + (formula ?? "1"), "=2958465", null);
 				case ExcelDataType.Decimal:
-					return helper.CreateDecimalConstraint(NPOI.SS.UserModel.OperatorType.BETWEEN, formula ?? "-1E+307", formula2 ?? "1E+307");
+					return helper.CreateDecimalConstraint(NPOI.SS.UserModel.OperatorType.BETWEEN, formula ?? "-1E+307", "1E+307");
 				default:
 					return null;
 			}

@@ -11,11 +11,6 @@ namespace Syncfusion.XlsIO.Implementation
 			this.worksheet = worksheet;
 		}
 
-		public int Count
-		{
-			get { return worksheet.Sheet.RowBreaks.Length; }
-		}
-
 		// A break above the location's row.
 		public void Add(IRange location)
 		{

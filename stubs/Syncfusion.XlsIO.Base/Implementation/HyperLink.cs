@@ -11,7 +11,6 @@ namespace Syncfusion.XlsIO.Implementation
 		private ExcelHyperLinkType type = ExcelHyperLinkType.Url;
 		private string address;
 		private string textToDisplay;
-		private string screenTip;
 
 		public HyperLink(Range range)
 		{
@@ -19,11 +18,6 @@ namespace Syncfusion.XlsIO.Implementation
 		}
 
 		internal Range RangeOf { get; private set; }
-
-		public IRange Range
-		{
-			get { return RangeOf; }
-		}
 
 		public ExcelHyperLinkType Type
 		{
@@ -48,12 +42,6 @@ namespace Syncfusion.XlsIO.Implementation
 			}
 		}
 
-		public string ScreenTip
-		{
-			get { return screenTip; }
-			set { screenTip = value; Write(); }
-		}
-
 		internal void Remove()
 		{
 			ICell cell = RangeOf.Sheet.GetCell(RangeOf.Row, RangeOf.Column);
@@ -75,10 +63,6 @@ namespace Syncfusion.XlsIO.Implementation
 			try
 			{
 				link.Address = npoiType == HyperlinkType.Document ? address.TrimStart('#') : address;
-				if (!string.IsNullOrEmpty(screenTip))
-				{
-					link.Label = screenTip;
-				}
 				cell.Hyperlink = link;
 			}
 			catch (ArgumentException)

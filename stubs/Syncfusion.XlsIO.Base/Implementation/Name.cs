@@ -15,11 +15,6 @@ namespace Syncfusion.XlsIO.Implementation
 			this.name = name;
 		}
 
-		string IName.Name
-		{
-			get { return name.NameName; }
-		}
-
 		public IRange RefersToRange
 		{
 			get
@@ -30,13 +25,6 @@ namespace Syncfusion.XlsIO.Implementation
 				return sheet == null ? null : sheet[area.FirstCell.Row + 1, area.FirstCell.Col + 1, last.Row + 1, last.Col + 1];
 			}
 			set { name.RefersToFormula = value.AddressGlobal; }
-		}
-
-		// The formula, as "=Sheet1!$A$1:$A$4".
-		public string Value
-		{
-			get { return "=" + name.RefersToFormula; }
-			set { name.RefersToFormula = (value ?? "").TrimStart('='); }
 		}
 	}
 }

@@ -28,11 +28,6 @@ namespace Syncfusion.XlsIO.Implementation
 			}
 		}
 
-		public IName this[int index]
-		{
-			get { return new Name(workbook, workbook.Book.GetNameAt(index)); }
-		}
-
 		public bool Contains(string name)
 		{
 			return workbook.Book.GetName(name) != null;
@@ -48,11 +43,6 @@ namespace Syncfusion.XlsIO.Implementation
 		public void RemoveAt(int index)
 		{
 			workbook.Book.RemoveName(index);
-		}
-
-		public void Remove(string name)
-		{
-			workbook.Book.RemoveName(name);
 		}
 	}
 }

@@ -15,8 +15,6 @@ namespace Syncfusion.XlsIO.Implementation
 			this.worksheet = worksheet;
 		}
 
-		public int Count { get; private set; }
-
 		// The image, as PNG, with its top left corner at the cell (rows and columns from 1), in its own size.
 		public void AddPicture(int topRow, int leftColumn, System.Drawing.Image image)
 		{
@@ -36,7 +34,6 @@ namespace Syncfusion.XlsIO.Implementation
 			anchor.Row1 = topRow - 1;
 			anchor.Col1 = leftColumn - 1;
 			drawing.CreatePicture(anchor, index).Resize();
-			Count++;
 		}
 	}
 }

@@ -34,11 +34,6 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public int LastColumn { get; private set; }
 
-		public IWorksheet Worksheet
-		{
-			get { return Sheet; }
-		}
-
 		public IRange this[int row, int column]
 		{
 			get { return new Range(Sheet, row, column, row, column); }
@@ -228,19 +223,9 @@ namespace Syncfusion.XlsIO.Implementation
 			get { return "'" + Sheet.Name.Replace("'", "''") + "'!" + Address(true); }
 		}
 
-		public string AddressLocal
-		{
-			get { return Address(false); }
-		}
-
 		public IRange EntireRow
 		{
 			get { return new Range(Sheet, Row, 1, LastRow, Sheet.Sheet.Workbook.SpreadsheetVersion.LastColumnIndex + 1); }
-		}
-
-		public IRange EntireColumn
-		{
-			get { return new Range(Sheet, 1, Column, Sheet.Sheet.Workbook.SpreadsheetVersion.LastRowIndex + 1, LastColumn); }
 		}
 
 		public IBorders Borders
@@ -273,12 +258,6 @@ namespace Syncfusion.XlsIO.Implementation
 		{
 			get { return RangeStyle.FromNpoi(Read().Vertical); }
 			set { Edit(f => f.Vertical = RangeStyle.ToNpoi(value)); }
-		}
-
-		public ExcelHAlign HorizontalAlignment
-		{
-			get { return RangeStyle.FromNpoi(Read().Horizontal); }
-			set { Edit(f => f.Horizontal = RangeStyle.ToNpoi(value)); }
 		}
 
 		public void Merge()
@@ -406,14 +385,6 @@ namespace Syncfusion.XlsIO.Implementation
 				{
 					row.Height = -1;
 				}
-			}
-		}
-
-		public void AutofitColumns()
-		{
-			for (int c = Column; c <= Math.Min(LastColumn, 1000); c++)
-			{
-				Sheet.Sheet.AutoSizeColumn(c - 1);
 			}
 		}
 

@@ -18,12 +18,6 @@ namespace Syncfusion.XlsIO.Implementation
 			set { range.Edit(f => f.Bold = value); }
 		}
 
-		public bool Italic
-		{
-			get { return range.Read().Italic; }
-			set { range.Edit(f => f.Italic = value); }
-		}
-
 		public double Size
 		{
 			get { return range.Read().Size; }
@@ -46,12 +40,6 @@ namespace Syncfusion.XlsIO.Implementation
 		{
 			get { return range.Read().Underline; }
 			set { range.Edit(f => f.Underline = value); }
-		}
-
-		public string FontName
-		{
-			get { return range.Read().FontName; }
-			set { range.Edit(f => f.FontName = value); }
 		}
 	}
 }

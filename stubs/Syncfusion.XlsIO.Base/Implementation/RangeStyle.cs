@@ -56,12 +56,6 @@ namespace Syncfusion.XlsIO.Implementation
 			set { Range.Edit(f => f.ReadingOrder = value); }
 		}
 
-		public bool WrapText
-		{
-			get { return Range.Read().Wrap; }
-			set { Range.Edit(f => f.Wrap = value); }
-		}
-
 		internal static HorizontalAlignment ToNpoi(ExcelHAlign alignment)
 		{
 			switch (alignment)

@@ -14,11 +14,6 @@ namespace Syncfusion.XlsIO.Implementation
 			this.range = range;
 		}
 
-		public string Text
-		{
-			get { return range.Text; }
-		}
-
 		// Characters startIndex to endIndex, both included.
 		public void SetFont(int startIndex, int endIndex, IFont font)
 		{
@@ -32,7 +27,8 @@ namespace Syncfusion.XlsIO.Implementation
 			int start = System.Math.Max(0, startIndex);
 			int end = System.Math.Min(text.String.Length, endIndex + 1);
 			System.Drawing.Color? color = font.RGBColor.IsEmpty ? (System.Drawing.Color?)null : font.RGBColor;
-			text.ApplyFont(start, end, range.Sheet.Owner.Formats.CreateFont(font.Bold, font.Italic, font.Size, color, font.Underline, font.FontName));
+			FontValue value = font as FontValue;
+			text.ApplyFont(start, end, range.Sheet.Owner.Formats.CreateFont(font.Bold, value != null && value.Italic, font.Size, color, font.Underline, value != null ? value.FontName : "Calibri"));
 			cell.SetCellValue(text);
 		}
 	}

@@ -77,11 +77,6 @@ namespace Syncfusion.XlsIO.Implementation
 			}
 		}
 
-		public void SaveAs(Stream stream)
-		{
-			SaveAs(stream, ExcelSaveType.SaveAsXLS);
-		}
-
 		public void Close()
 		{
 		}

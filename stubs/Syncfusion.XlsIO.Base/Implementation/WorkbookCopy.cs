@@ -6,12 +6,13 @@ using NPOI.SS.Util;
 namespace Syncfusion.XlsIO.Implementation
 {
 	// Copies sheets, values, column widths, row heights and merged regions from one NPOI workbook into another of the other
-	// file format (xls to xlsx or back). Cell formats other than number formats are not carried over.
+	// file format (xls to xlsx or back). Cell formats go over too (colours as palette indexes).
 	internal static class WorkbookCopy
 	{
 		public static NPOI.SS.UserModel.IWorkbook Copy(NPOI.SS.UserModel.IWorkbook source, NPOI.SS.UserModel.IWorkbook target)
 		{
 			IDataFormat formats = target.CreateDataFormat();
+			System.Collections.Generic.Dictionary<short, ICellStyle> styles = new System.Collections.Generic.Dictionary<short, ICellStyle>();
 			for (int s = 0; s < source.NumberOfSheets; s++)
 			{
 				ISheet from = source.GetSheetAt(s);
@@ -34,17 +35,12 @@ namespace Syncfusion.XlsIO.Implementation
 							continue;
 						}
 						ICell toCell = toRow.CreateCell(c);
+						toCell.CellStyle = CopyStyle(fromCell.CellStyle, source, target, formats, styles);
 						CellType type = fromCell.CellType == CellType.Formula ? fromCell.CachedFormulaResultType : fromCell.CellType;
 						switch (type)
 						{
 							case CellType.Numeric:
 								toCell.SetCellValue(fromCell.NumericCellValue);
-								if (fromCell.CellStyle != null && fromCell.CellStyle.DataFormat != 0)
-								{
-									ICellStyle style = target.CreateCellStyle();
-									style.DataFormat = formats.GetFormat(fromCell.CellStyle.GetDataFormatString());
-									toCell.CellStyle = style;
-								}
 								break;
 							case CellType.Boolean:
 								toCell.SetCellValue(fromCell.BooleanCellValue);
@@ -76,6 +72,47 @@ namespace Syncfusion.XlsIO.Implementation
 				}
 			}
 			return target;
+		}
+
+		// Alignment, wrapping, borders, fill, font and number format; colours go over as palette indexes.
+		private static ICellStyle CopyStyle(ICellStyle source, NPOI.SS.UserModel.IWorkbook sourceBook, NPOI.SS.UserModel.IWorkbook target, IDataFormat formats, System.Collections.Generic.Dictionary<short, ICellStyle> styles)
+		{
+			if (source == null || source.Index == 0)
+			{
+				return target.GetCellStyleAt(0);
+			}
+			ICellStyle copy;
+			if (styles.TryGetValue(source.Index, out copy))
+			{
+				return copy;
+			}
+			copy = target.CreateCellStyle();
+			copy.Alignment = source.Alignment;
+			copy.VerticalAlignment = source.VerticalAlignment;
+			copy.WrapText = source.WrapText;
+			copy.BorderTop = source.BorderTop;
+			copy.BorderBottom = source.BorderBottom;
+			copy.BorderLeft = source.BorderLeft;
+			copy.BorderRight = source.BorderRight;
+			copy.TopBorderColor = source.TopBorderColor;
+			copy.BottomBorderColor = source.BottomBorderColor;
+			copy.LeftBorderColor = source.LeftBorderColor;
+			copy.RightBorderColor = source.RightBorderColor;
+			copy.FillPattern = source.FillPattern;
+			copy.FillForegroundColor = source.FillForegroundColor;
+			copy.FillBackgroundColor = source.FillBackgroundColor;
+			copy.DataFormat = formats.GetFormat(source.GetDataFormatString());
+			NPOI.SS.UserModel.IFont sourceFont = source.GetFont(sourceBook);
+			NPOI.SS.UserModel.IFont font = target.CreateFont();
+			font.IsBold = sourceFont.IsBold;
+			font.IsItalic = sourceFont.IsItalic;
+			font.FontHeightInPoints = sourceFont.FontHeightInPoints;
+			font.FontName = sourceFont.FontName;
+			font.Underline = sourceFont.Underline;
+			font.Color = sourceFont.Color;
+			copy.SetFont(font);
+			styles[source.Index] = copy;
+			return copy;
 		}
 	}
 }

@@ -18,16 +18,6 @@ namespace Syncfusion.XlsIO.Implementation
 			this.application = application;
 		}
 
-		public int Count
-		{
-			get { return workbooks.Count; }
-		}
-
-		public IWorkbook Create()
-		{
-			return Create(1);
-		}
-
 		public IWorkbook Create(int worksheetsQuantity)
 		{
 			List<string> names = new List<string>();

@@ -112,35 +112,11 @@ namespace Syncfusion.XlsIO.Implementation
 			}
 		}
 
-		public bool IsRightToLeft
-		{
-			get { return Sheet.IsRightToLeft; }
-			set { Sheet.IsRightToLeft = value; }
-		}
-
 		public void InsertRow(int rowIndex)
-		{
-			InsertRow(rowIndex, 1);
-		}
-
-		public void InsertRow(int rowIndex, int rowCount)
 		{
 			if (Sheet.PhysicalNumberOfRows > 0 && rowIndex - 1 <= Sheet.LastRowNum)
 			{
-				Sheet.ShiftRows(rowIndex - 1, Sheet.LastRowNum, rowCount, true, false);
-			}
-		}
-
-		public void DeleteRow(int index)
-		{
-			IRow row = Sheet.GetRow(index - 1);
-			if (row != null)
-			{
-				Sheet.RemoveRow(row);
-			}
-			if (index - 1 < Sheet.LastRowNum)
-			{
-				Sheet.ShiftRows(index, Sheet.LastRowNum, -1, true, false);
+				Sheet.ShiftRows(rowIndex - 1, Sheet.LastRowNum, 1, true, false);
 			}
 		}
 
@@ -160,12 +136,12 @@ namespace Syncfusion.XlsIO.Implementation
 			return (int)Math.Truncate(((256 * widthInChars + Math.Truncate(128.0 / 7)) / 256) * 7);
 		}
 
-		public void SetColumnWidth(int columnIndex, double value)
+		internal void SetColumnWidth(int columnIndex, double value)
 		{
 			Sheet.SetColumnWidth(columnIndex - 1, (int)Math.Min(255 * 256, Math.Max(0, value * 256)));
 		}
 
-		public void SetRowHeight(int rowIndex, double value)
+		internal void SetRowHeight(int rowIndex, double value)
 		{
 			GetOrCreateRow(rowIndex).HeightInPoints = (float)value;
 		}

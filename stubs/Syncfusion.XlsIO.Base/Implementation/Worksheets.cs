@@ -34,12 +34,6 @@ namespace Syncfusion.XlsIO.Implementation
 			get { return Sync().FirstOrDefault(s => string.Equals(s.Name, sheetName, StringComparison.OrdinalIgnoreCase)); }
 		}
 
-		public IWorksheet Create(string sheetName)
-		{
-			workbook.Book.CreateSheet(sheetName);
-			return Sync().Last();
-		}
-
 		public IEnumerator<IWorksheet> GetEnumerator()
 		{
 			return Sync().Cast<IWorksheet>().ToList().GetEnumerator();

@@ -34,6 +34,7 @@ using fastJSON;
 using SelraNia.Shared.Web.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Common.StaticFields;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Data.Dashboard
 {
@@ -139,7 +140,7 @@ namespace SelraNia.Server.Data.Dashboard
 				var processManagersWithoutValidRole = processManagerIDs.Where(i => !validateProcessManagers(i) || (template.TemplateRights.Find(tri => tri.PrincipalID == i) == null)).ToList();
 				if (processManagersWithoutValidRole.Count > 0)
 				{
-					throw new LogicException(string.Format(Resources.Strings.InvalidProcessManagers, string.Join(", ", processManagersWithoutValidRole)), ServerErrorCodes.NullObject);
+					throw new LogicException(string.Format(SelraNia.Server.Common.Resources.Strings.InvalidProcessManagers, string.Join(", ", processManagersWithoutValidRole)), ServerErrorCodes.NullObject);
 				}
 
 				entity.ProcessManagers = string.Join(",", processManagerIDs.Distinct());
@@ -149,7 +150,7 @@ namespace SelraNia.Server.Data.Dashboard
 			{
 				if (entity.IsQuickDoc.Value)
 				{
-					throw new LogicException(Resources.Strings.CantSelectLinearProgressAndQuickDoc, ServerErrorCodes.NullObject);
+					throw new LogicException(SelraNia.Server.Common.Resources.Strings.CantSelectLinearProgressAndQuickDoc, ServerErrorCodes.NullObject);
 				}
 			}
 

@@ -1,4 +1,5 @@
 using Dapper;
+using SelraNia.Common.Config;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.ExitPoints.Fields;
 using SelraNia.Common.Logging;
@@ -309,7 +310,7 @@ namespace SelraNia.Server.Data.Dashboard {
                 EditExistingSubTypes = EditExistingSubTypes(),
                 MinCharsUserSearch = minCharUserSearch,
                 EncodeDashboardUrl = SettingsModal.Modal.GetServerSettings("EncodeDashboardUrl", true),
-                Folders = FolderLogic.GetUserFolders(principal.PrincipalID, false),
+                Folders = GlobalSettings.Logic.FolderLogic.GetUserFolders(principal.PrincipalID, false),
                 TopDisplayedActivities = TopDisplayedActivities(),
                 JsExitPoints = exitPoints,
                 HideSearchBoxInSubMenus = SettingsModal.Modal.GetServerSettings("HideSearchBoxInSubMenus", false),

@@ -38,6 +38,7 @@ using SelraNia.Shared.Bll.Offline;
 using SelraNia.Server.Data.Dashboard.BusinessLogic.Offline;
 using SelraNia.Common.Caching;
 using SelraNia.Shared.Web.Common.Entities.ApiCalls;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Data.Dashboard
 {

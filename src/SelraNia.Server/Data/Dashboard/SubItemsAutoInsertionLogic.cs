@@ -24,6 +24,7 @@ using System.IO;
 using System.Linq;
 using static SelraNia.Server.Logic.GridLogic;
 using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
+using static SelraNia.Common.Logging.Log;
 
 namespace SelraNia.Server.Data.Dashboard
 {

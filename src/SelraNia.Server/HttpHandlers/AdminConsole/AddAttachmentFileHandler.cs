@@ -11,6 +11,7 @@ using SelraNia.Common.Helpers;
 using SelraNia.Shared.Web.Resources;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Helpers;
+using Messages = SelraNia.Shared.Resources.Messages;
 using cn = SelraNia.Shared.Web.Common.Helpers.ClientNotification<System.Collections.Generic.List<long>>;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole

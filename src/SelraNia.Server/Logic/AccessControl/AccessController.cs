@@ -4,6 +4,7 @@ using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Common.Entities;
 using SelraNia.Server.License;
+using SelraNia.Server.Data;
 using NetSqlAzMan;
 using NetSqlAzMan.Interfaces;
 using System;

@@ -1,12 +1,16 @@
 using System;
 using System.Diagnostics;
 
+using SelraNia.Common.Config;
+using SelraNia.Common.Entities;
+using SelraNia.Common.Types;
+
 namespace SelraNia.Shared.JobScheduler.Helpers
 {
     /// <summary>
-    /// Sends the error mails of jobs (Job.SendErrorEmail). The host of the jobs registers the sender
-    /// (title, body, user ids) that knows the users' addresses and the mail settings; without one the
-    /// mail is written to the trace.
+    /// Sends the error mails of jobs (Job.SendErrorEmail): from the server's SystemEmail setting to each user,
+    /// as a system alert through the admin logic, as the server's other error mails go. A host may register
+    /// its own sender instead.
     /// </summary>
     public static class JobErrorMailer
     {
@@ -17,24 +21,45 @@ namespace SelraNia.Shared.JobScheduler.Helpers
             _sender = sender;
         }
 
-        public static bool HasSender
-        {
-            get { return _sender != null; }
-        }
-
         public static void Send(string title, string body, long[] userIds)
         {
             Action<string, string, long[]> sender = _sender;
-            if (sender == null)
+            if (sender != null)
             {
-                Trace.TraceError("Job error mail (no mail sender registered) to users {0}: {1}\r\n{2}",
-                    string.Join(",", userIds ?? new long[0]), title, body);
+                sender(title, body, userIds ?? new long[0]);
                 return;
             }
 
-            sender(title, body, userIds ?? new long[0]);
+            SendSystemAlerts(title, body, userIds ?? new long[0]);
         }
 
+        private static void SendSystemAlerts(string title, string body, long[] userIds)
+        {
+            string systemEmail = GlobalSettings.ServerSettings["SelraNia.Server"].AsString("SystemEmail", string.Empty);
+            foreach (long userId in userIds)
+            {
+                try
+                {
+                    Principal principal = PrincipalCache.GetPrincipal(userId);
+                    if (principal == null || string.IsNullOrEmpty(principal.PrettyEmailAddress))
+                    {
+                        Trace.TraceError("Job error mail not sent: user {0} has no email address. {1}", userId, title);
+                        continue;
+                    }
+
+                    GlobalSettings.Logic.AdminLogic.SendSystemAlert(new AlertDetails(systemEmail, principal.PrettyEmailAddress, title, body));
+                }
+                catch (Exception ex)
+                {
+                    Trace.TraceError("Job error mail to user {0} failed: {1}", userId, ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The (HTML) body of a job's error mail: text with {0} the subject and {1} the error's message, then the
+        /// error's details.
+        /// </summary>
         public static string GetErrorBody(string text, string subject, Exception ex)
         {
             string error = ex == null ? string.Empty : ex.Message;
@@ -51,7 +76,7 @@ namespace SelraNia.Shared.JobScheduler.Helpers
 
             if (!string.IsNullOrEmpty(details))
             {
-                body += Environment.NewLine + Environment.NewLine + details;
+                body += "<br/><br/><pre>" + System.Net.WebUtility.HtmlEncode(details) + "</pre>";
             }
 
             return body;

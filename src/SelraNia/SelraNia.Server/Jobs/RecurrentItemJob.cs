@@ -69,7 +69,7 @@ namespace SelraNia.Server.Jobs
         	return new CRecurrentItemJob();
         }
 
-        public override bool Execute(string JobName, IDictionary data, DateTime? NextFierTimeUTC)
+        public override bool Execute(string JobName, IDictionary jobData, DateTime? NextFierTimeUTC)
         {
             StringBuilder sb = new StringBuilder();
             bool success = false;

@@ -1977,8 +1977,8 @@ namespace SelraNia.Server.Logic
                     List<CDocDataSet> list = new List<CDocDataSet>(allDocsDataSet.Count);
                     foreach (var ds in allDocsDataSet)
                     {
-                        Doc doc = DocCache.GetDoc(ds.Docs[0].DocID, true);
-                        CDocDataSet docDataSet = DataUtil.ConvertToClientDocDataSet(doc);
+                        Doc dsDoc = DocCache.GetDoc(ds.Docs[0].DocID, true);
+                        CDocDataSet docDataSet = DataUtil.ConvertToClientDocDataSet(dsDoc);
                         docDataSet.AcceptChanges();
                         list.Add(docDataSet);
                     }

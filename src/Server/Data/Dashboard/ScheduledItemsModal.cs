@@ -24,6 +24,7 @@ using SelraNia.Shared.JobScheduler.Recurrences;
 using System.Globalization;
 using NPoco;
 using SelraNia.Common.Logging;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -147,7 +147,7 @@ namespace SelraNia.Server.Data.Dashboard
                 parentItems.ForEach(p =>
                 {
                     //User Info
-                    this.SetParentItemInfo(itemUserInfo, itemUniqueData, fieldValues, itemsDic, p);
+                    SetParentItemInfo(itemUserInfo, itemUniqueData, fieldValues, itemsDic, p);
                     if (mainDocIDsSet.Contains(p.DocID) && itemsDic.ContainsKey(p.ChildID) && itemsDic.ContainsKey(p.DocID))
                     {
                         itemsDic[p.DocID].SubItems.Add(itemsDic[p.ChildID]);

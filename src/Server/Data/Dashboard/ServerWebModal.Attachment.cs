@@ -26,6 +26,7 @@ using SelraNia.Server.Common.Helpers;
 using SelraNia.Common.Helpers;
 using System.Security.Cryptography;
 using SelraNia.Common.Utilities.Compressors;
+using Messages = SelraNia.Shared.Resources.Messages;
 namespace SelraNia.Server.Data.Dashboard
 {
     public partial class ServerWebModal : BaseModal

@@ -218,7 +218,7 @@ sql +=					@") DR
 			{
 				folderIDsString = "-1";
 			}
-			string sql = base.GetParentFolderIDSql(principalID, folderIDsString, archiveDB);
+			string sql = GetParentFolderIDSql(principalID, folderIDsString, archiveDB);
 			NPoco.Database db = base.GetDB(false);
 			List<IDLong> parentFolderIDs = db.Fetch<IDLong>(sql, new object[0]);
 			Dictionary<long, long> parentFolderIDsDic = new Dictionary<long, long>();
@@ -251,7 +251,7 @@ sql +=					@") DR
 			{
 				entityIDsStr = "-1";
 			}
-			string sql = base.GetScheduledToSql(principalID, entityIDsStr, archiveDB);
+			string sql = GetScheduledToSql(principalID, entityIDsStr, archiveDB);
 			NPoco.Database db = base.GetDB(false);
 			List<ViewScheduledToData> attachments = db.Fetch<ViewScheduledToData>(sql, new object[0]);
 			Dictionary<long, DateTime?> scheduledToDataDic = new Dictionary<long, DateTime?>();
@@ -290,7 +290,7 @@ sql +=					@") DR
 			{
 				entityIDsStr = "-1";
 			}
-			string sql = base.GetAttachmentsSql(entityIDsStr, archiveDB);
+			string sql = GetAttachmentsSql(entityIDsStr, archiveDB);
 			NPoco.Database db = base.GetDB(false);
 			List<Attachment> attachments = db.Fetch<Attachment>(sql, new object[0]);
 			sql = GetAttachmentsPermissionsSql(entityIDsStr, archiveDB);
@@ -347,7 +347,7 @@ sql +=					@") DR
 				entityIDsStr = "-1";
 			}
 			bool useDateTime = SettingsModal.Modal.GetServerSettings("UseDateTime", false);
-			string sql = base.GetDocPrincipalsDataSql(entityIDsStr, useDateTime, archiveDB);
+			string sql = GetDocPrincipalsDataSql(entityIDsStr, useDateTime, archiveDB);
 			NPoco.Database db = base.GetDB(false);
 			List<DocPrincipalsViewData> docPrincipalsDataList = db.Fetch<DocPrincipalsViewData>(sql, new object[0]);
 			Dictionary<long, List<DocPrincipalsViewData>> docPrincipalsDic = new Dictionary<long, List<DocPrincipalsViewData>>();

@@ -133,10 +133,10 @@ For further assistance please contact the SelraNia helpdesk at [REPLY_EMAIL].";
 			userstruct.Language = (row.UserType == (int)UserTypesEnum.SystemRequests && systemObject != null ? systemObject.Interface : userstruct.Language);
 			userstruct.DateFormat = (defaultObject == null ? defaultDateFormat : defaultObject.DateFormat);
 			userstruct.Emails = row.Email.Split(';', ',');
-			userstruct.Owner = row.IsOwnerIDNull() ? GeneralLogic.SystemGroupID : row.OwnerID;
+			userstruct.Owner = row.IsOwnerIDNull() ? Group.SystemGroupID : row.OwnerID;
 			if (userstruct.Owner == 0)
 			{
-				userstruct.Owner = GeneralLogic.SystemGroupID;
+				userstruct.Owner = Group.SystemGroupID;
 			}
 			userstruct.LdapID = row.UniqueID;
 			userstruct.UserName = row.UserName;

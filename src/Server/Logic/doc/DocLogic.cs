@@ -72,7 +72,7 @@ namespace SelraNia.Server.Logic
         
         protected void UpdateItemFolder(long principalID, long itemID, string fullPath)
         {
-            var item = this.GetValidEntity(itemID);
+            var item = GetValidEntity(itemID);
             this.UpdateItemFolder(principalID, item, fullPath);
         }
 

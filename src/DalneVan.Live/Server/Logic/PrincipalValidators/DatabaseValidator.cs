@@ -6,6 +6,7 @@ using SelraNia.Common.Logging;
 using SelraNia.Server.Data;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Resources;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic.PrincipalValidators
 {

@@ -5,6 +5,7 @@ using SelraNia.Common.Validation;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Shared.Resources;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic.PrincipalValidators
 {

@@ -2,6 +2,7 @@ using System;
 using SelraNia.Common.Config;
 using SelraNia.Common.Logging;
 using SelraNia.Shared.Resources;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic.PrincipalValidators
 {

@@ -21,6 +21,7 @@ using SelraNia.Common.ClientDataSets;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Web.Common.Entities;
 using CDocDataSet = SelraNia.Common.ClientDataSets.CDocDataSet;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic
 {

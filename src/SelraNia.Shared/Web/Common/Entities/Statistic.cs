@@ -23,5 +23,45 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long StatisticID { get; set; }
 		public int StatisticType { get; set; }
 		public long ViewID { get; set; }
+		public string SortJSON { get; set; }
+		public string PropertiesJSON { get; set; }
+		public bool Active { get; set; }
+		public bool IsSolutionsOnly { get; set; }
+
+		// The statistic's sort (a SortItem) and properties (name -> value) come from the database as SortJSON and PropertiesJSON.
+		public void ParseSort()
+		{
+			if (!string.IsNullOrEmpty(SortJSON))
+			{
+				Sort = SortJSON;
+			}
+		}
+
+		public void ParsePropertiesJSON()
+		{
+			if (!string.IsNullOrEmpty(PropertiesJSON))
+			{
+				Properties = PropertiesJSON;
+			}
+		}
+
+		public string GetProperty(Enums.StatisticPropertiesEnum property, string defaultValue)
+		{
+			if (string.IsNullOrEmpty(Properties))
+			{
+				return defaultValue;
+			}
+			Dictionary<string, string> properties;
+			try
+			{
+				properties = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(Properties);
+			}
+			catch (Newtonsoft.Json.JsonException)
+			{
+				return defaultValue;
+			}
+			string value;
+			return properties != null && properties.TryGetValue(property.ToString(), out value) && value != null ? value : defaultValue;
+		}
 	}
 }

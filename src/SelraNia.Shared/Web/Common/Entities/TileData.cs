@@ -8,5 +8,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string ID { get; set; }
 		public List<LightItem> Items { get; set; }
 		public int Type { get; set; }
+
+		public string ToJSONReadOnlyNoNulls()
+		{
+			return Helpers.JSONHelper.ToJSONReadOnlyNoNulls(this);
+		}
 	}
 }

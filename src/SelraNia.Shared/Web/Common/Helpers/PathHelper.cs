@@ -1,7 +1,9 @@
+using System;
 using System.Globalization;
 
 using SelraNia.Common.Config;
 using SelraNia.Common.Types;
+using SelraNia.Shared.Web.Common.Entities.Templates;
 
 namespace SelraNia.Shared.Web.Common.Helpers
 {
@@ -39,6 +41,20 @@ namespace SelraNia.Shared.Web.Common.Helpers
         public static string CreateViewItemUrl(long accountID, long docID)
         {
             return string.Format(CultureInfo.InvariantCulture, "{0}/{1}/{2}", GetWebAccessUrl(), accountID, docID);
+        }
+
+        /// <summary>
+        /// Where a request comes from, by the name the client sends ("ABCloud" for the web client, else SelraNia).
+        /// </summary>
+        public static RequestSource GetRequestSource(string source)
+        {
+            RequestSource result;
+            if (!string.IsNullOrEmpty(source) && Enum.TryParse(source.Trim(), true, out result) && Enum.IsDefined(typeof(RequestSource), result))
+            {
+                return result;
+            }
+
+            return RequestSource.SelraNia;
         }
 
         private static string TrimUrl(string url)

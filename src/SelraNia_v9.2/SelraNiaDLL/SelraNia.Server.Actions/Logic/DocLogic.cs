@@ -26,6 +26,8 @@ using SelraNia.Server.Data;
 using SelraNia.Server.Data.Entities;
 using TemplateField = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 using TemplateLookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
+using Messages = SelraNia.Shared.Resources.Messages;
+using StatusEnum = SelraNia.Common.Types.StatusEnum;
 
 namespace SelraNia.Server.Logic
 {

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Web;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {
@@ -63,7 +64,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 }
                 string lockedBy;
                 LockResult lockResult = WebModal.DispatcherModal.LockItem(docID, out lockedBy);
-                if (lockResult == LockResult.Locked)
+                if (lockResult == LockResult.AlreadyLocked)
                 {
                     context.Write(JSONHelper.ToJSON((object)("Locked_" + lockedBy)));
                     return;

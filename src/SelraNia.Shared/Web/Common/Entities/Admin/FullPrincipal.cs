@@ -28,5 +28,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 		public string Role { get; set; }
 		public long SubDomainID { get; set; }
 		public string UserName { get; set; }
+
+		// Saves the principal's delegates (MyDelegates) through the admin console's users logic.
+		public void SaveDelegates(bool recalculateSecurity)
+		{
+			SelraNia.Server.AdminConsole.AdminModal.UsersLogic.SaveDelegates(this, recalculateSecurity);
+		}
 	}
 }

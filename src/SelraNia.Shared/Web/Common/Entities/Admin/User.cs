@@ -5,7 +5,29 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
 	public class User
 	{
-		public int ClientType { get; set; }
+		public User()
+		{
+			Emails = new List<string>();
+		}
+
+		// A user as the directory import describes it.
+		public User(CreateUserStruct user)
+			: this()
+		{
+			UserName = user.UserName;
+			LoginName = user.UserName;
+			JobTitle = user.JobTitle;
+			Type = user.UserType;
+			if (user.Emails != null)
+			{
+				foreach (string email in user.Emails)
+				{
+					AddEmail(email);
+				}
+			}
+		}
+
+		public SelraNia.Common.Types.ClientType ClientType { get; set; }
 		public string Department { get; set; }
 		public string DisplayName { get; set; }
 		public string DomainName { get; set; }
@@ -17,12 +39,28 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 		public string JobTitle { get; set; }
 		public string LoginName { get; set; }
 		public List<Admin.User> Members { get; set; }
-		public char Password { get; set; }
+		public string Password { get; set; }
 		public long PrincipalID { get; set; }
 		public string Role { get; set; }
 		public long SubDomainID { get; set; }
 		public string SubDomains { get; set; }
 		public int Type { get; set; }
 		public string UserName { get; set; }
+
+		public void AddEmail(string email)
+		{
+			if (string.IsNullOrWhiteSpace(email))
+			{
+				return;
+			}
+			if (Emails == null)
+			{
+				Emails = new List<string>();
+			}
+			if (!Emails.Exists(e => string.Equals(e, email, StringComparison.OrdinalIgnoreCase)))
+			{
+				Emails.Add(email);
+			}
+		}
 	}
 }

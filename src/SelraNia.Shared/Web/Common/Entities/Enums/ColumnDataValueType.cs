@@ -1,7 +1,7 @@
 namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
-	public enum ColumnDataValueType
+	public static class ColumnDataValueType
 	{
-		Double,
+		public const int Double = 1;
 	}
 }

@@ -2,7 +2,14 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum DocTypes
 	{
+		ALL,
+		All,
+		Documents,
+		ITEM,
+		Meeting,
 		MeetingDocument,
 		MeetingItem,
+		NEED,
+		Task,
 	}
 }

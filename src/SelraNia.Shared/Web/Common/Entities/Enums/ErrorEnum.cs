@@ -1,8 +1,9 @@
 namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
-	public enum ErrorEnum
+	// The error codes an imported user line reports (User.ErrorEnum).
+	public static class ErrorEnum
 	{
-		Exists,
-		MoreThenOne,
+		public const string Exists = "Exists";
+		public const string MoreThenOne = "MoreThenOne";
 	}
 }

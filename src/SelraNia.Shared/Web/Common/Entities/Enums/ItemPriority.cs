@@ -1,9 +1,10 @@
 namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
-	public enum ItemPriority
+	// An item's priority as the int Item.Priority holds.
+	public static class ItemPriority
 	{
-		High,
-		Low,
-		Medium,
+		public const int Low = 0;
+		public const int Medium = 1;
+		public const int High = 2;
 	}
 }

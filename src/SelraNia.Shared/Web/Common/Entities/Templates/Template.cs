@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace SelraNia.Shared.Web.Common.Entities.Templates
@@ -56,5 +57,24 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 		public int ViewOrder { get; set; }
 		public WorkFlowEngine Workflow { get; set; }
 		public string WorkflowJSON { get; set; }
+		public bool IsFavorite { get; set; }
+
+		// ProcessManagers holds the ids of the template's process managers, comma separated.
+		public bool IsProcessManager(PrincipalItem principal)
+		{
+			if (principal == null || string.IsNullOrEmpty(ProcessManagers))
+			{
+				return false;
+			}
+			foreach (string id in ProcessManagers.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				long principalID;
+				if (long.TryParse(id.Trim(), out principalID) && principalID == principal.PrincipalID)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
 	}
 }

@@ -74,5 +74,18 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public string Version { get; set; }
 		public int ViewMaxFields { get; set; }
 		public string WelcomeMessage { get; set; }
+
+		// The principal's language must be one of the languages the server offers; otherwise the first of them is used.
+		public void UpdateLangFromPrincipal()
+		{
+			if (Principal == null || Languages == null || Languages.Count == 0)
+			{
+				return;
+			}
+			if (string.IsNullOrEmpty(Principal.Lang) || !Languages.Exists(l => string.Equals(l, Principal.Lang, StringComparison.OrdinalIgnoreCase)))
+			{
+				Principal.Lang = Languages[0];
+			}
+		}
 	}
 }

@@ -23,5 +23,18 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public int TStamp { get; set; }
 		public List<string> TrackedFieldIDs { get; set; }
 		public string ViewID { get; set; }
+
+		// The query and the columns travel to the database as JSON (QueryJSON, ColumnsJSON).
+		public void Serialize()
+		{
+			QueryJSON = Query == null ? null : Helpers.JSONHelper.ToJSON(Query);
+			ColumnsJSON = Columns == null ? null : Helpers.JSONHelper.ToJSON(Columns);
+		}
+
+		public void Deserialize()
+		{
+			Query = string.IsNullOrEmpty(QueryJSON) ? new QueryItem() : Helpers.JSONHelper.ToObject<QueryItem>(QueryJSON);
+			Columns = string.IsNullOrEmpty(ColumnsJSON) ? new List<ColumnItem>() : Helpers.JSONHelper.ToObject<List<ColumnItem>>(ColumnsJSON);
+		}
 	}
 }

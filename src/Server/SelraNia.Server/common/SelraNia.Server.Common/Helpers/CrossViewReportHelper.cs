@@ -13,10 +13,10 @@ using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Shared.Web.Resources;
 using AsHtmlHelper = SelraNia.Server.Data.Dashboard.HtmlHelperAspose;
-using Resources = SelraNia.Shared.Resources;
 
 namespace SelraNia.Server.Common.Helpers
 {
+    using Resources = SelraNia.Shared.Resources;
     public class CrossViewReportHelper
 	{
         private delegate string FormatterDelegate(Item item, ColumnItem column);

@@ -48,6 +48,7 @@ using NetSqlAzMan.Interfaces;
 using Newtonsoft.Json;
 using SelraNia.Shared.Web.Common.Entities.Intune;
 using SelraNia.Common.Intune;
+using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic
 {

@@ -13,8 +13,8 @@ namespace SelraNia.Server.Data.Dashboard
         {
             var isolationLevel = isDirtyRead ? System.Data.IsolationLevel.ReadUncommitted : System.Data.IsolationLevel.ReadCommitted;
 
-            NPoco.Database db = new NPoco.Database(GlobalSettings.DBS.SelraNia, new NPoco.DatabaseTypes.SqlServerDatabaseType(), isolationLevel);
-            db.Mapper = new Map();
+            NPoco.Database db = new NPoco.Database(GlobalSettings.DBS.SelraNia, new SqlServerDatabaseType(), System.Data.SqlClient.SqlClientFactory.Instance, isolationLevel);
+            db.Mappers.Add(new Map());
 
             if (ServerDebug.SqlTimeout > 0)
                 db.CommandTimeout = ServerDebug.SqlTimeout;
@@ -26,8 +26,8 @@ namespace SelraNia.Server.Data.Dashboard
 
         public static global::NPoco.Database GetStaticDB()
         {
-            NPoco.Database db = new NPoco.Database(GlobalSettings.DBS.SelraNia, new NPoco.DatabaseTypes.SqlServerDatabaseType());
-            db.Mapper = new Map();
+            NPoco.Database db = new NPoco.Database(GlobalSettings.DBS.SelraNia, new SqlServerDatabaseType(), System.Data.SqlClient.SqlClientFactory.Instance);
+            db.Mappers.Add(new Map());
 
             if (ServerDebug.SqlTimeout > 0)
                 db.CommandTimeout = ServerDebug.SqlTimeout;

@@ -1,6 +1,0 @@
-namespace SelraNia.Shared.Web.Common.Entities.Admin
-{
-	public interface IPrincipalLogic
-	{
-	}
-}

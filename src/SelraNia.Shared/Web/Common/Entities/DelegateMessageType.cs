@@ -1,8 +1,0 @@
-namespace SelraNia.Shared.Web.Common.Entities
-{
-	public enum DelegateMessageType
-	{
-		add,
-		remove,
-	}
-}
