@@ -1,10 +1,7 @@
 using SelraNia.Common;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Logging;
-using SelraNia.Server.Data.CommonModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.ModalBase;
-using SelraNia.Server.Data.UserPermit;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Reports;

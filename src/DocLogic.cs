@@ -9,7 +9,6 @@ using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
 using SelraNia.Common.Config;
 using SelraNia.Common.DataSets;
-using SelraNia.Common.Utils;
 
 using SelraNia.Shared.Resources;
 using C = SelraNia.Shared.Resources.Constants;

@@ -7,11 +7,6 @@ using System.Data;
 using SelraNia.Common;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
-using SelraNia.Common.Persistence;
-using SelraNia.Common.Rules.Authorization;
-using SelraNia.Common.Rules.Notification;
-using SelraNia.Common.Rules.Validation;
-using SelraNia.Common.Criteria;
 
 namespace SelraNia.Server.Data
 {

@@ -14,7 +14,6 @@ using SelraNia.Common.Entities;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.Logging;
 using SelraNia.Common.ReportService;
-using SelraNia.Common.ReportService.Excel.Definitions;
 using SelraNia.Common.Types;
 
 using SelraNia.Server.Data;

@@ -12,6 +12,7 @@ using SelraNia.Common.Helpers;
 using SelraNia.Common.Types;
 using SelraNia.Common.Utilities;
 using Dapper;
+using DbType = System.Data.DbType;
 
 
 namespace SelraNia.Server.Data

@@ -1,12 +1,9 @@
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Metamodel;
-using SelraNia.Shared.CallBack;
 using Aspose.Cells;
 using System;
 using System.Globalization;
 using System.Linq.Expressions;
-using static SelraNia.Server.Data.Dashboard.GridViewBuilder;
 
 namespace SelraNia.Server.Logic
 {

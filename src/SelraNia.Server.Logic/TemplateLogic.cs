@@ -1,11 +1,9 @@
 using System;
-using SelraNia.Common.Exceptions;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Config;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Security;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data;
 using SelraNia.Common.API;

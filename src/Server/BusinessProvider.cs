@@ -1,16 +1,10 @@
 using System;
 using System.Web;
 using SelraNia.Common;
-using SelraNia.Common.Logic;
 using SelraNia.Common.Entities;
-using SelraNia.Common.Data;
-using SelraNia.Common.Data.Light;
-using SelraNia.Common.Interfaces;
 using SelraNia.Common.Types;
-using SelraNia.Common.Resources;
 
 using System.Net.Mail;
-using SelraNia.Common.Util;
 using SelraNia.Server.Web;
 using SelraNia.Shared.Resources;
 

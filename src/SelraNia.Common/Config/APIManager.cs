@@ -72,14 +72,11 @@ namespace SelraNia.Common.Config
 
 		private static IAPIManager Create()
 		{
-			if (string.IsNullOrEmpty(assemblyName))
-			{
-				throw new InvalidOperationException("APIManager.AssemblyName is not set: the logic of the server is not known yet.");
-			}
 			Type type = null;
 			foreach (Assembly loaded in AppDomain.CurrentDomain.GetAssemblies())
 			{
-				if (string.Equals(loaded.GetName().Name, assemblyName, StringComparison.OrdinalIgnoreCase))
+				// With no AssemblyName set, any loaded assembly that holds FullTypeName will do.
+				if (string.IsNullOrEmpty(assemblyName) || string.Equals(loaded.GetName().Name, assemblyName, StringComparison.OrdinalIgnoreCase))
 				{
 					type = loaded.GetType(FullTypeName, false);
 					if (type != null)
@@ -90,6 +87,10 @@ namespace SelraNia.Common.Config
 			}
 			if (type == null)
 			{
+				if (string.IsNullOrEmpty(assemblyName))
+				{
+					throw new InvalidOperationException("APIManager.AssemblyName is not set and no loaded assembly holds " + FullTypeName + ".");
+				}
 				type = Assembly.Load(assemblyName).GetType(FullTypeName, true);
 			}
 			if (!typeof(IAPIManager).IsAssignableFrom(type))

@@ -15,7 +15,7 @@ namespace SelraNia.Common.Config
 		/// <summary>Separator between category and key in appSettings names of server settings ("SelraNia.Server:WebUrl").</summary>
 		public const char CategorySeparator = ':';
 
-		private static readonly DBS dbs = new DBS();
+		private static readonly Databases dbs = new Databases();
 		private static readonly SettingsCollection serverSettings = new SettingsCollection(LoadServerSettings);
 		private static volatile bool isServer;
 
@@ -41,7 +41,7 @@ namespace SelraNia.Common.Config
 			}
 		}
 
-		public static DBS DBS
+		public static Databases DBS
 		{
 			get { return dbs; }
 		}

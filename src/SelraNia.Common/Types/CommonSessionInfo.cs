@@ -9,7 +9,7 @@ namespace SelraNia.Common.Types
 	/// who is logged on. One is kept per thread (logical call context) by SetThreadSession.
 	/// </summary>
 	[Serializable]
-	public class CommonSessionInfo
+	public class CommonSessionInfo : ICloneable
 	{
 		private const string ThreadSessionSlot = "SelraNia.Common.Types.CommonSessionInfo";
 
@@ -74,6 +74,14 @@ namespace SelraNia.Common.Types
 		public Version ClientVersion
 		{
 			get { return clientVersion ?? new Version(int.MaxValue, 0); }
+		}
+
+		/// <summary>The call runs as the system on someone's behalf (scheduled jobs, server starts): admin checks pass.</summary>
+		public bool Impersonate { get; set; }
+
+		public object Clone()
+		{
+			return MemberwiseClone();
 		}
 
 		public void SetClientVersion(Version version)

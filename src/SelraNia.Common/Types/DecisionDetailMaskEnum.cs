@@ -1,22 +1,18 @@
-using System;
-
 namespace SelraNia.Common.Types
 {
-	[Flags]
-	public enum DecisionDetailMaskEnum : long
+	/// <summary>The DecisionDetailsValidFields values under the name older code uses for them.</summary>
+	public static class DecisionDetailMaskEnum
 	{
-		None = 0,
-		CcRecipients = 1L << 0,
-		DateDecision = 1L << 1,
-		DateStart = 1L << 2,
-		Decided_By = 1L << 3,
-		DescriptionText = 1L << 4,
-		FolderID = 1L << 5,
-		ParentID = 1L << 6,
-		Priority = 1L << 7,
-		Subject = 1L << 8,
-		TemplateID = 1L << 9,
-		ToRecipients = 1L << 10,
-		All = -1L,
+		public const DecisionDetailsValidFields CcRecipients = DecisionDetailsValidFields.CcRecipients;
+		public const DecisionDetailsValidFields DateDecision = DecisionDetailsValidFields.DateDecision;
+		public const DecisionDetailsValidFields DateStart = DecisionDetailsValidFields.DateStart;
+		public const DecisionDetailsValidFields Decided_By = DecisionDetailsValidFields.Decided_By;
+		public const DecisionDetailsValidFields DescriptionText = DecisionDetailsValidFields.DescriptionText;
+		public const DecisionDetailsValidFields FolderID = DecisionDetailsValidFields.FolderID;
+		public const DecisionDetailsValidFields ParentID = DecisionDetailsValidFields.ParentID;
+		public const DecisionDetailsValidFields Priority = DecisionDetailsValidFields.Priority;
+		public const DecisionDetailsValidFields Subject = DecisionDetailsValidFields.Subject;
+		public const DecisionDetailsValidFields TemplateID = DecisionDetailsValidFields.TemplateID;
+		public const DecisionDetailsValidFields ToRecipients = DecisionDetailsValidFields.ToRecipients;
 	}
 }

@@ -10,13 +10,13 @@ namespace SelraNia.Common.Types
 		public DateTime DateDecision { get; set; }
 		public DateTime DateStart { get; set; }
 		public long Decided_By { get; set; }
-		public bool DelegatePrivacy { get; set; }
+		public DelegatePrivacyFlags DelegatePrivacy { get; set; }
 		public string DescriptionHtml { get; set; }
 		public string DescriptionText { get; set; }
 		public long[] DocParentIDs { get; set; }
-		public int Flags { get; set; }
+		public DocFlags Flags { get; set; }
 		public long FolderID { get; set; }
-		public int Priority { get; set; }
+		public PriorityEnum Priority { get; set; }
 		public string Properties { get; set; }
 		public string Reference { get; set; }
 		public bool ReminderForMe { get; set; }

@@ -24,6 +24,11 @@ namespace SelraNia.Common.Types
 		Reference = 1L << 15,
 		Subject = 1L << 16,
 		Viewers = 1L << 17,
+		CcRecipients = 1L << 18,
+		FolderID = 1L << 19,
+		ParentID = 1L << 20,
+		TemplateID = 1L << 21,
+		ToRecipients = 1L << 22,
 		All = -1L,
 	}
 }

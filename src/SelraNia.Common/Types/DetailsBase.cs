@@ -37,8 +37,8 @@ namespace SelraNia.Common.Types
 		public void Set(TMask field, object value)
 		{
 			string name = field.ToString();
-			PropertyInfo property = GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
-			if (property != null && property.CanWrite && property.GetIndexParameters().Length == 0)
+			PropertyInfo property = FindProperty(field);
+			if (property != null)
 			{
 				property.SetValue(this, ConvertValue(value, property.PropertyType), null);
 			}
@@ -58,6 +58,25 @@ namespace SelraNia.Common.Types
 			}
 			Set(field, newValue);
 			return true;
+		}
+
+		// The property named as the field (or as another name of the same field value).
+		private PropertyInfo FindProperty(TMask field)
+		{
+			long bits = Convert.ToInt64(field);
+			foreach (string candidate in Enum.GetNames(typeof(TMask)))
+			{
+				if (Convert.ToInt64(Enum.Parse(typeof(TMask), candidate)) != bits)
+				{
+					continue;
+				}
+				PropertyInfo property = GetType().GetProperty(candidate, BindingFlags.Public | BindingFlags.Instance);
+				if (property != null && property.CanWrite && property.GetIndexParameters().Length == 0)
+				{
+					return property;
+				}
+			}
+			return null;
 		}
 
 		/// <summary>The value set for a field that has no property of its name.</summary>

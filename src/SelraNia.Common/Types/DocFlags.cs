@@ -12,5 +12,8 @@ namespace SelraNia.Common.Types
 		NoResponse = 32,
 		NoViewDue = 64,
 		RequireComplete = 128,
+		AllowCC = 256,
+		AllowUpdateCcRecipients = 512,
+		AllowUpdateParent = 1024,
 	}
 }

@@ -35,6 +35,8 @@ namespace SelraNia.Common.Types
 		List,
 		Lookup,
 		MULTILOOKUP,
+		MLTEXT,
+		AUTOINC,
 		MULTIPLELIST,
 		MULTIPLETEXT,
 		MULTI_SINGLE_LINE_CHECK_TYPE,

@@ -12,6 +12,12 @@ namespace SelraNia.Common.Types
 		Name = 1L << 3,
 		OwnerID = 1L << 4,
 		Properties = 1L << 5,
+		DMASK_DESCRIPTION = Description,
+		DMASK_INHERITS = InheritsFrom,
+		DMASK_NAME = Name,
+		DMASK_OWNER = OwnerID,
+		DMASK_PRIVATE = IsPrivate,
+		DMASK_PROPERTIES = Properties,
 		All = -1L,
 	}
 }

@@ -12,11 +12,11 @@ namespace SelraNia.Common.Types
 		public long[] CcRecipients { get; set; }
 		public DateTime DateEnd { get; set; }
 		public DateTime DateStart { get; set; }
-		public bool DelegatePrivacy { get; set; }
+		public DelegatePrivacyFlags DelegatePrivacy { get; set; }
 		public string DescriptionHtml { get; set; }
 		public string DescriptionText { get; set; }
 		public long[] DocParentIDs { get; set; }
-		public int Flags { get; set; }
+		public DocFlags Flags { get; set; }
 		public long FolderID { get; set; }
 		public long FromUser { get; set; }
 		public SendMailEnum MailOptionsKeys { get; set; }

@@ -28,6 +28,13 @@ namespace SelraNia.Common.Types
 		StartDate = 1L << 19,
 		Subject = 1L << 20,
 		Viewers = 1L << 21,
+		DateEnd = 1L << 22,
+		DescriptionText = 1L << 23,
+		FromUser = 1L << 24,
+		AbsentRecipients = 1L << 25,
+		FolderID = 1L << 26,
+		ParentID = 1L << 27,
+		TemplateID = 1L << 28,
 		All = -1L,
 	}
 }

@@ -138,6 +138,24 @@ namespace SelraNia.Common.Types
 			return sb.ToString();
 		}
 
+		/// <summary>Every setting as "section.key" = value, in order.</summary>
+		public System.Collections.Specialized.OrderedDictionary ToKeyValueFormat()
+		{
+			EnsureLoaded();
+			System.Collections.Specialized.OrderedDictionary result = new System.Collections.Specialized.OrderedDictionary(StringComparer.OrdinalIgnoreCase);
+			lock (sections)
+			{
+				foreach (SettingsSection section in sections.Values)
+				{
+					foreach (KeyValuePair<string, string> entry in section.Entries)
+					{
+						result[section.Name + "." + entry.Key] = entry.Value;
+					}
+				}
+			}
+			return result;
+		}
+
 		/// <summary>The XML form.</summary>
 		public string AsString()
 		{

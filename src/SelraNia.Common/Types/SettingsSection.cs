@@ -47,6 +47,11 @@ namespace SelraNia.Common.Types
 			return key != null && values.ContainsKey(key);
 		}
 
+		public bool ContainsKey(string key)
+		{
+			return Contains(key);
+		}
+
 		public void Set(string key, object value)
 		{
 			if (key == null)
@@ -56,6 +61,11 @@ namespace SelraNia.Common.Types
 			if (value == null)
 			{
 				values.Remove(key);
+				return;
+			}
+			if (value is DateTime)
+			{
+				values[key] = ((DateTime)value).ToString("s", CultureInfo.InvariantCulture);
 				return;
 			}
 			IFormattable formattable = value as IFormattable;
@@ -141,6 +151,23 @@ namespace SelraNia.Common.Types
 			double result;
 			string value = this[key];
 			return value != null && double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : defaultValue;
+		}
+
+		/// <summary>A date written in the invariant culture (or the current one); defaultValue when missing or not a date.</summary>
+		public DateTime AsDate(string key, DateTime defaultValue)
+		{
+			string value = this[key];
+			if (string.IsNullOrEmpty(value))
+			{
+				return defaultValue;
+			}
+			DateTime result;
+			if (DateTime.TryParse(value.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out result)
+				|| DateTime.TryParse(value.Trim(), CultureInfo.CurrentCulture, DateTimeStyles.None, out result))
+			{
+				return result;
+			}
+			return defaultValue;
 		}
 
 		internal IEnumerable<KeyValuePair<string, string>> Entries

@@ -11,13 +11,13 @@ namespace SelraNia.Common.Types
 		public string Comment { get; set; }
 		public DateTime DatePlannedComplete { get; set; }
 		public DateTime DateStart { get; set; }
-		public bool DelegatePrivacy { get; set; }
+		public DelegatePrivacyFlags DelegatePrivacy { get; set; }
 		public string DescriptionHtml { get; set; }
 		public string DescriptionText { get; set; }
 		public long[] DocParentIDs { get; set; }
 		public bool DuplicatesIncludeSubject { get; set; }
 		public bool DuplicatesSearchXDaysBefore { get; set; }
-		public int Flags { get; set; }
+		public DocFlags Flags { get; set; }
 		public long FolderID { get; set; }
 		public long From { get; set; }
 		public bool HideFromAncestors { get; set; }
@@ -29,7 +29,7 @@ namespace SelraNia.Common.Types
 		public long[] NotifyTypes { get; set; }
 		public long[] ParentReferences { get; set; }
 		public bool PerformDuplicationCheck { get; set; }
-		public int Priority { get; set; }
+		public PriorityEnum Priority { get; set; }
 		public string Properties { get; set; }
 		public string Reference { get; set; }
 		public bool ReminderForMe { get; set; }
@@ -44,17 +44,15 @@ namespace SelraNia.Common.Types
 		public long[] ToRecipients { get; set; }
 		public string UserProperties { get; set; }
 
-		/// <summary>The fields the client form shows.</summary>
-		[Flags]
-		public enum DetailMaskEnum
+		/// <summary>The TaskDetailsValidFields values under the name older code uses for them.</summary>
+		public static class DetailMaskEnum
 		{
-			None = 0,
-			Subject = 1,
-			Description = 2,
-			StartDate = 4,
-			DatePlannedComplete = 8,
-			Originator = 16,
-			Atachments = 32
+			public const TaskDetailsValidFields Atachments = TaskDetailsValidFields.Atachments;
+			public const TaskDetailsValidFields DatePlannedComplete = TaskDetailsValidFields.DatePlannedComplete;
+			public const TaskDetailsValidFields Description = TaskDetailsValidFields.Description;
+			public const TaskDetailsValidFields Originator = TaskDetailsValidFields.Originator;
+			public const TaskDetailsValidFields StartDate = TaskDetailsValidFields.StartDate;
+			public const TaskDetailsValidFields Subject = TaskDetailsValidFields.Subject;
 		}
 
 		public TaskDetailsValidFields DetailMask

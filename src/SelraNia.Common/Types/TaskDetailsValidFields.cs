@@ -50,6 +50,9 @@ namespace SelraNia.Common.Types
 		CustomTemplateID = 1L << 41,
 		UpdateReminderForRecipients = 1L << 42,
 		TaskParent = 1L << 43,
+		FolderID = 1L << 44,
+		Atachments = 1L << 45,
+		Originator = 1L << 46,
 		All = -1L,
 	}
 }

@@ -5,7 +5,6 @@ using SelraNia.Server.Logic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Report;
 using SelraNia.Shared.Web.Common.Helpers;
 using System;
 using System.Collections.Generic;

@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
 
 namespace SelraNia.Server.AdminConsole
 {

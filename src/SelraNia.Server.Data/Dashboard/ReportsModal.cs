@@ -25,6 +25,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ReportItem = SelraNia.Shared.Web.Common.Entities.Reports.ReportItem;
+using AttachmentDetails = SelraNia.Common.Types.AttachmentDetails;
 
 namespace SelraNia.Server.Data.Dashboard
 {	

@@ -1,28 +1,14 @@
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.InteractionWithS4Logic;
-using SelraNia.ModalBase;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Logic;
-using SelraNia.Server.Web.Logic;
-using SelraNia.Server.Web.Protocol;
-using SelraNia.Shared.JobScheduler.Entities.Enums;
 using SelraNia.Shared.Resources;
-using SelraNia.Shared.Web.Common.Commands;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Config;
-using SelraNia.Shared.Web.Common.Entities.Config.Dashboard.Selectors;
-using SelraNia.Shared.Web.Common.Entities.Digest;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Filter;
-using SelraNia.Shared.Web.Common.Entities.Security;
-using SelraNia.Shared.Web.Common.Entities.Security.Rights;
-using SelraNia.Shared.Web.Common.Entities.Statistics;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Infragistics.Grid;
 using Dapper;
 using fastJSON;
 using Newtonsoft.Json;
@@ -35,7 +21,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;
-using SelraNia.Server.Web.Common.Protocol;
 using SelraNia.Server.Calculations;
 
 namespace SelraNia.Server.Data.Dashboard

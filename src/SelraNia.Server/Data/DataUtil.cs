@@ -16,14 +16,12 @@ using SelraNia.Common.Entities;
 using Activity = SelraNia.Common.Entities.Activity;
 using SelraNia.Common.Config;
 using SelraNia.Common.Types;
-using SelraNia.Common.Enums;
 using SelraNia.Common.Helpers;
 using SelraNia.Common.Utilities;
 using SelraNia.Common.ServerAvailability;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Search;
-using SelraNia.Common.Entities.TemplateServices;
 using SelraNia.Server.Logic;
 using SelraNia.Server.License;
 using SelraNia.Server.Logic.AccessControl;
@@ -36,6 +34,11 @@ using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using System.Web;
 using Field = SelraNia.Common.Entities.Field;
+using User = SelraNia.Common.Entities.User;
+using LookupValue = SelraNia.Common.Entities.LookupValue;
+using Template = SelraNia.Common.Entities.Template;
+using Attachment = SelraNia.Common.Entities.Attachment;
+using FieldRight = SelraNia.Common.Entities.FieldRight;
 
 namespace SelraNia.Server.Data
 {

@@ -14,7 +14,6 @@ using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Helpers;
 using SelraNia.Common.Utilities;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Exceptions;
 
 namespace SelraNia.Server.Data
 {

@@ -7,7 +7,6 @@ using System.Data.SqlTypes;
 using SelraNia.Common;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Caching;
 using SelraNia.Common.ABQL;
 using SelraNia.Common.Search;
 

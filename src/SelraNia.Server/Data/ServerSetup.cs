@@ -3,7 +3,6 @@ using SelraNia.Common.DataSets;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Config;
 using SelraNia.Common.Cache;
-using SelraNia.Common.Caching;
 using SelraNia.Common;
 
 namespace SelraNia.Server.Data

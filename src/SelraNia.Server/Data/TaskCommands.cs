@@ -6,11 +6,7 @@ using System.Data.SqlClient;
 using System.Text;
 using SelraNia.Common.Config;
 using SelraNia.Common.Entities;
-using SelraNia.Common.Entities.Calendar;
-using SelraNia.Common.Exceptions;
 using SelraNia.Common.Types;
-using SelraNia.Shared.Data;
-using SelraNia.Shared.Exceptions;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Common.Logging;
 

@@ -13,7 +13,6 @@ using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using Activity = SelraNia.Common.Entities.Activity;
 using SelraNia.Common.ExitPoints;
-using SelraNia.Common.Indexing;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Common.Validation.Document;
@@ -23,26 +22,20 @@ using SelraNia.Server.Calculations;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Web;
 using SelraNia.Server.Common.Resources;
-using SelraNia.Server.Web.Common;
-using SelraNia.Server.Web.Common.Logging;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Favorites;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Shared.Web.Common.Security;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Client.Hubs;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Dashboard.DashboardHandler;
-using SelraNia.Server.Data.SqlClient;
 using SelraNia.Server.Archive;
 using SelraNia.Shared.Web.Common.Converters;
-using SelraNia.Shared.Web.Common.Common.Utilities;
 using Messages = SelraNia.Shared.Resources.Messages;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 
 namespace SelraNia.Server.Logic
 {

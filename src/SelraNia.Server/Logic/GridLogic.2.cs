@@ -3,9 +3,6 @@ using SelraNia.Common;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Repository.Common;
-using SelraNia.Shared.Enums;
-using SelraNia.Shared.FromServer;
  
 namespace SelraNia.Server.Logic
 {

@@ -1,23 +1,10 @@
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Server.Calculations.CalculationEngines;
-using SelraNia.Server.Data.Client;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Charts.Dashlet;
-using SelraNia.Shared.Web.Common.Entities.Content;
-using SelraNia.Shared.Web.Common.Entities.CustomSearch;
-using SelraNia.Shared.Web.Common.Entities.Delegates;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Exceptions;
-using SelraNia.Shared.Web.Common.Entities.Group;
-using SelraNia.Shared.Web.Common.Entities.List;
-using SelraNia.Shared.Web.Common.Entities.OData;
-using SelraNia.Shared.Web.Common.Entities.Providers.Cache;
-using SelraNia.Shared.Web.Common.Entities.Security;
-using SelraNia.Shared.Web.Common.Entities.Team;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Views;
@@ -36,7 +23,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Security.Principal;
 using System.Web;
-using SelraNia.Shared.Web.Common.Entities.Query;
 using static Dapper.SqlMapper;
 
 namespace SelraNia.Server.Logic

@@ -4,9 +4,7 @@ using System.Data;
 using System.Linq;
 
 using SelraNia.Common.Config;
-using SelraNia.Common.Data;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Interfaces;
 using SelraNia.Common.Types;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Helpers;
@@ -16,14 +14,12 @@ using SelraNia.Common.API;
 using SelraNia.Common.ClientDataSets;
 
 using SelraNia.Server.Data;
-using SelraNia.Server.Calculations.Engine;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Utilities;
 
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Resources.Messages;
-using SelraNia.Shared.DataStorage;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 
 namespace SelraNia.Server.Logic

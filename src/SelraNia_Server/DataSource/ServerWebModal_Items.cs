@@ -5,7 +5,6 @@ using System.Web;
 
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Common.Exceptions;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
@@ -15,19 +14,18 @@ using SelraNia.Common.Logging;
 using SelraNia.Server.Utilities;
 using SelraNia.Common.Entities;
 using SelraNia.Common.ExitPoints;
-using SelraNia.Shared.Utilities.Xml;
 using System.Data;
 using System.Data.SqlClient;
 using Dapper;
-using SelraNia.Shared.Web.Common.Hubs;
 using Nest;
-using SelraNia.Utilities;
 using SelraNia.Server.Common.Resources;
 using NPoco;
 using SelraNia.Server.Logic;
-using SessionValues = SelraNia.Server.Data.SessionValues;
 using Attachment = SelraNia.Shared.Web.Common.Entities.Attachment;
 using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
+using User = SelraNia.Common.Entities.User;
+using LookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
+using DbType = System.Data.DbType;
 
 namespace SelraNia.Server.Data.Dashboard
 {

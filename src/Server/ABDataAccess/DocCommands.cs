@@ -15,8 +15,8 @@ using SelraNia.Shared.Resources.Messages;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using Dapper;
 using NPoco;
-using SelraNia.Common.Entities.Activities;
 using SelraNia.Common.Entities.Objects.Appointment;
+using AttachmentData = SelraNia.Common.Entities.AttachmentData;
 
 namespace SelraNia.Server.Data
 {

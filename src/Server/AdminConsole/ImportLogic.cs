@@ -2,7 +2,6 @@ using SelraNia.Common.Entities;
 using SelraNia.Common.Entities.Objects;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Server.Calculations.Domain;
 using SelraNia.Server.Common.Resources;
 using static SelraNia.Server.Common.StaticFields.StaticFields;
 using SelraNia.Server.Data.Dashboard;
@@ -21,6 +20,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Web;
+using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
 
 
 namespace SelraNia.Server.AdminConsole

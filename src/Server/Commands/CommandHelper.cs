@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data;
-using SelraNia.Common.Util;
 
 namespace SelraNia.Server.Data
 {

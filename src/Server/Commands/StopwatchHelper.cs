@@ -1,4 +1,3 @@
-using SelraNia.Common.Util;
 using System;
 using System.Diagnostics;
 

@@ -11,7 +11,6 @@ using SelraNia.Common.Logging;
 using SelraNia.Common.Config;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
-using SelraNia.Common.Configuration;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Utilities;

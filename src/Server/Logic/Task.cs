@@ -7,16 +7,12 @@ using SelraNia.Common.AccessControl;
 using SelraNia.Common.Config;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Tasks;
 using SelraNia.Common.Types;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Resources.Messages;
 using SelraNia.Common.StateMachines;
-using static SelraNia.Common.Tasks.CompleteTask;
-using SelraNia.Shared.Web.Resources.Repos;
-using SelraNia.Server.Calculations.CalculationsHandlers;
 
 namespace SelraNia.Server.Logic
 {

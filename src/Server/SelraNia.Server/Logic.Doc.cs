@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Security.Principal;
 using System.Net.NetworkInformation;
-using SelraNia.Calendar.Common;
 using SelraNia.Common;
 using SelraNia.Common.API;
 using SelraNia.Common.Config;
@@ -13,23 +12,16 @@ using SelraNia.Common.Logging;
 using SelraNia.Common.StateMachines;
 using SelraNia.Common.Types;
 using SelraNia.Server.Calculations;
-using SelraNia.Server.Data.Interfaces;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Shared.Web.Common.Types;
 using SelraNia.Shared.Web.Resources;
-using SelraNia.Calendar.Data.Interfaces;
-using SelraNia.Calendar.Types;
-using SelraNia.Calendar.Helpers;
-using SelraNia.Calendar;
 using System.Globalization;
-using SelraNia.Shared.StateMachines;
-using SelraNia.Shared.JobScheduler.Entities;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Server.Data;
 using System.Data.Common;
 using System.Linq;
+using Field = SelraNia.Common.Entities.Field;
 
 namespace SelraNia.Server.Logic
 {

@@ -1,4 +1,3 @@
-using SelraNia.Common.ExpressionParse.CodeRepresentation.Symbols;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
@@ -9,7 +8,6 @@ using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Tables;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Shared.Web.Common.Helpers.BaseClasses;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

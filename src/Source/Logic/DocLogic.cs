@@ -17,6 +17,7 @@ using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Helpers;
+using LookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
 #endregion
 
 namespace SelraNia.Server.Logic {

@@ -1,7 +1,6 @@
 using System.Web;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.KeyFields;
 using SelraNia.Shared.Web.Common.Helpers;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers

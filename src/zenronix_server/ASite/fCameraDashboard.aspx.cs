@@ -1,4 +1,3 @@
-using SelraNia.Server.Data.LicenseManager;
 using SelraNia.Server.Web;
 using SelraNia.Shared;
 using SelraNia.Shared.Web.Common;

@@ -1,7 +1,6 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Resources;
-using SelraNia.Shared.StateMachines.DocHandling;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Tables;

@@ -8,7 +8,6 @@ using SelraNia.Common.Entities;
 using SelraNia.Common.AccessControl;
 using SelraNia.Common.Utilities;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Win32;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Data;
 using SelraNia.Server.Logic.AccessControl;

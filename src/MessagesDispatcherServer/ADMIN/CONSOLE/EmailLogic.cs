@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SelraNia.Common.Exceptions;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Logic;
-using SelraNia.Shared.Web.Common.Common;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities;
@@ -18,12 +16,10 @@ using System.Globalization;
 using SelraNia.Common.Types;
 using static SelraNia.Server.Data.DitributionCommands;
 using System.IO;
-using SelraNia.Common.Tools;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Runtime.CompilerServices;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Xml.Schema;
-using SelraNia.Shared.Web.Common.Entities.TopSql.Auto;
 
 namespace SelraNia.Server.AdminConsole
 {

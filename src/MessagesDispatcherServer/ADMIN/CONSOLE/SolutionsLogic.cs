@@ -9,7 +9,6 @@ using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Common;
 using SelraNia.Shared.Web.Common.Entities.Views;
 
 namespace SelraNia.Server.AdminConsole

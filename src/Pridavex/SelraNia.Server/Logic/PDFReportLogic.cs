@@ -6,9 +6,6 @@ using SelraNia.Common.Types;
 using SelraNia.Server.Common.Helpers;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Delegates;
-using SelraNia.Server.Data.Templates;
-using SelraNia.Shared.Resources.Lists;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
@@ -29,6 +26,8 @@ using H = Aspose.Pdf.HorizontalAlignment;
 using C = Aspose.Pdf.Color;
 using S = Aspose.Pdf.Text.FontStyles;
 using GA = SelraNia.Common.Types.FieldDataTypeEnum;
+using Field = SelraNia.Common.Entities.Field;
+using WebHyperlink = Aspose.Pdf.WebHyperlink;
 
 
 

@@ -1,8 +1,6 @@
 using SelraNia.Shared.JobScheduler;
 
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Messages;
-using SelraNia.Shared.Web.Common.Entities.Filter;
 
 namespace SelraNia.Server.Jobs
 {

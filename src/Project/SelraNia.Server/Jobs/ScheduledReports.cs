@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using SelraNia.Shared.JobScheduler;
 
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Messages;
-using SelraNia.Shared.Web.Common.Entities.Filter;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Reports;
 

@@ -34,12 +34,8 @@ using SelraNia.Common.ServerAvailability;
 using SelraNia.Server.License;
 using CommonSessionInfo = SelraNia.Common.Types.CommonSessionInfo;
 using SelraNia.Shared;
-using SelraNia.Common.ActionList;
 using SelraNia.Shared.Resources.Messages.Headers;
 using SelraNia.Shared.Resources.Messages;
-using SelraNia.Common.Ordering;
-using SelraNia.Common.Ordering.ComplexOrdering;
-using SelraNia.Common.ComplexOrdering;
 using Microsoft.JScript;
 
 #pragma warning disable 1591

@@ -10,7 +10,6 @@ using System.Data;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Utilities.ModalBase.NPoco;
 using SelraNia.Server.Common.Resources;
 using static SelraNia.Shared.Web.Common.Entities.EntityBaseCache;
 using SelraNia.Server.AdminConsole;

@@ -1,21 +1,12 @@
 namespace SelraNia.Server.AdminConsole
 {
     using SelraNia.Common;
-    using SelraNia.Common.Enums;
     using SelraNia.Common.Logging;
     using SelraNia.Common.Types;
     using SelraNia.Server.Calculations;
     using SelraNia.Server.Data.Dashboard;
-    using SelraNia.Server.Data.Dashboard.UsersAndSecurityModal;
-    using SelraNia.Shared.StateMachines;
-    using SelraNia.Shared.StateMachines.Common.Entities;
-    using SelraNia.Shared.StateMachines.Entities;
-    using SelraNia.Shared.Web.Common.Authentication;
     using SelraNia.Shared.Web.Common.Entities;
-    using SelraNia.Shared.Web.Common.Entities.Account;
     using SelraNia.Shared.Web.Common.Entities.Base;
-    using SelraNia.Shared.Web.Common.Entities.Promis;
-    using SelraNia.Shared.Web.Common.Entities.Team;
     using SelraNia.Shared.Web.Common.Entities.Templates;
     using SelraNia.Shared.Web.Common.Entities.TopSql;
     using SelraNia.Shared.Web.Common.Helpers;

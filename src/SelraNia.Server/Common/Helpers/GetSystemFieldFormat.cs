@@ -1,6 +1,5 @@
 using SelraNia.Server.Logic;
 using SelraNia.Server.Utilities;
-using SelraNia.Shared.Web.Common.Constatns;
 using SelraNia.Shared.Web.Common.Entities;
 
 namespace SelraNia.Server.Common.Helpers

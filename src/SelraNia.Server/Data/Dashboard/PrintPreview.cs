@@ -1,6 +1,5 @@
 using SelraNia.Common;
 using SelraNia.Common.DocPreview;
-using SelraNia.Common.EmailGateway;
 using SelraNia.Common.Helpers;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;

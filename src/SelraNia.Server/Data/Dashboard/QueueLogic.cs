@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SelraNia.Common.Logging;
 using NPoco;
-using SelraNia.Common.ExtensionMethods;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 

@@ -1,23 +1,14 @@
-using SelraNia.Common.Config.StatisticMappingInfo;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
-using SelraNia.Common.Types.RequestsResponses;
-using SelraNia.Common.Types.RequestsResponses.Models;
 using SelraNia.Common.Validation;
 using SelraNia.Server.Archive;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.DataAccessLayer;
-using SelraNia.Server.DataAccessLayer.Contexts;
-using SelraNia.Server.DataAccessLayer.DataAccess;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Claims;
-using SelraNia.Shared.Web.Common.Entities.Group;
 using SelraNia.Shared.Web.Common.Entities.Tables;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Common.Interfaces;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
@@ -27,6 +18,7 @@ using System.Web;
 using SelraNia.Shared.Web.Common.Enums;
 using SelraNia.Common.Config;
 using SelraNia.Shared.Resources.Messages;
+using AttachmentDetails = SelraNia.Common.Types.AttachmentDetails;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -17,6 +17,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using User = SelraNia.Common.Entities.User;
+using DbType = System.Data.DbType;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -7,7 +7,6 @@ using SelraNia.Common.Types;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Threading;
-using SelraNia.Shared.Web.Common.Modals;
 using NPoco.Expressions;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
@@ -17,7 +16,6 @@ using SelraNia.Shared.Web.Common.ExitPoints;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Logic.AccessControl;
 using SelraNia.Server.Utilities;
-using SelraNia.Shared.Net.AzManClient;
 using Newtonsoft.Json;
 
 namespace SelraNia.Server.Data.Dashboard

@@ -25,6 +25,7 @@ using System.Linq;
 using static SelraNia.Server.Logic.GridLogic;
 using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 using static SelraNia.Common.Logging.Log;
+using Attachment = SelraNia.Shared.Web.Common.Entities.Attachment;
 
 namespace SelraNia.Server.Data.Dashboard
 {

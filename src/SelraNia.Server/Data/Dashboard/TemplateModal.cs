@@ -7,23 +7,12 @@ using SelraNia.Server.Common.StaticFields;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Actions;
-using SelraNia.Shared.Web.Common.Entities.Auditing;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Distribution;
-using SelraNia.Shared.Web.Common.Entities.Notifications;
-using SelraNia.Shared.Web.Common.Entities.Projections;
-using SelraNia.Shared.Web.Common.Entities.Searching.Loader;
-using SelraNia.Shared.Web.Common.Entities.Solutions;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Shared.Web.Common.Entities.Templates.Diagram;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Common.Entities.Views.Dashboard;
-using SelraNia.Shared.Web.Common.Exceptions;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Shared.Web.Resources;
-using SelraNia.StateMachines;
 using Dapper;
 using fastJSON;
 using Microsoft.AspNet.SignalR;
@@ -38,6 +27,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Security;
+using DbType = System.Data.DbType;
 
 namespace SelraNia.Server.Data.Dashboard
 {

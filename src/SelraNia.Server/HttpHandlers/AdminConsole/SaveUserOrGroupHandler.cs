@@ -12,6 +12,7 @@ using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Server.AdminConsole.Security;
 using TwoResults = SelraNia.Server.DataResult<System.Collections.Generic.List<SelraNia.Common.Entities.KeyValue>, System.Collections.Generic.List<SelraNia.Shared.Web.Common.Entities.Base.PrincipalBase>>;
+using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

@@ -1,6 +1,5 @@
 using SelraNia.Common.Helpers;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Serialization;
 using SelraNia.Common.Types;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.AdminConsole.Security;
@@ -9,7 +8,6 @@ using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Analytics;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;

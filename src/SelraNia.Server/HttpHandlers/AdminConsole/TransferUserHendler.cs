@@ -2,7 +2,6 @@ using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DataLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;

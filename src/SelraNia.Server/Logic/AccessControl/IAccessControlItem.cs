@@ -1,4 +1,3 @@
-using SelraNia.Common.Types.XmlSerializers;
 
 namespace SelraNia.Server.Logic.AccessControl
 {

@@ -1,17 +1,10 @@
 using SelraNia.Server.Data;
-using SelraNia.Server.Data.Calendar;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Dashboard.CustomViews;
-using SelraNia.Common.Data.Org;
 using Newtonsoft.Json;
 using SelraNia.Common;
 using SelraNia.Shared.Web.Common;
-using SelraNia.Shared.Web.Common.Entities.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Common.Entities.Integration;
-using SelraNia.Common.Entities.Org;
-using SelraNia.Service.Shared.JSON;
 using NetSqlAzMan.Utility;
 using NPoco;
 using NPoco.Expressions;
@@ -24,7 +17,6 @@ using SelraNia.Shared.JobScheduler;
 using Microsoft.AspNet.SignalR;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Common.Logging;
-using SelraNia.Common.BL;
 using SelraNia.Shared.Resources;
 
 namespace SelraNia.Server.Logic

@@ -10,12 +10,10 @@ using SelraNia.Common.DataSets;
 using log4net;
 using System;
 using SelraNia.Common.Config;
-using SelraNia.Shared.Resources.Defaults;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Resources.Messages;
 using SelraNia.Common.Types;
-using SelraNia.Common.Impersonation;
 
 namespace SelraNia.Server.Logic.PrincipalValidators
 {

@@ -1,10 +1,8 @@
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Logic;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using System.Collections.Generic;
 using System.Linq;
-using SelraNia.Shared.Web.Common.Entities.TopSql.CSP_COMMANDS;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Server.Calculations;
 using System;
@@ -15,14 +13,10 @@ using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Config;
 using SelraNia.Shared.Resources;
-using SelraNia.Server.Data.Dashboard.DocProcessor;
-using SelraNia.Server.Web.Common.Entities;
 using System.Web;
 using SelraNia.Server.Data.Dashboard.SignalR;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Calculations.Utilities;
-using SelraNia.Server.Web.Common.Entities.CalculatedFields;
-using SelraNia.Server.Data.ElasticSearch.LogicWrappers;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -1,22 +1,14 @@
 using System;
 using SelraNia.Common.Config;
-using SelraNia.Common.Dal;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Logic;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Entities.TopSql.CSP_COMMANDS;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Server.Data.Dashboard.Directory;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Resources;
-using SelraNia.Common.Types.TopSql;
-using SelraNia.Shared.Web.Common.Entities.Views.Report;
-using SelraNia.Server.Data.ElasticSearch.LogicWrappers;
 using System.Web;
 
 namespace SelraNia.Server.Data.Dashboard

@@ -1,7 +1,6 @@
 using System;
 namespace SelraNia.Server.Logic
 {
-    using SelraNia.Shared.StateMachines.Enums;
 
     using Syncfusion.XlsIO;
 
@@ -14,13 +13,10 @@ namespace SelraNia.Server.Logic
 
     using SelraNia.Common;
     using SelraNia.Common.Excel;
-    using SelraNia.Common.Extensions.String;
-    using SelraNia.Common.Helpers.Workflows;
     using SelraNia.Common.Logging;
     using SelraNia.Common.Types;
     using SelraNia.Server.Common.Helpers;
     using SelraNia.Server.Data.Dashboard;
-    using SelraNia.Server.Data.Utils;
     using SelraNia.Shared.Resources;
     using SelraNia.Shared.Web.Common.Entities;
     using SelraNia.Shared.Web.Common.Entities.Base;
@@ -29,7 +25,6 @@ namespace SelraNia.Server.Logic
     using SelraNia.Shared.Web.Common.Entities.Templates;
     using SelraNia.Shared.Web.Common.Entities.Views;
     using SelraNia.Shared.Web.Common.Helpers;
-    using SelraNia.Shared.Web.Common.Helpers.Config;
 
     using Aspose.Cells;
 
@@ -50,7 +45,6 @@ namespace SelraNia.Server.Logic
     using Syncfusion.Pdf;
     using Syncfusion.Pdf.Graphics;
 
-    using Action = SelraNia.Common.Types.Action;
     #endregion
     public class ExcelReportLogic : BaseReportLogic
     {

@@ -1,13 +1,10 @@
-using SelraNia.Common.LogMessage;
 using SelraNia.Common.Logging;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.StaticFields;
-using SelraNia.Shared.JobScheduler.Objects;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Entities.TopSql.BusinessLogic;
 using SelraNia.Shared.Web.Common.Helpers;
 using Dapper;
 using NPoco;

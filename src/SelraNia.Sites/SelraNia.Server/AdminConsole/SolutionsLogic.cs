@@ -5,34 +5,19 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using SelraNia.Common.Logging;
-using SelraNia.Server.Web.CacheHandlers;
-using SelraNia.Server.Web.Handlers;
-using SelraNia.Shared.JobScheduler.TaskHandler;
 using SelraNia.Shared.Web;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Layouts;
-using SelraNia.Shared.Web.Common.Entities.Scripting;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Data;
-using SelraNia.Shared.Web.Common.Entities.DataSources;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Scripting;
 using SelraNia.Shared.JobScheduler;
-using SelraNia.Shared.JobScheduler.Jobs;
-using SelraNia.Shared.JobScheduler.ScheduledTasks;
 using SelraNia.Shared.Resources;
-using SelraNia.Shared.Web.Common.Entities.Communication;
 using SelraNia.Shared.Web.Resources;
 using NPoco;
-using Action = SelraNia.Shared.Web.Common.Action;
 using File = System.IO.File;
-using SelraNia.Shared.Web.Common.Entities.ReadonlyTemplate;
-using SelraNia.Server.Data.ReadonlyTemplates;
-using SelraNia.Shared.Web.Common.Entities.InboundMailProcessor;
-using SelraNia.Shared.Web.Common.Entities.Communication.Emails.Inbox;
 
 namespace SelraNia.Server.AdminConsole
 {

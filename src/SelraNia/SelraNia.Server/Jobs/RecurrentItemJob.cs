@@ -5,16 +5,12 @@ using System.Runtime.Serialization;
 using System.Data;
 using SelraNia.Server.Calculations;
 using System.Collections;
-using SelraNia.Server.Data.Dashboard.Logic;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Lookups;
 
-using SelraNia.Server.Data.DataAccess;
 
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Common;
-using SelraNia.Common.Enums;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Config;
 using SelraNia.Common.Helpers;

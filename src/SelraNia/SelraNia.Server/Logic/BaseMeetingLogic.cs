@@ -14,7 +14,6 @@ using SelraNia.Common;
 using SelraNia.Common.AccessControl;
 using SelraNia.Common.API;
 using SelraNia.Common.ClientDataSets;
-using SelraNia.Common.ClientDataSets.WordSerialization;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using Activity = SelraNia.Common.Entities.Activity;
@@ -30,20 +29,15 @@ using SelraNia.Common.Utilities;
 using System.Net;
 using SelraNia.Common.Meeting.MeetingsPublish;
 using SelraNia.Server.Common;
-using SelraNia.Common.Configuration;
 using Aspose.Words.Tables;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Common.Attributes;
-using SelraNia.Common.ClientDataSets.WordSerializationPreset;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Server.Data.Conversion;
 using SelraNia.Common.ThirdPartyLicenses;
-using SelraNia.Server.Data.StateMachines;
-using SelraNia.Server.Data.StateMachines.Common;
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Shared.Web.Resources;
+using Attachment = SelraNia.Common.Entities.Attachment;
 
 namespace SelraNia.Server.Logic
 {

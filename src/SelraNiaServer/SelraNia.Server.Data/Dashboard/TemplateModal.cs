@@ -1,8 +1,4 @@
 using SelraNia.Common.ClientDataSets;
-using SelraNia.Common.CodeDom;
-using SelraNia.Common.DataAccessHelper;
-using SelraNia.Common.Delegates;
-using SelraNia.Common.EMails;
 using SelraNia.Common.Entities;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.Helpers;
@@ -10,27 +6,17 @@ using SelraNia.Common.JobScheduler;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common;
-using SelraNia.Shared.StateMachines;
-using SelraNia.Shared.Web.Common.Cache;
 using SelraNia.Shared.Web.Common.Converters;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Authorization.Business;
-using SelraNia.Shared.Web.Common.Entities.Document;
-using SelraNia.Shared.Web.Common.Entities.Email;
-using SelraNia.Shared.Web.Common.Entities.Group;
-using SelraNia.Shared.Web.Common.Entities.Security;
-using SelraNia.Shared.Web.Common.Entities.Standard.Sorting;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Entities.TopSql.POCO;
-using SelraNia.Shared.Web.Common.Entities.Validation;
-using SelraNia.Shared.Web.Common.Types;
 using NPoco;
 using NPoco.Linq;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Security;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SelraNia.Common.Data;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data;
 

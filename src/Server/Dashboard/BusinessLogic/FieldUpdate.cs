@@ -9,14 +9,11 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Server.Common.Helpers;
-using SelraNia.Common.Data;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Storage;
 using SelraNia.Common.Utilities;
 using SelraNia.Shared.Web.Common.Entities.Reports;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Shared.Web.Common.Tool;
-using SelraNia.Shared.Web.Common.Entities.FieldPanels;
+using LookupValue = SelraNia.Common.Entities.LookupValue;
 
 namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 {

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Common.Logging;
+using LookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -9,7 +9,6 @@ using SelraNia.Server.Logic;
 using SelraNia.Common.Config;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Bases;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using System.Data;
 using System.IO;
@@ -21,12 +20,12 @@ using SelraNia.Common.Utilities;
 using System.Data.SqlClient;
 using Dapper;
 using SelraNia.Common.Types;
-using SelraNia.Common.Utilities.Formatters;
 using SelraNia.Server.Common.Helpers;
 using SelraNia.Common.Helpers;
 using System.Security.Cryptography;
 using SelraNia.Common.Utilities.Compressors;
 using Messages = SelraNia.Shared.Resources.Messages;
+using DbType = System.Data.DbType;
 namespace SelraNia.Server.Data.Dashboard
 {
     public partial class ServerWebModal : BaseModal

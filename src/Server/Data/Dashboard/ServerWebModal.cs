@@ -7,28 +7,17 @@ using System.Data.SqlClient;
 using NPoco;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Config;
-using SelraNia.Dashboard.Controllers;
-using SelraNia.Dashboard.Controllers.GanttApi;
-using SelraNia.Server.Data.Dashboard.Log;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.Archive;
-using SelraNia.Server.Data.Dashboard.Integration.Baan;
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Server.Common;
 using SelraNia.Shared.Resources.Enums;
-using SelraNia.Shared.Web.Common.Entities.GlobalFilters;
-using SelraNia.Shared.Web.Common.Entities.Observer;
-using SelraNia.Shared.Web.Common.FilterAndSearch;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Resources;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Server.Data.Dashboard.Sql;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Analytics;
 using SelraNia.Server.Logic;
-using SelraNia.Shared.Web.Common.Wrappers;
-using SelraNia.Server.Data.Dashboard.Integration.Logic;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -11,46 +11,28 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 
-using SelraNia.Shared.Web.Common.DAL;
 using SelraNia.Shared.Web.Common.Entities.Reports;
-using SelraNia.Shared.Web.Common.Entities.General;
-using SelraNia.Shared.StateMachines.EntitiesDB;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using System.Web;
 using System.Web.Script.Serialization;
-using SelraNia.Server.Data.Graph;
 using SelraNia.Server.Data.Dashboard;
 using System.Security.Cryptography;
 
 using System.Web.Script.Serialization;
 using System.Web.UI.WebControls;
 using System.Web.UI;
-using ProcedureExecution = SelraNia.Shared.StateMachines.EntitiesDB.ProcedureExecution;
-using SelraNia.Shared.JobScheduler.Entities;
-using SelraNia.Shared.JobScheduler.BL;
 using NetSqlAzMan;
 using NetSqlAzMan.Cache;
 using NetSqlAzMan.Interfaces;
 using NetSqlAzMan.Security;
-using SelraNia.Shared.StateMachines.Extentions;
-using SelraNia.Shared.JobScheduler.Extensions;
-using SelraNia.Shared.StateMachines;
-using SelraNia.Shared.StateMachines.Jint;
 using ICSharpCode.SharpZipLib.Zip;
-using SelraNia.Shared.Web.Common.DAL.ABJobSchedulerMethods;
 using SelraNia.Shared.Resources;
-using SelraNia.Shared.Web.Common.Entities.Tree;
-using static SelraNia.Shared.StateMachines.EntitiesDB.Consts;
 using Nest;
-using SelraNia.Server.Data.Graph.GraphModel;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using global::SelraNia.Shared.Web.Common.DAL.ABJobSchedulerMethods;
 using global::SelraNia.Shared.Web.Common.Entities.TopSql;
 
-using SelraNia.Common.Data;
-using SelraNia.Shared.Web.Common.DAL.ABJobSchedulerMethods;
 
 namespace SelraNia.Server.AdminConsole
 {

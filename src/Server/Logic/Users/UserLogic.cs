@@ -21,6 +21,7 @@ using SelraNia.Shared.Resources.Messages;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Common.Config;
 using User = SelraNia.Common.Entities.User;
+using CreateUserStruct = SelraNia.Common.Types.CreateUserStruct;
 
 namespace SelraNia.Server.Logic
 {

@@ -11,7 +11,6 @@ namespace SelraNia.Server.Logic
 
     using SelraNia.Common.ClientDataSets;
     using SelraNia.Common.Config;
-    using SelraNia.Common.Connection;
     using SelraNia.Common.DataSets;
     using SelraNia.Common.Entities;
     using SelraNia.Common.Excel;
@@ -26,15 +25,11 @@ namespace SelraNia.Server.Logic
     using SelraNia.Server.Data.Dashboard;
     using SelraNia.Shared.Web.Common.Entities;
     using SelraNia.Shared.Web.Common.Entities.Enums;
-    using SelraNia.Server.Data.Dashboard.StaticResource;
     using SelraNia.Shared.Web.Common.Entities.Templates;
     using SelraNia.Common.ExitPoints;
     using SelraNia.Server.Data.Dashboard.BusinessLogic;
     using SelraNia.Server.Calculations;
     using SelraNia.Shared.Web.Common;
-    using SelraNia.Common.Import;
-    using SelraNia.Server.Data.BusinessLogic.ImportData;
-    using SelraNia.Common.Contracts.Objects;
     using SelraNia.Shared.Web.Common.Converters;
     using SelraNia.Shared.Web.Common.Helpers;
     using System.Diagnostics.Eventing.Reader;

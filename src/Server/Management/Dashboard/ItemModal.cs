@@ -3,7 +3,6 @@ using SelraNia.Common.Types;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.AuxTypes;
 using SelraNia.Shared.Web.Common.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
 using System;

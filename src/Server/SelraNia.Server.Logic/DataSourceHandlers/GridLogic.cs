@@ -4,15 +4,12 @@ using System.Linq;
 using System.Globalization;
 
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Common;
 using SelraNia.Shared.Web.Common.Entities.Tables;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Shared.Web.Common.Entities.Documents;
 using SelraNia.Common;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Common.Resources;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Common.Resources;
 

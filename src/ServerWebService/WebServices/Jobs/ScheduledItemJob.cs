@@ -1,5 +1,4 @@
 using SelraNia.Common;
-using SelraNia.Common.DictionaryHelpers;
 using SelraNia.Common.Entities;
 using SelraNia.Common.JobScheduler;
 using SelraNia.Common.Logging;
@@ -16,8 +15,6 @@ using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Shared.Web.Common.Entities.Templates.TemplateFields;
-using SelraNia.Shared.Web.Common.SharedCode.Extensions;
 using SelraNia.Shared.Web.Resources;
 using NPoco;
 using System;
@@ -26,6 +23,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Web;
+using Template = SelraNia.Common.Entities.Template;
 
 namespace SelraNia.Server.Jobs
 {

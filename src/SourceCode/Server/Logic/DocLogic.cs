@@ -7,18 +7,13 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using SelraNia.Common;
-using SelraNia.Common.Util;
 using SelraNia.Common.ClientDataSets;
-using SelraNia.Common.DataContext;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Results;
 using SelraNia.Common.Types;
-using SelraNia.Common.Validation.User;
 using SelraNia.Common.Validation.Document;
-using SelraNia.Common.ViewConstants;
 
 using static SelraNia.Server.AdminConsole.AdminModal;
 
@@ -26,18 +21,6 @@ using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.DataSets;
-using SelraNia.Server.Data.Dashboard.DocFilters;
-using SelraNia.Server.Data.Dashboard.FlowCharts;
-using SelraNia.Server.Data.Dashboard.InternalHtml;
-using SelraNia.Server.Data.Dashboard.Layouts;
-using SelraNia.Server.Data.Dashboard.ReportTree;
-using SelraNia.Server.Data.Dashboard.ResponseSheet;
-using SelraNia.Server.Data.Dashboard.TableFormat;
-using SelraNia.Server.Data.Dashboard.UserSettings;
-using SelraNia.Server.Data.Dashboard.Meta;
-using SelraNia.Server.Data.Dashboard.WorkFlow;
-using SelraNia.Server.Data.TopSql;
 
 
 
@@ -48,13 +31,10 @@ using SelraNia.Shared.JobScheduler;
 
 using SelraNia.Shared.Resources.Messages;
 
-using SelraNia.Shared.StateMachines;
 
 using SelraNia.Shared.Web.Common.Converters;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.ClientDataSet.ABClientDataSet;
-using SelraNia.Shared.Web.Common.Entities.Interface;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
@@ -62,7 +42,7 @@ using SelraNia.Shared.Web.Common.Helpers;
 using Newtonsoft.Json;
 using SelraNia.Server.Archive;
 
-using AttendanceTypesEnum = SelraNia.Common.Types.AttendanceTypesEnum;
+using User = SelraNia.Common.Entities.User;
 
 namespace SelraNia.Server.Logic {
     public partial class DocLogic : StandAloneLogic, SelraNia.Common.API.IDocLogic {

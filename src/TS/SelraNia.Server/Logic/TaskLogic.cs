@@ -9,11 +9,9 @@ using SelraNia.Common.StateMachines;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Extensions;
 using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.Logic;
 using SelraNia.Shared.Resources.Messages;
-using SelraNia.Common.Entities.Extensions;
 using SelraNia.Server.Archive;
 
 namespace SelraNia.Server.Logic

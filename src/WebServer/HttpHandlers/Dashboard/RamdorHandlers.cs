@@ -1,4 +1,3 @@
-using SelraNia.Common.Entities.Item.Ramdor;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server;
@@ -13,7 +12,6 @@ using System.Security.Cryptography;
 using System.Web;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Shared.Web.Common.Entities.Document;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

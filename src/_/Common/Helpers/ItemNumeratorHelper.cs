@@ -1,4 +1,3 @@
-using SelraNia.Calculations.Helpers;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Entities;
-using SelraNia.Common.Rights;
 using SelraNia.Common.Search;
 using SelraNia.Server.Logic;
 

@@ -16,8 +16,6 @@ using SelraNia.Server.Data;
 using System.Linq.Expressions;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using NPoco;
-using SelraNia.Shared.Web.Common.SqlAccess;
-using static SelraNia.Shared.Web.Common.Common.SharedUtil;
 
 namespace SelraNia.Server.Logic
 {

@@ -6,8 +6,6 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
     using Utilities;
     using SelraNia.Common.Logging;
     using SelraNia.Shared.Web.Common.Entities;
-    using SelraNia.Shared.Web.Common.Utilities;
-    using SelraNia.Shared.Web.Common.Entities.DashboardCommands;
     using SelraNia.Shared.Web.Common.Helpers;
     using static SelraNia.Server.Data.Dashboard.WebModal;
     using SelraNia.Common.Types;

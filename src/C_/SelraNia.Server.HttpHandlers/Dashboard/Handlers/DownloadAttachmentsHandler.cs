@@ -18,7 +18,6 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
     using SelraNia.Common.Types;
     using SelraNia.Shared.Web.Common.Entities.Views;
     using SelraNia.Server.Common.Helpers;
-    using SelraNia.Shared.Web.Common.Entities.Database;
     using SelraNia.Server.Calculations.Utilities;
     using SelraNia.Server.Logic;
 

@@ -2,19 +2,8 @@ using SelraNia.Common.ExitPoints;
 using SelraNia.Common.ExitPoints.Fields;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Templates;
 using SelraNia.Server.JsExitPoints;
 using SelraNia.Server.Utilities;
-using SelraNia.Shared.Modals;
-using SelraNia.Shared.Modals.Dashboard;
-using SelraNia.Shared.Modals.Folders;
-using SelraNia.Shared.Modals.Influencing;
-using SelraNia.Shared.Modals.Licensing;
-using SelraNia.Shared.Modals.Tracking;
-using SelraNia.Shared.OM.Folders;
-using SelraNia.Shared.StateMachines;
-using SelraNia.Shared.Statistics.Definitions;
-using SelraNia.Shared.Statistics.Items;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
@@ -28,8 +17,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using LogAbstraction = SelraNia.Common.Logging.Abstraction;
-using LogLog4Net = SelraNia.Common.Logging.Log4Net;
 using LogLog = SelraNia.Common.Logging.Log;
 
 namespace SelraNia.Server.Data.Dashboard

@@ -1,19 +1,15 @@
 using SelraNia.Common.Config;
-using SelraNia.Common.Constants;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Utilities;
-using SelraNia.Shared.StateMachines;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Forms;
 using SelraNia.Shared.Web.Common.Entities.Reports;
-using SelraNia.Shared.Web.Common.Entities.Stages;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Entities.TopSql.Merged;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 using Dapper;
@@ -26,6 +22,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Web;
 using System.Web.Configuration;
+using DbType = System.Data.DbType;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -8,7 +8,6 @@ using SelraNia.Common.Config;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Properties;
 using SelraNia.Common.Types;
 using SelraNia.Server.Common.StaticFields;
 using SelraNia.Server.Data;

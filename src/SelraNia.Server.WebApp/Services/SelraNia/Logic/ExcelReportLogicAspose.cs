@@ -10,9 +10,7 @@ using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Filters;
 using SelraNia.Shared.Web.Common.Entities.Reports;
-using SelraNia.Shared.Web.Common.Entities.Response;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
@@ -30,6 +28,7 @@ using SelraNia.Common.Excel;
 using System.Web;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Common.Entities;
+using LookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
 
 namespace SelraNia.Server.Logic
 {

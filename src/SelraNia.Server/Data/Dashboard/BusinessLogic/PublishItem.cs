@@ -12,7 +12,6 @@ using SelraNia.Server.Common.CDocUtils;
 using SelraNia.Server.Logic;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Utilities;
-using SelraNia.Server.Calculations.CalcSelraNia;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Shared.Web.Common.Entities.Base;
@@ -20,7 +19,6 @@ using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Admin;
-using SelraNia.Shared.Web.Common.Entities.Calculations;
 using SelraNia.Shared.Web.Resources;
 using Aspose.Words;
 using Aspose.Words.Saving;
@@ -33,6 +31,10 @@ using System.Data;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
+using Template = SelraNia.Shared.Web.Common.Entities.Templates.Template;
+using Attachment = SelraNia.Shared.Web.Common.Entities.Attachment;
 
 namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 {

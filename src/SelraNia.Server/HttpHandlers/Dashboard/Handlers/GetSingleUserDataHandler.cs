@@ -3,7 +3,6 @@ using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Server.HttpHandlers;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Search;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 using System;

@@ -1,12 +1,8 @@
-using SelraNia.Common.Entities.Principals;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Logging.LogService;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.Helpers;
 using SelraNia.Server.HttpHandlers;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Configuration;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Linq;
  using System.Web;

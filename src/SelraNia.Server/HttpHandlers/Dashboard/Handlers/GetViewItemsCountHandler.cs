@@ -1,6 +1,5 @@
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using static SelraNia.Server.Data.Dashboard.DashboardModal;
-using SelraNia.Server.Data.Dashboard.Helpers;
 using SelraNia.Server.Logic;
 using SelraNia.Server.HttpHandlers;
 using System.Collections.Generic;

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Web;
 using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal;
+using AttachmentDetails = SelraNia.Common.Types.AttachmentDetails;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

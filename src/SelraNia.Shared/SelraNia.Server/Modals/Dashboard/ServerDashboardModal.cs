@@ -10,23 +10,17 @@ using System.Web;
 using Dapper;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Alerts;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Configuration;
-using SelraNia.Shared.Web.Common.Entities.Dms;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Permissions;
 using SelraNia.Shared.Web.Common.Entities.Reports;
-using SelraNia.Shared.Web.Common.Entities.Statistics;
 using SelraNia.Shared.Web.Common.Entities.Tables;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Common.StaticFields;
-using SelraNia.Common.Types.ActiveEntities;
-using SelraNia.Common.Types.ActiveEntities.Property;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Utilities;
+using DbType = System.Data.DbType;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -7,6 +7,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 	{
 		public long ApprovalDateFieldID { get; set; }
 		public bool ApprovalProcessAllowed { get; set; }
-		public string ApprovalSubTaskID { get; set; }
+		public long ApprovalSubTaskID { get; set; }
 	}
 }

@@ -5,10 +5,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class Attachment
 	{
-		public int AttachID { get; set; }
+		public long AttachID { get; set; }
 		public SelraNia.Common.Types.AttachmentTypeEnum AttachType { get; set; }
 		public long AttachedBy { get; set; }
-		public string AttachedByDelegate { get; set; }
+		public long AttachedByDelegate { get; set; }
 		public DateTime? AttachedOn { get; set; }
 		public string AttachmentLock { get; set; }
 		public byte[] BinaryData { get; set; }

@@ -1,12 +1,10 @@
-using System;
-using System.Collections.Generic;
-
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	public class AttachmentPrincipalActions
+	// What a principal may do with an attachment (ABAttachentPermission.Action).
+	public enum AttachmentPrincipalActions
 	{
-		public static string Delete { get; set; }
-		public static AttachmentPrincipalActions Readonly { get; set; }
-		public static string Update { get; set; }
+		Readonly,
+		Update,
+		Delete,
 	}
 }

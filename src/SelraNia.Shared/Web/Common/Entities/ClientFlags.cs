@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class ClientFlags

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class DashboardItem
 	{
-		public List<object> AffectingPanes { get; set; }
+		public List<AffectingPane> AffectingPanes { get; set; }
 		public string Name { get; set; }
 		public List<ScreenItem> Screens { get; set; }
 	}

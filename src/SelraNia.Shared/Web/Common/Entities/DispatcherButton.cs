@@ -7,9 +7,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 	{
 		public string ActionData { get; set; }
 		public string ActionItem { get; set; }
-		public int ButtonIndex { get; set; }
+		public string ButtonIndex { get; set; }
 		public string ButtonText { get; set; }
 		public string Color { get; set; }
-		public long DispatcherButtonID { get; set; }
+		public int DispatcherButtonID { get; set; }
 	}
 }

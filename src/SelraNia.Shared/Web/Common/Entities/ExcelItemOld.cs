@@ -15,7 +15,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long DocID { get; set; }
 		public int DocType { get; set; }
 		public DateTime? DueDate { get; set; }
-		public string FieldsValues { get; set; }
+		public List<Templates.FieldValue> FieldsValues { get; set; }
 		public long FolderID { get; set; }
 		public string From { get; set; }
 		public string FromDelegate { get; set; }

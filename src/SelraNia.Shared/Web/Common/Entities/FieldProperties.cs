@@ -8,11 +8,11 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public int AggregateType { get; set; }
 		public string EnglishAggregateTitle { get; set; }
 		public string EnglishTitle { get; set; }
-		public int FieldID { get; set; }
+		public long FieldID { get; set; }
 		public string HebrewAggregateTitle { get; set; }
 		public string HebrewTitle { get; set; }
 		public string Name { get; set; }
 		public Enums.ColumnEnum Type { get; set; }
-		public string Width { get; set; }
+		public int Width { get; set; }
 	}
 }

@@ -10,7 +10,7 @@ using SelraNia.Shared.Web.Common.Entities.Templates;
 namespace SelraNia.Shared.Web.Common.Entities
 {
 	// An item (document, task, meeting, ...) as the web client shows and edits it; travels as JSON.
-	public class Item
+	public class Item : ItemBase
 	{
 		public Item()
 		{
@@ -43,8 +43,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public int CurrentApprovalStep { get; set; }
 		public string Description { get; set; }
 		public string DescriptionText { get; set; }
-		public long DocID { get; set; }
-		public int DocType { get; set; }
 		public DateTime? DueDate { get; set; }
 		public DateTime? EndDate { get; set; }
 		public List<FieldValue> FieldsValues { get; set; }
@@ -70,7 +68,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public List<IDNameItemWithAccessRight> Rights { get; set; }
 		public DateTime? ScheduledTo { get; set; }
 		public DateTime? StartDate { get; set; }
-		public int Status { get; set; }
 		public DateTime? StatusDate { get; set; }
 		public List<Item> SubItems { get; set; }
 		public string SubItemsJSON { get; set; }
@@ -78,7 +75,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public List<IDNameItemWithStatus> TO { get; set; }
 		public DateTime CurrentUtcOffset { get; set; }
 		public int TStamp { get; set; }
-		public IDNameItem Template { get; set; }
 		public long TemplateID { get; set; }
 		public List<TopSql.ABTrackChange> TrackedFieldsData { get; set; }
 		public string UserActualWorkDuration { get; set; }
@@ -132,8 +128,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 			return GetCustomFieldValue(fieldID, 0);
 		}
 
-		// The value of a custom field of the item; getKey returns the stored key (lookup / user ids) instead of the shown value.
-		public string GetCustomFieldValue(long fieldID, long delegateID, bool getKey = false, Dictionary<long, Field> fieldsDic = null, string culture = "he-IL")
+		// The shown value of a custom field of the item (several values comma separated); with fieldLabel the lookup
+		// values are shown in their label of lang; htmlFormat encodes the value for HTML.
+		public string GetCustomFieldValue(long fieldID, long delegateID, bool htmlFormat = false, TopSql.ABFieldsLabel fieldLabel = null, string lang = "he-IL")
 		{
 			if (FieldsValues == null)
 			{
@@ -144,11 +141,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 			{
 				return string.Empty;
 			}
-			if (values.Count > 1)
-			{
-				return string.Join(", ", values.Select(v => getKey ? v.Key : v.Value));
-			}
-			return (getKey ? values[0].Key : values[0].Value) ?? string.Empty;
+			Dictionary<string, string> labels = GetValuesLabels(fieldLabel, lang);
+			string value = string.Join(", ", values.Select(v => LabelOf(v, labels)));
+			return htmlFormat ? WebUtility.HtmlEncode(value).Replace("\n", "<br/>") : value;
 		}
 
 		public bool IsInFrom(long principalID)
@@ -308,6 +303,52 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string ToJSON()
 		{
 			return JsonConvert.SerializeObject(this);
+		}
+
+		// ABFieldsLabel.ValuesLabels: lookup id -> JSON of language ("he_IL") -> label; the labels of lang by lookup id.
+		private static Dictionary<string, string> GetValuesLabels(TopSql.ABFieldsLabel fieldLabel, string lang)
+		{
+			Dictionary<string, string> result = new Dictionary<string, string>();
+			if (fieldLabel == null || string.IsNullOrEmpty(fieldLabel.ValuesLabels))
+			{
+				return result;
+			}
+			lang = lang == null ? "he_IL" : lang.Replace("-", "_");
+			try
+			{
+				Dictionary<string, string> valuesLabels = JsonConvert.DeserializeObject<Dictionary<string, string>>(fieldLabel.ValuesLabels);
+				foreach (KeyValuePair<string, string> pair in valuesLabels)
+				{
+					Dictionary<string, string> byLang = string.IsNullOrEmpty(pair.Value) ? null : JsonConvert.DeserializeObject<Dictionary<string, string>>(pair.Value);
+					string label;
+					if (byLang != null && byLang.TryGetValue(lang, out label))
+					{
+						result[pair.Key] = label;
+					}
+				}
+			}
+			catch (JsonException)
+			{
+			}
+			return result;
+		}
+
+		private static string LabelOf(FieldValue value, Dictionary<string, string> labels)
+		{
+			string label;
+			if (labels.Count > 0 && !string.IsNullOrEmpty(value.Key))
+			{
+				string[] keys = value.Key.Split(',');
+				if (keys.All(k => labels.ContainsKey(k.Trim())))
+				{
+					return string.Join(", ", keys.Select(k => labels[k.Trim()]));
+				}
+				if (labels.TryGetValue(value.Key, out label))
+				{
+					return label;
+				}
+			}
+			return value.Value ?? string.Empty;
 		}
 
 		private static string Decode(string value)

@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 	public class ItemUserInfo
 	{
 		public int AccessRight { get; set; }
-		public string ActualWorkDuration { get; set; }
+		public double? ActualWorkDuration { get; set; }
 		public long DocID { get; set; }
 		public long FolderID { get; set; }
 		public string FolderName { get; set; }

@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 	public class JsExitPointsType
 	{
 		public string Name { get; set; }
-		public List<object> ScriptsNames { get; set; }
-		public List<object> ScriptsPaths { get; set; }
+		public List<string> ScriptsNames { get; set; }
+		public List<string> ScriptsPaths { get; set; }
 	}
 }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class KeyFieldsContainer
 	{
-		public List<object> Items { get; set; }
+		public List<KeyFieldItem> Items { get; set; }
 		public string KeyFields { get; set; }
 	}
 }

@@ -16,14 +16,14 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public int DocType { get; set; }
 		public DateTime? DueDate { get; set; }
 		public DateTime? EndDate { get; set; }
-		public string FieldsValues { get; set; }
+		public List<LightFieldValue> FieldsValues { get; set; }
 		public long FromID { get; set; }
 		public bool IsRead { get; set; }
 		public int ItemStatus { get; set; }
 		public DateTime? ModifiedOn { get; set; }
 		public int OnTimeStatus { get; set; }
 		public DateTime? OriginalDueDate { get; set; }
-		public List<object> ParentItems { get; set; }
+		public List<ParentItem> ParentItems { get; set; }
 		public int Priority { get; set; }
 		public Dictionary<string,string> Properties { get; set; }
 		public DateTime? PublishedDate { get; set; }

@@ -22,11 +22,11 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public List<long> LockedItems { get; set; }
 		public Views.MainConfig MainConfig { get; set; }
 		public int NotificationOptions { get; set; }
-		public string Principal { get; set; }
+		public PrincipalItem Principal { get; set; }
 		public long PrincipalID { get; set; }
-		public string Query { get; set; }
+		public Views.QueryItem Query { get; set; }
 		public string Role { get; set; }
-		public string Roles { get; set; }
+		public List<IDNameItem> Roles { get; set; }
 		public SettingsItem Settings { get; set; }
 		public long SolutionID { get; set; }
 		public List<SolutionItem> Solutions { get; set; }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class NameLongValueWithGroup
 	{
-		public string Group { get; set; }
+		public int? Group { get; set; }
 		public string Name { get; set; }
 		public string Value { get; set; }
 	}

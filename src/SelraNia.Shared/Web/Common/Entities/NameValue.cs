@@ -1,10 +1,18 @@
-using System;
-using System.Collections.Generic;
-
 namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class NameValue
 	{
+		public NameValue()
+		{
+		}
+
+		public NameValue(string name, string value)
+		{
+			Name = name;
+			Value = value;
+		}
+
+		public string Name { get; set; }
 		public string Value { get; set; }
 	}
 }

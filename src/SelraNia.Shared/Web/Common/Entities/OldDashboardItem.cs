@@ -5,8 +5,8 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class OldDashboardItem
 	{
-		public List<object> LowerScreen { get; set; }
+		public List<ScreenItem> LowerScreen { get; set; }
 		public string Name { get; set; }
-		public List<object> UpperScreen { get; set; }
+		public List<ScreenItem> UpperScreen { get; set; }
 	}
 }

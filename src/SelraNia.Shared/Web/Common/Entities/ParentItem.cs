@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	public class ParentItem
+	public class ParentItem : Templates.ItemBase
 	{
 		public ParentItem()
 		{
@@ -37,17 +37,13 @@ namespace SelraNia.Shared.Web.Common.Entities
 
 		public long ChildID { get; set; }
 		public IDNameItem CreatedBy { get; set; }
-		public long DocID { get; set; }
-		public int DocType { get; set; }
 		public Dictionary<string, Templates.ParentFieldValue> Fields { get; set; }
 		public List<ItemUserInfo> ItemUserInfo { get; set; }
 		public long ParentDocID { get; set; }
 		public int ParentType { get; set; }
 		public string Reference { get; set; }
 		public Dictionary<string, Dictionary<string, string>> ResponseFields { get; set; }
-		public int Status { get; set; }
 		public string Subject { get; set; }
-		public IDNameItem Template { get; set; }
 		public int UserStatus { get; set; }
 	}
 }

@@ -10,7 +10,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string Name { get; set; }
 		public string ParentScreenIDs { get; set; }
 		public int Relation { get; set; }
-		public List<object> SameParentFields { get; set; }
+		public List<SameParentField> SameParentFields { get; set; }
 		public string StartIndex { get; set; }
 		public int Type { get; set; }
 	}

@@ -12,6 +12,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public int StageID { get; set; }
 		public long StatisticID { get; set; }
 		public long TeamID { get; set; }
-		public long ViewID { get; set; }
+		public int ViewID { get; set; }
 	}
 }

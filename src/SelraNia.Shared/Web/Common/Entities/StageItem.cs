@@ -11,7 +11,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long DefaultStatisticID { get; set; }
 		public long DefaultViewID { get; set; }
 		public string Description { get; set; }
-		public int Display { get; set; }
+		public Enums.DisplayEnum Display { get; set; }
 		public bool IsDefault { get; set; }
 		public string Lang { get; set; }
 		public List<long> Meetings { get; set; }

@@ -15,7 +15,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string Lang { get; set; }
 		public string Name { get; set; }
 		public string Properties { get; set; }
-		public string Section { get; set; }
+		public Views.ColumnItem.SectionEnum Section { get; set; }
 		public string SeriesField { get; set; }
 		public bool ShowLabels { get; set; }
 		public bool ShowTotalColumn { get; set; }

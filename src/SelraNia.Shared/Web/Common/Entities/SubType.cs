@@ -6,13 +6,13 @@ namespace SelraNia.Shared.Web.Common.Entities
 	public class SubType
 	{
 		public bool AllowChangeTemplateOnDuplicate { get; set; }
-		public string AutoInsertionData { get; set; }
+		public Templates.AutoInsertionData AutoInsertionData { get; set; }
 		public string AutoInsertionDataJSON { get; set; }
-		public long AutoInsertionViewID { get; set; }
+		public int AutoInsertionViewID { get; set; }
 		public List<Views.ColumnItem> Columns { get; set; }
 		public DateTime? DisplayLastUpdateDate { get; set; }
 		public long ID { get; set; }
-		public long ParentFieldId { get; set; }
+		public long? ParentFieldId { get; set; }
 		public long ParentTableID { get; set; }
 		public string ParentTableName { get; set; }
 		public long SubTemplateID { get; set; }

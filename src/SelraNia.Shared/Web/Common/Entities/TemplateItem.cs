@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class TemplateItem
 	{
-		public List<object> FieldItems { get; set; }
+		public List<FieldItem> FieldItems { get; set; }
 		public long ID { get; set; }
 		public bool IsActive { get; set; }
 		public List<long> SubTemplateIDs { get; set; }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class TemplatePractice
 	{
-		public List<object> Actions { get; set; }
+		public List<TemplatePracticeAction> Actions { get; set; }
 		public string Html { get; set; }
 		public string Name { get; set; }
 		public long PracticeID { get; set; }

@@ -2,7 +2,6 @@ using System.Web;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Server.Data.Dashboard.DocumentModal;
 using SelraNia.Server.Data.Dashboard;
 using DashboardModal = SelraNia.Server.Data.Dashboard.DashboardModal;
 

@@ -1,14 +1,8 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Archive;
-using SelraNia.Server.Data.Base;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Document;
-using SelraNia.Server.Data.Folder;
-using SelraNia.Server.Data.REST;
 using SelraNia.Shared.JobScheduler;
-using SelraNia.Shared.StateMachines.DocStateMachine;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Cache;
 using SelraNia.Shared.Web.Common.Entities.Forms;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using NPoco;

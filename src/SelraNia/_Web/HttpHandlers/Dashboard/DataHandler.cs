@@ -11,16 +11,12 @@ using System.Web;
 using System.Web.SessionState;
 
 using SelraNia.Common.Config;
-using SelraNia.Common.Licensing.Model;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Server.Data.Dashboard.Entities;
-using SelraNia.Server.Data.Dashboard.Logging;
-using SelraNia.Server.Data.Dashboard.WebAPI;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.HttpHandlers.Dashboard.Handlers;
 using SelraNia.Server.HttpHandlers.Dashboard.Handlers.Templates;

@@ -12,8 +12,6 @@ using SelraNia.Common.API;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.DocPreview;
-using SelraNia.Common.Extensions;
-using SelraNia.Common.Formulas;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Common.Utilities.Compressors;
@@ -23,11 +21,12 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using NPoco;
 using SelraNia.Server.Data;
-using SelraNia.Server.Data.Entities;
 using TemplateField = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 using TemplateLookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
 using Messages = SelraNia.Shared.Resources.Messages;
 using StatusEnum = SelraNia.Common.Types.StatusEnum;
+using User = SelraNia.Common.Entities.User;
+using AttachmentDetails = SelraNia.Common.Types.AttachmentDetails;
 
 namespace SelraNia.Server.Logic
 {

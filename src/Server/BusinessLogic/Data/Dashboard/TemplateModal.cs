@@ -10,30 +10,16 @@ using System.Threading;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
-using SelraNia.Shared.Web.Common.Field;
 using SelraNia.Shared.Web.Common.Helpers;
-using SelraNia.Shared.Web.Common.Template;
 using Microsoft.AspNet.SignalR;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Types.Enums;
 using NPoco;
 using SelraNia.Server.Logic;
 using SelraNia.Server.Calculations;
-using SelraNia.Shared.Web.Common.Entities.Operators;
 
 
-using ExpressionType = SelraNia.Shared.Web.Common.Entities.Work.ExpressionType;
-using SelraNia.Shared.Web.Common.Entities.Fields;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Server.Data.AB.BusinessLogic;
-using SelraNia.Shared.Web.Common.Entities.Collections;
-using SelraNia.Shared.Web.Common.Entities.Delegates;
-using SelraNia.Shared.Web.Common.Entities.Jobs;
-using SelraNia.Shared.Web.Common.Entities.ObjectSelector;
-using SelraNia.Shared.Web.Common.Entities.Workplans;
-using SelraNia.Shared.Web.Common.Shared;
-using SelraNia.Shared.Web.Common.Types;
 using Template=SelraNia.Shared.Web.Common.Entities.Templates.Template;
 
 

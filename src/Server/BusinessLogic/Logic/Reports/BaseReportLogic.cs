@@ -16,6 +16,8 @@ using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Common.Logging;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
+using LookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
 
 namespace SelraNia.Server.Logic
 {

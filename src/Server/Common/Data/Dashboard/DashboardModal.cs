@@ -1,7 +1,5 @@
 using SelraNia.Common.Logging;
 using SelraNia.Server.Archive;
-using SelraNia.Server.DataAccessLayer.Contexts;
-using SelraNia.Server.DataAccessLayer.DataAccess;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities.Users;
 

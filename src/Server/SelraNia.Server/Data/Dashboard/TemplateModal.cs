@@ -8,21 +8,12 @@ using SelraNia.Shared.Resources.Messages;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.GridView;
-using SelraNia.Shared.Web.Common.Entities.QBE;
-using SelraNia.Shared.Web.Common.Entities.Remote.AppHelpers;
-using SelraNia.Shared.Web.Common.Entities.Remote.Helpers;
-using SelraNia.Shared.Web.Common.Entities.Search;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Entities.Types;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Common.Entities.MultiLanguage;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Shared.Web.Common.Entities.Calculations;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Calculations;
 using System.Linq.Expressions;
-using SelraNia.Shared.Web.Common.Entities.Drag;
 using NPoco;
 
 namespace SelraNia.Server.Data.Dashboard

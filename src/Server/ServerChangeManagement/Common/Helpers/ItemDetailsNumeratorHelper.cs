@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Common.Config;
-using SelraNia.Common.Security;
 using SelraNia.Common.Types;
 using SelraNia.Common.Logging;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities;
 using Field = SelraNia.Common.Entities.Field;
+using LookupValue = SelraNia.Common.Entities.LookupValue;
 
 namespace SelraNia.Server.Common.Helpers
 {

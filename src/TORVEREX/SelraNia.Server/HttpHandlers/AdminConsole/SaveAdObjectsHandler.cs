@@ -15,6 +15,7 @@ using System.Web;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

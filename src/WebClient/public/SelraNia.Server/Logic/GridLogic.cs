@@ -1,10 +1,7 @@
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.DB;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Handlers;
-using SelraNia.Shared.Web.Common.Entities.Settings;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;

@@ -15,31 +15,21 @@ using System.Xml.Xsl;
 using SelraNia.Common;
 using SelraNia.Common.API;
 using SelraNia.Common.Config;
-using SelraNia.Common.Data;
 using SelraNia.Common.Entities;
 using Activity = SelraNia.Common.Entities.Activity;
-using SelraNia.Common.Interfaces.Logic;
-using SelraNia.Common.Interfaces.Notifications;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Providers;
-using SelraNia.Common.Tokenizer;
 using SelraNia.Common.Types;
 using SelraNia.Common.Utilities;
 using SelraNia.Common.Utilities.Compressors;
-using SelraNia.Common.Utilities.Print;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Server.Data.Shift;
-using SelraNia.Server.Data.Reports;
 using ICSharpCode.SharpZipLib.Zip;
 using Aspose.Words;
 using Aspose.Words.Drawing;
 
 using Aspose.Words.Reporting;
 using Aspose.Words.Saving;
-using SelraNia.Common.Data.Base;
-using SelraNia.Common.Utilities.Renderers;
 #endregion
 
 namespace SelraNia.Server.Logic

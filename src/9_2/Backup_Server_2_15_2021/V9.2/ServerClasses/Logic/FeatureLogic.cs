@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Threading;
-using SelraNia.Common.Api;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data;
@@ -16,8 +15,6 @@ using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using System.Linq.Expressions;
-using SelraNia.Shared.Web.Common.Entities.Subscription;
-using SelraNia.Shared.Web.Common.Entities.Web;
 using Newtonsoft.Json;
 
 

@@ -2,33 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Aspose.Words;
-using SelraNia.Common.AzMan;
 using SelraNia.Common.Entities;
-using SelraNia.Server.Data.SelraNia;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Documents;
-using SelraNia.Shared.Web.Common.Entities.Folders;
-using SelraNia.Shared.Web.Common.Entities.InfoTabs;
-using SelraNia.Shared.Web.Common.Entities.Principals;
 using SelraNia.Shared.Web.Common.Entities.Users;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Common.Entities.Languages;
-using SelraNia.Common.Tools;
 using SelraNia.Common.Logging;
-using SelraNia.Shared.Web.Common.Entities.Tasks;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using NPoco;
 using System.Data.SqlClient;
 using System.Data;
-using SelraNia.Shared.Web.Common.Entities.Collaborations;
-using SelraNia.Common.DocUploader;
 using System.IO.Compression;
 using Aspose.Pdf;
 using Aspose.Words.Reporting;
-using SelraNia.Common.Redis;
-using SelraNia.Server.Data.SelraNia.GlobalSearch;
 
 namespace SelraNia.Server.Logic
 {

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 
 using SelraNia.Common;
 using SelraNia.Common.Config;
-using SelraNia.Common.Resources;
 using SelraNia.Common.Types;
 using SelraNia.Common.Types.UserResolver;
 using SelraNia.Common.Logging;

@@ -6,7 +6,6 @@ using SelraNia.Common.Config;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
-using SelraNia.Server.Data.Cache;
 using SelraNia.Common.LocalDatabase;
 using SelraNia.Server.Data;
 

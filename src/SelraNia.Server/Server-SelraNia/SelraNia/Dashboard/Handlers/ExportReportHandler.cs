@@ -13,9 +13,7 @@ using System.IO;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 using SelraNia.Server.Data;
-using SelraNia.Server.Data.ConnectionPoolers;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.DocumentStore;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Common;
@@ -26,13 +24,8 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Server.Utilities;
 using System.Xml.Linq;
-using SelraNia.Server.Data.ConnectionPoolers;
-using SelraNia.Server.Data.Dashboard.PortalModal;
-using SelraNia.Server.Data.Dashboard.ViewsModal;
-using SelraNia.Shared.Web.Common.Entities.Notifications;
 using SelraNia.Common.Types;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Common.HtmlMessages;
 using Newtonsoft.Json.Schema;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers

@@ -4,7 +4,6 @@ using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using static SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.DocumentStore;
 using SelraNia.Shared.Web.Common.Helpers;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers

@@ -6,13 +6,9 @@ using System.Data.SqlClient;
 using System.Web;
 using NPoco;
 using SelraNia.Common.Entities;
-using SelraNia.Common.Properties;
 using SelraNia.Common.Types;
 using SelraNia.Common.Config;
-using SelraNia.Common.Web;
-using SelraNia.Common.Data;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Codes;
 using SelraNia.Shared.Resources;
 using SelraNia.Server.Common;
 using SelraNia.Server.Calculations;
@@ -22,13 +18,12 @@ using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Shared.Web.Common.Entities.Transition;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Common.Entities.Script;
-using SelraNia.Shared.Web.Common.Entities.EXT;
-using SelraNia.Shared.Web.Common.Data;
 using SelraNia.Shared.Web.Resources;
 using SelraNia.Shared.Resources.Enums;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
+using LookupValue = SelraNia.Common.Entities.LookupValue;
+using Attachment = SelraNia.Shared.Web.Common.Entities.Attachment;
 
 namespace SelraNia.Server.Data.Dashboard
 {

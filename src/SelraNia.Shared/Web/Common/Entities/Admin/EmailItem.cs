@@ -5,6 +5,15 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
 	public class EmailItem
 	{
+		public EmailItem()
+		{
+		}
+
+		public EmailItem(string email)
+		{
+			Email = email;
+		}
+
 		public string Email { get; set; }
 	}
 }

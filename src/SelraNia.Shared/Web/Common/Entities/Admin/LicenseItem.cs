@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
 	public class LicenseItem
 	{
-		public List<object> Addins { get; set; }
+		public List<NameValue> Addins { get; set; }
 		public string DomainName { get; set; }
 		public List<string> Domains { get; set; }
 		public List<string> EmailDomains { get; set; }

@@ -7,17 +7,45 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 	{
 		public User()
 		{
-			Emails = new List<string>();
+			Emails = new List<EmailItem>();
+		}
+
+		// A principal of the admin console as a user to save.
+		public User(FullPrincipal principal)
+			: this()
+		{
+			PrincipalID = principal.PrincipalID;
+			UserName = principal.UserName;
+			LoginName = principal.LoginName;
+			DisplayName = principal.PrincipalName;
+			Department = principal.Department;
+			JobTitle = principal.JobTitle;
+			Role = principal.Role;
+			SubDomainID = principal.SubDomainID;
+			IsDisabled = principal.IsDisabled;
+			IsGroup = principal.IsGroup;
+			IsNT = principal.IsNT;
+			if (principal.Emails != null)
+			{
+				foreach (string email in principal.Emails)
+				{
+					AddEmail(email);
+				}
+			}
+			else
+			{
+				AddEmail(principal.Email);
+			}
 		}
 
 		// A user as the directory import describes it.
-		public User(CreateUserStruct user)
+		public User(SelraNia.Common.Types.CreateUserStruct user)
 			: this()
 		{
 			UserName = user.UserName;
 			LoginName = user.UserName;
 			JobTitle = user.JobTitle;
-			Type = user.UserType;
+			Type = (int)user.UserType;
 			if (user.Emails != null)
 			{
 				foreach (string email in user.Emails)
@@ -31,9 +59,10 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 		public string Department { get; set; }
 		public string DisplayName { get; set; }
 		public string DomainName { get; set; }
-		public List<string> Emails { get; set; }
+		public List<EmailItem> Emails { get; set; }
 		public string ErrorEnum { get; set; }
 		public bool IsDisabled { get; set; }
+		public bool IsExternal { get; set; }
 		public bool IsGroup { get; set; }
 		public bool IsNT { get; set; }
 		public string JobTitle { get; set; }
@@ -55,11 +84,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 			}
 			if (Emails == null)
 			{
-				Emails = new List<string>();
+				Emails = new List<EmailItem>();
 			}
-			if (!Emails.Exists(e => string.Equals(e, email, StringComparison.OrdinalIgnoreCase)))
+			if (!Emails.Exists(e => string.Equals(e.Email, email, StringComparison.OrdinalIgnoreCase)))
 			{
-				Emails.Add(email);
+				Emails.Add(new EmailItem(email));
 			}
 		}
 	}

@@ -1,11 +1,11 @@
 namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
-	public enum UserType
+	// The type of a user the admin console saves (User.Type), as an int.
+	// The numbers are this code's own: nothing in the callers or the SQL here fixes them.
+	public static class UserType
 	{
-		CustomUser,
-		Delegate,
-		Full_Manager,
-		NotifyOnly,
-		User,
+		public const int User = 1;
+		public const int NotifyOnly = 2;
+		public const int CustomUser = 3;
 	}
 }

@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Forms
 	public class ExternalFormsData
 	{
 		public Views.MainConfig Config { get; set; }
-		public List<object> DraftItemsList { get; set; }
+		public List<Item> DraftItemsList { get; set; }
 		public Attachment Footer { get; set; }
 		public ExternalForm Form { get; set; }
 		public Attachment Header { get; set; }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.InfluencingTables
 {
 	public class InfluencingTables
 	{
-		public List<object> Tables { get; set; }
+		public List<TopSql.ABInfluencingTable> Tables { get; set; }
 		public List<SelraNia.Common.Entities.IDValue> TablesColumns { get; set; }
 	}
 }

@@ -11,7 +11,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 		public DateTime? CreatedOn { get; set; }
 		public long DelegateID { get; set; }
 		public long DocID { get; set; }
-		public string PrincipalID { get; set; }
+		public long PrincipalID { get; set; }
 		public string PrincipalName { get; set; }
 		public WorkWeek WorkWeek { get; set; }
 		public string WorkWeekJSON { get; set; }

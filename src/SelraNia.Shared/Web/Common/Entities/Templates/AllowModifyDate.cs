@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 	public class AllowModifyDate
 	{
 		public bool Allow { get; set; }
-		public int Field { get; set; }
-		public List<object> Values { get; set; }
+		public long Field { get; set; }
+		public List<string> Values { get; set; }
 	}
 }

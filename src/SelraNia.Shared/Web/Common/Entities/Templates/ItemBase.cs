@@ -1,11 +1,9 @@
-using System;
-using System.Collections.Generic;
-
 namespace SelraNia.Shared.Web.Common.Entities.Templates
 {
+	// What an item and its sub items share: its id, type, status and template.
 	public class ItemBase
 	{
-		public object[] DocID { get; set; }
+		public long DocID { get; set; }
 		public int DocType { get; set; }
 		public int Status { get; set; }
 		public IDNameItem Template { get; set; }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 {
 	public class RawFieldKeyValue
 	{
-		public string DocID { get; set; }
+		public long DocID { get; set; }
 		public long FieldID { get; set; }
 		public string Key { get; set; }
 		public long PrincipalID { get; set; }

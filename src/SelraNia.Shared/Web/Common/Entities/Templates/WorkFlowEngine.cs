@@ -5,8 +5,8 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 {
 	public class WorkFlowEngine
 	{
-		public List<object> Steps { get; set; }
+		public List<WorkFlowStep> Steps { get; set; }
 		public long SubItemsFrom { get; set; }
-		public long WfField { get; set; }
+		public int WfField { get; set; }
 	}
 }

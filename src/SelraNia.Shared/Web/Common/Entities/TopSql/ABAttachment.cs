@@ -7,10 +7,10 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public long AttachID { get; set; }
 		public int AttachType { get; set; }
-		public int? AttachedBy { get; set; }
+		public long? AttachedBy { get; set; }
 		public long AttachedByDelegate { get; set; }
 		public DateTime AttachedOn { get; set; }
-		public string BinaryData { get; set; }
+		public byte[] BinaryData { get; set; }
 		public string DisplayText { get; set; }
 		public int DocID { get; set; }
 		public long FieldId { get; set; }

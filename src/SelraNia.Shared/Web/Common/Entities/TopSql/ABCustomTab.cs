@@ -5,12 +5,12 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	public class ABCustomTab
 	{
-		public string Active { get; set; }
+		public bool Active { get; set; }
 		public string Lang { get; set; }
 		public string Name { get; set; }
 		public int SortOrder { get; set; }
 		public long SystemTabID { get; set; }
-		public long TabID { get; set; }
+		public int TabID { get; set; }
 		public long TemplateID { get; set; }
 	}
 }

@@ -6,17 +6,17 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	public class ABField
 	{
 		public string CopyUser { get; set; }
-		public string CreatedBy { get; set; }
-		public DateTime? CreatedOn { get; set; }
+		public long CreatedBy { get; set; }
+		public DateTime CreatedOn { get; set; }
 		public int DataType { get; set; }
 		public string Description { get; set; }
 		public string Extra { get; set; }
-		public string FieldID { get; set; }
+		public long FieldID { get; set; }
 		public string ForceComment { get; set; }
 		public string Format { get; set; }
 		public string GlobalData { get; set; }
 		public string GridFormat { get; set; }
-		public int? InheritsFrom { get; set; }
+		public long? InheritsFrom { get; set; }
 		public bool IsNumerator { get; set; }
 		public bool? IsPrivate { get; set; }
 		public bool IsReadOnly { get; set; }

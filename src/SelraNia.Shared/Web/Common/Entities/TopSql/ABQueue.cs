@@ -10,7 +10,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public DateTime? CreatedOn { get; set; }
 		public string Info { get; set; }
 		public DateTime ModifiedOn { get; set; }
-		public string QueueID { get; set; }
+		public long QueueID { get; set; }
 		public int Status { get; set; }
 		public int Type { get; set; }
 	}

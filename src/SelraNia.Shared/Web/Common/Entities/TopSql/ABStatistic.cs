@@ -9,8 +9,8 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public string AxisXField { get; set; }
 		public string AxisYField { get; set; }
 		public string Colors { get; set; }
-		public string CreatedBy { get; set; }
-		public DateTime? CreatedOn { get; set; }
+		public long CreatedBy { get; set; }
+		public DateTime CreatedOn { get; set; }
 		public bool IsDefaultColors { get; set; }
 		public bool IsPublic { get; set; }
 		public bool IsSolutionsOnly { get; set; }
@@ -21,7 +21,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public bool ShowLabels { get; set; }
 		public bool ShowTotalColumn { get; set; }
 		public string Sort { get; set; }
-		public string StatisticID { get; set; }
+		public long StatisticID { get; set; }
 		public int StatisticType { get; set; }
 		public long ViewID { get; set; }
 	}

@@ -22,7 +22,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public bool DisableSubItemsNotifications { get; set; }
 		public bool Disabled { get; set; }
 		public int DocType { get; set; }
-		public string Duration { get; set; }
+		public int Duration { get; set; }
 		public string ExitPoints { get; set; }
 		public bool HasDescription { get; set; }
 		public bool HasDueDate { get; set; }
@@ -40,15 +40,15 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public long? RecurrenceSubTypeID { get; set; }
 		public string RequireResponseOnComplete { get; set; }
 		public string Rules { get; set; }
-		public string SelfTask { get; set; }
+		public bool SelfTask { get; set; }
 		public string SplitBookmark { get; set; }
-		public string SplitToRecipients { get; set; }
+		public bool SplitToRecipients { get; set; }
 		public long StateMachineID { get; set; }
 		public long? SubItemsFieldID { get; set; }
 		public int TStamp { get; set; }
 		public string TaskCC { get; set; }
 		public DateTime? TaskTo { get; set; }
-		public string TemplateID { get; set; }
+		public long TemplateID { get; set; }
 		public int TemplateType { get; set; }
 		public int ViewOrder { get; set; }
 		public string Workflow { get; set; }

@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public string Duplicate { get; set; }
 		public long ExistingTemplateID { get; set; }
-		public string TableID { get; set; }
+		public long TableID { get; set; }
 		public long TemplateID { get; set; }
 		public long ViewID { get; set; }
 	}

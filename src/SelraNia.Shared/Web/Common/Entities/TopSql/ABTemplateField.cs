@@ -7,15 +7,15 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public bool Enabled { get; set; }
 		public string Extra { get; set; }
-		public string FieldID { get; set; }
+		public long FieldID { get; set; }
 		public string Formula { get; set; }
 		public bool IsCalculator { get; set; }
 		public bool IsInfluencing { get; set; }
 		public bool IsKey { get; set; }
 		public bool IsTracked { get; set; }
-		public bool Required { get; set; }
+		public string Required { get; set; }
 		public int SortIndex { get; set; }
 		public long TemplateID { get; set; }
-		public int Usage { get; set; }
+		public string Usage { get; set; }
 	}
 }

@@ -7,14 +7,14 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public bool AddActivity { get; set; }
 		public bool CreateFolder { get; set; }
-		public string CreatedBy { get; set; }
-		public DateTime? CreatedOn { get; set; }
+		public long CreatedBy { get; set; }
+		public object[] CreatedOn { get; set; }
 		public string ExtraInfo { get; set; }
 		public bool IsDelayed { get; set; }
 		public DateTime? ModifiedOn { get; set; }
 		public bool MoveDelegates { get; set; }
 		public bool MoveReminders { get; set; }
-		public string SourceUser { get; set; }
+		public long SourceUser { get; set; }
 		public long Status { get; set; }
 		public long TargetUser { get; set; }
 		public int TransferType { get; set; }

@@ -15,7 +15,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public bool IsSolutionsOnly { get; set; }
 		public string Lang { get; set; }
 		public string Name { get; set; }
-		public string ViewID { get; set; }
+		public long ViewID { get; set; }
 		public string _Query { get; set; }
 	}
 }

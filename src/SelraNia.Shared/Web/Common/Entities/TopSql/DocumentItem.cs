@@ -7,6 +7,6 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public SelraNia.Common.ClientDataSets.CDocDataSet Datasource { get; set; }
 		public string ItemGuid { get; set; }
-		public int Status { get; set; }
+		public SelraNia.Common.Meeting.MeetingsPublish.DocumentItemStatus Status { get; set; }
 	}
 }

@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	public class Reminder
 	{
 		public long AccountID { get; set; }
-		public long CustomFieldId { get; set; }
+		public int CustomFieldId { get; set; }
 		public long DocID { get; set; }
 		public DateTime? ReminderDate { get; set; }
 		public long UserID { get; set; }

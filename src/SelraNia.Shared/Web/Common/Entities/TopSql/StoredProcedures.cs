@@ -212,6 +212,11 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 			{
 				return Exec("WebGetTemplateDefaults", args);
 			}
+
+			public static Sql AdminSetExportAttachmentsOptions(params object[] args)
+			{
+				return Exec("AdminSetExportAttachmentsOptions", args);
+			}
 		}
 	}
 }

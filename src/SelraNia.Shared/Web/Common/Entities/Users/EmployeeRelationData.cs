@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Users
 {
 	public class EmployeeRelationData
 	{
-		public string ID { get; set; }
+		public long ID { get; set; }
 		public string Name { get; set; }
 		public string Relation { get; set; }
 		public string Title { get; set; }

@@ -5,9 +5,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Users
 {
 	public class UsersTreeItem
 	{
-		public string ID { get; set; }
+		public long ID { get; set; }
 		public string Name { get; set; }
 		public string Title { get; set; }
-		public List<object> UsersTreeItems { get; set; }
+		public List<UsersTreeItem> UsersTreeItems { get; set; }
 	}
 }

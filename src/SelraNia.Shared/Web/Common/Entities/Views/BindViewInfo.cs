@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class BindViewInfo
 	{
-		public string DocID { get; set; }
+		public long DocID { get; set; }
 		public List<long> DocIDs { get; set; }
 		public long ViewID { get; set; }
 	}

@@ -5,6 +5,14 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class ColumnItem
 	{
+		// Where a view or statistic shows on the dashboard; the numbers are those the queries compute as Section.
+		public enum SectionEnum
+		{
+			Undefined = 1,
+			MyOwn = 2,
+			Solutions = 3,
+		}
+
 		public ColumnItem()
 		{
 		}

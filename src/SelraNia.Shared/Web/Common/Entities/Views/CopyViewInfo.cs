@@ -5,11 +5,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class CopyViewInfo
 	{
-		public int CopyItemsType { get; set; }
-		public int FieldID { get; set; }
+		public CopyItemsTypeEnum CopyItemsType { get; set; }
+		public long FieldID { get; set; }
 		public int FieldTargetLookupID { get; set; }
 		public long SourceViewID { get; set; }
 		public DateTime? StartDate { get; set; }
-		public long TargetViewID { get; set; }
+		public string TargetViewID { get; set; }
 	}
 }

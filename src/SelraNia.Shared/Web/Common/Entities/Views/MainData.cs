@@ -25,7 +25,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public PrincipalItem Principal { get; set; }
 		public long PrincipalID { get; set; }
 		public string Role { get; set; }
-		public string Roles { get; set; }
+		public List<IDNameItem> Roles { get; set; }
 		public Selected Selected { get; set; }
 		public List<SolutionItem> Solutions { get; set; }
 		public List<Statistic> Statistics { get; set; }

@@ -7,17 +7,17 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 	{
 		public string ArchiveDB { get; set; }
 		public List<Views.ConditionBase> Conditions { get; set; }
-		public string DateRange { get; set; }
-		public int DocType { get; set; }
+		public DateRange DateRange { get; set; }
+		public Enums.DocTypes DocType { get; set; }
 		public List<long> Employees { get; set; }
 		public int ExportRequiredFields { get; set; }
 		public List<FieldProperties> FieldsProperties { get; set; }
 		public List<Views.ColumnItem> Filters { get; set; }
 		public List<Views.GroupingItem> Grouping { get; set; }
-		public string IgnorePermissions { get; set; }
-		public string LimitComments { get; set; }
-		public string LimitUpdates { get; set; }
-		public string PageOrientation { get; set; }
+		public bool IgnorePermissions { get; set; }
+		public int LimitComments { get; set; }
+		public int LimitUpdates { get; set; }
+		public Enums.PageOrientationEnum PageOrientation { get; set; }
 		public string SearchStr { get; set; }
 		public Enums.ArchiveEnum ShowArchived { get; set; }
 		public List<string> Sort { get; set; }
@@ -26,9 +26,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public string StringStatuses { get; set; }
 		public string StringTypes { get; set; }
 		public string StringUserRoles { get; set; }
-		public string TOPX { get; set; }
+		public int TOPX { get; set; }
 		public List<long> Types { get; set; }
-		public string UserRoles { get; set; }
-		public string ViewItemsNotRead { get; set; }
+		public List<string> UserRoles { get; set; }
+		public bool ViewItemsNotRead { get; set; }
 	}
 }

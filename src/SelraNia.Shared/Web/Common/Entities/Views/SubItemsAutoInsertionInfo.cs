@@ -7,6 +7,6 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 	{
 		public Templates.FullTemplate AutoInsertionData { get; set; }
 		public long DocID { get; set; }
-		public int ViewID { get; set; }
+		public long ViewID { get; set; }
 	}
 }

@@ -19,7 +19,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public string Name { get; set; }
 		public Views.QueryItem Query { get; set; }
 		public string QueryJSON { get; set; }
-		public string Section { get; set; }
+		public ColumnItem.SectionEnum Section { get; set; }
 		public int TStamp { get; set; }
 		public List<string> TrackedFieldIDs { get; set; }
 		public string ViewID { get; set; }

@@ -2,7 +2,6 @@ using System.Security.Permissions;
 using System.Security.Principal;
 using System.Web;
 using SelraNia.Server.AdminConsole.Security;
-using SelraNia.Server.Data.Dashboard.UnitOfWork;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.HttpHandlers.Dashboard.Handlers;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;

@@ -1,5 +1,4 @@
 using SelraNia.Server.Calculations;
-using SelraNia.Server.Calculations.Aggregators;
 using NPoco;
 using System;
 using System.Collections.Generic;
@@ -9,15 +8,7 @@ using System.Threading;
 using System.Data;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Views;
-using SelraNia.Shared.Web.Common.Entities.KeyFields;
-using SelraNia.Shared.Web.Common.Entities.Documents;
-using SelraNia.Shared.Web.Common.Entities.Charts;
-using SelraNia.Shared.Web.Common.Entities.Grid;
-using SelraNia.Server.Calculations.Common;
-using SelraNia.Shared.Web.Common.Entities.AVL;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Entities.Inbox;
-using SelraNia.Shared.Web.Common.Entities.AuditTrail;
 using System.Reflection;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Calculations;
-using SelraNia.Server.Calculations.Logic;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using TemplateModal = SelraNia.Server.Data.Dashboard.TemplateModal;

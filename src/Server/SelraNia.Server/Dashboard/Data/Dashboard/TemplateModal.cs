@@ -1,32 +1,16 @@
 namespace SelraNia.Server.Data.Dashboard
 {
     using SelraNia.Common;
-    using SelraNia.Common.Calculation;
-    using SelraNia.Common.Extensions;
     using SelraNia.Common.Logging;
     using SelraNia.Common.PushRequest;
-    using SelraNia.Common.PushRequest.Builders;
-    using SelraNia.Common.PushRequest.Builders.Informer;
-    using SelraNia.Common.PushRequest.SignalR;
-    using SelraNia.Common.Setting;
     using SelraNia.Common.Types;
     using SelraNia.Common.Utilities.Compressors;
-    using SelraNia.Common.Utilities.Json;
-    using SelraNia.JobSchedulerClasses;
-    using SelraNia.Server.Data.TopSql.Queries;
     using SelraNia.Server.Jobs;
     using SelraNia.Server.Logic;
-    using SelraNia.Shared.Web.Common.ClientServer;
     using SelraNia.Shared.Web.Common.Entities;
     using SelraNia.Shared.Web.Common.Entities.Base;
-    using SelraNia.Shared.Web.Common.Entities.Comments;
-    using SelraNia.Shared.Web.Common.Entities.Grids;
-    using SelraNia.Shared.Web.Common.Entities.Informers;
     using SelraNia.Shared.Web.Common.Entities.Templates;
     using SelraNia.Shared.Web.Common.Entities.TopSql;
-    using SelraNia.Shared.Web.Common.Entities.V3.Documents;
-    using SelraNia.Shared.Web.Common.Utility.Json;
-    using SelraNia.Shared.Web.Resources.JsonIDs;
     using fastJSON;
     using global::Aspose.Words;
     using global::Aspose.Words.Tables;

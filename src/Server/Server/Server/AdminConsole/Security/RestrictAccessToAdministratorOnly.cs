@@ -6,7 +6,6 @@ using System.Security.Principal;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using SelraNia.Shared.Web.Common.Entities.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using AdminModal = SelraNia.Server.AdminConsole.Modal.WebModal.Modal;
 

@@ -13,10 +13,10 @@ using SelraNia.Common.Entities;
 using Activity = SelraNia.Common.Entities.Activity;
 using SelraNia.Common.Types;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Data;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Helpers;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 
 namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 {

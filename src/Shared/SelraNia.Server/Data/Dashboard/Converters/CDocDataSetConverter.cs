@@ -11,6 +11,7 @@ using SelraNia.Server.Common.Helpers;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using DbType = SelraNia.Common.Types.DbType;
+using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 
 namespace SelraNia.Server.Data.Dashboard.Converters
 {

@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 
 using SelraNia.Common.API;
-using SelraNia.Common.AttachmentStores;
 using SelraNia.Common.Config;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
@@ -17,37 +16,25 @@ using SelraNia.Common.ExitPoints;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Common.Utilities;
-using SelraNia.Common.TempStores;
 using SelraNia.Server.Data;
-using SelraNia.Server.Data.Admin;
 using SelraNia.Server.Data.Dashboard;
-using SelraNia.Shared.StateMachines;
 using SelraNia.Shared.Web.Common;
 
 using NPoco;
 using SelraNia.Common.ClientDataSets;
 using NetSqlAzMan;
 using System.Text.RegularExpressions;
-using SelraNia.Server.Data.Logging;
 using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Calculations;
 using SelraNia.Shared.JobScheduler;
-using SelraNia.Shared.EncryptDecrypt;
 using SelraNia.Shared.Resources;
 using System.Net.Http;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.AssociationalTemplates;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
-using SelraNia.Shared.Web.Common.Entities.TopSql.Reminders;
 using SelraNia.Shared.Web.Common.Entities.Base;
-using AttachmentStoreFactory = SelraNia.Common.AttachmentStores.AttachmentStoreFactory;
-using FTPAttachmentStore = SelraNia.Common.AttachmentStores.FTPAttachmentStore;
-using SelraNia.Shared.Web.Common.Entities.Aid;
 using NetSqlAzMan.Interfaces;
 using Newtonsoft.Json;
-using SelraNia.Shared.Web.Common.Entities.Intune;
-using SelraNia.Common.Intune;
 using Messages = SelraNia.Shared.Resources.Messages;
 
 namespace SelraNia.Server.Logic

@@ -3,8 +3,6 @@ using SelraNia.Shared.Web.Common;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.PushResult;
-using SelraNia.Shared.Web.Common.Entities.Search;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using SelraNia.Shared.Web.Common.Helpers;
 using fastJSON;

@@ -3,14 +3,10 @@ using System.Web.SessionState;
 using System.Threading.Tasks;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Data;
-using SelraNia.Server.Data.Dashboard.Entities.ApiGateway;
 using static SelraNia.Server.Data.Dashboard.WebModal;
-using SelraNia.Common.Extensions.Json;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Server.HttpHandlers.AdminConsole;
-using SelraNia.Server.Data.Dashboard.Managers.Activities;
-using SelraNia.Server.Data.Dashboard.UnitOfWork;
 using Task = System.Threading.Tasks.Task;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers

@@ -2,17 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.DirectoryServices;
-using SelraNia.Common.Core;
-using SelraNia.Common.DataAccess;
 using SelraNia.Common.Logging;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
-using SelraNia.Shared.Web.Common.Entities.Statistics;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Shared.Web.Common.Resources;
-using SelraNia.Shared.Web.Common.Entities.Favourites;
-using SelraNia.Shared.Web.Common.Entities.LookupTemplates;
-using SelraNia.Shared.Web.Common.Entities.UserInfo;
 using System.Linq;
 
 namespace SelraNia.Server.Data.Dashboard

@@ -1,35 +1,25 @@
 using SelraNia.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Misc;
-using SelraNia.Shared.Web.Common.Entities.Search;
 using SelraNia.Shared.Web.Common.Entities.Templates;
-using SelraNia.Shared.Web.Common.Entities.Web;
 using System;
 using System.Collections.Generic;
-using SelraNia.Shared.Web.Common.Routines;
 using System.Linq;
-using SelraNia.Common.ImagingServer;
-using SelraNia.Shared.Common.Gamification;
 using SelraNia.Common.Logging;
-using SelraNia.Common.Web;
 using SelraNia.Common.ExitPoints;
-using SelraNia.Common.StringCipher;
-using SelraNia.Shared.Common;
-using SelraNia.Common.AI.LLM;
 using System.Data.SqlClient;
-using SelraNia.ExitPoints.CEP;
 using System.Security.Principal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Common.Utilities;
 using NPoco;
 using SelraNia.Common.ClientDataSets;
-using SelraNia.Common.Constants;
 using SelraNia.Common.Types;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using Aspose.Words;
 using System.Web;
 using System.Diagnostics;
 using System.IO;
+using Attachment = SelraNia.Shared.Web.Common.Entities.Attachment;
+using AttachmentDetails = SelraNia.Common.Types.AttachmentDetails;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -2,8 +2,8 @@ using System.Configuration;
 
 namespace SelraNia.Common.Config
 {
-	/// <summary>The databases' connection strings, read from web.config's connectionStrings by name.</summary>
-	public class DBS
+	/// <summary>The databases' connection strings, read from web.config's connectionStrings by name (GlobalSettings.DBS, or new Databases()).</summary>
+	public class Databases
 	{
 		public const string SelraNiaName = "SelraNia";
 		public const string ActiveDirectoryName = "ActiveDirectory";

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using SelraNia.Shared.Web.Common.Helpers;
 
-namespace SelraNia.Shared.Web.Common.Entities.Tables
+namespace SelraNia.Shared.Web.Common.Entities
 {
 	// A row of the managers' items table: an item whose sender and recipient come from the query as JSON
 	// (FromUserJSON, TOJSON) and which ParseUsers turns into From and TO.
