@@ -1,11 +1,13 @@
 #!/usr/bin/env bash
-# Starts SelraNia.Server: mono-fastcgi-server4 runs the web application (web/) and nginx serves it on
+# Starts SelraNia.Server: mono-fastcgi-server4 runs the web application (web/) and the admin console
+# (web/AB/AdminConsole/, at /AB/AdminConsole/), and nginx serves them on
 # 127.0.0.1:${PORT:-8080}. Ctrl-C or a kill stops both. Builds first when web/bin is empty.
 set -eu
 root=$(cd "$(dirname "$0")" && pwd)
 port=${PORT:-8080}
 fcgi=${FCGI_PORT:-9000}
 [ -f "$root/web/bin/SelraNia.Server.dll" ] || dotnet build "$root/src/SelraNia.Server.csproj" -nologo -v q
+ln -sfn ../../bin "$root/web/AB/AdminConsole/bin"
 run=$(mktemp -d)
 cat > "$run/nginx.conf" <<CONF
 daemon off;
@@ -28,7 +30,7 @@ http {
   }
 }
 CONF
-fastcgi-mono-server4 /applications=/:"$root/web" /socket=tcp:127.0.0.1:$fcgi &
+fastcgi-mono-server4 /applications=/:"$root/web",/AB/AdminConsole:"$root/web/AB/AdminConsole" /socket=tcp:127.0.0.1:$fcgi &
 fastcgi=$!
 nginx -c "$run/nginx.conf" &
 web=$!

@@ -18,6 +18,8 @@ using SelraNia.Shared.Web.Common.Helpers;
 
 
 using Config = SelraNia.Shared.Web.Common.Config;
+using UserStatus = SelraNia.Shared.Web.Common.Entities.UserStatus;
+using Activity = SelraNia.Common.Entities.Activity;
 
 namespace SelraNia.Server.Logic
 {

@@ -13,6 +13,7 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using Aspose.Cells;
 using Syncfusion.XlsIO;
+using FieldValue = SelraNia.Shared.Web.Common.Entities.Templates.FieldValue;
 
 namespace SelraNia.Server.Common.Helpers
 {

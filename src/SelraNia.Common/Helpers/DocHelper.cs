@@ -108,28 +108,14 @@ namespace SelraNia.Common.Helpers
 			switch (type)
 			{
 				case FieldDataTypeEnum.Lookup:
-				case FieldDataTypeEnum.LOOKUP:
-				case FieldDataTypeEnum.SingleLookup:
 					return row.IsIntValueNull() ? string.Empty : TranslateLookupValue(field, row.IntValue);
 				case FieldDataTypeEnum.MultiLookup:
-				case FieldDataTypeEnum.MULTILOOKUP:
 					return row.IsStringValueNull() ? string.Empty : TranslateMultiLookupValue(field, row.StringValue);
 				case FieldDataTypeEnum.Date:
-				case FieldDataTypeEnum.DATE:
-				case FieldDataTypeEnum.DateTime:
 					return row.IsDateValueNull() ? string.Empty : row.DateValue.ToString(CultureInfo.CurrentCulture);
-				case FieldDataTypeEnum.Numeric:
-				case FieldDataTypeEnum.NUMERIC:
-				case FieldDataTypeEnum.Number:
 				case FieldDataTypeEnum.Float:
-				case FieldDataTypeEnum.Decimal:
 					return row.IsFloatValueNull() ? string.Empty : row.FloatValue.ToString(CultureInfo.CurrentCulture);
-				case FieldDataTypeEnum.Bool:
-				case FieldDataTypeEnum.BOOL:
-				case FieldDataTypeEnum.Boolean:
-					return row.IsIntValueNull() ? string.Empty : (row.IntValue == 1 ? bool.TrueString : bool.FalseString);
 				case FieldDataTypeEnum.Int:
-				case FieldDataTypeEnum.Integer:
 					return row.IsIntValueNull() ? string.Empty : row.IntValue.ToString(CultureInfo.CurrentCulture);
 				default:
 					if (!row.IsStringValueNull())

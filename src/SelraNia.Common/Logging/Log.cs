@@ -203,6 +203,12 @@ namespace SelraNia.Common.Logging
 				get { return name; }
 			}
 
+			/// <summary>Full path of the log file this log writes to.</summary>
+			public string GetLogPath()
+			{
+				return Log.GetLogPath();
+			}
+
 			public bool IsDebugEnabled { get { return IsEnabled(LogLevel.Debug); } }
 			public bool IsInfoEnabled { get { return IsEnabled(LogLevel.Info); } }
 			public bool IsWarnEnabled { get { return IsEnabled(LogLevel.Warn); } }

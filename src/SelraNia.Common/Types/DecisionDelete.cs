@@ -7,6 +7,7 @@ namespace SelraNia.Common.Types
 	public class DecisionDelete
 	{
 		public string Comment { get; set; }
+		public string RichComment { get; set; }
 		public bool ChangeStatusToCancel { get; set; }
 		public bool MoveToRecycle { get; set; }
 	}

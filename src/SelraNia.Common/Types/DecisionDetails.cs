@@ -9,7 +9,7 @@ namespace SelraNia.Common.Types
 		public long[] CcRecipients { get; set; }
 		public DateTime DateDecision { get; set; }
 		public DateTime DateStart { get; set; }
-		public long Decided_By { get; set; }
+		public string Decided_By { get; set; }
 		public DelegatePrivacyFlags DelegatePrivacy { get; set; }
 		public string DescriptionHtml { get; set; }
 		public string DescriptionText { get; set; }
@@ -19,7 +19,7 @@ namespace SelraNia.Common.Types
 		public PriorityEnum Priority { get; set; }
 		public string Properties { get; set; }
 		public string Reference { get; set; }
-		public bool ReminderForMe { get; set; }
+		public DateTime ReminderForMe { get; set; }
 		public bool SaveAsDraft { get; set; }
 		public string Subject { get; set; }
 		public long TemplateID { get; set; }

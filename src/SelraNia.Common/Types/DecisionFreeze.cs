@@ -8,7 +8,7 @@ namespace SelraNia.Common.Types
 	{
 		public string Comment { get; set; }
 		public string RichComment { get; set; }
-		public string CompleteParam { get; set; }
+		public CompleteParamFlags CompleteParam { get; set; }
 		public bool MoveToRecycle { get; set; }
 	}
 }

@@ -7,10 +7,10 @@ namespace SelraNia.Common.Types
 	public class GridItemDetails
 	{
 		public long ItemID { get; set; }
-		public int ItemType { get; set; }
+		public DocTypeEnum ItemType { get; set; }
 		public long TypeID { get; set; }
-		public int Status { get; set; }
-		public int Right { get; set; }
+		public StatusEnum Status { get; set; }
+		public DocRightsEnum Right { get; set; }
 		public DateTime DueDate { get; set; }
 		public DateTime ModifiedOnDate { get; set; }
 		public bool Read { get; set; }

@@ -23,7 +23,7 @@ namespace SelraNia.Common.Types
 		public long MinutedBy { get; set; }
 		public long[] ParticipentRecipients { get; set; }
 		public string Reference { get; set; }
-		public bool ReminderForMe { get; set; }
+		public DateTime ReminderForMe { get; set; }
 		public bool SaveAsDraft { get; set; }
 		public string Scratchpad { get; set; }
 		public string Subject { get; set; }

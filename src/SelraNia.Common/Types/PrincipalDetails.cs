@@ -19,11 +19,11 @@ namespace SelraNia.Common.Types
 		public string ExchangeAddress { get; set; }
 		public bool HideFutureTasks { get; set; }
 		public long InheritsFrom { get; set; }
-		public string Interface { get; set; }
+		public UserInterfaceEnum Interface { get; set; }
 		public string LdapFailures { get; set; }
 		public long LdapID { get; set; }
 		public string LdapTStamp { get; set; }
-		public string MailFormat { get; set; }
+		public MailFormatEnum MailFormat { get; set; }
 		public string MailNickname { get; set; }
 		public string Name { get; set; }
 		public bool NotifyAsCC { get; set; }

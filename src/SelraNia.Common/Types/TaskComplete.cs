@@ -17,7 +17,7 @@ namespace SelraNia.Common.Types
 		public string RichComment { get; set; }
 		public DateTime DateComplete { get; set; }
 		public CompleteActionEnum CompleteAction { get; set; }
-		public string CompleteParam { get; set; }
+		public CompleteParamFlags CompleteParam { get; set; }
 		public bool MoveToRecycle { get; set; }
 		public long From { get; set; }
 		public string Reference { get; set; }

@@ -16,7 +16,7 @@ namespace SelraNia.Common.Types
 		public string DescriptionText { get; set; }
 		public long[] DocParentIDs { get; set; }
 		public bool DuplicatesIncludeSubject { get; set; }
-		public bool DuplicatesSearchXDaysBefore { get; set; }
+		public int DuplicatesSearchXDaysBefore { get; set; }
 		public DocFlags Flags { get; set; }
 		public long FolderID { get; set; }
 		public long From { get; set; }
@@ -26,15 +26,15 @@ namespace SelraNia.Common.Types
 		public bool NotifyClosed { get; set; }
 		public bool NotifyClosedByOtherRecipient { get; set; }
 		public bool NotifyModified { get; set; }
-		public long[] NotifyTypes { get; set; }
-		public long[] ParentReferences { get; set; }
+		public string NotifyTypes { get; set; }
+		public string[] ParentReferences { get; set; }
 		public bool PerformDuplicationCheck { get; set; }
 		public PriorityEnum Priority { get; set; }
 		public string Properties { get; set; }
 		public string Reference { get; set; }
-		public bool ReminderForMe { get; set; }
-		public long[] ReminderForRecipients { get; set; }
-		public long[] RemindersExtra { get; set; }
+		public DateTime ReminderForMe { get; set; }
+		public DateTime ReminderForRecipients { get; set; }
+		public System.Collections.Generic.List<Reminder> RemindersExtra { get; set; }
 		public string RichComment { get; set; }
 		public bool Routed { get; set; }
 		public bool SaveAsDraft { get; set; }

@@ -36,6 +36,7 @@ using SelraNia.Server.Archive;
 using SelraNia.Shared.Web.Common.Converters;
 using Messages = SelraNia.Shared.Resources.Messages;
 using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
+using Rule = SelraNia.Shared.Web.Common.Entities.Views.Rule;
 
 namespace SelraNia.Server.Logic
 {

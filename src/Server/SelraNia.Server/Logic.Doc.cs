@@ -138,7 +138,7 @@ namespace SelraNia.Server.Logic
 
             if (item.DocType == DocTypeEnum.Task)
             {
-                dueDate = (item as Common.Entities.Task).DueDate;
+                dueDate = (item as SelraNia.Common.Entities.Task).DueDate;
             }
             else if (item.DocType == DocTypeEnum.Meeting)
             {

@@ -28,7 +28,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
             long folderID = context.GetValue("FolderID", -1L);
 
-            bool isSuccess = Common.Config.GlobalSettings.Logic.FolderLogic.DeleteFolder(delegateID, folderID);
+            bool isSuccess = SelraNia.Common.Config.GlobalSettings.Logic.FolderLogic.DeleteFolder(delegateID, folderID);
 
             string result = isSuccess.ToJSON();
 
@@ -44,10 +44,10 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
             string label = context.GetValue("Label", "");
 
-            Common.Entities.FolderItem folderItem = label.ToObject<Common.Entities.FolderItem>();
+            SelraNia.Common.Entities.FolderItem folderItem = label.ToObject<SelraNia.Common.Entities.FolderItem>();
 
 
-            long folderID = Common.Config.GlobalSettings.Logic.FolderLogic.CreateFolder(folderItem.FolderID, delegateID, folderItem.ParentFolderID, folderItem.Name);
+            long folderID = SelraNia.Common.Config.GlobalSettings.Logic.FolderLogic.CreateFolder(folderItem.FolderID, delegateID, folderItem.ParentFolderID, folderItem.Name);
 
             string result = folderID.ToJSON();
 
@@ -98,7 +98,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             PrincipalItem principal = Server.Data.Dashboard.BusinessLogic.PrincipalInfo.GetPrincipal(false, false);
             Server.Data.Dashboard.BusinessLogic.PrincipalInfo.SetThreadSession(delegateID, principal.PrincipalID);
 
-            bool result = Common.Config.GlobalSettings.Logic.FolderLogic.MoveToFolder(delegateID, new List<long>() { docID }, newFolderID, oldFolderID);
+            bool result = SelraNia.Common.Config.GlobalSettings.Logic.FolderLogic.MoveToFolder(delegateID, new List<long>() { docID }, newFolderID, oldFolderID);
 
             string resultjson = result.ToJSON();
 
@@ -317,7 +317,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
             long principalID = context.GetValue("PrincipalID", -1L);
 
-            List<SelraNia.Common.Entities.FolderItem> folders = Common.Config.GlobalSettings.Logic.FolderLogic.GetUserFolders(principalID, false);
+            List<SelraNia.Common.Entities.FolderItem> folders = SelraNia.Common.Config.GlobalSettings.Logic.FolderLogic.GetUserFolders(principalID, false);
 
             string result = folders.ToJSON();
 

@@ -28,6 +28,7 @@ using S = Aspose.Pdf.Text.FontStyles;
 using GA = SelraNia.Common.Types.FieldDataTypeEnum;
 using Field = SelraNia.Common.Entities.Field;
 using WebHyperlink = Aspose.Pdf.WebHyperlink;
+using UserStatus = SelraNia.Shared.Web.Common.Entities.UserStatus;
 
 
 

@@ -16,6 +16,8 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using static System.FormattableString;
+using Activity = SelraNia.Common.Entities.Activity;
+using UserStatus = SelraNia.Shared.Web.Common.Entities.UserStatus;
 
 namespace SelraNia.Server.Common.Helpers
 {

@@ -1,5 +1,5 @@
 using System;
-using static SelraNia.Server.Data.Dashboard.SettingsModal;
+using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal;
 using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using Microsoft.AspNet.SignalR.Client;
@@ -20,7 +20,7 @@ namespace SelraNia.Server.AdminConsole.SignalR
         {
             try
             {
-                if (!Modal.GetServerSettings("IsNLBNotStickySession", false))
+                if (!SettingsModal.Modal.GetServerSettings("IsNLBNotStickySession", false))
                 {
                     string host = GetHost();
                     Connection = new HubConnection(host);
@@ -48,7 +48,7 @@ namespace SelraNia.Server.AdminConsole.SignalR
         /// <returns></returns>
         private static string GetHost()
         {
-            string webUrl = Modal.GetServerSettings("WebUrl", "");
+            string webUrl = SettingsModal.Modal.GetServerSettings("WebUrl", "");
             string myURL = "AdminConsole/signalr/hubs";
             string url = CombineUrl(webUrl, myURL);
             Log.ServerLog.Info("AbHubProxy.GetHost url: " + url);
@@ -82,7 +82,7 @@ namespace SelraNia.Server.AdminConsole.SignalR
         {
             try
             {
-                if (!Modal.GetServerSettings("IsNLBNotStickySession", false))
+                if (!SettingsModal.Modal.GetServerSettings("IsNLBNotStickySession", false))
                 {
                     InvokeMethod(MethodEnum.UpdateTransferQueueStatus, transferID, status, err);
                 }

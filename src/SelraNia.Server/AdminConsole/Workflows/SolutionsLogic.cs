@@ -19,6 +19,7 @@ namespace SelraNia.Server.AdminConsole
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
+    using Rule = SelraNia.Shared.Web.Common.Entities.Views.Rule;
 
     public partial class SolutionsLogic : BaseModal
     {

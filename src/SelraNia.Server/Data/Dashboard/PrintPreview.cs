@@ -18,6 +18,7 @@ using System.Linq;
 using System.Web;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Entities.Views;
+using Activity = SelraNia.Common.Entities.Activity;
 
 namespace SelraNia.Server.Data.Dashboard
 {

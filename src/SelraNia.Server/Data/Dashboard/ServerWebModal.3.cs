@@ -19,6 +19,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using User = SelraNia.Common.Entities.User;
 using DbType = System.Data.DbType;
+using TopSql = SelraNia.Shared.Web.Common.Entities.TopSql;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -28,7 +28,7 @@ namespace SelraNia.Server.Logic.PrincipalValidators
 
 		public long[] PrincipalMembership(long principalID, bool forceRequery, bool alsoNested)
 		{
-            var principal = Common.Entities.PrincipalCache.GetPrincipal(principalID);
+            var principal = SelraNia.Common.Entities.PrincipalCache.GetPrincipal(principalID);
             return m_cache.GetPrincipalMembership(principal.EmailPrimary);			
 		}
 

@@ -44,6 +44,7 @@ namespace SelraNia.Server.Logic
     using Syncfusion.ExcelToPdfConverter;
     using Syncfusion.Pdf;
     using Syncfusion.Pdf.Graphics;
+    using UserStatus = SelraNia.Shared.Web.Common.Entities.UserStatus;
 
     #endregion
     public class ExcelReportLogic : BaseReportLogic

@@ -43,6 +43,7 @@ using Newtonsoft.Json;
 using SelraNia.Server.Archive;
 
 using User = SelraNia.Common.Entities.User;
+using Rule = SelraNia.Shared.Web.Common.Entities.Views.Rule;
 
 namespace SelraNia.Server.Logic {
     public partial class DocLogic : StandAloneLogic, SelraNia.Common.API.IDocLogic {

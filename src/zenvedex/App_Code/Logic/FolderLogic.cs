@@ -16,6 +16,7 @@ using SelraNia.Server.Data;
 using System.Linq.Expressions;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using NPoco;
+using TopSql = SelraNia.Shared.Web.Common.Entities.TopSql;
 
 namespace SelraNia.Server.Logic
 {
@@ -766,7 +767,7 @@ namespace SelraNia.Server.Logic
 					query = $@"
 update ABDocPrincipals
 set OldFolderID = FolderID, FolderID = {(int)ABFolderTypes.FT_ActionBox}
-where FolderID = @FolderID and( UserStatus is null " + @$" or UserStatus in ({string.Join(",", autoArchiveStatuses)}))";
+where FolderID = @FolderID and( UserStatus is null " + $@" or UserStatus in ({string.Join(",", autoArchiveStatuses)}))";
 					ec<long> folderIDParam = new ec<long>(folderID);
 					db.Execute(query, folderIDParam);
 

@@ -65,8 +65,8 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
                     }
                     string extension = System.IO.Path.GetExtension(fileName).ToLower();
-                    if ((attachType == (int)Common.Types.AttachmentTypeEnum.ExportTemplateExcel && extension != ".xls" && extension != ".xlsx")
-                        || (attachType == (int)Common.Types.AttachmentTypeEnum.ExportTemplateWord && extension != ".dotx" && extension != ".dot"))
+                    if ((attachType == (int)SelraNia.Common.Types.AttachmentTypeEnum.ExportTemplateExcel && extension != ".xls" && extension != ".xlsx")
+                        || (attachType == (int)SelraNia.Common.Types.AttachmentTypeEnum.ExportTemplateWord && extension != ".dotx" && extension != ".dot"))
                     {
                         throw new LogicException(WebCaptions.AttachmentsNotAllowed + " " + fileName, ServerErrorCodes.GeneralAppError);
                     }

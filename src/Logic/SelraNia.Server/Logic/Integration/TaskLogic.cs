@@ -21,6 +21,7 @@ using static SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Shared.Web.Common.Entities;
 using CDocDataSet = SelraNia.Common.ClientDataSets.CDocDataSet;
 using Messages = SelraNia.Shared.Resources.Messages;
+using ABVacation = SelraNia.Shared.Web.Common.Entities.TopSql.ABVacation;
 
 namespace SelraNia.Server.Logic
 {

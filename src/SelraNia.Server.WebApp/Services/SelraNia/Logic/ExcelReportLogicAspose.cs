@@ -29,6 +29,7 @@ using System.Web;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Common.Entities;
 using LookupValue = SelraNia.Shared.Web.Common.Entities.Templates.LookupValue;
+using UserStatus = SelraNia.Shared.Web.Common.Entities.UserStatus;
 
 namespace SelraNia.Server.Logic
 {

@@ -356,10 +356,10 @@ namespace SelraNia.Shared.Web.Common.Converters
                 return null;
             }
 
-            object relation;
+            FieldsRelation relation;
             if (templatesFields.FieldsRelationsDic.TryGetValue(templateID + "_" + fieldID, out relation))
             {
-                return relation as FieldsRelation;
+                return relation;
             }
 
             return null;

@@ -9,7 +9,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public List<string> Base64List { get; set; }
 		public long DocID { get; set; }
 		public Enums.AttachmentImageViewFileTypeEnum FileType { get; set; }
-		public string Lock { get; set; }
+		public AttachmentLock Lock { get; set; }
 		public string Title { get; set; }
 	}
 }

@@ -1,10 +1,9 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	// What a principal may do with an attachment (ABAttachentPermission.Action).
 	public enum AttachmentPrincipalActions
 	{
+		Delete,
 		Readonly,
 		Update,
-		Delete,
 	}
 }

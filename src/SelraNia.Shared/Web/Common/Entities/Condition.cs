@@ -5,7 +5,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class Condition : Views.ConditionBase
 	{
-		public string AndOr { get; set; }
 		public int Days { get; set; }
 		public DateTime? EndDate { get; set; }
 		public string Field { get; set; }

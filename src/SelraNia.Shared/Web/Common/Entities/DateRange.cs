@@ -5,6 +5,19 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class DateRange
 	{
+		public DateRange()
+		{
+		}
+
+		public DateRange(Enums.PeriodEnum period, DateTime? startDate, DateTime? endDate, int days, string dateField)
+		{
+			Period = period;
+			StartDate = startDate;
+			EndDate = endDate;
+			Days = days;
+			DateField = dateField;
+		}
+
 		public string DateField { get; set; }
 		public DateTime? EndDate { get; set; }
 		public Enums.PeriodEnum Period { get; set; }

@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 	public class DispatcherButton
 	{
 		public string ActionData { get; set; }
-		public string ActionItem { get; set; }
+		public ActionData ActionItem { get; set; }
 		public string ButtonIndex { get; set; }
 		public string ButtonText { get; set; }
 		public string Color { get; set; }

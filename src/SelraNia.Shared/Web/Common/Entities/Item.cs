@@ -31,6 +31,20 @@ namespace SelraNia.Shared.Web.Common.Entities
 		}
 
 		public List<SelraNia.Common.Entities.Activity> Activities { get; set; }
+		public Dictionary<string, string> AdditionalData { get; set; }
+		public long CurrentTreeNodeParentDocId { get; set; }
+		public List<DocRightItem> DocCCItem { get; set; }
+		public List<DocRightItem> DocFromItem { get; set; }
+		public List<DocPrincipalsViewData> DocPrincipalsData { get; set; }
+		public List<DocRightItem> DocToItem { get; set; }
+		public List<FieldValue> Fields { get; set; }
+		public ItemProperties ItemProperties { get; set; }
+		public long OwnerID { get; set; }
+		public long ParentDocID { get; set; }
+		public long PerformingDelegateID { get; set; }
+		public string Person { get; set; }
+		public List<TopSql.ABTrackChange> TrackedFields { get; set; }
+		public string UniqueValue { get; set; }
 		public double? ActualWorkDuration { get; set; }
 		public string AppearsIn { get; set; }
 		public int ApprovalStep { get; set; }
@@ -64,7 +78,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string Reference { get; set; }
 		public DateTime? ReminderAll { get; set; }
 		public DateTime? ReminderMe { get; set; }
-		public List<TopSql.Reminder> Reminders { get; set; }
+		public List<SelraNia.Common.Types.Reminder> Reminders { get; set; }
 		public List<IDNameItemWithAccessRight> Rights { get; set; }
 		public DateTime? ScheduledTo { get; set; }
 		public DateTime? StartDate { get; set; }
@@ -176,7 +190,8 @@ namespace SelraNia.Shared.Web.Common.Entities
 			}
 			try
 			{
-				Item copy = JsonConvert.DeserializeObject<Item>(JsonConvert.SerializeObject(this));
+				JsonSerializerSettings settings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
+				Item copy = (Item)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(this, settings), GetType(), settings);
 				if (copy.SubItems == null)
 				{
 					copy.SubItems = new List<Item>();
@@ -302,7 +317,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 
 		public string ToJSON()
 		{
-			return JsonConvert.SerializeObject(this);
+			return Helpers.JSONHelper.ToJSON(this);
 		}
 
 		// ABFieldsLabel.ValuesLabels: lookup id -> JSON of language ("he_IL") -> label; the labels of lang by lookup id.

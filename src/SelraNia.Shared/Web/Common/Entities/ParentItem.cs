@@ -40,7 +40,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public Dictionary<string, Templates.ParentFieldValue> Fields { get; set; }
 		public List<ItemUserInfo> ItemUserInfo { get; set; }
 		public long ParentDocID { get; set; }
-		public int ParentType { get; set; }
+		public Enums.ParentType ParentType { get; set; }
 		public string Reference { get; set; }
 		public Dictionary<string, Dictionary<string, string>> ResponseFields { get; set; }
 		public string Subject { get; set; }

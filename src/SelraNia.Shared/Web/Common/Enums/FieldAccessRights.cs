@@ -1,11 +1,12 @@
 namespace SelraNia.Shared.Web.Common.Enums
 {
     /// <summary>
-    /// A principal's right on a template field.
+    /// A principal's right on a template field (ABFieldRights.AccessRight: 1 edit, as CanEditField tests it;
+    /// 2 read).
     /// </summary>
     public enum FieldAccessRights
     {
-        Read,
-        Edit
+        Edit = 1,
+        Read = 2
     }
 }

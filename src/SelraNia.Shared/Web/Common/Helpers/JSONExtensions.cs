@@ -1,7 +1,7 @@
 namespace SelraNia.Shared.Web.Common.Helpers
 {
     /// <summary>
-    /// JSONHelper as extension methods: obj.ToJSON(), obj.ToJSONReadOnly(), json.ToObject&lt;T&gt;().
+    /// JSONHelper as extension methods: obj.ToJSON(), obj.ToJSONReadOnly(), obj.ToJSONEnumInt(), json.ToObject&lt;T&gt;().
     /// </summary>
     public static class JSONExtensions
     {
@@ -18,6 +18,16 @@ namespace SelraNia.Shared.Web.Common.Helpers
         public static string ToJSONReadOnly(this object obj, bool ignoreNulls)
         {
             return JSONHelper.ToJSONReadOnly(obj, ignoreNulls);
+        }
+
+        public static string ToJSONReadOnlyNoNulls(this object obj)
+        {
+            return JSONHelper.ToJSONReadOnlyNoNulls(obj);
+        }
+
+        public static string ToJSONEnumInt(this object obj)
+        {
+            return JSONHelper.ToJSONEnumInt(obj);
         }
 
         public static T ToObject<T>(this string json)

@@ -221,7 +221,7 @@ namespace SelraNia.Server.Logic
 
 										if (DocCache.GetDoc(taskID).Status == StatusEnum.Completed)
 										{
-											DocLogic docLogic = (DocLogic)Common.Config.GlobalSettings.Logic.DocLogic;
+											DocLogic docLogic = (DocLogic)SelraNia.Common.Config.GlobalSettings.Logic.DocLogic;
 											docLogic.SetCalculatedCustomFields(taskID);
 											if (task.ParentDocIDs != null)
 											{
@@ -435,7 +435,7 @@ namespace SelraNia.Server.Logic
 								if (decisionIdsToDelete.Count > 0)
 								{
 									//delete decisions
-									afterUpdateHistoryDocs.AddRange(Common.Config.GlobalSettings.Logic.DecisionLogic.DeleteDecision(decisionIdsToDelete.ToArray(), decisionDeleteParams.ToArray()));
+									afterUpdateHistoryDocs.AddRange(SelraNia.Common.Config.GlobalSettings.Logic.DecisionLogic.DeleteDecision(decisionIdsToDelete.ToArray(), decisionDeleteParams.ToArray()));
 								}
 							}
 							else

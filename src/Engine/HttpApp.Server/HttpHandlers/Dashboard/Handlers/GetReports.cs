@@ -5,6 +5,7 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Collections.Generic;
 using System.Web;
+using ReportItem = SelraNia.Shared.Web.Common.Entities.Reports.ReportItem;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

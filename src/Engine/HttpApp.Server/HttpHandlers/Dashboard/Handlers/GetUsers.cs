@@ -7,6 +7,7 @@ using SelraNia.Shared.Web.Common.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Web;
+using FindPrincipalTypeEnum = SelraNia.Common.Types.FindPrincipalTypeEnum;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

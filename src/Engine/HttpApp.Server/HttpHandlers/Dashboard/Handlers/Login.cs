@@ -30,7 +30,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             string json = JSONHelper.ToJSON(principal);
 
             context.Write(json);
-            HttpHandlers.HttpContextExtensions.DebugLogin(context, principal.PrincipalID, json);
+            HttpContextExtensions.DebugLogin(context, principal.PrincipalID, json);
         }
     }
 }

@@ -4,6 +4,7 @@ using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Web;
+using LogoutTypeEnum = SelraNia.Common.Types.LogoutTypeEnum;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {
@@ -16,7 +17,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             string json = JSONHelper.ToJSON(principal);
 
             context.Write(json);
-            HttpHandlers.HttpContextExtensions.Debug(context, -1, json);
+            HttpContextExtensions.Debug(context, -1, json);
         }
     }
 }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using SelraNia.Server.Data.Dashboard;
+using FieldValue = SelraNia.Shared.Web.Common.Entities.Templates.FieldValue;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

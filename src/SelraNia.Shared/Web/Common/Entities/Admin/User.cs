@@ -60,7 +60,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 		public string DisplayName { get; set; }
 		public string DomainName { get; set; }
 		public List<EmailItem> Emails { get; set; }
-		public string ErrorEnum { get; set; }
+		public Enums.ErrorEnum ErrorEnum { get; set; }
 		public bool IsDisabled { get; set; }
 		public bool IsExternal { get; set; }
 		public bool IsGroup { get; set; }

@@ -5,6 +5,17 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 {
 	public class ItemForOldExcelLogic
 	{
+		public ItemForOldExcelLogic()
+		{
+		}
+
+		// A cell of the old excel export: its text, and whether a border closes it.
+		public ItemForOldExcelLogic(string value, bool hasBorderEnd = false)
+		{
+			Value = value;
+			HasBorderEnd = hasBorderEnd;
+		}
+
 		public bool HasBorderEnd { get; set; }
 		public string Value { get; set; }
 	}

@@ -7,6 +7,6 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 	{
 		public long ID { get; set; }
 		public string Name { get; set; }
-		public int ReportType { get; set; }
+		public Enums.ReportTypeEnum ReportType { get; set; }
 	}
 }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	public class ABAttachentPermission
 	{
-		public string Action { get; set; }
+		public AttachmentPrincipalActions Action { get; set; }
 		public long AttachID { get; set; }
 		public long AttachmentID { get; set; }
 		public int PermissionType { get; set; }

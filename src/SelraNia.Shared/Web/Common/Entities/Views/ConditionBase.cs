@@ -5,6 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class ConditionBase
 	{
+		public string AndOr { get; set; }
 		public string Not { get; set; }
 	}
 }

@@ -8,7 +8,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public bool Active { get; set; }
 		public List<Views.ColumnItem> Columns { get; set; }
 		public string ColumnsJSON { get; set; }
-		public int CopyItemsType { get; set; }
+		public CopyItemsTypeEnum CopyItemsType { get; set; }
 		public long CreatedBy { get; set; }
 		public DateTime? CreatedOn { get; set; }
 		public bool IsCopyItems { get; set; }

@@ -17,6 +17,7 @@ using AsHtmlHelper = SelraNia.Server.Data.Dashboard.HtmlHelperAspose;
 namespace SelraNia.Server.Common.Helpers
 {
     using Resources = SelraNia.Shared.Resources;
+    using Activity = SelraNia.Common.Entities.Activity;
     public class CrossViewReportHelper
 	{
         private delegate string FormatterDelegate(Item item, ColumnItem column);

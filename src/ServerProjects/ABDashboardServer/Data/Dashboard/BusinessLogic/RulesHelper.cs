@@ -17,6 +17,7 @@ using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using SelraNia.Shared.Web.Common.Helpers;
 using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
+using Rule = SelraNia.Shared.Web.Common.Entities.Views.Rule;
 
 namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 {

@@ -1,0 +1,7 @@
+namespace SelraNia.Shared.Web.Common.Entities.Enums
+{
+	public static class LockTypeEnum
+	{
+		public const int Disabled = 0;
+	}
+}

@@ -1,0 +1,8 @@
+namespace SelraNia.Shared.Web.Common.Entities.Enums
+{
+	public enum TransferStatusEnum
+	{
+		New,
+		Waiting,
+	}
+}

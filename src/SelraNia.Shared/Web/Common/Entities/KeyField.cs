@@ -1,0 +1,6 @@
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public class KeyField
+	{
+	}
+}
