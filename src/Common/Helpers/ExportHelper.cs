@@ -14,6 +14,7 @@ using SelraNia.Shared.Web.Common.Entities.Enums;
 using Aspose.Cells;
 using Syncfusion.XlsIO;
 using FieldValue = SelraNia.Shared.Web.Common.Entities.Templates.FieldValue;
+using SelraNia.Shared.Web.Common.Entities.Templates;
 
 namespace SelraNia.Server.Common.Helpers
 {

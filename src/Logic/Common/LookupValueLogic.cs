@@ -10,6 +10,7 @@ using SelraNia.Common.Entities;
 using SelraNia.Common.DataSets;
 
 using SelraNia.Server.Data;
+using Types = SelraNia.Common.Types;
 
 namespace SelraNia.Server.Logic
 {

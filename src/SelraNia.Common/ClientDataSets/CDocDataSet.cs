@@ -5,7 +5,6 @@ using System.Globalization;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
-using DbType = SelraNia.Common.Types.DbType;
 
 namespace SelraNia.Common.ClientDataSets
 {
@@ -849,7 +848,7 @@ namespace SelraNia.Common.ClientDataSets
 			public DataColumn FieldIDColumn { get { return Columns["FieldID"]; } }
 			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
 
-			public CustomFieldsRow AddCustomFieldsRow(long docID, long fieldID, long principalID, string stringValue, int intValue, double floatValue, DateTime dateValue, string fieldName, string fieldDisplayString, FieldUsageEnum fieldUsage, DbType fieldDataType)
+			public CustomFieldsRow AddCustomFieldsRow(long docID, long fieldID, long principalID, string stringValue, int intValue, double floatValue, DateTime dateValue, string fieldName, string fieldDisplayString, FieldUsageEnum fieldUsage, int fieldDataType)
 			{
 				return AddTypedRow(docID, fieldID, principalID, stringValue, intValue, floatValue, dateValue, fieldName, fieldDisplayString, fieldUsage, fieldDataType);
 			}
@@ -905,7 +904,7 @@ namespace SelraNia.Common.ClientDataSets
 
 			public FieldUsageEnum FieldUsage { get { return (FieldUsageEnum)GetValue<int>("FieldUsage"); } set { this["FieldUsage"] = (int)value; } }
 
-			public DbType FieldDataType { get { return (DbType)GetValue<int>("FieldDataType"); } set { this["FieldDataType"] = (int)value; } }
+			public int FieldDataType { get { return GetValue<int>("FieldDataType"); } set { this["FieldDataType"] = value; } }
 		}
 
 		[Serializable]

@@ -78,6 +78,8 @@ namespace SelraNia.Common.DataSets
 			return (TRow)Rows.Find(key);
 		}
 
+		// DataTable.NewRowArray (not virtual) makes the arrays of Select and GetErrors of this type,
+		// so (TRow[])table.Select(filter) casts work
 		protected override Type GetRowType()
 		{
 			return typeof(TRow);

@@ -58,28 +58,22 @@ namespace SelraNia.Common.Search
         /// <summary>The kind of criterion (BooleanType, DateType, NumericType, StringType, FixedListType, EditableListType, UserType, SearchType) a data type searches as.</summary>
         public static FieldDataTypeEnum GetCategory(FieldDataTypeEnum dataType)
         {
+            // FieldDataTypeEnum holds the database codes, so several names share one value: Bool stands for
+            // BOOL and Int (code 1), Date for DATE, DateTime and Datetime (2), Numeric for Number, FLOAT and Float (3).
             switch (dataType)
             {
                 case FieldDataTypeEnum.BooleanType:
-                case FieldDataTypeEnum.BOOL:
-                case FieldDataTypeEnum.BOOLEAN:
                 case FieldDataTypeEnum.Bool:
+                case FieldDataTypeEnum.BOOLEAN:
                 case FieldDataTypeEnum.Boolean:
                     return FieldDataTypeEnum.BooleanType;
                 case FieldDataTypeEnum.DateType:
-                case FieldDataTypeEnum.DATE:
                 case FieldDataTypeEnum.Date:
-                case FieldDataTypeEnum.DateTime:
-                case FieldDataTypeEnum.Datetime:
                     return FieldDataTypeEnum.DateType;
                 case FieldDataTypeEnum.NumericType:
                 case FieldDataTypeEnum.Numeric:
-                case FieldDataTypeEnum.Number:
-                case FieldDataTypeEnum.Int:
                 case FieldDataTypeEnum.Integer:
                 case FieldDataTypeEnum.Decimal:
-                case FieldDataTypeEnum.FLOAT:
-                case FieldDataTypeEnum.Float:
                     return FieldDataTypeEnum.NumericType;
                 case FieldDataTypeEnum.FixedListType:
                 case FieldDataTypeEnum.List:

@@ -291,8 +291,9 @@ namespace SelraNia.Server.Data.Dashboard
             return mergedList;
         }
 
-        internal List<Item> GetGridData(long principalID, long delegateID, ViewItem viewItem, long solutionID, bool dispachMode, long groupID = -1, long statisticID = -1, bool isTreeView = false, List<long> ids = null)
+        internal List<Item> GetGridData(long principalID, long delegateID, ViewItem view, long solutionID = -1, bool dispachMode = false, long groupID = -1, long statisticID = -1, bool isTreeView = false, List<long> ids = null)
         {
+            ViewItem viewItem = view;
             Log.Debug("Entering GetGridData parameters are: " +
                     "principalID: " + principalID +
                     ", delegateID: " + delegateID +

@@ -17,6 +17,7 @@ using SelraNia.Shared.Web.Common.Entities.Admin;
 using SelraNia.Shared.Web.Common.Helpers;
 using static SelraNia.Server.Common.StaticFields.StaticFields;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
+using BusinessLogic = SelraNia.Server.Data.Dashboard.BusinessLogic;
 
 namespace SelraNia.Server.AdminConsole
 {

@@ -24,6 +24,7 @@ using System.Linq;
 using System.Security.Principal;
 using System.Web;
 using static Dapper.SqlMapper;
+using ParentType = SelraNia.Shared.Web.Common.Entities.Enums.ParentType;
 
 namespace SelraNia.Server.Logic
 {

@@ -35,7 +35,7 @@ namespace SelraNia.Server.Utilities
             #endregion set params data to the current thread
         }
 
-        public static T GetParameterFromContextParams<T>(string key, T defaultValue)
+        public static T GetParameterFromContextParams<T>(string key, T defaultValue = default(T))
         {
             T res = defaultValue;
 

@@ -1,28 +1,27 @@
-using System;
 using SelraNia.Common.Types;
 
 namespace SelraNia.Common.Meeting.MeetingsPublish
 {
     /// <summary>
-    /// Which details of a meeting form are set. The meeting logic tests these bits against MeetingDetails.DetailMask,
-    /// so each detail that MeetingDetailsValidFields knows has the same bit; the others use bits it leaves free.
+    /// The MeetingDetailsValidFields bits of a meeting form's details, under the names the meeting logic tests
+    /// against MeetingDetails.DetailMask (the properties of MeetingDetails that each bit sets).
     /// </summary>
-    [Flags]
-    public enum FormDetailsMask : long
+    public static class FormDetailsMask
     {
-        None = 0,
-        Agenda = (long)MeetingDetailsValidFields.Agenda,
-        CcRecipients = (long)MeetingDetailsValidFields.CcRecipients,
-        DateStart = (long)MeetingDetailsValidFields.DateStart,
-        DescriptionText = (long)MeetingDetailsValidFields.DescriptionTextGenerated,
-        DateEnd = (long)MeetingDetailsValidFields.EndDate,
-        MinutedBy = (long)MeetingDetailsValidFields.MinutedBy,
-        ParticipentRecipients = (long)MeetingDetailsValidFields.ParticipentRecipients,
-        Scratchpad = (long)MeetingDetailsValidFields.Scratchpad,
-        Subject = (long)MeetingDetailsValidFields.Subject,
-        FolderID = 1L << 24,
-        TemplateID = 1L << 25,
-        ParentID = 1L << 26,
-        AbsentRecipients = 1L << 27
+        public const MeetingDetailsValidFields None = MeetingDetailsValidFields.None;
+        public const MeetingDetailsValidFields AbsentRecipients = MeetingDetailsValidFields.AbsentRecipients;
+        public const MeetingDetailsValidFields Agenda = MeetingDetailsValidFields.Agenda;
+        public const MeetingDetailsValidFields CcRecipients = MeetingDetailsValidFields.CcRecipients;
+        public const MeetingDetailsValidFields DateEnd = MeetingDetailsValidFields.DateEnd;
+        public const MeetingDetailsValidFields DateStart = MeetingDetailsValidFields.DateStart;
+        // the description text comes either as such or generated from the HTML description (PublishItem)
+        public const MeetingDetailsValidFields DescriptionText = MeetingDetailsValidFields.DescriptionText | MeetingDetailsValidFields.DescriptionTextGenerated;
+        public const MeetingDetailsValidFields FolderID = MeetingDetailsValidFields.FolderID;
+        public const MeetingDetailsValidFields MinutedBy = MeetingDetailsValidFields.MinutedBy;
+        public const MeetingDetailsValidFields ParentID = MeetingDetailsValidFields.ParentID;
+        public const MeetingDetailsValidFields ParticipentRecipients = MeetingDetailsValidFields.ParticipentRecipients;
+        public const MeetingDetailsValidFields Scratchpad = MeetingDetailsValidFields.Scratchpad;
+        public const MeetingDetailsValidFields Subject = MeetingDetailsValidFields.Subject;
+        public const MeetingDetailsValidFields TemplateID = MeetingDetailsValidFields.TemplateID;
     }
 }

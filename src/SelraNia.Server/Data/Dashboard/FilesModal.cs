@@ -57,7 +57,7 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 using (var stream = new MemoryStream(Licenses.Aspose_Total))
                 {
-                    License words = new License();
+                    Aspose.Words.License words = new Aspose.Words.License();
                     words.SetLicense(stream);
                     stream.Position = 0;
                     FormLicense form = new FormLicense();

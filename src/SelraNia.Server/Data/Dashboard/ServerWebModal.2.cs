@@ -17,6 +17,7 @@ using SelraNia.Common.Validation;
 using SelraNia.Shared.Web.Common.Helpers;
 using SelraNia.Shared.Web.Common.Entities.Base;
 using Messages = SelraNia.Shared.Resources.Messages;
+using SelraNia.Common.Logging;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -11,6 +11,7 @@ using SelraNia.Shared.Web.Common.Helpers;
 using cx = SelraNia.Shared.Web.Common.Helpers.ClientSuccess<SelraNia.Shared.Web.Common.Entities.Admin.AdminConfig, SelraNia.Shared.Web.Common.Entities.Admin.AdminData>;
 using cs = SelraNia.Shared.Web.Common.Helpers.ClientSuccess<string>;
 using System.Diagnostics;
+using LogoutTypeEnum = SelraNia.Common.Types.LogoutTypeEnum;
 
 namespace SelraNia.Server.HttpHandlers.AdminConsole
 {

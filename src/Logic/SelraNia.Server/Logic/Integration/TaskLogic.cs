@@ -22,6 +22,7 @@ using SelraNia.Shared.Web.Common.Entities;
 using CDocDataSet = SelraNia.Common.ClientDataSets.CDocDataSet;
 using Messages = SelraNia.Shared.Resources.Messages;
 using ABVacation = SelraNia.Shared.Web.Common.Entities.TopSql.ABVacation;
+using SelraNia.Shared.Web.Common.Entities.TopSql;
 
 namespace SelraNia.Server.Logic
 {

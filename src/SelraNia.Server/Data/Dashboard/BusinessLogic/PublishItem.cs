@@ -35,6 +35,7 @@ using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
 using Field = SelraNia.Shared.Web.Common.Entities.Templates.Field;
 using Template = SelraNia.Shared.Web.Common.Entities.Templates.Template;
 using Attachment = SelraNia.Shared.Web.Common.Entities.Attachment;
+using Rule = SelraNia.Shared.Web.Common.Entities.Views.Rule;
 
 namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 {

@@ -6,6 +6,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 	public class KeyFieldsContainer
 	{
 		public List<KeyFieldItem> Items { get; set; }
-		public string KeyFields { get; set; }
+		public List<KeyField> KeyFields { get; set; }
 	}
 }

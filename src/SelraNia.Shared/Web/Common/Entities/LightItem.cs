@@ -23,7 +23,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public DateTime? ModifiedOn { get; set; }
 		public int OnTimeStatus { get; set; }
 		public DateTime? OriginalDueDate { get; set; }
-		public List<ParentItem> ParentItems { get; set; }
+		public List<LightParentItem> ParentItems { get; set; }
 		public int Priority { get; set; }
 		public Dictionary<string,string> Properties { get; set; }
 		public DateTime? PublishedDate { get; set; }

@@ -19,6 +19,7 @@ using System.Runtime;
 using System.Data.SqlTypes;
 using SelraNia.Shared.Web.Common;
 using SelraNia.Common.Helpers;
+using UserStatus = SelraNia.Shared.Web.Common.Entities.UserStatus;
 
 namespace SelraNia.Server.Data.Dashboard
 {

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Web;
 using SelraNia.Server.Data.Dashboard;
 using FieldValue = SelraNia.Shared.Web.Common.Entities.Templates.FieldValue;
+using SelraNia.Shared.Web.Common.Entities.Templates;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

@@ -108,7 +108,7 @@ namespace SelraNia.Server.License
             get { return this.siteLicense; }
         }
 
-               public static Exception CheckLicensePeriod(bool throwIfExpired)
+               public static Exception CheckLicensePeriod(bool throwIfExpired = true)
         {
             try
             {
@@ -156,7 +156,7 @@ namespace SelraNia.Server.License
             return null;
         }
 
-        public static Exception CheckLicenseDomain(bool throwIfInvalid)
+        public static Exception CheckLicenseDomain(bool throwIfInvalid = true)
         {
             try
             {

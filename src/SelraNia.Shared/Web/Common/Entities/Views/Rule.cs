@@ -4,7 +4,8 @@ using System.Collections.Generic;
 namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	// A template rule (Template.Rules): when its condition (Field, Operator, Values, dates) holds on the screens
-	// in When, it acts on AffectedField for AffectedUsers; RuleID is the kind of rule (ConditionTypeEnum).
+	// in When (on the item, or its parent with ParentItem), it acts on AffectedField for AffectedUsers; RuleID is the
+	// kind of rule (ConditionTypeEnum).
 	public class Rule : ConditionBase
 	{
 		public long RuleID { get; set; }
@@ -18,5 +19,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public string AffectedField { get; set; }
 		public List<string> AffectedUsers { get; set; }
 		public string Extra { get; set; }
+		public bool ParentItem { get; set; }
+		public string TemplateID { get; set; }
 	}
 }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class SubItemsAutoInsertionInfo
 	{
-		public Templates.FullTemplate AutoInsertionData { get; set; }
+		public Templates.AutoInsertionData AutoInsertionData { get; set; }
 		public long DocID { get; set; }
 		public long ViewID { get; set; }
 	}
