@@ -76,11 +76,11 @@ INNER JOIN ABPrincipals P ON P.PrincipalID = PM.PrincipalID
 		public List<UserActivityReportItem> GetUserActivityReportData(long principalID, DateTime startDate, DateTime endDate) {
 			Log.DebugFormat("Entering GetUserActivityReportData, principalID: {0}, startDate: {1}, endDate: {2}", principalID, startDate, endDate);
 			List<UserActivityReportItem> gridData = new List<UserActivityReportItem>();
-			PrincipalItem currPrincipal = PrincipalInfo.GetPrincipal(loadDispatcherSettings: false);
+			PrincipalItem currPrincipal = PrincipalInfo.GetPrincipal();
 			if (currPrincipal.IsDispatcherSettingsChangeAllowed && SettingsModal.Modal.GetServerSettings("MonitorUserActivity", defValue: false)) {
 				Database db = GetDB(false);
 				Sql sql = global::SelraNia.Shared.Web.Common.Entities.TopSql.StoredProcedures.SelraNia.GetUserActivityReportData(principalID, startDate, endDate);
-				Tuple<List<UserActivityDocData>, List<UserActivityReportRawData>> res = db.FetchMultiple<UserActivityDocData, UserActivityReportRawData>(sql);
+				Tuple<List<UserActivityDocData>, List<UserActivityReportRawData>> res = db.FetchMultiple<UserActivityDocData, UserActivityReportRawData>(sql).ToTuple();
 				var items = res.Item1;
 				var entries = res.Item2;
 				gridData = ConvertDataToUserActivityReportItemList(items, entries);
@@ -319,7 +319,7 @@ INNER JOIN ABPrincipals P ON P.PrincipalID = PM.PrincipalID
 							sla = sla / 24;
 						} else {
 							if (templateID > 0) {
-								var template = TemplateModal.Modal.GetTemplate(principalID, delegateID, loadParameters: true);
+								var template = TemplateModal.Modal.GetTemplate(delegateID, templateID);
 								if (template != null && template.Duration == 0) {
 									sla = sla / 24;
 								}

@@ -535,7 +535,7 @@ namespace SelraNia.Server.Logic
 							if (!notToPublishChildrenList.Contains(childID))
 							{
 								EntityState state = children[childID];
-								if (state.ItemStatus != StatusEnum.None || state.UserStatus != UserStatusEnum.None)
+								if (state.ItemStatus != StatusEnum.None || state.UserStatus != StatusEnum.None)
 								{
 									EntityIDDataSet publishChildren = DocCommands.PublishDoc(
 										childID, currentSession.AccountID, currentSession.UserID, state.ItemStatus, state.UserStatus);

@@ -495,7 +495,7 @@ DROP TABLE #RES";
 			}
 
 			Database DB = GetDB();
-			Tuple<List<ParentItem>, List<UserStatus>> t = DB.FetchMultiple<ParentItem, UserStatus>(sql);
+			Tuple<List<ParentItem>, List<UserStatus>> t = DB.FetchMultiple<ParentItem, UserStatus>(sql).ToTuple();
 			List<ParentItem> subItems = t.Item1;
 			List<UserStatus> userStatus = t.Item2;
 

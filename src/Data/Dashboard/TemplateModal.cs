@@ -23,6 +23,7 @@ using SelraNia;
 using SelraNia.Shared;
 using SelraNia.Shared.Web.Resources;
 using System.Web.UI;
+using SelraNia.Shared.Web.Resources.Enums;
 
 namespace SelraNia.Server.Data.Dashboard
 {

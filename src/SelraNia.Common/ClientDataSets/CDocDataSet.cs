@@ -848,7 +848,7 @@ namespace SelraNia.Common.ClientDataSets
 			public DataColumn FieldIDColumn { get { return Columns["FieldID"]; } }
 			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
 
-			public CustomFieldsRow AddCustomFieldsRow(long docID, long fieldID, long principalID, string stringValue, int intValue, double floatValue, DateTime dateValue, string fieldName, string fieldDisplayString, FieldUsageEnum fieldUsage, int fieldDataType)
+			public CustomFieldsRow AddCustomFieldsRow(long docID, long fieldID, long principalID, string stringValue, int intValue, double floatValue, DateTime dateValue, string fieldName, string fieldDisplayString, int fieldUsage, int fieldDataType)
 			{
 				return AddTypedRow(docID, fieldID, principalID, stringValue, intValue, floatValue, dateValue, fieldName, fieldDisplayString, fieldUsage, fieldDataType);
 			}
@@ -902,7 +902,7 @@ namespace SelraNia.Common.ClientDataSets
 			public string FieldDisplayString { get { return GetValue<string>("FieldDisplayString", null); } set { this["FieldDisplayString"] = value; } }
 			public bool IsFieldDisplayStringNull() { return IsNull("FieldDisplayString"); }
 
-			public FieldUsageEnum FieldUsage { get { return (FieldUsageEnum)GetValue<int>("FieldUsage"); } set { this["FieldUsage"] = (int)value; } }
+			public int FieldUsage { get { return GetValue<int>("FieldUsage"); } set { this["FieldUsage"] = value; } }
 
 			public int FieldDataType { get { return GetValue<int>("FieldDataType"); } set { this["FieldDataType"] = value; } }
 		}

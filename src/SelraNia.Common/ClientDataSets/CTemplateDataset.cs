@@ -429,7 +429,7 @@ namespace SelraNia.Common.ClientDataSets
 				AddColumn("Properties", typeof(string));
 				AddColumn("DataType", typeof(int));
 				AddColumn("IsPrivate", typeof(bool));
-				AddColumn("IsKey", typeof(bool));
+				AddColumn("IsKey", typeof(int));
 				AddColumn("LookupParentID", typeof(long));
 				AddColumn("SortIndex", typeof(float));
 				AddColumn("Required", typeof(bool));
@@ -508,7 +508,7 @@ namespace SelraNia.Common.ClientDataSets
 			public bool IsPrivate { get { return GetValue<bool>("IsPrivate"); } set { this["IsPrivate"] = value; } }
 			public bool IsIsPrivateNull() { return IsNull("IsPrivate"); }
 
-			public bool IsKey { get { return GetValue<bool>("IsKey"); } set { this["IsKey"] = value; } }
+			public int IsKey { get { return GetValue<int>("IsKey"); } set { this["IsKey"] = value; } }
 			public bool IsIsKeyNull() { return IsNull("IsKey"); }
 
 			public long LookupParentID { get { return GetValue<long>("LookupParentID"); } set { this["LookupParentID"] = value; } }
@@ -691,7 +691,7 @@ namespace SelraNia.Common.ClientDataSets
 			{
 				AddColumn("LookupID", typeof(long));
 				AddColumn("FieldID", typeof(long));
-				AddColumn("SortOrder", typeof(long));
+				AddColumn("SortOrder", typeof(int));
 				AddColumn("ExternalSourceKey", typeof(string));
 				AddColumn("Value", typeof(string));
 				AddColumn("ParentLookupID", typeof(long));
@@ -744,7 +744,7 @@ namespace SelraNia.Common.ClientDataSets
 
 			public long FieldID { get { return GetValue<long>("FieldID"); } set { this["FieldID"] = value; } }
 
-			public long SortOrder { get { return GetValue<long>("SortOrder"); } set { this["SortOrder"] = value; } }
+			public int SortOrder { get { return GetValue<int>("SortOrder"); } set { this["SortOrder"] = value; } }
 			public bool IsSortOrderNull() { return IsNull("SortOrder"); }
 
 			public string ExternalSourceKey { get { return GetValue<string>("ExternalSourceKey", null); } set { this["ExternalSourceKey"] = value; } }

@@ -200,6 +200,7 @@ namespace SelraNia.Common.DataSets
 				AddColumn("FloatValue", typeof(float));
 				AddColumn("DateValue", typeof(DateTime));
 				AddColumn("IsManualCalc", typeof(bool));
+				AddColumn("PropertiesJSON", typeof(string));
 				SetKey("DocID", "FieldID", "PrincipalID");
 			}
 
@@ -228,6 +229,7 @@ namespace SelraNia.Common.DataSets
 			public float FloatValue { get { return GetValue<float>("FloatValue"); } set { this["FloatValue"] = value; } }
 			public DateTime DateValue { get { return GetValue<DateTime>("DateValue"); } set { this["DateValue"] = value; } }
 			public bool IsManualCalc { get { return GetValue<bool>("IsManualCalc", false); } set { this["IsManualCalc"] = value; } }
+			public string PropertiesJSON { get { return GetValue<string>("PropertiesJSON", null); } set { this["PropertiesJSON"] = value; } }
 
 			public bool IsStringValueNull() { return IsNull("StringValue"); }
 			public bool IsIntValueNull() { return IsNull("IntValue"); }

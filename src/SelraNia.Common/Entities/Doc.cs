@@ -402,6 +402,17 @@ namespace SelraNia.Common.Entities
 		/// The newest activities older than lastActivityID, at most count of them (only user activities when responseOnly;
 		/// with ensureResponse the current account's latest response is always included).
 		/// </summary>
+		/// <summary>The latest activities before lastActivityID (long.MinValue: from the newest); count below 0: all of them.</summary>
+		public List<Activity> GetLatestActivities(long lastActivityID, int count, bool responseOnly, bool ensureResponse)
+		{
+			int currentlyShown = 0, totalAvailable = 0;
+			if (lastActivityID == long.MinValue)
+				lastActivityID = long.MaxValue;
+			if (count < 0)
+				count = int.MaxValue;
+			return GetLatestActivities(lastActivityID, count, responseOnly, ensureResponse, ref currentlyShown, ref totalAvailable);
+		}
+
 		public List<Activity> GetLatestActivities(long lastActivityID, int count, bool responseOnly, bool ensureResponse, ref int currentlyShown, ref int totalAvailable)
 		{
 			long accountID = CurrentAccountID;

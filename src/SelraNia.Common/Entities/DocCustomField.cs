@@ -17,6 +17,7 @@ namespace SelraNia.Common.Entities
 			if (!row.IsNull("FloatValue"))
 				FloatValue = Convert.ToSingle(row["FloatValue"]);
 			DateValue = row.IsNull("DateValue") ? Entity.NULL_DATE : (DateTime)row["DateValue"];
+			PropertiesJSON = row.Table.Columns.Contains("PropertiesJSON") ? row["PropertiesJSON"] as string : null;
 			IsManualCalc = row.Table.Columns.Contains("IsManualCalc") && !row.IsNull("IsManualCalc") && (bool)row["IsManualCalc"];
 			IsNullValue = row.IsNull("StringValue") && row.IsNull("IntValue") && row.IsNull("FloatValue") && row.IsNull("DateValue");
 		}
@@ -29,6 +30,8 @@ namespace SelraNia.Common.Entities
 		public float FloatValue { get; set; }
 		public DateTime DateValue { get; set; }
 		public bool IsManualCalc { get; set; }
+		/// <summary>The value's properties (ABCustomFields.PropertiesJSON: the elaboration and the like), as JSON.</summary>
+		public string PropertiesJSON { get; set; }
 		public bool IsNullValue { get; private set; }
 
 		/// <summary>Boolean fields are stored in IntValue (1 = true).</summary>

@@ -10,7 +10,7 @@ namespace SelraNia.Common.Types
 		public string Description { get; set; }
 		public long InheritsFrom { get; set; }
 		public bool IsInfluencing { get; set; }
-		public bool IsKey { get; set; }
+		public int IsKey { get; set; }
 		public bool IsPrivate { get; set; }
 		public bool IsRequired { get; set; }
 		public long LookupParentID { get; set; }

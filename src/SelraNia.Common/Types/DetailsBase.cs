@@ -37,10 +37,16 @@ namespace SelraNia.Common.Types
 		public void Set(TMask field, object value)
 		{
 			string name = field.ToString();
-			PropertyInfo property = FindProperty(field);
+			MemberInfo member = FindMember(field);
+			PropertyInfo property = member as PropertyInfo;
+			FieldInfo fieldInfo = member as FieldInfo;
 			if (property != null)
 			{
 				property.SetValue(this, ConvertValue(value, property.PropertyType), null);
+			}
+			else if (fieldInfo != null)
+			{
+				fieldInfo.SetValue(this, ConvertValue(value, fieldInfo.FieldType));
 			}
 			else
 			{
@@ -60,8 +66,19 @@ namespace SelraNia.Common.Types
 			return true;
 		}
 
-		// The property named as the field (or as another name of the same field value).
-		private PropertyInfo FindProperty(TMask field)
+		/// <summary>SetIfDirty for values of two types (an enum and its number, say): they are compared as numbers where both are.</summary>
+		public bool SetIfDirty(TMask field, object currentValue, object newValue)
+		{
+			if (AreEqual(currentValue, newValue))
+			{
+				return false;
+			}
+			Set(field, newValue);
+			return true;
+		}
+
+		// The property (or public field) named as the field (or as another name of the same field value).
+		private MemberInfo FindMember(TMask field)
 		{
 			long bits = Convert.ToInt64(field);
 			foreach (string candidate in Enum.GetNames(typeof(TMask)))
@@ -74,6 +91,11 @@ namespace SelraNia.Common.Types
 				if (property != null && property.CanWrite && property.GetIndexParameters().Length == 0)
 				{
 					return property;
+				}
+				FieldInfo fieldInfo = GetType().GetField(candidate, BindingFlags.Public | BindingFlags.Instance);
+				if (fieldInfo != null && !fieldInfo.IsInitOnly)
+				{
+					return fieldInfo;
 				}
 			}
 			return null;
@@ -125,7 +147,36 @@ namespace SelraNia.Common.Types
 					}
 				}
 			}
+			if (a.GetType() != b.GetType() && IsNumber(a) && IsNumber(b))
+			{
+				return Convert.ToDecimal(a) == Convert.ToDecimal(b);
+			}
 			return a.Equals(b);
+		}
+
+		private static bool IsNumber(object value)
+		{
+			if (value is Enum)
+			{
+				return true;
+			}
+			switch (Type.GetTypeCode(value.GetType()))
+			{
+				case TypeCode.Byte:
+				case TypeCode.SByte:
+				case TypeCode.Int16:
+				case TypeCode.UInt16:
+				case TypeCode.Int32:
+				case TypeCode.UInt32:
+				case TypeCode.Int64:
+				case TypeCode.UInt64:
+				case TypeCode.Single:
+				case TypeCode.Double:
+				case TypeCode.Decimal:
+					return true;
+				default:
+					return false;
+			}
 		}
 
 		private static object ConvertValue(object value, Type target)

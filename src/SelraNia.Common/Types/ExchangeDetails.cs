@@ -10,7 +10,7 @@ namespace SelraNia.Common.Types
 		public string Address { get; set; }
 		public string Alias { get; set; }
 		public string FriendlyName { get; set; }
-		public string LegacyMailboxURI { get; set; }
+		public bool LegacyMailboxURI { get; set; }
 		public bool SecuredProtocol { get; set; }
 		public bool FormsBasedAuth { get; set; }
 	}

@@ -6,7 +6,7 @@ namespace SelraNia.Common.Types
 {
 	/// <summary>One named section of a SettingsCollection: string values by key (case-insensitive).</summary>
 	[Serializable]
-	public class SettingsSection
+	public class SettingsSection : SelraNia.Common.Config.Section
 	{
 		private readonly string name;
 		private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -52,7 +52,7 @@ namespace SelraNia.Common.Types
 			return Contains(key);
 		}
 
-		public void Set(string key, object value)
+		public override void Set(string key, object value)
 		{
 			if (key == null)
 			{

@@ -24,9 +24,9 @@ namespace SelraNia.Common.Types
 		public bool SaveAsDraft { get; set; }
 		public SendMailEnum MailOptionsKeys { get; set; }
 
-		public bool IsCommentEmpty
+		public bool IsCommentEmpty()
 		{
-			get { return string.IsNullOrEmpty(Comment) && string.IsNullOrEmpty(RichComment); }
+			return string.IsNullOrEmpty(Comment) && string.IsNullOrEmpty(RichComment);
 		}
 	}
 }

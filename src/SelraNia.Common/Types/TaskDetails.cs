@@ -7,7 +7,8 @@ namespace SelraNia.Common.Types
 	public class TaskDetails : DetailsBase<TaskDetailsValidFields>
 	{
 		public string CalendarReference { get; set; }
-		public long[] CcRecipients { get; set; }
+		// a field: TaskLogic passes it (and ToRecipients) by ref
+		public long[] CcRecipients;
 		public string Comment { get; set; }
 		public DateTime DatePlannedComplete { get; set; }
 		public DateTime DateStart { get; set; }
@@ -41,7 +42,7 @@ namespace SelraNia.Common.Types
 		public DateTime ScheduledTo { get; set; }
 		public string Subject { get; set; }
 		public long TemplateID { get; set; }
-		public long[] ToRecipients { get; set; }
+		public long[] ToRecipients;
 		public string UserProperties { get; set; }
 
 		/// <summary>The TaskDetailsValidFields values under the name older code uses for them.</summary>

@@ -7,7 +7,7 @@ namespace SelraNia.Common.Types
 	public class TaskReopen
 	{
 		public long TaskID { get; set; }
-		public byte[] Timestamp { get; set; }
+		public int Timestamp { get; set; }
 		public string Comment { get; set; }
 		public string RichComment { get; set; }
 		public SendMailEnum MailOptionsKeys { get; set; }

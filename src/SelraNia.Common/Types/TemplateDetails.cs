@@ -11,8 +11,9 @@ namespace SelraNia.Common.Types
 		public bool AllowReject { get; set; }
 		public bool AllowSkipPendingApproval { get; set; }
 		public long[] AttachmentIDs { get; set; }
-		public long[] DecisionCC { get; set; }
-		public long[] DecisionTo { get; set; }
+		// the principal lists are fields: TemplateLogic passes them by ref
+		public long[] DecisionCC;
+		public long[] DecisionTo;
 		public string DefaultDescription { get; set; }
 		public int DefaultDuration { get; set; }
 		public string DefaultSubject { get; set; }
@@ -24,15 +25,15 @@ namespace SelraNia.Common.Types
 		public bool IsCorrespondence { get; set; }
 		public bool IsParentItem { get; set; }
 		public bool IsRecurrent { get; set; }
-		public long[] MeetingAbsents { get; set; }
-		public long[] MeetingDistribution { get; set; }
-		public long[] MeetingParticipants { get; set; }
+		public long[] MeetingAbsents;
+		public long[] MeetingDistribution;
+		public long[] MeetingParticipants;
 		public string Name { get; set; }
 		public long RecurrenceSubTypeID { get; set; }
-		public string RequireResponseOnComplete { get; set; }
+		public bool RequireResponseOnComplete { get; set; }
 		public long StateMachineID { get; set; }
-		public long[] TaskCC { get; set; }
-		public long[] TaskTo { get; set; }
+		public long[] TaskCC;
+		public long[] TaskTo;
 		public long TemplateID { get; set; }
 
 		public TemplateDetailsValidFields DetailsMask

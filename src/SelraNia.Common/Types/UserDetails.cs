@@ -9,7 +9,7 @@ namespace SelraNia.Common.Types
 		public string Department { get; set; }
 		public bool IsPrivate { get; set; }
 		public string JobTitle { get; set; }
-		public string UserClient { get; set; }
+		public ClientType UserClient { get; set; }
 		public UserTypesEnum UserType { get; set; }
 		public PrincipalDetails principalDetails { get; set; }
 		public long[] userDelegates { get; set; }

@@ -32,7 +32,7 @@ namespace SelraNia.Common.Utilities
 		}
 
 		/// <summary>"a, b, c" (for log texts); "null" for null.</summary>
-		public static string ArrayToString(System.Collections.IEnumerable items)
+		public static string ArrayToString(this System.Collections.IEnumerable items)
 		{
 			if (items == null)
 			{

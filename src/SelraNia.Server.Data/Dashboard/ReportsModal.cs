@@ -363,7 +363,7 @@ WHERE A.AttachType = 11 OR A.AttachType = 12", par);
             if (ignorePermisson)
             {
                 var principal = new PrincipalItem() { PrincipalID = 1, Role = UserRoleEnum.SelraNiaSuperAdmin.ToString() };
-                templatesFields = TemplateModal.Modal.GetTemplates(principal, 1);
+                templatesFields = TemplateModal.Modal.GetTemplates(principal, 1, false);
             }
 
             Log.Debug("ExportToExcel - got " + (templatesFields?.Templates?.Count ?? 0) + " templates and " + (templatesFields?.Fields?.Count ?? 0) + " fields");
@@ -396,7 +396,7 @@ WHERE A.AttachType = 11 OR A.AttachType = 12", par);
             if (ignorePermisson)
             {
                 var principal = new PrincipalItem() { PrincipalID = 1, Role = UserRoleEnum.SelraNiaSuperAdmin.ToString() };
-                templatesFields = TemplateModal.Modal.GetTemplates(principal, 1);
+                templatesFields = TemplateModal.Modal.GetTemplates(principal, 1, false);
             }
 
             Log.Debug("ExportToExcel - got " + (templatesFields?.Templates?.Count ?? 0) + " templates and " + (templatesFields?.Fields?.Count ?? 0) + " fields");
@@ -467,18 +467,18 @@ WHERE A.AttachType = 11 OR A.AttachType = 12", par);
             var ms = new MemoryStream();
             if (format == ExportFormat.PDF)
             {
-                var pdfExportLogic = new PDFReportLogic(delegateID, principal, templatesFields, useDateTime, groupingField, sortField, sortOrder, reportDesign, url: url, newLinesCount: newLinesCount, currPrincipal: useDelegateSettings ? principalDelegate : null);
+                var pdfExportLogic = new PDFReportLogic(delegateID, principal, templatesFields, useDateTime, groupingField, sortField, sortOrder, reportDesign, baseUrl: url, numberOfNewLines: newLinesCount, delegateItem: useDelegateSettings ? principalDelegate : null);
                 ms = pdfExportLogic.CreateReportPDF(columns, reportTitle, items, fieldProperties, viewID);
             }
             else if (SettingsModal.Modal.GetServerSettings("UseAsposeForExcelExport", true))
             {
-                var excelExport = new ExcelReportLogicAspose(delegateID, principal, templatesFields, useDateTime, groupingField, sortField, sortOrder, reportDesign, url: url, newLinesCount: newLinesCount, currPrincipal: useDelegateSettings ? principalDelegate : null);
+                var excelExport = new ExcelReportLogicAspose(delegateID, principal, templatesFields, useDateTime, groupingField, sortField, sortOrder, reportDesign, baseUrl: url, numberOfNewLines: newLinesCount, delegateItem: useDelegateSettings ? principalDelegate : null);
                 ms = excelExport.CreateExcel(reportTitle, columns, fieldProperties, items, format: format, viewID: viewID, additionalInfo: additionalInfo, showViewID: showViewID);
             }
             else
             {
-                var excelExport = new ExcelReportLogic(delegateID, principal, templatesFields, useDateTime, groupingField, sortField, sortOrder, reportDesign, url: url, newLinesCount: newLinesCount, currPrincipal: useDelegateSettings ? principalDelegate : null);
-                ms = excelExport.CreateExcel(reportTitle, columns, fieldProperties, items, format: format, viewID: viewID, additionalInfo: additionalInfo, showViewID: showViewID);
+                var excelExport = new ExcelReportLogic(delegateID, principal, templatesFields, useDateTime, groupingField, sortField, sortOrder, reportDesign, baseUrl: url, numberOfNewLines: newLinesCount, delegateItem: useDelegateSettings ? principalDelegate : null);
+                ms = excelExport.CreateExcel(reportTitle, columns, fieldProperties, items, format: format, id: viewID, additionalInfo: additionalInfo, showViewID: showViewID);
             }
             Log.Debug("creating excel");
             Log.Debug("Exiting ExportToExcel");
@@ -1200,7 +1200,7 @@ WHERE A.AttachType = 11 OR A.AttachType = 12", par);
             var principal = BusinessLogic.PrincipalInfo.GetPrincipal();
             List<List<string>> itemsStringsInColumns = new List<List<string>>();
             var columns = new List<GridColumn>();
-            var templatesFields = TemplateModal.Modal.GetTemplates(new PrincipalItem() { PrincipalID = 1, Role = UserRoleEnum.SelraNiaSuperAdmin.ToString() }, 1);
+            var templatesFields = TemplateModal.Modal.GetTemplates(new PrincipalItem() { PrincipalID = 1, Role = UserRoleEnum.SelraNiaSuperAdmin.ToString() }, 1, false);
             
             Dictionary<string, List<string>> exitLinesDic = new Dictionary<string, List<string>>();
             Dictionary<string, List<string>> tempSubItemsLinesDic = new Dictionary<string, List<string>>();

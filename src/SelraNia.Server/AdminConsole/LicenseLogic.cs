@@ -857,7 +857,7 @@ UPDATE ABUsers SET SubDomainID = @SubDomainToMigrate WHERE SubDomainID = @SubDom
 
 			foreach (object setting in sectionAddins.Keys)
 			{
-				licenseItem.Addins.Add(new NameValue(setting.ToString(), sectionAddins[setting].ToString()));
+				licenseItem.Addins.Add(new NameValue(setting.ToString(), sectionAddins[setting.ToString()].ToString()));
 			}
 		}
 

@@ -120,7 +120,7 @@ namespace SelraNia.Server.AdminConsole
         {
             try
             {
-                var strSettingsVals = String.Join(",", settings.ToArray());
+                var strSettingsVals = String.Join(",", settings);
                 Log.ServerLog.Debug("Entering SaveServerSettings, settings are " + strSettingsVals);
                 var db = GetDB(false);
                 var dbSettings = new List<ABSetting>();

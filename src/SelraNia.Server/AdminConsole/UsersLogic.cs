@@ -18,6 +18,7 @@ using SelraNia.Shared.Web.Common.Helpers;
 using KeyValue = SelraNia.Common.Entities.KeyValue;
 using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
 using ClientType = SelraNia.Common.Types.ClientType;
+using UserType = SelraNia.Common.Types.UserType;
 
 namespace SelraNia.Server.AdminConsole
 {

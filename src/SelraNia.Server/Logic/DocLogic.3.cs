@@ -120,7 +120,7 @@ namespace SelraNia.Server.Logic
 					throw new ArgumentException("updateDocs recieved a dataset with no data");
 				}
 
-				bool splitDoc = cds[i].SplitToRecipients != SplitToRecipientsEnum.None;
+				bool splitDoc = cds[i].SplitToRecipients != SplitItem.None;
 				string splitBookmark = "[ab_to]";
 
 				CDocDataSet.DocsRow docData = (CDocDataSet.DocsRow)cds[i].Docs.Rows[0];

@@ -258,7 +258,7 @@ namespace SelraNia.Server.Logic
                                     DataType = f.DataType,
                                     Name = f.Name,
                                     PrincipalName = f.PrincipalName,
-                                });
+                                }).GroupBy(f => f.FieldID).ToDictionary(g => g.Key, g => g.First());
                             }
                             catch (Exception ex)
                             {

@@ -144,7 +144,7 @@ namespace SelraNia.Server.Data.Dashboard
 
                 Log.Debug("Exiting DeleteView UserID: " + principalID + ", ViewID: " + viewID);
 
-                FeatureLogic.Instance.LogFeatureUsage(Common.Logging.FeatureCode.SolutionViewSave, viewID, "DeleteView");
+                FeatureLogic.Instance.LogFeatureUsage(SelraNia.Common.Logging.FeatureCode.SolutionViewSave, viewID, "DeleteView");
             }
             catch (Exception ex)
             {
@@ -152,7 +152,7 @@ namespace SelraNia.Server.Data.Dashboard
             }
         }
 
-        public List<ViewRight> GetViewRights(long delegateID, bool refresh)
+        public List<ViewRight> GetViewRights(long delegateID, bool refresh = false)
         {
             Log.Debug("Entering GetViewRights parameters are: delegateID " + delegateID);
 

@@ -23,6 +23,7 @@ using SelraNia.Common.AccessControl;
 using SelraNia.Common.Validation;
 using SelraNia.Common.ExitPoints;
 using SelraNia.Common.ReportService;
+using DocTypes = SelraNia.Shared.Web.Common.Entities.Enums.DocTypes;
 
 namespace SelraNia.Server.Logic
 {

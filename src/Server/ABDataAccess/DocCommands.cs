@@ -560,7 +560,7 @@ namespace SelraNia.Server.Data
       Hashtable hash = new Hashtable();
 
       ensureAddCustomFieldPool();
-      Template docTemplate = TemplateCache.GetTemplate(Entities.DocCache.GetDoc(docID).CustomTemplateID);
+      Template docTemplate = TemplateCache.GetTemplate(DocCache.GetDoc(docID).CustomTemplateID);
       activityID = 0;
       using (ConnectionContext context = ConnectionContext.Current)
       {
@@ -976,7 +976,7 @@ namespace SelraNia.Server.Data
           }
           if (e.Number == 50001)
           {
-            throw new Common.Logging.LogicException(Errors.ErrorCircularDocReference, ServerErrorCodes.CircularDocReference);
+            throw new SelraNia.Common.Logging.LogicException(Errors.ErrorCircularDocReference, ServerErrorCodes.CircularDocReference);
           }
           throw;
         }

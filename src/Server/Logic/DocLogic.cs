@@ -27,6 +27,7 @@ using Aspose.Words;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Client;
 using StatusEnum = SelraNia.Common.Types.StatusEnum;
+using SendEmailOptions = SelraNia.Shared.Web.Common.Entities.TopSql.SendEmailOptions;
 
 
 

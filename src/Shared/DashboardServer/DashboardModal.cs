@@ -98,7 +98,7 @@ namespace SelraNia.Server.Data.Dashboard
                     if (!string.IsNullOrEmpty(query))
                     {
                         view.Query = JSONHelper.ToObject<QueryItem>(query);
-                        FeatureLogic.Instance.LogFeatureUsage(FeatureCode.LopApplyQuery, "0", Helpers.JSONHelper.ToJSON(query));
+                        FeatureLogic.Instance.LogFeatureUsage(FeatureCode.LopApplyQuery, "0", JSONHelper.ToJSON(query));
                     }
                     view.Query.DateRange.RecalcDates();
                     var employeeID = (view.Query.Employees != null && view.Query.Employees.Count > 0 && view.Query.Employees[0] != -1) ? view.Query.Employees[0] : delegateID;

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using Compressors = SelraNia.Common.Utilities.Compressors;
 
 namespace SelraNia.Server.Utilities
 {

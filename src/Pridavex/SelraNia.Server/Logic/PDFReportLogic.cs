@@ -29,6 +29,8 @@ using GA = SelraNia.Common.Types.FieldDataTypeEnum;
 using Field = SelraNia.Common.Entities.Field;
 using WebHyperlink = Aspose.Pdf.WebHyperlink;
 using UserStatus = SelraNia.Shared.Web.Common.Entities.UserStatus;
+using ReportCaptions = SelraNia.Shared.Resources.Lists.ReportCaptions;
+using SelraNia.Shared.Resources.Lists;
 
 
 

@@ -183,7 +183,7 @@ namespace SelraNia.Server.Data.Dashboard
                         {
                             if (view.Columns.Where(c => c.FieldID == seriesFieldID && c.Type == Shared.Web.Common.Entities.Enums.ColumnEnum.Field).ToList().Count == 0)
                             {
-                                SelraNia.Common.Entities.Field field = Common.Entities.FieldCache.GetField(seriesFieldID);
+                                SelraNia.Common.Entities.Field field = SelraNia.Common.Entities.FieldCache.GetField(seriesFieldID);
                                 view.Columns.Add(new Shared.Web.Common.Entities.Views.ColumnItem
                                 {
                                     FieldID = field.EntityID,

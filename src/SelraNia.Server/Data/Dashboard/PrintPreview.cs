@@ -1064,7 +1064,7 @@ namespace SelraNia.Server.Data.Dashboard
         {
             string link = "";
             String url = DashboardModal.Modal.GetUrlByPrincipalID(PreviewPrincipal.PrincipalID);
-            al<long, string> obj = new al<long, string>(docID, "Item");
+            var obj = new { DocID = docID, Page = "Item" };
             link = url + "?ExtraParams=" + HttpUtility.UrlEncode(JSONHelper.ToJSONReadOnly(obj));
             return link;
         }

@@ -421,7 +421,7 @@ namespace SelraNia.Server.Data.Dashboard
 
         #region Attachments
 
-        public Item AddAttachments(long delegateID, long docID, List<Attachment> attachments, string reference, long fieldId = 0)
+        public Item AddAttachments(long delegateID, long docID, List<Attachment> attachments, string reference = "", long fieldId = 0)
         {
             PrincipalItem principal = PrincipalInfo.GetPrincipal(false);
             Log.Debug("Entering AddAttachments parameters are: principalID: " + principal.PrincipalID + ", delegateID: " + delegateID + ", docID: " + docID);

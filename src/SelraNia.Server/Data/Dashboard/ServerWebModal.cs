@@ -17,6 +17,7 @@ using SelraNia.Server.Logic;
 using SelraNia.Server.Logic.AccessControl;
 using SelraNia.Server.Utilities;
 using Newtonsoft.Json;
+using IItemEvents = SelraNia.Common.ExitPoints.IItemEvents;
 
 namespace SelraNia.Server.Data.Dashboard
 {
@@ -24,7 +25,7 @@ namespace SelraNia.Server.Data.Dashboard
     {
         private Item SetItemInfo(long docID, long userID, List<Item> items, List<FieldValue> fieldValues, List<Attachment> attachments,
             List<ABAttachentPermission> attachmentsPermissions, List<AttachmentLock> attachmentLocks, List<ItemUserInfo> itemUserInfo,
-            List<ItemUniqueData> itemUniqueData, List<ItemAdditionalData> itemAdditionalData, List<Reminder> Reminders, bool isArchiveSubItems)
+            List<ItemUniqueData> itemUniqueData, List<ItemAdditionalData> itemAdditionalData, List<Reminder> Reminders, bool isArchiveSubItems = false)
         {
             Item item = null;
             List<Item> subItems = new List<Item>();

@@ -220,7 +220,7 @@ namespace SelraNia.Server.Data.Dashboard
                                 tmpItemsDic[key] = itemsDic[key];
                             }
                             Item duplicatedItem = DuplicateViewLogic.Modal.DuplicateItem(queue, duplicateInfo, i,
-                                ref duplicateLogs, ref tmpItemsDic, info.DocID, !isQuickDoc || (item.Status != StatusEnum.InProgress && item.Status != StatusEnum.Finished),
+                                ref duplicateLogs, ref tmpItemsDic, info.DocID, !isQuickDoc || (item.Status != (int)StatusEnum.InProgress && item.Status != (int)StatusEnum.Finished),
                                 newItem =>
                                 {
                                     newItem.From = from;
@@ -234,11 +234,11 @@ namespace SelraNia.Server.Data.Dashboard
                                         }
                                     }
                                     // check if temporary QD (not Ready & not in process)
-                                    if (item.Status != StatusEnum.InProgress && item.Status != StatusEnum.Finished)
+                                    if (item.Status != (int)StatusEnum.InProgress && item.Status != (int)StatusEnum.Finished)
                                     {
-                                        if (newItem.Status == StatusEnum.InProgress || newItem.Status == StatusEnum.Finished)
+                                        if (newItem.Status == (int)StatusEnum.InProgress || newItem.Status == (int)StatusEnum.Finished)
                                         {
-                                            newItem.Status = (isLinearProgress == FlowType.Linear.ToString() && !isFirst) ? StatusEnum.InProgress : StatusEnum.Ready;
+                                            newItem.Status = (isLinearProgress == FlowType.Linear.ToString() && !isFirst) ? (int)StatusEnum.InProgress : (int)StatusEnum.Ready;
                                         }
                                     }
                                     return newItem;
@@ -249,7 +249,7 @@ namespace SelraNia.Server.Data.Dashboard
                         if (isQuickDoc)
                         {
                             // temporary check for quick doc with status inprogress
-                            if (item.Status == StatusEnum.InProgress || item.Status == StatusEnum.Finished)
+                            if (item.Status == (int)StatusEnum.InProgress || item.Status == (int)StatusEnum.Finished)
                             {
                                 WebModal.Modal.SaveQuickDocSubItems(item, subItems);
                                 item.SubItems = subItems;

@@ -29,6 +29,7 @@ namespace SelraNia.Server.Logic
     using Aspose.Cells;
 
     using SettingsModal = SelraNia.Server.Data.Dashboard.SettingsModal;
+    using Activity = SelraNia.Common.Entities.Activity;
     #endregion
     using System;
     using System.Collections.Generic;

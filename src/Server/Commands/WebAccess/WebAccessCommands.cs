@@ -59,10 +59,10 @@ namespace SelraNia.Server.Data
                             gridItemDetails.Right = dr.IsDBNull(iDr) ? 0 : (DocRightsEnum)dr.GetInt32(iDr);
 
                             iDr = dr.GetOrdinal("DueDate");
-                            gridItemDetails.DueDate = dr.IsDBNull(iDr) ? Common.Entities.Entity.NULL_DATE : dr.GetDateTime(iDr);
+                            gridItemDetails.DueDate = dr.IsDBNull(iDr) ? SelraNia.Common.Entities.Entity.NULL_DATE : dr.GetDateTime(iDr);
 
                             iDr = dr.GetOrdinal("ModifiedOn");
-                            gridItemDetails.ModifiedOnDate = dr.IsDBNull(iDr) ? Common.Entities.Entity.NULL_DATE : dr.GetDateTime(iDr);
+                            gridItemDetails.ModifiedOnDate = dr.IsDBNull(iDr) ? SelraNia.Common.Entities.Entity.NULL_DATE : dr.GetDateTime(iDr);
 
                             iDr = dr.GetOrdinal("IsDirty");
                             gridItemDetails.Read = dr.IsDBNull(iDr) ? false : dr.GetBoolean(iDr);

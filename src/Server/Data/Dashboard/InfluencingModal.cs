@@ -278,7 +278,7 @@ EXEC sp_executesql @@Sql, N'@@Search NVARCHAR(MAX)', @@Search = @Str";
                     value = "";
                     foreach (string userName in values)
                     {
-                        var users = UserModal.Modal.GetUsersByStr(userName, FindPrincipalTypeEnum.All);
+                        var users = UserModal.Modal.GetUsersByStr(userName, FindPrincipalTypeEnum.All, false);
                         if (users != null && users.Count > 0)
                         {
                             var user = users.FirstOrDefault(u => u.text.ToLower().IndexOf("(" + (userName + "").ToLower() + ")") >= 0);

@@ -28,7 +28,7 @@ namespace SelraNia.Server.Data.Dashboard
         private Log.InnerLog Log;
 		public ScheduledItemsModal()
 		{
-            Log = Common.Logging.Log.ServerLog;
+            Log = SelraNia.Common.Logging.Log.ServerLog;
 		}
 
 		public bool UpdateScheduledItemIfneeded(SelraNia.Common.Entities.Doc doc, bool isNew, bool createRetroactiveRecurrentItem = false)

@@ -170,7 +170,7 @@ namespace SelraNia.Server.Data.Dashboard
             Item item;
             if (docID > 0)
             {
-                item = GetItem(delegateID, docID, true, isDispatcherItem: true);
+                item = GetItem(delegateID, docID, true, ignoreDelegationPermissions: true);
                 // 4. Update DistributionDocStack
                 AddToPollingQueue(item, FeatureCode.DeleteAttachment, DistributionEntityTypeEnum.Doc, DistributionEventTypeEnum.Edit);
 

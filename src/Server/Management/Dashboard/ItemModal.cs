@@ -293,7 +293,7 @@ namespace SelraNia.Server.Data.Dashboard
 
 
             Shared.Web.Common.Entities.Templates.FieldValue fieldValue = (item.FieldsValues).FirstOrDefault(f => f.FieldID == fieldRelation.FieldID);
-            List<Common.Entities.IDValue> idValues = new List<Common.Entities.IDValue>();
+            List<SelraNia.Common.Entities.IDValue> idValues = new List<SelraNia.Common.Entities.IDValue>();
             if (fieldValue != null)
             {
                 if (field.DataType== (int)FieldDataTypeEnum.Paragraph)

@@ -51,10 +51,10 @@ namespace SelraNia.Server.Logic {
         public void CheckSubDomain(long delegateID, long[] ids)
         {
             Log.GetLog().Debug("Entering CheckSubDomain, delegateID: " + delegateID + ", ids: " + string.Join(",", ids ?? (new long[] { })));
-            bool allowCrossDomainUsers = DashboardModal.SettingsModal.GetServerSettings<bool>("AllowCrossDomainUsers", true);
+            bool allowCrossDomainUsers = SettingsModal.Modal.GetServerSettings<bool>("AllowCrossDomainUsers", true);
             if (!allowCrossDomainUsers)
             {
-                PrincipalItem delegatePrincipal = DashboardModal.GetPrincipal(delegateID, false, false);
+                PrincipalItem delegatePrincipal = DashboardModal.Modal.GetPrincipal(delegateID, false, false);
                 long delegateSubDomainId = delegatePrincipal.SubDomainID;
                 if (delegateSubDomainId < 0)
                 {
@@ -64,7 +64,7 @@ namespace SelraNia.Server.Logic {
                 {
                     foreach (long id in ids)
                     {
-                        PrincipalItem customFieldUserPrincipal = DashboardModal.GetPrincipal(id, false, false);
+                        PrincipalItem customFieldUserPrincipal = DashboardModal.Modal.GetPrincipal(id, false, false);
                         long customFieldUserSubDomainId = customFieldUserPrincipal.SubDomainID;
                         if (customFieldUserSubDomainId < 0)
                         {
@@ -89,7 +89,7 @@ namespace SelraNia.Server.Logic {
                 )
             {
                 Log.ServerLog.Debug("SendEmailNotificationRules userID: " + userID + ", DocID: " + newItem.EntityID);
-                FullTemplate templateItem = DashboardModal.TemplateModal.GetTemplate(userID, oldItem.CustomTemplateID, false);
+                FullTemplate templateItem = TemplateModal.Modal.GetTemplate(userID, oldItem.CustomTemplateID, false);
                 if (templateItem != null)
                 {
                     List<ConditionBase> rules = templateItem.Rules;
@@ -192,10 +192,10 @@ namespace SelraNia.Server.Logic {
             #region Move archive items to main DB
             if (ds.Tables["DocParents"] != null && ds.Tables["DocParents"].Rows.Count > 0)
             {
-                bool archiveEnabled = DashboardModal.SettingsModal.GetServerSettings<bool>("ArchiveEnabled", false);
+                bool archiveEnabled = SettingsModal.Modal.GetServerSettings<bool>("ArchiveEnabled", false);
                 if (archiveEnabled)
                 {
-                    string archiveDatabaseName = DashboardModal.SettingsModal.GetServerSettings<string>("ArchiveDatabaseName", "");
+                    string archiveDatabaseName = SettingsModal.Modal.GetServerSettings<string>("ArchiveDatabaseName", "");
                     if (!string.IsNullOrWhiteSpace(archiveDatabaseName))
                     {
                         List<long> parentIds = new List<long>();
@@ -240,7 +240,7 @@ namespace SelraNia.Server.Logic {
             #endregion
 
             CDocDataSet.DocsRow docRow = (CDocDataSet.DocsRow)ds.Docs.Rows[0];
-            bool splitToRecipients = ds.SplitToRecipients == true;
+            bool splitToRecipients = ds.SplitToRecipients != SplitItem.None;
             string splitBookMark = "[ab_to]";
 
             if (docRow == null)
@@ -250,7 +250,7 @@ namespace SelraNia.Server.Logic {
 
             if (!docRow.IsCustomTemplateIDNull() && docRow.CustomTemplateID > 0)
             {
-                var template = DashboardModal.GetCachedTemplate(accountID, docRow.CustomTemplateID, false);
+                var template = TemplateModal.Modal.GetCachedTemplate(accountID, docRow.CustomTemplateID, false);
                 if (template != null)
                 {
                     if (template.SplitToRecipients)
@@ -381,7 +381,7 @@ namespace SelraNia.Server.Logic {
                             decisionDetails.CcRecipients = GetPrivilegedUsers(ds, DocRightsEnum.CC);
                             decisionDetails.DateDecision = docRow.IsDecidedOnNull() ? Doc.NULL_DATE : docRow.DecidedOn;
                             decisionDetails.DateStart = docRow.IsStartDateNull() ? Doc.NULL_DATE : docRow.StartDate;
-                            decisionDetails.Decided_By = docRow.IsDecidedByNull() ? null : (long?)docRow.DecidedBy;
+                            decisionDetails.Decided_By = docRow.IsDecidedByNull() ? null : docRow.DecidedBy;
                             decisionDetails.DelegatePrivacy = (DelegatePrivacyFlags)(docRow.IsDelegatePrivacyNull() ? 0 : docRow.DelegatePrivacy);
                             decisionDetails.DescriptionHtml = docRow.IsDescriptionHTMLNull() ? null : HtmlHelper.DecodeHtml(docRow.DescriptionHTML);
                             decisionDetails.DescriptionText = docRow.IsDescriptionTextNull() ? null : docRow.DescriptionText;

@@ -87,7 +87,7 @@ namespace SelraNia.Server.Common.Helpers
             Log.GetLog().Debug(string.Format("Exiting ReplaceDocNumeratorBookmarks"));
         }
 
-        public string ReplaceBookmarkValues(string expression, Item item, Item parentItem, bool replaceDocID = false)
+        public string ReplaceBookmarkValues(string expression, Item item, Item parentItem = null, bool replaceDocID = false)
         {
             Log.GetLog().Debug(string.Format("Entering ReplaceBookmarkValues, expression: {0}, DocID: {1}, ParentDocID: {2}", expression??string.Empty, item.DocID.ToString(), parentItem == null ? "null" : parentItem.DocID.ToString() ));
             string result = string.Empty;
@@ -390,7 +390,7 @@ namespace SelraNia.Server.Common.Helpers
                 var dateFormatSplitted = principal.DateFormat.Split(new string[] { " " }, StringSplitOptions.None);
                 DateTime date;
                 string dateStr = string.IsNullOrEmpty(fieldValue.Key) ? fieldValue.Value : fieldValue.Key;
-                if (DateTime.TryParseExact(dateStr, SelraNia.Common.Config.JSONDate, null, System.Globalization.DateTimeStyles.None, out date))
+                if (DateTime.TryParseExact(dateStr, Config.JSONDate, null, System.Globalization.DateTimeStyles.None, out date))
                 {
                     newValue = date.ToString(useDateTime && dateFormatSplitted.Length > 1 ? dateFormatSplitted[1] + " " + dateFormatSplitted[0] : dateFormatSplitted[0]);
                 }

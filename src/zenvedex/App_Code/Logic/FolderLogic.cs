@@ -768,7 +768,7 @@ namespace SelraNia.Server.Logic
 update ABDocPrincipals
 set OldFolderID = FolderID, FolderID = {(int)ABFolderTypes.FT_ActionBox}
 where FolderID = @FolderID and( UserStatus is null " + $@" or UserStatus in ({string.Join(",", autoArchiveStatuses)}))";
-					ec<long> folderIDParam = new ec<long>(folderID);
+					var folderIDParam = new { FolderID = folderID };
 					db.Execute(query, folderIDParam);
 
 

@@ -18,6 +18,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using LogLog = SelraNia.Common.Logging.Log;
+using RSSItemsHelper = SelraNia.Server.Data.Dashboard.BusinessLogic.RSSItemsHelper;
 
 namespace SelraNia.Server.Data.Dashboard
 {

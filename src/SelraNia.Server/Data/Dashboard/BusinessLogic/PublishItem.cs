@@ -1061,7 +1061,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             TaskDetails taskDetails = new TaskDetails();
 
             bool hasDueDate = true, hasDescription = true;
-            OptionsFlags flags = delegateItem.DefaultOptionFlags;
+            OptionsFlags flags = (OptionsFlags)delegateItem.DefaultOptionFlags;
             bool requireResponseOnComplete = false;
             bool addReferencesBookmark = true;
             if (item.Template.ID > 0)
@@ -1089,7 +1089,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             taskDetails.DescriptionHtml = hasDescription ? item.Description : string.Empty;
             taskDetails.DescriptionText = hasDescription ? item.DescriptionText : string.Empty;
             taskDetails.DocParentIDs = new long[] { }; // no set parent in create
-            taskDetails.Flags = GetTaskFlags(flags, delegateItem.DefaultOptionFlags, requireResponseOnComplete);
+            taskDetails.Flags = GetTaskFlags(flags, (OptionsFlags)delegateItem.DefaultOptionFlags, requireResponseOnComplete);
             taskDetails.FolderID = item.Folder != null && item.Folder.ID > 0 ? item.Folder.ID : (long)DocConstContainer.INBOX_FOLDER;
 
             long from = delegateID;
@@ -1290,7 +1290,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             meetingDetails.DescriptionHtml = item.Description;
             meetingDetails.DescriptionText = item.DescriptionText;
             meetingDetails.DocParentIDs = new long[] { }; // no set parent in create
-            meetingDetails.Flags = delegateItem.DefaultOptionFlags;
+            meetingDetails.Flags = (DocFlags)delegateItem.DefaultOptionFlags;
             meetingDetails.FolderID = item.Folder != null && item.Folder.ID > 0 ? item.Folder.ID : (long)DocConstContainer.INBOX_FOLDER;
 
             long from = delegateID;

@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO.Compression;
 using System.Linq;
+using ItemPropertiesEnum = SelraNia.Shared.Web.Common.Entities.Enums.ItemPropertiesEnum;
 
 namespace SelraNia.Server.Data.Dashboard
 {
@@ -386,7 +387,7 @@ namespace SelraNia.Server.Data.Dashboard
             string result = Shared.Web.Common.Helpers.JSONHelper.ToJSON(item);
             if (!string.IsNullOrEmpty(errorMsg))
             {
-                var singleResult = new cb<Item, string>(item, errorMsg);
+                var singleResult = new { Item = item, ErrorMsg = errorMsg };
                 result = Shared.Web.Common.Helpers.JSONHelper.ToJSON(singleResult);
             }
 

@@ -31,8 +31,8 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
 				// use the query of the stat(which is total without any clickableproperties) to get the items
 			}
-			List<Item> gridItems = Modal.GetGridItems(delegateID: session.DelegateID, view: thisView, principalID: principal.PrincipalID,
-                solutionID: session.SolutionID, teamId: session.TeamID, statisticID: session.StatisticID);
+			List<Item> gridItems = Modal.GetGridItems(delegateID: session.DelegateID, viewItem: thisView, principalID: principal.PrincipalID,
+                solutionID: session.SolutionID, groupID: session.TeamID, statisticID: session.StatisticID);
 
 			IList<IExitPointModule<ICustomEvent>> modulesList = ExitPointsManager.Instance.LoadModules<ICustomEvent>();
 

@@ -43,7 +43,10 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             if (DashboardModal.Modal.TableDelegateDic.ContainsKey(tableType.ToString()))
             {
                 var delegateMethod = DashboardModal.Modal.TableDelegateDic[tableType.ToString()];
-                table = delegateMethod(user.PrincipalID, delegateId, solutionID, query, true, groupID, settings, statisticID, viewID, dashboardType);
+                var cachedView = DashboardModal.Modal.GetView(delegateId, viewID);
+                var view = new ViewItem { ViewID = viewID, Columns = cachedView.Columns, Query = query };
+                var items = DashboardModal.Modal.GetItemsForTableDelegateDic.ContainsKey(tableType.ToString()) ? DashboardModal.Modal.GetItemsForTableDelegateDic[tableType.ToString()](user.PrincipalID, delegateId, view, solutionID, false, groupID, statisticID, settings) : DashboardModal.Modal.GetGridData(user.PrincipalID, delegateId, view, solutionID, false, groupID, statisticID);
+                table = delegateMethod(delegateId, items, view, settings);
             }
             else
             {

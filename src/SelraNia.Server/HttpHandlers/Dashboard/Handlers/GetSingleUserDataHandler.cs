@@ -25,7 +25,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 			var principal = PrincipalInfo.GetPrincipal();
 
 
-			var view = Modal.GetView(delegateID: delegateId, viewID: viewId);
+			var view = Modal.GetView(userID: delegateId, viewID: viewId);
 
 			//show TO and CC mails only. remove AAE
 			var roles = new List<string>();

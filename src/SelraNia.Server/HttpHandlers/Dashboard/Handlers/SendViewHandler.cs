@@ -41,12 +41,12 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 			var principal = PrincipalInfo.GetPrincipal();
 
 
-			ReportsModal.SendReport(principalID: principal.PrincipalID, delegateId: delegateId, viewId: viewId, 
-				userIDs: userIdsJson.ToObject<List<long>>(), emails: emailsJson.ToObject<List<string>>(), 
-                reportDelegatesIDs: reportDelegatesIdsJson.ToObject<List<long>>(), sendTasksToRecipients: sendTasksToRecipients, 
-				fileFormat: fileFormat, recipientsType: recipientsType, sendBlind: sendBlind, 
-				eMailSubject: emailSubject, precedentText: precedentText, filterItemIdsStr: filterItemIdsStr, 
-				reportCCRecips: reportCCRecipientsType, attachIDs: attachIdsJson.ToObject<List<long>>(), teamId: teamId);
+			ReportsModal.SendReport(userId: principal.PrincipalID, creatorId: delegateId, entityId: viewId, 
+				userIdsToSend: userIdsJson.ToObject<List<long>>(), emailsToSend: emailsJson.ToObject<List<string>>(), 
+                reportDelegatesIDs: reportDelegatesIdsJson.ToObject<List<long>>(), sendReportToTaskRecipients: sendTasksToRecipients, 
+				format: fileFormat, sendReportToTaskRecipientsType: recipientsType, addDelegateAsCC: sendBlind, 
+				subject: emailSubject, precedentText: precedentText, FilterItemsIDs: filterItemIdsStr, 
+				ReportCCRecipientsType: reportCCRecipientsType, attachIDs: attachIdsJson.ToObject<List<long>>(), groupID: teamId);
 
 
 

@@ -427,7 +427,7 @@ namespace SelraNia.Server.Data.Dashboard
                 sql += " UPDATE ABDocs SET TSTamp = TSTamp + 1 WHERE DocID IN(" + docIDsStr + ")";
 
                 Database db = GetDB(false);
-                cl<Int64, bool> dformat = new cl<Int64, bool>(delegateID, isRead);
+                var dformat = new { PrincipalID = delegateID, IsRead = isRead };
                 db.Execute(sql, dformat);
             }
             catch (Exception ex)

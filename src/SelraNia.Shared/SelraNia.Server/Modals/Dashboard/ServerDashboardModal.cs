@@ -174,7 +174,7 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 EntityBaseCache<Dictionary<long, string>>.RemoveItem("Groups");
 
-                List<DelegateItem> d = Server.Data.WebModal.Modal.GetGroups(principalID, managerOnly).GroupNames;
+                List<DelegateItem> d = Server.Data.Dashboard.WebModal.Modal.GetGroups(principalID, managerOnly).GroupNames;
                 groups = new Dictionary<long, string>();
                 d.ForEach(delegate (DelegateItem group)
                 {
@@ -218,14 +218,14 @@ namespace SelraNia.Server.Data.Dashboard
             }
             List<DelegateItem> delegateIDs = GetDelegates((principalItem).PrincipalID, false);
 
-            bool result = delegateIDs.Exists(i => i.ID == principalID && i.UserType == (int)Common.Types.UserType.Full_Manager);
+            bool result = delegateIDs.Exists(i => i.ID == principalID && i.UserType == (int)SelraNia.Common.Types.UserType.Full_Manager);
 
             Log.Debug("Exiting IsMyDelegate parameters are: " + "principalID: " + principalID + ", return: " + result.ToString());
             return result;
 
         }
 
-        public bool IsMyGroup(long groupID, long principalID, bool managerOnly)
+        public bool IsMyGroup(long groupID, long principalID, bool managerOnly = false)
         {
             Log.Debug("Entering IsMyGroup parameters are: " + "principalID: " + principalID + ", groupID: " + groupID + " , managerOnly: " + managerOnly);
 
@@ -293,7 +293,7 @@ namespace SelraNia.Server.Data.Dashboard
 
             try
             {
-                List<long> processManagers = Server.Data.TemplateModal.Modal.GetProcessManagersByDocID(docID);
+                List<long> processManagers = Server.Data.Dashboard.TemplateModal.Modal.GetProcessManagersByDocID(docID);
                 res = processManagers.Contains((principal).PrincipalID);
 
                 // if not admin not allowed
@@ -336,7 +336,7 @@ namespace SelraNia.Server.Data.Dashboard
             try
             {
                 PrincipalItem p1 = new PrincipalItem { PrincipalID = 1, Role = UserRoleEnum.admin.ToString() };
-                var template = Server.Data.TemplateModal.Modal.GetTemplate(p1, p1.PrincipalID, templateID, false);
+                var template = Server.Data.Dashboard.TemplateModal.Modal.GetTemplate(p1, p1.PrincipalID, templateID, false);
                 var principal = GetPrincipal(principalID, false, false);
 
                 return (template).IsProcessManager(principal);
@@ -374,7 +374,7 @@ namespace SelraNia.Server.Data.Dashboard
                 principalItem = PrincipalInfo.GetPrincipal(false, false);
             }
             List<DelegateItem> delegateIDs = GetPerformingDelegates(principalItem, false);
-            bool result = delegateIDs.Exists(i => i.ID == principalID && i.UserType == (int)Common.Types.UserType.Delegate);
+            bool result = delegateIDs.Exists(i => i.ID == principalID && i.UserType == (int)SelraNia.Common.Types.UserType.Delegate);
 
             Log.Debug("Exiting IsMyPerformingDelegate parameters are: " + "principalID: " + principalID + ", return: " + result.ToString());
             return result;
@@ -422,7 +422,7 @@ namespace SelraNia.Server.Data.Dashboard
             }
             catch (Exception e)
             {
-                Server.Data.DashboardModal.Modal.handleException(principalID, e);
+                Server.Data.Dashboard.DashboardModal.Modal.handleException(principalID, e);
             }
             return items;
         }
@@ -442,7 +442,7 @@ namespace SelraNia.Server.Data.Dashboard
 
             if (dashboardType == ModuleTypeEnum.ByManagers)
             {
-                ABTable itemsByManagers = GetItemsByManagersTables(principalID, delegateID, solutionID, clonedQuery, false, -1, (int)s1.RightTable, -1, -1, ModuleTypeEnum.Tasks, false);
+                ABTable itemsByManagers = GetItemsByManagersTables(principalID, delegateID, solutionID, clonedQuery, false, -1, null, -1, -1, ModuleTypeEnum.Tasks, false);
                 tables.Add(itemsByManagers);
             }
 

@@ -311,12 +311,13 @@ namespace SelraNia.Shared.Web.Common.Converters
             customField.FieldName = field == null ? null : field.Name;
             customField.StringValue = value.Key;
 
-            DbType dataType = field == null ? DbType.String : (DbType)(int)field.DataType;
+            int dataType = field == null ? DbType.String : field.DataType;
             customField.FieldDataType = dataType;
             switch (dataType)
             {
                 case DbType.Int:
-                    customField.IntValue = value.Key == "1" || string.Equals(value.Key, bool.TrueString, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+                    bool flag;
+                    customField.IntValue = bool.TryParse(value.Key, out flag) ? (flag ? 1 : 0) : (int)ParseDouble(value.Key);
                     customField.FieldDisplayString = customField.IntValue.ToString(CultureInfo.InvariantCulture);
                     break;
                 case DbType.Date:

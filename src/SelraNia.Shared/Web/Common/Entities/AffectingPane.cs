@@ -8,6 +8,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long FieldID { get; set; }
 		public long TemplateID { get; set; }
 		public string Values { get; set; }
-		public List<long> AffectedTiles { get; set; }
+		public List<ScreenItem> AffectedTiles { get; set; }
 	}
 }

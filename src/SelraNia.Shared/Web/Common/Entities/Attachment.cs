@@ -15,11 +15,11 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string DisplayText { get; set; }
 		public long DocID { get; set; }
 		public long? FieldId { get; set; }
-		public string Hash { get; set; }
+		public byte[] Hash { get; set; }
 		public long ID { get; set; }
 		public AttachmentLock Lock { get; set; }
 		public string Name { get; set; }
-		public string Permission { get; set; }
+		public Enums.AttachmentPermissionType Permission { get; set; }
 		public int Size { get; set; }
 		public int TStamp { get; set; }
 		public List<TopSql.ABAttachentPermission> ViewAttachment { get; set; }

@@ -1,6 +1,17 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	public class BoolJson
+	// A single value sent to the client as { "Value": ... }.
+	public class BoolJson<T>
 	{
+		public BoolJson()
+		{
+		}
+
+		public BoolJson(T value)
+		{
+			Value = value;
+		}
+
+		public T Value { get; set; }
 	}
 }

@@ -8,6 +8,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long FieldID { get; set; }
 		public string Name { get; set; }
 		public string Type { get; set; }
-		public int Width { get; set; }
+		public long Width { get; set; }
 	}
 }

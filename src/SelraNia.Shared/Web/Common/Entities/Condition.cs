@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class Condition : Views.ConditionBase
 	{
-		public int Days { get; set; }
+		public int? Days { get; set; }
 		public DateTime? EndDate { get; set; }
 		public string Field { get; set; }
 		public string Operator { get; set; }

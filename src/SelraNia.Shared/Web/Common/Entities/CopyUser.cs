@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 	public class CopyUser
 	{
 		public string Field { get; set; }
-		public int? RemoveUsers { get; set; }
+		public bool? RemoveUsers { get; set; }
 		public List<int> When { get; set; }
 	}
 }

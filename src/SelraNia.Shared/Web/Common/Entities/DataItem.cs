@@ -1,6 +1,17 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	public class DataItem
+	// A single piece of data sent to the client as { "Data": ... }.
+	public class DataItem<T>
 	{
+		public DataItem()
+		{
+		}
+
+		public DataItem(T data)
+		{
+			Data = data;
+		}
+
+		public T Data { get; set; }
 	}
 }

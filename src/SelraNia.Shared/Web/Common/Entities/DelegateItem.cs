@@ -8,7 +8,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long ID { get; set; }
 		public bool IsDirect { get; set; }
 		public string Name { get; set; }
-		public int PrincipalType { get; set; }
+		public SelraNia.Common.Types.UserTypesEnum PrincipalType { get; set; }
 		public int UserType { get; set; }
 	}
 }

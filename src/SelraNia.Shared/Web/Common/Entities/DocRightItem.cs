@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class DocRightItem
 	{
-		public string AccessRight { get; set; }
+		public int AccessRight { get; set; }
 		public string AllEmails { get; set; }
 		public long DocID { get; set; }
 		public string FirstEmail { get; set; }

@@ -11,7 +11,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string DateFormat { get; set; }
 		public string Description { get; set; }
 		public string EditorField { get; set; }
-		public string[] Fields { get; set; }
+		public List<string> Fields { get; set; }
 		public IDNameItem Footer { get; set; }
 		public long FormID { get; set; }
 		public IDNameItem Header { get; set; }

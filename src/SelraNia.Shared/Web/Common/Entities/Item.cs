@@ -94,9 +94,40 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string UserActualWorkDuration { get; set; }
 		public List<UserStatus> UsersStatus { get; set; }
 
-		public bool GetProperty(ItemPropertiesEnum property)
+		// A property's raw text; the callers read it as a flag (bool) or as its text (string).
+		public ItemPropertyValue GetProperty(ItemPropertiesEnum property)
 		{
-			return GetProperty(property, false);
+			return new ItemPropertyValue(GetProperty(property, (string)null));
+		}
+
+		public T GetProperty<T>(ItemPropertiesEnum property, T defaultValue)
+		{
+			string value = GetProperty(property, (string)null);
+			if (value == null)
+			{
+				return defaultValue;
+			}
+			try
+			{
+				Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+				if (type == typeof(string))
+				{
+					return (T)(object)value;
+				}
+				if (type.IsEnum)
+				{
+					return (T)Enum.Parse(type, value, true);
+				}
+				if (type.IsPrimitive || type == typeof(decimal) || type == typeof(DateTime))
+				{
+					return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+				}
+				return JsonConvert.DeserializeObject<T>(value);
+			}
+			catch (Exception)
+			{
+				return defaultValue;
+			}
 		}
 
 		public bool GetProperty(ItemPropertiesEnum property, bool defaultValue)

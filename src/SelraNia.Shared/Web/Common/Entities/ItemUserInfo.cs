@@ -15,7 +15,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public int PerformingDelegateID { get; set; }
 		public string PerformingDelegateName { get; set; }
 		public long PrincipalID { get; set; }
-		public string Reminder { get; set; }
+		public DateTime? Reminder { get; set; }
 		public DateTime? ScheduledTo { get; set; }
 		public DateTime? StatusDate { get; set; }
 		public int UserStatus { get; set; }

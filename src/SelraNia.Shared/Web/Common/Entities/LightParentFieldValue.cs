@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class LightParentFieldValue
 	{
-		public long FieldID { get; set; }
+		public string FieldID { get; set; }
 		public string Key { get; set; }
 		public string Value { get; set; }
 	}

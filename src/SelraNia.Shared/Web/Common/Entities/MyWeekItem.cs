@@ -5,6 +5,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class MyWeekItem
 	{
-		public DateTime? DueDate { get; set; }
+		public DateTime DueDate { get; set; }
 	}
 }

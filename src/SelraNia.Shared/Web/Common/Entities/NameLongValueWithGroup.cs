@@ -7,6 +7,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 	{
 		public int? Group { get; set; }
 		public string Name { get; set; }
-		public string Value { get; set; }
+		public long Value { get; set; }
 	}
 }

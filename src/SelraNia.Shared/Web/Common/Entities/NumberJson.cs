@@ -1,6 +1,17 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	public class NumberJson
+	// A single value sent to the client as { "Value": ... }.
+	public class NumberJson<T>
 	{
+		public NumberJson()
+		{
+		}
+
+		public NumberJson(T value)
+		{
+			Value = value;
+		}
+
+		public T Value { get; set; }
 	}
 }

@@ -1,6 +1,19 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	public class Pair
+	// Two values sent to the client together as { "First": ..., "Second": ... }.
+	public class Pair<TFirst, TSecond>
 	{
+		public Pair()
+		{
+		}
+
+		public Pair(TFirst first, TSecond second)
+		{
+			First = first;
+			Second = second;
+		}
+
+		public TFirst First { get; set; }
+		public TSecond Second { get; set; }
 	}
 }

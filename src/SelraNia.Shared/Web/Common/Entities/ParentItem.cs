@@ -44,6 +44,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string Reference { get; set; }
 		public Dictionary<string, Dictionary<string, string>> ResponseFields { get; set; }
 		public string Subject { get; set; }
-		public int UserStatus { get; set; }
+		public int? UserStatus { get; set; }
 	}
 }

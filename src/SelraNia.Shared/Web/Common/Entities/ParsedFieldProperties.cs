@@ -3,13 +3,15 @@ using System.Collections.Generic;
 
 namespace SelraNia.Shared.Web.Common.Entities
 {
+	// A field's display properties as TemplateModal writes them back to PropertiesJSON: each value is taken over
+	// as the field's Properties dictionary holds it (text or number), so the JSON keeps its form.
 	public class ParsedFieldProperties
 	{
-		public string ElaborateJSON { get; set; }
-		public int Height { get; set; }
-		public string Hide { get; set; }
-		public string History { get; set; }
-		public string RangesJSON { get; set; }
-		public int Width { get; set; }
+		public object ElaborateJSON { get; set; }
+		public object Height { get; set; }
+		public object Hide { get; set; }
+		public object History { get; set; }
+		public object RangesJSON { get; set; }
+		public object Width { get; set; }
 	}
 }

@@ -19,9 +19,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public bool CreateType { get; set; }
 		public string DateFormat { get; set; }
 		public int DefaultOptionFlags { get; set; }
-		public string DefaultOptionFlagsValue { get; set; }
+		public int DefaultOptionFlagsValue { get; set; }
 		public List<DelegateItem> DelegatesOf { get; set; }
-		public string DocumentsNotificationOptionsValue { get; set; }
+		public int DocumentsNotificationOptionsValue { get; set; }
 		public string Email { get; set; }
 		public DashboardItem HomePage { get; set; }
 		public string HomePageJson { get; set; }
@@ -34,10 +34,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public bool IsVirtual { get; set; }
 		public bool IsWeb { get; set; }
 		public string Lang { get; set; }
-		public DateTime? LastLoginTime { get; set; }
+		public DateTime LastLoginTime { get; set; }
 		public string LoginName { get; set; }
 		public List<DelegateItem> MyDelegates { get; set; }
-		public string NotificationOptionsValue { get; set; }
+		public int NotificationOptionsValue { get; set; }
 		public string Role { get; set; }
 		public long RoleID { get; set; }
 		public List<IDNameItem> Roles { get; set; }
@@ -52,6 +52,20 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public bool IsNotNull()
 		{
 			return PrincipalID > 0;
+		}
+
+		// Whether the principal has the role by name: its own Role or one of its Roles.
+		public bool HasRole(string role)
+		{
+			if (string.IsNullOrEmpty(role))
+			{
+				return false;
+			}
+			if (string.Equals(Role, role, System.StringComparison.OrdinalIgnoreCase))
+			{
+				return true;
+			}
+			return Roles != null && Roles.Exists(r => r != null && string.Equals(r.Name, role, System.StringComparison.OrdinalIgnoreCase));
 		}
 
 		// Fills WorkWeek from the stored WorkWeekJson (a Sun-Thu week when none is stored).
@@ -75,7 +89,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 			}
 			if (week.WorkHours == null)
 			{
-				week.WorkHours = new List<WorkHour>();
+				week.WorkHours = new List<WorkHours>();
 			}
 			WorkWeek = week;
 		}

@@ -8,6 +8,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long FieldID { get; set; }
 		public string FieldType { get; set; }
 		public string MsgContent { get; set; }
-		public int NotificationType { get; set; }
+		public string NotificationType { get; set; }
 	}
 }

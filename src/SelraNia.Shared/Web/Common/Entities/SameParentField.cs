@@ -3,7 +3,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 	// A screen's child field that takes the value of a field of the same parent.
 	public class SameParentField
 	{
-		public long ChildFieldID { get; set; }
-		public long ParentFieldID { get; set; }
+		public string ChildFieldID { get; set; }
+		public string ParentFieldID { get; set; }
 	}
 }

@@ -9,9 +9,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public Enums.ModuleTypeEnum ModuleEnum { get; set; }
 		public int ModuleKey { get; set; }
 		public long SolutionID { get; set; }
-		public int StageID { get; set; }
+		public long StageID { get; set; }
 		public long StatisticID { get; set; }
 		public long TeamID { get; set; }
-		public int ViewID { get; set; }
+		public long ViewID { get; set; }
 	}
 }

@@ -6,7 +6,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 	public class SolutionItem
 	{
 		public bool Active { get; set; }
-		public string CreatedBy { get; set; }
+		public long CreatedBy { get; set; }
 		public DateTime? CreatedOn { get; set; }
 		public string Description { get; set; }
 		public string Icon { get; set; }

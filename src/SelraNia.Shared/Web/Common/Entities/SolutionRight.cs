@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class SolutionRight
 	{
-		public string AccessRight { get; set; }
+		public int AccessRight { get; set; }
 		public long PrincipalID { get; set; }
 		public long SolutionID { get; set; }
 	}

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class StageItem
 	{
-		public string CreatedBy { get; set; }
+		public long CreatedBy { get; set; }
 		public DateTime? CreatedOn { get; set; }
 		public DashboardItem Dashboard { get; set; }
 		public long DefaultStatisticID { get; set; }

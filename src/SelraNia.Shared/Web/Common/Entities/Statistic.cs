@@ -21,7 +21,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public bool ShowTotalColumn { get; set; }
 		public string Sort { get; set; }
 		public long StatisticID { get; set; }
-		public int StatisticType { get; set; }
+		public Enums.StatisticTypeEnum StatisticType { get; set; }
 		public long ViewID { get; set; }
 		public string SortJSON { get; set; }
 		public string PropertiesJSON { get; set; }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class TileData
 	{
-		public string ID { get; set; }
+		public long ID { get; set; }
 		public List<LightItem> Items { get; set; }
 		public int Type { get; set; }
 

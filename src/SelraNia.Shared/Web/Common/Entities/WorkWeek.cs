@@ -7,10 +7,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 	{
 		public WorkWeek()
 		{
-			WorkHours = new List<WorkHour>();
+			WorkHours = new List<WorkHours>();
 		}
 
 		public string WorkDays { get; set; }
-		public List<WorkHour> WorkHours { get; set; }
+		public List<WorkHours> WorkHours { get; set; }
 	}
 }

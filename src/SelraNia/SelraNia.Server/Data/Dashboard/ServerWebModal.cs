@@ -215,7 +215,7 @@ namespace SelraNia.Server.Data.Dashboard {
 		}
 
 		private Item GetItemInner(PrincipalItem principal, long userID, long docID, bool showSubItems,
-			bool ignoreDelegationPermissions, Selected selected, bool? isInArciveDB = null, bool addItemActivity = false) {
+			bool ignoreDelegationPermissions = false, Selected selected = null, bool? isInArciveDB = null, bool addItemActivity = false) {
 
 			Log.Debug($"Entering GetItemInner principalID: {principal.PrincipalID}, userID: {userID}, docID: {docID}, showSubItems: {showSubItems}, ignoreDelegationPermissions: {ignoreDelegationPermissions}");
 

@@ -27,6 +27,7 @@ using Messages = SelraNia.Shared.Resources.Messages;
 using StatusEnum = SelraNia.Common.Types.StatusEnum;
 using User = SelraNia.Common.Entities.User;
 using AttachmentDetails = SelraNia.Common.Types.AttachmentDetails;
+using SettingsKey = SelraNia.Common.Config.SettingsKey;
 
 namespace SelraNia.Server.Logic
 {

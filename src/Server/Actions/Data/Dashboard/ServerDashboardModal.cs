@@ -237,7 +237,7 @@ namespace SelraNia.Server.Data.Dashboard
             PrincipalItem principal = SelraNia.Server.Data.Dashboard.BusinessLogic.PrincipalInfo.GetPrincipal();
             if (principal.IsAdminConsoleAllowed)
             {
-                NPoco.Database db = GetDB(isLogEnabled: false);
+                NPoco.Database db = GetDB();
                 var solution = db.SingleById<ABSolution>(solutionID);
                 solution.Active = isActive;
                 db.Save(solution);
@@ -296,7 +296,7 @@ namespace SelraNia.Server.Data.Dashboard
             }
             Log.Debug("Exiting SaveSolutionRights for solution " + solutionID);
         }
-        public List<SolutionRight> GetSolutionRights(List<long> solutionIds, int accessRight, bool refresh)
+        public List<SolutionRight> GetSolutionRights(List<long> solutionIds, int accessRight, bool refresh = false)
         {
             Log.Debug("Entering GetSolutionRights" + " parameters are: delegateID " + String.Join(",", solutionIds));
             var rightsList = new List<SolutionRight>();
@@ -386,7 +386,7 @@ namespace SelraNia.Server.Data.Dashboard
                                               List<long> solutionsOnlyStatistics, List<long> publicStatistics)
         {
             Log.Debug("Entering UpdateViewsAndStatistics");
-            NPoco.Database db = GetDB(isLogEnabled: false);
+            NPoco.Database db = GetDB();
             string sql = "";
             if (publicViews.Count > 0)
             {

@@ -11,6 +11,7 @@ using NPoco;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SelraNia.Shared.Web.Resources.Enums;
 
 namespace SelraNia.Server.Data.Dashboard
 {
@@ -72,7 +73,7 @@ namespace SelraNia.Server.Data.Dashboard
 			if (db == null)
 				db = GetDB();
 
-			var pPrincipalID = new Param<long>(principalID);
+			var pPrincipalID = new { PrincipalID = principalID };
 
 			string q = @"
 	INSERT INTO ABTemplateFavorite (TemplateID, PrincipalID)
@@ -278,7 +279,7 @@ namespace SelraNia.Server.Data.Dashboard
 				#region get View items
 
 				Database db = GetDB();
-				var p = new Param<long, string, string>(tableID, keyColumn, valueColumn);
+				var p = new { TableID = tableID, Key = keyColumn, Value = valueColumn };
 				var q = @";
 DECLARE @@TableName NVARCHAR(MAX) =
 (

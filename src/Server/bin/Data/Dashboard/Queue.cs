@@ -92,7 +92,7 @@ namespace SelraNia.Server.Data.Dashboard
 
 		private void SendEmail(ABQueue queue, Shared.Web.Common.Entities.Views.UpdateFieldInViewInfo info, bool hasError)
 		{
-			var supportEmail = Settings.SettingsModal.Modal.GetServerSettings("CompanyHelpdeskEmailAddress", "");
+			var supportEmail = SettingsModal.Modal.GetServerSettings("CompanyHelpdeskEmailAddress", "");
 
 			var hasSender2 = DashboardModal.Modal.GetPrincipal(queue.CreatedBy, false, false);
 

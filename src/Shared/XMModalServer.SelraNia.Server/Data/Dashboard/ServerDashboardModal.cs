@@ -318,15 +318,15 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public int TopDisplayedActivities()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("TopDisplayedActivities", 10);
+            return SettingsModal.Modal.GetServerSettings("TopDisplayedActivities", 10);
         }
         #region URLS
         public static void SetUrls()
         {
             if (string.IsNullOrWhiteSpace(SelraNia.Server.Common.StaticFields.StaticFields.DashboardStaticFields.Url))
             {
-                string webUrlServer = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<string>("WebUrl", "");
-                string webUrlCustom = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<string>("WebUrlCustom", "");
+                string webUrlServer = SettingsModal.Modal.GetServerSettings("WebUrl", "");
+                string webUrlCustom = SettingsModal.Modal.GetServerSettings("WebUrlCustom", "");
                 string baseUrl = "DashBoard/";
 
                 SelraNia.Server.Common.StaticFields.StaticFields.DashboardStaticFields.Url = CombineUrl(webUrlServer, baseUrl);
@@ -362,7 +362,7 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public int AutoRefreshTime()
         {
-            int retVal = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("AutoRefreshTime", 5);
+            int retVal = SettingsModal.Modal.GetServerSettings("AutoRefreshTime", 5);
             if (retVal < 1)
             {
                 retVal = 1;
@@ -376,7 +376,7 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public int MinCharsUserSearch()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("MinCharsUserSearch", 3);
+            return SettingsModal.Modal.GetServerSettings("MinCharsUserSearch", 3);
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public bool GetAllowChangeFromUser()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("AllowChangeFromUser", false);
+            return SettingsModal.Modal.GetServerSettings("AllowChangeFromUser", false);
         }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace SelraNia.Server.Data.Dashboard
         public List<long> DispatcherTrackedTemplates()
         {
             List<long> retVal = new List<long>();
-            string templateIDs = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<string>("DispatcherTrackedTemplates", "");
+            string templateIDs = SettingsModal.Modal.GetServerSettings("DispatcherTrackedTemplates", "");
             if (!string.IsNullOrEmpty(templateIDs))
             {
                 List<string> ids = templateIDs.Split(new string[] {","}, StringSplitOptions.RemoveEmptyEntries).ToList();
@@ -420,7 +420,7 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public int AutoLogOutPeriod()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("AutoLogOutPeriod", 0);
+            return SettingsModal.Modal.GetServerSettings("AutoLogOutPeriod", 0);
         }
 
         public bool IsADAuth()
@@ -440,27 +440,27 @@ namespace SelraNia.Server.Data.Dashboard
 
         public bool EditExistingSubTypes()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("EditExistingSubTypes", false);
+            return SettingsModal.Modal.GetServerSettings("EditExistingSubTypes", false);
         }
 
         public bool AllowNonTypeItems()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("AllowNonTypeItems", false);
+            return SettingsModal.Modal.GetServerSettings("AllowNonTypeItems", false);
         }
 
         public bool AllowSplitItem()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("AllowSplitItem", false);
+            return SettingsModal.Modal.GetServerSettings("AllowSplitItem", false);
         }
 
         public bool IsGroupMode()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("GroupMode", false);
+            return SettingsModal.Modal.GetServerSettings("GroupMode", false);
         }
 
         public bool UseDateTime()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("UseDateTime", false);
+            return SettingsModal.Modal.GetServerSettings("UseDateTime", false);
         }
 
         /// <summary>
@@ -517,48 +517,48 @@ namespace SelraNia.Server.Data.Dashboard
 
         public bool DisplayEmptyStatusBars()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("DisplayEmptyStatusBars", false);
+            return SettingsModal.Modal.GetServerSettings("DisplayEmptyStatusBars", false);
         }
 
         public bool IsRefreshOnEdit(bool Refresh = false)
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("IsRefreshOnEdit", true);
+            return SettingsModal.Modal.GetServerSettings("IsRefreshOnEdit", true);
         }
 
         public bool LimitTeamItemRecipientsToTeamMembers()
         {
-            bool retVal = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("LimitTeamItemsToMembers", false);
+            bool retVal = SettingsModal.Modal.GetServerSettings("LimitTeamItemsToMembers", false);
             return retVal;
         }
 
         private AttachmentPageOrientationEnum AttachmentPageOrientation()
         {
-            AttachmentPageOrientationEnum retVal = (AttachmentPageOrientationEnum)(SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("DispatcherAttachmentPageOrientation", (int)AttachmentPageOrientationEnum.Portrait));
+            AttachmentPageOrientationEnum retVal = (AttachmentPageOrientationEnum)(SettingsModal.Modal.GetServerSettings("DispatcherAttachmentPageOrientation", (int)AttachmentPageOrientationEnum.Portrait));
             return retVal;
         }
 
         public int GetSubjectMaxChars()
         {
-            int retVal = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("SubjectMaxChars", 250);
+            int retVal = SettingsModal.Modal.GetServerSettings("SubjectMaxChars", 250);
             return retVal;
         }
 
 
         public bool ObbedexIntegration()
         {
-            bool retVal = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<bool>("ObbedexIntegration", false);
+            bool retVal = SettingsModal.Modal.GetServerSettings("ObbedexIntegration", false);
             return retVal;
         }
 
         public string DispatcherTypeID()
         {
-            string retVal = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<string>("DispatcherTypeID", "");
+            string retVal = SettingsModal.Modal.GetServerSettings("DispatcherTypeID", "");
             return retVal;
         }
 
         public List<long> ExcludedTypes()
         {
-            string exclusions = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<string>("ExcludedTypes", "");
+            string exclusions = SettingsModal.Modal.GetServerSettings("ExcludedTypes", "");
             List<long> excluded = new List<long>();
             if (!string.IsNullOrEmpty(exclusions))
             {
@@ -583,7 +583,7 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public int GetViewMaxFields()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("ViewMaxFileds", 12);
+            return SettingsModal.Modal.GetServerSettings("ViewMaxFileds", 12);
         }
 
         /// <summary>
@@ -592,7 +592,7 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public int MaxItemsQueueSize()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("MaxItemsQueueSize", 50);
+            return SettingsModal.Modal.GetServerSettings("MaxItemsQueueSize", 50);
         }
 
         /// <summary>
@@ -602,13 +602,13 @@ namespace SelraNia.Server.Data.Dashboard
         /// <returns></returns>
         public string HelpUrl()
         {
-            return SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<string>("HelpUrl", "");
+            return SettingsModal.Modal.GetServerSettings("HelpUrl", "");
         }
 
         private int GetDashboardMaxEntries()
         {
             Log.Debug("Entering GetDashboardMaxEntries");
-            int retVal = SelraNia.Server.AdminConsole.SettingsModal.SettingsModal.Modal.GetServerSettings<int>("DashboardMaxEntries", 0);
+            int retVal = SettingsModal.Modal.GetServerSettings("DashboardMaxEntries", 0);
             Log.Debug("Exiting GetDashboardMaxEntries, result is " + retVal.ToString());
             return retVal;
         }

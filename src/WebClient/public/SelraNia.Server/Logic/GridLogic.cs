@@ -386,7 +386,7 @@ namespace SelraNia.Server.Logic
 				unity.DB.Fetch<ItemAdditionalData>("SELECT DocID, I.IsQuickDoc FROM ABDocs D INNER JOIN ABItems I ON D.DocID=I.ItemID WHERE DocID " + sqlCondition + " AND (DocTypeOch=" + (int)DocTypeOchEnum.ItemQuickDoc + ")").ForEach(i => itemsAdditionalDataDic.Add(i.DocID, i));
 			}
 
-			Dictionary<long, List<ABTrackChange>> trackedFieldsDic = unity.DB.Fetch<ABTrackChange>("SELECT * FROM ABTrackChange WHERE DocID " + sqlCondition).GroupBy(tf => tf.DocID).ToDictionary(m => m.Key, m => m.ToList());
+			Dictionary<long, List<ABTrackChange>> trackedFieldsDic = unity.DB.Fetch<ABTrackChange>("SELECT * FROM ABTrackChange WHERE DocID " + sqlCondition).GroupBy(tf => tf.DocID.Value).ToDictionary(m => m.Key, m => m.ToList());
 			Dictionary<long, List<Item>> itemsDic = new Dictionary<long, List<Item>>();
 
 			items.ForEach(i =>

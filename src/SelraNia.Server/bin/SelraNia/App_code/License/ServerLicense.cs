@@ -5,6 +5,7 @@ using SelraNia.Common.Config;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data;
+using SelraNia.Server.Data.Dashboard;
 using static SelraNia.Server.Data.Dashboard.SettingsModal;
 using SelraNia.Shared.Resources.Messages;
 using fastJSON;

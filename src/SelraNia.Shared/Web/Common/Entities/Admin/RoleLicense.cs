@@ -17,9 +17,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 		}
 
 		public long AvailableCount { get; set; }
-		public int ExistingCount { get; set; }
+		public long ExistingCount { get; set; }
 		public long ID { get; set; }
-		public int LicenseCount { get; set; }
+		public long LicenseCount { get; set; }
 		public string Name { get; set; }
 	}
 }

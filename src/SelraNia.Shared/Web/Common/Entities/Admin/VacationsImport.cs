@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 	{
 		public string AdditionalInfo { get; set; }
 		public string Error { get; set; }
-		public DateTime? VacationDate { get; set; }
+		public DateTime VacationDate { get; set; }
 		public string VacationDescription { get; set; }
 	}
 }

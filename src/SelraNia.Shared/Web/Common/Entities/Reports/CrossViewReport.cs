@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 	{
 		public int ChildColumnPosition { get; set; }
 		public List<long> ConnectingFieldIDs { get; set; }
-		public object[] ID { get; set; }
+		public long ID { get; set; }
 		public string Name { get; set; }
 		public bool OnlyOriginal { get; set; }
 		public int ParentColumnPosition { get; set; }

@@ -24,7 +24,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 		public string RegulationIdentity { get; set; }
 		public string RegulationName { get; set; }
 		public string RegulationRating { get; set; }
-		public int RegulationType { get; set; }
+		public string RegulationType { get; set; }
 		public string ReperentAhifa { get; set; }
 		public string S { get; set; }
 		public string ShortUnit { get; set; }

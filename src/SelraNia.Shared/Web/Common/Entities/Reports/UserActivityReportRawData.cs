@@ -8,7 +8,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 		public string ActionData { get; set; }
 		public string ActionName { get; set; }
 		public long ButtonID { get; set; }
-		public DateTime? CreatedOn { get; set; }
+		public DateTime CreatedOn { get; set; }
 		public long DelegateID { get; set; }
 		public long DocID { get; set; }
 		public long PrincipalID { get; set; }

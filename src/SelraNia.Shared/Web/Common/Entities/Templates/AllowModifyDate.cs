@@ -7,6 +7,6 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 	{
 		public bool Allow { get; set; }
 		public long Field { get; set; }
-		public List<string> Values { get; set; }
+		public List<long> Values { get; set; }
 	}
 }

@@ -104,7 +104,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 						fieldRow.Enabled = relation.Enabled;
 						fieldRow.SortIndex = relation.SortIndex;
 						fieldRow.IsInfluencing = relation.IsInfluencing;
-						fieldRow.IsKey = relation.IsKey != 0;
+						fieldRow.IsKey = relation.IsKey;
 					}
 					ds.Fields.AddFieldsRow(fieldRow);
 					if (field.LookupValues != null)

@@ -7,8 +7,8 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 	{
 		public string DataValue { get; set; }
 		public long DocID { get; set; }
-		public int FlowType { get; set; }
+		public SelraNia.Common.Types.FlowType FlowType { get; set; }
 		public bool IsQuickDoc { get; set; }
-		public string SplitToRecipients { get; set; }
+		public SelraNia.Common.Types.SplitItem SplitToRecipients { get; set; }
 	}
 }

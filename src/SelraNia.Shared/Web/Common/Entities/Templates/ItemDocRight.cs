@@ -5,10 +5,10 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 {
 	public class ItemDocRight
 	{
-		public string AccessRight { get; set; }
+		public int AccessRight { get; set; }
 		public string AllEmails { get; set; }
 		public long DocID { get; set; }
-		public string Extract { get; set; }
+		public int Extract { get; set; }
 		public string FirstEmail { get; set; }
 		public long PrincipalID { get; set; }
 		public string PrincipalName { get; set; }

@@ -11,6 +11,6 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 		public string FolderName { get; set; }
 		public long? GridParentID { get; set; }
 		public long ParentDocID { get; set; }
-		public long ProcessID { get; set; }
+		public Guid ProcessID { get; set; }
 	}
 }

@@ -12,7 +12,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 		public long ID { get; set; }
 		public bool IsDefault { get; set; }
 		public string Key { get; set; }
-		public string Lock { get; set; }
+		public bool Lock { get; set; }
 		public string OriginalValue { get; set; }
 		public long ParentID { get; set; }
 		public int SortOrder { get; set; }

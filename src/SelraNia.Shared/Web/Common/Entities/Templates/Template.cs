@@ -30,7 +30,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 		public int DocType { get; set; }
 		public int Duration { get; set; }
 		public string ExitPoints { get; set; }
-		public string Flags { get; set; }
+		public SelraNia.Common.Types.OptionsFlags Flags { get; set; }
 		public bool HasDescription { get; set; }
 		public bool HasDueDate { get; set; }
 		public bool IsCorrespondence { get; set; }
@@ -43,7 +43,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 		public int OpenInEditMode { get; set; }
 		public string ProcessManagers { get; set; }
 		public long RecurrenceSubTypeID { get; set; }
-		public string RequireResponseOnComplete { get; set; }
+		public bool RequireResponseOnComplete { get; set; }
 		public List<Views.ConditionBase> Rules { get; set; }
 		public string RulesJSON { get; set; }
 		public bool SelfTask { get; set; }

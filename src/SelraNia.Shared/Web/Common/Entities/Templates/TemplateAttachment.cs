@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 	{
 		public long AttachID { get; set; }
 		public SelraNia.Common.Types.AttachmentTypeEnum AttachType { get; set; }
-		public string BinaryData { get; set; }
+		public byte[] BinaryData { get; set; }
 		public string Name { get; set; }
 		public long TemplateID { get; set; }
 		public string Url { get; set; }

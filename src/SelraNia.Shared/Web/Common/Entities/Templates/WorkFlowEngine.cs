@@ -7,6 +7,6 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 	{
 		public List<WorkFlowStep> Steps { get; set; }
 		public long SubItemsFrom { get; set; }
-		public int WfField { get; set; }
+		public long WfField { get; set; }
 	}
 }

@@ -8,7 +8,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public long AttachID { get; set; }
 		public int AttachType { get; set; }
 		public long? AttachedBy { get; set; }
-		public long AttachedByDelegate { get; set; }
+		public long? AttachedByDelegate { get; set; }
 		public DateTime AttachedOn { get; set; }
 		public byte[] BinaryData { get; set; }
 		public string DisplayText { get; set; }

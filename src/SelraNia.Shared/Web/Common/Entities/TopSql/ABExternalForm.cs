@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public bool Active { get; set; }
 		public string BackgroundColor { get; set; }
-		public string CreatedBy { get; set; }
+		public long CreatedBy { get; set; }
 		public string DateFormat { get; set; }
 		public string Description { get; set; }
 		public string EditorField { get; set; }

@@ -5,9 +5,9 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	public class ABListItem
 	{
-		public string CreatedBy { get; set; }
+		public long CreatedBy { get; set; }
 		public DateTime? CreatedOn { get; set; }
-		public string Enabled { get; set; }
+		public bool Enabled { get; set; }
 		public string Extra { get; set; }
 		public string Format { get; set; }
 		public string GridFormat { get; set; }

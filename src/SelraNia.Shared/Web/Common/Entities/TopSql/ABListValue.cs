@@ -5,11 +5,19 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	public class ABListValue
 	{
+		public string Color { get; set; }
 		public bool? Enabled { get; set; }
+		public string ExternalSourceKey { get; set; }
+		public string GridValue { get; set; }
+		public bool IsDefault { get; set; }
 		public long ListID { get; set; }
+		public bool Lock { get; set; }
 		public long LookupID { get; set; }
+		public string LookupKey { get; set; }
 		public string LookupValue { get; set; }
+		public string OriginalValue { get; set; }
 		public long ParentLookupID { get; set; }
+		public int SortOrder { get; set; }
 		public int TStamp { get; set; }
 	}
 }

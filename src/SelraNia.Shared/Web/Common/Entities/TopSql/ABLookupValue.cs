@@ -16,7 +16,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public string LookupValue { get; set; }
 		public string OriginalValue { get; set; }
 		public long ParentLookupID { get; set; }
-		public int SortOrder { get; set; }
+		public int? SortOrder { get; set; }
 		public int TStamp { get; set; }
 	}
 }

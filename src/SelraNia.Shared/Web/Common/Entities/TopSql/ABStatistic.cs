@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	public class ABStatistic
 	{
-		public bool Active { get; set; }
+		public bool? Active { get; set; }
 		public string AxisXField { get; set; }
 		public string AxisYField { get; set; }
 		public string Colors { get; set; }

@@ -32,18 +32,18 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public bool IsRecurrent { get; set; }
 		public bool IsRightToLeft { get; set; }
 		public bool LinearProgress { get; set; }
-		public int LockItemAtStatus { get; set; }
+		public string LockItemAtStatus { get; set; }
 		public string Name { get; set; }
 		public int OpenInEditMode { get; set; }
 		public long OwnerID { get; set; }
 		public string ProcessManagers { get; set; }
 		public long? RecurrenceSubTypeID { get; set; }
-		public string RequireResponseOnComplete { get; set; }
+		public bool RequireResponseOnComplete { get; set; }
 		public string Rules { get; set; }
 		public bool SelfTask { get; set; }
 		public string SplitBookmark { get; set; }
 		public bool SplitToRecipients { get; set; }
-		public long StateMachineID { get; set; }
+		public long? StateMachineID { get; set; }
 		public long? SubItemsFieldID { get; set; }
 		public int TStamp { get; set; }
 		public string TaskCC { get; set; }

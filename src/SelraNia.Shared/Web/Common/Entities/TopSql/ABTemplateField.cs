@@ -11,11 +11,11 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public string Formula { get; set; }
 		public bool IsCalculator { get; set; }
 		public bool IsInfluencing { get; set; }
-		public bool IsKey { get; set; }
+		public int IsKey { get; set; }
 		public bool IsTracked { get; set; }
-		public string Required { get; set; }
+		public bool Required { get; set; }
 		public int SortIndex { get; set; }
 		public long TemplateID { get; set; }
-		public string Usage { get; set; }
+		public int Usage { get; set; }
 	}
 }

@@ -11,7 +11,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public string Columns { get; set; }
 		public DateTime? DisplayLastUpdateDate { get; set; }
 		public long ID { get; set; }
-		public int? ParentFieldID { get; set; }
+		public long? ParentFieldID { get; set; }
 		public long ParentTableID { get; set; }
 		public int SortOrder { get; set; }
 		public long SubTemplateID { get; set; }

@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public DateTime Date { get; set; }
 		public long DelegateID { get; set; }
-		public long DocID { get; set; }
+		public long? DocID { get; set; }
 		public long? FieldID { get; set; }
 		public string FieldName { get; set; }
 		public string PrevValueID { get; set; }

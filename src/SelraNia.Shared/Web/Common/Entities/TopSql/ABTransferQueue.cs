@@ -8,7 +8,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public bool AddActivity { get; set; }
 		public bool CreateFolder { get; set; }
 		public long CreatedBy { get; set; }
-		public object[] CreatedOn { get; set; }
+		public DateTime CreatedOn { get; set; }
 		public string ExtraInfo { get; set; }
 		public bool IsDelayed { get; set; }
 		public DateTime? ModifiedOn { get; set; }
@@ -17,6 +17,6 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public long SourceUser { get; set; }
 		public long Status { get; set; }
 		public long TargetUser { get; set; }
-		public int TransferType { get; set; }
+		public long TransferType { get; set; }
 	}
 }

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	public class ABVacation
 	{
-		public int PrincipalID { get; set; }
+		public long PrincipalID { get; set; }
 		public string SubDomains { get; set; }
 		public DateTime VacationDate { get; set; }
 		public string VacationDescription { get; set; }

@@ -5,6 +5,6 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	public class MeetingData
 	{
-		public string MeetingMetaData { get; set; }
+		public MeetingMetaData MeetingMetaData { get; set; }
 	}
 }

@@ -1,10 +1,14 @@
 using System;
-using System.Collections.Generic;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
-	public class SendEmailOptions
+	// How DocLogic.SendItemByEmail sends an item: ActLog also mails the item's activity log,
+	// RemoteUser sends it to recipients outside the system.
+	[Flags]
+	public enum SendEmailOptions
 	{
-		public static TopSql.SendEmailOptions ActLog { get; set; }
+		None = 0,
+		ActLog = 1,
+		RemoteUser = 2,
 	}
 }

@@ -10,6 +10,6 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public int FieldTargetLookupID { get; set; }
 		public long SourceViewID { get; set; }
 		public DateTime? StartDate { get; set; }
-		public string TargetViewID { get; set; }
+		public long TargetViewID { get; set; }
 	}
 }

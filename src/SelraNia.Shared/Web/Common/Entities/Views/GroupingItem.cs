@@ -16,7 +16,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		}
 
 		public bool DuplicateItems { get; set; }
-		public string Format { get; set; }
+		public bool Format { get; set; }
 		public string Grouping { get; set; }
 	}
 }

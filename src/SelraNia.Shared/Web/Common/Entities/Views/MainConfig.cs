@@ -39,11 +39,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public bool HideSearchBoxInSubMenus { get; set; }
 		public bool IsADAuth { get; set; }
 		public bool IsAdfsAuth { get; set; }
-		public bool IsLicenseDashboard { get; set; }
+		public Dictionary<long, bool> IsLicenseDashboard { get; set; }
 		public bool IsLicenseExternalForms { get; set; }
-		public bool IsLicenseReporting { get; set; }
-		public bool IsLicenseStatistics { get; set; }
-		public bool IsManagersDashBoard { get; set; }
+		public Dictionary<long, bool> IsLicenseReporting { get; set; }
+		public Dictionary<long, bool> IsLicenseStatistics { get; set; }
+		public Dictionary<long, bool> IsManagersDashBoard { get; set; }
 		public bool IsMonitoredPrincipal { get; set; }
 		public bool IsRefreshOnEdit { get; set; }
 		public List<JsExitPointsType> JsExitPoints { get; set; }

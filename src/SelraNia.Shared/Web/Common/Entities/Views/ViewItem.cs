@@ -22,7 +22,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public ColumnItem.SectionEnum Section { get; set; }
 		public int TStamp { get; set; }
 		public List<string> TrackedFieldIDs { get; set; }
-		public string ViewID { get; set; }
+		public long ViewID { get; set; }
 
 		// The query and the columns travel to the database as JSON (QueryJSON, ColumnsJSON).
 		public void Serialize()

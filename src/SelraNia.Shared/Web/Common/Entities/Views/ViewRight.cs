@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class ViewRight
 	{
-		public string AccessRight { get; set; }
+		public int AccessRight { get; set; }
 		public long MemberID { get; set; }
 		public long ViewID { get; set; }
 	}

@@ -4,6 +4,7 @@ using SelraNia.Shared.Web.Common.Entities.Templates;
 using SelraNia.Shared.Web.Common.Helpers;
 using System.Collections.Generic;
 using System.Web;
+using ABListItem = SelraNia.Shared.Web.Common.Entities.TopSql.ABListItem;
 
 namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 {

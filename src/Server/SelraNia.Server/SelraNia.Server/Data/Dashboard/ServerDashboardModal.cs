@@ -197,7 +197,7 @@ WHERE ViewID = @ViewID";
             Log.Debug("Exiting SaveDelegateSettings");
         }
 
-        public List<Shared.Web.Common.Entities.Statistic> GetStatistics(long delegateID, bool refresh)
+        public List<Shared.Web.Common.Entities.Statistic> GetStatistics(long delegateID, bool refresh = false)
         {
             var principalID = GetPrincipal().PrincipalID;
             if (delegateID == -1L)

@@ -12,7 +12,7 @@ namespace SelraNia.Server.Data.Dashboard
 {
     public partial class ServerWebModal : BaseModal
     {
-        public void DecodeHtml(long delegateID, Item item, bool ignoreDelegationPermissions, TemplatesFields templateWithFields = null)
+        public void DecodeHtml(long delegateID, Item item, bool ignoreDelegationPermissions = false, TemplatesFields templateWithFields = null)
         {
             var fields = new List<Field>();
             if (item.Template.ID > 0)

@@ -176,9 +176,9 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 if (i!= null && !i.Name.StartsWith("EmailSent_"))
                 {
-                    if (Common.Utilities.Compressors.ABCompressor.Instance.IsCompressed(i.BinaryData))
+                    if (SelraNia.Common.Utilities.Compressors.ABCompressor.Instance.IsCompressed(i.BinaryData))
                     {
-                        i.BinaryData = Common.Utilities.Compressors.ABCompressor.Instance.Decompress((byte[])i.BinaryData.Clone());
+                        i.BinaryData = SelraNia.Common.Utilities.Compressors.ABCompressor.Instance.Decompress((byte[])i.BinaryData.Clone());
                     }
                     attachmentsEmail.Add(new AttachmentDetails() { Name = i.Name, Data = i.BinaryData });
                 }
@@ -202,7 +202,7 @@ namespace SelraNia.Server.Data.Dashboard
             SelraNia.Server.Data.Dashboard.BusinessLogic.PrincipalInfo.SetThreadSession(delegateID, p.PrincipalID);
             if (showEmailSentInUpdates)
             {
-                Common.Config.GlobalSettings.Logic.StandAloneLogic.AddDocActivity(docID,
+                SelraNia.Common.Config.GlobalSettings.Logic.StandAloneLogic.AddDocActivity(docID,
                ActivityTypeEnum.EmailSent,
                "", "", new object[] { string.Join(",", to2), string.Join(",", cc2), string.Join(",", attachments.ConvertAll(i => i.Name)) });
             }
@@ -250,7 +250,7 @@ namespace SelraNia.Server.Data.Dashboard
         public List<Item> RestoreItem(long accountID, long userID, long[] docIDs)
         {
             SelraNia.Server.Data.Dashboard.BusinessLogic.PrincipalInfo.SetThreadSession(userID, accountID);
-            Common.Config.GlobalSettings.Logic.DocLogic.RestoreFromRecycle(docIDs);
+            SelraNia.Common.Config.GlobalSettings.Logic.DocLogic.RestoreFromRecycle(docIDs);
             List<Item> ret = new List<Item>();
             docIDs.ToList().ForEach(docID =>
             {
@@ -273,7 +273,7 @@ namespace SelraNia.Server.Data.Dashboard
             TimeSpan newest = stopwatch.Elapsed;
             CDocDataSet[] docsArr = GetDocs(docIDs);
             TimeSpan newest2 = stopwatch.Elapsed;
-            var updatedDoc = Common.Config.GlobalSettings.Logic.DocLogic.StartItem(userID, docsArr.First());
+            var updatedDoc = SelraNia.Common.Config.GlobalSettings.Logic.DocLogic.StartItem(userID, docsArr.First());
             TimeSpan newest3 = stopwatch.Elapsed;
             List<Item> ret = new List<Item>();
             docsArr.ToList().ForEach(d =>
@@ -323,7 +323,7 @@ namespace SelraNia.Server.Data.Dashboard
                     }
 
                     var completeParams = CreateCompleteParams(CompleteActionEnum.Next, comment);
-                    docs = Common.Config.GlobalSettings.Logic.TaskLogic.CompleteTask(docIDs, completeParams, isWorkWithLowerPermissions);
+                    docs = SelraNia.Common.Config.GlobalSettings.Logic.TaskLogic.CompleteTask(docIDs, completeParams, isWorkWithLowerPermissions);
 
                     connection.Commit();
                     if (shouldRedo)
@@ -416,10 +416,10 @@ namespace SelraNia.Server.Data.Dashboard
                 });
             }
             var completeParams = CreateCompleteParams(CompleteActionEnum.Next, comment);
-            List<Doc> docs = Common.Config.GlobalSettings.Logic.TaskLogic.CompleteTask(docIDs, completeParams);
+            List<Doc> docs = SelraNia.Common.Config.GlobalSettings.Logic.TaskLogic.CompleteTask(docIDs, completeParams);
 
             // Move To Recycle:
-            Common.Config.GlobalSettings.Logic.TaskLogic.MoveToRecycle(docIDs);
+            SelraNia.Common.Config.GlobalSettings.Logic.TaskLogic.MoveToRecycle(docIDs);
 
             List<Item> ret = new List<Item>();
             docs.ToList().ForEach(d =>

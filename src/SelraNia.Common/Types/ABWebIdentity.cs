@@ -3,7 +3,7 @@ using System.Text;
 using System.Web;
 using SelraNia.Common.Config;
 
-namespace SelraNia.Common
+namespace SelraNia.Common.Types
 {
 	/// <summary>
 	/// Who a web request comes from. IsAuthenticated: the web server authenticated the user (AUTH_USER or LOGON_USER

@@ -1,6 +1,6 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
-	public class WorkHour
+	public class WorkHours
 	{
 		public string FromHour { get; set; }
 		public string ToHour { get; set; }

@@ -1,4 +1,4 @@
-namespace SelraNia.Common.Entities
+namespace SelraNia.Common.Types
 {
 	/// <summary>How the sub items of an item progress.</summary>
 	public enum FlowType

@@ -1,4 +1,4 @@
-namespace SelraNia.Common.Entities
+namespace SelraNia.Common.Types
 {
 	/// <summary>Whether an item is split into one item per recipient.</summary>
 	public enum SplitItem

@@ -1,0 +1,8 @@
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public enum CoreEntityTypeEnum
+	{
+		PendingFolder,
+		Archive,
+	}
+}

@@ -1,0 +1,8 @@
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public enum DataTypesEnum
+	{
+		LookupForeignKey,
+		LookupForeignKeyNoCache,
+	}
+}

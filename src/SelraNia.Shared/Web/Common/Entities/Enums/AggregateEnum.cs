@@ -1,0 +1,8 @@
+namespace SelraNia.Shared.Web.Common.Entities.Enums
+{
+	// A report column's aggregate (an int), as AggregateTypeEnum.
+	public static class AggregateEnum
+	{
+		public const int NoAggregate = AggregateTypeEnum.NoAggregate;
+	}
+}

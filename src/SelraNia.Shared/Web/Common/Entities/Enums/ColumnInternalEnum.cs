@@ -1,0 +1,7 @@
+namespace SelraNia.Shared.Web.Common.Entities.Enums
+{
+	public enum ColumnInternalEnum
+	{
+		SubItems,
+	}
+}

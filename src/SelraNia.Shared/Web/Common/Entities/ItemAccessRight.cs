@@ -1,0 +1,7 @@
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public enum ItemAccessRight
+	{
+		Update,
+	}
+}

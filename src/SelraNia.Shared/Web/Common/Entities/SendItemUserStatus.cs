@@ -1,0 +1,8 @@
+namespace SelraNia.Shared.Web.Common.Entities
+{
+	public enum SendItemUserStatus
+	{
+		Delegated,
+		PerformingDelegate,
+	}
+}

@@ -1,0 +1,7 @@
+namespace SelraNia.Shared.Web.Common.Entities.Templates
+{
+	public enum EDocType
+	{
+		Task,
+	}
+}

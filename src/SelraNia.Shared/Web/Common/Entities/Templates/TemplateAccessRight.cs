@@ -1,0 +1,8 @@
+namespace SelraNia.Shared.Web.Common.Entities.Templates
+{
+	public enum TemplateAccessRight
+	{
+		Prohibited,
+		Write,
+	}
+}

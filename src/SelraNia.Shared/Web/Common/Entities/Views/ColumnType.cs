@@ -1,0 +1,7 @@
+namespace SelraNia.Shared.Web.Common.Entities.Views
+{
+	public enum ColumnType
+	{
+		Integer,
+	}
+}
