@@ -18,7 +18,7 @@ namespace SelraNia.Common.Types
 		public long[] DocParentIDs { get; set; }
 		public bool DuplicatesIncludeSubject { get; set; }
 		public int DuplicatesSearchXDaysBefore { get; set; }
-		public DocFlags Flags { get; set; }
+		public TaskFlagsValue Flags { get; set; }
 		public long FolderID { get; set; }
 		public long From { get; set; }
 		public bool HideFromAncestors { get; set; }

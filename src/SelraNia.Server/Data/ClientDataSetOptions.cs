@@ -14,5 +14,7 @@ namespace SelraNia.Server.Data
         UserActivitiesOnly = 0x0080,
         EnsureUserActivities = 0x0100,
         WithoutRefreshDocs = IgnoreSubitems | EnsureUserActivities,
+        Default = ApplyPermissioms,
+        FilterUserActivities = ApplyPermissioms | 0x0200,
     }
 }

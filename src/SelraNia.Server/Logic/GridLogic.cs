@@ -294,7 +294,7 @@ namespace SelraNia.Server.Logic
                 PrincipalName = field.PrincipalName,
                 Key = null,
                 Value = null,
-                Properties = new Dictionary<string, string>(),
+                Properties = new Dictionary<string, object>(),
                 PropertiesJSON = field.PropertiesJSON
             };
 

@@ -938,7 +938,7 @@ namespace SelraNia.Server.Data.Dashboard
                     body +=
                     "\r\n\t\t\t\t\t" +
                     "<tr>\r\n\t\t\t\t\t\t" +
-                    "<td style='width: 140px;vertical-align: top;' >" + GetDateTimeFormat(i.CreatedOn.Value) + "</td>\r\n\t\t\t\t\t\t" +
+                    "<td style='width: 140px;vertical-align: top;' >" + GetDateTimeFormat(i.CreatedOn) + "</td>\r\n\t\t\t\t\t\t" +
                     "<td style='min-width: 140px;vertical-align: top;'>" + i.SysUser + "</td>\r\n\t\t\t\t\t\t" +
                     "<td style='vertical-align: top;'>" + i.SysText + "</td>\r\n\t\t\t\t\t" +
                     "</tr>";

@@ -239,7 +239,7 @@ namespace SelraNia.Server.Logic
                         }
 
                         // schedule to automatically add new subitems with defined Sub View.
-                        var templateModal = SelraNia.Server.Data.Dashboard.TemplateModal.Modal.GetCachedTemplate(session.AccountID, details.TemplateID, cloneResult: false);
+                        var templateModal = SelraNia.Server.Data.Dashboard.TemplateModal.Modal.GetCachedTemplate(session.AccountID, details.TemplateID);
                         if (templateModal.SubTypes != null && templateModal.SubTypes.Count > 0)
                         {
                             foreach (var subTypeItem in templateModal.SubTypes)
@@ -267,7 +267,7 @@ namespace SelraNia.Server.Logic
 
                     Meeting meeting = (Meeting)DocCache.GetDoc(docID, true);
 
-                    ConnectionContext.GetDistributionCollection().Add(docID, DistributionEventTypeEnum.DocCreated);
+                    ConnectionContext.GetDistributionCollection().Add(docID, DistributionEventTypeEnum.DocCreated, StatusEnum.None);
 
                     if (OnAfterCreateMeeting != null)
                     {

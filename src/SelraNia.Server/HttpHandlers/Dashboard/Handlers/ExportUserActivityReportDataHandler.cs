@@ -59,7 +59,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 					item.Subject,
 					item.ButtonName,
 					item.StartDate.ToString("g"),
-					item.EndDate.HasValue ? item.EndDate.Value.ToString("g") : "",
+					item.EndDate.ToString("g"),
 					item.Duration.ToString(),
 					item.SLA.ToString(),
 					item.Difference.ToString()

@@ -344,7 +344,7 @@ namespace SelraNia.Shared.Web.Common.Converters
             FieldsRelation relation = FindRelation(templatesFields, item.TemplateID, value.FieldID);
             if (relation != null)
             {
-                customField.FieldUsage = (FieldUsageEnum)relation.Usage;
+                customField.FieldUsage = relation.Usage;
             }
 
             cdoc.CustomFields.AddCustomFieldsRow(customField);

@@ -10,7 +10,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public long AttachedBy { get; set; }
 		public long AttachedByDelegate { get; set; }
 		public DateTime? AttachedOn { get; set; }
-		public string AttachmentLock { get; set; }
+		public AttachmentLock AttachmentLock { get; set; }
 		public byte[] BinaryData { get; set; }
 		public string DisplayText { get; set; }
 		public long DocID { get; set; }
@@ -20,7 +20,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public AttachmentLock Lock { get; set; }
 		public string Name { get; set; }
 		public Enums.AttachmentPermissionType Permission { get; set; }
-		public int Size { get; set; }
+		public long Size { get; set; }
 		public int TStamp { get; set; }
 		public List<TopSql.ABAttachentPermission> ViewAttachment { get; set; }
 	}

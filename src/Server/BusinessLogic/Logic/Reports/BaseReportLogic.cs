@@ -1693,7 +1693,7 @@ namespace SelraNia.Server.Logic
                         }
                     }
 
-                    actText += String.Format("{0}{1}{2}{3}{4}{5}", newLine, sIn, GetDateOrDateTimeFormat(a.CreatedOn.Value, UseDateTime), "\r\n", a.SysUser, " " + FixHtml(desc));
+                    actText += String.Format("{0}{1}{2}{3}{4}{5}", newLine, sIn, GetDateOrDateTimeFormat(a.CreatedOn, UseDateTime), "\r\n", a.SysUser, " " + FixHtml(desc));
                     newLine = "\r\n\r\n";
                     actCels++;
                 }

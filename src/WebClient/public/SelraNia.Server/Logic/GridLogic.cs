@@ -143,7 +143,7 @@ namespace SelraNia.Server.Logic
 
                         if (attachDic.ContainsKey(ia.ID))
                         {
-                            SelraNia.Shared.Web.Common.Entities.Templates.AttachmentLock attachmentLock = new SelraNia.Shared.Web.Common.Entities.Templates.AttachmentLock();
+                            AttachmentLock attachmentLock = new AttachmentLock();
                             attachDic[ia.ID].ForEach(al =>
                             {
                                 if (!al.Locked)

@@ -10,7 +10,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 		public float Difference { get; set; }
 		public long DocID { get; set; }
 		public float Duration { get; set; }
-		public DateTime? EndDate { get; set; }
+		public DateTime EndDate { get; set; }
 		public long PrincipalID { get; set; }
 		public string PrincipalName { get; set; }
 		public float SLA { get; set; }

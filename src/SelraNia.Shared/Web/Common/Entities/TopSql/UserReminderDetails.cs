@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 	{
 		public long AccountID { get; set; }
 		public long EntityID { get; set; }
-		public string SelfReminder { get; set; }
+		public DateTime SelfReminder { get; set; }
 		public long UserID { get; set; }
 	}
 }
