@@ -230,10 +230,17 @@ namespace SelraNia.Common.ABQL
         {
             var sql = new StringBuilder();
             int pos = 0;
+            int depth = 0;
 
             while (pos < expression.Length)
             {
                 char c = expression[pos];
+                // the criteria stand in parentheses beside the user's restrictions: they may not close more than they open
+                depth += c == '(' ? 1 : c == ')' ? -1 : 0;
+                if (depth < 0)
+                {
+                    throw new FormatException(string.Format("ABQL: a ')' at {0} closes nothing.", pos));
+                }
 
                 if (char.IsWhiteSpace(c))
                 {
@@ -310,6 +317,11 @@ namespace SelraNia.Common.ABQL
                 {
                     throw new FormatException(string.Format("ABQL: unexpected character '{0}' at {1}.", c, pos));
                 }
+            }
+
+            if (depth != 0)
+            {
+                throw new FormatException("ABQL: a '(' is not closed.");
             }
 
             return sql.ToString().Trim();

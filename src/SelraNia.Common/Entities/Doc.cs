@@ -333,7 +333,7 @@ namespace SelraNia.Common.Entities
 		public EntityState GetNextState(ActionName action)
 		{
 			long accountID = CurrentAccountID;
-			return ServerBridge.CallStatic<EntityState>("SelraNia.Server.Utilities.StateMachineHelper", "GetNextState", CustomTemplateID, Status,
+			return SelraNia.Server.Utilities.StateMachineHelper.GetNextState(CustomTemplateID, Status,
 				UserStatus(accountID), action, IsOwner ? DocRightsEnum.Owner : DocRightsEnum.Recipient);
 		}
 
@@ -374,7 +374,7 @@ namespace SelraNia.Common.Entities
 			get
 			{
 				long[] ids = ChildDocIDs;
-				return ids.Length == 0 ? new List<ItemBriefInfo>() : ServerBridge.CallStatic<ICollection<ItemBriefInfo>>("SelraNia.Server.Data.DocCommands", "GetItemsBreifInfo", ids);
+				return ids.Length == 0 ? new List<ItemBriefInfo>() : SelraNia.Server.Data.DocCommands.GetItemsBreifInfo(ids);
 			}
 		}
 

@@ -117,7 +117,7 @@ namespace SelraNia.Common.Entities
 			return Get(Entity.GetEntityIDs(ids), refresh);
 		}
 
-		private static readonly Lazy<IEntityReader> reader = new Lazy<IEntityReader>(() => (IEntityReader)ServerBridge.Create("SelraNia.Server.Data.EntityReader"));
+		private static readonly Lazy<IEntityReader> reader = new Lazy<IEntityReader>(() => new SelraNia.Server.Data.EntityReader());
 
 		/// <summary>The server's entity reader (SelraNia.Server.Data.EntityReader).</summary>
 		private static IEntityReader Reader

@@ -13,7 +13,7 @@ namespace SelraNia.Common.Entities
 		{
 		}
 
-		private static readonly Lazy<long> systemGroupID = new Lazy<long>(() => ServerBridge.GetProperty<long>(ServerBridge.Create("SelraNia.Server.Logic.GeneralLogic"), "SystemGroupID"));
+		private static readonly Lazy<long> systemGroupID = new Lazy<long>(() => new SelraNia.Server.Logic.GeneralLogic().SystemGroupID);
 
 		/// <summary>The system group of this server (server ID + 1, as GeneralLogic computes it from ABServerDetails).</summary>
 		public static long SystemGroupID

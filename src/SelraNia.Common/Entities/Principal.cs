@@ -187,7 +187,7 @@ namespace SelraNia.Common.Entities
 		/// <summary>Reads the groups once per cached principal (the cache drops the principal when it changes).</summary>
 		private long[] ReadContainingGroups(bool recursive)
 		{
-			EntityIDDataSet groups = ServerBridge.CallStatic<EntityIDDataSet>("SelraNia.Server.Data.PrincipalCommands", "GetContainingGroups", EntityID, recursive);
+			EntityIDDataSet groups = SelraNia.Server.Data.PrincipalCommands.GetContainingGroups(EntityID, recursive);
 			return groups == null ? new long[0] : groups.IDS.Select(r => r.EntityID).Distinct().ToArray();
 		}
 

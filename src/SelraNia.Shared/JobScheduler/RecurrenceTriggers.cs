@@ -151,6 +151,21 @@ namespace SelraNia.Shared.JobScheduler
                         .WithCronSchedule(cron, x => x.InTimeZone(zone).WithMisfireHandlingInstructionFireAndProceed())
                         .Build());
                 }
+                else if (dayNumber > 28 && 12 % recurrence.RepeatEvery == 0)
+                {
+                    // a day that some months lack: the months that have it fire on it, the others on their last day
+                    List<int> months = Enumerable.Range(0, 12 / recurrence.RepeatEvery)
+                        .Select(k => (first.Month - 1 + k * recurrence.RepeatEvery) % 12 + 1).OrderBy(m => m).ToList();
+                    foreach (IGrouping<bool, int> part in months.GroupBy(m => DateTime.DaysInMonth(2001, m) >= dayNumber))
+                    {
+                        string cron = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4} ?",
+                            recurrence.StartTime.Seconds, recurrence.StartTime.Minutes, recurrence.StartTime.Hours,
+                            part.Key ? dayNumber.ToString(CultureInfo.InvariantCulture) : "L", string.Join(",", part));
+                        triggers.Add(Begin(jobKey, group, triggers.Count, Later(first, DateTime.Now), endAt)
+                            .WithCronSchedule(cron, x => x.InTimeZone(zone).WithMisfireHandlingInstructionFireAndProceed())
+                            .Build());
+                    }
+                }
                 else
                 {
                     int months = recurrence.RepeatEvery;

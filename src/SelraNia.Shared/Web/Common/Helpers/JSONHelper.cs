@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 using Newtonsoft.Json;
@@ -162,7 +163,30 @@ namespace SelraNia.Shared.Web.Common.Helpers
                     throw new JsonSerializationException("Type not allowed in JSON: " + typeName);
                 }
 
-                return base.BindToType(assemblyName, typeName);
+                Type type = base.BindToType(assemblyName, typeName);
+                if (!IsAllowed(type))
+                {
+                    throw new JsonSerializationException("Type not allowed in JSON: " + typeName);
+                }
+
+                return type;
+            }
+
+            // a collection's items too: the project's types, plain values, and collections of them
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsAllowed(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    return (type.Namespace == "System.Collections.Generic" || type.GetGenericTypeDefinition() == typeof(Nullable<>))
+                        && type.GetGenericArguments().All(IsAllowed);
+                }
+                return (type.Namespace != null && type.Namespace.StartsWith("SelraNia.", StringComparison.Ordinal)) || type.IsPrimitive
+                    || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(DateTimeOffset)
+                    || type == typeof(TimeSpan) || type == typeof(Guid);
             }
         }
     }
