@@ -6,7 +6,6 @@ using Xunit;
 namespace SelraNia.Server.Tests
 {
 	// Every job writes its trace through Log.GetLog() to the file Log.SetLogPath (or the LogFile setting) names.
-	[Collection("Log file")]
 	public class LoggingTests
 	{
 		[Fact]

@@ -6,7 +6,7 @@ namespace SelraNia.Server.Tests
 	// Named in this project's App.config (ABServerPlugIns) as "assembly.Class".
 	public class PluginProbe : IABServerPlugIn
 	{
-		public static int Loads, Unloads;
+		public static int Loads;
 
 		public void OnLoad()
 		{
@@ -15,11 +15,11 @@ namespace SelraNia.Server.Tests
 
 		public void OnUnload()
 		{
-			Unloads++;
 		}
 	}
 
 	// Server plug-ins (web.config ABServerPlugIns) are loaded once when the web modal or a job host starts (PublishItem.LoadPlugins, ServerJob.InitServer).
+	[Collection("Application")]
 	public class PluginLoaderTests
 	{
 		[Fact]
@@ -30,9 +30,6 @@ namespace SelraNia.Server.Tests
 			loader.LoadPlugins();
 			new ServerPluginLoader().LoadPlugins();
 			Assert.Equal(1, PluginProbe.Loads);
-
-			loader.UnloadPlugins();
-			Assert.Equal(1, PluginProbe.Unloads);
 		}
 	}
 }

@@ -5,8 +5,10 @@ using System.Linq;
 using System.Threading;
 using Quartz;
 using SelraNia.Common.JobScheduler;
+using SelraNia.Server.Jobs;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Shared.JobScheduler.Recurrences;
+using SelraNia.Shared.Web.Common.Entities.Enums;
 using Xunit;
 
 namespace SelraNia.Server.Tests
@@ -77,6 +79,49 @@ namespace SelraNia.Server.Tests
 			}
 			finally
 			{
+				scheduler.Stop();
+			}
+		}
+
+		// As ReportSchedulerLogic.Add and LoadReportJobs (SaveScheduledReport, GetScheduledReports): a scheduled report
+		// is kept with its format, recipients and recurrence, under its user and report.
+		[Fact]
+		public void ScheduledReport_IsStoredAndLoadedBackWithItsRecipients()
+		{
+			Scheduler scheduler = SchedulerFactory.CreateScheduler(null, SchedulerType.Reports);
+			ScheduledReportJob job = new ScheduledReportJob(3, 3, 55)
+			{
+				Format = ExportFormat.PDF,
+				UserIdsToSend = new List<long> { 8, 9 },
+				EmailsToSend = new List<string> { "boss@example.com" },
+				ReportDelegatesIDs = new List<long>(),
+				UserNamesToSend = new List<string>(),
+				ReportDelegatesNames = new List<string>(),
+				SendReportToTaskRecipientsType = "CC"
+			};
+			WeeklyRecurrence recurrence = new WeeklyRecurrence
+			{
+				Weekdays = new List<DayOfWeek> { DayOfWeek.Sunday },
+				RepeatEvery = 1,
+				StartDate = DateTime.Today.AddDays(1),
+				StartTime = new TimeSpan(6, 0, 0)
+			};
+			scheduler.Add(job, Recurrence.CreateFrom(recurrence));
+			try
+			{
+				ScheduledJob stored = Assert.Single(scheduler.LoadEntityJobs<ScheduledReportJob>(3, 55));
+				ScheduledReportJob loaded = Assert.IsType<ScheduledReportJob>(stored.Job);
+				Assert.Equal(ExportFormat.PDF, loaded.Format);
+				Assert.Equal(new long[] { 8, 9 }, loaded.UserIdsToSend);
+				Assert.Equal("boss@example.com", Assert.Single(loaded.EmailsToSend));
+				Assert.Equal("CC", loaded.SendReportToTaskRecipientsType);
+				Assert.Equal(DayOfWeek.Sunday, Assert.Single(((WeeklyRecurrence)stored.Recurrence).Weekdays));
+				Assert.NotNull(scheduler.GetNextFireTimeUtc(job.Name));
+				Assert.Empty(scheduler.LoadEntityJobs<ScheduledReportJob>(4, 55));
+			}
+			finally
+			{
+				scheduler.RemoveEntityJobs<ScheduledReportJob>(3, 55);
 				scheduler.Stop();
 			}
 		}

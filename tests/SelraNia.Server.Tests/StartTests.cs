@@ -7,7 +7,6 @@ namespace SelraNia.Server.Tests
 {
 	// Application_Start runs each start (schedulers, queue worker, plug-ins) through Global.Start: one that fails is logged
 	// and the application still starts the others.
-	[Collection("Log file")]
 	public class StartTests
 	{
 		private class StartingApplication : Global

@@ -1,0 +1,24 @@
+using SelraNia.Common.Config;
+using SelraNia.Server.Data;
+using SelraNia.Server.Jobs;
+using Xunit;
+
+namespace SelraNia.Server.Tests
+{
+	// The jobs' host (Global's "ServerJob.InitServer", and each job before it runs) marks the process as the server,
+	// names the server's logic and loads the plug-ins of ABServerPlugIns.
+	[Collection("Application")]
+	public class JobHostTests
+	{
+		[Fact]
+		public void InitServer_PreparesTheServerAndLoadsThePlugins()
+		{
+			new RecurrentItemJob().InitServer();
+
+			Assert.True(GlobalSettings.IsServer);
+			Assert.True(ServerSetup.IsReady);
+			Assert.Equal("SelraNia.Server", APIManager.AssemblyName);
+			Assert.Equal(1, PluginProbe.Loads);
+		}
+	}
+}

@@ -1,0 +1,24 @@
+using SelraNia.Server.Logic;
+using Xunit;
+
+// The tests run one at a time: Mono 6.8 now and then crashes when several threads load the server assembly's classes
+// at once, and the log file and the application settings are one for the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SelraNia.Server.Tests
+{
+	// Mono's System.Web puts its web configuration in place when a request is first handled (a response, a MIME lookup), after
+	// which this process's appSettings read nothing. The server reads its plug-in setting at its start, before any
+	// request; so do these tests.
+	[CollectionDefinition("Application")]
+	public class ApplicationCollection : ICollectionFixture<ApplicationCollection.Started>
+	{
+		public class Started
+		{
+			public Started()
+			{
+				new ServerPluginLoader().LoadPlugins();
+			}
+		}
+	}
+}
