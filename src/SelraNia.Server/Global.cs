@@ -4,9 +4,7 @@ using SelraNia.Common.Logging;
 
 namespace SelraNia.Server
 {
-	// The web application's start: web/Global.asax names this class. The starts themselves are in Global.Jobs.cs,
-	// which src/LeftOut.props keeps out of the build while the classes it starts don't compile (the calls of its
-	// partial methods then compile to nothing and the application answers without them).
+	// The web application's start: web/Global.asax names this class. The starts themselves are in Global.Jobs.cs.
 	public partial class Global : HttpApplication
 	{
 		protected virtual void Application_Start(object sender, EventArgs e)
