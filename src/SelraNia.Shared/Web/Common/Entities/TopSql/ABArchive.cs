@@ -1,5 +1,8 @@
+using NPoco;
+
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[PrimaryKey("DocID", AutoIncrement = false)]
 	public class ABArchive
 	{
 	}

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABAttachentPermissions")]
+	[PrimaryKey("PermissionID")]
 	public class ABAttachentPermission
 	{
 		public AttachmentPrincipalActions Action { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABAttachments")]
+	[PrimaryKey("AttachID")]
 	public class ABAttachment
 	{
 		public long AttachID { get; set; }

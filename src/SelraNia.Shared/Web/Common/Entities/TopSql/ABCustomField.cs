@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABCustomFields")]
+	[PrimaryKey("DocID,FieldID", AutoIncrement = false)]
 	public class ABCustomField
 	{
 		public string DateValue { get; set; }

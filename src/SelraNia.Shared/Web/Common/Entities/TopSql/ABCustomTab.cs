@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABCustomTabs")]
+	[PrimaryKey("TabID")]
 	public class ABCustomTab
 	{
 		public bool Active { get; set; }

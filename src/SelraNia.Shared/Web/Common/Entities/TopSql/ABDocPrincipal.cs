@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABDocPrincipals")]
+	[PrimaryKey("DocID,PrincipalID", AutoIncrement = false)]
 	public class ABDocPrincipal
 	{
 		public double? ActualWorkDuration { get; set; }

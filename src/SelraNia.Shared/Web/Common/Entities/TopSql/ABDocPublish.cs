@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABDocPublish")]
+	[PrimaryKey("GUID", AutoIncrement = false)]
 	public class ABDocPublish
 	{
 		public bool Active { get; set; }

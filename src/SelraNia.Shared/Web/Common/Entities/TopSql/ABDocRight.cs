@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABDocRights")]
+	[PrimaryKey("DocID,PrincipalID", AutoIncrement = false)]
 	public class ABDocRight
 	{
 		public int AccessRight { get; set; }

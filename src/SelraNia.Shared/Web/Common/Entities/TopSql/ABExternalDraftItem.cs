@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABExternalDraftItems")]
+	[PrimaryKey("ID")]
 	public class ABExternalDraftItem
 	{
 		public long DocID { get; set; }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[PrimaryKey("FormID")]
 	public class ABExternalForm
 	{
 		public bool Active { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABFields")]
+	[PrimaryKey("FieldID")]
 	public class ABField
 	{
 		public string CopyUser { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABFieldRights")]
+	[PrimaryKey("FieldID,PrincipalID", AutoIncrement = false)]
 	public class ABFieldRight
 	{
 		public int AccessRight { get; set; }

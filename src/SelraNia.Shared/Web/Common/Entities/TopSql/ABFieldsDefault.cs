@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABFieldsDefaults")]
 	public class ABFieldsDefault
 	{
 		public long CustomFieldID { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABFieldsLabels")]
+	[PrimaryKey("ID")]
 	public class ABFieldsLabel
 	{
 		public long FieldID { get; set; }

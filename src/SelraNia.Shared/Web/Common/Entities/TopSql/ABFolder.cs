@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABFolders")]
+	[PrimaryKey("FolderID")]
 	public class ABFolder
 	{
 		public long FolderID { get; set; }

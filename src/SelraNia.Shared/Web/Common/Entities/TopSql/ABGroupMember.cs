@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABGroupMembers")]
+	[PrimaryKey("GroupID,MemberID", AutoIncrement = false)]
 	public class ABGroupMember
 	{
 		public int AccessRight { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABInfluencingMappings")]
+	[PrimaryKey("ID")]
 	public class ABInfluencingMapping
 	{
 		public string ColumnName { get; set; }

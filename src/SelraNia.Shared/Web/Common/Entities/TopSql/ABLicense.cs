@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABLicense")]
+	[PrimaryKey("SubDomainID")]
 	public class ABLicense
 	{
 		public string DomainName { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABLicenseSubDomainsAddins")]
+	[PrimaryKey("SubDomain,Addin", AutoIncrement = false)]
 	public class ABLicenseSubDomainsAddin
 	{
 		public string Addin { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABLists")]
+	[PrimaryKey("ListID")]
 	public class ABList
 	{
 		public long CreatedBy { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABListValues")]
+	[PrimaryKey("LookupID")]
 	public class ABListValue
 	{
 		public string Color { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABLookupValues")]
+	[PrimaryKey("LookupID")]
 	public class ABLookupValue
 	{
 		public string Color { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABNotificationAttachments")]
+	[PrimaryKey("TemplateID,AttachID", AutoIncrement = false)]
 	public class ABNotificationAttachment
 	{
 		public long AttachID { get; set; }

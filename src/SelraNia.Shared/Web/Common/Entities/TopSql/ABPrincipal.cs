@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABPrincipals")]
+	[PrimaryKey("PrincipalID")]
 	public class ABPrincipal
 	{
 		public string Interface { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABPrincipalMonitor")]
+	[PrimaryKey("PrincipalID", AutoIncrement = false)]
 	public class ABPrincipalMonitor
 	{
 		public DateTime? CurrentStartTime { get; set; }

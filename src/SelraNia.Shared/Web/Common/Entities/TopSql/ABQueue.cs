@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABQueue")]
+	[PrimaryKey("QueueID")]
 	public class ABQueue
 	{
 		public long CreatedBy { get; set; }

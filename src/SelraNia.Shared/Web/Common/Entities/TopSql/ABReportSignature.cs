@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABReportSignatures")]
+	[PrimaryKey("PrincipalID,reportID,ReportIdentifyUnique", AutoIncrement = false)]
 	public class ABReportSignature
 	{
 		public string PrecedentText { get; set; }

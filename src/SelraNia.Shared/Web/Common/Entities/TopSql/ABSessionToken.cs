@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[PrimaryKey("SessionID", AutoIncrement = false)]
 	public class ABSessionToken
 	{
 		public DateTime CreationTime { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABSolutions")]
+	[PrimaryKey("SolutionID")]
 	public class ABSolution
 	{
 		public bool? Active { get; set; }

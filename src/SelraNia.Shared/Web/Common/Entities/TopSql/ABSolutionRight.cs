@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABSolutionRights")]
+	[PrimaryKey("SolutionID,PrincipalID", AutoIncrement = false)]
 	public class ABSolutionRight
 	{
 		public int AccessRight { get; set; }

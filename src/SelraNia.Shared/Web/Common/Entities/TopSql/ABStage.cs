@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABStages")]
+	[PrimaryKey("StageID")]
 	public class ABStage
 	{
 		public long CreatedBy { get; set; }

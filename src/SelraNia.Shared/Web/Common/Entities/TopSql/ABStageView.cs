@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABStageViews")]
+	[PrimaryKey("StageID,ViewID", AutoIncrement = false)]
 	public class ABStageView
 	{
 		public bool? IsDefault { get; set; }

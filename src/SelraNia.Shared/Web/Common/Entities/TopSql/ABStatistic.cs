@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABStatistics")]
+	[PrimaryKey("StatisticID")]
 	public class ABStatistic
 	{
 		public bool? Active { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABStatisticRights")]
+	[PrimaryKey("StatisticID,PrincipalID", AutoIncrement = false)]
 	public class ABStatisticRight
 	{
 		public int AccessRight { get; set; }

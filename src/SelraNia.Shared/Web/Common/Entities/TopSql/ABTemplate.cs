@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABTemplates")]
+	[PrimaryKey("TemplateID")]
 	public class ABTemplate
 	{
 		public string AddRecipientsFromSubItems { get; set; }

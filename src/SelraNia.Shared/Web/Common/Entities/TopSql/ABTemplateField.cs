@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABTemplateFields")]
+	[PrimaryKey("TemplateID,FieldID", AutoIncrement = false)]
 	public class ABTemplateField
 	{
 		public bool Enabled { get; set; }

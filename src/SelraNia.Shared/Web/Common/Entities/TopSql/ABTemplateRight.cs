@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABTemplateRights")]
+	[PrimaryKey("TemplateID,PrincipalID", AutoIncrement = false)]
 	public class ABTemplateRight
 	{
 		public int AccessRight { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABTemplateSubTypes")]
+	[PrimaryKey("ID")]
 	public class ABTemplateSubType
 	{
 		public bool AllowChangeTemplateOnDuplicate { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABVersions")]
+	[PrimaryKey("VersionID")]
 	public class ABVersion
 	{
 		public int Build { get; set; }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
+	[TableName("ABViews")]
+	[PrimaryKey("ViewID")]
 	public class ABView
 	{
 		public bool? Active { get; set; }
