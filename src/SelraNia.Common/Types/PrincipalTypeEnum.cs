@@ -2,8 +2,9 @@ namespace SelraNia.Common.Types
 {
 	public enum PrincipalTypeEnum
 	{
-		User = 0,
-		Group = 1,
+		User = 1,
+		Group = 2,
+		// Person and Role: the first commit gives no stored code for these (DatabaseValidator writes them).
 		Person,
 		Role,
 	}
