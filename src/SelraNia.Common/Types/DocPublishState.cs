@@ -1,9 +1,11 @@
+using SelraNia.Shared.Web.Common.Entities;
+
 namespace SelraNia.Common.Types
 {
-	/// <summary>The state of a pending document publish (its Status, as an int).</summary>
+	/// <summary>The state of a pending document publish (its Status, as an int): the codes of DocPublishStatusEnum.</summary>
 	public enum DocPublishState
 	{
-		Pending = 0,
-		Completed,
+		Pending = (int)DocPublishStatusEnum.PUBLISHING,
+		Completed = (int)DocPublishStatusEnum.COMPLETED,
 	}
 }

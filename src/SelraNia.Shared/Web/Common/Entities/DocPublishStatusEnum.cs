@@ -1,9 +1,15 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
+	/// <summary>ABDocPublish.Status, one set of codes for what is written and read (DocPublishState takes its codes from here).</summary>
 	public enum DocPublishStatusEnum
 	{
-		COMPILATION_FAILED,
-		GENERAL_FAILURE,
-		PUBLISHING,
+		// SetDocPublishError writes -1 with the exception text, which ParseDocPublish reads under this code.
+		COMPILATION_FAILED = -1,
+		// No first-commit writer gives this failure a code; kept apart from the written ones.
+		GENERAL_FAILURE = -2,
+		// Written by InsertToPublishQueue; the first commit gives no number, only that it is none of the failures.
+		PUBLISHING = 0,
+		// Written by SetDocPublishCompleted (as DocPublishState.Completed); the first commit gives no number.
+		COMPLETED = 1,
 	}
 }
