@@ -2,13 +2,17 @@ namespace SelraNia.Common.Types
 {
 	public enum AttachmentTypeEnum
 	{
-		AttachToEmail,
+		// ABAttachments.AttachType as the first commit's SQL selects it (TemplateModal, ReportsModal, ExcelReportLogicAspose).
+		PreviewAttachment = 9,
+		NotificationAttachment = 10,
+		ExportTemplateExcel = 11,
+		ExportTemplateWord = 12,
+		// The first commit gives no code for the names below; they are numbered after the known codes.
+		AttachToEmail = 13,
 		Attachment,
 		Email,
 		EmbeddedDocument,
 		EmbeddedWithNotifications,
-		ExportTemplateExcel,
-		ExportTemplateWord,
 		FILE,
 		File,
 		FileDoc,
@@ -26,12 +30,10 @@ namespace SelraNia.Common.Types
 		Message,
 		Notes,
 		Notification,
-		NotificationAttachment,
 		NotificationTemplate,
 		Object,
 		ObjectWithAttachment,
 		Pdf,
-		PreviewAttachment,
 		PreviewTemplate,
 		PreviewTemplatePrint,
 		PrintPreview,
