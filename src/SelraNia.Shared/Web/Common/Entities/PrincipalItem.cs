@@ -6,6 +6,12 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class PrincipalItem : Base.PrincipalBase
 	{
+		public PrincipalItem()
+		{
+			DelegatesOf = new List<DelegateItem>();
+			MyDelegates = new List<DelegateItem>();
+		}
+
 		public enum notificationOptions
 		{
 			Always,

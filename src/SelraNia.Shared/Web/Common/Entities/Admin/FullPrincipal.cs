@@ -5,6 +5,17 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
 	public class FullPrincipal
 	{
+		public FullPrincipal()
+		{
+			DelegatesOf = new List<DelegateItem>();
+			Emails = new List<string>();
+			Groups = new List<Members>();
+			ManagersOf = new List<DelegateItem>();
+			Members = new List<Members>();
+			MyDelegates = new List<DelegateItem>();
+			MyManagers = new List<DelegateItem>();
+		}
+
 		public List<DelegateItem> DelegatesOf { get; set; }
 		public string Department { get; set; }
 		public string Email { get; set; }

@@ -5,6 +5,15 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
 	public class LicenseItem
 	{
+		public LicenseItem()
+		{
+			Addins = new List<NameValue>();
+			Domains = new List<string>();
+			EmailDomains = new List<string>();
+			Roles = new List<Admin.RoleLicense>();
+			SubLicenses = new List<Admin.LicenseItem>();
+		}
+
 		public List<NameValue> Addins { get; set; }
 		public string DomainName { get; set; }
 		public List<string> Domains { get; set; }
