@@ -126,6 +126,26 @@ WHERE I.ItemType = 0", roleID);
 			return result;
 		}
 
+		// Role names as the first commit holds them: the administrators of the licence's domain (Administrator in its SQL
+		// and admin handlers, Admin in SecurityHelper), the administrators of a sub domain (LocalAdministrator in its SQL;
+		// Super, SubDomainAdmin and ADOActionUser in its admin handlers), and the roles whose holders may manage a template
+		// (GridLogic's process-manager roles: Administrator, Power, Pro, LocalAdministrator; Power alone builds lists from views).
+		private static readonly string[] AdminRoles = { UserRoleEnum.Administrator.ToString(), UserRoleEnum.Admin.ToString() };
+		private static readonly string[] SubDomainAdminRoles = { "LocalAdministrator", UserRoleEnum.Super.ToString(), UserRoleEnum.SubDomainAdmin.ToString(), UserRoleEnum.ADOActionUser.ToString() };
+		private static readonly string[] TemplateRoles = { UserRoleEnum.Administrator.ToString(), "Power", "Pro", "LocalAdministrator" };
+
+		/// <summary>Sets the principal's rights from its role and the roles the role contains (Roles), as it is loaded.</summary>
+		public void SetRights(PrincipalItem principal)
+		{
+			principal.IsAdmin = AdminRoles.Any(principal.HasRole);
+			principal.IsAdminConsoleAllowed = principal.IsAdmin || SubDomainAdminRoles.Any(principal.HasRole);
+			principal.IsDispatcherSettingsChangeAllowed = principal.IsAdminConsoleAllowed;
+			principal.IsDocSettingsChangeAllowed = principal.IsAdminConsoleAllowed;
+			principal.CreateType = principal.IsAdminConsoleAllowed || principal.HasRole("Power");
+			principal.UpdateType = principal.CreateType || TemplateRoles.Any(principal.HasRole);
+			principal.IsReportingAllowed = principal.UpdateType;
+		}
+
 		private long GetRoleID(string role)
 		{
 			var item = UserRoles.Find(i => string.Equals(i.Name, role, StringComparison.OrdinalIgnoreCase));

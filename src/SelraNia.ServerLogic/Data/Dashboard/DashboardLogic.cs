@@ -127,6 +127,7 @@ namespace SelraNia.Server.Data.Dashboard
                 }
                 SetPrincipalSubDomain(principal);
                 principal.Roles = UsersLogic.GetRolesByRoleID(principal.RoleID);
+                UsersLogic.SetRights(principal);
                 principal.SetWorkWeek();
                 if (!string.IsNullOrEmpty(principal.HomePageJson))
                 {
@@ -195,6 +196,7 @@ namespace SelraNia.Server.Data.Dashboard
                 }
                 SetPrincipalSubDomain(principal);
                 principal.Roles = UsersLogic.GetRolesByRoleID(principal.RoleID);
+                UsersLogic.SetRights(principal);
                 principal.SetWorkWeek();
                 if (!string.IsNullOrEmpty(principal.HomePageJson))
                 {
@@ -270,6 +272,7 @@ namespace SelraNia.Server.Data.Dashboard
                 var adminPrincipal = new PrincipalItem();
                 adminPrincipal.PrincipalID = 1;
                 adminPrincipal.Role = UserRoleEnum.Administrator.ToString();
+                UsersLogic.SetRights(adminPrincipal);
                 return adminPrincipal;
             }
             principal = EntityBaseCache<PrincipalItem>.GetItem(principalID);
@@ -307,6 +310,7 @@ namespace SelraNia.Server.Data.Dashboard
                 }
                 SetPrincipalSubDomain(principal);
                 principal.Roles = UsersLogic.GetRolesByRoleID(principal.RoleID);
+                UsersLogic.SetRights(principal);
                 principal.SetWorkWeek();
 
                 EntityBaseCache<PrincipalItem>.SaveItem(principalID, principal);
@@ -353,6 +357,7 @@ namespace SelraNia.Server.Data.Dashboard
                     principal = principalFrontList[0];
                     SetPrincipalSubDomain(principal);
                     principal.Roles = UsersLogic.GetRolesByRoleID(principal.RoleID);
+                    UsersLogic.SetRights(principal);
                 }
                 else
                 {

@@ -326,7 +326,9 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             if (IsApplicationAdministrator)
             {
                 Log.Debug("PrincipalInfo.IsApplicationAdministrator flag is active, Exiting GetPrincipal");
-                return new PrincipalItem { PrincipalID = 1, Role = UserRoleEnum.Administrator.ToString() };
+                var administrator = new PrincipalItem { PrincipalID = 1, Role = UserRoleEnum.Administrator.ToString() };
+                UsersLogic.SetRights(administrator);
+                return administrator;
             }
 
             if (IsAnonymous())
