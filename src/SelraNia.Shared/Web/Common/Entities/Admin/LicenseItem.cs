@@ -5,11 +5,21 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
 	public class LicenseItem
 	{
+		public LicenseItem()
+		{
+			Addins = new List<NameValue>();
+			Domains = new List<string>();
+			EmailDomains = new List<string>();
+			Roles = new List<Admin.RoleLicense>();
+			SubLicenses = new List<Admin.LicenseItem>();
+		}
+
 		public List<NameValue> Addins { get; set; }
 		public string DomainName { get; set; }
 		public List<string> Domains { get; set; }
 		public List<string> EmailDomains { get; set; }
-		public bool IsPeriodValid { get; set; }
+		// Today within ValidFrom..ValidTill, both days counted (the first commit's ServerLicense.CheckLicensePeriod); false while unset.
+		public bool IsPeriodValid { get { return DateTime.Today >= ValidFrom && DateTime.Today <= ValidTill; } }
 		public bool IsSubDomain { get; set; }
 		public bool IsValid { get; set; }
 		public List<Admin.RoleLicense> Roles { get; set; }
