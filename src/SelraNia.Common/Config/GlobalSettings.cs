@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using SelraNia.Common.API;
 using SelraNia.Common.Types;
 
@@ -11,9 +10,6 @@ namespace SelraNia.Common.Config
 		public const string ServerCategory = "SelraNia.Server";
 		public const string UserImportCategory = "SelraNia.UserImport";
 		public const string SecurityCategory = "SelraNia.Security";
-
-		/// <summary>Separator between category and key in appSettings names of server settings ("SelraNia.Server:WebUrl").</summary>
-		public const char CategorySeparator = ':';
 
 		private static readonly Databases dbs = new Databases();
 		private static readonly SettingsCollection serverSettings = new SettingsCollection(LoadServerSettings);
@@ -47,8 +43,8 @@ namespace SelraNia.Common.Config
 		}
 
 		/// <summary>
-		/// The server settings by category: appSettings entries named "Category:Key"
-		/// (e.g. "SelraNia.Server:WebUrl"). Clear() makes the next use read them again.
+		/// The server settings by section: the ABSettings table (SettingSection, SettingKey, SettingValue) as
+		/// GeneralCommands.Settings reads it. Clear() makes the next use read them again.
 		/// </summary>
 		public static SettingsCollection ServerSettings
 		{
@@ -63,28 +59,23 @@ namespace SelraNia.Common.Config
 
 		private static void LoadServerSettings(SettingsCollection settings)
 		{
-			System.Collections.Specialized.NameValueCollection appSettings;
+			SettingsCollection stored;
 			try
 			{
-				ConfigurationManager.RefreshSection("appSettings");
-				appSettings = ConfigurationManager.AppSettings;
+				stored = SelraNia.Server.Data.GeneralCommands.Settings;
 			}
-			catch (ConfigurationErrorsException)
+			catch
 			{
-				return;
+				// as GeneralLogic.Settings: read again on next use while nothing has been read
+				settings.Clear();
+				throw;
 			}
-			foreach (string name in appSettings.AllKeys)
+			foreach (SettingsSection section in stored)
 			{
-				if (name == null)
+				foreach (string key in section.Keys)
 				{
-					continue;
+					settings[section.Name].Set(key, section[key]);
 				}
-				int separator = name.IndexOf(CategorySeparator);
-				if (separator <= 0 || separator == name.Length - 1)
-				{
-					continue;
-				}
-				settings[name.Substring(0, separator)].Set(name.Substring(separator + 1), appSettings[name]);
 			}
 		}
 	}
