@@ -5,7 +5,7 @@ using System.Runtime.Caching;
 namespace SelraNia.Shared.Web.Common.Entities
 {
 	// The server's in-memory cache of web entities of type T, by key (an id, a login name, a composed string, ...):
-	// single items (SaveItem / GetItem / RemoveItem) and lists (SaveItems / GetItems / RemoveItems), each kept for
+	// single items (SaveItem / GetItem / RemoveItem) and lists (SaveItems / GetItems / RemoveItems) under one key space, each kept for
 	// the minutes given (absolute, or sliding when asked), DefaultMinutes when none are given.
 	public static class EntityBaseCache<T>
 	{
@@ -16,7 +16,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 
 		public static T GetItem(object key)
 		{
-			object value = cache.Get(ItemKey(key));
+			object value = cache.Get(Key(key));
 			return value is T ? (T)value : default(T);
 		}
 
@@ -32,17 +32,17 @@ namespace SelraNia.Shared.Web.Common.Entities
 
 		public static void SaveItem(object key, T item, int minutes, bool sliding)
 		{
-			Save(ItemKey(key), item, minutes, sliding);
+			Save(Key(key), item, minutes, sliding);
 		}
 
 		public static void RemoveItem(object key)
 		{
-			cache.Remove(ItemKey(key));
+			cache.Remove(Key(key));
 		}
 
 		public static List<T> GetItems(object key)
 		{
-			return cache.Get(ListKey(key)) as List<T>;
+			return cache.Get(Key(key)) as List<T>;
 		}
 
 		public static void SaveItems(object key, List<T> items)
@@ -57,12 +57,12 @@ namespace SelraNia.Shared.Web.Common.Entities
 
 		public static void SaveItems(object key, List<T> items, int minutes, bool sliding)
 		{
-			Save(ListKey(key), items, minutes, sliding);
+			Save(Key(key), items, minutes, sliding);
 		}
 
 		public static void RemoveItems(object key)
 		{
-			cache.Remove(ListKey(key));
+			cache.Remove(Key(key));
 		}
 
 		// Empties the cache of this type.
@@ -96,14 +96,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 			cache.Set(key, value, policy);
 		}
 
-		private static string ItemKey(object key)
+		// One key space for items and lists: the callers drop a saved item with RemoveItems as well as RemoveItem.
+		private static string Key(object key)
 		{
-			return prefix + "item|" + Convert.ToString(key, System.Globalization.CultureInfo.InvariantCulture);
-		}
-
-		private static string ListKey(object key)
-		{
-			return prefix + "list|" + Convert.ToString(key, System.Globalization.CultureInfo.InvariantCulture);
+			return prefix + Convert.ToString(key, System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 }
