@@ -8,7 +8,7 @@ namespace SelraNia.Common.StateMachines
 {
     /// <summary>
     /// Gives the state machine of a template: machine 0 is the standard life cycle; other machines are read,
-    /// once, from the table that the registered loader returns (the GetStateMachine procedure: one row per
+    /// once, from the table that the loader returns (TemplateLogic.GetStateMachine, the GetStateMachine procedure: one row per
     /// transition with the columns Action, Right, FromItemStatus, FromUserStatus, ToItemStatus, ToUserStatus,
     /// status and action names or numbers, empty for any / unchanged).
     /// </summary>
@@ -16,7 +16,7 @@ namespace SelraNia.Common.StateMachines
     {
         private static readonly ConcurrentDictionary<long, StateMachine> _machines = new ConcurrentDictionary<long, StateMachine>();
 
-        public static Func<long, DataTable> MachineLoader { get; set; }
+        public static Func<long, DataTable> MachineLoader { get; set; } = id => new SelraNia.Server.Logic.TemplateLogic().GetStateMachine(id);
 
         public static StateMachine LoadMachine(long stateMachineID)
         {
@@ -50,20 +50,7 @@ namespace SelraNia.Common.StateMachines
 
         private static StateMachine LoadFromTable(long stateMachineID)
         {
-            Func<long, DataTable> loader = MachineLoader;
-            DataTable table = loader == null ? null : loader(stateMachineID);
-            if (table == null || table.Rows.Count == 0)
-            {
-                StateMachine standard = CreateStandardMachine();
-                var copy = new StateMachine(stateMachineID);
-                foreach (StateMachine.Transition t in standard.Transitions)
-                {
-                    copy.Transitions.Add(t);
-                }
-
-                return copy;
-            }
-
+            DataTable table = MachineLoader(stateMachineID);
             var machine = new StateMachine(stateMachineID);
             foreach (DataRow row in table.Rows)
             {
