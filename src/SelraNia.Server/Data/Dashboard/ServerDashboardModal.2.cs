@@ -40,7 +40,7 @@ namespace SelraNia.Server.Data.Dashboard
             try
             {
                 Log.Debug("Creating of temporary folder started");
-                string logsPath = Path.Combine(Environment.GetEnvironmentVariable("temp"), "ABLogs");
+                string logsPath = Path.Combine(Path.GetTempPath(), "ABLogs");
                 if (Directory.Exists(logsPath))
                     Directory.Delete(logsPath, true);
                 Directory.CreateDirectory(logsPath);

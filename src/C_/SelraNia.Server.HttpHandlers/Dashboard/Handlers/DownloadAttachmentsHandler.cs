@@ -38,7 +38,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
             List<Attachment> returnAttachments = new List<Attachment>();
             long delegateID = context.GetValue("DelegateID", -1L);
-            var tempFolderPath = Path.Combine(Environment.GetEnvironmentVariable("temp"), "Downloads_" + delegateID);
+            var tempFolderPath = Path.Combine(Path.GetTempPath(), "Downloads_" + delegateID);
             int fileCount = 0;
             try
             {
