@@ -118,7 +118,7 @@ namespace SelraNia.Server.Logic
             }
             if (affectedDocID != null)
             {
-                filters.Add(affectedDocID.Count > 0 ? "I.DocID IN (" + string.Join(",", affectedDocID.Distinct()) + ")" : "1 = 0");
+                filters.Add(affectedDocID.Count > 0 ? "I.DocID IN (SELECT AF.DocID FROM #AffectingDocIDs AF WHERE AF.Level = " + Math.Max(parentTreeRelation, 0) + ")" : "1 = 0");
             }
             if (filters.Count > 0)
             {
@@ -128,13 +128,17 @@ namespace SelraNia.Server.Logic
             var sql = new StringBuilder();
             sql.AppendLine("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED");
             sql.AppendLine(GetDelegatesAndProcessManagersSql(archiveDB));
+            if (affectedDocID != null && affectedDocID.Count > 0)
+            {
+                sql.AppendLine(GetAffectingDocIDsSql(affectedDocID, parentTreeRelation, archiveDB));
+            }
             sql.AppendLine(BasePrivateSql(delegateID, view, conditionSql, additionalSQL ?? "", isTreeView, false, ids));
 
             int top = count > 0 ? count : 0;
             string topSql = top > 0 ? "TOP (" + top + ") " : "";
             if (!isColumnsDataNeeded)
             {
-                sql.AppendLine("SELECT " + (isDisctinct ? "DISTINCT " : "") + topSql + "I.DocID FROM #Items I");
+                sql.AppendLine("SELECT " + topSql + "I.DocID FROM (SELECT DISTINCT DocID FROM #Items) I\r\nORDER BY " + GetOrderBySql(view, archiveDB, orderByColumnDataType));
                 sql.Append(GetDropTempTablesSql());
                 return sql.ToString();
             }
@@ -156,7 +160,7 @@ FROM #Items I
 INNER JOIN " + archiveDB + @"dbo.ABDocs (NOLOCK) D ON D.DocID = I.DocID
 LEFT JOIN " + archiveDB + @"dbo.ABTasks (NOLOCK) T ON T.DocID = D.DocID
 LEFT JOIN " + archiveDB + @"dbo.ABMeetings (NOLOCK) M ON M.DocID = D.DocID" + columnsSql.FromSql + @"
-ORDER BY D.ModifiedOn DESC
+ORDER BY " + GetOrderBySql(view, archiveDB, orderByColumnDataType) + @", D.ModifiedOn DESC
 
 SELECT
     DP.PrincipalID AS DelegateID
@@ -199,10 +203,76 @@ WHERE ISNULL(TPM.ProcessManagers, N'') <> N''
 ";
         }
 
+        /// <summary>
+        /// #AffectingDocIDs (DocID, Level): the items another tile affects this one with (Level 0) and their sub items
+        /// (ABDocChildren) down to the tile's relation in the parent tree (Level 1 their sub items, 2 theirs, …).
+        /// </summary>
+        private static string GetAffectingDocIDsSql(List<long> affectedDocID, int parentTreeRelation, string archiveDB)
+        {
+            return @"SELECT DISTINCT Value AS DocID, 0 AS Level
+INTO #AffectingDocIDs
+FROM dbo.GetLongArrayEx(N'" + string.Join(",", affectedDocID.Distinct()) + @"', ',')
+
+DECLARE @@AffectingLevel INT = 0
+WHILE @@AffectingLevel < " + Math.Max(parentTreeRelation, 0) + @"
+BEGIN
+    INSERT INTO #AffectingDocIDs (DocID, Level)
+    SELECT DISTINCT DC.ChildID, @@AffectingLevel + 1
+    FROM " + archiveDB + @"dbo.ABDocChildren (NOLOCK) DC
+    INNER JOIN #AffectingDocIDs AF ON AF.DocID = DC.ParentID AND AF.Level = @@AffectingLevel
+    SET @@AffectingLevel = @@AffectingLevel + 1
+END
+";
+        }
+
+        /// <summary>
+        /// The order of the view's sort (Query.Sort[0], Query.SortOrder -1 descending) over the items I: a system
+        /// field of ConditionColumns or a custom field by its column's data type (orderByColumnDataType when given);
+        /// without a sort, NoSort or a field it can't read, the latest modified first, as SortItems starts.
+        /// </summary>
+        private string GetOrderBySql(ViewItem view, string archiveDB, string orderByColumnDataType)
+        {
+            const string defaultOrder = "(SELECT TOP (1) X.ModifiedOn FROM {0}dbo.ABDocs (NOLOCK) X WHERE X.DocID = I.DocID) DESC";
+            QueryItem query = view.Query;
+            if (query == null || query.Sort == null || query.Sort.Count == 0 || string.IsNullOrEmpty(query.Sort[0]) || query.Sort[0] == "NoSort")
+            {
+                return string.Format(defaultOrder, archiveDB);
+            }
+            string sortField = query.Sort[0];
+            string direction = query.SortOrder == -1 ? " DESC" : " ASC";
+            long fieldID;
+            string column;
+            if (long.TryParse(sortField, NumberStyles.Integer, CultureInfo.InvariantCulture, out fieldID))
+            {
+                ColumnItem col = view.Columns != null ? view.Columns.FirstOrDefault(c => c.FieldID == fieldID) : null;
+                int dataType;
+                if (!int.TryParse(orderByColumnDataType, out dataType))
+                {
+                    dataType = col != null ? col.DataType : 0;
+                }
+                switch (dataType)
+                {
+                    case 1: column = "CF.IntValue"; break;
+                    case 2: column = "CF.DateValue"; break;
+                    case 3: column = "CF.FloatValue"; break;
+                    case 5: column = "(SELECT TOP (1) P.LookupValue FROM dbo.ABLookupValues P WHERE P.LookupID = CF.IntValue)"; break;
+                    default: column = "CAST(CF.StringValue AS NVARCHAR(4000))"; break;
+                }
+                return "(SELECT TOP (1) " + column + " FROM " + archiveDB + "dbo.ABCustomFields (NOLOCK) CF WHERE CF.DocID = I.DocID AND CF.FieldID = " +
+                    fieldID.ToString(CultureInfo.InvariantCulture) + ")" + direction;
+            }
+            if (!ConditionColumns.TryGetValue(sortField, out column))
+            {
+                return string.Format(defaultOrder, archiveDB);
+            }
+            column = string.Format(column, archiveDB);
+            return "(SELECT TOP (1) " + column + SystemFieldFromSql(column, archiveDB, "I.DocID") + ")" + direction;
+        }
+
         private static string GetDropTempTablesSql()
         {
             var sb = new StringBuilder();
-            foreach (string table in new[] { "#Items", "#Templates", "#DelegateIDs", "#ProcessManagers", "#CustomFields", "#TempDocChildren", "#TempDocRights", "#TempDocPrincipals", "#ParentItems", "#ParentItemFields" })
+            foreach (string table in new[] { "#Items", "#Templates", "#DelegateIDs", "#ProcessManagers", "#CustomFields", "#TempDocChildren", "#TempDocRights", "#TempDocPrincipals", "#ParentItems", "#ParentItemFields", "#AffectingDocIDs" })
             {
                 sb.AppendLine("IF OBJECT_ID('tempdb.." + table + "') IS NOT NULL DROP TABLE " + table);
             }
@@ -307,26 +377,7 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
             {
                 return sb;
             }
-            var where = new StringBuilder();
-            foreach (ConditionBase conditionBase in queryItem.Conditions)
-            {
-                var condition = conditionBase as Condition;
-                if (condition == null || string.IsNullOrWhiteSpace(condition.Field))
-                {
-                    continue;
-                }
-                string conditionSql = GetConditionSql(condition, SafeDbPrefix(queryItem.ArchiveDB));
-                if (conditionSql == null)
-                {
-                    Log.Debug("GetConditionsSql, condition on an unknown field ignored: " + condition.Field);
-                    continue;
-                }
-                if (where.Length > 0)
-                {
-                    where.Append(string.Equals(condition.AndOr, "OR", StringComparison.OrdinalIgnoreCase) ? "\r\n    OR " : "\r\n    AND ");
-                }
-                where.Append(conditionSql);
-            }
+            string where = GetConditionsGroupSql(queryItem.Conditions, SafeDbPrefix(queryItem.ArchiveDB));
             if (where.Length > 0)
             {
                 sb.WhereSql = "WHERE (" + where + ")\r\n";
@@ -334,17 +385,67 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
             return sb;
         }
 
+        /// <summary>
+        /// The conditions of a view or of a condition group (QueryGroupItem, nested as deep as the view has them),
+        /// joined by each one's AndOr; a condition or group whose Not is "NOT" is negated.
+        /// </summary>
+        private string GetConditionsGroupSql(List<ConditionBase> conditions, string archiveDB)
+        {
+            var where = new StringBuilder();
+            foreach (ConditionBase conditionBase in conditions)
+            {
+                string conditionSql = null;
+                var group = conditionBase as QueryGroupItem;
+                var condition = conditionBase as Condition;
+                if (group != null && group.CriteriaConditions != null)
+                {
+                    string groupSql = GetConditionsGroupSql(group.CriteriaConditions, archiveDB);
+                    conditionSql = groupSql.Length > 0 ? "(" + groupSql + ")" : null;
+                }
+                else if (condition != null && !string.IsNullOrWhiteSpace(condition.Field))
+                {
+                    conditionSql = GetConditionSql(condition, archiveDB);
+                    if (conditionSql == null)
+                    {
+                        Log.Debug("GetConditionsSql, condition on an unknown field ignored: " + condition.Field);
+                    }
+                }
+                if (conditionSql == null)
+                {
+                    continue;
+                }
+                if (string.Equals((conditionBase.Not ?? "").Trim(), "NOT", StringComparison.OrdinalIgnoreCase))
+                {
+                    conditionSql = "NOT " + conditionSql;
+                }
+                if (where.Length > 0)
+                {
+                    where.Append(string.Equals(conditionBase.AndOr, "OR", StringComparison.OrdinalIgnoreCase) ? "\r\n    OR " : "\r\n    AND ");
+                }
+                where.Append(conditionSql);
+            }
+            return where.ToString();
+        }
+
+        /// <summary>
+        /// The system fields a condition or the view's sort may name (RulesHelper's CheckRuleDic), as columns of the
+        /// item X (ABDocs) and of XT (ABTasks), XM (ABMeetings), XP (the delegate's ABDocPrincipals row) and XS (its
+        /// ABDocSettings row), as the grid's DateFieldDic, GetSystemFieldSql and GetScheduledToSql read them.
+        /// </summary>
         private static readonly Dictionary<string, string> ConditionColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { "DocID", "X.DocID" },
             { "Status", "X.Status" },
+            { "ItemStatus", "X.Status" },
             { "TemplateName", "ISNULL(X.CustomTemplateID, 0)" },
             { "TemplateID", "ISNULL(X.CustomTemplateID, 0)" },
             { "Template", "ISNULL(X.CustomTemplateID, 0)" },
             { "DocType", "X.DocType" },
             { "Subject", "X.Subject" },
-            { "From", "X.FromUser" },
+            { "Description", "X.DescriptionText" },
+            { "DescriptionText", "X.DescriptionText" },
             { "CreatedBy", "X.CreatedBy" },
+            { "EnteredBy", "X.CreatedByDelegate" },
             { "CreatedByDelegate", "X.CreatedByDelegate" },
             { "Priority", "X.[Priority]" },
             { "CreatedOn", "X.CreatedOn" },
@@ -352,38 +453,137 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
             { "StartDate", "X.StartDate" },
             { "PublishedDate", "X.PublishedDate" },
             { "Reference", "X.Reference" },
+            { "ActualWorkDuration", "X.ActualWorkDuration" },
+            { "OriginalDueDate", "XT.OriginalDueDate" },
+            { "DueDate", "CASE WHEN X.DocType = 1 THEN XT.DueDate WHEN X.DocType = 2 THEN XM.DueDate END" },
+            { "StatusDate", "XP.StatusDate" },
+            { "EndDate", "CASE WHEN XP.UserStatus = " + OnTimeStatusClose + " THEN XP.StatusDate ELSE NULL END" },
+            { "FolderName", "ISNULL(XP.FolderID, 100)" },
+            { "ScheduledTo", "XS.ScheduledTo" },
+            { "Attachments", "(SELECT COUNT(*) FROM {0}dbo.ABAttachments (NOLOCK) XA WHERE XA.DocID = X.DocID AND ISNULL(XA.Deleted, 0) = 0)" },
+            { "AttachCount", "(SELECT COUNT(*) FROM {0}dbo.ABAttachments (NOLOCK) XA WHERE XA.DocID = X.DocID AND ISNULL(XA.Deleted, 0) = 0)" },
         };
+
+        private static readonly HashSet<string> DateConditionFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "CreatedOn", "ModifiedOn", "StartDate", "PublishedDate", "OriginalDueDate", "DueDate", "StatusDate", "EndDate", "ScheduledTo"
+        };
+
+        /// <summary>
+        /// The fields with several values an item: its users of one right (From 1, TO 2, CC 3 as DBCommon's
+        /// ExtractFrom/To/Cc) and its sub items' status, type and template; the set's values are its column V.
+        /// </summary>
+        private static readonly Dictionary<string, string> ConditionSets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "From", "SELECT XR.PrincipalID AS V FROM {0}dbo.ABDocRights (NOLOCK) XR WHERE XR.DocID = {1} AND XR.AccessRight = " + DBCommon.ExtractFrom },
+            { "TO", "SELECT XR.PrincipalID AS V FROM {0}dbo.ABDocRights (NOLOCK) XR WHERE XR.DocID = {1} AND XR.AccessRight = " + DBCommon.ExtractTo },
+            { "CC", "SELECT XR.PrincipalID AS V FROM {0}dbo.ABDocRights (NOLOCK) XR WHERE XR.DocID = {1} AND XR.AccessRight = " + DBCommon.ExtractCc },
+            { "SubItem_Status", "SELECT XC.Status AS V FROM {0}dbo.ABDocChildren (NOLOCK) XDC INNER JOIN {0}dbo.ABDocs (NOLOCK) XC ON XC.DocID = XDC.ChildID WHERE XDC.ParentID = {1}" },
+            { "SubItem_DocType", "SELECT XC.DocType AS V FROM {0}dbo.ABDocChildren (NOLOCK) XDC INNER JOIN {0}dbo.ABDocs (NOLOCK) XC ON XC.DocID = XDC.ChildID WHERE XDC.ParentID = {1}" },
+            { "SubItem_TemplateName", "SELECT ISNULL(XC.CustomTemplateID, 0) AS V FROM {0}dbo.ABDocChildren (NOLOCK) XDC INNER JOIN {0}dbo.ABDocs (NOLOCK) XC ON XC.DocID = XDC.ChildID WHERE XDC.ParentID = {1}" },
+            { "SubItem_None", "SELECT XDC.ChildID AS V FROM {0}dbo.ABDocChildren (NOLOCK) XDC WHERE XDC.ParentID = {1}" },
+        };
+
+        private static readonly HashSet<string> UserConditionFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "From", "TO", "CC", "CreatedBy", "EnteredBy", "CreatedByDelegate", "User"
+        };
+
+        /// <summary>A system field's value for the item docRef: a select of ABDocs X with the joins its column needs.</summary>
+        private static string SystemFieldFromSql(string column, string archiveDB, string docRef)
+        {
+            string sql = " FROM " + archiveDB + "dbo.ABDocs (NOLOCK) X";
+            if (column.Contains("XT."))
+            {
+                sql += " LEFT JOIN " + archiveDB + "dbo.ABTasks (NOLOCK) XT ON XT.DocID = X.DocID";
+            }
+            if (column.Contains("XM."))
+            {
+                sql += " LEFT JOIN " + archiveDB + "dbo.ABMeetings (NOLOCK) XM ON XM.DocID = X.DocID";
+            }
+            if (column.Contains("XP."))
+            {
+                sql += " LEFT JOIN " + archiveDB + "dbo.ABDocPrincipals (NOLOCK) XP ON XP.DocID = X.DocID AND XP.PrincipalID = @DelegateID";
+            }
+            if (column.Contains("XS."))
+            {
+                sql += " LEFT JOIN " + archiveDB + "dbo.ABDocSettings (NOLOCK) XS ON XS.DocID = X.DocID AND XS.UserID = XS.AccountID AND XS.AccountID = @DelegateID";
+            }
+            return sql + " WHERE X.DocID = " + docRef;
+        }
 
         private string GetConditionSql(Condition condition, string archiveDB)
         {
+            string field = condition.Field.Trim();
+            string type = condition.Type ?? "";
+            string op = (condition.Operator ?? "=").Trim().ToUpperInvariant();
+            bool userValues = UserConditionFields.Contains(field) || string.Equals(type, "User", StringComparison.OrdinalIgnoreCase);
             var values = (condition.Values ?? new List<string>())
                 .SelectMany(v => (v ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-                .Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
-            string op = (condition.Operator ?? "=").Trim().ToUpperInvariant();
+                .Select(v => v.Trim()).Where(v => v.Length > 0)
+                .Select(v => userValues ? v.Split('|')[0] : v).ToList();
             string docRef = condition.ParentItem ? "DC.ParentID" : "I.DocID";
             string sql;
             long fieldID;
-            if (long.TryParse(condition.Field, NumberStyles.Integer, CultureInfo.InvariantCulture, out fieldID))
+            PeriodEnum period;
+            bool isPeriod = values.Count > 0 && !values[0].All(char.IsDigit) && Enum.TryParse(values[0], true, out period);
+            if (long.TryParse(field, NumberStyles.Integer, CultureInfo.InvariantCulture, out fieldID))
             {
-                string column = AllNumbers(values) ? (values.Any(v => v.Contains(".")) ? "CF.FloatValue" : "CF.IntValue") : AllDates(values) ? "CF.DateValue" : "CF.StringValue";
-                string compare = GetCompareSql(column, op, values);
-                if (column == "CF.IntValue" && (op == "=" || op == "IN") && values.Count > 0)
+                string cfWhere = " WHERE CF.DocID = " + docRef + " AND CF.FieldID = " + fieldID.ToString(CultureInfo.InvariantCulture);
+                string cf = "FROM " + archiveDB + "dbo.ABCustomFields (NOLOCK) CF" + cfWhere;
+                string cfIDs = "SELECT A.Value AS V FROM " + archiveDB + "dbo.ABCustomFields (NOLOCK) CF CROSS APPLY dbo.GetLongArrayEx(CF.StringValue, ',') A" + cfWhere;
+                switch (type.ToUpperInvariant())
                 {
-                    // multi lookup and multi user fields keep their ids in StringValue
-                    compare = "(" + compare + " OR EXISTS (SELECT TOP (1) 1 FROM dbo.GetNewStringArrayEx(CF.StringValue, ',') A WHERE A.Item IN (" +
-                        string.Join(",", values.Select(v => "N'" + EscapeSqlLiteral(v) + "'")) + ")))";
+                    case "MULTILOOKUP":
+                    case "USER":
+                        sql = GetSetCompareSql(cfIDs, op, values);
+                        break;
+                    case "LOOKUP":
+                        sql = GetValueCompareSql(cf, "CASE WHEN CF.IntValue > 0 THEN CF.IntValue END", op, values);
+                        break;
+                    case "DATE":
+                        sql = GetValueCompareSql(cf, "CF.DateValue", op, values, condition);
+                        break;
+                    case "FLOAT":
+                        sql = GetValueCompareSql(cf, "CF.FloatValue", op, values);
+                        break;
+                    case "TEXT":
+                        sql = GetValueCompareSql(cf, "CF.StringValue", op, values);
+                        break;
+                    case "BOOL":
+                    case "BOOLEAN":
+                        sql = GetValueCompareSql(cf, "CF.IntValue", op, values.Select(v => v.Equals("true", StringComparison.OrdinalIgnoreCase) ? "1" : v.Equals("false", StringComparison.OrdinalIgnoreCase) ? "0" : v).ToList());
+                        break;
+                    default:
+                        string column = isPeriod ? "CF.DateValue" : AllNumbers(values) ? (values.Any(v => v.Contains(".")) ? "CF.FloatValue" : "CF.IntValue") : AllDates(values) ? "CF.DateValue" : "CF.StringValue";
+                        sql = GetValueCompareSql(cf, column, op, values, condition);
+                        if (column == "CF.IntValue" && (op == "=" || op == "IN") && values.Count > 0)
+                        {
+                            // multi lookup and multi user fields keep their ids in StringValue
+                            sql = "(" + sql + " OR " + GetSetCompareSql(cfIDs, op, values) + ")";
+                        }
+                        break;
                 }
-                sql = "EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + "dbo.ABCustomFields (NOLOCK) CF WHERE CF.DocID = " + docRef +
-                    " AND CF.FieldID = " + fieldID.ToString(CultureInfo.InvariantCulture) + " AND " + compare + ")";
+            }
+            else if (ConditionSets.ContainsKey(field))
+            {
+                string set = string.Format(ConditionSets[field], archiveDB, docRef);
+                sql = field.Equals("SubItem_None", StringComparison.OrdinalIgnoreCase) ? "NOT EXISTS (" + set + ")" : GetSetCompareSql(set, op, values);
             }
             else
             {
                 string column;
-                if (!ConditionColumns.TryGetValue(condition.Field, out column))
+                if (!ConditionColumns.TryGetValue(field, out column))
                 {
                     return null;
                 }
-                sql = "EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + "dbo.ABDocs (NOLOCK) X WHERE X.DocID = " + docRef + " AND " + GetCompareSql(column, op, values) + ")";
+                column = string.Format(column, archiveDB);
+                if (field.Equals("FolderName", StringComparison.OrdinalIgnoreCase) && (op == "ISEMPTY" || op == "ISNOTEMPTY"))
+                {
+                    // no folder is the inbox, 100
+                    return "EXISTS (SELECT TOP (1) 1" + SystemFieldFromSql(column, archiveDB, docRef) + " AND " + column + (op == "ISEMPTY" ? " = 100" : " <> 100") + ")";
+                }
+                sql = GetValueCompareSql(SystemFieldFromSql(column, archiveDB, docRef).Substring(1), column, op, values, DateConditionFields.Contains(field) ? condition : null);
             }
             if (condition.ParentItem)
             {
@@ -392,10 +592,54 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
             return sql;
         }
 
+        /// <summary>
+        /// A condition on one value of the item (fromWhereSql: "FROM … WHERE …" of its row). A field with no row
+        /// or no value is empty; a date condition whose first value is a period (PeriodEnum, with the condition's
+        /// StartDate, EndDate and Days) asks for the dates of that period, as RulesHelper's CheckRuleDate does.
+        /// </summary>
+        private static string GetValueCompareSql(string fromWhereSql, string column, string op, List<string> values, Condition dateCondition = null)
+        {
+            string exists = "EXISTS (SELECT TOP (1) 1 " + fromWhereSql + " AND ";
+            PeriodEnum period;
+            if (op == "ISEMPTY" || op == "IS NULL" || op == "EMPTY")
+            {
+                return "NOT " + exists + GetCompareSql(column, "ISNOTEMPTY", values) + ")";
+            }
+            if (dateCondition != null && values.Count > 0 && !values[0].All(char.IsDigit) && Enum.TryParse(values[0], true, out period))
+            {
+                if (period == PeriodEnum.Empty)
+                {
+                    return "NOT " + exists + column + " IS NOT NULL)";
+                }
+                var range = new DateRange(period, dateCondition.StartDate, dateCondition.EndDate, dateCondition.Days ?? 0, "");
+                range.RecalcDates();
+                if (!range.StartDate.HasValue || !range.EndDate.HasValue)
+                {
+                    return "1 = 0";
+                }
+                return exists + column + " BETWEEN '" + range.StartDate.Value.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) +
+                    "' AND '" + range.EndDate.Value.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "')";
+            }
+            return exists + GetCompareSql(column, op, values) + ")";
+        }
+
+        /// <summary>A condition on a field with several values (set: a select of them as V): one of them matches.</summary>
+        private static string GetSetCompareSql(string set, string op, List<string> values)
+        {
+            if (op == "ISEMPTY" || op == "IS NULL" || op == "EMPTY")
+            {
+                return "NOT EXISTS (SELECT TOP (1) 1 FROM (" + set + ") S WHERE S.V IS NOT NULL)";
+            }
+            bool not = op == "!=" || op == "<>" || op == "NOT IN" || op == "NOTIN" || op == "NOTEQUALS";
+            return (not ? "NOT " : "") + "EXISTS (SELECT TOP (1) 1 FROM (" + set + ") S WHERE " + GetCompareSql("S.V", op == "ISNOTEMPTY" || op == "CURRENTUSER" ? op : "IN", values) + ")";
+        }
+
         private static string GetCompareSql(string column, string op, List<string> values)
         {
             switch (op)
             {
+                case "CURRENTUSER":
+                    return column + " = @DelegateID";
                 case "ISEMPTY":
                 case "IS NULL":
                 case "EMPTY":
