@@ -1,12 +1,14 @@
 #!/usr/bin/env bash
 # Starts SelraNia.Server: mono-fastcgi-server4 runs the web application (web/) and the admin console
 # (web/AB/AdminConsole/, at /AB/AdminConsole/), and nginx serves them on
-# 127.0.0.1:${PORT:-8080}. Ctrl-C or a kill stops both. Builds first when web/bin is empty.
+# 127.0.0.1:${PORT:-8080}; beside them the jobs host (src/SelraNia.Jobs: schedulers, queue worker, transfer queue,
+# archive moves) runs under mono with the same settings. Ctrl-C or a kill stops all. Builds first when a build is missing.
 set -eu
 root=$(cd "$(dirname "$0")" && pwd)
 port=${PORT:-8080}
 fcgi=${FCGI_PORT:-9000}
-[ -f "$root/web/bin/SelraNia.Server.dll" ] || dotnet build "$root/src/SelraNia.Server.csproj" -nologo -v q
+jobs_bin="$root/src/SelraNia.Jobs/bin"
+[ -f "$root/web/bin/SelraNia.Server.dll" ] && [ -f "$jobs_bin/SelraNia.Jobs.exe" ] || dotnet build "$root/src/SelraNia.Jobs/SelraNia.Jobs.csproj" -nologo -v q
 ln -sfn ../../bin "$root/web/AB/AdminConsole/bin"
 run=$(mktemp -d)
 cat > "$run/nginx.conf" <<CONF
@@ -34,7 +36,9 @@ fastcgi-mono-server4 /applications=/:"$root/web",/AB/AdminConsole:"$root/web/AB/
 fastcgi=$!
 nginx -c "$run/nginx.conf" &
 web=$!
-trap 'kill $web $fastcgi 2>/dev/null; wait; rm -rf "$run"' EXIT
+(cd "$jobs_bin" && exec mono SelraNia.Jobs.exe) &
+jobs=$!
+trap 'kill $web $fastcgi $jobs 2>/dev/null; wait; rm -rf "$run"' EXIT
 trap 'exit 0' INT TERM
 echo "SelraNia.Server on http://127.0.0.1:$port/"
 wait
