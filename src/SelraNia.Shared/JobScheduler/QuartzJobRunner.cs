@@ -30,11 +30,32 @@ namespace SelraNia.Shared.JobScheduler
             }
             catch (Exception ex)
             {
+                MoveOn(context);
                 throw new JobExecutionException(ex, false);
             }
 
             context.Result = result;
+            MoveOn(context);
             return Task.FromResult(result);
+        }
+
+        // A job whose schedule needs several triggers is stored with one one-time trigger (RecurrenceTriggers.BuildOne):
+        // after each run the trigger is moved to the schedule's next fire time.
+        private static void MoveOn(IJobExecutionContext context)
+        {
+            string recurrenceJson = context.JobDetail.JobDataMap.GetString(Scheduler.RECURRENCE_KEY);
+            if (string.IsNullOrEmpty(recurrenceJson))
+            {
+                return;
+            }
+
+            DateTimeOffset after = context.ScheduledFireTimeUtc.HasValue && context.ScheduledFireTimeUtc.Value > DateTimeOffset.UtcNow
+                ? context.ScheduledFireTimeUtc.Value : DateTimeOffset.UtcNow;
+            ITrigger next = RecurrenceTriggers.Next(context.JobDetail.Key, Recurrence.FromJson(recurrenceJson), after, context.Trigger.EndTimeUtc);
+            if (next != null)
+            {
+                context.Scheduler.RescheduleJob(context.Trigger.Key, next).GetAwaiter().GetResult();
+            }
         }
     }
 }

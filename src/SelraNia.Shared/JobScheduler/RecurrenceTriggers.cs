@@ -40,6 +40,53 @@ namespace SelraNia.Shared.JobScheduler
         }
 
         /// <summary>
+        /// The one trigger a job is stored with: the first commit's SQL reads and sets NEXT_FIRE_TIME per JOB_NAME as one
+        /// value (ScheduledItemsModal). A schedule that needs several triggers (weekly every n weeks on several days,
+        /// monthly on a day that some months lack) is stored as a one-time trigger, named as the job, at its next fire
+        /// time and ending where the schedule ends; Next moves it on after each run. Null when it never fires.
+        /// </summary>
+        public static ITrigger BuildOne(JobKey jobKey, Recurrence recurrence)
+        {
+            List<ITrigger> triggers = Build(jobKey, recurrence);
+            if (triggers.Count <= 1)
+            {
+                return triggers.FirstOrDefault();
+            }
+
+            return OneTime(jobKey, triggers, DateTimeOffset.UtcNow.AddSeconds(-1), triggers[0].EndTimeUtc);
+        }
+
+        /// <summary>
+        /// The job's next one-time trigger after a run at the given time (the schedule of BuildOne's one-time trigger,
+        /// up to its end), or null when the schedule has no more fire times or needs no moving on.
+        /// </summary>
+        public static ITrigger Next(JobKey jobKey, Recurrence recurrence, DateTimeOffset after, DateTimeOffset? endAt)
+        {
+            List<ITrigger> triggers = Build(jobKey, recurrence);
+            return triggers.Count <= 1 ? null : OneTime(jobKey, triggers, after, endAt);
+        }
+
+        private static ITrigger OneTime(JobKey jobKey, List<ITrigger> triggers, DateTimeOffset after, DateTimeOffset? endAt)
+        {
+            DateTimeOffset? next = triggers.Select(t => t.GetFireTimeAfter(after)).Where(t => t.HasValue).Min();
+            if (!next.HasValue || (endAt.HasValue && next.Value > endAt.Value))
+            {
+                return null;
+            }
+
+            TriggerBuilder builder = TriggerBuilder.Create()
+                .WithIdentity(jobKey.Name, jobKey.Group)
+                .ForJob(jobKey)
+                .StartAt(next.Value);
+            if (endAt.HasValue)
+            {
+                builder = builder.EndAt(endAt);
+            }
+
+            return builder.WithSimpleSchedule(x => x.WithRepeatCount(0).WithMisfireHandlingInstructionFireNow()).Build();
+        }
+
+        /// <summary>
         /// The first count fire times of the triggers together.
         /// </summary>
         public static List<DateTimeOffset?> GetFireTimes(IEnumerable<ITrigger> triggers, int count)

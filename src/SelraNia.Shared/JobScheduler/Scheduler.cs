@@ -11,7 +11,12 @@ using Quartz.Impl;
 using Quartz.Impl.Matchers;
 using Quartz.Spi;
 using SelraNia.Common.JobScheduler;
+using SelraNia.Common.Logging;
+using SelraNia.Server.AdminConsole;
+using SelraNia.Server.Data.Dashboard;
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.JobScheduler.Recurrences;
+using SelraNia.Shared.Web.Common.Entities;
 
 namespace SelraNia.Shared.JobScheduler
 {
@@ -55,7 +60,16 @@ namespace SelraNia.Shared.JobScheduler
         public void Start()
         {
             IScheduler quartz = GetQuartz();
-            Run(() => quartz.Start());
+            try
+            {
+                Run(() => quartz.Start());
+            }
+            catch
+            {
+                // a start that failed (the database not ready) leaves no half-started instance: the next Start makes a new one
+                Stop();
+                throw;
+            }
         }
 
         public void Stop()
@@ -103,6 +117,7 @@ namespace SelraNia.Shared.JobScheduler
             }
 
             IScheduler quartz = GetQuartz();
+            job.SubDomainId = GetCreatorSubDomainId(job);
             JobKey key = new JobKey(job.Name, GetGroup(job));
 
             JobDataMap map = new JobDataMap();
@@ -114,7 +129,8 @@ namespace SelraNia.Shared.JobScheduler
             map.Put(JOB_TYPE_KEY, job.GetType().AssemblyQualifiedName);
             map.Put(RECURRENCE_KEY, Recurrence.ToJson(recurrence));
 
-            List<ITrigger> triggers = RecurrenceTriggers.Build(key, recurrence);
+            ITrigger trigger = RecurrenceTriggers.BuildOne(key, recurrence);
+            List<ITrigger> triggers = trigger == null ? new List<ITrigger>() : new List<ITrigger> { trigger };
 
             IJobDetail detail = JobBuilder.Create<QuartzJobRunner>()
                 .WithIdentity(key)
@@ -258,6 +274,33 @@ namespace SelraNia.Shared.JobScheduler
         #endregion
 
         #region Private
+
+        /// <summary>
+        /// The sub-domain of the job's creator (the trigger group's second part, by which SearchScheduledItems shows the
+        /// admin console a sub-domain's jobs): the creator's, the main licence's for a user of the main domain (-1), as
+        /// Broadcaster reads it. The creator is CreatorId, else UserId, else the user of the request. The job's own value
+        /// stays when the creator can't be read.
+        /// </summary>
+        private static long GetCreatorSubDomainId(Job job)
+        {
+            try
+            {
+                long creatorId = job.CreatorId > 0 ? job.CreatorId : job.UserId;
+                PrincipalItem creator = creatorId > 0 ? DashboardModal.Modal.GetPrincipal(creatorId) : PrincipalInfo.GetPrincipal();
+                long subDomainId = creator.SubDomainID;
+                if (subDomainId == -1)
+                {
+                    subDomainId = AdminModal.LicenseLogic.License.SubDomainID;
+                }
+
+                return subDomainId;
+            }
+            catch (Exception ex)
+            {
+                Log.ServerLog.Error("Scheduler: the sub-domain of job " + job.Name + "'s creator could not be read", ex);
+                return job.SubDomainId;
+            }
+        }
 
         internal static string GetGroup(Job job)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace SelraNia.Shared.JobScheduler
 {
@@ -10,13 +11,27 @@ namespace SelraNia.Shared.JobScheduler
         /// <summary>
         /// A scheduler over the Quartz tables of the given type in the database the connection string names.
         /// An empty connection string gives a scheduler that keeps its jobs in memory. Schedulers over the same
-        /// tables are one Quartz scheduler (one SCHED_NAME), so scheduled items and recurrent items share it.
+        /// tables are one scheduler (one SCHED_NAME), so scheduled items and recurrent items share it.
         /// </summary>
         public static Scheduler CreateScheduler(string connectionString, SchedulerType type)
         {
             string tablePrefix = GetTablePrefix(type);
-            return new Scheduler(connectionString, tablePrefix, "SelraNia_" + tablePrefix.TrimEnd('_'));
+            lock (Schedulers)
+            {
+                // one instance per table prefix: ItemSchedulerLogic and SchedulerLogic share the QRTZ_RT_ one
+                string key = tablePrefix + "|" + connectionString;
+                Scheduler scheduler;
+                if (!Schedulers.TryGetValue(key, out scheduler))
+                {
+                    scheduler = new Scheduler(connectionString, tablePrefix, "SelraNia_" + tablePrefix.TrimEnd('_'));
+                    Schedulers[key] = scheduler;
+                }
+
+                return scheduler;
+            }
         }
+
+        private static readonly Dictionary<string, Scheduler> Schedulers = new Dictionary<string, Scheduler>();
 
         public static string GetTablePrefix(SchedulerType type)
         {
