@@ -1,65 +1,22 @@
 // Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core), which is not to be had here (its Owin parts are not served).
-// Hubs and broadcasters run in-process: calls on client proxies are recorded and handed to the in-process listeners.
+// Hubs run in this process; SignalRHandler serves them over HTTP to the SignalR 2 client (long polling).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Microsoft.AspNet.SignalR
 {
+	// Keeps what the starts register (their IUserIdProvider). The transport reads none of it: nothing sends to a user
+	// (Clients.User), so no connection needs its user id.
 	public class DefaultDependencyResolver : IDependencyResolver
 	{
-		private readonly Dictionary<Type, IList<Func<object>>> _resolvers = new Dictionary<Type, IList<Func<object>>>();
-		private readonly object _lock = new object();
+		private readonly Dictionary<Type, Func<object>> _resolvers = new Dictionary<Type, Func<object>>();
 
-		public DefaultDependencyResolver()
+		public void Register(Type serviceType, Func<object> activator)
 		{
-			Register(typeof(IUserIdProvider), () => new PrincipalUserIdProvider());
-		}
-
-		public virtual object GetService(Type serviceType)
-		{
-			lock (_lock)
+			lock (_resolvers)
 			{
-				IList<Func<object>> activators;
-				if (_resolvers.TryGetValue(serviceType, out activators) && activators.Count > 0)
-				{
-					return activators[activators.Count - 1]();
-				}
+				_resolvers[serviceType] = activator;
 			}
-			return null;
-		}
-
-		public virtual IEnumerable<object> GetServices(Type serviceType)
-		{
-			lock (_lock)
-			{
-				IList<Func<object>> activators;
-				if (_resolvers.TryGetValue(serviceType, out activators))
-				{
-					return activators.Select(a => a()).ToList();
-				}
-			}
-			return null;
-		}
-
-		public virtual void Register(Type serviceType, Func<object> activator)
-		{
-			lock (_lock)
-			{
-				_resolvers[serviceType] = new List<Func<object>> { activator };
-			}
-		}
-
-		public virtual void Register(Type serviceType, IEnumerable<Func<object>> activators)
-		{
-			lock (_lock)
-			{
-				_resolvers[serviceType] = activators.ToList();
-			}
-		}
-
-		public void Dispose()
-		{
 		}
 	}
 }

@@ -1,16 +1,16 @@
 // Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core), which is not to be had here (its Owin parts are not served).
-// Hubs and broadcasters run in-process: calls on client proxies are recorded and handed to the in-process listeners.
-using System;
+// Hubs run in this process; SignalRHandler serves them over HTTP to the SignalR 2 client (long polling).
 using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR.Hubs;
 
 namespace Microsoft.AspNet.SignalR
 {
-	public abstract class Hub : IHub
+	// One instance a call: SignalRHandler makes it for the connection's request and calls one method on it.
+	public abstract class Hub
 	{
 		public HubCallerContext Context { get; set; }
 
-		public IHubCallerConnectionContext<dynamic> Clients { get; set; }
+		public IHubConnectionContext<dynamic> Clients { get; set; }
 
 		public IGroupManager Groups { get; set; }
 
@@ -27,16 +27,6 @@ namespace Microsoft.AspNet.SignalR
 		public virtual Task OnReconnected()
 		{
 			return Task.FromResult(0);
-		}
-
-		public void Dispose()
-		{
-			Dispose(true);
-			GC.SuppressFinalize(this);
-		}
-
-		protected virtual void Dispose(bool disposing)
-		{
 		}
 	}
 }

@@ -1,18 +1,11 @@
 // Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core), which is not to be had here (its Owin parts are not served).
-// Hubs and broadcasters run in-process: calls on client proxies are recorded and handed to the in-process listeners.
+// Hubs run in this process; SignalRHandler serves them over HTTP to the SignalR 2 client (long polling).
 using System;
-using System.Collections.Generic;
 
 namespace Microsoft.AspNet.SignalR
 {
-	public interface IDependencyResolver : IDisposable
+	public interface IDependencyResolver
 	{
-		object GetService(Type serviceType);
-
-		IEnumerable<object> GetServices(Type serviceType);
-
 		void Register(Type serviceType, Func<object> activator);
-
-		void Register(Type serviceType, IEnumerable<Func<object>> activators);
 	}
 }

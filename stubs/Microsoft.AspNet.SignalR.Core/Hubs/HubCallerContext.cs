@@ -1,24 +1,24 @@
 // Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core), which is not to be had here (its Owin parts are not served).
-// Hubs and broadcasters run in-process: calls on client proxies are recorded and handed to the in-process listeners.
+// Hubs run in this process; SignalRHandler serves them over HTTP to the SignalR 2 client (long polling).
 using System.Security.Principal;
 
 namespace Microsoft.AspNet.SignalR.Hubs
 {
 	public class HubCallerContext
 	{
-		public HubCallerContext(IRequest request, string connectionId)
+		private readonly IRequest _request;
+
+		internal HubCallerContext(IRequest request, string connectionId)
 		{
-			Request = request;
+			_request = request;
 			ConnectionId = connectionId;
 		}
 
 		public string ConnectionId { get; private set; }
 
-		public IRequest Request { get; private set; }
-
 		public IPrincipal User
 		{
-			get { return Request != null ? Request.User : null; }
+			get { return _request != null ? _request.User : null; }
 		}
 	}
 }

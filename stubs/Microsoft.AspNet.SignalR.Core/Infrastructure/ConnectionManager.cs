@@ -1,5 +1,5 @@
 // Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core), which is not to be had here (its Owin parts are not served).
-// Hubs and broadcasters run in-process: calls on client proxies are recorded and handed to the in-process listeners.
+// Hubs run in this process; SignalRHandler serves them over HTTP to the SignalR 2 client (long polling).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,84 +8,121 @@ using Microsoft.AspNet.SignalR.Hubs;
 
 namespace Microsoft.AspNet.SignalR.Infrastructure
 {
-	// Keeps each hub's connections and groups in this process. What the hubs send to their clients is kept in
-	// Invocations (the last MaxKept calls) and handed to whoever listens on Invoked.
+	// The hubs of this application and the client connections that SignalRHandler keeps.
 	public class ConnectionManager : IConnectionManager
 	{
-		public const int MaxKept = 1000;
-
 		private readonly Dictionary<string, HubState> _hubs = new Dictionary<string, HubState>(StringComparer.OrdinalIgnoreCase);
-		private readonly List<ClientInvocation> _invocations = new List<ClientInvocation>();
+		private readonly Dictionary<string, Connection> _connections = new Dictionary<string, Connection>();
 		private readonly object _lock = new object();
 
-		public event Action<ClientInvocation> Invoked;
-
-		public IList<ClientInvocation> Invocations
+		public IHubContext GetHubContext<T>() where T : Hub
 		{
-			get
-			{
-				lock (_lock)
-				{
-					return _invocations.ToList();
-				}
-			}
+			return new HubContext(GetState(typeof(T)));
 		}
 
-		public IHubContext GetHubContext<T>() where T : IHub
+		// The hub a client names: a Hub class of the loaded assemblies whose hub name is that name in any case.
+		internal HubState FindHub(string hubName)
 		{
-			return GetHubContext(GetHubName(typeof(T)));
-		}
-
-		public IHubContext GetHubContext(string hubName)
-		{
-			return new HubContext(GetState(hubName));
-		}
-
-		// Makes a hub instance for a call of the given connection, as the SignalR host does: the user id comes from the
-		// IUserIdProvider registered with GlobalHost.DependencyResolver.
-		public T Connect<T>(IRequest request, string connectionId) where T : IHub, new()
-		{
-			HubState state = GetState(GetHubName(typeof(T)));
-			IUserIdProvider provider = GlobalHost.DependencyResolver.GetService(typeof(IUserIdProvider)) as IUserIdProvider;
-			state.Connect(connectionId, provider != null ? provider.GetUserId(request) : null);
-			T hub = new T();
-			hub.Context = new HubCallerContext(request, connectionId);
-			hub.Clients = new HubConnectionContext(state, connectionId);
-			hub.Groups = state;
-			return hub;
-		}
-
-		public void Disconnect<T>(string connectionId) where T : IHub
-		{
-			GetState(GetHubName(typeof(T))).Disconnect(connectionId);
-		}
-
-		internal void Dispatch(ClientInvocation invocation)
-		{
-			Action<ClientInvocation> listeners;
 			lock (_lock)
 			{
-				_invocations.Add(invocation);
-				if (_invocations.Count > MaxKept)
+				HubState state;
+				if (_hubs.TryGetValue(hubName ?? "", out state))
 				{
-					_invocations.RemoveAt(0);
+					return state;
 				}
-				listeners = Invoked;
 			}
-			if (listeners != null)
+			foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
 			{
-				listeners(invocation);
+				Type[] types;
+				try
+				{
+					types = assembly.GetTypes();
+				}
+				catch (ReflectionTypeLoadException ex)
+				{
+					types = ex.Types.Where(t => t != null).ToArray();
+				}
+				Type hubType = types.FirstOrDefault(t => t.IsSubclassOf(typeof(Hub)) && !t.IsAbstract
+					&& string.Equals(GetHubName(t), hubName, StringComparison.OrdinalIgnoreCase));
+				if (hubType != null)
+				{
+					return GetState(hubType);
+				}
+			}
+			return null;
+		}
+
+		internal Connection Connect(string connectionId, IList<HubState> hubs)
+		{
+			Connection connection = new Connection(connectionId, hubs);
+			lock (_lock)
+			{
+				_connections[connectionId] = connection;
+			}
+			foreach (HubState hub in hubs)
+			{
+				hub.Connect(connectionId);
+			}
+			return connection;
+		}
+
+		internal Connection GetConnection(string connectionId)
+		{
+			lock (_lock)
+			{
+				Connection connection;
+				return _connections.TryGetValue(connectionId ?? "", out connection) ? connection : null;
 			}
 		}
 
-		private HubState GetState(string hubName)
+		// Ends the connection: its hubs forget it, a poll waiting on it returns. False when it had ended already.
+		internal bool Disconnect(Connection connection)
 		{
+			lock (_lock)
+			{
+				if (!_connections.Remove(connection.Id))
+				{
+					return false;
+				}
+			}
+			connection.Close();
+			foreach (HubState hub in connection.Hubs)
+			{
+				hub.Disconnect(connection.Id);
+			}
+			return true;
+		}
+
+		// The connections that no poll has reached since `since`.
+		internal IList<Connection> IdleConnections(DateTime since)
+		{
+			lock (_lock)
+			{
+				return _connections.Values.Where(c => c.IsIdleSince(since)).ToList();
+			}
+		}
+
+		internal void Send(IList<string> connectionIds, string message)
+		{
+			foreach (string connectionId in connectionIds)
+			{
+				Connection connection = GetConnection(connectionId);
+				if (connection != null)
+				{
+					connection.Add(message);
+				}
+			}
+		}
+
+		private HubState GetState(Type hubType)
+		{
+			string hubName = GetHubName(hubType);
 			lock (_lock)
 			{
 				HubState state;
 				if (!_hubs.TryGetValue(hubName, out state))
 				{
-					state = new HubState(this, hubName);
+					state = new HubState(this, hubName, hubType);
 					_hubs[hubName] = state;
 				}
 				return state;

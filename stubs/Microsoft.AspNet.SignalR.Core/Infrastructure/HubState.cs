@@ -1,32 +1,41 @@
 // Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core), which is not to be had here (its Owin parts are not served).
-// Hubs and broadcasters run in-process: calls on client proxies are recorded and handed to the in-process listeners.
+// Hubs run in this process; SignalRHandler serves them over HTTP to the SignalR 2 client (long polling).
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
+using Microsoft.AspNet.SignalR.Hubs;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Microsoft.AspNet.SignalR.Infrastructure
 {
-	// The connections, groups and users of one hub, and its group manager.
+	// One hub: its class, its connections and groups (it is their group manager), its methods and its messages.
 	internal class HubState : IGroupManager
 	{
 		private readonly ConnectionManager _manager;
+		private readonly HashSet<string> _connections = new HashSet<string>();
 		private readonly Dictionary<string, HashSet<string>> _groups = new Dictionary<string, HashSet<string>>();
-		private readonly Dictionary<string, string> _connectionUsers = new Dictionary<string, string>();
 		private readonly object _lock = new object();
 
-		public HubState(ConnectionManager manager, string hubName)
+		public HubState(ConnectionManager manager, string hubName, Type hubType)
 		{
 			_manager = manager;
 			HubName = hubName;
+			HubType = hubType;
 		}
 
 		public string HubName { get; private set; }
 
-		public void Connect(string connectionId, string userId)
+		public Type HubType { get; private set; }
+
+		public void Connect(string connectionId)
 		{
 			lock (_lock)
 			{
-				_connectionUsers[connectionId] = userId;
+				_connections.Add(connectionId);
 			}
 		}
 
@@ -34,7 +43,7 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
 		{
 			lock (_lock)
 			{
-				_connectionUsers.Remove(connectionId);
+				_connections.Remove(connectionId);
 				foreach (HashSet<string> members in _groups.Values)
 				{
 					members.Remove(connectionId);
@@ -74,7 +83,7 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
 		{
 			lock (_lock)
 			{
-				return _connectionUsers.Keys.ToList();
+				return _connections.ToList();
 			}
 		}
 
@@ -87,17 +96,58 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
 			}
 		}
 
-		public IList<string> UserConnections(string userId)
+		// A client method call, as the client reads it: H the hub, M the method, A the arguments.
+		public void Send(IList<string> connectionIds, string method, object[] args)
 		{
-			lock (_lock)
-			{
-				return _connectionUsers.Where(p => p.Value == userId).Select(p => p.Key).ToList();
-			}
+			string message = JsonConvert.SerializeObject(new Dictionary<string, object> { { "H", HubName }, { "M", method }, { "A", args } });
+			_manager.Send(connectionIds, message);
 		}
 
-		public void Send(ClientInvocation invocation)
+		// A hub instance for one call of the connection, made as the hub class's callers expect it.
+		public Hub CreateHub(string connectionId, IRequest request)
 		{
-			_manager.Dispatch(invocation);
+			Hub hub = (Hub)Activator.CreateInstance(HubType);
+			hub.Context = new HubCallerContext(request, connectionId);
+			hub.Clients = new HubConnectionContext(this);
+			hub.Groups = this;
+			return hub;
+		}
+
+		// Calls the hub method the client names (any case) with as many parameters as it sends arguments; `hasResult`
+		// is false for a method without a value (void, Task).
+		public object Invoke(string connectionId, IRequest request, string method, JArray args, out bool hasResult)
+		{
+			MethodInfo target = HubType.GetMethods(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m =>
+				!m.IsSpecialName && typeof(Hub).IsAssignableFrom(m.DeclaringType) && m.GetBaseDefinition().DeclaringType != typeof(Hub)
+				&& string.Equals(m.Name, method, StringComparison.OrdinalIgnoreCase) && m.GetParameters().Length == args.Count);
+			if (target == null)
+			{
+				throw new InvalidOperationException("'" + method + "' method could not be resolved on hub '" + HubName + "' with " + args.Count + " arguments.");
+			}
+			ParameterInfo[] parameters = target.GetParameters();
+			object[] values = new object[parameters.Length];
+			for (int i = 0; i < parameters.Length; i++)
+			{
+				values[i] = args[i].ToObject(parameters[i].ParameterType);
+			}
+			object result;
+			try
+			{
+				result = target.Invoke(CreateHub(connectionId, request), values);
+			}
+			catch (TargetInvocationException ex)
+			{
+				ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+				throw;
+			}
+			Task task = result as Task;
+			if (task != null)
+			{
+				task.Wait();
+				result = target.ReturnType.IsGenericType ? target.ReturnType.GetProperty("Result").GetValue(task) : null;
+			}
+			hasResult = target.ReturnType != typeof(void) && target.ReturnType != typeof(Task);
+			return result;
 		}
 	}
 }
