@@ -2,6 +2,7 @@
 // Hubs run in this process; SignalRHandler serves them over HTTP to the SignalR 2 client (long polling).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Threading.Tasks;
@@ -154,11 +155,12 @@ namespace Microsoft.AspNet.SignalR
 			Write(context, "{\"C\":\"" + cursor + "\"" + (closed ? ",\"D\":1" : "") + ",\"M\":[" + string.Join(",", messages) + "]}");
 		}
 
-		// A hub method call (form field data: {"H":hub,"M":method,"A":[args],"I":id}); the answer carries its result R or
-		// its error E under the call's id I.
+		// A hub method call (form field data: {"H":hub,"M":method,"A":[args],"I":id}, posted without a content type, so
+		// not in Request.Form); the answer carries its result R or its error E under the call's id I.
 		private static void Send(HttpContextBase context, string connectionId, IRequest user)
 		{
-			JObject invocation = JObject.Parse(context.Request.Form["data"]);
+			string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+			JObject invocation = JObject.Parse(HttpUtility.ParseQueryString(body)["data"]);
 			string hubName = (string)invocation["H"];
 			Dictionary<string, object> response = new Dictionary<string, object> { { "I", (string)invocation["I"] } };
 			try
