@@ -1,5 +1,5 @@
-// Stand-in for Aspose.Email, which is not to be had here (paid licence): reads MIME messages (.eml) with a small reader of its
-// own; Outlook .msg files (OLE compound files) cannot be read and give a NotSupportedException.
+// Stand-in for Aspose.Email, which is not to be had here (paid licence): reads .eml messages through MimeKit and Outlook
+// .msg files through MsgReader.
 using System.IO;
 
 namespace Aspose.Email

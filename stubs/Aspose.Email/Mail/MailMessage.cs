@@ -1,20 +1,22 @@
-// Stand-in for Aspose.Email, which is not to be had here (paid licence): reads MIME messages (.eml) with a small reader of its
-// own; Outlook .msg files (OLE compound files) cannot be read and give a NotSupportedException.
+// Stand-in for Aspose.Email, which is not to be had here (paid licence): reads .eml messages through MimeKit and Outlook
+// .msg files through MsgReader.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
+using MimeKit;
+using MsgStorage = MsgReader.Outlook.Storage;
 
 namespace Aspose.Email.Mail
 {
 	public class MailMessage
 	{
-		private byte[] raw;
+		private string htmlBody;
 
-		public MailMessage()
+		private string body;
+
+		private MailMessage()
 		{
 			To = new MailAddressCollection();
 			CC = new MailAddressCollection();
@@ -23,11 +25,11 @@ namespace Aspose.Email.Mail
 			Subject = "";
 		}
 
-		public DateTime Date { get; set; }
+		public DateTime Date { get; private set; }
 
-		public MailAddress From { get; set; }
+		public MailAddress From { get; private set; }
 
-		public string Subject { get; set; }
+		public string Subject { get; private set; }
 
 		public MailAddressCollection To { get; private set; }
 
@@ -35,80 +37,112 @@ namespace Aspose.Email.Mail
 
 		public AttachmentCollection Attachments { get; private set; }
 
-		public string HtmlBody { get; set; }
-
-		public string Body { get; set; }
-
+		// An Outlook .msg file is an OLE compound file (it starts D0 CF 11 E0); anything else is read as MIME (.eml).
 		public static MailMessage Load(Stream stream)
 		{
 			MemoryStream copy = new MemoryStream();
 			stream.CopyTo(copy);
-			byte[] bytes = copy.ToArray();
-			if (bytes.Length >= 8 && bytes[0] == 0xD0 && bytes[1] == 0xCF && bytes[2] == 0x11 && bytes[3] == 0xE0)
+			copy.Position = 0;
+			byte[] start = copy.ToArray();
+			if (start.Length >= 4 && start[0] == 0xD0 && start[1] == 0xCF && start[2] == 0x11 && start[3] == 0xE0)
 			{
-				throw new NotSupportedException("Outlook .msg files cannot be read: Aspose.Email is not available.");
+				return FromMsg(copy);
 			}
+			return FromMime(MimeMessage.Load(copy));
+		}
+
+		private static MailMessage FromMime(MimeMessage mime)
+		{
 			MailMessage message = new MailMessage();
-			message.raw = bytes;
-			MimePart root = MimePart.Parse(bytes);
-			message.Subject = MimePart.DecodeWords(root.Header("Subject")) ?? "";
-			DateTime date;
-			string dateText = root.Header("Date");
-			if (dateText != null && DateTime.TryParse(Regex.Replace(Regex.Replace(dateText, @"\s*\([^)]*\)\s*$", ""), @"([+-]\d\d)(\d\d)$", "$1:$2"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date))
+			message.Subject = mime.Subject ?? "";
+			if (mime.Date != DateTimeOffset.MinValue)
 			{
-				message.Date = date;
+				message.Date = mime.Date.LocalDateTime;
 			}
-			List<MailAddress> from = ParseAddresses(root.Header("From"));
-			if (from.Count > 0)
+			MailboxAddress from = mime.From.Mailboxes.FirstOrDefault();
+			if (from != null)
 			{
-				message.From = from[0];
+				message.From = new MailAddress(from.Address, from.Name);
 			}
-			ParseAddresses(root.Header("To")).ForEach(message.To.Add);
-			ParseAddresses(root.Header("Cc")).ForEach(message.CC.Add);
-			foreach (MimePart part in root.Leaves())
+			foreach (MailboxAddress to in mime.To.Mailboxes)
 			{
-				string fileName = part.FileName;
-				if (fileName != null)
+				message.To.Add(new MailAddress(to.Address, to.Name));
+			}
+			foreach (MailboxAddress cc in mime.Cc.Mailboxes)
+			{
+				message.CC.Add(new MailAddress(cc.Address, cc.Name));
+			}
+			foreach (MimeEntity entity in mime.Attachments)
+			{
+				MemoryStream content = new MemoryStream();
+				MimePart part = entity as MimePart;
+				if (part != null)
 				{
-					message.Attachments.Add(new Attachment(new MemoryStream(part.Content), fileName));
+					part.Content.DecodeTo(content);
 				}
-				else if (part.MediaType == "text/html" && message.HtmlBody == null)
+				else
 				{
-					message.HtmlBody = part.Text;
+					((MessagePart)entity).Message.WriteTo(content);
 				}
-				else if (part.MediaType == "text/plain" && message.Body == null)
+				content.Position = 0;
+				message.Attachments.Add(new Attachment(content, entity.ContentDisposition?.FileName ?? entity.ContentType.Name));
+			}
+			message.htmlBody = mime.HtmlBody;
+			message.body = mime.TextBody;
+			return message;
+		}
+
+		private static MailMessage FromMsg(Stream stream)
+		{
+			MailMessage message = new MailMessage();
+			using (MsgStorage.Message msg = new MsgStorage.Message(stream))
+			{
+				message.Subject = msg.Subject ?? "";
+				if (msg.SentOn.HasValue)
 				{
-					message.Body = part.Text;
+					message.Date = msg.SentOn.Value.LocalDateTime;
 				}
+				if (msg.Sender != null)
+				{
+					message.From = new MailAddress(msg.Sender.Email, msg.Sender.DisplayName);
+				}
+				foreach (MsgStorage.Recipient recipient in msg.Recipients)
+				{
+					if (recipient.Type == MsgReader.Outlook.RecipientType.To)
+					{
+						message.To.Add(new MailAddress(recipient.Email, recipient.DisplayName));
+					}
+					else if (recipient.Type == MsgReader.Outlook.RecipientType.Cc)
+					{
+						message.CC.Add(new MailAddress(recipient.Email, recipient.DisplayName));
+					}
+				}
+				foreach (object item in msg.Attachments)
+				{
+					MsgStorage.Attachment attachment = item as MsgStorage.Attachment;
+					if (attachment != null)
+					{
+						message.Attachments.Add(new Attachment(new MemoryStream(attachment.Data), attachment.FileName));
+						continue;
+					}
+					MsgStorage.Message embedded = (MsgStorage.Message)item;
+					MemoryStream content = new MemoryStream();
+					embedded.Save(content);
+					content.Position = 0;
+					message.Attachments.Add(new Attachment(content, embedded.FileName));
+				}
+				message.htmlBody = msg.BodyHtml;
+				message.body = msg.BodyText;
 			}
 			return message;
 		}
 
-		// DefaultHtml writes the body as an HTML page (UTF-8); any other option writes the message as it was read.
+		// The project saves only DefaultHtml: the body as an HTML page (UTF-8), the text body in <pre> when there is no HTML.
 		public void Save(Stream stream, SaveOptions options)
 		{
-			if (options != null && !options.Html && raw != null)
-			{
-				stream.Write(raw, 0, raw.Length);
-				return;
-			}
-			string body = HtmlBody ?? "<pre>" + WebUtility.HtmlEncode(Body ?? "") + "</pre>";
-			byte[] bytes = Encoding.UTF8.GetBytes(body);
+			string html = htmlBody ?? "<pre>" + WebUtility.HtmlEncode(body ?? "") + "</pre>";
+			byte[] bytes = Encoding.UTF8.GetBytes(html);
 			stream.Write(bytes, 0, bytes.Length);
-		}
-
-		private static List<MailAddress> ParseAddresses(string header)
-		{
-			List<MailAddress> result = new List<MailAddress>();
-			if (string.IsNullOrWhiteSpace(header))
-			{
-				return result;
-			}
-			foreach (Match m in Regex.Matches(header, "\\s*(?:\"(?<n>[^\"]*)\"|(?<n>[^,<\"]*?))\\s*<(?<a>[^>]*)>\\s*,?|\\s*(?<a>[^,<>\\s]+@[^,<>\\s]+)\\s*,?"))
-			{
-				result.Add(new MailAddress(m.Groups["a"].Value.Trim(), MimePart.DecodeWords(m.Groups["n"].Value.Trim())));
-			}
-			return result;
 		}
 	}
 }

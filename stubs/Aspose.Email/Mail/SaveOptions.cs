@@ -1,24 +1,17 @@
-// Stand-in for Aspose.Email, which is not to be had here (paid licence): reads MIME messages (.eml) with a small reader of its
-// own; Outlook .msg files (OLE compound files) cannot be read and give a NotSupportedException.
+// Stand-in for Aspose.Email, which is not to be had here (paid licence): reads .eml messages through MimeKit and Outlook
+// .msg files through MsgReader.
 namespace Aspose.Email.Mail
 {
+	// The project saves only as HTML (MailMessage.Save).
 	public class SaveOptions
 	{
-		private SaveOptions(bool html)
+		private SaveOptions()
 		{
-			Html = html;
 		}
 
 		public static SaveOptions DefaultHtml
 		{
-			get { return new SaveOptions(true); }
+			get { return new SaveOptions(); }
 		}
-
-		public static SaveOptions DefaultEml
-		{
-			get { return new SaveOptions(false); }
-		}
-
-		internal bool Html { get; private set; }
 	}
 }
