@@ -10,5 +10,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public byte[] BinaryData { get; set; }
 		public string Interface { get; set; }
 		public string Name { get; set; }
+		public string Url { get; set; }
+		public long ViewID { get; set; }
 	}
 }

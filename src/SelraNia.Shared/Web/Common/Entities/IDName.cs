@@ -2,5 +2,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class IDName
 	{
+		public long ApproverID { get; set; }
 	}
 }

@@ -5,9 +5,11 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class TemplateItem
 	{
+		public int DocType { get; set; }
 		public List<FieldItem> FieldItems { get; set; }
 		public long ID { get; set; }
 		public bool IsActive { get; set; }
+		public string Name { get; set; }
 		public List<long> SubTemplateIDs { get; set; }
 	}
 }

@@ -1,6 +1,11 @@
 namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
-	public class TransferQueueTableItem
+	// A row of the transfer queue (ABTransferQueue) with the names of its users, as UsersLogic.GetTransfers selects it.
+	public class TransferQueueTableItem : TopSql.ABTransferQueue
 	{
+		public string CreatedByName { get; set; }
+		public string SourceUserName { get; set; }
+		public string TargetUserName { get; set; }
+		public long TransferID { get; set; }
 	}
 }

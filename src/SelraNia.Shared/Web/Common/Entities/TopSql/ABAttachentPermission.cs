@@ -11,6 +11,7 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public AttachmentPrincipalActions Action { get; set; }
 		public long AttachID { get; set; }
 		public long AttachmentID { get; set; }
+		public long PermissionID { get; set; }
 		public int PermissionType { get; set; }
 		public long? PrincipalID { get; set; }
 	}
