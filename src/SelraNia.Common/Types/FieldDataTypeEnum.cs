@@ -3,7 +3,8 @@ namespace SelraNia.Common.Types
 	/// <summary>
 	/// The data types of custom fields. The kinds stored in ABFields.DataType have its codes, as the SQL in the code
 	/// shows them: 1 int/bool, 2 date, 3 float, 4 string, 5 lookup, 6 multi-lookup, 7 multi-user, 10 attachment.
-	/// Names the code uses for other kinds get codes of their own (100 and up).
+	/// MultiList (6) and Principal (7) as DataUtil's required-field check reads their columns. Names the code uses for
+	/// other kinds get codes of their own (100 and up): the first commit gives them none.
 	/// </summary>
 	public enum FieldDataTypeEnum
 	{
@@ -23,7 +24,6 @@ namespace SelraNia.Common.Types
 		MultiLookup = 6,
 		MultiUsers = 7,
 		NUMERIC = 3,
-		Numeric = 3,
 		SingleLookup = 5,
 		StaticList = 6,
 		String = 4,
@@ -59,7 +59,7 @@ namespace SelraNia.Common.Types
 		MULTI_SINGLE_LINE_CHECK_TYPE = 124,
 		Membership = 125,
 		MultiLineString = 126,
-		MultiList = 127,
+		MultiList = 6,
 		MultiSelect = 128,
 		MultilineText = 129,
 		Multiples = 130,
@@ -69,7 +69,7 @@ namespace SelraNia.Common.Types
 		Paragraph = 135,
 		ParentLinkedField = 136,
 		People = 137,
-		Principal = 138,
+		Principal = 7,
 		SearchType = 139,
 		SingleSelect = 140,
 		StringType = 141,
@@ -79,5 +79,7 @@ namespace SelraNia.Common.Types
 		UserLookup = 7,
 		UserType = 146,
 		YesNo = 147,
+		// Numeric: the first commit gives it no code apart from Float (3), and DocLogic's SetFieldDefaultValue switches on both.
+		Numeric = 148,
 	}
 }
