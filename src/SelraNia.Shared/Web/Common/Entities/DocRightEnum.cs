@@ -1,8 +1,9 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
+	/// <summary>An item's rights (AccessRight): CreateNewItem gives the sender Owner and the TO list Read; the first commit's SQL and item.Rights hold 1 for the sender, 2 for TO.</summary>
 	public enum DocRightEnum
 	{
-		Owner,
-		Read,
+		Owner = 1,
+		Read = 2,
 	}
 }
