@@ -478,6 +478,12 @@ WHERE P.PrincipalID = @0", principalID);
 			{
 				user.AddEmail(email);
 			}
+			// A new user takes its role off the licence first, as SaveAdObjects and ImportLogic do; without one it is not created.
+			if (GetPrincipalIDs(user).Count == 0 && !AdminModal.LicenseLogic.SubtractRole(user.Role, user.SubDomainID == -1 ? AdminModal.LicenseLogic.License.SubDomainID : user.SubDomainID))
+			{
+				Log.Error("CreateUser, no licence for role " + user.Role + ", user " + user.DisplayName + " not created");
+				return user;
+			}
 			user = CreateUserOrGroup(user, false, true);
 			if (user.ErrorEnum != ErrorEnum.Exists && user.ErrorEnum != ErrorEnum.MoreThenOne)
 			{
@@ -535,7 +541,7 @@ WHERE P.PrincipalID = @0", principalID);
 				}
 				tr.Complete();
 			}
-			user.ErrorEnum = default(ErrorEnum);
+			user.ErrorEnum = ErrorEnum.None;
 			return user;
 		}
 
