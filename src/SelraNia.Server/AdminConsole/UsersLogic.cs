@@ -24,7 +24,7 @@ namespace SelraNia.Server.AdminConsole
 {
 	/// <summary>
 	/// The admin console's users and groups: reading and saving principals (ABPrincipals, ABUsers, ABEmails,
-	/// ABGroupMembers, ABPrincipalRights, ABManagerEmployeeRelations), their roles (the netsqlazman role items),
+	/// ABGroupMembers, ABPrincipalRights, ABManagerEmployee), their roles (the netsqlazman role items),
 	/// the Active Directory sync through DirectorySeeker and the user transfer queue (ABTransferQueue).
 	/// </summary>
 	public class UsersLogic : BaseModal
@@ -223,8 +223,11 @@ WHERE P.PrincipalID = @0", principalID);
 			}
 			fp.Emails = db.Fetch<string>("SELECT Email FROM ABEmails (NOLOCK) WHERE PrincipalID = @0", principalID);
 			fp.Members = db.Fetch<long>("SELECT MemberID FROM ABGroupMembers (NOLOCK) WHERE GroupID = @0", principalID).ConvertAll(i => new Members { ID = i });
-			fp.MyDelegates = db.Fetch<long>("SELECT DelegateID FROM ABPrincipalRights (NOLOCK) WHERE PrincipalID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
-			fp.ManagersOf = db.Fetch<long>("SELECT ManagerID FROM ABManagerEmployeeRelations (NOLOCK) WHERE EmployeeID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
+			// ABPrincipalRights: PrincipalID acts for PrincipalIDWithRights; ABManagerEmployee: the direct manager of each employee.
+			fp.MyDelegates = db.Fetch<long>("SELECT PrincipalID FROM ABPrincipalRights (NOLOCK) WHERE PrincipalIDWithRights = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
+			fp.DelegatesOf = db.Fetch<long>("SELECT PrincipalIDWithRights FROM ABPrincipalRights (NOLOCK) WHERE PrincipalID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
+			fp.MyManagers = db.Fetch<long>("SELECT ManagerID FROM ABManagerEmployee (NOLOCK) WHERE EmployeeID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
+			fp.ManagersOf = db.Fetch<long>("SELECT EmployeeID FROM ABManagerEmployee (NOLOCK) WHERE ManagerID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
 			if (includeGroups)
 			{
 				fp.Groups = db.Fetch<long>("SELECT GroupID FROM ABGroupMembers (NOLOCK) WHERE MemberID = @0", principalID).ConvertAll(i => new Members { ID = i });
@@ -583,7 +586,7 @@ WHERE P.PrincipalID = @0", principalID);
 		{
 			db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3 WHERE PrincipalID = @0",
 				user.PrincipalID, user.DisplayName, user.LoginName ?? "", PrimaryEmail(user));
-			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = @3, UserType = @4 WHERE PrincipalID = @0",
+			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = @3, UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
 				user.PrincipalID, user.Department ?? "", user.JobTitle ?? "", user.SubDomainID, user.IsDisabled ? UserTypeDisabled : (int)user.Type);
 		}
 
@@ -630,9 +633,9 @@ WHERE P.PrincipalID = @0", principalID);
 				db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3, Authentication = @4 WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.PrincipalName, principal.LoginName ?? "", emails.FirstOrDefault() ?? "", principal.IsNT ? AuthenticationNT : AuthenticationForms);
 				db.Execute(@"UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = @3, IsExternal = @4, IsVirtual = @5,
-					ClientType = @6, UserType = CASE WHEN @7 = 1 THEN @8 WHEN UserType = @8 THEN 0 ELSE UserType END WHERE PrincipalID = @0",
+					ClientType = @6, UserType = CASE WHEN @7 = 1 THEN @8 WHEN UserType = @8 THEN @9 ELSE UserType END WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.Department ?? "", principal.JobTitle ?? "", principal.SubDomainID, principal.IsExternal, principal.IsVirtual,
-					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled);
+					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User);
 				if (principal.Role == "Group")
 				{
 					SaveGroupMembers(db, principal.PrincipalID, (principal.Members ?? new List<Members>()).ConvertAll(i => i.ID));
@@ -646,17 +649,16 @@ WHERE P.PrincipalID = @0", principalID);
 			if (principal.Role != "Group")
 			{
 				AssignUserToRole(new User(principal), false);
-				if (principal.MyDelegates != null)
-				{
-					SaveDelegates(principal, false);
-				}
+				SaveDelegates(principal, false);
+				ReplaceRows(db, "ABPrincipalRights", "PrincipalID", "PrincipalIDWithRights", principal.PrincipalID, principal.DelegatesOf);
+				SaveManagers(principal);
 			}
 			UpdateGroupMemmbersRight(principal.PrincipalID);
 		}
 
 		/// <summary>
-		/// Saves the user's name, login, department, job title and e-mails, and when a password is given, its salted
-		/// hash (ABPrincipalAuthentication.PIN2, what the login compares against).
+		/// Saves the user's name, login, department, job title and e-mails, and when a password is given, its hash
+		/// (ABPrincipals.PIN, what the dashboard login compares with SaltedHash.ComputeHash of the password).
 		/// </summary>
 		public void UpdateUserOrGroupInfo(User user)
 		{
@@ -672,10 +674,7 @@ WHERE P.PrincipalID = @0", principalID);
 				if (!string.IsNullOrEmpty(user.Password))
 				{
 					string hash = SaltedHash.ComputeHash(user.Password);
-					db.Execute(@"IF EXISTS (SELECT 1 FROM ABPrincipalAuthentication WHERE PrincipalID = @0)
-						UPDATE ABPrincipalAuthentication SET PIN2 = @1 WHERE PrincipalID = @0
-					ELSE
-						INSERT INTO ABPrincipalAuthentication (PrincipalID, PIN2) VALUES (@0, @1)", user.PrincipalID, hash);
+					db.Execute("UPDATE ABPrincipals SET PIN = @1 WHERE PrincipalID = @0", user.PrincipalID, hash);
 				}
 				tr.Complete();
 			}
@@ -687,14 +686,7 @@ WHERE P.PrincipalID = @0", principalID);
 			var db = GetDB(false);
 			using (var tr = db.GetTransaction())
 			{
-				db.Execute("DELETE FROM ABPrincipalRights WHERE PrincipalID = @0", delegator.PrincipalID);
-				foreach (long id in (delegator.MyDelegates ?? new List<DelegateItem>()).Select(i => i.ID).Distinct())
-				{
-					if (id != delegator.PrincipalID)
-					{
-						db.Execute("INSERT INTO ABPrincipalRights (PrincipalID, DelegateID) VALUES (@0, @1)", delegator.PrincipalID, id);
-					}
-				}
+				ReplaceRows(db, "ABPrincipalRights", "PrincipalIDWithRights", "PrincipalID", delegator.PrincipalID, delegator.MyDelegates);
 				tr.Complete();
 			}
 			if (recalculateSecurity)
@@ -703,18 +695,31 @@ WHERE P.PrincipalID = @0", principalID);
 			}
 		}
 
-		/// <summary>Replaces the managers of the employee (ABManagerEmployeeRelations).</summary>
-		public void SaveManagers(FullPrincipal employee)
+		/// <summary>
+		/// Replaces the direct managers (MyManagers) and employees (ManagersOf, as SaveAdObjects fills them) of the principal
+		/// in ABManagerEmployee, and rebuilds the derived ABManagerEmployeeRelations as ImportLogic does.
+		/// </summary>
+		public void SaveManagers(FullPrincipal principal)
 		{
 			var db = GetDB(false);
 			using (var tr = db.GetTransaction())
 			{
-				db.Execute("DELETE FROM ABManagerEmployeeRelations WHERE EmployeeID = @0", employee.PrincipalID);
-				foreach (long id in (employee.ManagersOf ?? new List<DelegateItem>()).Select(i => i.ID).Distinct())
-				{
-					db.Execute("INSERT INTO ABManagerEmployeeRelations (ManagerID, EmployeeID) VALUES (@0, @1)", id, employee.PrincipalID);
-				}
+				ReplaceRows(db, "ABManagerEmployee", "EmployeeID", "ManagerID", principal.PrincipalID, principal.MyManagers);
+				ReplaceRows(db, "ABManagerEmployee", "ManagerID", "EmployeeID", principal.PrincipalID, principal.ManagersOf);
+				db.Execute(";EXEC dbo.UpdateManagerEmployeeRelations");
 				tr.Complete();
+			}
+		}
+
+		// Replaces the rows of table whose keyColumn is principalID by one for each other principal of items (in otherColumn);
+		// the rows that stay are kept as they are (ABPrincipalRights' notification options).
+		private static void ReplaceRows(Database db, string table, string keyColumn, string otherColumn, long principalID, List<DelegateItem> items)
+		{
+			var ids = (items ?? new List<DelegateItem>()).Select(i => i.ID).Where(i => i != principalID).Distinct().ToList();
+			db.Execute("DELETE FROM " + table + " WHERE " + keyColumn + " = @0" + (ids.Count > 0 ? " AND " + otherColumn + " NOT IN (@1)" : ""), principalID, ids);
+			foreach (long id in ids)
+			{
+				db.Execute("IF NOT EXISTS (SELECT 1 FROM " + table + " WHERE " + keyColumn + " = @0 AND " + otherColumn + " = @1) INSERT INTO " + table + " (" + keyColumn + ", " + otherColumn + ") VALUES (@0, @1)", principalID, id);
 			}
 		}
 
@@ -849,8 +854,12 @@ WHERE P.PrincipalID = @0", principalID);
 				}
 				else if (syncManagers && ad.Manager != null && ad.Manager.Path != null && idsByPath.ContainsKey(ad.Manager.Path.Replace(":636/", "")))
 				{
-					SaveManagers(new FullPrincipal { PrincipalID = id, ManagersOf = new List<DelegateItem> { new DelegateItem { ID = idsByPath[ad.Manager.Path.Replace(":636/", "")] } } });
+					ReplaceRows(db, "ABManagerEmployee", "EmployeeID", "ManagerID", id, new List<DelegateItem> { new DelegateItem { ID = idsByPath[ad.Manager.Path.Replace(":636/", "")] } });
 				}
+			}
+			if (syncManagers)
+			{
+				db.Execute(";EXEC dbo.UpdateManagerEmployeeRelations");
 			}
 			UpdateGroupMemmbersRight(-1);
 			Log.Info("Exiting SyncAllUsersAndGroupsWithActiveDirectory, " + adObjects.Count + " objects");
