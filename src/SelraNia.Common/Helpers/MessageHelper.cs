@@ -9,29 +9,29 @@ namespace SelraNia.Common.Helpers
 	public static class MessageHelper
 	{
 		/// <summary>
-		/// The HTML header of an item's mail: a link that opens the item for the principal (LinkHelper.CreateItemHref).
+		/// The HTML header of an item's mail: ServerStrings.RegularMailHeader with the link that opens the item for the principal (LinkHelper.CreateItemHref).
 		/// </summary>
 		public static string CreateRegularEmailHeader(long principalID, long docID)
 		{
 			string url = LinkHelper.CreateItemHref(principalID, docID);
-			return string.Format(CultureInfo.InvariantCulture,
-				"<div class=\"ab-mail-header\"><a href=\"{0}\">{1}</a></div>",
-				HttpUtility.HtmlAttributeEncode(url), HttpUtility.HtmlEncode("Open item " + docID.ToString(CultureInfo.InvariantCulture)));
+			return string.Format(SelraNia.Shared.Resources.ServerStrings.RegularMailHeader, HttpUtility.HtmlAttributeEncode(url));
 		}
 
+		// The subject and body of the delegate's mail, from the Strings resources in the delegate's culture.
 		public static string CreateDelegateMailSubject(string principalName, DelegateMessageType messageType, CultureInfo culture)
 		{
-			return messageType == DelegateMessageType.add
-				? string.Format(culture ?? CultureInfo.CurrentCulture, "{0} made you a delegate", principalName)
-				: string.Format(culture ?? CultureInfo.CurrentCulture, "{0} removed you as a delegate", principalName);
+			return string.Format(culture ?? CultureInfo.CurrentCulture, Text(messageType, "MailSubject", culture), principalName);
 		}
 
 		public static string CreateDelegateMailBody(string principalName, DelegateMessageType messageType, CultureInfo culture)
 		{
-			string name = HttpUtility.HtmlEncode(principalName);
-			return messageType == DelegateMessageType.add
-				? string.Format(culture ?? CultureInfo.CurrentCulture, "<p>{0} made you a delegate: you can now work on {0}'s items.</p>", name)
-				: string.Format(culture ?? CultureInfo.CurrentCulture, "<p>{0} removed you as a delegate: you no longer work on {0}'s items.</p>", name);
+			return string.Format(culture ?? CultureInfo.CurrentCulture, Text(messageType, "MailBody", culture), HttpUtility.HtmlEncode(principalName));
+		}
+
+		private static string Text(DelegateMessageType messageType, string suffix, CultureInfo culture)
+		{
+			string name = (messageType == DelegateMessageType.add ? "DelegateAdded" : "DelegateRemoved") + suffix;
+			return SelraNia.Server.Common.Resources.Strings.ResourceManager.GetString(name, culture);
 		}
 	}
 }
