@@ -6,12 +6,14 @@ using System.Text;
 using System.Web;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DocPreview;
+using SelraNia.Server.Common.Resources;
 
 namespace SelraNia.Server.Data
 {
 	/// <summary>
 	/// The HTML preview of an item held in a client data set (CDocDataSet): its subject, details, recipients,
 	/// custom fields, attachments, sub items and updates. Used by DocumentHandler, WebLogic and the e-mail alerts.
+	/// Captions from the Strings resources in the caller's culture.
 	/// </summary>
 	public class CDocPreview
 	{
@@ -105,14 +107,14 @@ namespace SelraNia.Server.Data
 			html.Append(primary ? "<h1>" : "<h2>").Append(Encode(Text(doc, "Subject"))).Append(primary ? "</h1>" : "</h2>");
 
 			html.Append("<table class=\"details\">");
-			AppendRow(html, "From", UserName(data, Value(doc, "FromUser")));
-			AppendRow(html, "Recipients", Recipients(data, doc, "Recipients"));
-			AppendRow(html, "CC", Recipients(data, doc, "CCList"));
-			AppendRow(html, "Reference", Text(doc, "Reference"));
-			AppendRow(html, "Start date", Text(doc, "StartDate"));
-			AppendRow(html, "Due date", Text(doc, "DueDate"));
-			AppendRow(html, "Created on", Text(doc, "CreatedOn"));
-			AppendRow(html, "Modified on", Text(doc, "ModifiedOn"));
+			AppendRow(html, Strings.From, UserName(data, Value(doc, "FromUser")));
+			AppendRow(html, Strings.Recipients, Recipients(data, doc, "Recipients"));
+			AppendRow(html, Strings.CC, Recipients(data, doc, "CCList"));
+			AppendRow(html, Strings.ResourceManager.GetString("Reference", Strings.Culture), Text(doc, "Reference"));
+			AppendRow(html, Strings.StartDate, Text(doc, "StartDate"));
+			AppendRow(html, Strings.DueDate, Text(doc, "DueDate"));
+			AppendRow(html, Strings.CreatedOn, Text(doc, "CreatedOn"));
+			AppendRow(html, Strings.ModifiedOn, Text(doc, "ModifiedOn"));
 			foreach (KeyValuePair<string, string> field in CustomFields(data, docID))
 			{
 				AppendRow(html, field.Key, field.Value);
@@ -131,7 +133,7 @@ namespace SelraNia.Server.Data
 
 			if (primary && data.Tables.Contains(AttachmentsTable) && data.Tables[AttachmentsTable].Rows.Count > 0)
 			{
-				html.Append("<h3>Attachments</h3><ul class=\"attachments\">");
+				html.Append("<h3>").Append(Encode(Strings.Attachments)).Append("</h3><ul class=\"attachments\">");
 				foreach (DataRow attachment in data.Tables[AttachmentsTable].Rows)
 				{
 					if (attachment.RowState == DataRowState.Deleted || !BelongsTo(attachment, docID))
@@ -157,7 +159,7 @@ namespace SelraNia.Server.Data
 				int max = fullPreview ? activities.Count : Math.Min(activities.Count, 10);
 				if (max > 0)
 				{
-					html.Append("<h3>Updates</h3><table class=\"updates\">");
+					html.Append("<h3>").Append(Encode(Strings.Activities)).Append("</h3><table class=\"updates\">");
 					for (int i = 0; i < max; i++)
 					{
 						DataRow activity = activities[i];

@@ -5,12 +5,14 @@ using System.Globalization;
 using System.Text;
 using System.Web;
 using SelraNia.Common.ClientDataSets;
+using SelraNia.Server.Common.Resources;
 
 namespace SelraNia.Server.Data
 {
 	/// <summary>
 	/// The quick report of an item (QuickReportHandler): an HTML page with the item, a table of its sub items
 	/// (each linking to its own quick report) and the updates of the item and its sub items, newest first.
+	/// Captions from the Strings resources in the caller's culture (BaseHandler sets the session's).
 	/// </summary>
 	public static class QuickReport
 	{
@@ -38,10 +40,10 @@ namespace SelraNia.Server.Data
 				.Append("</style></head><body>");
 			html.Append("<h1>").Append(Encode(Text(primary, "Subject"))).Append("</h1>");
 			html.Append("<table class=\"item\">");
-			Row(html, "Reference", Text(primary, "Reference"));
-			Row(html, "Start date", Text(primary, "StartDate"));
-			Row(html, "Due date", Text(primary, "DueDate"));
-			Row(html, "Modified on", Text(primary, "ModifiedOn"));
+			Row(html, Strings.ResourceManager.GetString("Reference", Strings.Culture), Text(primary, "Reference"));
+			Row(html, Strings.StartDate, Text(primary, "StartDate"));
+			Row(html, Strings.DueDate, Text(primary, "DueDate"));
+			Row(html, Strings.ModifiedOn, Text(primary, "ModifiedOn"));
 			html.Append("</table>");
 			string description = Text(primary, "DescriptionHTML");
 			if (!string.IsNullOrEmpty(description))
@@ -51,7 +53,8 @@ namespace SelraNia.Server.Data
 
 			if (docs.Rows.Count > 1)
 			{
-				html.Append("<h2>Sub items</h2><table class=\"subitems\"><tr><th>Subject</th><th>Start date</th><th>Due date</th><th>Modified on</th></tr>");
+				html.Append("<h2>").Append(Encode(Strings.SubItems)).Append("</h2><table class=\"subitems\">");
+				Header(html, Strings.Subject, Strings.StartDate, Strings.DueDate, Strings.ModifiedOn);
 				for (int i = 1; i < docs.Rows.Count; i++)
 				{
 					DataRow doc = docs.Rows[i];
@@ -81,7 +84,8 @@ namespace SelraNia.Server.Data
 					}
 				}
 				activities.Sort((a, b) => Date(b, "CreatedOn").CompareTo(Date(a, "CreatedOn")));
-				html.Append("<h2>Updates</h2><table class=\"updates\"><tr><th>Date</th><th>By</th><th>Item</th><th>Update</th></tr>");
+				html.Append("<h2>").Append(Encode(Strings.Activities)).Append("</h2><table class=\"updates\">");
+				Header(html, Strings.Date, Strings.CreatedBy, Strings.Subject, Strings.Update);
 				foreach (DataRow activity in activities)
 				{
 					// QuickReportHandler marks a sub item's update with the negated DocID in CreatedByDelegate
@@ -110,6 +114,16 @@ namespace SelraNia.Server.Data
 			{
 				html.Append("<tr><th>").Append(Encode(caption)).Append("</th><td>").Append(Encode(value)).Append("</td></tr>");
 			}
+		}
+
+		private static void Header(StringBuilder html, params string[] captions)
+		{
+			html.Append("<tr>");
+			foreach (string caption in captions)
+			{
+				html.Append("<th>").Append(Encode(caption)).Append("</th>");
+			}
+			html.Append("</tr>");
 		}
 
 		private static string UserName(DataSet data, string principalID)
