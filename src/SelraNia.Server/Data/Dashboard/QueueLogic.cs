@@ -38,7 +38,7 @@ namespace SelraNia.Server.Data.Dashboard
             Log.ServerLog.Debug("Static QueueLogic Started");
             AddToQueueItemDelegatesDic(QueueTypeEnum.DuplicateView, DuplicateViewLogic.Modal.QueueItem);
             AddToQueueItemDelegatesDic(QueueTypeEnum.AddSubItemsToView, AddSubItemsToViewLogic.Modal.QueueItem);
-            AddToQueueItemDelegatesDic(QueueTypeEnum.SubItemsAutoInsertion, SubItemsAutoInsertionLogic.Modal.QueueItem);
+            AddToQueueItemDelegatesDic(QueueTypeEnum.SubItemsAutoInsertion, queue => SubItemsAutoInsertionLogic.Modal.QueueItem(queue));
             AddToQueueItemDelegatesDic(QueueTypeEnum.BindView, BindViewLogic.Modal.QueueItem);
             AddToQueueItemDelegatesDic(QueueTypeEnum.UpdateFieldInView, UpdateFieldInViewLogic.Modal.QueueItem);
 
@@ -135,7 +135,7 @@ ORDER BY Q.QueueID ASC
                 var db = GetDB(false);
                 queue.Status = ((int)status);
                 queue.ModifiedOn = DateTime.Now;
-                db.Save(queue);
+                db.Update("ABQueue", "QueueID", queue);
             }
             catch (Exception ex)
             {
