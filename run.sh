@@ -23,7 +23,16 @@ http {
   server {
     listen 127.0.0.1:$port;
     root $root/web;
-    location / {
+    # One WebUrl, http://<host>/AB: the dashboard at /AB/Dashboard/ (the code writes /AB/Dashboard/ and, for its hub,
+    # /AB/dashboard/signalr: both spellings reach the one application) and the admin console at /AB/AdminConsole/.
+    location ~* ^/AB/Dashboard(/|\$) {
+      rewrite ^/AB/[^/]+(.*)\$ /AB/Dashboard\$1 break;
+      fastcgi_pass 127.0.0.1:$fcgi;
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+    }
+    location /AB/AdminConsole/ {
       fastcgi_pass 127.0.0.1:$fcgi;
       include /etc/nginx/fastcgi_params;
       fastcgi_param PATH_INFO "";
@@ -32,7 +41,7 @@ http {
   }
 }
 CONF
-fastcgi-mono-server4 /applications=/:"$root/web",/AB/AdminConsole:"$root/web/AB/AdminConsole" /socket=tcp:127.0.0.1:$fcgi &
+fastcgi-mono-server4 /applications=/AB/Dashboard:"$root/web",/AB/AdminConsole:"$root/web/AB/AdminConsole" /socket=tcp:127.0.0.1:$fcgi &
 fastcgi=$!
 nginx -c "$run/nginx.conf" &
 web=$!
@@ -40,5 +49,5 @@ web=$!
 jobs=$!
 trap 'kill $web $fastcgi $jobs 2>/dev/null; wait; rm -rf "$run"' EXIT
 trap 'exit 0' INT TERM
-echo "SelraNia.Server on http://127.0.0.1:$port/"
+echo "SelraNia.Server on http://127.0.0.1:$port/AB/Dashboard/ and http://127.0.0.1:$port/AB/AdminConsole/"
 wait
