@@ -62,6 +62,8 @@ namespace SelraNia.Jobs
 
 			// The deferred view operations (AddSubItemsToView, UpdateFieldInView, view copies, ...).
 			Every("QueueLogic.QueueOne", QueueInterval, QueueInterval, () => QueueLogic.Modal.QueueOne());
+			// The admin console's user transfers (ABTransferQueue).
+			Every("Transfer queue", TransferInterval, TransferInterval, TransferQueueWorker.ProcessNew);
 			// ArchiveLogic's moves, where the ArchiveEnabled server setting is on.
 			Every("Archive", ArchiveFirst, ArchiveInterval, MoveToArchive);
 		}

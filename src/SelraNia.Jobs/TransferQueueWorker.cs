@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using SelraNia.Common.Logging;
+using SelraNia.Server.AdminConsole;
+using SelraNia.Server.Data;
+using SelraNia.Server.Data.Dashboard;
+using SelraNia.Shared.Web.Common.Entities.Enums;
+using SelraNia.Shared.Web.Common.Entities.TopSql;
+using AdminHubProxy = SelraNia.Server.AdminConsole.SignalR.AbHubProxy;
+
+namespace SelraNia.Jobs
+{
+	// Carries out the user transfers the admin console queues (TransferUserHendler -> UsersLogic.AddToTransferQueue): the
+	// oldest New row of ABTransferQueue a call. Its status is set in the row (UsersLogic.UpdateTransferQueueStatus) and
+	// sent to the admin console's hub (AbHubProxy.UpdateTransferQueueStatus -> AbHub, which broadcasts it): in progress
+	// before the transfer, done or failed after it. A user's items go through the TransferUser stored procedure and their
+	// scheduled reports through ReportsModal.TrandferUserScheduledReports; chosen items (ByIDs) through TransferDocs.
+	// Delayed rows (IsDelayed: Waiting) are left waiting.
+	public static class TransferQueueWorker
+	{
+		public static void ProcessNew()
+		{
+			var db = AdminModal.UsersLogic.GetDB(false);
+			long transferID = db.FirstOrDefault<long>("SELECT TOP 1 TransferID FROM ABTransferQueue WHERE Status = @0 ORDER BY TransferID", (long)TransferStatusEnum.New);
+			if (transferID == 0)
+			{
+				return;
+			}
+			ABTransferQueue transfer = db.FirstOrDefault<ABTransferQueue>("SELECT * FROM ABTransferQueue WHERE TransferID = @0", transferID);
+
+			// a row whose status can't be recorded is not carried out (it would be carried out again at each call)
+			SetStatus(transferID, Status("InProgress"), "");
+			try
+			{
+				Log.ServerLog.Info("TransferQueueWorker: transfer " + transferID + " (" + (TransferTypeEnum)transfer.TransferType + ") from " + transfer.SourceUser + " to " + transfer.TargetUser);
+				Transfer(transfer);
+				SetStatus(transferID, Status("Done"), "");
+			}
+			catch (Exception ex)
+			{
+				Log.ServerLog.Error("TransferQueueWorker: transfer " + transferID + " failed", ex);
+				SetStatus(transferID, Status("Failed"), ex.Message);
+			}
+		}
+
+		private static void Transfer(ABTransferQueue transfer)
+		{
+			string jobTitle = AdminModal.UsersLogic.GetFullPrincipal(transfer.CreatedBy).JobTitle;
+			string sourceJobTitle = AdminModal.UsersLogic.GetFullPrincipal(transfer.SourceUser).JobTitle;
+			string targetJobTitle = AdminModal.UsersLogic.GetFullPrincipal(transfer.TargetUser).JobTitle;
+			switch ((TransferTypeEnum)transfer.TransferType)
+			{
+				case TransferTypeEnum.ByUser:
+					AdminCommands.TransferUser(transfer.CreatedBy, jobTitle, transfer.SourceUser, sourceJobTitle, transfer.TargetUser, targetJobTitle);
+					WebModal.ReportsModal.TrandferUserScheduledReports(transfer.SourceUser, transfer.TargetUser);
+					break;
+
+				case TransferTypeEnum.ByIDs:
+					long[] docIDs = (transfer.ExtraInfo ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToArray();
+					AdminCommands.TransferDocs(transfer.CreatedBy, jobTitle, transfer.SourceUser, sourceJobTitle, transfer.TargetUser, targetJobTitle, docIDs);
+					break;
+
+				default:
+					// ByTopic (ExtraInfo: a view) and ByDates (ExtraInfo: from|to): the first commit names no query for their items
+					throw new NotSupportedException("Transfer type " + (TransferTypeEnum)transfer.TransferType + " is not carried out: the first commit gives no source for its items");
+			}
+		}
+
+		private static void SetStatus(long transferID, TransferQueueStatusEnum status, string err)
+		{
+			AdminModal.UsersLogic.UpdateTransferQueueStatus(transferID, status);
+			AdminHubProxy.UpdateTransferQueueStatus(transferID, status, err);
+		}
+
+		// TransferQueueStatusEnum's members are not in the first commit; until the enum has these, no transfer is carried out.
+		private static TransferQueueStatusEnum Status(string name)
+		{
+			TransferQueueStatusEnum status;
+			if (!Enum.TryParse(name, out status) || !Enum.IsDefined(typeof(TransferQueueStatusEnum), status))
+			{
+				throw new InvalidOperationException("TransferQueueStatusEnum has no member " + name + ": the transfer's status can't be recorded");
+			}
+			return status;
+		}
+	}
+}
