@@ -139,20 +139,20 @@ namespace Microsoft.AspNet.SignalR
 			}
 		}
 
-		// The messages after the client's cursor; D (disconnected) when the connection is not known or has ended.
+		// The messages after the client's cursor. A connection that is not known (it has ended, or the application has
+		// started again) is refused: the client tries to reconnect until its reconnect window closes, then stops.
 		private static void Poll(HttpContextBase context, Connection connection, string messageId)
 		{
-			long after;
-			long.TryParse(messageId, out after);
 			if (connection == null)
 			{
-				Write(context, "{\"C\":\"" + after + "\",\"D\":1,\"M\":[]}");
+				Fail(context, 400, "The connection is not known.");
 				return;
 			}
+			long after;
+			long.TryParse(messageId, out after);
 			long cursor;
-			bool closed;
-			IList<string> messages = connection.Take(after, PollTimeout, out cursor, out closed);
-			Write(context, "{\"C\":\"" + cursor + "\"" + (closed ? ",\"D\":1" : "") + ",\"M\":[" + string.Join(",", messages) + "]}");
+			IList<string> messages = connection.Take(after, PollTimeout, out cursor);
+			Write(context, "{\"C\":\"" + cursor + "\",\"M\":[" + string.Join(",", messages) + "]}");
 		}
 
 		// A hub method call (form field data: {"H":hub,"M":method,"A":[args],"I":id}, posted without a content type, so

@@ -58,9 +58,9 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
 			}
 		}
 
-		// The messages after the cursor `after`; when there are none, waits for one up to `timeout` (the wait lets go of
-		// the lock). `cursor` is the cursor of the last one, `closed` whether the connection has ended.
-		public IList<string> Take(long after, TimeSpan timeout, out long cursor, out bool closed)
+		// The messages after the cursor `after`; when there are none, waits for one up to `timeout` or the connection's
+		// end (the wait lets go of the lock). `cursor` is the cursor of the last one.
+		public IList<string> Take(long after, TimeSpan timeout, out long cursor)
 		{
 			lock (_lock)
 			{
@@ -73,7 +73,6 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
 						Monitor.Wait(_lock, timeout);
 					}
 					cursor = _lastId;
-					closed = _closed;
 					return _messages.Select(m => m.Value).ToList();
 				}
 				finally
