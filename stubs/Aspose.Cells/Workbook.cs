@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
@@ -83,7 +84,7 @@ namespace Aspose.Cells
 					WriteCsv(stream);
 					break;
 				case SaveFormat.Pdf:
-					PlainPdfWriter.Write(Book, stream);
+					WritePdf(stream);
 					break;
 				case SaveFormat.Tiff:
 					PlaceholderImage.Write(stream, 1240, 1754, System.Drawing.Imaging.ImageFormat.Tiff);
@@ -127,6 +128,28 @@ namespace Aspose.Cells
 				byte[] bytes = buffer.ToArray();
 				stream.Write(bytes, 0, bytes.Length);
 			}
+		}
+
+		// The visible sheets' rows, one line a row with the cells' shown values between " | ", on A4 sheets with 36pt margins
+		// (landscape when the first sheet prints so).
+		private void WritePdf(Stream stream)
+		{
+			List<string> lines = new List<string>();
+			DataFormatter formatter = new DataFormatter();
+			for (int s = 0; s < Book.NumberOfSheets; s++)
+			{
+				if (!Book.IsSheetHidden(s) && !Book.IsSheetVeryHidden(s))
+				{
+					foreach (IRow row in Book.GetSheetAt(s))
+					{
+						lines.Add(string.Join(" | ", row.Cells.Select(c => formatter.FormatCellValue(c))));
+					}
+				}
+			}
+			bool landscape = Book.NumberOfSheets > 0 && Book.GetSheetAt(0).PrintSetup.Landscape;
+			PlainPdfWriter writer = new PlainPdfWriter();
+			writer.Add(landscape ? 842 : 595, landscape ? 595 : 842, 36, 36, 36, 36, 0, lines);
+			writer.Save(stream);
 		}
 
 		private static void ReadCsv(Stream stream, ISheet sheet)

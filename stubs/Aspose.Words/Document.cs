@@ -176,7 +176,11 @@ namespace Aspose.Words
 					Save(stream, new HtmlSaveOptions(SaveFormat.Html));
 					break;
 				case SaveFormat.Pdf:
-					PlainPdfWriter.Write(this, stream);
+					// The document's text on sheets of the first section's page size and margins, without layout.
+					PlainPdfWriter writer = new PlainPdfWriter();
+					PageSetup page = FirstSection.PageSetup;
+					writer.Add(page.PageWidth, page.PageHeight, page.LeftMargin, page.TopMargin, page.RightMargin, page.BottomMargin, 0, DocumentTextWriter.Lines(this));
+					writer.Save(stream);
 					break;
 				case SaveFormat.Jpeg:
 				case SaveFormat.Png:
