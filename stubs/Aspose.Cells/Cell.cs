@@ -99,7 +99,6 @@ namespace Aspose.Cells
 		// The text of the HTML is kept; its markup is not turned into rich text.
 		public string HtmlString
 		{
-			get { return Value == null ? null : System.Net.WebUtility.HtmlEncode(Value.ToString()); }
 			set { PutValue(HtmlText(value)); }
 		}
 

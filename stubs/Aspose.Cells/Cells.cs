@@ -41,7 +41,6 @@ namespace Aspose.Cells
 
 		public double StandardWidth
 		{
-			get { return worksheet.Sheet.DefaultColumnWidth; }
 			set { worksheet.Sheet.DefaultColumnWidth = value; }
 		}
 

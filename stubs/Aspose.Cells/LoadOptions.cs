@@ -5,10 +5,6 @@ namespace Aspose.Cells
 {
 	public class LoadOptions
 	{
-		public LoadOptions()
-		{
-		}
-
 		public LoadOptions(LoadFormat loadFormat)
 		{
 			LoadFormat = loadFormat;

@@ -22,7 +22,6 @@ namespace Aspose.Cells
 		// "='Sheet'!$A$1:$A$9".
 		public string RefersTo
 		{
-			get { return string.IsNullOrEmpty(name.RefersToFormula) ? null : "=" + name.RefersToFormula; }
 			set { name.RefersToFormula = (value ?? "").TrimStart('='); }
 		}
 	}

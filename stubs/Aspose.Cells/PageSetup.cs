@@ -10,7 +10,6 @@ namespace Aspose.Cells
 	public class PageSetup
 	{
 		private readonly Worksheet worksheet;
-		private string printTitleRows;
 
 		internal PageSetup(Worksheet worksheet)
 		{
@@ -24,19 +23,16 @@ namespace Aspose.Cells
 
 		public PageOrientationType Orientation
 		{
-			get { return Sheet.PrintSetup.Landscape ? PageOrientationType.Landscape : PageOrientationType.Portrait; }
 			set { Sheet.PrintSetup.Landscape = value == PageOrientationType.Landscape; }
 		}
 
 		public bool PrintGridlines
 		{
-			get { return Sheet.IsPrintGridlines; }
 			set { Sheet.IsPrintGridlines = value; }
 		}
 
 		public int FitToPagesTall
 		{
-			get { return Sheet.PrintSetup.FitHeight; }
 			set
 			{
 				Sheet.FitToPage = true;
@@ -47,10 +43,8 @@ namespace Aspose.Cells
 		// Rows repeated on each printed page, as "$2:$3".
 		public string PrintTitleRows
 		{
-			get { return printTitleRows; }
 			set
 			{
-				printTitleRows = value;
 				Sheet.RepeatingRows = string.IsNullOrEmpty(value) ? null : CellRangeAddress.ValueOf(value);
 			}
 		}
@@ -63,31 +57,26 @@ namespace Aspose.Cells
 
 		public double BottomMargin
 		{
-			get { return Sheet.GetMargin(MarginType.BottomMargin); }
 			set { Sheet.SetMargin(MarginType.BottomMargin, value); }
 		}
 
 		public double LeftMargin
 		{
-			get { return Sheet.GetMargin(MarginType.LeftMargin); }
 			set { Sheet.SetMargin(MarginType.LeftMargin, value); }
 		}
 
 		public double RightMargin
 		{
-			get { return Sheet.GetMargin(MarginType.RightMargin); }
 			set { Sheet.SetMargin(MarginType.RightMargin, value); }
 		}
 
 		public double HeaderMargin
 		{
-			get { return Sheet.GetMargin(MarginType.HeaderMargin); }
 			set { Sheet.SetMargin(MarginType.HeaderMargin, value); }
 		}
 
 		public double FooterMargin
 		{
-			get { return Sheet.GetMargin(MarginType.FooterMargin); }
 			set { Sheet.SetMargin(MarginType.FooterMargin, value); }
 		}
 

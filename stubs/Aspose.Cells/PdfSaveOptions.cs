@@ -10,6 +10,6 @@ namespace Aspose.Cells
 		{
 		}
 
-		public bool AllColumnsInOnePagePerSheet { get; set; }
+		public bool AllColumnsInOnePagePerSheet { set { } }
 	}
 }

@@ -37,7 +37,6 @@ namespace Aspose.Cells
 		// Points.
 		public double Height
 		{
-			get { return worksheet.Cells.GetRowHeight(Index); }
 			set { worksheet.Cells.SetRowHeight(Index, value); }
 		}
 

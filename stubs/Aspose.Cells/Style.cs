@@ -78,7 +78,6 @@ namespace Aspose.Cells
 
 		public TextDirectionType TextDirection
 		{
-			get { return textDirection; }
 			set { textDirection = value; OnChanged("Alignments"); }
 		}
 
@@ -103,7 +102,7 @@ namespace Aspose.Cells
 
 		internal void CopyFrom(Style other, StyleFlag flag)
 		{
-			bool all = flag == null || flag.All;
+			bool all = flag == null;
 			if (all || flag.Font)
 			{
 				Font.CopyFrom(other.Font);

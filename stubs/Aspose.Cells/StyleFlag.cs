@@ -6,8 +6,6 @@ namespace Aspose.Cells
 	// Which parts of a style Row.ApplyStyle copies.
 	public class StyleFlag
 	{
-		internal bool All { get; set; }
-
 		public bool CellShading { get; set; }
 
 		internal bool Font { get; set; }

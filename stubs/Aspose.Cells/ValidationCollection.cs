@@ -19,11 +19,6 @@ namespace Aspose.Cells
 			this.worksheet = worksheet;
 		}
 
-		public int Count
-		{
-			get { return validations.Count; }
-		}
-
 		public Validation this[int index]
 		{
 			get { return validations[index]; }

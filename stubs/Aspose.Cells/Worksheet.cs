@@ -50,11 +50,6 @@ namespace Aspose.Cells
 
 		public VisibilityType VisibilityType
 		{
-			get
-			{
-				int index = Workbook.Book.GetSheetIndex(Sheet);
-				return Workbook.Book.IsSheetVeryHidden(index) ? VisibilityType.VeryHidden : Workbook.Book.IsSheetHidden(index) ? VisibilityType.Hidden : VisibilityType.Visible;
-			}
 			set
 			{
 				SheetState state = value == VisibilityType.Hidden ? SheetState.Hidden : value == VisibilityType.VeryHidden ? SheetState.VeryHidden : SheetState.Visible;

@@ -21,11 +21,6 @@ namespace Aspose.Cells
 
 		public NameCollection Names { get; private set; }
 
-		public int Count
-		{
-			get { return Sync().Count; }
-		}
-
 		public Worksheet this[int index]
 		{
 			get { return Sync()[index]; }
@@ -39,7 +34,6 @@ namespace Aspose.Cells
 
 		public int ActiveSheetIndex
 		{
-			get { return workbook.Book.ActiveSheetIndex; }
 			set
 			{
 				workbook.Book.SetActiveSheet(value);

@@ -12,11 +12,11 @@ namespace Aspose.Pdf
 
 		public MarginInfo Margin { get; set; }
 
-		public HorizontalAlignment HorizontalAlignment { get; set; }
+		public HorizontalAlignment HorizontalAlignment { set { } }
 
-		public VerticalAlignment VerticalAlignment { get; set; }
+		public VerticalAlignment VerticalAlignment { set { } }
 
-		public bool IsInLineParagraph { get; set; }
+		public bool IsInLineParagraph { set { } }
 
 		// The text the plain PDF writer puts on the page for this paragraph.
 		internal abstract string GetText();

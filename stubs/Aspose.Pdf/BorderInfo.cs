@@ -5,26 +5,15 @@ namespace Aspose.Pdf
 {
 	public class BorderInfo
 	{
-		public BorderInfo()
-		{
-		}
-
 		public BorderInfo(BorderSide borderSide, float borderWidth, Color borderColor)
 		{
-			GraphInfo side = new GraphInfo { LineWidth = borderWidth, Color = borderColor };
 			bool all = borderSide == BorderSide.All || borderSide == BorderSide.Box;
-			Left = all || borderSide == BorderSide.Left ? side : null;
+			Left = all || borderSide == BorderSide.Left ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
 			Right = all || borderSide == BorderSide.Right ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
-			Top = all || borderSide == BorderSide.Top ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
-			Bottom = all || borderSide == BorderSide.Bottom ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
 		}
 
 		public GraphInfo Left { get; set; }
 
 		public GraphInfo Right { get; set; }
-
-		public GraphInfo Top { get; set; }
-
-		public GraphInfo Bottom { get; set; }
 	}
 }

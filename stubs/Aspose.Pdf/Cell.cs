@@ -10,23 +10,19 @@ namespace Aspose.Pdf
 		public Cell()
 		{
 			Paragraphs = new Paragraphs();
-			Margin = new MarginInfo();
-			ColSpan = 1;
 		}
 
 		public Paragraphs Paragraphs { get; private set; }
 
-		public MarginInfo Margin { get; set; }
+		public MarginInfo Margin { set { } }
 
-		public HorizontalAlignment Alignment { get; set; }
+		public HorizontalAlignment Alignment { set { } }
 
-		public VerticalAlignment VerticalAlignment { get; set; }
-
-		public Color BackgroundColor { get; set; }
+		public Color BackgroundColor { set { } }
 
 		public BorderInfo Border { get; set; }
 
-		public int ColSpan { get; set; }
+		public int ColSpan { set { } }
 
 		internal string GetText()
 		{

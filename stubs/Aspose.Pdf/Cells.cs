@@ -26,13 +26,6 @@ namespace Aspose.Pdf
 			items.Add(cell);
 		}
 
-		public Cell Add()
-		{
-			Cell cell = new Cell();
-			items.Add(cell);
-			return cell;
-		}
-
 		public IEnumerator<Cell> GetEnumerator()
 		{
 			return items.GetEnumerator();

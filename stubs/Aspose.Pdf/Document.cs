@@ -36,7 +36,7 @@ namespace Aspose.Pdf
 
 		public PageCollection Pages { get; private set; }
 
-		public Direction Direction { get; set; }
+		public Direction Direction { set { } }
 
 		// Each page's text (header, paragraphs, footer) on sheets of the page's size, margins (36pt when none is set) and
 		// rotation. Right-to-left text is written in logical order.

@@ -5,13 +5,8 @@ namespace Aspose.Pdf
 {
 	public class GraphInfo
 	{
-		public GraphInfo()
-		{
-			LineWidth = 1;
-		}
+		public Color Color { set { } }
 
-		public Color Color { get; set; }
-
-		public float LineWidth { get; set; }
+		public float LineWidth { set { } }
 	}
 }

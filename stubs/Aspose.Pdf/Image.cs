@@ -5,11 +5,11 @@ namespace Aspose.Pdf
 {
 	public class Image : BaseParagraph
 	{
-		public string File { get; set; }
+		public string File { set { } }
 
-		public double FixWidth { get; set; }
+		public double FixWidth { set { } }
 
-		public double FixHeight { get; set; }
+		public double FixHeight { set { } }
 
 		internal override string GetText()
 		{

@@ -10,16 +10,6 @@ namespace Aspose.Pdf
 	{
 		private readonly List<BaseParagraph> items = new List<BaseParagraph>();
 
-		public int Count
-		{
-			get { return items.Count; }
-		}
-
-		public BaseParagraph this[int index]
-		{
-			get { return items[index - 1]; }
-		}
-
 		public void Add(BaseParagraph paragraph)
 		{
 			items.Add(paragraph);

@@ -14,13 +14,13 @@ namespace Aspose.Pdf
 
 		public Cells Cells { get; private set; }
 
-		public bool IsRowBroken { get; set; }
+		public bool IsRowBroken { set { } }
 
-		public VerticalAlignment VerticalAlignment { get; set; }
+		public VerticalAlignment VerticalAlignment { set { } }
 
-		public BorderInfo Border { get; set; }
+		public BorderInfo Border { set { } }
 
-		public Color BackgroundColor { get; set; }
+		public Color BackgroundColor { set { } }
 
 		internal string GetText()
 		{

@@ -10,16 +10,6 @@ namespace Aspose.Pdf
 	{
 		private readonly List<Row> items = new List<Row>();
 
-		public int Count
-		{
-			get { return items.Count; }
-		}
-
-		public Row this[int index]
-		{
-			get { return items[index]; }
-		}
-
 		public void Add(Row row)
 		{
 			items.Add(row);

@@ -15,9 +15,9 @@ namespace Aspose.Pdf
 
 		public Rows Rows { get; private set; }
 
-		public BorderInfo DefaultCellBorder { get; set; }
+		public BorderInfo DefaultCellBorder { set { } }
 
-		public int RepeatingRowsCount { get; set; }
+		public int RepeatingRowsCount { set { } }
 
 		// Widths in points, separated by spaces.
 		public string ColumnWidths { get; set; }

@@ -7,9 +7,6 @@ namespace Aspose.Pdf
 	{
 		public WebHyperlink(string url)
 		{
-			Url = url;
 		}
-
-		public string Url { get; set; }
 	}
 }

@@ -35,11 +35,6 @@ namespace Aspose.Words
 			get { return section.Elements().Select(e => Document.Wrap(e)).Where(n => n != null).ToList(); }
 		}
 
-		public Paragraph FirstParagraph
-		{
-			get { return Children.OfType<Paragraph>().FirstOrDefault(); }
-		}
-
 		public Paragraph LastParagraph
 		{
 			get { return Children.OfType<Paragraph>().LastOrDefault(); }
@@ -70,11 +65,6 @@ namespace Aspose.Words
 				Element.AppendChild(newChild.Element);
 			}
 			return newChild;
-		}
-
-		public override Node Clone(bool isCloneChildren)
-		{
-			throw new System.NotSupportedException("A body cannot be cloned by this stand-in.");
 		}
 
 		public override void Remove()

@@ -17,11 +17,6 @@ namespace Aspose.Words
 			get { return NodeType.BookmarkStart; }
 		}
 
-		public string Name
-		{
-			get { return ((W.BookmarkStart)Element).Name; }
-		}
-
 		public override string GetText()
 		{
 			return "";

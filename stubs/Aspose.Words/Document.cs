@@ -145,13 +145,6 @@ namespace Aspose.Words
 			return text.ToString();
 		}
 
-		public override Node Clone(bool isCloneChildren)
-		{
-			Document copy = new Document();
-			copy.Open(ToBytes());
-			return copy;
-		}
-
 		public void Save(string fileName, SaveFormat saveFormat)
 		{
 			using (FileStream stream = File.Create(fileName))

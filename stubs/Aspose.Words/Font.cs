@@ -56,7 +56,6 @@ namespace Aspose.Words
 
 		public bool Bidi
 		{
-			get { return On<W.RightToLeftText>(); }
 			set { SetOnOff<W.RightToLeftText>(value); }
 		}
 
@@ -162,43 +161,10 @@ namespace Aspose.Words
 		// The language of right-to-left text (1025 Arabic, 1037 Hebrew, …).
 		public int LocaleIdBi
 		{
-			get
-			{
-				W.Languages languages = Get<W.Languages>();
-				if (languages == null || languages.Bidi == null)
-				{
-					return 0;
-				}
-				try
-				{
-					return new CultureInfo(languages.Bidi.Value).LCID;
-				}
-				catch (CultureNotFoundException)
-				{
-					return 0;
-				}
-			}
 			set
 			{
 				W.Languages languages = Get<W.Languages>() ?? Set(new W.Languages());
 				languages.Bidi = new CultureInfo(value).Name;
-			}
-		}
-
-		internal void CopyTo(OpenXmlCompositeElement target)
-		{
-			OpenXmlCompositeElement source = properties(false);
-			if (source == null)
-			{
-				return;
-			}
-			foreach (OpenXmlElement child in source.ChildElements)
-			{
-				if (Array.IndexOf(Order, child.GetType()) >= 0)
-				{
-					Font targetFont = new Font(create => target);
-					targetFont.Put(child.CloneNode(true));
-				}
 			}
 		}
 

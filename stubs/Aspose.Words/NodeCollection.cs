@@ -22,11 +22,6 @@ namespace Aspose.Words
 			get { return nodes.Count; }
 		}
 
-		public Node this[int index]
-		{
-			get { return nodes[index]; }
-		}
-
 		public void RemoveAt(int index)
 		{
 			nodes[index].Remove();

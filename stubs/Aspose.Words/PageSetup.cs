@@ -45,70 +45,41 @@ namespace Aspose.Words
 		public double PageWidth
 		{
 			get { return Size.Width != null ? Size.Width.Value / 20.0 : 612; }
-			set { Size.Width = (uint)(value * 20); }
 		}
 
 		public double PageHeight
 		{
 			get { return Size.Height != null ? Size.Height.Value / 20.0 : 792; }
-			set { Size.Height = (uint)(value * 20); }
 		}
 
 		public double TopMargin
 		{
 			get { return Margin.Top != null ? Margin.Top.Value / 20.0 : 72; }
-			set { Margin.Top = (int)(value * 20); }
 		}
 
 		public double BottomMargin
 		{
 			get { return Margin.Bottom != null ? Margin.Bottom.Value / 20.0 : 72; }
-			set { Margin.Bottom = (int)(value * 20); }
 		}
 
 		public double LeftMargin
 		{
 			get { return Margin.Left != null ? Margin.Left.Value / 20.0 : 72; }
-			set { Margin.Left = (uint)(value * 20); }
 		}
 
 		public double RightMargin
 		{
 			get { return Margin.Right != null ? Margin.Right.Value / 20.0 : 72; }
-			set { Margin.Right = (uint)(value * 20); }
 		}
 
+		// A4 (the only size the project sets) is 11906 x 16838 twips, turned when the page is landscape.
 		public PaperSize PaperSize
 		{
-			get
-			{
-				uint width = Size.Width != null ? Size.Width.Value : 0;
-				return width == 11906 ? PaperSize.A4 : width == 16838 ? PaperSize.A3 : width == 8391 ? PaperSize.A5 : PaperSize.Letter;
-			}
 			set
 			{
 				bool landscape = PageWidth > PageHeight;
-				uint width, height;
-				switch (value)
-				{
-					case PaperSize.A4:
-						width = 11906; height = 16838;
-						break;
-					case PaperSize.A3:
-						width = 16838; height = 23811;
-						break;
-					case PaperSize.A5:
-						width = 8391; height = 11906;
-						break;
-					case PaperSize.Legal:
-						width = 12240; height = 20160;
-						break;
-					default:
-						width = 12240; height = 15840;
-						break;
-				}
-				Size.Width = landscape ? height : width;
-				Size.Height = landscape ? width : height;
+				Size.Width = landscape ? 16838U : 11906U;
+				Size.Height = landscape ? 11906U : 16838U;
 			}
 		}
 	}

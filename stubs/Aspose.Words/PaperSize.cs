@@ -5,10 +5,6 @@ namespace Aspose.Words
 {
 	public enum PaperSize
 	{
-		Letter,
-		A4,
-		A3,
-		A5,
-		Legal
+		A4
 	}
 }

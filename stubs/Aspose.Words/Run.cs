@@ -39,11 +39,6 @@ namespace Aspose.Words
 			set { SetText(RunElement, value); }
 		}
 
-		public Font Font
-		{
-			get { return new Font(create => create ? RunElement.RunProperties ?? RunElement.PrependChild(new W.RunProperties()) : RunElement.RunProperties); }
-		}
-
 		public override string GetText()
 		{
 			return Text;

@@ -21,16 +21,6 @@ namespace Aspose.Words
 			get { return paragraph.Descendants().OfType<Run>().ToList(); }
 		}
 
-		public int Count
-		{
-			get { return Runs.Count; }
-		}
-
-		public Run this[int index]
-		{
-			get { return Runs[index]; }
-		}
-
 		public void Add(Run run)
 		{
 			paragraph.AppendChild(run);

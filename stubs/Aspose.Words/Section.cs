@@ -89,11 +89,6 @@ namespace Aspose.Words
 			return paragraph != null && paragraph.ParagraphProperties != null && paragraph.ParagraphProperties.SectionProperties != null;
 		}
 
-		public override Node Clone(bool isCloneChildren)
-		{
-			throw new System.NotSupportedException("Sections cannot be cloned by this stand-in.");
-		}
-
 		public override void Remove()
 		{
 			foreach (OpenXmlElement element in Elements())

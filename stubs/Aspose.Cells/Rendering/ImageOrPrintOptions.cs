@@ -5,10 +5,10 @@ namespace Aspose.Cells.Rendering
 {
 	public class ImageOrPrintOptions
 	{
-		public int VerticalResolution { get; set; }
+		public int VerticalResolution { set { } }
 
-		public int HorizontalResolution { get; set; }
+		public int HorizontalResolution { set { } }
 
-		public int PageCount { get; set; }
+		public int PageCount { set { } }
 	}
 }

@@ -10,12 +10,9 @@ namespace Aspose.Pdf.Devices
 		public JpegDevice(Resolution resolution, int quality)
 		{
 			Resolution = resolution;
-			Quality = quality;
 		}
 
 		public Resolution Resolution { get; private set; }
-
-		public int Quality { get; private set; }
 
 		// A placeholder page of the page's size at the device's resolution: pages are not rendered.
 		public void Process(Page page, Stream output)

@@ -5,11 +5,8 @@ namespace Aspose.Pdf.Text
 {
 	public sealed class Font
 	{
-		internal Font(string fontName)
+		internal Font()
 		{
-			FontName = fontName;
 		}
-
-		public string FontName { get; private set; }
 	}
 }

@@ -7,7 +7,7 @@ namespace Aspose.Pdf.Text
 	{
 		public static Font FindFont(string fontName)
 		{
-			return new Font(fontName);
+			return new Font();
 		}
 	}
 }

@@ -11,17 +11,11 @@ namespace Aspose.Pdf.Text
 			Text = "";
 		}
 
-		public TextFragment(string text)
-			: this()
-		{
-			Text = text ?? "";
-		}
-
 		public string Text { get; set; }
 
 		public TextState TextState { get; private set; }
 
-		public Hyperlink Hyperlink { get; set; }
+		public Hyperlink Hyperlink { set { } }
 
 		internal override string GetText()
 		{

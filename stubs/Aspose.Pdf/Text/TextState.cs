@@ -5,23 +5,18 @@ namespace Aspose.Pdf.Text
 {
 	public sealed class TextState
 	{
-		public TextState()
-		{
-			FontSize = 12;
-		}
+		public float FontSize { set { } }
 
-		public float FontSize { get; set; }
+		public Font Font { set { } }
 
-		public Font Font { get; set; }
+		public FontStyles FontStyle { set { } }
 
-		public FontStyles FontStyle { get; set; }
+		public Color ForegroundColor { set { } }
 
-		public Color ForegroundColor { get; set; }
+		public bool Underline { set { } }
 
-		public bool Underline { get; set; }
+		public float LineSpacing { set { } }
 
-		public float LineSpacing { get; set; }
-
-		public float CharacterSpacing { get; set; }
+		public float CharacterSpacing { set { } }
 	}
 }

@@ -8,14 +8,12 @@ namespace Aspose.Words.Saving
 		public ImageSaveOptions(SaveFormat saveFormat)
 			: base(saveFormat)
 		{
-			JpegQuality = 95;
-			PageCount = int.MaxValue;
 		}
 
-		public int JpegQuality { get; set; }
+		public int JpegQuality { set { } }
 
-		public int PageIndex { get; set; }
+		public int PageIndex { set { } }
 
-		public int PageCount { get; set; }
+		public int PageCount { set { } }
 	}
 }

@@ -31,11 +31,6 @@ namespace Aspose.Words.Tables
 			get { return Rows[index]; }
 		}
 
-		public void Add(Row row)
-		{
-			table.AppendChild(row);
-		}
-
 		public void RemoveAt(int index)
 		{
 			Rows[index].Remove();
