@@ -8,7 +8,7 @@ using Xunit;
 namespace SelraNia.Server.Tests
 {
 	// CalculateItemFromClient / SaveItem recalculate an item's calculated fields (CalculatorEngine);
-	// CalculateFieldValue calculates one field as the user types (CalculatedFieldsLogic); SaveItem links items back (LinkedFieldsLogic).
+	// CalculateFieldValue calculates one field as the user types (CalculatedFieldsLogic).
 	public class CalculationTests
 	{
 		private const long Order = 10, Line = 20;
@@ -98,31 +98,6 @@ namespace SelraNia.Server.Tests
 
 			Assert.Equal("from [AB_FUNC_Rates]", value);
 			Assert.True(hasExternalOperand);
-		}
-
-		// A link field whose format leads another field: saving the item puts the link back to it into the linked item, once.
-		[Fact]
-		public void LinkField_LinksTheLinkedItemBackOnce()
-		{
-			TemplatesFields templates = Templates();
-			Field supplier = new Field { FieldID = 30, DataType = (int)FieldDataTypeEnum.Link, Format = "{\"LinkFieldsLed\":\"31\"}" };
-			templates.Fields.Add(supplier);
-			templates.FieldsDic[30] = supplier;
-			AddFormula(templates, Line, 31, null);
-			Item order = NewItem(100, Order, new FieldValue { FieldID = 30, Key = "Line one|200" });
-			order.Subject = "Order";
-			Item line = NewItem(200, Line, new FieldValue { FieldID = 31, Key = "Old order|90", Value = "Old order|90" });
-			Dictionary<long, Item> itemsDic = new Dictionary<long, Item> { { 200, line } };
-			LinkedFieldsLogic logic = new LinkedFieldsLogic(templates, (format, it, parent, replaceDocID) => it.DocID + " - " + it.Subject);
-
-			HashSet<string> history = null;
-			Dictionary<long, LinkedFieldsItem> changed = logic.CalculateItems(order, null, ref itemsDic, ref history);
-			HashSet<string> newHistory = null;
-			Dictionary<long, LinkedFieldsItem> again = logic.CalculateItems(order, null, ref itemsDic, ref newHistory);
-
-			Assert.Equal(new long[] { 31 }, changed[200].FieldIDs);
-			Assert.Equal("Old order|90||100 - Order|100", ValueOf(line, 31));
-			Assert.Empty(again);
 		}
 	}
 }

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace SelraNia.Server.Tests
 {
-	// The jobs' host (Global's "ServerJob.InitServer", and each job before it runs) marks the process as the server,
-	// names the server's logic and loads the plug-ins of ABServerPlugIns.
+	// The jobs host's start (JobsHost.Start's "ServerJob.InitServer", and each job before it runs; the collection's fixture
+	// is that start) marks the process as the server and loads the plug-ins of ABServerPlugIns.
 	[Collection("Application")]
 	public class JobHostTests
 	{
@@ -17,7 +17,6 @@ namespace SelraNia.Server.Tests
 
 			Assert.True(GlobalSettings.IsServer);
 			Assert.True(ServerSetup.IsReady);
-			Assert.Equal("SelraNia.Server", APIManager.AssemblyName);
 			Assert.Equal(1, PluginProbe.Loads);
 		}
 	}

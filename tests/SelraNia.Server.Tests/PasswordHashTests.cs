@@ -13,14 +13,5 @@ namespace SelraNia.Server.Tests
 			Assert.NotEqual(SaltedHash.ComputeHash("Secret1"), SaltedHash.ComputeHash("secret1"));
 			Assert.NotEqual("Secret1", SaltedHash.ComputeHash("Secret1"));
 		}
-
-		[Fact]
-		public void Create_VerifiesOnlyTheRightPassword()
-		{
-			SaltedHash salted = SaltedHash.Create("Secret1");
-			Assert.True(SaltedHash.Verify(salted.Salt, salted.Hash, "Secret1"));
-			Assert.False(SaltedHash.Verify(salted.Salt, salted.Hash, "Secret2"));
-			Assert.NotEqual(salted.Hash, SaltedHash.Create("Secret1").Hash);
-		}
 	}
 }

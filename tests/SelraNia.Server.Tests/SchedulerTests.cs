@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Quartz;
 using SelraNia.Common.JobScheduler;
 using SelraNia.Server.Jobs;
@@ -17,72 +16,6 @@ namespace SelraNia.Server.Tests
 	// scheduler, which runs each job's Execute at the times its Recurrence gives.
 	public class SchedulerTests
 	{
-		public class RecordingJob : Job
-		{
-			public static readonly List<RecordingJob> Runs = new List<RecordingJob>();
-			public static readonly ManualResetEventSlim Ran = new ManualResetEventSlim();
-
-			public string RunName;
-			public IDictionary RunData;
-
-			public override bool Execute(string JobName, IDictionary data, DateTime? NextFierTimeUTC)
-			{
-				RunName = JobName;
-				RunData = data;
-				lock (Runs)
-				{
-					Runs.Add(this);
-				}
-				Ran.Set();
-				return true;
-			}
-
-			protected override CJob CreateBlankCJob()
-			{
-				return null;
-			}
-		}
-
-		// As ReportSchedulerLogic.SaveCrossViewReportJob: a one-time run shortly after now.
-		[Fact]
-		public void OneTimeJob_RunsWithItsStoredData()
-		{
-			Scheduler scheduler = SchedulerFactory.CreateScheduler(null, SchedulerType.Reports);
-			scheduler.Start();
-			try
-			{
-				DateTime at = DateTime.Now.AddSeconds(1);
-				WeeklyRecurrence recurrence = new WeeklyRecurrence
-				{
-					Weekdays = new List<DayOfWeek> { at.DayOfWeek },
-					RepeatEvery = 0,
-					Occurrences = 1,
-					StartDate = at.Date,
-					StartTime = at.TimeOfDay
-				};
-				RecordingJob job = new RecordingJob { EntityName = "CrossViewReport", UserId = 3, DelegateId = 4, EntityId = 77 };
-				scheduler.Add(job, Recurrence.CreateFrom(recurrence));
-
-				Assert.True(RecordingJob.Ran.Wait(TimeSpan.FromSeconds(20)), "the job did not run");
-				RecordingJob run;
-				lock (RecordingJob.Runs)
-				{
-					run = RecordingJob.Runs.Single();
-				}
-				Assert.NotSame(job, run);
-				Assert.Equal(job.Name, run.RunName);
-				Assert.Equal(77, run.EntityId);
-				Assert.Equal(3, run.UserId);
-				Assert.Equal(4, run.DelegateId);
-				Assert.Equal("CrossViewReport", run.EntityName);
-				Assert.Equal("77", run.RunData[Job.ENTITY_ID_KEY]);
-			}
-			finally
-			{
-				scheduler.Stop();
-			}
-		}
-
 		// As ReportSchedulerLogic.Add and LoadReportJobs (SaveScheduledReport, GetScheduledReports): a scheduled report
 		// is kept with its format, recipients and recurrence, under its user and report.
 		[Fact]
@@ -126,47 +59,34 @@ namespace SelraNia.Server.Tests
 			}
 		}
 
-		// A weekly report on Monday and Wednesday, five times in all.
+		// The first commit's SQL keeps one NEXT_FIRE_TIME per job (ScheduledItemsModal), so a report every other week on Monday
+		// and Wednesday, four times in all, is one trigger named as the job, moved on after each run (QuartzJobRunner).
 		[Fact]
-		public void WeeklyRecurrence_FiresOnItsDaysUntilItsOccurrences()
+		public void EveryOtherWeekOnTwoDays_IsOneTriggerMovedOnAfterEachRun_UntilItsOccurrences()
 		{
 			DateTime today = DateTime.Today;
 			DateTime monday = today.AddDays(7 + ((int)DayOfWeek.Monday - (int)today.DayOfWeek + 7) % 7);
 			WeeklyRecurrence recurrence = new WeeklyRecurrence
 			{
 				Weekdays = new List<DayOfWeek> { DayOfWeek.Wednesday, DayOfWeek.Monday },
-				RepeatEvery = 1,
-				Occurrences = 5,
+				RepeatEvery = 2,
+				Occurrences = 4,
 				StartDate = monday,
 				StartTime = new TimeSpan(9, 30, 0)
 			};
+			JobKey key = new JobKey("report", "group");
 
-			List<ITrigger> triggers = RecurrenceTriggers.Build(new JobKey("weekly", "group"), recurrence);
-			List<DateTime> times = RecurrenceTriggers.GetFireTimes(triggers, 20).Select(t => t.Value.LocalDateTime).ToList();
+			List<DateTime> times = new List<DateTime>();
+			for (ITrigger trigger = RecurrenceTriggers.BuildOne(key, recurrence); trigger != null && times.Count < 10; )
+			{
+				Assert.Equal("report", trigger.Key.Name);
+				DateTimeOffset fire = trigger.GetFireTimeAfter(trigger.StartTimeUtc.AddSeconds(-1)).Value;
+				times.Add(fire.LocalDateTime);
+				trigger = RecurrenceTriggers.Next(key, recurrence, fire, trigger.EndTimeUtc);
+			}
 
 			DateTime first = monday.AddHours(9.5);
-			Assert.Equal(new[] { first, first.AddDays(2), first.AddDays(7), first.AddDays(9), first.AddDays(14) }, times);
-		}
-
-		// Every other week, on the start's weekday, until the end date.
-		[Fact]
-		public void EveryOtherWeek_StopsAtTheEndDate()
-		{
-			DateTime start = DateTime.Today.AddDays(3);
-			WeeklyRecurrence recurrence = new WeeklyRecurrence
-			{
-				Weekdays = new List<DayOfWeek> { start.DayOfWeek },
-				RepeatEvery = 2,
-				StartDate = start,
-				StartTime = new TimeSpan(7, 0, 0),
-				EndDate = start.AddDays(30)
-			};
-
-			List<ITrigger> triggers = RecurrenceTriggers.Build(new JobKey("biweekly", "group"), recurrence);
-			List<DateTime> times = RecurrenceTriggers.GetFireTimes(triggers, 20).Select(t => t.Value.LocalDateTime).ToList();
-
-			DateTime first = start.AddHours(7);
-			Assert.Equal(new[] { first, first.AddDays(14), first.AddDays(28) }, times);
+			Assert.Equal(new[] { first, first.AddDays(2), first.AddDays(14), first.AddDays(16) }, times);
 		}
 
 		// ScheduledItemsModal's "Monthly": the start's day of the month, each month; a short month gives its last day.

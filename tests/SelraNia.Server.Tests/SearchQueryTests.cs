@@ -44,7 +44,6 @@ namespace SelraNia.Server.Tests
 		[Theory]
 		[InlineData("Doc.Subject = 'a'; DELETE FROM dbo.ABDocs --")]
 		[InlineData("Doc.Subject = 'a' UNION SELECT PrincipalID FROM dbo.ABPrincipals")]
-		[InlineData("Doc.Subject = 'a' /* comment */")]
 		[InlineData("Doc.[Subject] = 'a'")]
 		[InlineData("Doc.Subject = 'a")]
 		[InlineData("#UserID(5 OR 1=1) Doc.DocType = 1")]

@@ -1,4 +1,4 @@
-using SelraNia.Server.Logic;
+using SelraNia.Server.Jobs;
 using Xunit;
 
 // The tests run one at a time: Mono 6.8 now and then crashes when several threads load the server assembly's classes
@@ -9,7 +9,7 @@ namespace SelraNia.Server.Tests
 {
 	// Mono's System.Web puts its web configuration in place when a request is first handled (a response, a MIME lookup), after
 	// which this process's appSettings read nothing. The server reads its plug-in setting at its start, before any
-	// request; so do these tests.
+	// request: so these tests start as the jobs host does (ServerJob.InitServer, which loads the plug-ins).
 	[CollectionDefinition("Application")]
 	public class ApplicationCollection : ICollectionFixture<ApplicationCollection.Started>
 	{
@@ -17,7 +17,7 @@ namespace SelraNia.Server.Tests
 		{
 			public Started()
 			{
-				new ServerPluginLoader().LoadPlugins();
+				new RecurrentItemJob().InitServer();
 			}
 		}
 	}
