@@ -10,7 +10,8 @@ namespace SelraNia.Server
 {
 	// The admin console's start (web/AB/AdminConsole/Global.asax, the application at /AB/AdminConsole/): the same
 	// DataHandler, with every admin handler registered under its class name less "Handler" (TransferUserHendler as
-	// TransferUser). The jobs run in the web application only (Global), not a second time here.
+	// TransferUser); where the dashboard has a handler of the same key, the admin handler answers here (DataHandler.Add).
+	// The jobs run in the web application only (Global), not a second time here.
 	public class AdminConsoleGlobal : Global
 	{
 		protected override void Application_Start(object sender, EventArgs e)

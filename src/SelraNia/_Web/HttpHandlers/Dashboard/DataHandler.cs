@@ -46,8 +46,8 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
 		}
 		public static void Add(string name, HandlerBase handler)
 		{
-			if (!HandlersDic.ContainsKey(name))
-				HandlersDic.Add(name, handler);
+			if (IsAdminConsole || !HandlersDic.ContainsKey(name))
+				HandlersDic[name] = handler;
 		}
 
 		private void Run(HttpContext context, string key)
