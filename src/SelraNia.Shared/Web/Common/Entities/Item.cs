@@ -21,6 +21,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 			TO = new List<IDNameItemWithStatus>();
 			CC = new List<IDNameItem>();
 			Properties = new Dictionary<string, string>();
+			Rights = new List<IDNameItemWithAccessRight>();
+			Activities = new List<SelraNia.Common.Entities.Activity>();
+			Reminders = new List<SelraNia.Common.Types.Reminder>();
 		}
 
 		public Item(long templateID)

@@ -5,6 +5,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Forms
 {
 	public class ExternalFormsData
 	{
+		public ExternalFormsData()
+		{
+			DraftItemsList = new List<Item>();
+		}
+
 		public Views.MainConfig Config { get; set; }
 		public List<Item> DraftItemsList { get; set; }
 		public Attachment Footer { get; set; }

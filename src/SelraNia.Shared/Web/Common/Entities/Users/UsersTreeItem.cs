@@ -5,6 +5,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Users
 {
 	public class UsersTreeItem
 	{
+		public UsersTreeItem()
+		{
+			UsersTreeItems = new List<UsersTreeItem>();
+		}
+
 		public long ID { get; set; }
 		public string Name { get; set; }
 		public string Title { get; set; }
