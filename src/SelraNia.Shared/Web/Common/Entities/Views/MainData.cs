@@ -5,6 +5,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class MainData
 	{
+		// Serialized first and in this order: GetDataJSON splices light items between the first "Items": and ,"LockedItems":.
+		public List<Item> Items { get; set; }
+		public List<long> LockedItems { get; set; }
 		public List<Tables.ABTable> ABTables { get; set; }
 		public List<DispatcherButton> Buttons { get; set; }
 		public List<Reports.CrossViewReport> CrossViewReports { get; set; }
@@ -16,10 +19,8 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public List<EmployeeItem> HierarchyEmployees { get; set; }
 		public DashboardItem HomePage { get; set; }
 		public bool IsView { get; set; }
-		public List<Item> Items { get; set; }
 		public List<DispatcherItemsQueue> ItemsQueues { get; set; }
 		public List<DocLock> LockedItemObjectList { get; set; }
-		public List<long> LockedItems { get; set; }
 		public Views.MainConfig MainConfig { get; set; }
 		public int NotificationOptions { get; set; }
 		public PrincipalItem Principal { get; set; }
