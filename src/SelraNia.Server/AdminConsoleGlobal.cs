@@ -10,7 +10,7 @@ namespace SelraNia.Server
 {
 	// The admin console's start (web/AB/AdminConsole/Global.asax, the application at /AB/AdminConsole/): the same
 	// DataHandler, with every admin handler registered under its class name less "Handler" (TransferUserHendler as
-	// TransferUser). The jobs run in the web application only (Global), not a second time here.
+	// TransferUser). The jobs run in the jobs host (src/SelraNia.Jobs), not in a web application.
 	public class AdminConsoleGlobal : Global
 	{
 		protected override void Application_Start(object sender, EventArgs e)
