@@ -30,11 +30,6 @@ namespace Microsoft.AspNet.SignalR
 
 		public void ProcessRequest(HttpContext context)
 		{
-			ProcessRequest(new HttpContextWrapper(context));
-		}
-
-		internal void ProcessRequest(HttpContextBase context)
-		{
 			ConnectionManager manager = GlobalHost.Connections;
 			foreach (Connection idle in manager.IdleConnections(DateTime.UtcNow - DisconnectTimeout))
 			{
@@ -44,7 +39,7 @@ namespace Microsoft.AspNet.SignalR
 				}
 			}
 
-			HttpRequestBase request = context.Request;
+			HttpRequest request = context.Request;
 			IRequest user = new Request(context.User);
 			string path = request.Path.TrimEnd('/');
 			string token = request.QueryString["connectionToken"];
@@ -110,7 +105,7 @@ namespace Microsoft.AspNet.SignalR
 		}
 
 		// The hubs the client names in connectionData ([{"name":"abHub"}]).
-		private static IList<HubState> GetHubs(HttpRequestBase request)
+		private static IList<HubState> GetHubs(HttpRequest request)
 		{
 			List<HubState> hubs = new List<HubState>();
 			string data = request.QueryString["connectionData"];
@@ -141,7 +136,7 @@ namespace Microsoft.AspNet.SignalR
 
 		// The messages after the client's cursor. A connection that is not known (it has ended, or the application has
 		// started again) is refused: the client tries to reconnect until its reconnect window closes, then stops.
-		private static void Poll(HttpContextBase context, Connection connection, string messageId)
+		private static void Poll(HttpContext context, Connection connection, string messageId)
 		{
 			if (connection == null)
 			{
@@ -157,7 +152,7 @@ namespace Microsoft.AspNet.SignalR
 
 		// A hub method call (form field data: {"H":hub,"M":method,"A":[args],"I":id}, posted without a content type, so
 		// not in Request.Form); the answer carries its result R or its error E under the call's id I.
-		private static void Send(HttpContextBase context, string connectionId, IRequest user)
+		private static void Send(HttpContext context, string connectionId, IRequest user)
 		{
 			string body = new StreamReader(context.Request.InputStream).ReadToEnd();
 			JObject invocation = JObject.Parse(HttpUtility.ParseQueryString(body)["data"]);
@@ -184,13 +179,13 @@ namespace Microsoft.AspNet.SignalR
 			Write(context, JsonConvert.SerializeObject(response));
 		}
 
-		private static void Write(HttpContextBase context, string json)
+		private static void Write(HttpContext context, string json)
 		{
 			context.Response.ContentType = "application/json; charset=UTF-8";
 			context.Response.Write(json);
 		}
 
-		private static void Fail(HttpContextBase context, int status, string message)
+		private static void Fail(HttpContext context, int status, string message)
 		{
 			context.Response.StatusCode = status;
 			context.Response.ContentType = "text/plain";
