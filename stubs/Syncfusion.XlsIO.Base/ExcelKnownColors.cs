@@ -4,42 +4,10 @@ namespace Syncfusion.XlsIO
 {
 	public enum ExcelKnownColors
 	{
-		None,
 		Black,
 		White,
 		Red,
-		Bright_green,
-		Blue,
-		Yellow,
-		Magenta,
-		Turquoise,
-		Dark_red,
 		Green,
-		Dark_blue,
-		Dark_yellow,
-		Violet,
-		Teal,
-		Grey_25_percent,
-		Grey_50_percent,
-		Grey_40_percent,
-		Grey_80_percent,
-		Orange,
-		Light_orange,
-		Gold,
-		Lime,
-		Sky_blue,
-		Light_blue,
-		Light_green,
-		Light_yellow,
-		Pale_blue,
-		Rose,
-		Lavender,
-		Tan,
-		Blue_grey,
-		Aqua,
-		Sea_green,
-		Olive_green,
-		Brown,
-		Indigo
+		Blue_grey
 	}
 }

@@ -5,6 +5,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IAutoFilters
 	{
-		IRange FilterRange { get; set; }
+		IRange FilterRange { set; }
 	}
 }

@@ -5,8 +5,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IBorder
 	{
-		ExcelLineStyle LineStyle { get; set; }
-
-		ExcelKnownColors Color { get; set; }
+		ExcelLineStyle LineStyle { set; }
 	}
 }

@@ -7,6 +7,6 @@ namespace Syncfusion.XlsIO
 	{
 		IBorder this[ExcelBordersIndex index] { get; }
 
-		ExcelKnownColors Color { get; set; }
+		ExcelKnownColors Color { set; }
 	}
 }

@@ -5,18 +5,18 @@ namespace Syncfusion.XlsIO
 {
 	public interface IDataValidation
 	{
-		ExcelDataType AllowType { get; set; }
+		ExcelDataType AllowType { set; }
 
-		string[] ListOfValues { get; set; }
+		string[] ListOfValues { set; }
 
-		string FirstFormula { get; set; }
+		string FirstFormula { set; }
 
-		bool IsListInFormula { get; set; }
+		bool IsListInFormula { set; }
 
-		bool IsPromptBoxVisible { get; set; }
+		bool IsPromptBoxVisible { set; }
 
-		bool ShowPromptBox { get; set; }
+		bool ShowPromptBox { set; }
 
-		bool ShowErrorBox { get; set; }
+		bool ShowErrorBox { set; }
 	}
 }

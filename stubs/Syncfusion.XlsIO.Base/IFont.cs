@@ -9,7 +9,7 @@ namespace Syncfusion.XlsIO
 
 		double Size { get; set; }
 
-		ExcelKnownColors Color { get; set; }
+		ExcelKnownColors Color { set; }
 
 		System.Drawing.Color RGBColor { get; set; }
 

@@ -5,10 +5,10 @@ namespace Syncfusion.XlsIO
 {
 	public interface IHyperLink
 	{
-		ExcelHyperLinkType Type { get; set; }
+		ExcelHyperLinkType Type { set; }
 
-		string Address { get; set; }
+		string Address { set; }
 
-		string TextToDisplay { get; set; }
+		string TextToDisplay { set; }
 	}
 }

@@ -5,6 +5,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IName
 	{
-		IRange RefersToRange { get; set; }
+		IRange RefersToRange { set; }
 	}
 }

@@ -5,16 +5,16 @@ namespace Syncfusion.XlsIO
 {
 	public interface IPageSetup
 	{
-		string PrintTitleRows { get; set; }
+		string PrintTitleRows { set; }
 
-		ExcelPageOrientation Orientation { get; set; }
+		ExcelPageOrientation Orientation { set; }
 
-		double TopMargin { get; set; }
+		double TopMargin { set; }
 
-		double BottomMargin { get; set; }
+		double BottomMargin { set; }
 
-		double LeftMargin { get; set; }
+		double LeftMargin { set; }
 
-		double RightMargin { get; set; }
+		double RightMargin { set; }
 	}
 }

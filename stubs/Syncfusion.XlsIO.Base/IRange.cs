@@ -16,15 +16,15 @@ namespace Syncfusion.XlsIO
 
 		string Value { get; set; }
 
-		double Number { get; set; }
+		double Number { set; }
 
-		string NumberFormat { get; set; }
+		string NumberFormat { set; }
 
 		DateTime DateTime { get; set; }
 
 		bool HasDateTime { get; }
 
-		IStyle CellStyle { get; set; }
+		IStyle CellStyle { get; }
 
 		double ColumnWidth { get; set; }
 
@@ -50,9 +50,9 @@ namespace Syncfusion.XlsIO
 
 		IRichTextString RichText { get; }
 
-		bool WrapText { get; set; }
+		bool WrapText { set; }
 
-		ExcelVAlign VerticalAlignment { get; set; }
+		ExcelVAlign VerticalAlignment { set; }
 
 		void Merge();
 

@@ -9,14 +9,14 @@ namespace Syncfusion.XlsIO
 
 		IBorders Borders { get; }
 
-		ExcelHAlign HorizontalAlignment { get; set; }
+		ExcelHAlign HorizontalAlignment { set; }
 
-		ExcelVAlign VerticalAlignment { get; set; }
+		ExcelVAlign VerticalAlignment { set; }
 
-		System.Drawing.Color Color { get; set; }
+		System.Drawing.Color Color { set; }
 
-		string NumberFormat { get; set; }
+		string NumberFormat { set; }
 
-		ExcelReadingOrderType ReadingOrder { get; set; }
+		ExcelReadingOrderType ReadingOrder { set; }
 	}
 }

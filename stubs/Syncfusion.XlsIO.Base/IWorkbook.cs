@@ -10,7 +10,7 @@ namespace Syncfusion.XlsIO
 
 		INames Names { get; }
 
-		ExcelVersion Version { get; set; }
+		ExcelVersion Version { set; }
 
 		bool IsRightToLeft { get; set; }
 

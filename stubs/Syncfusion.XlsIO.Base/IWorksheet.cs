@@ -5,15 +5,13 @@ namespace Syncfusion.XlsIO
 {
 	public interface IWorksheet
 	{
-		string Name { get; set; }
+		string Name { get; }
 
 		IWorkbook Workbook { get; }
 
 		IRange Range { get; }
 
 		IRange this[int row, int column] { get; }
-
-		IRange this[int row, int column, int lastRow, int lastColumn] { get; }
 
 		IRange UsedRange { get; }
 
@@ -29,7 +27,7 @@ namespace Syncfusion.XlsIO
 
 		IHPageBreaks HPageBreaks { get; }
 
-		WorksheetVisibility Visibility { get; set; }
+		WorksheetVisibility Visibility { set; }
 
 		void InsertRow(int rowIndex);
 

@@ -6,8 +6,6 @@ namespace Syncfusion.XlsIO
 {
 	public interface IWorksheets : IEnumerable<IWorksheet>
 	{
-		int Count { get; }
-
 		IWorksheet this[int index] { get; }
 
 		IWorksheet this[string sheetName] { get; }

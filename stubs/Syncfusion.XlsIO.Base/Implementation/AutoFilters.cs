@@ -5,7 +5,6 @@ namespace Syncfusion.XlsIO.Implementation
 	internal class AutoFilters : IAutoFilters
 	{
 		private readonly Worksheet worksheet;
-		private IRange filterRange;
 
 		public AutoFilters(Worksheet worksheet)
 		{
@@ -14,10 +13,8 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public IRange FilterRange
 		{
-			get { return filterRange; }
 			set
 			{
-				filterRange = value;
 				worksheet.Sheet.SetAutoFilter(((Range)value).Area());
 			}
 		}

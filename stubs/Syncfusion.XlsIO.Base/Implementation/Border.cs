@@ -15,14 +15,7 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public ExcelLineStyle LineStyle
 		{
-			get { return borders.Read(index).Key; }
 			set { borders.SetEdges(new[] { index }, value, null); }
-		}
-
-		public ExcelKnownColors Color
-		{
-			get { return ExcelKnownColors.None; }
-			set { borders.SetColor(new[] { index }, KnownColors.ToColor(value)); }
 		}
 	}
 }

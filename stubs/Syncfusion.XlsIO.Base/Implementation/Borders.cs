@@ -28,14 +28,7 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public ExcelKnownColors Color
 		{
-			get { return ExcelKnownColors.None; }
 			set { SetColor(Edges, KnownColors.ToColor(value)); }
-		}
-
-		internal KeyValuePair<ExcelLineStyle, System.Drawing.Color> Read(ExcelBordersIndex index)
-		{
-			KeyValuePair<ExcelLineStyle, System.Drawing.Color> border;
-			return range.Read().Borders.TryGetValue(index, out border) ? border : new KeyValuePair<ExcelLineStyle, System.Drawing.Color>(ExcelLineStyle.None, System.Drawing.Color.Black);
 		}
 
 		// color null keeps each edge's colour (black for a new one).

@@ -30,23 +30,6 @@ namespace Syncfusion.XlsIO.Implementation
 			return copy;
 		}
 
-		public void CopyFrom(CellFormat other)
-		{
-			Bold = other.Bold;
-			Italic = other.Italic;
-			Size = other.Size;
-			FontColor = other.FontColor;
-			Underline = other.Underline;
-			FontName = other.FontName;
-			Horizontal = other.Horizontal;
-			Vertical = other.Vertical;
-			Fill = other.Fill;
-			Wrap = other.Wrap;
-			NumberFormat = other.NumberFormat;
-			ReadingOrder = other.ReadingOrder;
-			Borders = new Dictionary<ExcelBordersIndex, KeyValuePair<ExcelLineStyle, System.Drawing.Color>>(other.Borders);
-		}
-
 		public string Key()
 		{
 			return string.Join("|", Bold, Italic, Size, FontColor.HasValue ? FontColor.Value.ToArgb().ToString() : "", Underline, FontName, Horizontal, Vertical,

@@ -36,7 +36,6 @@ namespace Syncfusion.XlsIO.Implementation
 		// Setting it makes the validation a list.
 		public string[] ListOfValues
 		{
-			get { return listOfValues; }
 			set
 			{
 				listOfValues = value;
@@ -46,7 +45,7 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public string FirstFormula { get; set; }
 
-		public bool IsListInFormula { get; set; }
+		public bool IsListInFormula { set { } }
 
 		public bool IsPromptBoxVisible { get; set; }
 

@@ -13,13 +13,10 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public bool Bold { get; set; }
 
-		public bool Italic { get; set; }
-
 		public double Size { get; set; }
 
 		public ExcelKnownColors Color
 		{
-			get { return ExcelKnownColors.None; }
 			set { RGBColor = KnownColors.ToColor(value); }
 		}
 

@@ -10,7 +10,6 @@ namespace Syncfusion.XlsIO.Implementation
 	{
 		private ExcelHyperLinkType type = ExcelHyperLinkType.Url;
 		private string address;
-		private string textToDisplay;
 
 		public HyperLink(Range range)
 		{
@@ -21,23 +20,19 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public ExcelHyperLinkType Type
 		{
-			get { return type; }
 			set { type = value; Write(); }
 		}
 
 		// A URL, or for a Workbook link a place in the workbook ("Sheet1!A1").
 		public string Address
 		{
-			get { return address; }
 			set { address = value; Write(); }
 		}
 
 		public string TextToDisplay
 		{
-			get { return textToDisplay; }
 			set
 			{
-				textToDisplay = value;
 				RangeOf.Sheet.GetOrCreateCell(RangeOf.Row, RangeOf.Column).SetCellValue(value ?? "");
 			}
 		}

@@ -24,7 +24,7 @@ namespace Syncfusion.XlsIO.Implementation
 			get
 			{
 				NPOI.SS.UserModel.IName found = workbook.Book.GetName(name);
-				return found == null ? null : new Name(workbook, found);
+				return found == null ? null : new Name(found);
 			}
 		}
 
@@ -37,7 +37,7 @@ namespace Syncfusion.XlsIO.Implementation
 		{
 			NPOI.SS.UserModel.IName created = workbook.Book.CreateName();
 			created.NameName = name;
-			return new Name(workbook, created);
+			return new Name(created);
 		}
 
 		public void RemoveAt(int index)

@@ -9,7 +9,6 @@ namespace Syncfusion.XlsIO.Implementation
 	internal class PageSetup : IPageSetup
 	{
 		private readonly Worksheet worksheet;
-		private string printTitleRows;
 
 		public PageSetup(Worksheet worksheet)
 		{
@@ -24,41 +23,34 @@ namespace Syncfusion.XlsIO.Implementation
 		// "$1:$2".
 		public string PrintTitleRows
 		{
-			get { return printTitleRows; }
 			set
 			{
-				printTitleRows = value;
 				Sheet.RepeatingRows = string.IsNullOrEmpty(value) ? null : CellRangeAddress.ValueOf(value);
 			}
 		}
 
 		public ExcelPageOrientation Orientation
 		{
-			get { return Sheet.PrintSetup.Landscape ? ExcelPageOrientation.Landscape : ExcelPageOrientation.Portrait; }
 			set { Sheet.PrintSetup.Landscape = value == ExcelPageOrientation.Landscape; }
 		}
 
 		public double TopMargin
 		{
-			get { return Sheet.GetMargin(MarginType.TopMargin); }
 			set { Sheet.SetMargin(MarginType.TopMargin, value); }
 		}
 
 		public double BottomMargin
 		{
-			get { return Sheet.GetMargin(MarginType.BottomMargin); }
 			set { Sheet.SetMargin(MarginType.BottomMargin, value); }
 		}
 
 		public double LeftMargin
 		{
-			get { return Sheet.GetMargin(MarginType.LeftMargin); }
 			set { Sheet.SetMargin(MarginType.LeftMargin, value); }
 		}
 
 		public double RightMargin
 		{
-			get { return Sheet.GetMargin(MarginType.RightMargin); }
 			set { Sheet.SetMargin(MarginType.RightMargin, value); }
 		}
 	}

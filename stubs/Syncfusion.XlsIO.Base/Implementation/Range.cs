@@ -124,11 +124,6 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public double Number
 		{
-			get
-			{
-				ICell cell = First;
-				return cell != null && cell.CellType == CellType.Numeric ? cell.NumericCellValue : double.NaN;
-			}
 			set
 			{
 				foreach (ICell cell in Cells(true))
@@ -140,7 +135,6 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public string NumberFormat
 		{
-			get { return Read().NumberFormat ?? "General"; }
 			set { Edit(f => f.NumberFormat = value); }
 		}
 
@@ -176,15 +170,6 @@ namespace Syncfusion.XlsIO.Implementation
 		public IStyle CellStyle
 		{
 			get { return new RangeStyle(this); }
-			set
-			{
-				RangeStyle style = value as RangeStyle;
-				if (style != null)
-				{
-					CellFormat format = style.Range.Read();
-					Edit(f => f.CopyFrom(format));
-				}
-			}
 		}
 
 		// Characters.
@@ -250,13 +235,11 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public bool WrapText
 		{
-			get { return Read().Wrap; }
 			set { Edit(f => f.Wrap = value); }
 		}
 
 		public ExcelVAlign VerticalAlignment
 		{
-			get { return RangeStyle.FromNpoi(Read().Vertical); }
 			set { Edit(f => f.Vertical = RangeStyle.ToNpoi(value)); }
 		}
 

@@ -26,7 +26,6 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public ExcelKnownColors Color
 		{
-			get { return ExcelKnownColors.None; }
 			set { range.Edit(f => f.FontColor = KnownColors.ToColor(value)); }
 		}
 

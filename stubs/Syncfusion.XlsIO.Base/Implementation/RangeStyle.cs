@@ -26,33 +26,28 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public ExcelHAlign HorizontalAlignment
 		{
-			get { return FromNpoi(Range.Read().Horizontal); }
 			set { Range.Edit(f => f.Horizontal = ToNpoi(value)); }
 		}
 
 		public ExcelVAlign VerticalAlignment
 		{
-			get { return FromNpoi(Range.Read().Vertical); }
 			set { Range.Edit(f => f.Vertical = ToNpoi(value)); }
 		}
 
 		// The fill colour.
 		public System.Drawing.Color Color
 		{
-			get { return Range.Read().Fill ?? System.Drawing.Color.Empty; }
 			set { Range.Edit(f => f.Fill = value.IsEmpty ? (System.Drawing.Color?)null : value); }
 		}
 
 		public string NumberFormat
 		{
-			get { return Range.Read().NumberFormat ?? "General"; }
 			set { Range.Edit(f => f.NumberFormat = value); }
 		}
 
 		// Kept with the format; the file is written with the sheet's direction.
 		public ExcelReadingOrderType ReadingOrder
 		{
-			get { return Range.Read().ReadingOrder; }
 			set { Range.Edit(f => f.ReadingOrder = value); }
 		}
 
@@ -79,29 +74,6 @@ namespace Syncfusion.XlsIO.Implementation
 			}
 		}
 
-		internal static ExcelHAlign FromNpoi(HorizontalAlignment alignment)
-		{
-			switch (alignment)
-			{
-				case NPOI.SS.UserModel.HorizontalAlignment.Left:
-					return ExcelHAlign.HAlignLeft;
-				case NPOI.SS.UserModel.HorizontalAlignment.Center:
-					return ExcelHAlign.HAlignCenter;
-				case NPOI.SS.UserModel.HorizontalAlignment.Right:
-					return ExcelHAlign.HAlignRight;
-				case NPOI.SS.UserModel.HorizontalAlignment.Fill:
-					return ExcelHAlign.HAlignFill;
-				case NPOI.SS.UserModel.HorizontalAlignment.Justify:
-					return ExcelHAlign.HAlignJustify;
-				case NPOI.SS.UserModel.HorizontalAlignment.CenterSelection:
-					return ExcelHAlign.HAlignCenterAcrossSelection;
-				case NPOI.SS.UserModel.HorizontalAlignment.Distributed:
-					return ExcelHAlign.HAlignDistributed;
-				default:
-					return ExcelHAlign.HAlignGeneral;
-			}
-		}
-
 		internal static VerticalAlignment ToNpoi(ExcelVAlign alignment)
 		{
 			switch (alignment)
@@ -116,23 +88,6 @@ namespace Syncfusion.XlsIO.Implementation
 					return NPOI.SS.UserModel.VerticalAlignment.Distributed;
 				default:
 					return NPOI.SS.UserModel.VerticalAlignment.Bottom;
-			}
-		}
-
-		internal static ExcelVAlign FromNpoi(VerticalAlignment alignment)
-		{
-			switch (alignment)
-			{
-				case NPOI.SS.UserModel.VerticalAlignment.Top:
-					return ExcelVAlign.VAlignTop;
-				case NPOI.SS.UserModel.VerticalAlignment.Center:
-					return ExcelVAlign.VAlignCenter;
-				case NPOI.SS.UserModel.VerticalAlignment.Justify:
-					return ExcelVAlign.VAlignJustify;
-				case NPOI.SS.UserModel.VerticalAlignment.Distributed:
-					return ExcelVAlign.VAlignDistributed;
-				default:
-					return ExcelVAlign.VAlignBottom;
 			}
 		}
 	}

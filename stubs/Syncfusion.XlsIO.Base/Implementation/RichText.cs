@@ -28,7 +28,7 @@ namespace Syncfusion.XlsIO.Implementation
 			int end = System.Math.Min(text.String.Length, endIndex + 1);
 			System.Drawing.Color? color = font.RGBColor.IsEmpty ? (System.Drawing.Color?)null : font.RGBColor;
 			FontValue value = font as FontValue;
-			text.ApplyFont(start, end, range.Sheet.Owner.Formats.CreateFont(font.Bold, value != null && value.Italic, font.Size, color, font.Underline, value != null ? value.FontName : "Calibri"));
+			text.ApplyFont(start, end, range.Sheet.Owner.Formats.CreateFont(font.Bold, false, font.Size, color, font.Underline, value != null ? value.FontName : "Calibri"));
 			cell.SetCellValue(text);
 		}
 	}

@@ -30,7 +30,6 @@ namespace Syncfusion.XlsIO.Implementation
 		public string Name
 		{
 			get { return Sheet.SheetName; }
-			set { Owner.Book.SetSheetName(Owner.Book.GetSheetIndex(Sheet), value); }
 		}
 
 		public IWorkbook Workbook
@@ -47,11 +46,6 @@ namespace Syncfusion.XlsIO.Implementation
 		public IRange this[int row, int column]
 		{
 			get { return new Range(this, row, column, row, column); }
-		}
-
-		public IRange this[int row, int column, int lastRow, int lastColumn]
-		{
-			get { return new Range(this, row, column, lastRow, lastColumn); }
 		}
 
 		// From A1 (as XlsIO does for a sheet whose data starts further down) to the last cell that holds anything.
@@ -100,11 +94,6 @@ namespace Syncfusion.XlsIO.Implementation
 
 		public WorksheetVisibility Visibility
 		{
-			get
-			{
-				int index = Owner.Book.GetSheetIndex(Sheet);
-				return Owner.Book.IsSheetVeryHidden(index) ? WorksheetVisibility.StrongHidden : Owner.Book.IsSheetHidden(index) ? WorksheetVisibility.Hidden : WorksheetVisibility.Visible;
-			}
 			set
 			{
 				SheetState state = value == WorksheetVisibility.Hidden ? SheetState.Hidden : value == WorksheetVisibility.StrongHidden ? SheetState.VeryHidden : SheetState.Visible;

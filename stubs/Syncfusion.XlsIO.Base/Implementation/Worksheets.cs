@@ -18,11 +18,6 @@ namespace Syncfusion.XlsIO.Implementation
 			this.workbook = workbook;
 		}
 
-		public int Count
-		{
-			get { return Sync().Count; }
-		}
-
 		public IWorksheet this[int index]
 		{
 			get { return Sync()[index]; }
