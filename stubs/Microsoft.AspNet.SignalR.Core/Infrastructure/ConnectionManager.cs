@@ -9,7 +9,7 @@ using Microsoft.AspNet.SignalR.Hubs;
 namespace Microsoft.AspNet.SignalR.Infrastructure
 {
 	// The hubs of this application and the client connections that SignalRHandler keeps.
-	public class ConnectionManager : IConnectionManager
+	internal class ConnectionManager : IConnectionManager
 	{
 		private readonly Dictionary<string, HubState> _hubs = new Dictionary<string, HubState>(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string, Connection> _connections = new Dictionary<string, Connection>();
