@@ -76,7 +76,7 @@ INNER JOIN ABPrincipals P ON P.PrincipalID = PM.PrincipalID
 		public List<UserActivityReportItem> GetUserActivityReportData(long principalID, DateTime startDate, DateTime endDate) {
 			Log.DebugFormat("Entering GetUserActivityReportData, principalID: {0}, startDate: {1}, endDate: {2}", principalID, startDate, endDate);
 			List<UserActivityReportItem> gridData = new List<UserActivityReportItem>();
-			PrincipalItem currPrincipal = PrincipalInfo.GetPrincipal();
+			PrincipalItem currPrincipal = PrincipalInfo.GetPrincipal(loadDispatcherSettings: false);
 			if (currPrincipal.IsDispatcherSettingsChangeAllowed && SettingsModal.Modal.GetServerSettings("MonitorUserActivity", defValue: false)) {
 				Database db = GetDB(false);
 				Sql sql = global::SelraNia.Shared.Web.Common.Entities.TopSql.StoredProcedures.SelraNia.GetUserActivityReportData(principalID, startDate, endDate);

@@ -179,10 +179,15 @@ FROM ABTemplateExistingSubTypes
             return templates;
         }
 
-        public FullTemplate GetCachedTemplate(long delegateID, long templateID, bool dispatcherSubItem = false)
+        /// <param name="cloneResult">Whether the caller gets a copy of the cached template, which it may change.</param>
+        public FullTemplate GetCachedTemplate(long delegateID, long templateID, bool dispatcherSubItem = false, bool cloneResult = false)
         {
             PrincipalItem principal = PrincipalInfo.GetPrincipal(false);
             FullTemplate template = this.GetTemplate(principal, delegateID, templateID, dispatcherSubItem);
+            if (cloneResult && template != null)
+            {
+                template = JSONHelper.ToObject<FullTemplate>(JSONHelper.ToJSON(template));
+            }
             return template;
         }
 

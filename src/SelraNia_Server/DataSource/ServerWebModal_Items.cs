@@ -310,7 +310,7 @@ namespace SelraNia.Server.Data.Dashboard
             item = SaveItem(principalItem.PrincipalID, delegateID, item, templatesFields, out createPdf, ignoreDelegationPermissions, getItem, itemEvent);
             return item;
         }
-        public Item SaveItem(long principalID, long delegateID, Item item, TemplatesFields templatesFields, out bool createPdf, bool ignoreDelegationPermissions = false, bool getItem = true, ItemEvent? itemEvent = null, bool enforceRequiredFields = true, bool createRetroactiveRecurrentItem = false, bool dispatcherSubItem = false, HashSet<long> subItemsNewList = null)
+        public Item SaveItem(long principalID, long delegateID, Item item, TemplatesFields templatesFields, out bool createPdf, bool ignoreDelegationPermissions = false, bool getItem = true, ItemEvent? itemEvent = null, bool enforceRequiredFields = true, bool createRetroactiveRecurrentItem = false, bool dispatcherSubItem = false, HashSet<long> subItemsNewList = null, bool calcSubitemsFromParent = false)
         {
             long addDocID = item.DocID;
             createPdf = false;
@@ -335,6 +335,18 @@ namespace SelraNia.Server.Data.Dashboard
 
                 if (getItem)
                     item = GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions, null, null, true);
+
+                if (calcSubitemsFromParent)
+                {
+                    // the stored sub items whose calculated fields read this item ([ABP_…]) are recalculated and saved too
+                    List<Item> noSubItems = null;
+                    Item parent = item;
+                    foreach (Item subItem in CalculateItemHierarchyBeforeSave(delegateID, ref parent, null, ref noSubItems, false, true))
+                    {
+                        bool subCreatePdf;
+                        SaveItem(principalID, delegateID, subItem, templatesFields, out subCreatePdf, ignoreDelegationPermissions, false, itemEvent, enforceRequiredFields);
+                    }
+                }
 
                 UpdateItemJSONCache(addDocID, delegateID, ignoreDelegationPermissions);
                 if (addDocID < 0)

@@ -232,7 +232,7 @@ namespace SelraNia.Server.Data.Dashboard
             }
             else
             {
-                existingItem = WebModal.Modal.GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions);
+                existingItem = WebModal.Modal.GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions, isDraft: false);
                 if (existingItem != null)
                 {
                     isDraft = (existingItem.Status == ItemStatus.Draft || existingItem.Status == ItemStatus.InitializingDraft)
@@ -388,7 +388,7 @@ INSERT INTO ABCalculationsQueue VALUES(@DocID, GETDATE(), 0)
             }
             else
             {
-                item = WebModal.Modal.GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions);
+                item = WebModal.Modal.GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions, isDraft: false);
                 if (item.DocType == (int)DocType.Presentation)
                 {
                     createItemPdf = SettingsModal.Modal.GetServerSettings("CreateItemPDFAfterPublish", false);
@@ -418,7 +418,7 @@ INSERT INTO ABCalculationsQueue VALUES(@DocID, GETDATE(), 0)
                 }
                 catch (LogicException ex)
                 {
-                    item = GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions);
+                    item = GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions, isDraft: false);
                     errorMsg = ex.Message;
                 }
             }
@@ -437,7 +437,7 @@ INSERT INTO ABCalculationsQueue VALUES(@DocID, GETDATE(), 0)
 
             if (getItem)
             {
-                item = GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions);
+                item = GetItem(delegateID, item.DocID, true, -1, ignoreDelegationPermissions, isDraft: false, useCache: true);
             }
             var t8 = sw.Elapsed;
             RunExitPoint(ref item, ref subItems, templatesFields, itemEvent.Value, true, existingItem);

@@ -125,7 +125,8 @@ namespace SelraNia.Server.Data.Dashboard
 
         
 
-        public AttachmentImageView GetAttachmentImages(long delegateID, long docID, long attachID, int rotationAngle, out int verticalResolution, out int horizontalResolution, out string errorMsg, Attachment attachment = null, bool isDispatcher = false)
+        /// <param name="generateAttachmentThumbnails">Whether thumbnails of the pages come too; AttachmentImageView of this version holds only the pages, so the pages are all it returns.</param>
+        public AttachmentImageView GetAttachmentImages(long delegateID, long docID, long attachID, int rotationAngle, out int verticalResolution, out int horizontalResolution, out string errorMsg, Attachment attachment = null, bool isDispatcher = false, bool generateAttachmentThumbnails = false)
         {
             Log.Debug("Entering GetAttachmentImages, delegateID: " + delegateID + ", docID: " + docID + ", attachID: " + attachID);
             errorMsg = String.Empty;

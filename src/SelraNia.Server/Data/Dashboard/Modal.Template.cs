@@ -34,7 +34,7 @@ namespace SelraNia.Server.Data.Dashboard
 		{
 			Log.ServerLog.Debug("Entering SaveTemplateInner parameters are: delegateID: " + delegateID);
 			var tmplJSON = template.ToJSON();
-			PrincipalItem principal = PrincipalInfo.GetPrincipal();
+			PrincipalItem principal = PrincipalInfo.GetPrincipal(inTransaction: false);
 			var hasPermission = CanEdit(delegateID, template.TemplateID);
 			if (!hasPermission)
 			{
@@ -123,7 +123,7 @@ namespace SelraNia.Server.Data.Dashboard
 				};
 				Func<long, bool> validateProcessManagers = principalID =>
 				{
-					var pri = DashboardModal.Modal.GetPrincipal(principalID);
+					var pri = DashboardModal.Modal.GetPrincipal(principalID, getUser: true);
 					return allowedRoles.Find(r => r.ToString() == pri.Role) != null;
 				};
 				var processManagerIDs = template.ProcessManagers != null ? template.ProcessManagers.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToList() : new List<long>();

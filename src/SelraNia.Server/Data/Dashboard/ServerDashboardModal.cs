@@ -62,7 +62,7 @@ namespace SelraNia.Server.Data.Dashboard {
             };
 
             if (IsManagersDashBoard(delegateID)) {
-                var abTable = GetItemsByManagersTables(principal.PrincipalID, delegateID, defaultViewID, view.Query, false, -1, null, -1, -1, ModuleTypeEnum.None, DocIDs: DocIDs);
+                var abTable = GetItemsByManagersTables(principal.PrincipalID, delegateID, defaultViewID, view.Query, false, -1, null, -1, -1, ModuleTypeEnum.None, allCards: true, DocIDs: DocIDs);
                 List<long> itemsIDs = abTable.Table.Select(t => t.ID).Where(id => id > 0).ToList();
                 if (itemsIDs.Count > 0) {
                     DynamicParameters parameters = new DynamicParameters();

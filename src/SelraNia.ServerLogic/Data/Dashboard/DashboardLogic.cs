@@ -261,7 +261,8 @@ namespace SelraNia.Server.Data.Dashboard
         /// <summary>
         ///  return the user's details by principal id
         /// </summary>
-        public PrincipalItem GetPrincipal(long principalID, bool refresh = false, bool showViewDelegates = false)
+        /// <param name="getUser">Whether the principal comes with its user's details; it is always read with its ABUsers row (UserType 10), so it does.</param>
+        public PrincipalItem GetPrincipal(long principalID, bool refresh = false, bool showViewDelegates = false, bool getUser = true)
         {
             PrincipalItem principal = null;
             if (principalID == 1)

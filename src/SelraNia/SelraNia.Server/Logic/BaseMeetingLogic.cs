@@ -239,7 +239,7 @@ namespace SelraNia.Server.Logic
                         }
 
                         // schedule to automatically add new subitems with defined Sub View.
-                        var templateModal = SelraNia.Server.Data.Dashboard.TemplateModal.Modal.GetCachedTemplate(session.AccountID, details.TemplateID);
+                        var templateModal = SelraNia.Server.Data.Dashboard.TemplateModal.Modal.GetCachedTemplate(session.AccountID, details.TemplateID, cloneResult: false);
                         if (templateModal.SubTypes != null && templateModal.SubTypes.Count > 0)
                         {
                             foreach (var subTypeItem in templateModal.SubTypes)

@@ -170,7 +170,7 @@ namespace SelraNia.Server.Data.Dashboard
             Item item;
             if (docID > 0)
             {
-                item = GetItem(delegateID, docID, true, ignoreDelegationPermissions: true);
+                item = GetItem(delegateID, docID, true, isDispatcherItem: true);
                 // 4. Update DistributionDocStack
                 AddToPollingQueue(item, FeatureCode.DeleteAttachment, DistributionEntityTypeEnum.Doc, DistributionEventTypeEnum.Edit);
 
@@ -192,7 +192,7 @@ namespace SelraNia.Server.Data.Dashboard
             return item;
         }
 
-        public Attachment GetAttachment(long delegateID, long docID, long attachID, bool isDispatcherItem = false)
+        public Attachment GetAttachment(long delegateID, long docID, long attachID, bool isDispatcherItem = false, bool ignoreSecurity = false)
         {
             Log.Debug("Entering GetAttachment " +
                         "parameters are: " +
@@ -206,7 +206,7 @@ namespace SelraNia.Server.Data.Dashboard
             DashboardModal.Modal.IsMyDelegate(delegateID) ||
             DashboardModal.Modal.IsMyPerformingDelegate(delegateID) ||
             (delegateID == 0 && docID == 0) ||
-            global::SelraNia.Server.Common.StaticFields.StaticFields.ServerStaticFields.IsApplicationAdministrator) || isDispatcherItem))
+            global::SelraNia.Server.Common.StaticFields.StaticFields.ServerStaticFields.IsApplicationAdministrator) || isDispatcherItem || ignoreSecurity))
             {
                 attachment = EntityBaseCache<Attachment>.GetItem(delegateID + "_" + attachID);
                 if (attachment != null)

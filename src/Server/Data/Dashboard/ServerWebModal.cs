@@ -383,14 +383,14 @@ DECLARE @PrincipalID BigInt = " + p.Get<long>("PrincipalID") : "");
             return docID;
         }
 
-        public Item GetItem(long delegateID, long docID, bool showSubItems = false, long employeeID = -1, bool ignoreDelegationPermissions = false, SelraNia.Shared.Web.Common.Entities.Selected selected = null, bool? isInArciveDB = null, bool addItemActivity = false)
+        public Item GetItem(long delegateID, long docID, bool showSubItems = false, long employeeID = -1, bool ignoreDelegationPermissions = false, SelraNia.Shared.Web.Common.Entities.Selected selected = null, bool? isInArciveDB = null, bool addItemActivity = false, bool? isDraft = null, bool useCache = true, bool isDispatcherItem = false)
         {
             PrincipalItem principal = PrincipalInfo.GetPrincipal(false, false);
-            var ret = GetItem(principal, delegateID, docID, showSubItems, employeeID, ignoreDelegationPermissions, selected, isInArciveDB, addItemActivity);
+            var ret = GetItem(principal, delegateID, docID, showSubItems, employeeID, ignoreDelegationPermissions, selected, isInArciveDB, addItemActivity, isDraft, useCache, isDispatcherItem);
             return ret;
         }
 
-        public Item GetItem(PrincipalItem principal, long delegateID, long docID, bool showSubItems = false, long employeeID = -1, bool ignoreDelegationPermissions = false, SelraNia.Shared.Web.Common.Entities.Selected selected = null, bool? isInArciveDB = null, bool addItemActivity = false)
+        public Item GetItem(PrincipalItem principal, long delegateID, long docID, bool showSubItems = false, long employeeID = -1, bool ignoreDelegationPermissions = false, SelraNia.Shared.Web.Common.Entities.Selected selected = null, bool? isInArciveDB = null, bool addItemActivity = false, bool? isDraft = null, bool useCache = true, bool isDispatcherItem = false)
         {
             long userID = principal.PrincipalID;
             Log.Debug("Entering GetItem parameters are: principalID: " + userID + ", delegateID: " + delegateID + ", docID: " + docID + ", employeeID: " + employeeID + ", ignoreDelegationPermissions: " + ignoreDelegationPermissions);
@@ -414,9 +414,13 @@ DECLARE @PrincipalID BigInt = " + p.Get<long>("PrincipalID") : "");
 
             if (principal.IsAdmin || ignoreDelegationPermissions || !DashboardModal.Modal.IsDelegate(tempUserID, principal) ||
                 DashboardModal.Modal.IsMyDelegate(tempUserID, principal) || DashboardModal.Modal.IsMyEmployee(tempUserID, principal) || DashboardModal.Modal.IsMyIndirectEmployee(tempUserID, principal)
-                || DashboardModal.Modal.IsMyPerformingDelegate(tempUserID, principal) || DashboardModal.Modal.IsMyGroup(tmpGroupID, tempUserID, false) || DashboardModal.Modal.IsProcessManagerByDocID(principal, docID))
+                || DashboardModal.Modal.IsMyPerformingDelegate(tempUserID, principal) || DashboardModal.Modal.IsMyGroup(tmpGroupID, tempUserID, false) || DashboardModal.Modal.IsProcessManagerByDocID(principal, docID) || isDispatcherItem)
             {
-                item = GetItemInner(principal, tempUserID, docID, showSubItems, ignoreDelegationPermissions, selected, isInArciveDB, addItemActivity);
+                item = GetItemInner(principal, tempUserID, docID, showSubItems, ignoreDelegationPermissions, selected, isInArciveDB, addItemActivity, useCache);
+                if (item != null && isDraft.HasValue)
+                {
+                    item.IsDraft = isDraft.Value;
+                }
             }
 
             if (item == null)

@@ -711,7 +711,7 @@ namespace SelraNia.Server.Logic
                         //the calculations model will be set from the user
                         item.SetProperty(ItemPropertiesEnum.IsPostOrUpdateCalculations, true.ToString());
                         bool isNew;
-                        SelraNia.Server.Data.Dashboard.WebModal.Modal.SaveItem(principalID, 1, item, templates, out isNew, false);
+                        SelraNia.Server.Data.Dashboard.WebModal.Modal.SaveItem(principalID, 1, item, templates, out isNew, false, calcSubitemsFromParent: true);
                     }
                     catch (Exception ex)
                     {

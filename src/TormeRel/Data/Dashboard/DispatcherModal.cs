@@ -625,7 +625,7 @@ WHERE PrincipalID = " + delegateID + @"
 			int verticalResolution;
 			int horizontalResolution;
 			string error;
-			var images = FilesModal.Modal.GetAttachmentImages(delegateID, docID, attachID, rotationAngle, out verticalResolution, out horizontalResolution, out error);
+			var images = FilesModal.Modal.GetAttachmentImages(delegateID, docID, attachID, rotationAngle, out verticalResolution, out horizontalResolution, out error, generateAttachmentThumbnails: true);
 
 			headers.Add("VerticalResolution", verticalResolution.ToString());
 			headers.Add("HorizontalResolution", horizontalResolution.ToString());

@@ -46,15 +46,15 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 if (viewId > 0)
                 {
                     Log.GetLog().DebugFormat("Download attachments for view {0}", viewId);
-                    var view = DashboardModal.Modal.GetView(delegateID, viewId);
+                    var view = DashboardModal.Modal.GetView(delegateID, viewId, loadQueryTemplatesAndFilldate: true);
                     view.Query.DateRange.RecalcDates();
                     List<long> docIDs = GridLogic.Modal.GetDocIDsByView(delegateID, view, -1, false);
                     viewItems = ItemCacheHelper.GetItems(docIDs, ref itemsCache);
                 }
                 else if (statisticsID > 0)
                 {
-                    Statistic statistics = DashboardModal.Modal.GetStatistic(delegateID, statisticsID);
-                    ViewItem view = DashboardModal.Modal.GetView(delegateID, statistics.ViewID);
+                    Statistic statistics = DashboardModal.Modal.GetStatistic(delegateID, statisticsID, loadQueryTemplatesAndFilldate: true);
+                    ViewItem view = DashboardModal.Modal.GetView(delegateID, statistics.ViewID, loadQueryTemplatesAndFilldate: true);
                     Log.GetLog().DebugFormat("Download attachments for view {0} of statistics {1}", viewId, statisticsID);
                     List<long> docIDs = GridLogic.Modal.GetDocIDsByView(delegateID, view, -1, false);
                     viewItems = ItemCacheHelper.GetItems(docIDs, ref itemsCache);
@@ -80,7 +80,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                             {
                                 if (!string.IsNullOrEmpty(aID))
                                 {
-                                    var att = Modal.GetAttachment(delegateID, fv.DocID, long.Parse(aID));
+                                    var att = Modal.GetAttachment(delegateID, fv.DocID, long.Parse(aID), ignoreSecurity: false);
                                     var extension = att != null ? Path.GetExtension(att.Name.Replace("\"", "")) : "";
                                     string fileName;
                                     if (string.IsNullOrEmpty(exportFormat))

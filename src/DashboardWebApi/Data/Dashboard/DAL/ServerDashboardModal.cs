@@ -313,8 +313,9 @@ WHERE S.IsPublic = 1 AND S.Active = 1");
 		/// </summary>
 		/// <param name="userID"></param>
 		/// <param name="viewID"></param>
+		/// <param name="loadQueryTemplatesAndFilldate">Puts the query's templates (Types) into StringTypes, which the grid query joins on, and sets the dates of its period.</param>
 		/// <returns></returns>
-		public ViewItem GetView(long userID, long viewID, bool refresh = false)
+		public ViewItem GetView(long userID, long viewID, bool refresh = false, bool loadQueryTemplatesAndFilldate = false)
 		{
 			Log.Debug("Entering GetView parameters are: userID: " + userID + ", viewID: " + viewID + ", refresh: " + refresh + "");
 			ViewItem view = null;
@@ -340,6 +341,15 @@ WHERE S.IsPublic = 1 AND S.Active = 1");
 				GetAllViews(userID, true);
 
 				view = EntityBaseCache<ViewItem>.GetItem(GetViewCacheKey(userID, viewID)) ?? new ViewItem();
+			}
+
+			if (loadQueryTemplatesAndFilldate && view.Query != null)
+			{
+				if (string.IsNullOrEmpty(view.Query.StringTypes) && view.Query.Types != null && view.Query.Types.Count > 0)
+				{
+					view.Query.StringTypes = string.Join(",", view.Query.Types);
+				}
+				view.Query.DateRange?.RecalcDates();
 			}
 
 			Log.Debug("Exiting GetView ViewID: " + viewID);

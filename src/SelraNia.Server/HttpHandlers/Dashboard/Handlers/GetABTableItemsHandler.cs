@@ -45,7 +45,8 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 var delegateMethod = DashboardModal.Modal.TableDelegateDic[tableType.ToString()];
                 var cachedView = DashboardModal.Modal.GetView(delegateId, viewID);
                 var view = new ViewItem { ViewID = viewID, Columns = cachedView.Columns, Query = query };
-                var items = DashboardModal.Modal.GetItemsForTableDelegateDic.ContainsKey(tableType.ToString()) ? DashboardModal.Modal.GetItemsForTableDelegateDic[tableType.ToString()](user.PrincipalID, delegateId, view, solutionID, false, groupID, statisticID, settings) : DashboardModal.Modal.GetGridData(user.PrincipalID, delegateId, view, solutionID, false, groupID, statisticID);
+                bool dispachMode = dashboardType == ModuleTypeEnum.MyTasks;
+                var items = DashboardModal.Modal.GetItemsForTableDelegateDic.ContainsKey(tableType.ToString()) ? DashboardModal.Modal.GetItemsForTableDelegateDic[tableType.ToString()](user.PrincipalID, delegateId, view, solutionID, dispachMode, groupID, statisticID, settings) : DashboardModal.Modal.GetGridData(user.PrincipalID, delegateId, view, solutionID, dispachMode, groupID, statisticID);
                 table = delegateMethod(delegateId, items, view, settings);
             }
             else

@@ -15,7 +15,7 @@ namespace SelraNia.Server.Data.Dashboard
 {
     public partial class ServerDashboardModal : BaseModal
     {
-        private ABTable GetItemsByManagersTables(long principalID, long delegateID, long solutionID, QueryItem queryItem, bool showItems, long groupID, SettingsTableItem settingsTableItem, long statisticID = -1, long viewID = -1, ModuleTypeEnum dashboardType = ModuleTypeEnum.None, bool isTreeView = false, List<long> DocIDs = null)
+        private ABTable GetItemsByManagersTables(long principalID, long delegateID, long solutionID, QueryItem queryItem, bool showItems, long groupID, SettingsTableItem settingsTableItem, long statisticID = -1, long viewID = -1, ModuleTypeEnum dashboardType = ModuleTypeEnum.None, bool isTreeView = false, List<long> DocIDs = null, bool allCards = false)
         {
             if (queryItem != null && queryItem.DateRange != null)
             {
@@ -43,7 +43,8 @@ namespace SelraNia.Server.Data.Dashboard
             ABTable table = new ABTable { Type = TableTypeEnum.Managers, Columns = new List<string> { "Name", "Items", "CloseItems", "LateItems", "OnTimeItems" } };
             if (!showItems)
             {
-                string query = SelraNia.Server.Logic.GridLogic.Modal.GetManagersDataQuery(queryItem, isTreeView, DocIDs);
+                // all cards: the employees of every level under the delegate (ABManagerEmployeeRelations), not only the direct ones
+                string query = SelraNia.Server.Logic.GridLogic.Modal.GetManagersDataQuery(queryItem, isTreeView || allCards, DocIDs);
                 List<UsersTableItem> resulttable = objConn.Query<UsersTableItem>(query, parameters, null, true, null, CommandType.Text).ToList();
                 table.Table = resulttable.ConvertAll(x => (TableItemBase)x);
 
@@ -54,7 +55,7 @@ namespace SelraNia.Server.Data.Dashboard
                     if (!string.IsNullOrWhiteSpace(ArchiveDatabaseName))
                     {
                         queryItem.ArchiveDB = ArchiveDatabaseName + ".";
-                        query = SelraNia.Server.Logic.GridLogic.Modal.GetManagersDataQuery(queryItem, isTreeView, DocIDs);
+                        query = SelraNia.Server.Logic.GridLogic.Modal.GetManagersDataQuery(queryItem, isTreeView || allCards, DocIDs);
                         List<UsersTableItem> resulttableArchive = objConn.Query<UsersTableItem>(query, parameters, null, true, null, CommandType.Text).ToList();
                         table.Table.AddRange(resulttableArchive.ConvertAll(x => (TableItemBase)x));
                     }

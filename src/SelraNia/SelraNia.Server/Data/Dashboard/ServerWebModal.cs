@@ -215,11 +215,11 @@ namespace SelraNia.Server.Data.Dashboard {
 		}
 
 		private Item GetItemInner(PrincipalItem principal, long userID, long docID, bool showSubItems,
-			bool ignoreDelegationPermissions = false, Selected selected = null, bool? isInArciveDB = null, bool addItemActivity = false) {
+			bool ignoreDelegationPermissions = false, Selected selected = null, bool? isInArciveDB = null, bool addItemActivity = false, bool useCache = true) {
 
 			Log.Debug($"Entering GetItemInner principalID: {principal.PrincipalID}, userID: {userID}, docID: {docID}, showSubItems: {showSubItems}, ignoreDelegationPermissions: {ignoreDelegationPermissions}");
 
-			bool fetchFromDB = SettingsModal.Modal.GetServerSettings("ItemsCachingTime", 720) == 0;
+			bool fetchFromDB = !useCache || SettingsModal.Modal.GetServerSettings("ItemsCachingTime", 720) == 0;
 			Item item = null;
 
 			if (!fetchFromDB) {

@@ -237,7 +237,7 @@ namespace SelraNia.Server.Data.Dashboard
             PrincipalItem principal = SelraNia.Server.Data.Dashboard.BusinessLogic.PrincipalInfo.GetPrincipal();
             if (principal.IsAdminConsoleAllowed)
             {
-                NPoco.Database db = GetDB();
+                NPoco.Database db = GetDB(isLogEnabled: false);
                 var solution = db.SingleById<ABSolution>(solutionID);
                 solution.Active = isActive;
                 db.Save(solution);
@@ -386,7 +386,7 @@ namespace SelraNia.Server.Data.Dashboard
                                               List<long> solutionsOnlyStatistics, List<long> publicStatistics)
         {
             Log.Debug("Entering UpdateViewsAndStatistics");
-            NPoco.Database db = GetDB();
+            NPoco.Database db = GetDB(isLogEnabled: false);
             string sql = "";
             if (publicViews.Count > 0)
             {

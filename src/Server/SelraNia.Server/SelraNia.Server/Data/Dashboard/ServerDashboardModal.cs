@@ -296,7 +296,8 @@ AND
             return stats;
         }
 
-        public Shared.Web.Common.Entities.Statistic GetStatistic(long delegateID, long statisticID, bool refresh = false)
+        /// <param name="loadQueryTemplatesAndFilldate">A statistic has no query of its own: its view's query is filled by GetView with the same argument.</param>
+        public Shared.Web.Common.Entities.Statistic GetStatistic(long delegateID, long statisticID, bool refresh = false, bool loadQueryTemplatesAndFilldate = false)
         {
             if (delegateID == -1L)
             {

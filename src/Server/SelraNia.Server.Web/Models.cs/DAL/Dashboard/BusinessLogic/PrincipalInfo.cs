@@ -320,7 +320,9 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
         }
 
 
-        public static PrincipalItem GetPrincipal(bool refresh = false, bool showViewDelegates = false)
+        /// <param name="loadDispatcherSettings">Whether the dispatcher settings come with the principal; the principal of this version carries none of them beside IsDispatcherSettingsChangeAllowed, so there is nothing more to load.</param>
+        /// <param name="inTransaction">Whether the read takes part in the caller's transaction; the principal is read on a connection of its own (GetDB) either way.</param>
+        public static PrincipalItem GetPrincipal(bool refresh = false, bool showViewDelegates = false, bool loadDispatcherSettings = true, bool inTransaction = false)
         {
 			PrincipalItem principal = null;
             if (IsApplicationAdministrator)

@@ -9,7 +9,8 @@ namespace SelraNia.Server.Data.Dashboard
     /// </summary>
     public abstract class BaseModal
     {
-        public virtual global::NPoco.Database GetDB(Boolean isDirtyRead = false)
+        /// <param name="isLogEnabled">Whether the database logs its commands; this NPoco database logs none, so false asks for what it does.</param>
+        public virtual global::NPoco.Database GetDB(Boolean isDirtyRead = false, bool isLogEnabled = true)
         {
             var isolationLevel = isDirtyRead ? System.Data.IsolationLevel.ReadUncommitted : System.Data.IsolationLevel.ReadCommitted;
 
