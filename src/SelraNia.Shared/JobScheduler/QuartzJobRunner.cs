@@ -43,15 +43,23 @@ namespace SelraNia.Shared.JobScheduler
         // after each run the trigger is moved to the schedule's next fire time.
         private static void MoveOn(IJobExecutionContext context)
         {
+            // BuildOne's one-time trigger of a recurring schedule (a one-time schedule has RepeatEvery 0)
+            ISimpleTrigger fired = context.Trigger as ISimpleTrigger;
             string recurrenceJson = context.JobDetail.JobDataMap.GetString(Scheduler.RECURRENCE_KEY);
-            if (string.IsNullOrEmpty(recurrenceJson))
+            if (fired == null || fired.RepeatCount != 0 || string.IsNullOrEmpty(recurrenceJson))
+            {
+                return;
+            }
+
+            Recurrence recurrence = Recurrence.FromJson(recurrenceJson);
+            if (recurrence.RepeatEvery <= 0)
             {
                 return;
             }
 
             DateTimeOffset after = context.ScheduledFireTimeUtc.HasValue && context.ScheduledFireTimeUtc.Value > DateTimeOffset.UtcNow
                 ? context.ScheduledFireTimeUtc.Value : DateTimeOffset.UtcNow;
-            ITrigger next = RecurrenceTriggers.Next(context.JobDetail.Key, Recurrence.FromJson(recurrenceJson), after, context.Trigger.EndTimeUtc);
+            ITrigger next = RecurrenceTriggers.Next(context.JobDetail.Key, recurrence, after, context.Trigger.EndTimeUtc);
             if (next != null)
             {
                 context.Scheduler.RescheduleJob(context.Trigger.Key, next).GetAwaiter().GetResult();

@@ -57,13 +57,12 @@ namespace SelraNia.Shared.JobScheduler
         }
 
         /// <summary>
-        /// The job's next one-time trigger after a run at the given time (the schedule of BuildOne's one-time trigger,
-        /// up to its end), or null when the schedule has no more fire times or needs no moving on.
+        /// BuildOne's one-time trigger after a run at the given time: at the schedule's next fire time, up to its end;
+        /// null when the schedule has no more fire times.
         /// </summary>
         public static ITrigger Next(JobKey jobKey, Recurrence recurrence, DateTimeOffset after, DateTimeOffset? endAt)
         {
-            List<ITrigger> triggers = Build(jobKey, recurrence);
-            return triggers.Count <= 1 ? null : OneTime(jobKey, triggers, after, endAt);
+            return OneTime(jobKey, Build(jobKey, recurrence), after, endAt);
         }
 
         private static ITrigger OneTime(JobKey jobKey, List<ITrigger> triggers, DateTimeOffset after, DateTimeOffset? endAt)
