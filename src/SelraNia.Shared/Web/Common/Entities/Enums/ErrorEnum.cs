@@ -2,8 +2,8 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum ErrorEnum
 	{
+		None,
 		Exists,
 		MoreThenOne,
-		None,
 	}
 }
