@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using SelraNia.Server.Data;
+using SelraNia.Server.Data.Dashboard;
+using SelraNia.Shared.Web.Common.Entities.Enums;
+using Xunit;
+
+namespace SelraNia.Server.Tests
+{
+	// The jobs host's queue worker calls QueueLogic.QueueOne: it takes the first waiting ABQueue row, marks it in progress, runs
+	// the delegate of its type and marks it done or, when the delegate fails, failed; the row behind runs at the next call.
+	public class QueueTests
+	{
+		private class Queue : QueueLogic
+		{
+			public readonly FakeDb Db = new FakeDb();
+
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true)
+			{
+				Db.Open();
+				global::NPoco.Database db = new global::NPoco.Database(Db, new SqlServerDatabaseType());
+				db.Mappers.Add(new Map());
+				return db;
+			}
+		}
+
+		[Fact]
+		public void FailingRow_IsMarkedFailed_AndTheRowBehindStillRuns()
+		{
+			Queue queue = new Queue();
+			string columns = "QueueID,Type,Status,Info,CreatedBy,CreatedByDelegate,CreatedOn,ModifiedOn";
+			queue.Db.Answers.Enqueue(FakeDb.Rows(columns, new object[] { 1, (int)QueueTypeEnum.BindView, 1, "{}", 3, 3, DateTime.Now, DateTime.Now }));
+			queue.Db.Answers.Enqueue(FakeDb.Rows(columns, new object[] { 2, (int)QueueTypeEnum.BindView, 1, "{}", 3, 3, DateTime.Now, DateTime.Now }));
+			QueueLogic.AddToQueueItemDelegatesDic(QueueTypeEnum.BindView, row => { if (row.QueueID == 1) throw new InvalidOperationException("bad view"); return true; });
+			try
+			{
+				queue.QueueOne();
+				queue.QueueOne();
+			}
+			finally
+			{
+				QueueLogic.AddToQueueItemDelegatesDic(QueueTypeEnum.BindView, BindViewLogic.Modal.QueueItem);
+			}
+
+			Assert.Contains("WHERE Q.Status = 1", queue.Db.Commands[0]);
+			Assert.Equal(new[] { "2 1", "4 1", "2 2", "3 2" }, queue.Db.Commands.Where(c => c.StartsWith("UPDATE [ABQueue]"))
+				.Select(c => c.Substring(c.IndexOf("[Status] = ") + 11, 1) + " " + c.Substring(c.IndexOf("WHERE [QueueID] = ") + 18)));
+		}
+	}
+}
