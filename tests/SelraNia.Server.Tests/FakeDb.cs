@@ -4,6 +4,8 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
+using SelraNia.Server.Data;
+using SelraNia.Server.Data.Dashboard;
 
 namespace SelraNia.Server.Tests
 {
@@ -14,6 +16,15 @@ namespace SelraNia.Server.Tests
 		public readonly Queue<DataTable> Answers = new Queue<DataTable>();
 		public readonly List<string> Commands = new List<string>();
 		private ConnectionState state = ConnectionState.Closed;
+
+		// An NPoco database over this connection, as BaseModal.GetDB builds one.
+		public global::NPoco.Database NPocoDatabase()
+		{
+			Open();
+			global::NPoco.Database db = new global::NPoco.Database(this, new SqlServerDatabaseType());
+			db.Mappers.Add(new Map());
+			return db;
+		}
 
 		public static DataTable Rows(string columns, params object[][] rows)
 		{

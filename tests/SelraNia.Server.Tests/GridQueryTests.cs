@@ -3,7 +3,6 @@ using SelraNia.Server.Logic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Views;
 using Xunit;
-using static SelraNia.Server.Common.StaticFields.StaticFields;
 
 namespace SelraNia.Server.Tests
 {
@@ -14,19 +13,9 @@ namespace SelraNia.Server.Tests
 	{
 		private static string Query(QueryItem query, bool isTreeView)
 		{
-			// the server's settings cache answers ArchiveEnabled (SettingsModal) without the database
-			Dictionary<string, string> settings = ServerStaticFields.SettingsDic;
-			string old;
-			bool had = settings.TryGetValue("ArchiveEnabled", out old);
-			settings["ArchiveEnabled"] = "False";
-			try
-			{
-				return new GridLogic().GetManagersDataQuery(query, isTreeView);
-			}
-			finally
-			{
-				if (had) settings["ArchiveEnabled"] = old; else settings.Remove("ArchiveEnabled");
-			}
+			string sql = null;
+			CachedSettings.With(() => sql = new GridLogic().GetManagersDataQuery(query, isTreeView), "ArchiveEnabled", "False");
+			return sql;
 		}
 
 		private static Condition Condition(string field, string op, string value, string andOr = null)

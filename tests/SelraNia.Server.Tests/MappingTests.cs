@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using NPoco;
-using SelraNia.Server.Data;
-using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
 using Xunit;
 
@@ -32,9 +30,7 @@ ABAttachment ABAttachments AttachID";
 		[Fact]
 		public void EachTopSqlClass_MapsToItsTableAndKey()
 		{
-			// as BaseModal.GetDB builds it, over a connection that is never asked
-			Database db = new Database(new FakeDb(), new SqlServerDatabaseType());
-			db.Mappers.Add(new Map());
+			Database db = new FakeDb().NPocoDatabase();
 			foreach (string[] line in Expected.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim().Split(' ')))
 			{
 				Type type = typeof(ABPrincipal).Assembly.GetType(typeof(ABPrincipal).Namespace + "." + line[0], true);

@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
-using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.Enums;
+using SelraNia.Shared.Web.Common.Entities.Views;
 using Xunit;
 
 namespace SelraNia.Server.Tests
@@ -17,11 +18,35 @@ namespace SelraNia.Server.Tests
 
 			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true)
 			{
-				Db.Open();
-				global::NPoco.Database db = new global::NPoco.Database(Db, new SqlServerDatabaseType());
-				db.Mappers.Add(new Map());
-				return db;
+				return Db.NPocoDatabase();
 			}
+		}
+
+		// AddSubItemsToView (and UpdateFieldInView, a view's copy) leave their work to the worker: a waiting ABQueue row of the
+		// operation's type with its data, its key left to the database.
+		private class SubItemsQueue : AddSubItemsToViewLogic
+		{
+			public readonly FakeDb Db = new FakeDb();
+
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true)
+			{
+				return Db.NPocoDatabase();
+			}
+		}
+
+		[Fact]
+		public void AddSubItemsToView_IsQueuedWaiting()
+		{
+			SubItemsQueue queue = new SubItemsQueue();
+			queue.Db.Answers.Enqueue(FakeDb.Rows("ID", new object[] { 42L }));
+
+			queue.AddToQueue(3, 4, new AddSubItemsInfo { TemplateID = 7, DocIDs = new List<long> { 11 } });
+
+			string insert = Assert.Single(queue.Db.Commands);
+			Assert.StartsWith("INSERT INTO [ABQueue] ([CreatedBy],[CreatedByDelegate],[CreatedOn],[Info],[ModifiedOn],[Status],[Type])", insert);
+			Assert.Contains("VALUES (4,3,", insert);
+			Assert.Contains(",1," + (int)QueueTypeEnum.AddSubItemsToView + ")", insert);
+			Assert.Contains("\"TemplateID\":7", insert);
 		}
 
 		[Fact]
