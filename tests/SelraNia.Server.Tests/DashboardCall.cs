@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Web;
+using SelraNia.Common.Types;
+using SelraNia.Server.Data.Dashboard;
+using SelraNia.Server.HttpHandlers.Dashboard;
+using SelraNia.Shared.Web.Common.Entities;
+using static SelraNia.Server.Common.StaticFields.StaticFields;
+
+namespace SelraNia.Server.Tests
+{
+	// A dashboard call as DataHandler hands it to the handler of its key, behind its licence and token checks: the thread's
+	// session is the token's user (5, in the principal cache), and the web modal reads and writes through Db.
+	// What it replaces is put back when the call ends.
+	public class DashboardCall
+	{
+		public const long UserID = 5;
+		public readonly FakeDb Db = new FakeDb();
+
+		public string Run(HandlerBase handler, string query, params string[] settings)
+		{
+			string answer = null;
+			string[] all = new string[settings.Length + 4];
+			new[] { "ArchiveEnabled", "False", "LoginHeader", "" }.CopyTo(all, 0);
+			settings.CopyTo(all, 4);
+			CachedSettings.With(() => answer = Run(handler, query), all);
+			return answer;
+		}
+
+		private string Run(HandlerBase handler, string query)
+		{
+			FieldInfo web = typeof(WebModal).GetField("_modal", BindingFlags.NonPublic | BindingFlags.Static);
+			object oldWeb = web.GetValue(null);
+			StringWriter output = new StringWriter();
+			HttpContext context = new HttpContext(new HttpRequest("DataHandler.ashx", "http://server/DataHandler/DataHandler.ashx", query), new HttpResponse(output));
+			web.SetValue(null, new Web(Db));
+			ServerStaticFields.PrincipalDic[UserID] = new PrincipalItem { PrincipalID = UserID, Role = "User", Lang = "en" };
+			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(UserID, UserID));
+			HttpContext.Current = context;
+			try
+			{
+				handler.HandleRequest(context);
+				return output.ToString();
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				CommonSessionInfo.SetThreadSession(null);
+				ServerStaticFields.PrincipalDic.Remove(UserID);
+				web.SetValue(null, oldWeb);
+			}
+		}
+
+		private class Web : ServerWebModal
+		{
+			private readonly FakeDb db;
+			public Web(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
+		}
+	}
+}
