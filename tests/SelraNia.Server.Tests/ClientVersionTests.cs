@@ -13,6 +13,7 @@ namespace SelraNia.Server.Tests
 	{
 		private static LogicException Validate(string clientVersion)
 		{
+			Log.GetLogPath();
 			HttpContext.Current = new HttpContext(new HttpRequest("DataHandler.ashx", "http://server/DataHandler/DataHandler.ashx", "ClientVersion=" + clientVersion), new HttpResponse(TextWriter.Null));
 			try
 			{

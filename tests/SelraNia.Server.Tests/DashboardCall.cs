@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Web;
+using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.HttpHandlers.Dashboard;
@@ -17,6 +18,7 @@ namespace SelraNia.Server.Tests
 	{
 		public const long UserID = 5;
 		public readonly FakeDb Db = new FakeDb();
+		public string Role = "User";
 
 		public string Run(HandlerBase handler, string query, params string[] settings)
 		{
@@ -32,10 +34,12 @@ namespace SelraNia.Server.Tests
 		{
 			FieldInfo web = typeof(WebModal).GetField("_modal", BindingFlags.NonPublic | BindingFlags.Static);
 			object oldWeb = web.GetValue(null);
+			// Mono's System.Web can't read the application settings under a context made here: the log reads its file's first
+			Log.GetLogPath();
 			StringWriter output = new StringWriter();
 			HttpContext context = new HttpContext(new HttpRequest("DataHandler.ashx", "http://server/DataHandler/DataHandler.ashx", query), new HttpResponse(output));
 			web.SetValue(null, new Web(Db));
-			ServerStaticFields.PrincipalDic[UserID] = new PrincipalItem { PrincipalID = UserID, Role = "User", Lang = "en" };
+			ServerStaticFields.PrincipalDic[UserID] = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en" };
 			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(UserID, UserID));
 			HttpContext.Current = context;
 			try

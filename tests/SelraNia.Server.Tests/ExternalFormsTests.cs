@@ -1,0 +1,25 @@
+using SelraNia.Server.HttpHandlers.AdminConsole;
+using Xunit;
+
+namespace SelraNia.Server.Tests
+{
+	// The admin console's public forms (GetExternalForms, SaveExternalForm, SetActiveExternalForm): an administrator turns a
+	// form on or off.
+	[Collection("Application")]
+	public class ExternalFormsTests
+	{
+		[Fact]
+		public void SetActiveExternalForm_StoresTheFormsNewState()
+		{
+			DashboardCall call = new DashboardCall { Role = "Admin" };
+			call.Db.Answers.Enqueue(FakeDb.Rows("FormID,Name,TemplateID,Active,Fields", new object[] { 4, "Request", 8, false, "1,2" }));
+
+			call.Run(new SetActiveExternalFormHandler(), "Key=SetActiveExternalForm&FormID=4&IsActive=true");
+
+			Assert.Contains("WHERE [FormID] = 4", call.Db.Commands[0]);
+			Assert.StartsWith("UPDATE", call.Db.Commands[1]);
+			Assert.Contains("[Active] = 1", call.Db.Commands[1]);
+			Assert.EndsWith("WHERE [FormID] = 4", call.Db.Commands[1]);
+		}
+	}
+}
