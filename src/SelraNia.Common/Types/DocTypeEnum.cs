@@ -3,9 +3,14 @@ namespace SelraNia.Common.Types
 	public enum DocTypeEnum
 	{
 		Unknown = 0,
+		// ABDocs.DocType as the first commit's SQL and code compare it: 1 task, 2 meeting (CrossViewReportHelper's Tasks where the others read 1).
 		Task = 1,
+		TASK = 1,
+		Tasks = 1,
 		Meeting = 2,
-		Action,
+		MEETING = 2,
+		// The first commit gives no code for the names below (its SQL names 42 too, without a name); numbered after the known codes.
+		Action = 3,
 		ActionItem,
 		Announcement,
 		Approval,
@@ -28,16 +33,13 @@ namespace SelraNia.Common.Types
 		ItemSet,
 		Job,
 		KpiDocument,
-		MEETING,
 		Memo,
 		Plan,
 		Post,
 		Project,
 		QuickDoc,
 		SurveyReceipt,
-		TASK,
 		TaskDefinition,
-		Tasks,
 		Tender,
 		Text,
 		dtProject,
