@@ -2,7 +2,11 @@ namespace SelraNia.Common.Types
 {
 	public enum FieldUsageEnum
 	{
-		ByDocCreator,
+		// ABTemplateFields.Usage 3 is the response field in the first commit's ExcelReportLogic (no required star, "response field").
+		RecipientResponse = 3,
+		TaskResponse = 3,
+		// The first commit gives no code for the names below (its SQL also reads Usage 1 and 2, unnamed); numbered after the known code.
+		ByDocCreator = 4,
 		ByDocCreatorReadOnly,
 		CC,
 		Common,
@@ -19,12 +23,10 @@ namespace SelraNia.Common.Types
 		Personal,
 		Recepient,
 		Recipient,
-		RecipientResponse,
 		ResponsibleUser1,
 		ResponsibleUser2,
 		Shared,
 		StressfreeClient,
-		TaskResponse,
 		TaskSend,
 		ValueRange,
 		Verifier,
