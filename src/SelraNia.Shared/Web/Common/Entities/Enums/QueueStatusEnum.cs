@@ -2,11 +2,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum QueueStatusEnum
 	{
-		// ABQueue.Status: IsAutoInsertionDoc's SQL takes Status < 3 for a row not yet done (waiting, in progress), so the ends are 3 and up.
+		// ABQueue.Status: a row not yet done is Status < 3 (IsAutoInsertionDoc) and NOT IN (-1, 3) (ServerWebModal), so -1 failed and 3 done.
+		QueueFaild = -1,
+		Queued = 3,
+		// Waiting and in progress are under 3; the first commit does not say which code each has.
 		Waiting = 1,
 		InProgress = 2,
-		// Done or failed: the first commit does not say which of the two is 3.
-		Queued = 3,
-		QueueFaild = 4,
 	}
 }
