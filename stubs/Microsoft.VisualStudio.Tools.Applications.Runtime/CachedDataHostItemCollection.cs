@@ -2,7 +2,6 @@
 // document is kept, as VSTO does for Office Open XML files, in a custom XML part of the document (through DocumentFormat.OpenXml).
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 {
@@ -10,11 +9,6 @@ namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 	{
 		internal CachedDataHostItemCollection()
 		{
-		}
-
-		public CachedDataHostItem this[string id]
-		{
-			get { return this.FirstOrDefault(h => h.Id == id); }
 		}
 
 		public CachedDataHostItem Add(string id)

@@ -12,7 +12,6 @@ namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 	{
 		internal static readonly XNamespace Ns = "urn:selrania:stand-in:vsto-cached-data";
 
-		private readonly string _fileName;
 		private byte[] _document;
 
 		public ServerDocument(byte[] document, string fileName)
@@ -22,7 +21,6 @@ namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 				throw new ArgumentNullException("document");
 			}
 			_document = document;
-			_fileName = fileName;
 			CachedData = new CachedData();
 			using (MemoryStream stream = new MemoryStream(document, false))
 			using (WordprocessingDocument word = WordprocessingDocument.Open(stream, false))

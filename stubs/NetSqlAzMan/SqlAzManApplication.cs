@@ -51,13 +51,7 @@ namespace NetSqlAzMan
 			{
 				return null;
 			}
-			DataRow row = table.Rows[0];
-			Dictionary<string, object> columns = new Dictionary<string, object>();
-			foreach (DataColumn column in table.Columns)
-			{
-				columns[column.ColumnName] = row[column] == DBNull.Value ? null : row[column];
-			}
-			return new SqlAzManDBUser(new SqlAzManSid((byte[])row["DBUserSid"]), Convert.ToString(row["DBUserName"]), columns);
+			return new SqlAzManDBUser(new SqlAzManSid((byte[])table.Rows[0]["DBUserSid"]));
 		}
 	}
 }

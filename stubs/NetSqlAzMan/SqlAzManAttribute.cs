@@ -6,16 +6,10 @@ namespace NetSqlAzMan
 {
 	internal class SqlAzManAttribute : IAzManAttribute<IAzManItem>
 	{
-		public SqlAzManAttribute(IAzManItem owner, string key, string value)
+		public SqlAzManAttribute(string value)
 		{
-			Owner = owner;
-			Key = key;
 			Value = value;
 		}
-
-		public IAzManItem Owner { get; private set; }
-
-		public string Key { get; private set; }
 
 		public string Value { get; private set; }
 	}

@@ -10,22 +10,16 @@ namespace NetSqlAzMan
 	{
 		private readonly SqlAzManStorage storage;
 
-		public SqlAzManAuthorization(SqlAzManStorage storage, int authorizationId, IAzManItem item, IAzManSid sid, AuthorizationType type, DateTime? validFrom, DateTime? validTo)
+		public SqlAzManAuthorization(SqlAzManStorage storage, int authorizationId, AuthorizationType type, DateTime? validFrom, DateTime? validTo)
 		{
 			this.storage = storage;
 			AuthorizationId = authorizationId;
-			Item = item;
-			SID = sid;
 			AuthorizationType = type;
 			ValidFrom = validFrom;
 			ValidTo = validTo;
 		}
 
 		public int AuthorizationId { get; private set; }
-
-		public IAzManItem Item { get; private set; }
-
-		public IAzManSid SID { get; private set; }
 
 		public AuthorizationType AuthorizationType { get; private set; }
 

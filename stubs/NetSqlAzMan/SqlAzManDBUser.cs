@@ -7,17 +7,11 @@ namespace NetSqlAzMan
 {
 	internal class SqlAzManDBUser : IAzManDBUser
 	{
-		public SqlAzManDBUser(IAzManSid customSid, string userName, Dictionary<string, object> customColumns)
+		public SqlAzManDBUser(IAzManSid customSid)
 		{
 			CustomSid = customSid;
-			UserName = userName;
-			CustomColumns = customColumns;
 		}
 
 		public IAzManSid CustomSid { get; private set; }
-
-		public string UserName { get; private set; }
-
-		public Dictionary<string, object> CustomColumns { get; private set; }
 	}
 }

@@ -85,7 +85,7 @@ namespace NetSqlAzMan
 				new SqlParameter("@type", (byte)authorizationType),
 				new SqlParameter("@from", SqlDbType.DateTime) { Value = (object)validFrom ?? DBNull.Value },
 				new SqlParameter("@to", SqlDbType.DateTime) { Value = (object)validTo ?? DBNull.Value });
-			return new SqlAzManAuthorization(storage, Convert.ToInt32(id), this, sid, authorizationType, validFrom, validTo);
+			return new SqlAzManAuthorization(storage, Convert.ToInt32(id), authorizationType, validFrom, validTo);
 		}
 
 		public IAzManAuthorization[] GetAuthorizationsOfMember(IAzManSid member)
@@ -115,7 +115,6 @@ namespace NetSqlAzMan
 
 		private List<SqlAzManAuthorization> ReadAuthorizations(IEnumerable<int> itemIds, IAzManSid member)
 		{
-			Dictionary<int, SqlAzManItem> byId = SelfAndAncestors().ToDictionary(i => i.ItemId);
 			string ids = string.Join(",", itemIds.Select(i => i.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 			DataTable table = storage.Query(
 				"SELECT AuthorizationId, ItemId, AuthorizationType, ValidFrom, ValidTo FROM dbo.netsqlazman_AuthorizationsTable " +
@@ -124,9 +123,7 @@ namespace NetSqlAzMan
 			List<SqlAzManAuthorization> result = new List<SqlAzManAuthorization>();
 			foreach (DataRow row in table.Rows)
 			{
-				SqlAzManItem item;
-				byId.TryGetValue(Convert.ToInt32(row["ItemId"]), out item);
-				result.Add(new SqlAzManAuthorization(storage, Convert.ToInt32(row["AuthorizationId"]), item ?? this, member,
+				result.Add(new SqlAzManAuthorization(storage, Convert.ToInt32(row["AuthorizationId"]),
 					(AuthorizationType)Convert.ToByte(row["AuthorizationType"]),
 					row["ValidFrom"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(row["ValidFrom"]),
 					row["ValidTo"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(row["ValidTo"])));

@@ -1,6 +1,5 @@
 // Stand-in for NetSqlAzMan, which is not to be had here: the storage, store, application, items and authorizations that
 // SelraNia.Server's AccessController calls, read from and written to the netsqlazman_* tables of the SelraNia database.
-using System.Linq;
 using NetSqlAzMan.Interfaces;
 
 namespace NetSqlAzMan
@@ -10,11 +9,8 @@ namespace NetSqlAzMan
 		public SqlAzManSid(byte[] binaryValue)
 		{
 			BinaryValue = binaryValue;
-			StringValue = string.Concat(binaryValue.Select(b => b.ToString("X2")));
 		}
 
 		public byte[] BinaryValue { get; private set; }
-
-		public string StringValue { get; private set; }
 	}
 }

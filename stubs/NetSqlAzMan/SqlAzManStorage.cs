@@ -22,11 +22,6 @@ namespace NetSqlAzMan
 			this.connectionString = connectionString;
 		}
 
-		public string ConnectionString
-		{
-			get { return connectionString; }
-		}
-
 		public Dictionary<string, IAzManStore> Stores
 		{
 			get
@@ -173,7 +168,7 @@ namespace NetSqlAzMan
 				if (items.TryGetValue(Convert.ToInt32(row["ItemId"]), out item))
 				{
 					string key = Convert.ToString(row["AttributeKey"]);
-					item.Attributes[key] = new SqlAzManAttribute(item, key, row["AttributeValue"] == DBNull.Value ? null : Convert.ToString(row["AttributeValue"]));
+					item.Attributes[key] = new SqlAzManAttribute(row["AttributeValue"] == DBNull.Value ? null : Convert.ToString(row["AttributeValue"]));
 				}
 			}
 			return result;

@@ -1,6 +1,5 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
-using System.Linq;
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 using Syncfusion.Pdf.Graphics;
 
 namespace Syncfusion.Pdf
@@ -9,19 +8,7 @@ namespace Syncfusion.Pdf
 	public class PdfCompositeField : PdfAutomaticField
 	{
 		public PdfCompositeField(PdfFont font, PdfBrush brush, string text, params PdfAutomaticField[] list)
-			: base(font, brush)
 		{
-			Text = text;
-			AutomaticFields = list ?? new PdfAutomaticField[0];
-		}
-
-		public string Text { get; set; }
-
-		public PdfAutomaticField[] AutomaticFields { get; set; }
-
-		internal override string Placeholder
-		{
-			get { return string.Format(Text ?? "", AutomaticFields.Select(f => (object)f.Placeholder).ToArray()); }
 		}
 	}
 }

@@ -1,17 +1,11 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 namespace Syncfusion.Pdf
 {
 	public class PdfDocument
 	{
-		public PdfDocument()
-		{
-			PageSettings = new PdfPageSettings();
-			Template = new PdfDocumentTemplate();
-		}
+		public PdfPageSettings PageSettings { get; } = new PdfPageSettings();
 
-		public PdfPageSettings PageSettings { get; set; }
-
-		public PdfDocumentTemplate Template { get; set; }
+		public PdfDocumentTemplate Template { get; } = new PdfDocumentTemplate();
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 using Syncfusion.Pdf.Graphics;
 
 namespace Syncfusion.Pdf
@@ -7,13 +7,7 @@ namespace Syncfusion.Pdf
 	public class PdfPageNumberField : PdfAutomaticField
 	{
 		public PdfPageNumberField(PdfFont font, PdfBrush brush)
-			: base(font, brush)
 		{
-		}
-
-		internal override string Placeholder
-		{
-			get { return "{page}"; }
 		}
 	}
 }

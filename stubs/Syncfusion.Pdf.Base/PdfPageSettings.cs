@@ -1,29 +1,20 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 using System.Drawing;
 
 namespace Syncfusion.Pdf
 {
 	public class PdfPageSettings
 	{
-		public PdfPageSettings()
+		// Points: A4, the default size, as nothing sets another.
+		public SizeF Size
 		{
-			Size = new SizeF(595, 842);
+			get { return new SizeF(595, 842); }
 		}
-
-		// Points; A4 unless set.
-		public SizeF Size { get; set; }
 
 		public float Width
 		{
 			get { return Size.Width; }
-			set { Size = new SizeF(value, Size.Height); }
-		}
-
-		public float Height
-		{
-			get { return Size.Height; }
-			set { Size = new SizeF(Size.Width, value); }
 		}
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 using System.Drawing;
 using Syncfusion.Pdf.Graphics;
 
@@ -7,18 +7,10 @@ namespace Syncfusion.Pdf
 {
 	public class PdfPageTemplateElement
 	{
-		public PdfPageTemplateElement(RectangleF bounds)
-		{
-			Bounds = bounds;
-			Graphics = new PdfGraphics(bounds.Size);
-		}
-
 		public PdfPageTemplateElement(Rectangle bounds)
-			: this((RectangleF)bounds)
 		{
+			Graphics = new PdfGraphics();
 		}
-
-		public RectangleF Bounds { get; private set; }
 
 		public PdfGraphics Graphics { get; private set; }
 	}

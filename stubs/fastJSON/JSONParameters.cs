@@ -4,6 +4,6 @@ namespace fastJSON
 {
 	public class JSONParameters
 	{
-		public bool InlineCircularReferences { get; set; }
+		public bool InlineCircularReferences { set { } }
 	}
 }

@@ -4,8 +4,6 @@ namespace NetSqlAzMan.Interfaces
 {
 	public interface IAzManApplication
 	{
-		string Name { get; }
-
 		IAzManItem GetItem(string itemName);
 
 		IAzManItem[] GetItems(ItemType itemType);

@@ -4,10 +4,6 @@ namespace NetSqlAzMan.Interfaces
 {
 	public interface IAzManAttribute<T>
 	{
-		T Owner { get; }
-
-		string Key { get; }
-
 		string Value { get; }
 	}
 }

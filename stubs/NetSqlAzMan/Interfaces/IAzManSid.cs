@@ -5,7 +5,5 @@ namespace NetSqlAzMan.Interfaces
 	public interface IAzManSid
 	{
 		byte[] BinaryValue { get; }
-
-		string StringValue { get; }
 	}
 }

@@ -6,8 +6,6 @@ namespace NetSqlAzMan.Interfaces
 {
 	public interface IAzManStore
 	{
-		string Name { get; }
-
 		Dictionary<string, IAzManApplication> Applications { get; }
 	}
 }

@@ -8,7 +8,6 @@ namespace NetSqlAzMan.Interfaces
 		LDAP = 0,
 		Local = 1,
 		Database = 2,
-		Store = 3,
 		Application = 4
 	}
 }

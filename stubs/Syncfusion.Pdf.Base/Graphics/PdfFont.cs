@@ -1,17 +1,8 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 namespace Syncfusion.Pdf.Graphics
 {
 	public abstract class PdfFont
 	{
-		protected PdfFont(string name, float size)
-		{
-			Name = name;
-			Size = size;
-		}
-
-		public string Name { get; private set; }
-
-		public float Size { get; private set; }
 	}
 }

@@ -1,35 +1,22 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
-using System.Collections.Generic;
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 using System.Drawing;
 
 namespace Syncfusion.Pdf.Graphics
 {
-	// Keeps what is drawn on it, in order (Drawn): strings with their bounds, images with their place.
+	// Nothing renders a page template: drawing on it keeps nothing.
 	public class PdfGraphics
 	{
-		private readonly List<string> drawn = new List<string>();
-
-		internal PdfGraphics(SizeF size)
+		internal PdfGraphics()
 		{
-			Size = size;
-		}
-
-		public SizeF Size { get; private set; }
-
-		public IList<string> Drawn
-		{
-			get { return drawn.AsReadOnly(); }
 		}
 
 		public void DrawString(string s, PdfFont font, PdfBrush brush, RectangleF layoutRectangle, PdfStringFormat format)
 		{
-			drawn.Add("text " + layoutRectangle + ": " + s);
 		}
 
 		public void DrawImage(PdfImage image, float x, float y, float width, float height)
 		{
-			drawn.Add("image " + new RectangleF(x, y, width, height));
 		}
 	}
 }

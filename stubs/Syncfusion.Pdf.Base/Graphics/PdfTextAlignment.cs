@@ -1,12 +1,9 @@
-// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): the page templates, fields and drawing calls are kept
-// as a plain record of what was drawn; nothing is rendered.
+// Stand-in for Syncfusion.Pdf, which is not to be had here (paid licence): only the page-template calls of the code (whose
+// callers, ExcelReportLogic.InsertPDFPagesHeader/Footer, nothing calls); nothing is drawn or rendered.
 namespace Syncfusion.Pdf.Graphics
 {
 	public enum PdfTextAlignment
 	{
-		Left,
-		Center,
-		Right,
-		Justify
+		Right
 	}
 }
