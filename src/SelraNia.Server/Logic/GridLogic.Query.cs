@@ -116,6 +116,13 @@ namespace SelraNia.Server.Logic
                 parameters.Add("GroupID", groupID);
                 filters.Add("EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + "dbo.ABCustomFields (NOLOCK) GCF WHERE GCF.DocID = I.DocID AND GCF.FieldID = @GroupFieldID AND GCF.IntValue = @GroupID)");
             }
+            if (solutionID > 0)
+            {
+                // a solution shows the items of its stages' templates (ABStages, ABStageTypes), when it names any
+                filters.Add("(NOT EXISTS (SELECT TOP (1) 1 FROM dbo.ABStageTypes (NOLOCK) ST INNER JOIN dbo.ABStages (NOLOCK) S ON S.StageID = ST.StageID WHERE S.SolutionID = @SolutionID)" +
+                    " OR EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + "dbo.ABDocs (NOLOCK) SD INNER JOIN dbo.ABStageTypes (NOLOCK) ST ON ST.TemplateID = ISNULL(SD.CustomTemplateID, 0)" +
+                    " INNER JOIN dbo.ABStages (NOLOCK) S ON S.StageID = ST.StageID WHERE SD.DocID = I.DocID AND S.SolutionID = @SolutionID))");
+            }
             if (affectedDocID != null)
             {
                 filters.Add(affectedDocID.Count > 0 ? "I.DocID IN (SELECT AF.DocID FROM #AffectingDocIDs AF WHERE AF.Level = " + Math.Max(parentTreeRelation, 0) + ")" : "1 = 0");
