@@ -28,18 +28,17 @@ namespace SelraNia.Jobs
 			}
 			ABTransferQueue transfer = db.FirstOrDefault<ABTransferQueue>("SELECT * FROM ABTransferQueue WHERE TransferID = @0", transferID);
 
-			// a row whose status can't be recorded is not carried out (it would be carried out again at each call)
-			SetStatus(transferID, Status("InProgress"), "");
+			SetStatus(transferID, TransferQueueStatusEnum.InProgress, "");
 			try
 			{
 				Log.ServerLog.Info("TransferQueueWorker: transfer " + transferID + " (" + (TransferTypeEnum)transfer.TransferType + ") from " + transfer.SourceUser + " to " + transfer.TargetUser);
 				Transfer(transfer);
-				SetStatus(transferID, Status("Done"), "");
+				SetStatus(transferID, TransferQueueStatusEnum.Done, "");
 			}
 			catch (Exception ex)
 			{
 				Log.ServerLog.Error("TransferQueueWorker: transfer " + transferID + " failed", ex);
-				SetStatus(transferID, Status("Failed"), ex.Message);
+				SetStatus(transferID, TransferQueueStatusEnum.Failed, ex.Message);
 			}
 		}
 
@@ -70,17 +69,6 @@ namespace SelraNia.Jobs
 		{
 			AdminModal.UsersLogic.UpdateTransferQueueStatus(transferID, status);
 			AdminHubProxy.UpdateTransferQueueStatus(transferID, status, err);
-		}
-
-		// TransferQueueStatusEnum's members are not in the first commit; until the enum has these, no transfer is carried out.
-		private static TransferQueueStatusEnum Status(string name)
-		{
-			TransferQueueStatusEnum status;
-			if (!Enum.TryParse(name, out status) || !Enum.IsDefined(typeof(TransferQueueStatusEnum), status))
-			{
-				throw new InvalidOperationException("TransferQueueStatusEnum has no member " + name + ": the transfer's status can't be recorded");
-			}
-			return status;
 		}
 	}
 }
