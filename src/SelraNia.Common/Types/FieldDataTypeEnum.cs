@@ -47,10 +47,12 @@ namespace SelraNia.Common.Types
 		FixedListType = 112,
 		Folder = 113,
 		HTML = 114,
+		// Integer: DataUtil reads it as the int column (1), but the first commit's _SHELL DocLogic switches on Bool (1) and Integer apart.
 		Integer = 115,
 		LABEL = 116,
 		LIST = 5,
 		Link = 118,
+		// List: DataUtil reads it as the lookup (5); CriteriaInformation.GetCategory lists List and LIST as two cases, so it keeps its own code.
 		List = 119,
 		MLTEXT = 120,
 		AUTOINC = 121,
