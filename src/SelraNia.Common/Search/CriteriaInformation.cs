@@ -72,6 +72,7 @@ namespace SelraNia.Common.Search
                     return FieldDataTypeEnum.DateType;
                 case FieldDataTypeEnum.NumericType:
                 case FieldDataTypeEnum.Numeric:
+                case FieldDataTypeEnum.Float:
                 case FieldDataTypeEnum.Integer:
                 case FieldDataTypeEnum.Decimal:
                     return FieldDataTypeEnum.NumericType;
