@@ -525,8 +525,9 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
             string type = condition.Type ?? "";
             string op = (condition.Operator ?? "=").Trim().ToUpperInvariant();
             bool userValues = UserConditionFields.Contains(field) || string.Equals(type, "User", StringComparison.OrdinalIgnoreCase);
+            bool isList = op == "IN" || op == "NOT IN" || op == "NOTIN";
             var values = (condition.Values ?? new List<string>())
-                .SelectMany(v => (v ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                .SelectMany(v => isList ? (v ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) : new[] { v ?? "" })
                 .Select(v => v.Trim()).Where(v => v.Length > 0)
                 .Select(v => userValues ? v.Split('|')[0] : v).ToList();
             string docRef = condition.ParentItem ? "DC.ParentID" : "I.DocID";
