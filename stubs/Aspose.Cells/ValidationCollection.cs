@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Cells, which is not to be had here (paid licence): the workbook the code builds is a real one, made and
-// saved through NPOI (xlsx, or xls for a workbook read from an xls file). As PDF it writes the cells' text without layout;
+// saved through NPOI (read from xlsx, xls or csv, saved as xlsx). As PDF it writes the cells' text without layout;
 // sheets are not rendered as images.
 using System.Collections.Generic;
 using NPOI.SS.UserModel;
@@ -67,8 +67,6 @@ namespace Aspose.Cells
 					return helper.CreateDateConstraint(op, formula1 ?? "0", null, null);
 				case ValidationType.Decimal:
 					return helper.CreateDecimalConstraint(op, formula1 ?? "0", null);
-				case ValidationType.Custom:
-					return formula1 == null ? null : helper.CreateCustomConstraint(formula1);
 				default:
 					return null;
 			}
@@ -83,20 +81,6 @@ namespace Aspose.Cells
 		{
 			switch (type)
 			{
-				case OperatorType.Between:
-					return NPOI.SS.UserModel.OperatorType.BETWEEN;
-				case OperatorType.Equal:
-					return NPOI.SS.UserModel.OperatorType.EQUAL;
-				case OperatorType.GreaterThan:
-					return NPOI.SS.UserModel.OperatorType.GREATER_THAN;
-				case OperatorType.GreaterOrEqual:
-					return NPOI.SS.UserModel.OperatorType.GREATER_OR_EQUAL;
-				case OperatorType.LessThan:
-					return NPOI.SS.UserModel.OperatorType.LESS_THAN;
-				case OperatorType.LessOrEqual:
-					return NPOI.SS.UserModel.OperatorType.LESS_OR_EQUAL;
-				case OperatorType.NotBetween:
-					return NPOI.SS.UserModel.OperatorType.NOT_BETWEEN;
 				case OperatorType.NotEqual:
 					return NPOI.SS.UserModel.OperatorType.NOT_EQUAL;
 				default:

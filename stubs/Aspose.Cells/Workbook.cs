@@ -1,12 +1,11 @@
 // Stand-in for Aspose.Cells, which is not to be had here (paid licence): the workbook the code builds is a real one, made and
-// saved through NPOI (xlsx, or xls for a workbook read from an xls file). As PDF it writes the cells' text without layout;
+// saved through NPOI (read from xlsx, xls or csv, saved as xlsx). As PDF it writes the cells' text without layout;
 // sheets are not rendered as images.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 
@@ -76,12 +75,6 @@ namespace Aspose.Cells
 				case SaveFormat.Xlsx:
 				case SaveFormat.Auto:
 					WriteTo(Book is XSSFWorkbook ? Book : WorkbookCopy.Copy(Book, new XSSFWorkbook()), stream);
-					break;
-				case SaveFormat.Excel97To2003:
-					WriteTo(Book is HSSFWorkbook ? Book : WorkbookCopy.Copy(Book, new HSSFWorkbook()), stream);
-					break;
-				case SaveFormat.Csv:
-					WriteCsv(stream);
 					break;
 				case SaveFormat.Pdf:
 					WritePdf(stream);
@@ -214,26 +207,6 @@ namespace Aspose.Cells
 					field.Append(c);
 				}
 			}
-		}
-
-		private void WriteCsv(Stream stream)
-		{
-			ISheet sheet = Book.GetSheetAt(0);
-			DataFormatter formatter = new DataFormatter();
-			StringBuilder text = new StringBuilder();
-			for (int r = 0; r <= sheet.LastRowNum; r++)
-			{
-				IRow row = sheet.GetRow(r);
-				List<string> values = new List<string>();
-				for (int c = 0; row != null && c < row.LastCellNum; c++)
-				{
-					string value = formatter.FormatCellValue(row.GetCell(c));
-					values.Add(value.IndexOfAny(new[] { ',', '"', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value);
-				}
-				text.Append(string.Join(",", values)).Append("\r\n");
-			}
-			byte[] bytes = Encoding.UTF8.GetBytes(text.ToString());
-			stream.Write(bytes, 0, bytes.Length);
 		}
 	}
 }

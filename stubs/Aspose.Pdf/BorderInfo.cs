@@ -7,9 +7,9 @@ namespace Aspose.Pdf
 	{
 		public BorderInfo(BorderSide borderSide, float borderWidth, Color borderColor)
 		{
-			bool all = borderSide == BorderSide.All || borderSide == BorderSide.Box;
-			Left = all || borderSide == BorderSide.Left ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
-			Right = all || borderSide == BorderSide.Right ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
+			bool box = borderSide == BorderSide.Box;
+			Left = box ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
+			Right = box ? new GraphInfo { LineWidth = borderWidth, Color = borderColor } : null;
 		}
 
 		public GraphInfo Left { get; set; }

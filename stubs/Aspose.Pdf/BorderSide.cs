@@ -6,11 +6,6 @@ namespace Aspose.Pdf
 	public enum BorderSide
 	{
 		None,
-		Left,
-		Top,
-		Right,
-		Bottom,
-		All,
 		Box
 	}
 }

@@ -8,8 +8,6 @@ namespace Aspose.Pdf
 		None,
 		Left,
 		Center,
-		Right,
-		Justify,
-		FullJustify
+		Right
 	}
 }

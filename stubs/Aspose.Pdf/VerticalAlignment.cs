@@ -7,7 +7,6 @@ namespace Aspose.Pdf
 	{
 		None,
 		Top,
-		Center,
-		Bottom
+		Center
 	}
 }

@@ -5,9 +5,6 @@ namespace Aspose.Words
 {
 	public enum BreakType
 	{
-		ParagraphBreak,
-		PageBreak,
-		LineBreak,
 		SectionBreakNewPage
 	}
 }

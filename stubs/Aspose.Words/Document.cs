@@ -176,11 +176,9 @@ namespace Aspose.Words
 					writer.Save(stream);
 					break;
 				case SaveFormat.Jpeg:
-				case SaveFormat.Png:
 				case SaveFormat.Tiff:
 					PageSetup setup = FirstSection.PageSetup;
-					System.Drawing.Imaging.ImageFormat imageFormat = saveFormat == SaveFormat.Jpeg ? System.Drawing.Imaging.ImageFormat.Jpeg
-						: saveFormat == SaveFormat.Png ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Tiff;
+					System.Drawing.Imaging.ImageFormat imageFormat = saveFormat == SaveFormat.Jpeg ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Tiff;
 					PlaceholderImage.Write(stream, (int)ConvertUtil.PointToPixel(setup.PageWidth), (int)ConvertUtil.PointToPixel(setup.PageHeight), imageFormat);
 					break;
 				default:

@@ -150,15 +150,6 @@ namespace Aspose.Words
 		{
 			switch (breakType)
 			{
-				case BreakType.ParagraphBreak:
-					InsertParagraph();
-					break;
-				case BreakType.LineBreak:
-					Insert(NewRun(new W.Break()));
-					break;
-				case BreakType.PageBreak:
-					Insert(NewRun(new W.Break { Type = W.BreakValues.Page }));
-					break;
 				case BreakType.SectionBreakNewPage:
 					W.SectionProperties properties = CurrentSection.Properties;
 					W.Paragraph before = paragraph.ParagraphElement;

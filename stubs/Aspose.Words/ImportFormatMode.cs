@@ -5,7 +5,6 @@ namespace Aspose.Words
 {
 	public enum ImportFormatMode
 	{
-		UseDestinationStyles,
 		KeepSourceFormatting
 	}
 }

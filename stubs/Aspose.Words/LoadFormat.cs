@@ -9,7 +9,6 @@ namespace Aspose.Words
 		Doc,
 		Docx,
 		Html,
-		Text,
-		Unknown
+		Text
 	}
 }

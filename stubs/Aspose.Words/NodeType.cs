@@ -16,7 +16,6 @@ namespace Aspose.Words
 		BookmarkStart,
 		BookmarkEnd,
 		Run,
-		FieldStart,
-		Shape
+		FieldStart
 	}
 }

@@ -12,7 +12,6 @@ namespace Aspose.Words
 		Html,
 		Text,
 		Jpeg,
-		Png,
 		Tiff
 	}
 }

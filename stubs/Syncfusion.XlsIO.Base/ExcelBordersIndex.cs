@@ -4,8 +4,6 @@ namespace Syncfusion.XlsIO
 {
 	public enum ExcelBordersIndex
 	{
-		DiagonalDown,
-		DiagonalUp,
 		EdgeLeft,
 		EdgeTop,
 		EdgeBottom,

@@ -4,11 +4,6 @@ namespace Syncfusion.XlsIO
 {
 	public enum ExcelClearOptions
 	{
-		ClearAll,
-		ClearContent,
-		ClearFormat,
-		ClearComments,
-		ClearConditionalFormats,
-		ClearDataValidations
+		ClearAll
 	}
 }

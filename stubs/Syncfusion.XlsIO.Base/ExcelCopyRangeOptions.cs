@@ -4,14 +4,6 @@ namespace Syncfusion.XlsIO
 {
 	public enum ExcelCopyRangeOptions
 	{
-		None,
-		UpdateFormulas,
-		UpdateMerges,
-		CopyStyles,
-		CopyShapes,
-		CopyErrorIndicators,
-		CopyConditionalFormats,
-		CopyDataValidations,
 		All
 	}
 }

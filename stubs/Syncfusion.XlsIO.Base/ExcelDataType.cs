@@ -5,12 +5,9 @@ namespace Syncfusion.XlsIO
 	public enum ExcelDataType
 	{
 		Any,
-		Integer,
 		Decimal,
 		User,
 		Date,
-		Time,
-		TextLength,
 		Formula
 	}
 }

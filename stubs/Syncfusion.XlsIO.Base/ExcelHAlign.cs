@@ -7,10 +7,6 @@ namespace Syncfusion.XlsIO
 		HAlignGeneral,
 		HAlignLeft,
 		HAlignCenter,
-		HAlignRight,
-		HAlignFill,
-		HAlignJustify,
-		HAlignCenterAcrossSelection,
-		HAlignDistributed
+		HAlignRight
 	}
 }

@@ -6,8 +6,6 @@ namespace Syncfusion.XlsIO
 	{
 		None,
 		Url,
-		File,
-		Unc,
 		Workbook
 	}
 }

@@ -6,11 +6,7 @@ namespace Syncfusion.XlsIO
 	{
 		None,
 		Thin,
-		Medium,
-		Dashed,
-		Dotted,
 		Thick,
-		Double,
-		Hair
+		Double
 	}
 }

@@ -4,7 +4,6 @@ namespace Syncfusion.XlsIO
 {
 	public enum ExcelSaveType
 	{
-		SaveAsXLS,
-		SaveAsTemplate
+		SaveAsXLS
 	}
 }

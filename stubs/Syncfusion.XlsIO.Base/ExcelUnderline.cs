@@ -6,8 +6,6 @@ namespace Syncfusion.XlsIO
 	{
 		None,
 		Single,
-		Double,
-		SingleAccounting,
-		DoubleAccounting
+		Double
 	}
 }

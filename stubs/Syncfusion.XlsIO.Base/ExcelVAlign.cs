@@ -4,10 +4,6 @@ namespace Syncfusion.XlsIO
 {
 	public enum ExcelVAlign
 	{
-		VAlignTop,
-		VAlignCenter,
-		VAlignBottom,
-		VAlignJustify,
-		VAlignDistributed
+		VAlignTop
 	}
 }

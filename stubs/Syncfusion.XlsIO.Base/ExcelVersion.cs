@@ -6,9 +6,6 @@ namespace Syncfusion.XlsIO
 	{
 		Excel97to2003,
 		Excel2007,
-		Excel2010,
-		Excel2013,
-		Excel2016,
-		Xlsx
+		Excel2013
 	}
 }

@@ -5,7 +5,6 @@ namespace Syncfusion.XlsIO
 	public enum WorksheetVisibility
 	{
 		Visible,
-		Hidden,
-		StrongHidden
+		Hidden
 	}
 }

@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Cells, which is not to be had here (paid licence): the workbook the code builds is a real one, made and
-// saved through NPOI (xlsx, or xls for a workbook read from an xls file). As PDF it writes the cells' text without layout;
+// saved through NPOI (read from xlsx, xls or csv, saved as xlsx). As PDF it writes the cells' text without layout;
 // sheets are not rendered as images.
 using System.IO;
 using NPOI.SS.UserModel;

@@ -9,7 +9,6 @@ namespace Aspose.Pdf.Text
 	public enum FontStyles
 	{
 		Regular = 0,
-		Bold = 1,
-		Italic = 2
+		Bold = 1
 	}
 }

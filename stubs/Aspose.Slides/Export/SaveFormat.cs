@@ -4,8 +4,6 @@ namespace Aspose.Slides.Export
 {
 	public enum SaveFormat
 	{
-		Ppt,
-		Pptx,
 		Pdf,
 		Tiff,
 		Html

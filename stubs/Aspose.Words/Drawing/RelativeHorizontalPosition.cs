@@ -5,9 +5,6 @@ namespace Aspose.Words.Drawing
 {
 	public enum RelativeHorizontalPosition
 	{
-		Margin,
-		Page,
-		Column,
-		Character
+		Page
 	}
 }

@@ -5,9 +5,6 @@ namespace Aspose.Words.Drawing
 {
 	public enum RelativeVerticalPosition
 	{
-		Margin,
-		Page,
-		Paragraph,
-		Line
+		Page
 	}
 }

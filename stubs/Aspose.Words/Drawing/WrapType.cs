@@ -5,11 +5,6 @@ namespace Aspose.Words.Drawing
 {
 	public enum WrapType
 	{
-		None,
-		Inline,
-		TopBottom,
-		Square,
-		Tight,
-		Through
+		Inline
 	}
 }

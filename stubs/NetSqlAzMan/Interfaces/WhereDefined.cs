@@ -5,9 +5,6 @@ namespace NetSqlAzMan.Interfaces
 {
 	public enum WhereDefined : byte
 	{
-		LDAP = 0,
-		Local = 1,
-		Database = 2,
-		Application = 4
+		Database = 2
 	}
 }

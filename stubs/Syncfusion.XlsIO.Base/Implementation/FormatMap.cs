@@ -152,18 +152,10 @@ namespace Syncfusion.XlsIO.Implementation
 			{
 				case ExcelLineStyle.Thin:
 					return BorderStyle.Thin;
-				case ExcelLineStyle.Medium:
-					return BorderStyle.Medium;
-				case ExcelLineStyle.Dashed:
-					return BorderStyle.Dashed;
-				case ExcelLineStyle.Dotted:
-					return BorderStyle.Dotted;
 				case ExcelLineStyle.Thick:
 					return BorderStyle.Thick;
 				case ExcelLineStyle.Double:
 					return BorderStyle.Double;
-				case ExcelLineStyle.Hair:
-					return BorderStyle.Hair;
 				default:
 					return BorderStyle.None;
 			}

@@ -53,7 +53,7 @@ namespace Syncfusion.XlsIO.Implementation
 				return;
 			}
 			ICell cell = RangeOf.Sheet.GetOrCreateCell(RangeOf.Row, RangeOf.Column);
-			HyperlinkType npoiType = type == ExcelHyperLinkType.Workbook ? HyperlinkType.Document : type == ExcelHyperLinkType.File || type == ExcelHyperLinkType.Unc ? HyperlinkType.File : HyperlinkType.Url;
+			HyperlinkType npoiType = type == ExcelHyperLinkType.Workbook ? HyperlinkType.Document : HyperlinkType.Url;
 			IHyperlink link = RangeOf.Sheet.Owner.Book.GetCreationHelper().CreateHyperlink(npoiType);
 			try
 			{

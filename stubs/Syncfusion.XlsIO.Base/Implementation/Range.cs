@@ -280,23 +280,12 @@ namespace Syncfusion.XlsIO.Implementation
 			Clear(ExcelClearOptions.ClearAll);
 		}
 
+		// ClearAll, the one option the code gives: the cells go, values and formats.
 		public void Clear(ExcelClearOptions option)
 		{
 			foreach (ICell cell in Cells(false).ToList())
 			{
-				if (option == ExcelClearOptions.ClearAll || option == ExcelClearOptions.ClearContent)
-				{
-					if (option == ExcelClearOptions.ClearAll)
-					{
-						cell.Row.RemoveCell(cell);
-						continue;
-					}
-					cell.SetBlank();
-				}
-				if (option == ExcelClearOptions.ClearFormat)
-				{
-					cell.CellStyle = Sheet.Owner.Book.GetCellStyleAt(0);
-				}
+				cell.Row.RemoveCell(cell);
 			}
 		}
 

@@ -61,14 +61,6 @@ namespace Syncfusion.XlsIO.Implementation
 					return NPOI.SS.UserModel.HorizontalAlignment.Center;
 				case ExcelHAlign.HAlignRight:
 					return NPOI.SS.UserModel.HorizontalAlignment.Right;
-				case ExcelHAlign.HAlignFill:
-					return NPOI.SS.UserModel.HorizontalAlignment.Fill;
-				case ExcelHAlign.HAlignJustify:
-					return NPOI.SS.UserModel.HorizontalAlignment.Justify;
-				case ExcelHAlign.HAlignCenterAcrossSelection:
-					return NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
-				case ExcelHAlign.HAlignDistributed:
-					return NPOI.SS.UserModel.HorizontalAlignment.Distributed;
 				default:
 					return NPOI.SS.UserModel.HorizontalAlignment.General;
 			}
@@ -80,12 +72,6 @@ namespace Syncfusion.XlsIO.Implementation
 			{
 				case ExcelVAlign.VAlignTop:
 					return NPOI.SS.UserModel.VerticalAlignment.Top;
-				case ExcelVAlign.VAlignCenter:
-					return NPOI.SS.UserModel.VerticalAlignment.Center;
-				case ExcelVAlign.VAlignJustify:
-					return NPOI.SS.UserModel.VerticalAlignment.Justify;
-				case ExcelVAlign.VAlignDistributed:
-					return NPOI.SS.UserModel.VerticalAlignment.Distributed;
 				default:
 					return NPOI.SS.UserModel.VerticalAlignment.Bottom;
 			}

@@ -96,7 +96,7 @@ namespace Syncfusion.XlsIO.Implementation
 		{
 			set
 			{
-				SheetState state = value == WorksheetVisibility.Hidden ? SheetState.Hidden : value == WorksheetVisibility.StrongHidden ? SheetState.VeryHidden : SheetState.Visible;
+				SheetState state = value == WorksheetVisibility.Hidden ? SheetState.Hidden : SheetState.Visible;
 				Owner.Book.SetSheetHidden(Owner.Book.GetSheetIndex(Sheet), state);
 			}
 		}
