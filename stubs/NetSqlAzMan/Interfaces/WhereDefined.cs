@@ -5,10 +5,6 @@ namespace NetSqlAzMan.Interfaces
 {
 	public enum WhereDefined : byte
 	{
-		LDAP = 0,
-		Local = 1,
-		Database = 2,
-		Store = 3,
-		Application = 4
+		Database = 2
 	}
 }
