@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Views;
@@ -9,7 +10,7 @@ using Xunit;
 namespace SelraNia.Server.Tests
 {
 	// The jobs host's queue worker calls QueueLogic.QueueOne: it takes the first waiting ABQueue row, marks it in progress, runs
-	// the delegate of its type and marks it done or, when the delegate fails, failed; the row behind runs at the next call.
+	// the delegate of its type and marks it done (3) or, when the delegate fails, failed (-1); the row behind runs at the next call.
 	public class QueueTests
 	{
 		private class Queue : QueueLogic
@@ -68,8 +69,8 @@ namespace SelraNia.Server.Tests
 			}
 
 			Assert.Contains("WHERE Q.Status = 1", queue.Db.Commands[0]);
-			Assert.Equal(new[] { "2 1", "4 1", "2 2", "3 2" }, queue.Db.Commands.Where(c => c.StartsWith("UPDATE [ABQueue]"))
-				.Select(c => c.Substring(c.IndexOf("[Status] = ") + 11, 1) + " " + c.Substring(c.IndexOf("WHERE [QueueID] = ") + 18)));
+			Assert.Equal(new[] { "2 1", "-1 1", "2 2", "3 2" }, queue.Db.Commands.Where(c => c.StartsWith("UPDATE [ABQueue]"))
+				.Select(c => Regex.Match(c, @"\[Status\] = (-?\d+),.* WHERE \[QueueID\] = (\d+)$").Result("$1 $2")));
 		}
 	}
 }
