@@ -20,7 +20,7 @@ namespace SelraNia.Server.Tests
 			call.Db.Answers.Enqueue(FakeDb.Rows("GUID,PrincipalID,DelegateID,Status,Active,JSON,Error",
 				new object[] { stored, DashboardCall.UserID, DashboardCall.UserID, 1, true, "{\"DocID\":9,\"Template\":{}}", "" }));
 
-			string answer = call.Run(new PublishPollingHandler(), "Key=PublishPolling&DelegateID=5&GUIDs=[\"" + stored + "\",\"" + failed + "\"]");
+			string answer = call.Run(new PublishPollingHandler().HandleRequest, "Key=PublishPolling&DelegateID=5&GUIDs=[\"" + stored + "\",\"" + failed + "\"]");
 
 			Assert.Contains("[ABDocPublish]", call.Db.Commands[0]);
 			Assert.Contains("5", call.Db.Commands[0].Substring(call.Db.Commands[0].IndexOf("WHERE")));

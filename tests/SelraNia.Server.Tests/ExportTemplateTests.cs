@@ -13,7 +13,7 @@ namespace SelraNia.Server.Tests
 		{
 			DashboardCall call = new DashboardCall();
 
-			string answer = call.Run(new DeleteExportTemplateHandler(), "Key=DeleteExportTemplate&DelegateID=5&ViewID=3&AttachID=12");
+			string answer = call.Run(new DeleteExportTemplateHandler().HandleRequest, "Key=DeleteExportTemplate&DelegateID=5&ViewID=3&AttachID=12");
 
 			Assert.Contains("true", answer.ToLowerInvariant());
 			Assert.Equal(2, call.Db.Commands.Count);

@@ -14,7 +14,7 @@ namespace SelraNia.Server.Tests
 			DashboardCall call = new DashboardCall { Role = "Admin" };
 			call.Db.Answers.Enqueue(FakeDb.Rows("FormID,Name,TemplateID,Active,Fields", new object[] { 4, "Request", 8, false, "1,2" }));
 
-			call.Run(new SetActiveExternalFormHandler(), "Key=SetActiveExternalForm&FormID=4&IsActive=true");
+			call.Run(new SetActiveExternalFormHandler().HandleRequest, "Key=SetActiveExternalForm&FormID=4&IsActive=true");
 
 			Assert.Contains("WHERE [FormID] = 4", call.Db.Commands[0]);
 			Assert.StartsWith("UPDATE", call.Db.Commands[1]);

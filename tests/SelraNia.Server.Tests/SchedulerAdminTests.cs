@@ -15,7 +15,7 @@ namespace SelraNia.Server.Tests
 			DashboardCall call = new DashboardCall { Role = "Admin" };
 			call.Db.Answers.Enqueue(FakeDb.Rows("ID,Creator,Enabled", new object[] { "report_1", "ScheduledReport-2-5-55", true }, new object[] { "other", "DEFAULT", false }));
 
-			string answer = call.Run(new SearchScheduledItemsHandler(), "Key=SearchScheduledItems&Type=1");
+			string answer = call.Run(new SearchScheduledItemsHandler().HandleRequest, "Key=SearchScheduledItems&Type=1");
 
 			Assert.EndsWith("FROM QRTZ_SR_TRIGGERS", call.Db.Commands[0]);
 			Assert.Contains("{\"ID\":\"report_1\",\"Enabled\":true,\"Creator\":\"2\"}", answer);
