@@ -1,24 +1,27 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Web;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
+using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using static SelraNia.Server.Common.StaticFields.StaticFields;
 
 namespace SelraNia.Server.Tests
 {
-	// A dashboard call as DataHandler hands it to the handler of its key, behind its licence and token checks: the thread's
-	// session is the token's user (5, in the principal cache), and the web and template modals read and write through Db.
-	// What it replaces is put back when the call ends.
+	// A dashboard or admin console call as DataHandler hands it to the handler of its key, behind its licence and token checks:
+	// the thread's session is the token's user (5, in the principal cache), and the web and template modals and the admin
+	// console's settings read and write through Db. What it replaces is put back when the call ends.
 	public class DashboardCall
 	{
 		public const long UserID = 5;
 		public readonly FakeDb Db = new FakeDb();
 		public string Role = "User";
 		public HttpContext Context;
+		private readonly List<Action> restore = new List<Action>();
 
 		public string Run(Action<HttpContext> handler, string query, params string[] settings)
 		{
@@ -32,15 +35,13 @@ namespace SelraNia.Server.Tests
 
 		private string Run(Action<HttpContext> handler, string query)
 		{
-			FieldInfo web = typeof(WebModal).GetField("_modal", BindingFlags.NonPublic | BindingFlags.Static);
-			PropertyInfo template = typeof(TemplateModal).GetProperty("_Modal", BindingFlags.NonPublic | BindingFlags.Static);
-			object oldWeb = web.GetValue(null), oldTemplate = template.GetValue(null);
 			// Mono's System.Web can't read the application settings under a context made here: the log reads its file's first
 			Log.GetLogPath();
 			StringWriter output = new StringWriter();
 			Context = new HttpContext(new HttpRequest("DataHandler.ashx", "http://server/DataHandler/DataHandler.ashx", query), new HttpResponse(output));
-			web.SetValue(null, new Web(Db));
-			template.SetValue(null, new Template(Db));
+			Put(typeof(WebModal), "_modal", new Web(Db));
+			Put(typeof(TemplateModal), "_Modal", new Template(Db));
+			Put(typeof(AdminModal), "_settingsLogic", new Settings(Db));
 			ServerStaticFields.PrincipalDic[UserID] = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en" };
 			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(UserID, UserID));
 			HttpContext.Current = Context;
@@ -54,9 +55,19 @@ namespace SelraNia.Server.Tests
 				HttpContext.Current = null;
 				CommonSessionInfo.SetThreadSession(null);
 				ServerStaticFields.PrincipalDic.Remove(UserID);
-				web.SetValue(null, oldWeb);
-				template.SetValue(null, oldTemplate);
+				restore.ForEach(put => put());
+				restore.Clear();
 			}
+		}
+
+		private void Put(Type holder, string name, object value)
+		{
+			FieldInfo field = holder.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+			PropertyInfo property = field == null ? holder.GetProperty(name, BindingFlags.NonPublic | BindingFlags.Static) : null;
+			object old = field != null ? field.GetValue(null) : property.GetValue(null);
+			Action<object> set = v => { if (field != null) field.SetValue(null, v); else property.SetValue(null, v); };
+			set(value);
+			restore.Add(() => set(old));
 		}
 
 		private class Web : ServerWebModal
@@ -70,6 +81,13 @@ namespace SelraNia.Server.Tests
 		{
 			private readonly FakeDb db;
 			public Template(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
+		}
+
+		private class Settings : SettingsLogic
+		{
+			private readonly FakeDb db;
+			public Settings(FakeDb db) { this.db = db; }
 			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
 		}
 	}
