@@ -25,7 +25,7 @@ namespace SelraNia.Server.Tests
 			CachedSettings.With(() =>
 			{
 				archive = new Archive();
-				archive.Db.Answers.Enqueue(FakeDb.Rows("DocID", new object[] { 5L }, new object[] { 6L }));
+				archive.Db.Answer(FakeDb.Rows("DocID", new object[] { 5L }, new object[] { 6L }));
 				archive.MoveCloseItemsToArchiveFolder();
 				archive.MoveToArchive();
 			}, "ArchiveEnabled", "False", "AutoArchivePeriod", "30", "ArchiveMaxTransfer", "50");

@@ -17,7 +17,7 @@ namespace SelraNia.Server.Tests
 			string stored = Guid.NewGuid().ToString(), failed = Guid.NewGuid().ToString();
 			EntityBaseCache<ABDocPublish>.SaveItem(failed, new ABDocPublish { GUID = failed, PrincipalID = DashboardCall.UserID, Status = -1, JSON = "{}" });
 			DashboardCall call = new DashboardCall();
-			call.Db.Answers.Enqueue(FakeDb.Rows("GUID,PrincipalID,DelegateID,Status,Active,JSON,Error",
+			call.Db.Answer(FakeDb.Rows("GUID,PrincipalID,DelegateID,Status,Active,JSON,Error",
 				new object[] { stored, DashboardCall.UserID, DashboardCall.UserID, 1, true, "{\"DocID\":9,\"Template\":{}}", "" }));
 
 			string answer = call.Run(new PublishPollingHandler().HandleRequest, "Key=PublishPolling&DelegateID=5&GUIDs=[\"" + stored + "\",\"" + failed + "\"]");

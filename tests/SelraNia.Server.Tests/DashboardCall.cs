@@ -13,8 +13,8 @@ using static SelraNia.Server.Common.StaticFields.StaticFields;
 namespace SelraNia.Server.Tests
 {
 	// A dashboard or admin console call as DataHandler hands it to the handler of its key, behind its licence and token checks:
-	// the thread's session is the token's user (5, in the principal cache), and the web and template modals and the admin
-	// console's settings read and write through Db. What it replaces is put back when the call ends.
+	// the thread's session is the token's user (5, in the principal cache), and the web, template and lookup-table modals and
+	// the admin console's settings read and write through Db. What it replaces is put back when the call ends.
 	public class DashboardCall
 	{
 		public const long UserID = 5;
@@ -41,8 +41,12 @@ namespace SelraNia.Server.Tests
 			Context = new HttpContext(new HttpRequest("DataHandler.ashx", "http://server/DataHandler/DataHandler.ashx", query), new HttpResponse(output));
 			Put(typeof(WebModal), "_modal", new Web(Db));
 			Put(typeof(TemplateModal), "_Modal", new Template(Db));
+			Put(typeof(InfluencingModal), "_Modal", new Influencing(Db));
 			Put(typeof(AdminModal), "_settingsLogic", new Settings(Db));
-			ServerStaticFields.PrincipalDic[UserID] = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en" };
+			// the principal as its load leaves it: with the rights of its role
+			PrincipalItem principal = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en" };
+			new UsersLogic().SetRights(principal);
+			ServerStaticFields.PrincipalDic[UserID] = principal;
 			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(UserID, UserID));
 			HttpContext.Current = Context;
 			try
@@ -81,6 +85,13 @@ namespace SelraNia.Server.Tests
 		{
 			private readonly FakeDb db;
 			public Template(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
+		}
+
+		private class Influencing : InfluencingModal
+		{
+			private readonly FakeDb db;
+			public Influencing(FakeDb db) { this.db = db; }
 			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
 		}
 

@@ -11,7 +11,7 @@ namespace SelraNia.Server.Tests
 		public void GetDotTemplates_ListsEachTemplatesWordAttachments()
 		{
 			DashboardCall call = new DashboardCall { Role = "Admin" };
-			call.Db.Answers.Enqueue(FakeDb.Rows("TemplateID,TemplateName,AttachID,AttachName", new object[] { 8, "Purchase order", 30, "order.dot" }));
+			call.Db.Answer(FakeDb.Rows("TemplateID,TemplateName,AttachID,AttachName", new object[] { 8, "Purchase order", 30, "order.dot" }));
 
 			string answer = call.Run(new GetDotTemplatesHandler().HandleRequest, "Key=GetDotTemplates");
 

@@ -12,7 +12,7 @@ namespace SelraNia.Server.Tests
 		public void SetActiveExternalForm_StoresTheFormsNewState()
 		{
 			DashboardCall call = new DashboardCall { Role = "Admin" };
-			call.Db.Answers.Enqueue(FakeDb.Rows("FormID,Name,TemplateID,Active,Fields", new object[] { 4, "Request", 8, false, "1,2" }));
+			call.Db.Answer(FakeDb.Rows("FormID,Name,TemplateID,Active,Fields", new object[] { 4, "Request", 8, false, "1,2" }));
 
 			call.Run(new SetActiveExternalFormHandler().HandleRequest, "Key=SetActiveExternalForm&FormID=4&IsActive=true");
 

@@ -9,11 +9,11 @@ using SelraNia.Server.Data.Dashboard;
 
 namespace SelraNia.Server.Tests
 {
-	// A database connection for the tests: each query gets the next table of rows the test gives (none left: no rows), and
+	// A database connection for the tests: each query gets the next result sets the test gives (Answer; none left: no rows), and
 	// every command the program runs is recorded as its text with its parameters' values in their places.
 	public class FakeDb : DbConnection
 	{
-		public readonly Queue<DataTable> Answers = new Queue<DataTable>();
+		public readonly Queue<DataTable[]> Answers = new Queue<DataTable[]>();
 		public readonly List<string> Commands = new List<string>();
 		private ConnectionState state = ConnectionState.Closed;
 
@@ -24,6 +24,11 @@ namespace SelraNia.Server.Tests
 			global::NPoco.Database db = new global::NPoco.Database(this, new SqlServerDatabaseType());
 			db.Mappers.Add(new Map());
 			return db;
+		}
+
+		public void Answer(params DataTable[] results)
+		{
+			Answers.Enqueue(results);
 		}
 
 		public static DataTable Rows(string columns, params object[][] rows)
@@ -86,16 +91,16 @@ namespace SelraNia.Server.Tests
 
 			public override object ExecuteScalar()
 			{
-				DataTable rows = Record(true);
+				DataTable rows = Record(true)[0];
 				return rows.Rows.Count > 0 ? rows.Rows[0][0] : null;
 			}
 
 			protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 			{
-				return Record(true).CreateDataReader();
+				return new DataTableReader(Record(true));
 			}
 
-			private DataTable Record(bool query)
+			private DataTable[] Record(bool query)
 			{
 				string text = CommandText;
 				foreach (SqlParameter p in parameters.Parameters.Cast<SqlParameter>().OrderByDescending(p => p.ParameterName.Length))
@@ -103,7 +108,7 @@ namespace SelraNia.Server.Tests
 					text = text.Replace((p.ParameterName.StartsWith("@") ? "" : "@") + p.ParameterName, Convert.ToString(p.Value));
 				}
 				db.Commands.Add(text);
-				return query && db.Answers.Count > 0 ? db.Answers.Dequeue() : new DataTable();
+				return query && db.Answers.Count > 0 ? db.Answers.Dequeue() : new[] { new DataTable() };
 			}
 		}
 	}

@@ -39,7 +39,7 @@ namespace SelraNia.Server.Tests
 		public void AddSubItemsToView_IsQueuedWaiting()
 		{
 			SubItemsQueue queue = new SubItemsQueue();
-			queue.Db.Answers.Enqueue(FakeDb.Rows("ID", new object[] { 42L }));
+			queue.Db.Answer(FakeDb.Rows("ID", new object[] { 42L }));
 
 			queue.AddToQueue(3, 4, new AddSubItemsInfo { TemplateID = 7, DocIDs = new List<long> { 11 } });
 
@@ -55,8 +55,8 @@ namespace SelraNia.Server.Tests
 		{
 			Queue queue = new Queue();
 			string columns = "QueueID,Type,Status,Info,CreatedBy,CreatedByDelegate,CreatedOn,ModifiedOn";
-			queue.Db.Answers.Enqueue(FakeDb.Rows(columns, new object[] { 1, (int)QueueTypeEnum.BindView, 1, "{}", 3, 3, DateTime.Now, DateTime.Now }));
-			queue.Db.Answers.Enqueue(FakeDb.Rows(columns, new object[] { 2, (int)QueueTypeEnum.BindView, 1, "{}", 3, 3, DateTime.Now, DateTime.Now }));
+			queue.Db.Answer(FakeDb.Rows(columns, new object[] { 1, (int)QueueTypeEnum.BindView, 1, "{}", 3, 3, DateTime.Now, DateTime.Now }));
+			queue.Db.Answer(FakeDb.Rows(columns, new object[] { 2, (int)QueueTypeEnum.BindView, 1, "{}", 3, 3, DateTime.Now, DateTime.Now }));
 			QueueLogic.AddToQueueItemDelegatesDic(QueueTypeEnum.BindView, row => { if (row.QueueID == 1) throw new InvalidOperationException("bad view"); return true; });
 			try
 			{

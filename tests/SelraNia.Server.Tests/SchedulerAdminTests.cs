@@ -13,7 +13,7 @@ namespace SelraNia.Server.Tests
 		public void SearchScheduledItems_ListsTheReportsWithTheirCreatorsSubDomain()
 		{
 			DashboardCall call = new DashboardCall { Role = "Admin" };
-			call.Db.Answers.Enqueue(FakeDb.Rows("ID,Creator,Enabled", new object[] { "report_1", "ScheduledReport-2-5-55", true }, new object[] { "other", "DEFAULT", false }));
+			call.Db.Answer(FakeDb.Rows("ID,Creator,Enabled", new object[] { "report_1", "ScheduledReport-2-5-55", true }, new object[] { "other", "DEFAULT", false }));
 
 			string answer = call.Run(new SearchScheduledItemsHandler().HandleRequest, "Key=SearchScheduledItems&Type=1");
 

@@ -12,7 +12,7 @@ namespace SelraNia.Server.Tests
 		public void GetSettings_ShowsTheStoredSettings()
 		{
 			DashboardCall call = new DashboardCall { Role = "Admin" };
-			call.Db.Answers.Enqueue(FakeDb.Rows("SettingKey,SettingValue", new object[] { "AutoRefreshTime", "5" }, new object[] { "SupportEmail", "it@example.com" }));
+			call.Db.Answer(FakeDb.Rows("SettingKey,SettingValue", new object[] { "AutoRefreshTime", "5" }, new object[] { "SupportEmail", "it@example.com" }));
 			var before = AdminStaticFields.Settings;
 			AdminStaticFields.Settings = null;
 			string answer, again;

@@ -11,7 +11,7 @@ namespace SelraNia.Server.Tests
 		public void GetTemplateIDNames_NamesTheAskedTemplates()
 		{
 			DashboardCall call = new DashboardCall();
-			call.Db.Answers.Enqueue(FakeDb.Rows("ID,Name", new object[] { 8, "Purchase order" }, new object[] { 9, "Complaint" }));
+			call.Db.Answer(FakeDb.Rows("ID,Name", new object[] { 8, "Purchase order" }, new object[] { 9, "Complaint" }));
 
 			string answer = call.Run(new GetTemplateIDNamesHandler().HandleRequest, "Key=GetTemplateIDNames&TemplateIDs=[8,9]");
 
