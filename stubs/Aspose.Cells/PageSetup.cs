@@ -6,7 +6,7 @@ using NPOI.SS.Util;
 
 namespace Aspose.Cells
 {
-	// Print settings of a sheet. Margins are in inches. Header pictures are kept but not written into the file.
+	// Print settings of a sheet. Margins are in inches.
 	public class PageSetup
 	{
 		private readonly Worksheet worksheet;
@@ -80,8 +80,6 @@ namespace Aspose.Cells
 			set { Sheet.SetMargin(MarginType.FooterMargin, value); }
 		}
 
-		internal byte[][] HeaderPictures { get; } = new byte[3][];
-
 		// section: 0 left, 1 centre, 2 right; the script uses Excel's codes (&P page, &N pages, &"Font,Style", &size).
 		public void SetHeader(int section, string headerScript)
 		{
@@ -93,9 +91,9 @@ namespace Aspose.Cells
 			Set(Sheet.Footer, section, footerScript);
 		}
 
+		// The picture is not written into the file (NPOI writes no header pictures).
 		public bool SetHeaderPicture(int section, byte[] headerPicture)
 		{
-			HeaderPictures[section] = headerPicture;
 			return true;
 		}
 

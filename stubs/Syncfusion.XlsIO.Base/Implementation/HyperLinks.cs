@@ -8,13 +8,11 @@ namespace Syncfusion.XlsIO.Implementation
 	// The links of a sheet, or those of one range of it.
 	internal class HyperLinks : IHyperLinks
 	{
-		private readonly Worksheet worksheet;
 		private readonly Range range;
 		private readonly List<HyperLink> links;
 
 		public HyperLinks(Worksheet worksheet, Range range)
 		{
-			this.worksheet = worksheet;
 			this.range = range;
 			links = range == null ? new List<HyperLink>() : ((HyperLinks)worksheet.HyperLinks).links;
 		}
