@@ -4,8 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
-using System.Text.RegularExpressions;
 
 namespace Aspose.Pdf
 {
@@ -16,21 +14,18 @@ namespace Aspose.Pdf
 			Pages = new PageCollection();
 		}
 
-		// Reads an existing PDF only as far as its pages: each page object becomes an empty Page.
+		// Reads an existing PDF through PDFsharp only as far as its pages: each page becomes an empty Page of the page's size.
 		public Document(Stream stream)
 			: this()
 		{
-			MemoryStream copy = new MemoryStream();
-			stream.CopyTo(copy);
-			string text = Encoding.GetEncoding(28591).GetString(copy.ToArray());
-			if (!text.StartsWith("%PDF", StringComparison.Ordinal))
+			using (PdfSharp.Pdf.PdfDocument pdf = PdfSharp.Pdf.IO.PdfReader.Open(stream, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
 			{
-				throw new InvalidDataException("The stream is not a PDF document.");
-			}
-			int count = Regex.Matches(text, @"/Type\s*/Page(?![A-Za-z])").Count;
-			for (int i = 0; i < count; i++)
-			{
-				Pages.Add();
+				foreach (PdfSharp.Pdf.PdfPage source in pdf.Pages)
+				{
+					Page page = Pages.Add();
+					page.PageInfo.Width = source.Width.Point;
+					page.PageInfo.Height = source.Height.Point;
+				}
 			}
 		}
 
