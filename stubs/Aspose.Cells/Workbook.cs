@@ -3,9 +3,11 @@
 // sheets are not rendered as images.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using CsvHelper;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 
@@ -145,66 +147,30 @@ namespace Aspose.Cells
 			writer.Save(stream);
 		}
 
+		// Each record a row (comma-separated, UTF-8 unless the stream has a byte order mark); a field that reads as a number
+		// (invariant culture) is a number, any other a string.
 		private static void ReadCsv(Stream stream, ISheet sheet)
 		{
-			string text = new StreamReader(stream, Encoding.UTF8, true).ReadToEnd();
 			int rowIndex = 0;
-			List<string> fields = new List<string>();
-			StringBuilder field = new StringBuilder();
-			bool quoted = false;
-			for (int i = 0; i <= text.Length; i++)
+			CsvReaderOptions options = new CsvReaderOptions { Separator = ',', HasHeader = false, SkipEmptyLines = false, FieldCountMismatch = CsvFieldCountHandling.Allow };
+			using (CsvReader reader = CsvReader.Create(stream, options, true))
 			{
-				char c = i < text.Length ? text[i] : '\n';
-				if (quoted)
+				while (reader.Read())
 				{
-					if (c == '"' && i + 1 < text.Length && text[i + 1] == '"')
+					IRow row = sheet.CreateRow(rowIndex++);
+					for (int col = 0; col < reader.FieldCount; col++)
 					{
-						field.Append('"');
-						i++;
-					}
-					else if (c == '"')
-					{
-						quoted = false;
-					}
-					else
-					{
-						field.Append(c);
-					}
-				}
-				else if (c == '"')
-				{
-					quoted = true;
-				}
-				else if (c == ',')
-				{
-					fields.Add(field.ToString());
-					field.Clear();
-				}
-				else if (c == '\n')
-				{
-					fields.Add(field.ToString().TrimEnd('\r'));
-					field.Clear();
-					if (i < text.Length || fields.Count > 1 || fields[0].Length > 0)
-					{
-						IRow row = sheet.CreateRow(rowIndex++);
-						for (int col = 0; col < fields.Count; col++)
+						string field = reader.GetString(col);
+						double number;
+						if (double.TryParse(field, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
 						{
-							double number;
-							if (double.TryParse(fields[col], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number))
-							{
-								row.CreateCell(col).SetCellValue(number);
-							}
-							else
-							{
-								row.CreateCell(col).SetCellValue(fields[col]);
-							}
+							row.CreateCell(col).SetCellValue(number);
+						}
+						else
+						{
+							row.CreateCell(col).SetCellValue(field);
 						}
 					}
-					fields.Clear();
-				}
-				else
-				{
-					field.Append(c);
 				}
 			}
 		}
