@@ -149,15 +149,35 @@ namespace Aspose.Cells
 				|| value is uint || value is ulong || value is ushort || value is sbyte;
 		}
 
+		// The text of an HTML fragment (through HtmlAgilityPack): a line break for <br> and after each paragraph, div and list item.
 		internal static string HtmlText(string html)
 		{
 			if (string.IsNullOrEmpty(html))
 			{
 				return html;
 			}
-			string text = System.Text.RegularExpressions.Regex.Replace(html, @"<\s*(br|/p|/div|/li)\s*/?>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-			text = System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "");
-			return System.Net.WebUtility.HtmlDecode(text).Trim();
+			HtmlAgilityPack.HtmlDocument document = new HtmlAgilityPack.HtmlDocument();
+			document.LoadHtml(html);
+			System.Text.StringBuilder text = new System.Text.StringBuilder();
+			AppendText(document.DocumentNode, text);
+			return text.ToString().Trim();
+		}
+
+		private static void AppendText(HtmlAgilityPack.HtmlNode node, System.Text.StringBuilder text)
+		{
+			if (node.NodeType == HtmlAgilityPack.HtmlNodeType.Text)
+			{
+				text.Append(System.Net.WebUtility.HtmlDecode(((HtmlAgilityPack.HtmlTextNode)node).Text));
+				return;
+			}
+			foreach (HtmlAgilityPack.HtmlNode child in node.ChildNodes)
+			{
+				AppendText(child, text);
+			}
+			if (node.Name == "br" || node.Name == "p" || node.Name == "div" || node.Name == "li")
+			{
+				text.Append('\n');
+			}
 		}
 	}
 }
