@@ -78,7 +78,6 @@ namespace SelraNia.Common.Search
                     return FieldDataTypeEnum.NumericType;
                 case FieldDataTypeEnum.FixedListType:
                 case FieldDataTypeEnum.List:
-                case FieldDataTypeEnum.LIST:
                     return FieldDataTypeEnum.FixedListType;
                 case FieldDataTypeEnum.EditableListType:
                 case FieldDataTypeEnum.MultiList:

@@ -52,8 +52,8 @@ namespace SelraNia.Common.Types
 		LABEL = 116,
 		LIST = 5,
 		Link = 118,
-		// List: DataUtil reads it as the lookup (5); CriteriaInformation.GetCategory lists List and LIST as two cases, so it keeps its own code.
-		List = 119,
+		// List: DataUtil reads it as the lookup (5)
+		List = 5,
 		MLTEXT = 120,
 		AUTOINC = 121,
 		MULTIPLELIST = 6,
