@@ -71,9 +71,9 @@ namespace SelraNia.Server.Data.Dashboard
                     TableDelegateDic.Add(TableTypeEnum.Templates.ToString(), GetItemsByTemplateTables);
                     TableDelegateDic.Add(TableTypeEnum.Custom.ToString(), GetItemsByCustomFieldTables);
 
-                    TableDelegateDic.Add(StatisticTypeEnum.Users.ToString(), GetItemsByUsersTables);
+                    TableDelegateDic[StatisticTypeEnum.Users.ToString()] = GetItemsByUsersTables;
                     TableDelegateDic.Add(StatisticTypeEnum.Items.ToString(), GetItemsByItemsTables);
-                    TableDelegateDic.Add(StatisticTypeEnum.Custom.ToString(), GetItemsByCustomFieldTables);
+                    TableDelegateDic[StatisticTypeEnum.Custom.ToString()] = GetItemsByCustomFieldTables;
                     TableDelegateDic.Add(StatisticTypeEnum.TemplateCompletions.ToString(), GetItemsByDocsTables);
                     TableDelegateDic.Add(StatisticTypeEnum.TemplateStatistics.ToString(), GetItemsByTemplateTables);
                 }
@@ -86,7 +86,7 @@ namespace SelraNia.Server.Data.Dashboard
                 if (GetItemsForTableDelegateDic.Count == 0)
                 {
                     GetItemsForTableDelegateDic.Add(TableTypeEnum.Custom.ToString(), GetItemsForTableByCustomFieldTables);
-                    GetItemsForTableDelegateDic.Add(StatisticTypeEnum.Custom.ToString(), GetItemsForTableByCustomFieldTables);
+                    GetItemsForTableDelegateDic[StatisticTypeEnum.Custom.ToString()] = GetItemsForTableByCustomFieldTables;
                     GetItemsForTableDelegateDic.Add(StatisticTypeEnum.Items.ToString(), GetItemsForTableDocsTables);
                     GetItemsForTableDelegateDic.Add(TableTypeEnum.Docs.ToString(), GetItemsForTableDocsTables);
                     GetItemsForTableDelegateDic.Add(StatisticTypeEnum.TemplateCompletions.ToString(), GetItemsForTableDocsTables);
