@@ -223,9 +223,9 @@ WHERE P.PrincipalID = @0", principalID);
 			}
 			fp.Emails = db.Fetch<string>("SELECT Email FROM ABEmails (NOLOCK) WHERE PrincipalID = @0", principalID);
 			fp.Members = db.Fetch<long>("SELECT MemberID FROM ABGroupMembers (NOLOCK) WHERE GroupID = @0", principalID).ConvertAll(i => new Members { ID = i });
-			// ABPrincipalRights: PrincipalID acts for PrincipalIDWithRights; ABManagerEmployee: the direct manager of each employee.
-			fp.MyDelegates = db.Fetch<long>("SELECT PrincipalID FROM ABPrincipalRights (NOLOCK) WHERE PrincipalIDWithRights = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
-			fp.DelegatesOf = db.Fetch<long>("SELECT PrincipalIDWithRights FROM ABPrincipalRights (NOLOCK) WHERE PrincipalID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
+			// ABPrincipalRights: PrincipalIDWithRights acts for PrincipalID (SaveDelegateSettings, the delegates' mail); ABManagerEmployee: the direct manager of each employee.
+			fp.MyDelegates = db.Fetch<long>("SELECT PrincipalIDWithRights FROM ABPrincipalRights (NOLOCK) WHERE PrincipalID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
+			fp.DelegatesOf = db.Fetch<long>("SELECT PrincipalID FROM ABPrincipalRights (NOLOCK) WHERE PrincipalIDWithRights = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
 			fp.MyManagers = db.Fetch<long>("SELECT ManagerID FROM ABManagerEmployee (NOLOCK) WHERE EmployeeID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
 			fp.ManagersOf = db.Fetch<long>("SELECT EmployeeID FROM ABManagerEmployee (NOLOCK) WHERE ManagerID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
 			if (includeGroups)
@@ -650,7 +650,7 @@ WHERE P.PrincipalID = @0", principalID);
 			{
 				AssignUserToRole(new User(principal), false);
 				SaveDelegates(principal, false);
-				ReplaceRows(db, "ABPrincipalRights", "PrincipalID", "PrincipalIDWithRights", principal.PrincipalID, principal.DelegatesOf);
+				ReplaceRows(db, "ABPrincipalRights", "PrincipalIDWithRights", "PrincipalID", principal.PrincipalID, principal.DelegatesOf);
 				SaveManagers(principal);
 			}
 			UpdateGroupMemmbersRight(principal.PrincipalID);
@@ -686,7 +686,7 @@ WHERE P.PrincipalID = @0", principalID);
 			var db = GetDB(false);
 			using (var tr = db.GetTransaction())
 			{
-				ReplaceRows(db, "ABPrincipalRights", "PrincipalIDWithRights", "PrincipalID", delegator.PrincipalID, delegator.MyDelegates);
+				ReplaceRows(db, "ABPrincipalRights", "PrincipalID", "PrincipalIDWithRights", delegator.PrincipalID, delegator.MyDelegates);
 				tr.Complete();
 			}
 			if (recalculateSecurity)
