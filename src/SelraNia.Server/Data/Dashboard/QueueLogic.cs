@@ -135,7 +135,7 @@ ORDER BY Q.QueueID ASC
                 var db = GetDB(false);
                 queue.Status = ((int)status);
                 queue.ModifiedOn = DateTime.Now;
-                db.Update("ABQueue", "QueueID", queue);
+                db.Save(queue);
             }
             catch (Exception ex)
             {
