@@ -87,6 +87,11 @@ namespace Microsoft.AspNet.SignalR
 					Poll(context, connection, request.QueryString["messageId"]);
 					break;
 				case "send":
+					if (connection == null)
+					{
+						Fail(context, 400, "The connection is not known.");
+						break;
+					}
 					Send(context, token, user);
 					break;
 				case "abort":

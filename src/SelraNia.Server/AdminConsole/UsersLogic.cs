@@ -485,7 +485,7 @@ WHERE P.PrincipalID = @0", principalID);
 			if (GetPrincipalIDs(user).Count == 0 && !AdminModal.LicenseLogic.SubtractRole(user.Role, user.SubDomainID == -1 ? AdminModal.LicenseLogic.License.SubDomainID : user.SubDomainID))
 			{
 				Log.Error("CreateUser, no licence for role " + user.Role + ", user " + user.DisplayName + " not created");
-				return user;
+				throw new LogicException("No License For Role: " + user.Role, ServerErrorCodes.OperationDisallowedByLicense);
 			}
 			user = CreateUserOrGroup(user, false, true);
 			if (user.ErrorEnum != ErrorEnum.Exists && user.ErrorEnum != ErrorEnum.MoreThenOne)
