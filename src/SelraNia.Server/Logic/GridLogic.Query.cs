@@ -467,8 +467,8 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
             { "EndDate", "CASE WHEN XP.UserStatus = " + OnTimeStatusClose + " THEN XP.StatusDate ELSE NULL END" },
             { "FolderName", "ISNULL(XP.FolderID, 100)" },
             { "ScheduledTo", "XS.ScheduledTo" },
-            { "Attachments", "(SELECT COUNT(*) FROM {0}dbo.ABAttachments (NOLOCK) XA WHERE XA.DocID = X.DocID AND ISNULL(XA.Deleted, 0) = 0)" },
-            { "AttachCount", "(SELECT COUNT(*) FROM {0}dbo.ABAttachments (NOLOCK) XA WHERE XA.DocID = X.DocID AND ISNULL(XA.Deleted, 0) = 0)" },
+            { "Attachments", "(SELECT COUNT(*) FROM {0}dbo.ABAttachments (NOLOCK) XA WHERE XA.DocID = X.DocID)" },
+            { "AttachCount", "(SELECT COUNT(*) FROM {0}dbo.ABAttachments (NOLOCK) XA WHERE XA.DocID = X.DocID)" },
         };
 
         private static readonly HashSet<string> DateConditionFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
