@@ -7,8 +7,9 @@ using SelraNia.Common.Types;
 namespace SelraNia.Common.StateMachines
 {
     /// <summary>
-    /// Gives the state machine of a template: machine 0 is the standard life cycle; other machines are read,
-    /// once, from the table that the loader returns (TemplateLogic.GetStateMachine, the GetStateMachine procedure: one row per
+    /// Gives the state machine of a template (0 for the full life cycle and for items without a template, as
+    /// StateMachineHelper passes it): every machine is read, once, from the table that the loader returns
+    /// (TemplateLogic.GetStateMachine, the GetStateMachine procedure: one row per
     /// transition with the columns Action, Right, FromItemStatus, FromUserStatus, ToItemStatus, ToUserStatus,
     /// status and action names or numbers, empty for any / unchanged).
     /// </summary>
@@ -20,32 +21,12 @@ namespace SelraNia.Common.StateMachines
 
         public static StateMachine LoadMachine(long stateMachineID)
         {
-            if (stateMachineID <= 0)
-            {
-                return _machines.GetOrAdd(0, id => CreateStandardMachine());
-            }
-
             return _machines.GetOrAdd(stateMachineID, LoadFromTable);
         }
 
         public static void Clear()
         {
             _machines.Clear();
-        }
-
-        public static StateMachine CreateStandardMachine()
-        {
-            var machine = new StateMachine(0);
-            machine.Add(ActionName.Publish, null, null, null, StatusEnum.Open, StatusEnum.New)
-                .Add(ActionName.Publish, DocRightsEnum.Owner, null, null, StatusEnum.Open, StatusEnum.Open)
-                .Add(ActionName.Complete, null, null, null, null, StatusEnum.Completed)
-                .Add(ActionName.Complete, DocRightsEnum.Owner, null, null, StatusEnum.Completed, StatusEnum.Completed)
-                .Add(ActionName.Reject, null, null, null, null, StatusEnum.Rejected)
-                .Add(ActionName.Cancel, null, null, null, StatusEnum.Cancelled, StatusEnum.Cancelled)
-                .Add(ActionName.Freeze, null, null, null, StatusEnum.Frozen, StatusEnum.Frozen)
-                .Add(ActionName.Reopen, null, null, null, StatusEnum.Open, StatusEnum.Open)
-                .Add(ActionName.Close, null, null, null, StatusEnum.Closed, StatusEnum.Closed);
-            return machine;
         }
 
         private static StateMachine LoadFromTable(long stateMachineID)
