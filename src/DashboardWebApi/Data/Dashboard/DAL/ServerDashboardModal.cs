@@ -345,6 +345,7 @@ WHERE S.IsPublic = 1 AND S.Active = 1");
 
 			if (loadQueryTemplatesAndFilldate && view.Query != null)
 			{
+				view = JSONHelper.ToObject<ViewItem>(JSONHelper.ToJSON(view)); // a copy: the cached view stays as read
 				if (string.IsNullOrEmpty(view.Query.StringTypes) && view.Query.Types != null && view.Query.Types.Count > 0)
 				{
 					view.Query.StringTypes = string.Join(",", view.Query.Types);
