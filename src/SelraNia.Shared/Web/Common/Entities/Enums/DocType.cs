@@ -3,9 +3,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 	public enum DocType
 	{
 		Doc,
-		Presentation,
+		// An item's DocType is ABDocs.DocType, as DocTypeEnum codes it: the first commit reads 1 as task (ExcelReportLogic, PDFReportLogic).
+		Task = 1,
+		// The first commit gives no code for the names below; numbered after the stored codes (1 task, 2 meeting).
+		Presentation = 3,
 		Request,
-		Task,
 		Timesheet,
 	}
 }
