@@ -2,33 +2,47 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Web;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Data.Dashboard;
+using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using static SelraNia.Server.Common.StaticFields.StaticFields;
 
 namespace SelraNia.Server.Tests
 {
 	// A dashboard or admin console call as DataHandler hands it to the handler of its key, behind its licence and token checks:
-	// the thread's session is the token's user (5, in the principal cache), and the web, template and lookup-table modals and
-	// the admin console's settings read and write through Db. What it replaces is put back when the call ends.
+	// the thread's session is the token's user (5, "ann" as the web server authenticated him, in the principal caches, with
+	// his Delegates), and the dashboard, web, user, template and lookup-table modals and the admin console's settings and
+	// users logic read and write through Db. What it replaces is put back when the call ends.
 	public class DashboardCall
 	{
 		public const long UserID = 5;
+		public const string LoginName = "ann";
 		public readonly FakeDb Db = new FakeDb();
 		public string Role = "User";
 		public HttpContext Context;
+		// those the user acts for (UserType 1) and who act for him, as DASHGetDelegates would give them
+		public List<DelegateItem> Delegates = new List<DelegateItem>();
 		private readonly List<Action> restore = new List<Action>();
+
+		// the handler DataHandler registers under key (some are internal)
+		public static Action<HttpContext> Handler(string key)
+		{
+			var handlers = (Dictionary<string, SelraNia.Server.HttpHandlers.Dashboard.HandlerBase>)typeof(SelraNia.Server.HttpHandlers.Dashboard.DataHandler)
+				.GetField("HandlersDic", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			return handlers[key].HandleRequest;
+		}
 
 		public string Run(Action<HttpContext> handler, string query, params string[] settings)
 		{
 			string answer = null;
-			string[] all = new string[settings.Length + 4];
-			new[] { "ArchiveEnabled", "False", "LoginHeader", "" }.CopyTo(all, 0);
-			settings.CopyTo(all, 4);
+			string[] all = new string[settings.Length + 6];
+			new[] { "ArchiveEnabled", "False", "LoginHeader", "", "DefaultCommandTimeout", "600" }.CopyTo(all, 0);
+			settings.CopyTo(all, 6);
 			CachedSettings.With(() => answer = Run(handler, query), all);
 			return answer;
 		}
@@ -39,15 +53,26 @@ namespace SelraNia.Server.Tests
 			Log.GetLogPath();
 			StringWriter output = new StringWriter();
 			Context = new HttpContext(new HttpRequest("DataHandler.ashx", "http://server/DataHandler/DataHandler.ashx", query), new HttpResponse(output));
+			Put(typeof(DashboardModal), "_modal", new Dashboard(Db));
 			Put(typeof(WebModal), "_modal", new Web(Db));
 			Put(typeof(TemplateModal), "_Modal", new Template(Db));
 			Put(typeof(InfluencingModal), "_Modal", new Influencing(Db));
 			Put(typeof(AdminModal), "_settingsLogic", new Settings(Db));
-			// the principal as its load leaves it: with the rights of its role
+			Put(typeof(AdminModal), "_usersLogic", new Users(Db));
+			Put(typeof(UserModal), "_Modal", new People(Db));
+			// the principal as its load leaves it: with the rights of its role, its work week and its delegates
 			PrincipalItem principal = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en" };
 			new UsersLogic().SetRights(principal);
+			principal.SetWorkWeek();
 			ServerStaticFields.PrincipalDic[UserID] = principal;
+			EntityBaseCache<PrincipalItem>.SaveItem(UserID, principal);
+			EntityBaseCache<PrincipalItem>.SaveItem(LoginName, principal);
+			EntityBaseCache<DelegateItem>.SaveItems(UserID, Delegates);
 			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(UserID, UserID));
+			// DataHandler hands the request's parameters to the thread: the user the web server authenticated (AUTH_USER)
+			LocalDataStoreSlot contextParams = Thread.GetNamedDataSlot("HttpContextParams");
+			object paramsBefore = Thread.GetData(contextParams);
+			HttpContextUtils.SetHttpContextDataToCurrentThread(new Dictionary<string, object> { { "AUTH_USER", LoginName } });
 			HttpContext.Current = Context;
 			try
 			{
@@ -59,6 +84,10 @@ namespace SelraNia.Server.Tests
 				HttpContext.Current = null;
 				CommonSessionInfo.SetThreadSession(null);
 				ServerStaticFields.PrincipalDic.Remove(UserID);
+				EntityBaseCache<PrincipalItem>.RemoveItem(UserID);
+				EntityBaseCache<PrincipalItem>.RemoveItem(LoginName);
+				Thread.SetData(contextParams, paramsBefore);
+				EntityBaseCache<DelegateItem>.RemoveItems(UserID);
 				restore.ForEach(put => put());
 				restore.Clear();
 			}
@@ -66,12 +95,19 @@ namespace SelraNia.Server.Tests
 
 		private void Put(Type holder, string name, object value)
 		{
-			FieldInfo field = holder.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
-			PropertyInfo property = field == null ? holder.GetProperty(name, BindingFlags.NonPublic | BindingFlags.Static) : null;
+			FieldInfo field = holder.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+			PropertyInfo property = field == null ? holder.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static) : null;
 			object old = field != null ? field.GetValue(null) : property.GetValue(null);
 			Action<object> set = v => { if (field != null) field.SetValue(null, v); else property.SetValue(null, v); };
 			set(value);
 			restore.Add(() => set(old));
+		}
+
+		private class Dashboard : ServerDashboardModal
+		{
+			private readonly FakeDb db;
+			public Dashboard(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
 		}
 
 		private class Web : ServerWebModal
@@ -92,6 +128,20 @@ namespace SelraNia.Server.Tests
 		{
 			private readonly FakeDb db;
 			public Influencing(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
+		}
+
+		private class Users : UsersLogic
+		{
+			private readonly FakeDb db;
+			public Users(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
+		}
+
+		private class People : UserModal
+		{
+			private readonly FakeDb db;
+			public People(FakeDb db) { this.db = db; }
 			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
 		}
 
