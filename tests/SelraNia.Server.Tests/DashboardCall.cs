@@ -64,6 +64,7 @@ namespace SelraNia.Server.Tests
 			PrincipalItem principal = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en" };
 			new UsersLogic().SetRights(principal);
 			principal.SetWorkWeek();
+			Delegates.ForEach(d => (d.UserType == 1 ? principal.DelegatesOf : principal.MyDelegates).Add(d));
 			ServerStaticFields.PrincipalDic[UserID] = principal;
 			EntityBaseCache<PrincipalItem>.SaveItem(UserID, principal);
 			EntityBaseCache<PrincipalItem>.SaveItem(LoginName, principal);
