@@ -4,8 +4,8 @@ using Xunit;
 
 namespace SelraNia.Server.Tests
 {
-	// The dashboard's home (GetAllData, GetMyWeeks, SaveHomePage, ...): the user's week, a day a list, with his items due
-	// on each day as DASHGetMyWeek gives them.
+	// The dashboard's home (GetAllData, GetMyWeeks, SaveHomePage, ...): the user's week, his next six work days and any other
+	// day an item of his is due on, each with the items DASHGetMyWeek gives for it.
 	[Collection("Application")]
 	public class HomeTests
 	{
@@ -19,7 +19,7 @@ namespace SelraNia.Server.Tests
 			string answer = call.Run(new GetMyWeeksHandler().HandleRequest, "Key=GetMyWeeks");
 
 			Assert.Equal("EXEC [dbo].[DASHGetMyWeek] 5, 6", Assert.Single(call.Db.Commands).Trim());
-			Assert.Contains("{\"Date\":\"" + DateTime.Today.ToString("yyyy-MM-dd") + "T00:00:00\",\"DayItems\":[]}", answer);
+			Assert.Matches("(\"DayItems\":\\[\\].*){5}", answer);
 			Assert.Contains("{\"Date\":\"" + tomorrow.ToString("yyyy-MM-dd") + "T00:00:00\",\"DayItems\":[{\"DueDate\":\"" + tomorrow.ToString("yyyy-MM-dd") + "T00:00:00\"}]}", answer);
 		}
 	}
