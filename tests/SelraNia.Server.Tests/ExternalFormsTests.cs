@@ -3,8 +3,8 @@ using Xunit;
 
 namespace SelraNia.Server.Tests
 {
-	// The admin console's public forms (GetExternalForms, SaveExternalForm, SetActiveExternalForm): an administrator turns a
-	// form on or off.
+	// The admin console's public forms (GetExternalForms, SaveExternalForm, SetActiveExternalForm): an administrator lists the
+	// forms, each with its header's name and its public link, and turns a form on or off.
 	[Collection("Application")]
 	public class ExternalFormsTests
 	{
