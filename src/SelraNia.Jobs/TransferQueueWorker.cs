@@ -11,21 +11,25 @@ using AdminHubProxy = SelraNia.Server.AdminConsole.SignalR.AbHubProxy;
 namespace SelraNia.Jobs
 {
 	// Carries out the user transfers the admin console queues (TransferUserHendler -> UsersLogic.AddToTransferQueue): the
-	// oldest New row of ABTransferQueue a call. Its status is set in the row (UsersLogic.UpdateTransferQueueStatus) and
-	// sent to the admin console's hub (AbHubProxy.UpdateTransferQueueStatus -> AbHub, which broadcasts it): in progress
-	// before the transfer, done or failed after it. A user's items go through the TransferUser stored procedure and their
+	// oldest New row of ABTransferQueue a call (each row once: the rows after the last one taken). Its status goes the
+	// first commit's one way, to the admin console's hub (AbHubProxy.UpdateTransferQueueStatus -> AbHub, which writes it
+	// in the row through UsersLogic.UpdateTransferQueueStatus and broadcasts it): in progress before the transfer, done
+	// or failed after it. Like the first commit's proxy, a report the hub does not get is logged, not kept. A user's items go through the TransferUser stored procedure and their
 	// scheduled reports through ReportsModal.TrandferUserScheduledReports; chosen items (ByIDs) through TransferDocs.
 	// Delayed rows (IsDelayed: Waiting) are left waiting.
 	public static class TransferQueueWorker
 	{
+		private static long lastTransferID;
+
 		public static void ProcessNew()
 		{
 			var db = AdminModal.UsersLogic.GetDB(false);
-			long transferID = db.FirstOrDefault<long>("SELECT TOP 1 TransferID FROM ABTransferQueue WHERE Status = @0 ORDER BY TransferID", (long)TransferStatusEnum.New);
+			long transferID = db.FirstOrDefault<long>("SELECT TOP 1 TransferID FROM ABTransferQueue WHERE Status = @0 AND TransferID > @1 ORDER BY TransferID", (long)TransferStatusEnum.New, lastTransferID);
 			if (transferID == 0)
 			{
 				return;
 			}
+			lastTransferID = transferID;
 			ABTransferQueue transfer = db.FirstOrDefault<ABTransferQueue>("SELECT * FROM ABTransferQueue WHERE TransferID = @0", transferID);
 
 			SetStatus(transferID, TransferQueueStatusEnum.InProgress, "");
@@ -67,7 +71,6 @@ namespace SelraNia.Jobs
 
 		private static void SetStatus(long transferID, TransferQueueStatusEnum status, string err)
 		{
-			AdminModal.UsersLogic.UpdateTransferQueueStatus(transferID, status);
 			AdminHubProxy.UpdateTransferQueueStatus(transferID, status, err);
 		}
 	}
