@@ -14,7 +14,9 @@ namespace SelraNia.Jobs
 	// oldest New row of ABTransferQueue a call (each row once: the rows after the last one taken). Its status goes the
 	// first commit's one way, to the admin console's hub (AbHubProxy.UpdateTransferQueueStatus -> AbHub, which writes it
 	// in the row through UsersLogic.UpdateTransferQueueStatus and broadcasts it): in progress before the transfer, done
-	// or failed after it. Like the first commit's proxy, a report the hub does not get is logged, not kept. A user's items go through the TransferUser stored procedure and their
+	// or failed after it (in progress only for a transfer that reaches its stored procedure, so that a row failing at once
+	// gets one report, not two the hub could take in either order). Like the first commit's proxy, a report the hub does
+	// not get is logged, not kept. A user's items go through the TransferUser stored procedure and their
 	// scheduled reports through ReportsModal.TrandferUserScheduledReports; chosen items (ByIDs) through TransferDocs.
 	// Delayed rows (IsDelayed: Waiting) are left waiting.
 	public static class TransferQueueWorker
@@ -32,11 +34,10 @@ namespace SelraNia.Jobs
 			lastTransferID = transferID;
 			ABTransferQueue transfer = db.FirstOrDefault<ABTransferQueue>("SELECT * FROM ABTransferQueue WHERE TransferID = @0", transferID);
 
-			SetStatus(transferID, TransferQueueStatusEnum.InProgress, "");
 			try
 			{
 				Log.ServerLog.Info("TransferQueueWorker: transfer " + transferID + " (" + (TransferTypeEnum)transfer.TransferType + ") from " + transfer.SourceUser + " to " + transfer.TargetUser);
-				Transfer(transfer);
+				Transfer(transferID, transfer);
 				SetStatus(transferID, TransferQueueStatusEnum.Done, "");
 			}
 			catch (Exception ex)
@@ -46,7 +47,7 @@ namespace SelraNia.Jobs
 			}
 		}
 
-		private static void Transfer(ABTransferQueue transfer)
+		private static void Transfer(long transferID, ABTransferQueue transfer)
 		{
 			string jobTitle = AdminModal.UsersLogic.GetFullPrincipal(transfer.CreatedBy).JobTitle;
 			string sourceJobTitle = AdminModal.UsersLogic.GetFullPrincipal(transfer.SourceUser).JobTitle;
@@ -54,12 +55,14 @@ namespace SelraNia.Jobs
 			switch ((TransferTypeEnum)transfer.TransferType)
 			{
 				case TransferTypeEnum.ByUser:
+					SetStatus(transferID, TransferQueueStatusEnum.InProgress, "");
 					AdminCommands.TransferUser(transfer.CreatedBy, jobTitle, transfer.SourceUser, sourceJobTitle, transfer.TargetUser, targetJobTitle);
 					WebModal.ReportsModal.TrandferUserScheduledReports(transfer.SourceUser, transfer.TargetUser);
 					break;
 
 				case TransferTypeEnum.ByIDs:
 					long[] docIDs = (transfer.ExtraInfo ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToArray();
+					SetStatus(transferID, TransferQueueStatusEnum.InProgress, "");
 					AdminCommands.TransferDocs(transfer.CreatedBy, jobTitle, transfer.SourceUser, sourceJobTitle, transfer.TargetUser, targetJobTitle, docIDs);
 					break;
 
