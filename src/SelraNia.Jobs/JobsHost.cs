@@ -200,7 +200,8 @@ namespace SelraNia.Jobs
 			catch (Exception ex)
 			{
 				// the whole error once; while the same error comes back, its message only
-				string text = ex.GetBaseException().Message;
+				// (its first line: SqlClient repeats the connection error a varying number of times)
+				string text = ex.GetBaseException().Message.Split(new[] { '\r', '\n' }, 2)[0];
 				bool again;
 				lock (lastErrors)
 				{
