@@ -125,6 +125,7 @@ namespace SelraNia.Jobs
 				if (pending.Count > 0)
 				{
 					Log.ServerLog.Info("Jobs host: " + pending.Count + " start(s) tried again in " + RetryInterval.TotalSeconds + " s");
+					Console.WriteLine("Jobs host: " + pending.Count + " start(s) tried again in " + RetryInterval.TotalSeconds + " s");
 					if (retryTimer == null)
 					{
 						retryTimer = new Timer(StartPending, null, RetryInterval, Timeout.InfiniteTimeSpan);
