@@ -125,6 +125,7 @@ namespace SelraNia.Jobs
 				if (pending.Count > 0)
 				{
 					Log.ServerLog.Info("Jobs host: " + pending.Count + " start(s) tried again in " + RetryInterval.TotalSeconds + " s");
+					Console.WriteLine("Jobs host: " + pending.Count + " start(s) tried again in " + RetryInterval.TotalSeconds + " s");
 					if (retryTimer == null)
 					{
 						retryTimer = new Timer(StartPending, null, RetryInterval, Timeout.InfiniteTimeSpan);
@@ -200,7 +201,8 @@ namespace SelraNia.Jobs
 			catch (Exception ex)
 			{
 				// the whole error once; while the same error comes back, its message only
-				string text = ex.GetBaseException().Message;
+				// (its first line: SqlClient repeats the connection error a varying number of times)
+				string text = ex.GetBaseException().Message.Split(new[] { '\r', '\n' }, 2)[0];
 				bool again;
 				lock (lastErrors)
 				{
