@@ -31,5 +31,12 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 		public List<SolutionItem> Solutions { get; set; }
 		public List<Statistic> Statistics { get; set; }
 		public List<Views.ViewItem> Views { get; set; }
+
+		public MainData()
+		{
+			Items = new List<Item>();
+			ABTables = new List<Tables.ABTable>();
+			Views = new List<Views.ViewItem>();
+		}
 	}
 }
