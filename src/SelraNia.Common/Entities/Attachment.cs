@@ -18,8 +18,11 @@ namespace SelraNia.Common.Entities
 		public string DisplayText { get { return Get("DisplayText", (string)null); } set { Set("DisplayText", value); } }
 		public AttachmentTypeEnum AttachType { get { return Get("AttachType", default(AttachmentTypeEnum)); } set { Set("AttachType", value); } }
 		public int Size { get { return Get("Size", 0); } set { Set("Size", value); } }
-		public long CreatedByDelegate { get { return Get("CreatedByDelegate", 0L); } set { Set("CreatedByDelegate", value); } }
-		public DateTime AttachedOn { get { return Get("AttachedOn", CreatedOn); } set { Set("AttachedOn", value); } }
+		// ABAttachments names its creator AttachedBy / AttachedByDelegate / AttachedOn (AddAttachment's parameters, the item SQL's columns).
+		public new long CreatedBy { get { return Get("AttachedBy", 0L); } set { Set("AttachedBy", value); } }
+		public new DateTime CreatedOn { get { return AttachedOn; } set { AttachedOn = value; } }
+		public long CreatedByDelegate { get { return Get("AttachedByDelegate", 0L); } set { Set("AttachedByDelegate", value); } }
+		public DateTime AttachedOn { get { return Get("AttachedOn", base.CreatedOn); } set { Set("AttachedOn", value); } }
 		public byte[] BinaryData { get { return Get("BinaryData", (byte[])null); } set { Set("BinaryData", value); } }
 
 		private Doc Doc
