@@ -14,12 +14,12 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public bool IsPublic { get; set; }
 		public string Lang { get; set; }
 		public string Name { get; set; }
-		public string Properties { get; set; }
+		public Dictionary<string, string> Properties { get; set; }
 		public Views.ColumnItem.SectionEnum Section { get; set; }
 		public string SeriesField { get; set; }
 		public bool ShowLabels { get; set; }
 		public bool ShowTotalColumn { get; set; }
-		public string Sort { get; set; }
+		public SortItem Sort { get; set; }
 		public long StatisticID { get; set; }
 		public Enums.StatisticTypeEnum StatisticType { get; set; }
 		public long ViewID { get; set; }
@@ -28,12 +28,13 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public bool Active { get; set; }
 		public bool IsSolutionsOnly { get; set; }
 
-		// The statistic's sort (a SortItem) and properties (name -> value) come from the database as SortJSON and PropertiesJSON.
+		// The statistic's sort (a SortItem) and properties (name -> value) come from the database as SortJSON and PropertiesJSON;
+		// SaveStatistic writes them back with JSONHelper.ToJSON, as SolutionsLogic reads ABStatistics' Sort and Properties.
 		public void ParseSort()
 		{
 			if (!string.IsNullOrEmpty(SortJSON))
 			{
-				Sort = SortJSON;
+				Sort = Newtonsoft.Json.JsonConvert.DeserializeObject<SortItem>(SortJSON);
 			}
 		}
 
@@ -41,27 +42,14 @@ namespace SelraNia.Shared.Web.Common.Entities
 		{
 			if (!string.IsNullOrEmpty(PropertiesJSON))
 			{
-				Properties = PropertiesJSON;
+				Properties = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(PropertiesJSON);
 			}
 		}
 
 		public string GetProperty(Enums.StatisticPropertiesEnum property, string defaultValue)
 		{
-			if (string.IsNullOrEmpty(Properties))
-			{
-				return defaultValue;
-			}
-			Dictionary<string, string> properties;
-			try
-			{
-				properties = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(Properties);
-			}
-			catch (Newtonsoft.Json.JsonException)
-			{
-				return defaultValue;
-			}
 			string value;
-			return properties != null && properties.TryGetValue(property.ToString(), out value) && value != null ? value : defaultValue;
+			return Properties != null && Properties.TryGetValue(property.ToString(), out value) && value != null ? value : defaultValue;
 		}
 	}
 }
