@@ -19,6 +19,8 @@ namespace SelraNia.Shared.Web.Common.Entities.TopSql
 		public string Lang { get; set; }
 		public string Name { get; set; }
 		public long ViewID { get; set; }
+		// the view's Query column (INSERT INTO ABViews (…, Query, …) with _Query, SolutionsLogic)
+		[Column("Query")]
 		public string _Query { get; set; }
 	}
 }
