@@ -24,9 +24,6 @@ namespace SelraNia.Server.Logic
     public partial class GridLogic
     {
         private const int OnTimeStatusClose = 8;
-        private const int OnTimeStatusLate = -1;
-        private const int OnTimeStatusCloseToDueDate = -2;
-        private const int OnTimeStatusOnTime = -3;
 
         [ThreadStatic]
         private static bool treeViewQuery;
@@ -294,11 +291,11 @@ END
         {
             int days = SettingsModal.Modal.GetServerSettings("CloseToDueDateDays", 1);
             return @",CASE
-		WHEN I.Status = " + OnTimeStatusClose + @" THEN " + OnTimeStatusClose + @"
-		WHEN I.DueDate IS NULL THEN " + OnTimeStatusOnTime + @"
-		WHEN I.DueDate < GETDATE() THEN " + OnTimeStatusLate + @"
-		WHEN I.DueDate < DATEADD(DAY, " + days.ToString(CultureInfo.InvariantCulture) + @", GETDATE()) THEN " + OnTimeStatusCloseToDueDate + @"
-		ELSE " + OnTimeStatusOnTime + @"
+		WHEN I.Status = " + OnTimeStatusClose + @" THEN " + (int)DashboardOnTimeStatusEnum.DoneWithinTarget + @"
+		WHEN I.DueDate IS NULL THEN " + (int)DashboardOnTimeStatusEnum.NotApplicable + @"
+		WHEN I.DueDate < GETDATE() THEN " + (int)DashboardOnTimeStatusEnum.Late + @"
+		WHEN I.DueDate < DATEADD(DAY, " + days.ToString(CultureInfo.InvariantCulture) + @", GETDATE()) THEN " + (int)DashboardOnTimeStatusEnum.InJeopardy + @"
+		ELSE " + (int)DashboardOnTimeStatusEnum.InTarget + @"
 	END";
         }
 
