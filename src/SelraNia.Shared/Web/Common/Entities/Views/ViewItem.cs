@@ -5,6 +5,14 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class ViewItem
 	{
+		// A new view has its columns and a query with a period: the first commit's callers write new ViewItem() and then
+		// view.Query.DateRange.RecalcDates(), view.Query.ShowArchived = …, view.Columns.Count.
+		public ViewItem()
+		{
+			Columns = new List<ColumnItem>();
+			Query = new QueryItem() { DateRange = new DateRange() };
+		}
+
 		public bool Active { get; set; }
 		public List<Views.ColumnItem> Columns { get; set; }
 		public string ColumnsJSON { get; set; }
