@@ -111,7 +111,7 @@ namespace SelraNia.Server.AdminConsole
 			var result = db.Fetch<IDNameItem>(@"
 WITH R (ItemId) AS
 (
-	SELECT @0
+	SELECT CAST(@0 AS INT)
 	UNION ALL
 	SELECT H.ItemId FROM netsqlazman_ItemsHierarchyTable H INNER JOIN R ON H.MemberOfItemId = R.ItemId
 )

@@ -47,7 +47,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public string Role { get; set; }
 		public long RoleID { get; set; }
 		public List<IDNameItem> Roles { get; set; }
-		public DateTime? Signature { get; set; }
+		public string Signature { get; set; }
 		public long SubDomainID { get; set; }
 		public string SubDomains { get; set; }
 		public string SubDomainsLocalAdmin { get; set; }
