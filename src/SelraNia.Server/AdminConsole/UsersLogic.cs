@@ -66,7 +66,10 @@ namespace SelraNia.Server.AdminConsole
 
 		#region Roles
 
-		/// <summary>The roles of the authorization store, plus NotifyOnly (-2), loaded once.</summary>
+		/// <summary>
+		/// The roles of the authorization store in their sort order (the role's attribute, as the first commit's users count orders them;
+		/// LicenseLogic's cascading takes each role's parent from this order), plus NotifyOnly (-2), loaded once.
+		/// </summary>
 		public List<IDNameItem> UserRoles
 		{
 			get
@@ -76,7 +79,8 @@ namespace SelraNia.Server.AdminConsole
 					if (userRoles == null)
 					{
 						var db = GetDB(false);
-						var roles = db.Fetch<IDNameItem>("SELECT ItemId AS ID, Name FROM netsqlazman_ItemsTable (NOLOCK) WHERE ItemType = 0 ORDER BY Name");
+						var roles = db.Fetch<IDNameItem>(@"SELECT I.ItemId AS ID, I.Name FROM netsqlazman_ItemsTable (NOLOCK) I WHERE I.ItemType = 0
+							ORDER BY (SELECT MIN(CAST(A.AttributeValue AS INT)) FROM netsqlazman_ItemAttributesTable (NOLOCK) A WHERE A.ItemId = I.ItemId), I.Name");
 						roles.Add(new IDNameItem { ID = NotifyOnlyRoleID, Name = UserRoleEnum.NotifyOnly.ToString() });
 						userRoles = roles;
 					}
