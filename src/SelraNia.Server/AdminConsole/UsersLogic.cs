@@ -225,7 +225,7 @@ WHERE P.PrincipalID = @0", principalID);
 				Log.Warn("GetFullPrincipal, principal " + principalID + " is not of sub domain " + subdomainId);
 				return new FullPrincipal { PrincipalID = -1 };
 			}
-			fp.Emails = db.Fetch<string>("SELECT Email FROM ABEmails (NOLOCK) WHERE PrincipalID = @0", principalID);
+			fp.Emails = db.Fetch<string>("SELECT Email FROM ABEmails (NOLOCK) WHERE PrincipalID = @0 ORDER BY ISNULL(IsPrimary, 0) DESC", principalID);
 			fp.Members = db.Fetch<long>("SELECT MemberID FROM ABGroupMembers (NOLOCK) WHERE GroupID = @0", principalID).ConvertAll(i => new Members { ID = i });
 			// ABPrincipalRights: PrincipalIDWithRights acts for PrincipalID (SaveDelegateSettings, the delegates' mail); ABManagerEmployee: the direct manager of each employee.
 			fp.MyDelegates = db.Fetch<long>("SELECT PrincipalIDWithRights FROM ABPrincipalRights (NOLOCK) WHERE PrincipalID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
@@ -580,7 +580,7 @@ WHERE P.PrincipalID = @0", principalID);
 				VALUES (@0, @1, @2, @3, @4); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)",
 				user.DisplayName, user.LoginName ?? "", PrimaryEmail(user), user.IsGroup ? PrincipalTypeGroup : PrincipalTypeUser, user.IsNT ? AuthenticationNT : AuthenticationForms);
 			db.Execute(@"INSERT INTO ABUsers (PrincipalID, ClientType, UserType, SubDomainID, Department, JobTitle, IsExternal, IsVirtual)
-				VALUES (@0, @1, @2, @3, @4, @5, 0, 0)",
+				VALUES (@0, @1, @2, NULLIF(@3, -1), @4, @5, 0, 0)",
 				id, (int)user.ClientType, user.IsDisabled ? UserTypeDisabled : (int)user.Type, user.SubDomainID, user.Department ?? "", user.JobTitle ?? "");
 			Log.Debug("InsertPrincipal, new principal " + id + " (" + user.DisplayName + ")");
 			return id;
@@ -590,7 +590,7 @@ WHERE P.PrincipalID = @0", principalID);
 		{
 			db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3 WHERE PrincipalID = @0",
 				user.PrincipalID, user.DisplayName, user.LoginName ?? "", PrimaryEmail(user));
-			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = @3, UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
+			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(@3, -1), UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
 				user.PrincipalID, user.Department ?? "", user.JobTitle ?? "", user.SubDomainID, user.IsDisabled ? UserTypeDisabled : (int)user.Type);
 		}
 
@@ -604,6 +604,7 @@ WHERE P.PrincipalID = @0", principalID);
 			return EmailsOf(user).FirstOrDefault() ?? "";
 		}
 
+		// The first e-mail is the primary one (ABEmails.IsPrimary, which the dashboard's user search joins on).
 		private static void SaveEmails(Database db, long principalID, List<string> emails)
 		{
 			db.Execute("DELETE FROM ABEmails WHERE PrincipalID = @0", principalID);
@@ -611,9 +612,11 @@ WHERE P.PrincipalID = @0", principalID);
 			{
 				return;
 			}
+			bool isPrimary = true;
 			foreach (string email in emails.Where(e => !string.IsNullOrWhiteSpace(e)).Distinct(StringComparer.OrdinalIgnoreCase))
 			{
-				db.Execute("INSERT INTO ABEmails (PrincipalID, Email) VALUES (@0, @1)", principalID, email.Trim());
+				db.Execute("INSERT INTO ABEmails (PrincipalID, Email, IsPrimary) VALUES (@0, @1, @2)", principalID, email.Trim(), isPrimary);
+				isPrimary = false;
 			}
 		}
 
@@ -634,12 +637,14 @@ WHERE P.PrincipalID = @0", principalID);
 			using (var tr = db.GetTransaction())
 			{
 				var emails = principal.Emails != null && principal.Emails.Count > 0 ? principal.Emails : new List<string> { principal.Email };
+				emails = emails.OrderBy(e => string.Equals(e, principal.Email, StringComparison.OrdinalIgnoreCase) ? 0 : 1).ToList();
 				db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3, Authentication = @4 WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.PrincipalName, principal.LoginName ?? "", emails.FirstOrDefault() ?? "", principal.IsNT ? AuthenticationNT : AuthenticationForms);
-				db.Execute(@"UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = @3, IsExternal = @4, IsVirtual = @5,
-					ClientType = @6, UserType = CASE WHEN @7 = 1 THEN @8 WHEN UserType = @8 THEN @9 ELSE UserType END WHERE PrincipalID = @0",
+				db.Execute(@"UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(@3, -1), IsExternal = @4, IsVirtual = @5,
+					ClientType = CASE WHEN @6 = @10 THEN @10 WHEN ClientType = @10 THEN @6 ELSE ClientType END,
+					UserType = CASE WHEN @7 = 1 THEN @8 WHEN UserType = @8 THEN @9 ELSE UserType END WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.Department ?? "", principal.JobTitle ?? "", principal.SubDomainID, principal.IsExternal, principal.IsVirtual,
-					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User);
+					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User, (int)ClientType.Web);
 				if (principal.Role == "Group")
 				{
 					SaveGroupMembers(db, principal.PrincipalID, (principal.Members ?? new List<Members>()).ConvertAll(i => i.ID));
@@ -742,11 +747,19 @@ WHERE P.PrincipalID = @0", principalID);
 			}
 		}
 
-		/// <summary>Recalculates the rights that come from group membership (-1: of every group).</summary>
+		/// <summary>
+		/// Recalculates the rights that come from group membership (ABGroupMembersRelations) through the first commit's
+		/// UpdateGroupMembersRelationsForGroup: of the group, or of the groups the principal is a member of (-1: of every group).
+		/// </summary>
 		public void UpdateGroupMemmbersRight(long principalID)
 		{
 			var db = GetDB(false);
-			db.Execute("EXEC UpdateGroupMembersRights @0", principalID);
+			var groupIDs = db.Fetch<long>(@"SELECT PrincipalID FROM ABPrincipals (NOLOCK) WHERE PrincipalType = @0
+				AND (@1 = -1 OR PrincipalID = @1 OR PrincipalID IN (SELECT GroupID FROM ABGroupMembers (NOLOCK) WHERE MemberID = @1))", PrincipalTypeGroup, principalID);
+			foreach (long groupID in groupIDs)
+			{
+				db.Execute(";EXEC dbo.UpdateGroupMembersRelationsForGroup @0", groupID);
+			}
 		}
 
 		/// <summary>Moves the users of the main domain whose e-mail domain belongs to a sub domain's license to that sub domain.</summary>
