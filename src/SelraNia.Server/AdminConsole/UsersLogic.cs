@@ -515,17 +515,31 @@ WHERE P.PrincipalID = @0", principalID);
 				user.ErrorEnum = ErrorEnum.MoreThenOne;
 				return user;
 			}
+			if (existing.Count == 1 && !overwrite)
+			{
+				user.PrincipalID = existing[0];
+				user.ErrorEnum = ErrorEnum.Exists;
+				return user;
+			}
+			// The members are saved first, each on its own connection: their reads of ABPrincipals and ABEmails would wait on this transaction's rows.
+			var memberIDs = new List<long>();
+			if (user.IsGroup && addMembers && user.Members != null)
+			{
+				foreach (User member in user.Members)
+				{
+					var saved = CreateUserOrGroup(member, overwrite, false, user.SubDomainID);
+					if (saved.PrincipalID > 0)
+					{
+						memberIDs.Add(saved.PrincipalID);
+					}
+				}
+			}
 			var db = GetDB(false);
 			using (var tr = db.GetTransaction())
 			{
 				if (existing.Count == 1)
 				{
 					user.PrincipalID = existing[0];
-					if (!overwrite)
-					{
-						user.ErrorEnum = ErrorEnum.Exists;
-						return user;
-					}
 					UpdatePrincipal(db, user);
 				}
 				else
@@ -535,15 +549,6 @@ WHERE P.PrincipalID = @0", principalID);
 				SaveEmails(db, user.PrincipalID, EmailsOf(user));
 				if (user.IsGroup && addMembers && user.Members != null)
 				{
-					var memberIDs = new List<long>();
-					foreach (User member in user.Members)
-					{
-						var saved = CreateUserOrGroup(member, overwrite, false, user.SubDomainID);
-						if (saved.PrincipalID > 0)
-						{
-							memberIDs.Add(saved.PrincipalID);
-						}
-					}
 					SaveGroupMembers(db, user.PrincipalID, memberIDs);
 				}
 				tr.Complete();
