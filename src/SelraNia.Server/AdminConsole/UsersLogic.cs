@@ -112,8 +112,7 @@ namespace SelraNia.Server.AdminConsole
 				}
 			}
 			var db = GetDB(true);
-			var result = db.Fetch<IDNameItem>(@"
-WITH R (ItemId) AS
+			var result = db.Fetch<IDNameItem>(@";WITH R (ItemId) AS
 (
 	SELECT CAST(@0 AS INT)
 	UNION ALL
