@@ -27,6 +27,8 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public int DefaultOptionFlags { get; set; }
 		public int DefaultOptionFlagsValue { get; set; }
 		public List<DelegateItem> DelegatesOf { get; set; }
+		// Department, JobTitle: what GetPrincipalBaseSql adds for the admin console's users grid; IsDisabled, IsExternal: ABUsers' state it selects.
+		public string Department { get; set; }
 		public int DocumentsNotificationOptionsValue { get; set; }
 		public string Email { get; set; }
 		public DashboardItem HomePage { get; set; }
@@ -34,11 +36,14 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public bool IsAdmin { get; set; }
 		public bool IsAdminConsoleAllowed { get; set; }
 		public bool IsDispatcherSettingsChangeAllowed { get; set; }
+		public bool IsDisabled { get; set; }
 		public bool IsDocSettingsChangeAllowed { get; set; }
+		public bool IsExternal { get; set; }
 		public bool IsNT { get; set; }
 		public bool IsReportingAllowed { get; set; }
 		public bool IsVirtual { get; set; }
 		public bool IsWeb { get; set; }
+		public string JobTitle { get; set; }
 		public string Lang { get; set; }
 		public DateTime LastLoginTime { get; set; }
 		public string LoginName { get; set; }
