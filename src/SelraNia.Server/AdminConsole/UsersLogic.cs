@@ -673,6 +673,8 @@ WHERE P.PrincipalID = @0", principalID);
 				SaveManagers(principal);
 			}
 			UpdateGroupMemmbersRight(principal.PrincipalID);
+			// the principal is read again with what was saved (its role, rights and state), not kept from before
+			PrincipalInfo.RemoveFromCache(new PrincipalItem { PrincipalID = principal.PrincipalID, LoginName = principal.LoginName ?? "" });
 		}
 
 		/// <summary>
