@@ -6,8 +6,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class PrincipalItem : Base.PrincipalBase
 	{
+		// -1 until a principal is read (the callers' "not found": WriteLoginAttemptToLog, GetPrincipalIDLoginHeader, GetAllData).
 		public PrincipalItem()
 		{
+			PrincipalID = -1;
 			DelegatesOf = new List<DelegateItem>();
 			MyDelegates = new List<DelegateItem>();
 		}
