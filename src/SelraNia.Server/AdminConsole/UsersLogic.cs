@@ -226,9 +226,10 @@ WHERE P.PrincipalID = @0", principalID);
 			}
 			// A user of the main domain (no SubDomainID) is of the main licence, by whose SubDomainID SaveUserOrGroup counts its role
 			// (LicenseLogic.SubtractAndAddRole) and keeps an Administrator an Administrator, as the admin console's sub domain list names it.
-			if (fp.SubDomainID == -1)
+			LicenseItem mainLicense = fp.SubDomainID == -1 ? AdminModal.LicenseLogic.License : null;
+			if (mainLicense != null)
 			{
-				fp.SubDomainID = AdminModal.LicenseLogic.License.SubDomainID;
+				fp.SubDomainID = mainLicense.SubDomainID;
 			}
 			fp.Emails = db.Fetch<string>("SELECT Email FROM ABEmails (NOLOCK) WHERE PrincipalID = @0 ORDER BY ISNULL(IsPrimary, 0) DESC", principalID);
 			fp.Members = db.Fetch<long>("SELECT MemberID FROM ABGroupMembers (NOLOCK) WHERE GroupID = @0", principalID).ConvertAll(i => new Members { ID = i });
