@@ -66,7 +66,10 @@ namespace SelraNia.Server.AdminConsole
 
 		#region Roles
 
-		/// <summary>The roles of the authorization store, plus NotifyOnly (-2), loaded once.</summary>
+		/// <summary>
+		/// The roles of the authorization store in their sort order (the role's attribute, as the first commit's users count orders them;
+		/// LicenseLogic's cascading takes each role's parent from this order), plus NotifyOnly (-2), loaded once.
+		/// </summary>
 		public List<IDNameItem> UserRoles
 		{
 			get
@@ -76,7 +79,8 @@ namespace SelraNia.Server.AdminConsole
 					if (userRoles == null)
 					{
 						var db = GetDB(false);
-						var roles = db.Fetch<IDNameItem>("SELECT ItemId AS ID, Name FROM netsqlazman_ItemsTable (NOLOCK) WHERE ItemType = 0 ORDER BY Name");
+						var roles = db.Fetch<IDNameItem>(@"SELECT I.ItemId AS ID, I.Name FROM netsqlazman_ItemsTable (NOLOCK) I WHERE I.ItemType = 0
+							ORDER BY (SELECT MIN(CAST(A.AttributeValue AS INT)) FROM netsqlazman_ItemAttributesTable (NOLOCK) A WHERE A.ItemId = I.ItemId), I.Name");
 						roles.Add(new IDNameItem { ID = NotifyOnlyRoleID, Name = UserRoleEnum.NotifyOnly.ToString() });
 						userRoles = roles;
 					}
@@ -108,10 +112,9 @@ namespace SelraNia.Server.AdminConsole
 				}
 			}
 			var db = GetDB(true);
-			var result = db.Fetch<IDNameItem>(@"
-WITH R (ItemId) AS
+			var result = db.Fetch<IDNameItem>(@";WITH R (ItemId) AS
 (
-	SELECT @0
+	SELECT CAST(@0 AS INT)
 	UNION ALL
 	SELECT H.ItemId FROM netsqlazman_ItemsHierarchyTable H INNER JOIN R ON H.MemberOfItemId = R.ItemId
 )
@@ -221,7 +224,14 @@ WHERE P.PrincipalID = @0", principalID);
 				Log.Warn("GetFullPrincipal, principal " + principalID + " is not of sub domain " + subdomainId);
 				return new FullPrincipal { PrincipalID = -1 };
 			}
-			fp.Emails = db.Fetch<string>("SELECT Email FROM ABEmails (NOLOCK) WHERE PrincipalID = @0", principalID);
+			// A user of the main domain (no SubDomainID) is of the main licence, by whose SubDomainID SaveUserOrGroup counts its role
+			// (LicenseLogic.SubtractAndAddRole) and keeps an Administrator an Administrator, as the admin console's sub domain list names it.
+			LicenseItem mainLicense = fp.SubDomainID == -1 ? AdminModal.LicenseLogic.License : null;
+			if (mainLicense != null)
+			{
+				fp.SubDomainID = mainLicense.SubDomainID;
+			}
+			fp.Emails = db.Fetch<string>("SELECT Email FROM ABEmails (NOLOCK) WHERE PrincipalID = @0 ORDER BY ISNULL(IsPrimary, 0) DESC", principalID);
 			fp.Members = db.Fetch<long>("SELECT MemberID FROM ABGroupMembers (NOLOCK) WHERE GroupID = @0", principalID).ConvertAll(i => new Members { ID = i });
 			// ABPrincipalRights: PrincipalIDWithRights acts for PrincipalID (SaveDelegateSettings, the delegates' mail); ABManagerEmployee: the direct manager of each employee.
 			fp.MyDelegates = db.Fetch<long>("SELECT PrincipalIDWithRights FROM ABPrincipalRights (NOLOCK) WHERE PrincipalID = @0", principalID).ConvertAll(i => new DelegateItem { ID = i, IsDirect = true });
@@ -511,17 +521,31 @@ WHERE P.PrincipalID = @0", principalID);
 				user.ErrorEnum = ErrorEnum.MoreThenOne;
 				return user;
 			}
+			if (existing.Count == 1 && !overwrite)
+			{
+				user.PrincipalID = existing[0];
+				user.ErrorEnum = ErrorEnum.Exists;
+				return user;
+			}
+			// The members are saved first, each on its own connection: their reads of ABPrincipals and ABEmails would wait on this transaction's rows.
+			var memberIDs = new List<long>();
+			if (user.IsGroup && addMembers && user.Members != null)
+			{
+				foreach (User member in user.Members)
+				{
+					var saved = CreateUserOrGroup(member, overwrite, false, user.SubDomainID);
+					if (saved.PrincipalID > 0)
+					{
+						memberIDs.Add(saved.PrincipalID);
+					}
+				}
+			}
 			var db = GetDB(false);
 			using (var tr = db.GetTransaction())
 			{
 				if (existing.Count == 1)
 				{
 					user.PrincipalID = existing[0];
-					if (!overwrite)
-					{
-						user.ErrorEnum = ErrorEnum.Exists;
-						return user;
-					}
 					UpdatePrincipal(db, user);
 				}
 				else
@@ -531,15 +555,6 @@ WHERE P.PrincipalID = @0", principalID);
 				SaveEmails(db, user.PrincipalID, EmailsOf(user));
 				if (user.IsGroup && addMembers && user.Members != null)
 				{
-					var memberIDs = new List<long>();
-					foreach (User member in user.Members)
-					{
-						var saved = CreateUserOrGroup(member, overwrite, false, user.SubDomainID);
-						if (saved.PrincipalID > 0)
-						{
-							memberIDs.Add(saved.PrincipalID);
-						}
-					}
 					SaveGroupMembers(db, user.PrincipalID, memberIDs);
 				}
 				tr.Complete();
@@ -576,7 +591,7 @@ WHERE P.PrincipalID = @0", principalID);
 				VALUES (@0, @1, @2, @3, @4); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)",
 				user.DisplayName, user.LoginName ?? "", PrimaryEmail(user), user.IsGroup ? PrincipalTypeGroup : PrincipalTypeUser, user.IsNT ? AuthenticationNT : AuthenticationForms);
 			db.Execute(@"INSERT INTO ABUsers (PrincipalID, ClientType, UserType, SubDomainID, Department, JobTitle, IsExternal, IsVirtual)
-				VALUES (@0, @1, @2, @3, @4, @5, 0, 0)",
+				VALUES (@0, @1, @2, NULLIF(@3, -1), @4, @5, 0, 0)",
 				id, (int)user.ClientType, user.IsDisabled ? UserTypeDisabled : (int)user.Type, user.SubDomainID, user.Department ?? "", user.JobTitle ?? "");
 			Log.Debug("InsertPrincipal, new principal " + id + " (" + user.DisplayName + ")");
 			return id;
@@ -586,7 +601,7 @@ WHERE P.PrincipalID = @0", principalID);
 		{
 			db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3 WHERE PrincipalID = @0",
 				user.PrincipalID, user.DisplayName, user.LoginName ?? "", PrimaryEmail(user));
-			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = @3, UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
+			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(@3, -1), UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
 				user.PrincipalID, user.Department ?? "", user.JobTitle ?? "", user.SubDomainID, user.IsDisabled ? UserTypeDisabled : (int)user.Type);
 		}
 
@@ -600,6 +615,7 @@ WHERE P.PrincipalID = @0", principalID);
 			return EmailsOf(user).FirstOrDefault() ?? "";
 		}
 
+		// The first e-mail is the primary one (ABEmails.IsPrimary, which the dashboard's user search joins on).
 		private static void SaveEmails(Database db, long principalID, List<string> emails)
 		{
 			db.Execute("DELETE FROM ABEmails WHERE PrincipalID = @0", principalID);
@@ -607,9 +623,11 @@ WHERE P.PrincipalID = @0", principalID);
 			{
 				return;
 			}
+			bool isPrimary = true;
 			foreach (string email in emails.Where(e => !string.IsNullOrWhiteSpace(e)).Distinct(StringComparer.OrdinalIgnoreCase))
 			{
-				db.Execute("INSERT INTO ABEmails (PrincipalID, Email) VALUES (@0, @1)", principalID, email.Trim());
+				db.Execute("INSERT INTO ABEmails (PrincipalID, Email, IsPrimary) VALUES (@0, @1, @2)", principalID, email.Trim(), isPrimary);
+				isPrimary = false;
 			}
 		}
 
@@ -630,12 +648,14 @@ WHERE P.PrincipalID = @0", principalID);
 			using (var tr = db.GetTransaction())
 			{
 				var emails = principal.Emails != null && principal.Emails.Count > 0 ? principal.Emails : new List<string> { principal.Email };
+				emails = emails.OrderBy(e => string.Equals(e, principal.Email, StringComparison.OrdinalIgnoreCase) ? 0 : 1).ToList();
 				db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3, Authentication = @4 WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.PrincipalName, principal.LoginName ?? "", emails.FirstOrDefault() ?? "", principal.IsNT ? AuthenticationNT : AuthenticationForms);
-				db.Execute(@"UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = @3, IsExternal = @4, IsVirtual = @5,
-					ClientType = @6, UserType = CASE WHEN @7 = 1 THEN @8 WHEN UserType = @8 THEN @9 ELSE UserType END WHERE PrincipalID = @0",
+				db.Execute(@"UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(@3, -1), IsExternal = @4, IsVirtual = @5,
+					ClientType = CASE WHEN @6 = @10 THEN @10 WHEN ClientType = @10 THEN @6 ELSE ClientType END,
+					UserType = CASE WHEN @7 = 1 THEN @8 WHEN UserType = @8 THEN @9 ELSE UserType END WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.Department ?? "", principal.JobTitle ?? "", principal.SubDomainID, principal.IsExternal, principal.IsVirtual,
-					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User);
+					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User, (int)ClientType.Web);
 				if (principal.Role == "Group")
 				{
 					SaveGroupMembers(db, principal.PrincipalID, (principal.Members ?? new List<Members>()).ConvertAll(i => i.ID));
@@ -654,6 +674,8 @@ WHERE P.PrincipalID = @0", principalID);
 				SaveManagers(principal);
 			}
 			UpdateGroupMemmbersRight(principal.PrincipalID);
+			// the principal is read again with what was saved (its role, rights and state), not kept from before
+			PrincipalInfo.RemoveFromCache(new PrincipalItem { PrincipalID = principal.PrincipalID, LoginName = principal.LoginName ?? "" });
 		}
 
 		/// <summary>
@@ -738,11 +760,19 @@ WHERE P.PrincipalID = @0", principalID);
 			}
 		}
 
-		/// <summary>Recalculates the rights that come from group membership (-1: of every group).</summary>
+		/// <summary>
+		/// Recalculates the rights that come from group membership (ABGroupMembersRelations) through the first commit's
+		/// UpdateGroupMembersRelationsForGroup: of the group, or of the groups the principal is a member of (-1: of every group).
+		/// </summary>
 		public void UpdateGroupMemmbersRight(long principalID)
 		{
 			var db = GetDB(false);
-			db.Execute("EXEC UpdateGroupMembersRights @0", principalID);
+			var groupIDs = db.Fetch<long>(@"SELECT PrincipalID FROM ABPrincipals (NOLOCK) WHERE PrincipalType = @0
+				AND (@1 = -1 OR PrincipalID = @1 OR PrincipalID IN (SELECT GroupID FROM ABGroupMembers (NOLOCK) WHERE MemberID = @1))", PrincipalTypeGroup, principalID);
+			foreach (long groupID in groupIDs)
+			{
+				db.Execute(";EXEC dbo.UpdateGroupMembersRelationsForGroup @0", groupID);
+			}
 		}
 
 		/// <summary>Moves the users of the main domain whose e-mail domain belongs to a sub domain's license to that sub domain.</summary>
