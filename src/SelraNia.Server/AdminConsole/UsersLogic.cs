@@ -491,11 +491,11 @@ WHERE P.PrincipalID = @0", principalID);
 			{
 				user.AddEmail(email);
 			}
-			// A new user takes its role off the licence first, as SaveAdObjects and ImportLogic do; without one it is not created.
+			// A new user takes its role off the licence first, as SaveAdObjects and ImportLogic do; without one it is not created (PrincipalID 0, as ABPrincipal's caller tests).
 			if (GetPrincipalIDs(user).Count == 0 && !AdminModal.LicenseLogic.SubtractRole(user.Role, user.SubDomainID == -1 ? AdminModal.LicenseLogic.License.SubDomainID : user.SubDomainID))
 			{
 				Log.Error("CreateUser, no licence for role " + user.Role + ", user " + user.DisplayName + " not created");
-				throw new LogicException("No License For Role: " + user.Role, ServerErrorCodes.OperationDisallowedByLicense);
+				return user;
 			}
 			user = CreateUserOrGroup(user, false, true);
 			if (user.ErrorEnum != ErrorEnum.Exists && user.ErrorEnum != ErrorEnum.MoreThenOne)
@@ -651,11 +651,13 @@ WHERE P.PrincipalID = @0", principalID);
 				emails = emails.OrderBy(e => string.Equals(e, principal.Email, StringComparison.OrdinalIgnoreCase) ? 0 : 1).ToList();
 				db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3, Authentication = @4 WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.PrincipalName, principal.LoginName ?? "", emails.FirstOrDefault() ?? "", principal.IsNT ? AuthenticationNT : AuthenticationForms);
-				db.Execute(@"UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(@3, -1), IsExternal = @4, IsVirtual = @5,
+				db.Execute(@"UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(NULLIF(@3, -1), @11), IsExternal = @4, IsVirtual = @5,
 					ClientType = CASE WHEN @6 = @10 THEN @10 WHEN ClientType = @10 THEN @6 ELSE ClientType END,
 					UserType = CASE WHEN @7 = 1 THEN @8 WHEN UserType = @8 THEN @9 ELSE UserType END WHERE PrincipalID = @0",
 					principal.PrincipalID, principal.Department ?? "", principal.JobTitle ?? "", principal.SubDomainID, principal.IsExternal, principal.IsVirtual,
-					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User, (int)ClientType.Web);
+					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User, (int)ClientType.Web,
+					// the main licence's SubDomainID (GetFullPrincipal gives it to a main-domain user) stays the main domain's NULL
+					AdminModal.LicenseLogic.License == null ? -1 : AdminModal.LicenseLogic.License.SubDomainID);
 				if (principal.Role == "Group")
 				{
 					SaveGroupMembers(db, principal.PrincipalID, (principal.Members ?? new List<Members>()).ConvertAll(i => i.ID));
