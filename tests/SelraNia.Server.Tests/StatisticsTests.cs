@@ -1,10 +1,11 @@
 using SelraNia.Server.HttpHandlers.Dashboard.Handlers;
+using SelraNia.Shared.Web.Common.Entities;
 using Xunit;
 
 namespace SelraNia.Server.Tests
 {
 	// Statistics (GetStatistics, SaveStatistic, DeleteStatistic, ...): a user deletes his own chart by turning its
-	// ABStatistics row off.
+	// ABStatistics row off, and saves one with its sort and properties.
 	[Collection("Application")]
 	public class StatisticsTests
 	{
@@ -21,6 +22,26 @@ namespace SelraNia.Server.Tests
 			Assert.Contains("[Name] = Open by month", call.Db.Commands[1]);
 			Assert.EndsWith("WHERE [StatisticID] = 12", call.Db.Commands[1]);
 			Assert.Equal("12", answer);
+		}
+
+		// The chart's sort and properties come as objects and go to ABStatistics' Sort and Properties as their JSON, once.
+		[Fact]
+		public void SaveStatistic_WritesItsSortAndPropertiesAsTheirJson()
+		{
+			DashboardCall call = new DashboardCall();
+			// the statistics' cache, which the save fills, is made outside the request (Mono's System.Web can't make it in one)
+			EntityBaseCache<Statistic>.RemoveItem(12);
+
+			string answer = call.Run(new SaveStatisticHandler().HandleRequest, "Key=SaveStatistic&Statistic="
+				+ "{\"StatisticID\":12,\"CreatedBy\":5,\"Name\":\"Open\",\"StatisticType\":1,\"Sort\":{\"SortField\":\"Due\"},\"Properties\":{\"Legend\":\"Right\"}}");
+
+			string update = Assert.Single(call.Db.Commands);
+			Assert.StartsWith("UPDATE [ABStatistics] SET", update);
+			Assert.Contains("[Properties] = {\"Legend\":\"Right\"},", update);
+			Assert.Contains("[Sort] = {\"SortField\":\"Due\"},", update);
+			Assert.Contains("\"Sort\":{\"SortField\":\"Due\"}", answer);
+			Assert.Contains("\"Properties\":{\"Legend\":\"Right\"}", answer);
+			EntityBaseCache<Statistic>.RemoveItem(12);
 		}
 	}
 }
