@@ -24,6 +24,7 @@ namespace SelraNia.Server.Tests
 		public const string LoginName = "ann";
 		public readonly FakeDb Db = new FakeDb();
 		public string Role = "User";
+		public string Email;
 		public HttpContext Context;
 		// those the user acts for (UserType 1) and who act for him, as DASHGetDelegates would give them
 		public List<DelegateItem> Delegates = new List<DelegateItem>();
@@ -61,7 +62,7 @@ namespace SelraNia.Server.Tests
 			Put(typeof(AdminModal), "_usersLogic", new Users(Db));
 			Put(typeof(UserModal), "_Modal", new People(Db));
 			// the principal as its load leaves it: with the rights of its role, its work week and its delegates
-			PrincipalItem principal = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en" };
+			PrincipalItem principal = new PrincipalItem { PrincipalID = UserID, Role = Role, Lang = "en", Email = Email };
 			new UsersLogic().SetRights(principal);
 			principal.SetWorkWeek();
 			Delegates.ForEach(d => (d.UserType == 1 ? principal.DelegatesOf : principal.MyDelegates).Add(d));

@@ -100,7 +100,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
                 if (string.IsNullOrEmpty(obj.ToString())) return defaultValue;
                 if (defaultValue is Enum) return (T)Enum.Parse(targetType, obj.ToString());
                
-                return (T)obj.GetValue((object)defaultValue);
+                return (T)Convert.ChangeType(obj.GetValue((object)defaultValue), targetType);
             }
             catch 
             {
