@@ -42,7 +42,14 @@ namespace SelraNia.Shared.Web.Common.Entities
 		{
 			if (!string.IsNullOrEmpty(PropertiesJSON))
 			{
-				Properties = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(PropertiesJSON);
+				try
+				{
+					Properties = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(PropertiesJSON);
+				}
+				catch (Newtonsoft.Json.JsonException)
+				{
+					// properties that don't parse give the defaults, as GetProperty gave them
+				}
 			}
 		}
 
