@@ -5,6 +5,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Tables
 {
 	public class ABTable
 	{
+		public ABTable()
+		{
+			Table = new List<Tables.TableItemBase>();
+		}
+
 		public List<string> Columns { get; set; }
 		public string FieldName { get; set; }
 		public List<Item> GridData { get; set; }

@@ -5,6 +5,20 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class QueryItem
 	{
+		public QueryItem()
+		{
+			Conditions = new List<Views.ConditionBase>();
+			DateRange = new DateRange();
+			Employees = new List<long>();
+			FieldsProperties = new List<FieldProperties>();
+			Filters = new List<Views.ColumnItem>();
+			Grouping = new List<Views.GroupingItem>();
+			Sort = new List<string>();
+			Statuses = new List<int>();
+			Types = new List<long>();
+			UserRoles = new List<string>();
+		}
+
 		public string ArchiveDB { get; set; }
 		public List<Views.ConditionBase> Conditions { get; set; }
 		public DateRange DateRange { get; set; }
