@@ -24,6 +24,8 @@ namespace SelraNia.Server.Logic
     public partial class GridLogic
     {
         private const int OnTimeStatusClose = 8;
+        // the user statuses that end an item for him (its EndDate), as the first commit's DPEnd join reads them
+        private const string EndUserStatuses = "8, 19";
 
         [ThreadStatic]
         private static bool treeViewQuery;
@@ -124,6 +126,11 @@ namespace SelraNia.Server.Logic
             {
                 filters.Add(affectedDocID.Count > 0 ? "I.DocID IN (SELECT AF.DocID FROM #AffectingDocIDs AF WHERE AF.Level = " + Math.Max(parentTreeRelation, 0) + ")" : "1 = 0");
             }
+            if (tableItems != null)
+            {
+                // a manager table's grid (GetGridItemsByManagersTables) holds the table's items only
+                filters.Add(tableItems.Count > 0 ? "I.DocID IN (" + string.Join(",", tableItems.Select(t => FormatSqlInteger(t.DocID)).Distinct()) + ")" : "1 = 0");
+            }
             if (filters.Count > 0)
             {
                 conditionSql.WhereSql = (string.IsNullOrEmpty(conditionSql.WhereSql) ? "WHERE " : conditionSql.WhereSql + " AND ") + string.Join(" AND ", filters) + "\r\n";
@@ -137,6 +144,18 @@ namespace SelraNia.Server.Logic
                 sql.AppendLine(GetAffectingDocIDsSql(affectedDocID, parentTreeRelation, archiveDB));
             }
             sql.AppendLine(BasePrivateSql(delegateID, view, conditionSql, additionalSQL ?? "", isTreeView, false, ids));
+            if (isTreeView)
+            {
+                // the tree: each level's sub items (GridParentID their parent) join #Items, until a level brings no new one
+                sql.AppendLine(@"DECLARE @@TreeItems INT = 0
+WHILE @@TreeItems < (SELECT COUNT(*) FROM #Items)
+BEGIN
+    SET @@TreeItems = (SELECT COUNT(*) FROM #Items)
+" + BasePrivateSql(delegateID, view, new SqlBuilder(), "", true, true) + @"
+    ;WITH TreeItems AS (SELECT ROW_NUMBER() OVER (PARTITION BY T.GridParentID, T.DocID ORDER BY T.DocID) AS N FROM #Items T)
+    DELETE FROM TreeItems WHERE N > 1
+END");
+            }
 
             int top = count > 0 ? count : 0;
             string topSql = top > 0 ? "TOP (" + top + ") " : "";
@@ -172,7 +191,9 @@ SELECT
     ,I.DocID AS ParentDocID
     ,ISNULL(DP.FolderID, 0) AS FolderID
     ,ISNULL(F.Name, N'') AS FolderName
-    ," + (isTreeView ? "I.GridParentID" : "CAST(NULL AS BIGINT)") + @" AS GridParentID
+    ," + (isTreeView ? "I.GridParentID" : "CAST(NULL AS BIGINT)") + @" AS GridParentID" +
+                // the tree's main item (no parent) carries a ProcessID: SetItemInfo finds it by it and gives the others their parents
+                (isTreeView ? "\r\n    ,CASE WHEN I.GridParentID IS NULL THEN NEWID() END AS ProcessID" : "") + @"
 FROM #Items I
 INNER JOIN " + archiveDB + @"dbo.ABDocPrincipals (NOLOCK) DP ON DP.DocID = I.DocID
 LEFT JOIN dbo.ABFolders (NOLOCK) F ON F.FolderID = DP.FolderID
@@ -186,7 +207,8 @@ WHERE DP.PrincipalID IN (SELECT ID FROM #DelegateIDs)");
 
         /// <summary>
         /// #DelegateIDs: the delegate and the groups it is a member of (rights given to a group are its members');
-        /// #ProcessManagers: admin rights of the templates' process managers on their items.
+        /// #ProcessManagers: admin right 1 on the items of the templates whose ProcessManagers list the delegate himself,
+        /// when he has one of the process managers' roles (as GetProcessManagersByDocIDs counts them).
         /// </summary>
         private static string GetDelegatesAndProcessManagersSql(string archiveDB)
         {
@@ -199,11 +221,13 @@ SELECT GM.GroupID FROM dbo.ABGroupMembers (NOLOCK) GM WHERE GM.MemberID = @Deleg
 CREATE TABLE #ProcessManagers (DocID BIGINT, PrincipalID BIGINT, AccessRight INT, SortIndex INT, IsProcessManager BIT)
 
 INSERT INTO #ProcessManagers (DocID, PrincipalID, AccessRight, SortIndex, IsProcessManager)
-SELECT D.DocID, X.ID, 1, 0, 1
+SELECT DISTINCT D.DocID, PM.Value, 1, 0, 1
 FROM " + archiveDB + @"dbo.ABDocs (NOLOCK) D
 INNER JOIN dbo.ABTemplates (NOLOCK) TPM ON TPM.TemplateID = D.CustomTemplateID
-INNER JOIN #DelegateIDs X ON N',' + REPLACE(TPM.ProcessManagers, N' ', N'') + N',' LIKE N'%,' + CAST(X.ID AS NVARCHAR(20)) + N',%'
-WHERE ISNULL(TPM.ProcessManagers, N'') <> N''
+CROSS APPLY dbo.GetLongArrayEx(TPM.ProcessManagers, ',') PM
+INNER JOIN dbo.netsqlazman_AuthorizationsTable (NOLOCK) AT ON CAST(AT.objectSid AS BIGINT) = PM.Value
+INNER JOIN dbo.netsqlazman_ItemsTable (NOLOCK) IT ON IT.ItemId = AT.ItemId
+WHERE TPM.ProcessManagers IS NOT NULL AND TPM.ProcessManagers != '' AND PM.Value = @DelegateID AND IT.Name IN ('Administrator', 'Power', 'Pro', 'LocalAdministrator')
 ";
         }
 
@@ -367,7 +391,7 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
                     }
                     sb.ColumnsSql = name == "StatusDate"
                         ? "\r\n    ,UDP.StatusDate"
-                        : "\r\n    ,CASE WHEN UDP.UserStatus = " + OnTimeStatusClose + " THEN UDP.StatusDate ELSE NULL END AS EndDate";
+                        : "\r\n    ,CASE WHEN UDP.UserStatus IN (" + EndUserStatuses + ") THEN UDP.StatusDate ELSE NULL END AS EndDate";
                     break;
             }
             return sb;
@@ -461,7 +485,7 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
             { "OriginalDueDate", "XT.OriginalDueDate" },
             { "DueDate", "CASE WHEN X.DocType = 1 THEN XT.DueDate WHEN X.DocType = 2 THEN XM.DueDate END" },
             { "StatusDate", "XP.StatusDate" },
-            { "EndDate", "CASE WHEN XP.UserStatus = " + OnTimeStatusClose + " THEN XP.StatusDate ELSE NULL END" },
+            { "EndDate", "CASE WHEN XP.UserStatus IN (" + EndUserStatuses + ") THEN XP.StatusDate ELSE NULL END" },
             { "FolderName", "ISNULL(XP.FolderID, 100)" },
             { "ScheduledTo", "XS.ScheduledTo" },
             { "Attachments", "(SELECT COUNT(*) FROM {0}dbo.ABAttachments (NOLOCK) XA WHERE XA.DocID = X.DocID)" },
