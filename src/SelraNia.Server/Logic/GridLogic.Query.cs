@@ -138,6 +138,8 @@ namespace SelraNia.Server.Logic
 
             var sql = new StringBuilder();
             sql.AppendLine("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED");
+            // a view's EndDate range (GetMainFilter, DateFieldDic) reads @@Close, as the first commit's managers query declares it
+            sql.AppendLine("DECLARE @@Close BIGINT SET @@Close = " + OnTimeStatusClose);
             sql.AppendLine(GetDelegatesAndProcessManagersSql(archiveDB));
             if (affectedDocID != null && affectedDocID.Count > 0)
             {
