@@ -465,7 +465,7 @@ WHERE P.PrincipalID = @0", principalID);
 		{
 			var db = GetDB(false);
 			var options = db.FirstOrDefault<NotificationOptions>(@"SELECT ISNULL(EmailNotificationOptions, 0) EmailNotificationOptions,
-				ISNULL(DocumentsEmailNotificationOptions, 0) DocumentsEmailNotificationOptions, ISNULL(PrimaryEmail, '') EmailAddress
+				ISNULL(DocumentsEmailNotificationOptions, 0) DocumentsEmailNotificationOptions
 				FROM ABPrincipals (NOLOCK) WHERE PrincipalID = @0", principalID);
 			return options ?? new NotificationOptions();
 		}
@@ -601,8 +601,10 @@ WHERE P.PrincipalID = @0", principalID);
 		{
 			db.Execute("UPDATE ABPrincipals SET PrincipalName = @1, LoginName = @2, PrimaryEmail = @3 WHERE PrincipalID = @0",
 				user.PrincipalID, user.DisplayName, user.LoginName ?? "", PrimaryEmail(user));
-			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(@3, -1), UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
-				user.PrincipalID, user.Department ?? "", user.JobTitle ?? "", user.SubDomainID, user.IsDisabled ? UserTypeDisabled : (int)user.Type);
+			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(NULLIF(@3, -1), @5), UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
+				user.PrincipalID, user.Department ?? "", user.JobTitle ?? "", user.SubDomainID, user.IsDisabled ? UserTypeDisabled : (int)user.Type,
+				// the main domain stays NULL, as SaveUserOrGroup keeps it
+				AdminModal.LicenseLogic.License == null ? -1 : AdminModal.LicenseLogic.License.SubDomainID);
 		}
 
 		private static List<string> EmailsOf(User user)
@@ -756,10 +758,6 @@ WHERE P.PrincipalID = @0", principalID);
 			var db = GetDB(false);
 			db.Execute(@"UPDATE ABPrincipals SET EmailNotificationOptions = @0, DocumentsEmailNotificationOptions = @1 WHERE PrincipalID IN (@2)",
 				options.EmailNotificationOptions, options.DocumentsEmailNotificationOptions, principalIDs);
-			if (principalIDs.Count == 1 && !string.IsNullOrWhiteSpace(options.EmailAddress))
-			{
-				db.Execute("UPDATE ABPrincipals SET PrimaryEmail = @1 WHERE PrincipalID = @0", principalIDs[0], options.EmailAddress.Trim());
-			}
 		}
 
 		/// <summary>
