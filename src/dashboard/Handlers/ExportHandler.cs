@@ -127,7 +127,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             ExcelFiles.Add(guid2, ms);
 
             // return id to client
-            var res2 = new { Guid = guid2.ToString(), ExportType = exportType.ToString() };
+            var res2 = new Item2<string, string>(guid2.ToString(), exportType.ToString());
             string json = JSONHelper.ToJSON(res2);
 
             context.Write(json);
