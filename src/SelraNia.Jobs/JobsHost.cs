@@ -30,7 +30,6 @@ namespace SelraNia.Jobs
 		private Timer retryTimer;
 		private ReportSchedulerLogic reportScheduler;
 		private ItemSchedulerLogic itemScheduler;
-		private SchedulerLogic recurrentScheduler;
 
 		public void Start()
 		{
@@ -38,7 +37,7 @@ namespace SelraNia.Jobs
 			Run("ServerJob.InitServer", () => new RecurrentItemJob().InitServer());
 
 			// The schedulers run ScheduledReportJob / ScheduledCrossViewReportJob (QRTZ_SR_), ScheduledItemJob and
-			// RecurrentItemJob (QRTZ_RT_: ItemSchedulerLogic and SchedulerLogic share its one Quartz instance);
+			// RecurrentItemJob (QRTZ_RT_: ItemSchedulerLogic's Quartz instance, which SchedulerLogic shares);
 			// their Initialize/Start/Stop ask for an impersonating session.
 			Pending("ReportSchedulerLogic", () =>
 			{
@@ -51,12 +50,6 @@ namespace SelraNia.Jobs
 				var scheduler = new ItemSchedulerLogic();
 				RunImpersonated(() => { scheduler.Initialize(); scheduler.Start(); });
 				itemScheduler = scheduler;
-			});
-			Pending("SchedulerLogic", () =>
-			{
-				var scheduler = SchedulerLogic.Instance;
-				RunImpersonated(() => { scheduler.Initialize(); scheduler.Start(); });
-				recurrentScheduler = scheduler;
 			});
 			StartPending(null);
 
@@ -83,7 +76,6 @@ namespace SelraNia.Jobs
 			{
 				Run("Stop ReportSchedulerLogic", () => { if (reportScheduler != null) reportScheduler.Stop(); });
 				Run("Stop ItemSchedulerLogic", () => { if (itemScheduler != null) itemScheduler.Stop(); });
-				Run("Stop SchedulerLogic", () => { if (recurrentScheduler != null) recurrentScheduler.Stop(); });
 			});
 		}
 

@@ -12,14 +12,7 @@ namespace SelraNia.Server
 			StartJobs();
 		}
 
-		protected virtual void Application_End(object sender, EventArgs e)
-		{
-			StopJobs();
-		}
-
 		partial void StartJobs();
-
-		partial void StopJobs();
 
 		// Each start is guarded: one that fails (no SQL Server, ...) is logged and the application still answers.
 		protected static void Start(string name, Action start)

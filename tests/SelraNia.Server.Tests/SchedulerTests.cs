@@ -49,7 +49,6 @@ namespace SelraNia.Server.Tests
 				Assert.Equal("boss@example.com", Assert.Single(loaded.EmailsToSend));
 				Assert.Equal("CC", loaded.SendReportToTaskRecipientsType);
 				Assert.Equal(DayOfWeek.Sunday, Assert.Single(((WeeklyRecurrence)stored.Recurrence).Weekdays));
-				Assert.NotNull(scheduler.GetNextFireTimeUtc(job.Name));
 				Assert.Empty(scheduler.LoadEntityJobs<ScheduledReportJob>(4, 55));
 			}
 			finally

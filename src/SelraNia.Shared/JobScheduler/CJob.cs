@@ -9,12 +9,6 @@ namespace SelraNia.Shared.JobScheduler
     public class CJob
     {
         [DataMember]
-        public string Name { get; set; }
-
-        [DataMember]
-        public string EntityName { get; set; }
-
-        [DataMember]
         public long UserId { get; set; }
 
         [DataMember]
@@ -23,16 +17,11 @@ namespace SelraNia.Shared.JobScheduler
         [DataMember]
         public long EntityId { get; set; }
 
-        [DataMember]
-        public bool Enabled { get; set; }
-
         public CJob()
         {
-            Enabled = true;
         }
 
         public CJob(long userId, long delegateId, long entityId)
-            : this()
         {
             UserId = userId;
             DelegateId = delegateId;

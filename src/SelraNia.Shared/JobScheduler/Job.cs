@@ -82,22 +82,6 @@ namespace SelraNia.Shared.JobScheduler
         /// </summary>
         protected abstract CJob CreateBlankCJob();
 
-        public CJob ToCJob()
-        {
-            CJob cjob = CreateBlankCJob();
-            if (cjob != null)
-            {
-                cjob.Name = Name;
-                cjob.EntityName = EntityName;
-                cjob.UserId = UserId;
-                cjob.DelegateId = DelegateId;
-                cjob.EntityId = EntityId;
-                cjob.Enabled = Enabled;
-            }
-
-            return cjob;
-        }
-
         public virtual IDictionary GetData()
         {
             IDictionary data = new Hashtable();

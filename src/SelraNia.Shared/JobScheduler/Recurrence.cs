@@ -51,11 +51,6 @@ namespace SelraNia.Shared.JobScheduler
             return EndDate == DateTime.MinValue || EndDate == DateTime.MaxValue || EndDate.Year <= 1900;
         }
 
-        public bool HasNoOccurrencesLimit()
-        {
-            return Occurrences <= 0;
-        }
-
         /// <summary>
         /// The first moment the recurrence may fire, in local time.
         /// </summary>

@@ -86,15 +86,6 @@ namespace SelraNia.Shared.JobScheduler
             }
         }
 
-        public bool IsStarted
-        {
-            get
-            {
-                IScheduler quartz = _quartz;
-                return quartz != null && quartz.IsStarted && !quartz.InStandbyMode && !quartz.IsShutdown;
-            }
-        }
-
         #endregion
 
         #region Jobs
@@ -247,28 +238,6 @@ namespace SelraNia.Shared.JobScheduler
                 Run(() => quartz.AddJob(detail, true, true));
                 Run(() => quartz.PauseJob(detail.Key));
             }
-        }
-
-        /// <summary>
-        /// The next time (UTC) the job with this name fires, or null.
-        /// </summary>
-        public DateTime? GetNextFireTimeUtc(string jobName)
-        {
-            IScheduler quartz = GetQuartz();
-            DateTimeOffset? next = null;
-            foreach (JobKey key in Run(() => quartz.GetJobKeys(GroupMatcher<JobKey>.AnyGroup())).Where(k => k.Name == jobName))
-            {
-                foreach (ITrigger trigger in Run(() => quartz.GetTriggersOfJob(key)))
-                {
-                    DateTimeOffset? fire = trigger.GetNextFireTimeUtc();
-                    if (fire.HasValue && (!next.HasValue || fire.Value < next.Value))
-                    {
-                        next = fire;
-                    }
-                }
-            }
-
-            return next.HasValue ? next.Value.UtcDateTime : (DateTime?)null;
         }
 
         #endregion

@@ -9,34 +9,14 @@ namespace SelraNia.Shared.JobScheduler.Helpers
 {
     /// <summary>
     /// Sends the error mails of jobs (Job.SendErrorEmail): from the server's SystemEmail setting to each user,
-    /// as a system alert through the admin logic, as the server's other error mails go. A host may register
-    /// its own sender instead.
+    /// as a system alert through the admin logic, as the server's other error mails go.
     /// </summary>
     public static class JobErrorMailer
     {
-        private static Action<string, string, long[]> _sender;
-
-        public static void Register(Action<string, string, long[]> sender)
-        {
-            _sender = sender;
-        }
-
         public static void Send(string title, string body, long[] userIds)
         {
-            Action<string, string, long[]> sender = _sender;
-            if (sender != null)
-            {
-                sender(title, body, userIds ?? new long[0]);
-                return;
-            }
-
-            SendSystemAlerts(title, body, userIds ?? new long[0]);
-        }
-
-        private static void SendSystemAlerts(string title, string body, long[] userIds)
-        {
             string systemEmail = GlobalSettings.ServerSettings["SelraNia.Server"].AsString("SystemEmail", string.Empty);
-            foreach (long userId in userIds)
+            foreach (long userId in userIds ?? new long[0])
             {
                 try
                 {
