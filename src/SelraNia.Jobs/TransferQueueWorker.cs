@@ -1,11 +1,14 @@
 using System;
 using System.Linq;
 using SelraNia.Common.Logging;
+using SelraNia.Common.Types;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
+using SelraNia.Server.Logic;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.TopSql;
+using SelraNia.Shared.Web.Common.Entities.Views;
 using AdminHubProxy = SelraNia.Server.AdminConsole.SignalR.AbHubProxy;
 
 namespace SelraNia.Jobs
@@ -17,7 +20,8 @@ namespace SelraNia.Jobs
 	// or failed after it (in progress only for a transfer that reaches its stored procedure, so that a row failing at once
 	// gets one report, not two the hub could take in either order). Like the first commit's proxy, a report the hub does
 	// not get is logged, not kept. A user's items go through the TransferUser stored procedure and their
-	// scheduled reports through ReportsModal.TrandferUserScheduledReports; chosen items (ByIDs) through TransferDocs.
+	// scheduled reports through ReportsModal.TrandferUserScheduledReports; chosen items (ByIDs) and a view's items
+	// (ByTopic) through TransferDocs.
 	// Delayed rows (IsDelayed: Waiting) are left waiting.
 	public static class TransferQueueWorker
 	{
@@ -66,8 +70,22 @@ namespace SelraNia.Jobs
 					AdminCommands.TransferDocs(transfer.CreatedBy, jobTitle, transfer.SourceUser, sourceJobTitle, transfer.TargetUser, targetJobTitle, docIDs);
 					break;
 
+				case TransferTypeEnum.ByTopic:
+					// the view of ExtraInfo and its items as the source user sees them (GetDocIDsByView as the first commit's
+					// queue takes a view's items), then as ByIDs
+					CommonSessionInfo.SetThreadSession(new CommonSessionInfo(transfer.SourceUser));
+					ViewItem view = DashboardModal.Modal.GetView(transfer.SourceUser, long.Parse(transfer.ExtraInfo ?? "0"));
+					if (view == null || view.ViewID <= 0)
+					{
+						throw new InvalidOperationException("Transfer view " + transfer.ExtraInfo + " not found");
+					}
+					long[] viewDocIDs = GridLogic.Modal.GetDocIDsByView(transfer.SourceUser, view, -1, false, -1, null, 0, 0).ToArray();
+					SetStatus(transferID, TransferQueueStatusEnum.InProgress, "");
+					AdminCommands.TransferDocs(transfer.CreatedBy, jobTitle, transfer.SourceUser, sourceJobTitle, transfer.TargetUser, targetJobTitle, viewDocIDs);
+					break;
+
 				default:
-					// ByTopic (ExtraInfo: a view) and ByDates (ExtraInfo: from|to): the first commit names no query for their items
+					// ByDates (ExtraInfo: from|to): the first commit names no query for a user's items by date
 					throw new NotSupportedException("Transfer type " + (TransferTypeEnum)transfer.TransferType + " is not carried out: the first commit gives no source for its items");
 			}
 		}
