@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using System.Reflection;
+using SelraNia.Common.Entities.Objects;
+using SelraNia.Jobs;
+using SelraNia.Server.AdminConsole;
+using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Enums;
+using SelraNia.Shared.Web.Common.Entities.Views;
+using Xunit;
+
+namespace SelraNia.Server.Tests
+{
+	// The admin console's jobs: a transfer by topic (B6) takes the items of its view (ExtraInfo) for the source user;
+	// notification options (B3) are saved apart from the user's primary e-mail.
+	[Collection("Application")]
+	public class AdminJobsTests
+	{
+		// Up to the grid's query of the view's items: GridLogic.GetDocIDsByView opens its own SqlConnection, which FakeDb can't answer.
+		[Fact]
+		public void ByTopicTransfer_ReadsItsViewAsTheSourceUsers()
+		{
+			DashboardCall call = new DashboardCall();
+			call.Db.Answer(FakeDb.Rows("TransferID", new object[] { 900101 }));
+			call.Db.Answer(FakeDb.Rows("TransferID,TransferType,SourceUser,TargetUser,CreatedBy,Status,ExtraInfo",
+				new object[] { 900101, (long)TransferTypeEnum.ByTopic, DashboardCall.UserID, 8, 1, 0, "40" }));
+			// the view as its owner's views cache it
+			EntityBaseCache<ViewItem>.SaveItem("View_" + DashboardCall.UserID + "_40", new ViewItem { ViewID = 40 });
+			FieldInfo last = typeof(TransferQueueWorker).GetField("lastTransferID", BindingFlags.NonPublic | BindingFlags.Static);
+			object lastBefore = last.GetValue(null);
+			try
+			{
+				call.Run(context => TransferQueueWorker.ProcessNew(), "", "IsNLBNotStickySession", "True");
+			}
+			finally
+			{
+				EntityBaseCache<ViewItem>.RemoveItem("View_" + DashboardCall.UserID + "_40");
+				last.SetValue(null, lastBefore);
+			}
+
+			// the source user's cached view 40, checked for changes (another user's would be read anew, by its own connection)
+			Assert.Equal("SELECT TStamp FROM ABViews (NOLOCK) WHERE ViewID = 40", call.Db.Commands[call.Db.Commands.Count - 1]);
+		}
+
+		[Fact]
+		public void SaveNotificationsOptions_LeavesThePrimaryEmail()
+		{
+			DashboardCall call = new DashboardCall { Role = "Admin" };
+
+			call.Run(context => AdminModal.UsersLogic.SaveNotificationsOptions(new List<long> { 7 },
+				new NotificationOptions { EmailNotificationOptions = 3, DocumentsEmailNotificationOptions = 1, EmailAddress = "alerts@example.com" }), "");
+
+			Assert.Equal("UPDATE ABPrincipals SET EmailNotificationOptions = 3, DocumentsEmailNotificationOptions = 1 WHERE PrincipalID IN (7)", Assert.Single(call.Db.Commands));
+		}
+	}
+}
