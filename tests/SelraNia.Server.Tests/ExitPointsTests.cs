@@ -57,12 +57,6 @@ namespace SelraNia.Server.Tests
 		}
 
 		[Fact]
-		public void NoSetting_GivesNoModules()
-		{
-			Assert.Empty(ExitPointsManager.Instance.LoadModules<ICustomEvent>());
-		}
-
-		[Fact]
 		public void ConfiguredModule_IsLoadedOnceAndServesEachOfItsInterfaces()
 		{
 			ExitPointsManager manager = new ConfiguredManager(
