@@ -34,13 +34,28 @@ namespace SelraNia.Server.Tests
 			Assert.IsType<DuplicateAttachmentslHandler>(handlers["DuplicateAttachments"]);
 			Assert.False(handlers.ContainsKey("TransferUser"));
 
-			new AdminConsoleStart().Run();
+			// the admin console's start changes the process's dispatcher: put back as it was when the test ends
+			Dictionary<string, HandlerBase> before = new Dictionary<string, HandlerBase>(handlers, handlers.Comparer);
+			bool wasAdminConsole = DataHandler.IsAdminConsole;
+			try
+			{
+				new AdminConsoleStart().Run();
 
-			Assert.True(DataHandler.IsAdminConsole);
-			Assert.IsType<SelraNia.Server.HttpHandlers.AdminConsole.TransferUserHendler>(handlers["TransferUser"]);
-			Assert.IsType<SelraNia.Server.HttpHandlers.AdminConsole.AdminLoginHandler>(handlers["AdminLogin"]);
-			Assert.IsType<SelraNia.Server.HttpHandlers.AdminConsole.SendLogsHandler>(handlers["SendLogs"]);
-			Assert.DoesNotContain(handlers.Keys, key => key.EndsWith("Handler", StringComparison.Ordinal) || key.EndsWith("Hendler", StringComparison.Ordinal));
+				Assert.True(DataHandler.IsAdminConsole);
+				Assert.IsType<SelraNia.Server.HttpHandlers.AdminConsole.TransferUserHendler>(handlers["TransferUser"]);
+				Assert.IsType<SelraNia.Server.HttpHandlers.AdminConsole.AdminLoginHandler>(handlers["AdminLogin"]);
+				Assert.IsType<SelraNia.Server.HttpHandlers.AdminConsole.SendLogsHandler>(handlers["SendLogs"]);
+				Assert.DoesNotContain(handlers.Keys, key => key.EndsWith("Handler", StringComparison.Ordinal) || key.EndsWith("Hendler", StringComparison.Ordinal));
+			}
+			finally
+			{
+				DataHandler.IsAdminConsole = wasAdminConsole;
+				handlers.Clear();
+				foreach (KeyValuePair<string, HandlerBase> pair in before)
+				{
+					handlers.Add(pair.Key, pair.Value);
+				}
+			}
 		}
 	}
 }
