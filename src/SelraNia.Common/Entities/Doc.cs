@@ -270,7 +270,7 @@ namespace SelraNia.Common.Entities
 		public bool IsAdmin { get { return IsOwner || IsCreator; } }
 		public bool IsAccessible { get { return HasAnyRight; } }
 		public bool CanViewDoc { get { return HasAnyRight; } }
-		public bool IsDraft { get { return Status == StatusEnum.Draft; } }
+		public bool IsDraft { get { return Status == StatusEnum.TaskDraft || Status == StatusEnum.Draft || Status == StatusEnum.DecisionDraft; } }
 		public bool TesArchive { get { return Get("TesArchive", false); } }
 
 		public bool IsFinalized

@@ -59,20 +59,17 @@ namespace SelraNia.Common.Search
         public static FieldDataTypeEnum GetCategory(FieldDataTypeEnum dataType)
         {
             // FieldDataTypeEnum holds the database codes, so several names share one value: Bool stands for
-            // BOOL and Int (code 1), Date for DATE, DateTime and Datetime (2), Numeric for Number, FLOAT and Float (3).
+            // BOOL, BOOLEAN, Boolean and Int (code 1), Date for DATE, DateTime and Datetime (2), Numeric for Number, FLOAT and Float (3).
             switch (dataType)
             {
                 case FieldDataTypeEnum.BooleanType:
                 case FieldDataTypeEnum.Bool:
-                case FieldDataTypeEnum.BOOLEAN:
-                case FieldDataTypeEnum.Boolean:
                     return FieldDataTypeEnum.BooleanType;
                 case FieldDataTypeEnum.DateType:
                 case FieldDataTypeEnum.Date:
                     return FieldDataTypeEnum.DateType;
                 case FieldDataTypeEnum.NumericType:
                 case FieldDataTypeEnum.Numeric:
-                case FieldDataTypeEnum.Float:
                 case FieldDataTypeEnum.Integer:
                 case FieldDataTypeEnum.Decimal:
                     return FieldDataTypeEnum.NumericType;

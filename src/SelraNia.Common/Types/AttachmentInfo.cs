@@ -21,9 +21,7 @@ namespace SelraNia.Common.Types
 				case AttachmentTypeEnum.AttachToEmail:
 				case AttachmentTypeEnum.Email:
 				case AttachmentTypeEnum.Message:
-				case AttachmentTypeEnum.Notification:
 				case AttachmentTypeEnum.NotificationAttachment:
-				case AttachmentTypeEnum.NotificationTemplate:
 					return AttachmentContextEnum.Email;
 				default:
 					return AttachmentContextEnum.Local;

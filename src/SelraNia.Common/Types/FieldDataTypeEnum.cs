@@ -9,12 +9,12 @@ namespace SelraNia.Common.Types
 	public enum FieldDataTypeEnum
 	{
 		ATTACHMENT = 10,
-		BOOL = 1,
+		Boolean = 1,
 		Bool = 1,
-		DATE = 2,
+		Datetime = 2,
 		Date = 2,
 		DateTime = 2,
-		Datetime = 2,
+		DATE = 2,
 		FLOAT = 3,
 		Float = 3,
 		Int = 1,
@@ -34,8 +34,10 @@ namespace SelraNia.Common.Types
 		Users = 7,
 		ActionFile = 100,
 		Alternative = 101,
-		BOOLEAN = 102,
-		Boolean = 103,
+		// BOOLEAN, Boolean: FieldUpdate's UpdateBool and StandAloneLogic's yes/no check are the int/bool field (1). BOOL and DATE
+		// stand where Mono's ToString names 1 and 2 by them, as the report writers' ParentFormatDic keys (BOOL, DATE, FLOAT) ask.
+		BOOLEAN = 1,
+		BOOL = 1,
 		BooleanType = 104,
 		City = 105,
 		CommentJustification = 106,
@@ -76,12 +78,13 @@ namespace SelraNia.Common.Types
 		SingleSelect = 140,
 		StringType = 141,
 		TextField = 142,
-		UID = 143,
+		// UID: FieldUpdate's UpdateAttachment, the attachment field (10).
+		UID = 10,
 		User = 7,
 		UserLookup = 7,
 		UserType = 146,
 		YesNo = 147,
-		// Numeric: the first commit gives it no code apart from Float (3), and DocLogic's SetFieldDefaultValue switches on both.
-		Numeric = 148,
+		// Numeric: DocCommands' only float branch writes @UpdateMask = (int)Numeric, the float field (3).
+		Numeric = 3,
 	}
 }

@@ -2,8 +2,9 @@ namespace SelraNia.Common.Types
 {
 	public enum PriorityEnum
 	{
-		Low = 0,
-		Normal = 1,
-		High = 2,
+		// The stored codes: a missing priority and a new item from an e-mail are 2 (DocLogic, FilesModal).
+		Low = 1,
+		Normal = 2,
+		High = 3,
 	}
 }

@@ -462,10 +462,6 @@ namespace SelraNia.Server.Logic
                     case FieldDataTypeEnum.Date:
                         field.SetProperty("AB_Date", "AB_Date_DefaultValue", defaults.Value);
                         break;
-                    case FieldDataTypeEnum.Numeric:
-                        if (long.TryParse(defaults.Value, out longValue))
-                            field.SetProperty("AB_Numeric", "AB_Numeric_DefaultValue", longValue);
-                        break;
                     case FieldDataTypeEnum.MultiLookup:
                         field.SetProperty("AB_MultiLookup", "AB_Text_DefaultValue", defaults.Value);
                         break;

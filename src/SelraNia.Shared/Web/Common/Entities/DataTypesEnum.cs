@@ -2,7 +2,8 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public enum DataTypesEnum
 	{
-		LookupForeignKey,
-		LookupForeignKeyNoCache,
+		// ABFields.DataType codes: 5 lookup, 6 multi-lookup.
+		LookupForeignKey = 5,
+		LookupForeignKeyNoCache = 6,
 	}
 }

@@ -1,20 +1,21 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
 	// An item's status as the int ItemBase.Status holds and the code compares it with.
-	// The numbers are this code's own: nothing in the callers or the SQL here fixes them.
+	// One code per status with ItemStatusEnum, the same field: the first commit's drafts 1 and 11 and StatusEnum's Completed 8;
+	// Active 0 as ItemStatusEnum. The others have no first-commit number: kept, or moved to a free code where they met one of these.
 	public static class ItemStatus
 	{
-		public const int ActionRequired = 0;
-		public const int Active = 1;
-		public const int Archived = 2;
-		public const int Assigned = 3;
-		public const int Completed = 4;
-		public const int Draft = 5;
+		public const int ActionRequired = 14;
+		public const int Active = 0;
+		public const int Archived = 15;
+		public const int Assigned = 16;
+		public const int Completed = 8;
+		public const int Draft = 11;
 		public const int InProgress = 6;
-		public const int InitializingDraft = 7;
-		public const int New = 8;
+		public const int InitializingDraft = 1;
+		public const int New = 17;
 		public const int Saved = 9;
 		public const int Sent = 10;
-		public const int TemplateActiveUpdate = 11;
+		public const int TemplateActiveUpdate = 18;
 	}
 }

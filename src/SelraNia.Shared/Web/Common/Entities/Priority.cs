@@ -2,6 +2,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public enum Priority
 	{
-		Medium,
+		// The stored code of the normal priority (2), as PriorityEnum.Normal.
+		Medium = 2,
 	}
 }

@@ -2,8 +2,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum AccessRightEnum
 	{
-		ConfirmExecution,
-		Inherited,
-		Originate,
+		// ABDocRights.AccessRight: 1 sender, 2 TO. Inherited keeps its value: the first commit shows none for it.
+		ConfirmExecution = 2,
+		Inherited = 1,
+		Originate = 1,
 	}
 }

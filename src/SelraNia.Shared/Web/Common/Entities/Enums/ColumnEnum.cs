@@ -20,8 +20,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 		ParentItem,
 		ParentItemColumn,
 		RegularColumn,
+		// One system column under three names; the first commit shows no number for it, so SYSTEM's value stays.
 		SYSTEM,
-		System,
-		SystemField,
+		System = SYSTEM,
+		SystemField = SYSTEM,
 	}
 }

@@ -2,6 +2,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum ColumnInternalEnum
 	{
-		SubItems,
+		// The SubItems column's FieldID, as ReportsModal makes it.
+		SubItems = -1,
 	}
 }

@@ -2,8 +2,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum DocsFieldType
 	{
-		DateAndTime,
-		MultipleUsers,
-		SingleUser,
+		// DateAndTime: the date field's ABFields.DataType (2). SingleUser takes the 0 it left: the first commit gives it no code.
+		DateAndTime = 2,
+		MultipleUsers = 1,
+		SingleUser = 0,
 	}
 }

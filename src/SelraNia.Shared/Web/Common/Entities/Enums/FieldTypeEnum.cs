@@ -2,8 +2,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum FieldTypeEnum
 	{
-		LookupQuery,
-		LookupValue,
-		User,
+		// ABFields.DataType codes: 5 lookup, 6 multi-lookup, 7 multi-user (compared with field.DataType).
+		LookupQuery = 6,
+		LookupValue = 5,
+		User = 7,
 	}
 }

@@ -3,8 +3,9 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 	// An item's priority as the int Item.Priority holds.
 	public static class ItemPriority
 	{
-		public const int Low = 0;
-		public const int Medium = 1;
-		public const int High = 2;
+		// The stored codes, as PriorityEnum: Low 1, Normal 2, High 3.
+		public const int Low = 1;
+		public const int Medium = 2;
+		public const int High = 3;
 	}
 }
