@@ -144,7 +144,7 @@ namespace SelraNia.Server.Tests
 			reports.Remove(guid);
 
 			Assert.Equal("EXEC [dbo].[UsageSystemOverall] 05/01/2024 00:00:00, 05/31/2024 00:00:00, Sales, ", Assert.Single(call.Db.Commands));
-			Assert.EndsWith("\"Format\":\"Excel2007\",\"ReportName\":\"SystemOverall\"}", answer);
+			Assert.EndsWith("\"Format\":\"" + ExportFormat.Excel2007 + "\",\"ReportName\":\"SystemOverall\"}", answer);
 			Assert.Equal("PK", System.Text.Encoding.ASCII.GetString(report.ToArray(), 0, 2));
 		}
 	}
