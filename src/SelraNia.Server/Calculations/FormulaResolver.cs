@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 
 namespace SelraNia.Server.Calculations
@@ -11,8 +13,8 @@ namespace SelraNia.Server.Calculations
 	/// <summary>
 	/// Turns the bookmarks of a calculated field's formula into values and evaluates it:
 	/// [AB_id] a field of the item, [ABP_id] of its parent, [ABC_id] of its sub items (a list),
-	/// [ABR_templateID_id] of its sub items of that template (a list), [AB_DocID] / [ABP_DocID],
-	/// COUNT(fieldID, AB|ABP|ABC|ABR_templateID, ...) the items of those relations whose field has a value,
+	/// [ABR_linkFieldID_id] of the items its link field names (a list), [AB_DocID] / [ABP_DocID],
+	/// COUNT(fieldID, AB|ABP|ABC|ABR_linkFieldID, ...) the items of those relations whose field has a value,
 	/// COUNTVALUE(fieldID, value, relations...) those whose field holds the value.
 	/// Other bookmarks go through the replaceBookmark callback when there is one.
 	/// </summary>
@@ -107,10 +109,10 @@ namespace SelraNia.Server.Calculations
 					break;
 				case "ABR":
 					string[] parts = name.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
-					long templateID, relatedFieldID;
-					if (parts.Length == 2 && long.TryParse(parts[0], out templateID) && long.TryParse(parts[1], out relatedFieldID))
+					long linkFieldID, relatedFieldID;
+					if (parts.Length == 2 && long.TryParse(parts[0], out linkFieldID) && long.TryParse(parts[1], out relatedFieldID))
 					{
-						return SubItems(item, templateID).Select(s => ValueOf(s, relatedFieldID)).ToList();
+						return RelatedItems(item, linkFieldID).Select(s => ValueOf(s, relatedFieldID)).ToList();
 					}
 					break;
 			}
@@ -174,6 +176,29 @@ namespace SelraNia.Server.Calculations
 			return item.SubItems.Where(s => s != null && (templateID < 0 || (s.Template != null && s.Template.ID == templateID))).ToList();
 		}
 
+		/// <summary>The items the item's link field names ("ext|docID||ext|docID"), read as the first commit's PublishItem.ReturnIdsABR reads them.</summary>
+		private static List<Item> RelatedItems(Item item, long linkFieldID)
+		{
+			List<Item> items = new List<Item>();
+			FieldValue link = item != null && item.FieldsValues != null ? item.FieldsValues.Find(fv => fv.FieldID == linkFieldID) : null;
+			if (link == null || string.IsNullOrEmpty(link.Value))
+			{
+				return items;
+			}
+			PrincipalItem system = new PrincipalItem { PrincipalID = (long)PrincipalConstContainer.SYSTEM, Role = UserRoleEnum.Admin.ToString() };
+			foreach (string related in link.Value.Split(new[] { "||" }, StringSplitOptions.None))
+			{
+				string[] arr = related.Split('|');
+				long docID;
+				Item relatedItem = arr.Length > 1 && long.TryParse(arr[1], out docID) ? WebModal.Modal.GetItem(system, system.PrincipalID, docID, true, -1) : null;
+				if (relatedItem != null)
+				{
+					items.Add(relatedItem);
+				}
+			}
+			return items;
+		}
+
 		private int CountItems(Item item, Item parent, long fieldID, string relations, string matchValue)
 		{
 			List<Item> items = new List<Item>();
@@ -197,10 +222,10 @@ namespace SelraNia.Server.Calculations
 				}
 				else if (relation.StartsWith("ABR_"))
 				{
-					long templateID;
-					if (long.TryParse(relation.Substring(4), out templateID))
+					long linkFieldID;
+					if (long.TryParse(relation.Substring(4), out linkFieldID))
 					{
-						items.AddRange(SubItems(item, templateID));
+						items.AddRange(RelatedItems(item, linkFieldID));
 					}
 				}
 			}
