@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SelraNia.Common.Logging;
+using SelraNia.Server.Common.Helpers;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 
@@ -56,6 +57,8 @@ namespace SelraNia.Server.Calculations
 				{
 					UseDateTime = useDateTime,
 					ParentOf = it => ParentOf(it, itemsDic),
+					// the other bookmarks ([AB_Subject], [AB_DueDate], …) as the save path replaces them (ServerWebModal's ReplaceBookmarkValues)
+					ReplaceBookmark = (bookmark, it, parentItem) => ItemNumeratorHelper.Instance.ReplaceBookmarkValues(bookmark, it, parentItem, true),
 					FieldValueOf = (it, id) =>
 					{
 						FieldsRelation relation;
