@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Web;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DocPreview;
+using SelraNia.Common.Types;
 using SelraNia.Server.Common.Resources;
 
 namespace SelraNia.Server.Data
@@ -108,8 +110,8 @@ namespace SelraNia.Server.Data
 
 			html.Append("<table class=\"details\">");
 			AppendRow(html, Strings.From, UserName(data, Value(doc, "FromUser")));
-			AppendRow(html, Strings.Recipients, Recipients(data, doc, "Recipients"));
-			AppendRow(html, Strings.CC, Recipients(data, doc, "CCList"));
+			AppendRow(html, Strings.Recipients, Recipients(data, doc, "Recipients", DocRightsEnum.To, primary));
+			AppendRow(html, Strings.CC, Recipients(data, doc, "CCList", DocRightsEnum.CC, primary));
 			AppendRow(html, Strings.ResourceManager.GetString("Reference", Strings.Culture), Text(doc, "Reference"));
 			AppendRow(html, Strings.StartDate, Text(doc, "StartDate"));
 			AppendRow(html, Strings.DueDate, Text(doc, "DueDate"));
@@ -217,9 +219,15 @@ namespace SelraNia.Server.Data
 			}
 		}
 
-		private static string Recipients(DataSet data, DataRow doc, string column)
+		private static string Recipients(DataSet data, DataRow doc, string column, DocRightsEnum right, bool primary)
 		{
 			string ids = Text(doc, column);
+			if (string.IsNullOrEmpty(ids) && primary && data.Tables.Contains(RightsTable))
+			{
+				// the Docs columns are filled for meetings only (DataUtil); a task's TO and CC are its Rights rows, as CDocDataSetConverter reads them
+				ids = string.Join(",", data.Tables[RightsTable].Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted && Convert.ToInt32(Value(r, "Right")) == (int)right)
+					.Select(r => Convert.ToString(Value(r, "PrincipalID"), CultureInfo.InvariantCulture)));
+			}
 			if (string.IsNullOrEmpty(ids))
 			{
 				return "";
