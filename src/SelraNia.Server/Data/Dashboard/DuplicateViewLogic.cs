@@ -139,7 +139,7 @@ namespace SelraNia.Server.Data.Dashboard
 				List<Item> sourceSubItems = newItem.SubItems;
 				newItem.SubItems = null;
 				newItem.DocID = -1;
-				newItem.Reference = Guid.NewGuid().ToString();
+				newItem.Reference = Guid.NewGuid().ToString().Replace("-", "");
 				newItem.Attachments = new List<Attachment>();
 				DateTime? startDate = info.StartDate;
 				if (startDate.HasValue && startDate.Value != default(DateTime))
