@@ -97,9 +97,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 		}
 
 		// One key space for items and lists: the callers drop a saved item with RemoveItems as well as RemoveItem.
+		// A string key is kept apart from a number (login "1234" and principal 1234); all integer types share their keys.
 		private static string Key(object key)
 		{
-			return prefix + Convert.ToString(key, System.Globalization.CultureInfo.InvariantCulture);
+			return prefix + (key is string ? "\"" : "") + Convert.ToString(key, System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 }
