@@ -405,6 +405,46 @@ namespace SelraNia.Common.ABQL
                     return scope.HasUser ? scope.Alias("DPU") + ".UserStatus" : doc + ".Status";
                 }
 
+                // the dates and people ABDocs doesn't hold, read where the first commit's SQL reads them (GridLogic, DashboardLogic.Grid)
+                string task = scope.Alias("T");
+                if (string.Equals(name, "DueDate", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "OriginalDueDate", StringComparison.OrdinalIgnoreCase))
+                {
+                    string meeting = scope.Alias("M");
+                    scope.AddJoin(task, "LEFT JOIN dbo.ABTasks " + task + " ON " + task + ".DocID = " + doc + ".DocID");
+                    if (string.Equals(name, "OriginalDueDate", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return task + ".OriginalDueDate";
+                    }
+
+                    scope.AddJoin(meeting, "LEFT JOIN dbo.ABMeetings " + meeting + " ON " + meeting + ".DocID = " + doc + ".DocID");
+                    return "CASE WHEN " + doc + ".DocType = 1 THEN " + task + ".DueDate ELSE " + meeting + ".DueDate END";
+                }
+
+                string user = scope.Alias("DPU");
+                bool status = string.Equals(name, "StatusDate", StringComparison.OrdinalIgnoreCase), end = string.Equals(name, "EndDate", StringComparison.OrdinalIgnoreCase);
+                if (status || end || string.Equals(name, "ScheduledTo", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (!scope.HasUser)
+                    {
+                        throw new FormatException(string.Format("ABQL: field '{0}' is the user's own and needs #UserID.", path));
+                    }
+
+                    if (status || end)
+                    {
+                        return end ? "CASE WHEN " + user + ".UserStatus IN (8, 19) THEN " + user + ".StatusDate END" : user + ".StatusDate";
+                    }
+
+                    string settings = scope.Alias("DS");
+                    scope.AddJoin(settings, "LEFT JOIN dbo.ABDocSettings " + settings + " ON " + settings + ".DocID = " + doc + ".DocID AND " + settings + ".UserID = "
+                        + settings + ".AccountID AND " + settings + ".AccountID = " + user + ".PrincipalID");
+                    return settings + ".ScheduledTo";
+                }
+
+                if (Regex.IsMatch(name, "^(MinutedBy|DecidedBy|DecidedOn)$", RegexOptions.IgnoreCase))
+                {
+                    throw new FormatException(string.Format("ABQL: field '{0}' can't be searched: no table the search reads holds it.", path));
+                }
+
                 if (s_column.IsMatch(name))
                 {
                     return doc + "." + name;
