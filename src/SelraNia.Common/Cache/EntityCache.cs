@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using SelraNia.Common.DataSets;
 
 namespace SelraNia.Common.Cache
 {
@@ -67,6 +68,7 @@ namespace SelraNia.Common.Cache
 		public TDataSet GetEntities(long[] ids)
 		{
 			TDataSet result = new TDataSet();
+			result.EnforceConstraints = false;
 			if (ids == null || ids.Length == 0)
 			{
 				return result;
@@ -95,16 +97,28 @@ namespace SelraNia.Common.Cache
 			}
 			if (validateTimestamps && cached.Count > 0)
 			{
-				TDataSet check = new TDataSet();
+				TDataSet check = new TDataSet { EnforceConstraints = false };
+				Dictionary<long, string> stale = new Dictionary<long, string>();
 				lock (syncRoot)
 				{
 					foreach (long id in cached)
 					{
 						check.Merge(items[id].Data);
+						stale[id] = Stamp(items[id].Data);
 					}
 				}
-				DataSet stale = reader.ValidateTimeStamps(cached.ToArray(), check);
-				foreach (long id in IDs(stale))
+				// ValidateTimeStamps answers the entities that still exist, with their stamps: those and only those whose stamp is
+				// the cached one's stay; the others were changed or deleted
+				EntityIDDataSet current = reader.ValidateTimeStamps(cached.ToArray(), check);
+				foreach (DataRow row in current == null ? new DataRow[0] : current.IDS.Select())
+				{
+					long id = Convert.ToInt64(row["EntityID"]);
+					if (stale.ContainsKey(id) && stale[id] == Convert.ToString(row["TStamp"]))
+					{
+						stale.Remove(id);
+					}
+				}
+				foreach (long id in stale.Keys)
 				{
 					cached.Remove(id);
 					missing.Add(id);
@@ -216,19 +230,10 @@ namespace SelraNia.Common.Cache
 			}
 		}
 
-		private static IEnumerable<long> IDs(DataSet ds)
+		private static string Stamp(DataSet data)
 		{
-			if (ds == null || ds.Tables.Count == 0)
-			{
-				yield break;
-			}
-			foreach (DataRow row in ds.Tables[0].Rows)
-			{
-				if (row.RowState != DataRowState.Deleted && !row.IsNull(0))
-				{
-					yield return Convert.ToInt64(row[0]);
-				}
-			}
+			DataTable table = data.Tables.Count > 0 ? data.Tables[0] : null;
+			return table != null && table.Rows.Count > 0 && table.Columns.Contains("TStamp") ? Convert.ToString(table.Rows[0]["TStamp"]) : null;
 		}
 	}
 }

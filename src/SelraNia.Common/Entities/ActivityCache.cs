@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Activity entities, read through the entity reader and cached.</summary>
 	public static class ActivityCache
 	{
-		public static readonly EntityCacheWrapper<ActivityDataSet, Activity> Wrapper = new EntityCacheWrapper<ActivityDataSet, Activity>(d => new Activity(d));
+		public static readonly EntityCacheWrapper<ActivityDataSet, Activity> Wrapper = new EntityCacheWrapper<ActivityDataSet, Activity>(typeof(ActivityCache), d => new Activity(d));
 
 		public static Activity GetActivity(long id, bool refresh = false)
 		{

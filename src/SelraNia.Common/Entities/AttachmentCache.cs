@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Attachment entities, read through the entity reader and cached.</summary>
 	public static class AttachmentCache
 	{
-		public static readonly EntityCacheWrapper<AttachmentDataSet, Attachment> Wrapper = new EntityCacheWrapper<AttachmentDataSet, Attachment>(d => new Attachment(d));
+		public static readonly EntityCacheWrapper<AttachmentDataSet, Attachment> Wrapper = new EntityCacheWrapper<AttachmentDataSet, Attachment>(typeof(AttachmentCache), d => new Attachment(d));
 
 		public static Attachment GetAttachment(long id, bool refresh = false)
 		{

@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Doc entities, read through the entity reader and cached.</summary>
 	public static class DocCache
 	{
-		public static readonly EntityCacheWrapper<DocDataSet, Doc> Wrapper = new EntityCacheWrapper<DocDataSet, Doc>(Doc.Create);
+		public static readonly EntityCacheWrapper<DocDataSet, Doc> Wrapper = new EntityCacheWrapper<DocDataSet, Doc>(typeof(DocCache), Doc.Create);
 
 		public static Doc GetDoc(long id, bool refresh = false)
 		{

@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Field entities, read through the entity reader and cached.</summary>
 	public static class FieldCache
 	{
-		public static readonly EntityCacheWrapper<FieldDataSet, Field> Wrapper = new EntityCacheWrapper<FieldDataSet, Field>(d => new Field(d));
+		public static readonly EntityCacheWrapper<FieldDataSet, Field> Wrapper = new EntityCacheWrapper<FieldDataSet, Field>(typeof(FieldCache), d => new Field(d));
 
 		public static Field GetField(long id, bool refresh = false)
 		{

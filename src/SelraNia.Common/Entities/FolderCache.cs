@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Folder entities, read through the entity reader and cached.</summary>
 	public static class FolderCache
 	{
-		public static readonly EntityCacheWrapper<FolderDataSet, Folder> Wrapper = new EntityCacheWrapper<FolderDataSet, Folder>(d => new Folder(d));
+		public static readonly EntityCacheWrapper<FolderDataSet, Folder> Wrapper = new EntityCacheWrapper<FolderDataSet, Folder>(typeof(FolderCache), d => new Folder(d));
 
 		public static Folder GetFolder(long id, bool refresh = false)
 		{

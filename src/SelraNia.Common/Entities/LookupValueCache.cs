@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The LookupValue entities, read through the entity reader and cached.</summary>
 	public static class LookupValueCache
 	{
-		public static readonly EntityCacheWrapper<LookupValueDataSet, LookupValue> Wrapper = new EntityCacheWrapper<LookupValueDataSet, LookupValue>(d => new LookupValue(d));
+		public static readonly EntityCacheWrapper<LookupValueDataSet, LookupValue> Wrapper = new EntityCacheWrapper<LookupValueDataSet, LookupValue>(typeof(LookupValueCache), d => new LookupValue(d));
 
 		public static LookupValue GetLookupValue(long id, bool refresh = false)
 		{

@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Principal entities, read through the entity reader and cached.</summary>
 	public static class PrincipalCache
 	{
-		public static readonly EntityCacheWrapper<PrincipalDataSet, Principal> Wrapper = new EntityCacheWrapper<PrincipalDataSet, Principal>(Principal.Create);
+		public static readonly EntityCacheWrapper<PrincipalDataSet, Principal> Wrapper = new EntityCacheWrapper<PrincipalDataSet, Principal>(typeof(PrincipalCache), Principal.Create);
 
 		public static Principal GetPrincipal(long id, bool refresh = false)
 		{

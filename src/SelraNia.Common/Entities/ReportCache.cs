@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Report entities, read through the entity reader and cached.</summary>
 	public static class ReportCache
 	{
-		public static readonly EntityCacheWrapper<ReportDBDataSet, Report> Wrapper = new EntityCacheWrapper<ReportDBDataSet, Report>(d => new Report(d));
+		public static readonly EntityCacheWrapper<ReportDBDataSet, Report> Wrapper = new EntityCacheWrapper<ReportDBDataSet, Report>(typeof(ReportCache), d => new Report(d));
 
 		public static Report GetReport(long id, bool refresh = false)
 		{

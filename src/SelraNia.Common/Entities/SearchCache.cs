@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Search entities, read through the entity reader and cached.</summary>
 	public static class SearchCache
 	{
-		public static readonly EntityCacheWrapper<SearchDataSet, Search> Wrapper = new EntityCacheWrapper<SearchDataSet, Search>(d => new Search(d));
+		public static readonly EntityCacheWrapper<SearchDataSet, Search> Wrapper = new EntityCacheWrapper<SearchDataSet, Search>(typeof(SearchCache), d => new Search(d));
 
 		public static Search GetSearch(long id, bool refresh = false)
 		{

@@ -6,7 +6,7 @@ namespace SelraNia.Common.Entities
 	/// <summary>The Template entities, read through the entity reader and cached.</summary>
 	public static class TemplateCache
 	{
-		public static readonly EntityCacheWrapper<TemplateDataSet, Template> Wrapper = new EntityCacheWrapper<TemplateDataSet, Template>(d => new Template(d));
+		public static readonly EntityCacheWrapper<TemplateDataSet, Template> Wrapper = new EntityCacheWrapper<TemplateDataSet, Template>(typeof(TemplateCache), d => new Template(d));
 
 		public static Template GetTemplate(long id, bool refresh = false)
 		{
