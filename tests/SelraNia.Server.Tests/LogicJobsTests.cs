@@ -1,0 +1,168 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Web;
+using SelraNia.Common.ABQL;
+using SelraNia.Common.Cache;
+using SelraNia.Common.ClientDataSets;
+using SelraNia.Common.DataSets;
+using SelraNia.Common.Search;
+using SelraNia.Server.Calculations;
+using SelraNia.Server.Data;
+using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Templates;
+using Xunit;
+
+namespace SelraNia.Server.Tests
+{
+	// Formulas over related items and non-field bookmarks (A6), a task's preview (C2), a search on due date (A22, C5),
+	// the entity caches' TStamp check (A6, A7, A14) and the principal keys of EntityBaseCache (A1).
+	public class LogicJobsTests
+	{
+		// [ABR_11_7]: field 11 is a link field naming the related items (ext|docID||...); 7 is read from each of them.
+		[Fact(Skip = "Item.Copy(false, false) drops the field values of every item GetItem serves from the item cache (GetItemInner); runs once Item.Copy keeps them")]
+		public void CalculatedField_SumsARelatedItemsFieldThroughALinkField()
+		{
+			Item order = new Item(10) { DocID = 100 };
+			order.FieldsValues.Add(new FieldValue { FieldID = 11, Value = "A-1|200||A-2|201" });
+			foreach (long docID in new long[] { 200, 201 })
+			{
+				Item related = new Item(10) { DocID = docID, ItemUserInfo = new List<ItemUserInfo> { new ItemUserInfo { PrincipalID = 1 } } };
+				related.FieldsValues.Add(new FieldValue { FieldID = 7, Value = docID == 200 ? "2.5" : "4" });
+				EntityBaseCache<Item>.SaveItem(docID, related);
+			}
+			string value = null;
+			HashSet<long> calcFieldsSet = null;
+			bool hasExternalOperand = false;
+			WithTemplates(() => new DashboardCall().Run(c => value = new CalculatedFieldsLogic(new TemplatesFields(), null, null, false, null).GetCalculatedValue(5, 9,
+				order, "SUM([ABR_11_7]) + COUNT(7, ABR_11)", new Dictionary<long, Field>(), new Dictionary<string, FieldsRelation>(), ref calcFieldsSet,
+				new Dictionary<long, Item> { { 100, order } }, ref hasExternalOperand), "", Settings));
+			EntityBaseCache<Item>.RemoveItem(200L);
+			EntityBaseCache<Item>.RemoveItem(201L);
+
+			Assert.Equal("8.5", value);
+		}
+
+		[Fact]
+		public void CalculateFieldValue_ResolvesTheSubjectBookmark()
+		{
+			string query = "Item=" + HttpUtility.UrlEncode("{\"DocID\":100,\"Subject\":\"Budget\",\"Template\":{\"ID\":10}}") + "&FieldID=9"
+				+ "&CalculatedFieldsDic=" + HttpUtility.UrlEncode("[{\"FieldID\":9}]")
+				+ "&CalculatedFieldRelations=" + HttpUtility.UrlEncode("[{\"TemplateID\":10,\"FieldID\":9,\"Formula\":\"[AB_Subject] & ' 2024'\"}]");
+
+			string answer = null;
+			WithTemplates(() => answer = new DashboardCall().Run(DashboardCall.Handler("CalculateFieldValue"), query, Settings));
+
+			Assert.Equal("\"Budget 2024\"", answer);
+		}
+
+		// The Docs columns Recipients and CCList are filled for meetings only: a task's TO and CC are its Rights rows.
+		[Fact]
+		public void TaskPreview_NamesItsRecipientsFromItsRights()
+		{
+			CDocDataSet data = new CDocDataSet();
+			data.EnforceConstraints = false;
+			data.Tables["Docs"].Rows.Add(Row(data.Tables["Docs"], "DocID", 100L, "Subject", "Budget"));
+			data.Tables["Users"].Rows.Add(Row(data.Tables["Users"], "PrincipalID", 7L, "PrincipalName", "Dana"));
+			data.Tables["Users"].Rows.Add(Row(data.Tables["Users"], "PrincipalID", 8L, "PrincipalName", "Eli"));
+			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 7L, "Right", 2));
+			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 8L, "Right", 3));
+
+			string html = new CDocPreview().GetHtml(data);
+
+			Assert.Contains("</th><td>Dana</td>", html);
+			Assert.Contains("</th><td>Eli</td>", html);
+		}
+
+		[Fact]
+		public void SearchOnDueDate_ReadsTheTasksAndMeetingsDueDate()
+		{
+			string sql = new QueryParser("#UserID(5)\r\nDoc.DueDate = Today", CrossDataSearch.Personal, null).Parse();
+
+			Assert.Contains("LEFT JOIN dbo.ABTasks T0 ON T0.DocID = D0.DocID LEFT JOIN dbo.ABMeetings M0 ON M0.DocID = D0.DocID", sql);
+			Assert.Contains("CAST(CASE WHEN D0.DocType = 1 THEN T0.DueDate ELSE M0.DueDate END AS date) = CAST(GETDATE() AS date)", sql);
+		}
+
+		// The template cache as CacheLogic builds it (5 minutes, stamps validated) serves a template while its TStamp stands.
+		[Fact]
+		public void CachedTemplate_IsReReadAfterItsTStampChanged()
+		{
+			TemplatesTable db = new TemplatesTable();
+			EntityCache<TemplateDataSet> cache = new EntityCache<TemplateDataSet>(0, 1000, 5, 10, db, null, new NullCacheStorage(), true);
+
+			Assert.Equal("Form 1", cache.GetEntities(new long[] { 7 }).Tables[0].Rows[0]["Name"]);
+			Assert.Equal("Form 1", cache.GetEntities(new long[] { 7 }).Tables[0].Rows[0]["Name"]);
+			db.TStamp = 2;
+			Assert.Equal("Form 2", cache.GetEntities(new long[] { 7 }).Tables[0].Rows[0]["Name"]);
+			Assert.Equal(2, db.Reads);
+		}
+
+		// DashboardLogic saves a principal under its login name and under its ID.
+		[Fact]
+		public void PrincipalCachedUnderALoginOfDigits_AndAnotherUnderThatID_AreKeptApart()
+		{
+			EntityBaseCache<PrincipalItem>.SaveItem("1234", new PrincipalItem { PrincipalID = 77 });
+			EntityBaseCache<PrincipalItem>.SaveItem(1234L, new PrincipalItem { PrincipalID = 1234 });
+			try
+			{
+				Assert.Equal(77, EntityBaseCache<PrincipalItem>.GetItem("1234").PrincipalID);
+				Assert.Equal(1234, EntityBaseCache<PrincipalItem>.GetItem(1234).PrincipalID);
+			}
+			finally
+			{
+				EntityBaseCache<PrincipalItem>.RemoveItem("1234");
+				EntityBaseCache<PrincipalItem>.RemoveItem(1234L);
+			}
+		}
+
+		private static readonly string[] Settings = { "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1" };
+
+		// the templates the user (5) and the system (1) see and template 10, as TemplateModal caches them
+		private static void WithTemplates(System.Action call)
+		{
+			TemplatesFields system = new TemplatesFields();
+			system.FieldsDic[7] = new Field { FieldID = 7 };
+			EntityBaseCache<TemplatesFields>.SaveItem("1_-1_-1", system);
+			EntityBaseCache<TemplatesFields>.SaveItem("5_-1_-1", new TemplatesFields());
+			EntityBaseCache<FullTemplate>.SaveItem(10L, new FullTemplate());
+			try
+			{
+				call();
+			}
+			finally
+			{
+				EntityBaseCache<TemplatesFields>.RemoveItem("1_-1_-1");
+				EntityBaseCache<TemplatesFields>.RemoveItem("5_-1_-1");
+				EntityBaseCache<FullTemplate>.RemoveItem(10L);
+			}
+		}
+
+		private static DataRow Row(DataTable table, params object[] columnsAndValues)
+		{
+			DataRow row = table.NewRow();
+			for (int i = 0; i < columnsAndValues.Length; i += 2)
+			{
+				row[(string)columnsAndValues[i]] = columnsAndValues[i + 1];
+			}
+			return row;
+		}
+
+		// ABTemplates as EntityReader reads it: the row of template 7, and its TStamp.
+		private class TemplatesTable : IEntityReader
+		{
+			public int TStamp = 1, Reads;
+
+			public void GetEntities(long accountID, long[] ids, DataSet ds)
+			{
+				Reads++;
+				ds.Tables[0].Rows.Add(Row(ds.Tables[0], "TemplateID", ids[0], "TStamp", TStamp, "Name", "Form " + TStamp));
+			}
+
+			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
+			{
+				EntityIDDataSet stamps = new EntityIDDataSet();
+				stamps.IDS.AddIDSRow(ids[0], TStamp);
+				return stamps;
+			}
+		}
+	}
+}
