@@ -7,7 +7,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 	{
 		public string Description { get; set; }
 		public int? Duration { get; set; }
-		public List<object> FieldsValues { get; set; }
+		public List<Templates.FieldValue> FieldsValues { get; set; }
 		public long? TemplateID { get; set; }
 		public bool? UseFixedAction { get; set; }
 	}

@@ -5,8 +5,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public class DispatcherSettings
 	{
-		public string AutoRefreshRate { get; set; }
-		public string NumberOfButtons { get; set; }
-		public DateTime? VerificationCountdownTime { get; set; }
+		// ints, as SaveSettings passes them to DashSaveDispatcherSettings (DbType.Int32) and ABDispatcherSettings gives them back
+		public int? AutoRefreshRate { get; set; }
+		public int? NumberOfButtons { get; set; }
+		public int? VerificationCountdownTime { get; set; }
 	}
 }

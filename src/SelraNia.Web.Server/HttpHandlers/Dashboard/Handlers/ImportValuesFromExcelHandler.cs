@@ -65,7 +65,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 IWorksheet worksheet = workbook.Worksheets[0];
                 NPoco.Database db = ImportLogic.GetDB(false);
 
-                var existingValues = db.Fetch<ABLookupValue>("SELECT * FROM ABLookupValues WHERE FieldID = @FieldID", new { fieldID })
+                var existingValues = db.Fetch<ABLookupValue>("SELECT * FROM ABLookupValues WHERE FieldID = @FieldID", new { FieldID = fieldID })
                     .ToDictionary(f => f.LookupID, f => f);
 
                 var allValues = existingValues.Values.Select(v => v.LookupValue).ToList();

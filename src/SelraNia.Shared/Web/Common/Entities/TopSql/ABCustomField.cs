@@ -5,7 +5,7 @@ using NPoco;
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
 	[TableName("ABCustomFields")]
-	[PrimaryKey("DocID,FieldID", AutoIncrement = false)]
+	[PrimaryKey("DocID,FieldID,PrincipalID", AutoIncrement = false)]
 	public class ABCustomField
 	{
 		public string DateValue { get; set; }
