@@ -6,7 +6,8 @@ namespace SelraNia.Common.DataSets
 {
 	/// <summary>
 	/// Cache data set of one item, filled by the entity reader with "SELECT * FROM [table] WHERE DocID IN (...)" per table:
-	/// the item record (ABDocs), its principals, rights, custom field values, parents, children, settings, activities and attachments.
+	/// the item record (ABDocs), its principals, rights, custom field values, parents, children, settings, activities and attachments,
+	/// and a task's or a meeting's own record (ABTasks, ABMeetings: the due dates, as the first commit's item SQL joins them).
 	/// </summary>
 	[Serializable]
 	public partial class DocDataSet : DataSet
@@ -36,6 +37,8 @@ namespace SelraNia.Common.DataSets
 			Tables.Add(new ABDocSettingsDataTable());
 			Tables.Add(new ABActivitiesDataTable());
 			Tables.Add(new ABAttachmentsDataTable());
+			Tables.Add(new ABTasksDataTable());
+			Tables.Add(new ABMeetingsDataTable());
 		}
 
 		public ABDocsDataTable ABDocs { get { return (ABDocsDataTable)Tables["ABDocs"]; } }
@@ -47,6 +50,8 @@ namespace SelraNia.Common.DataSets
 		public ABDocSettingsDataTable ABDocSettings { get { return (ABDocSettingsDataTable)Tables["ABDocSettings"]; } }
 		public ABActivitiesDataTable ABActivities { get { return (ABActivitiesDataTable)Tables["ABActivities"]; } }
 		public ABAttachmentsDataTable ABAttachments { get { return (ABAttachmentsDataTable)Tables["ABAttachments"]; } }
+		public ABTasksDataTable ABTasks { get { return (ABTasksDataTable)Tables["ABTasks"]; } }
+		public ABMeetingsDataTable ABMeetings { get { return (ABMeetingsDataTable)Tables["ABMeetings"]; } }
 
 		[Serializable]
 		public class ABDocsDataTable : TypedDataTable<ABDocsRow>
@@ -76,9 +81,6 @@ namespace SelraNia.Common.DataSets
 				AddColumn("RecipientReminder", typeof(DateTime));
 				AddColumn("PublishedDate", typeof(DateTime));
 				AddColumn("StartDate", typeof(DateTime));
-				AddColumn("EndDate", typeof(DateTime));
-				AddColumn("DueDate", typeof(DateTime));
-				AddColumn("OriginalDueDate", typeof(DateTime));
 				AddColumn("Status", typeof(int));
 				AddColumn("CustomTemplateID", typeof(long));
 				AddColumn("MailOptionKey", typeof(int));
@@ -88,9 +90,6 @@ namespace SelraNia.Common.DataSets
 				AddColumn("AttachmentCount", typeof(int));
 				AddColumn("HideFromAncestors", typeof(bool));
 				AddColumn("HideFromParentRecipient", typeof(bool));
-				AddColumn("MinutedBy", typeof(long));
-				AddColumn("Agenda", typeof(string));
-				AddColumn("Scratchpad", typeof(string));
 				AddColumn("DecidedBy", typeof(string));
 				AddColumn("DecidedOn", typeof(DateTime));
 				AddColumn("ScheduledTo", typeof(DateTime));
@@ -358,6 +357,53 @@ namespace SelraNia.Common.DataSets
 		public class ABAttachmentsRow : TypedDataRow
 		{
 			internal ABAttachmentsRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+		}
+
+		[Serializable]
+		public class ABTasksDataTable : TypedDataTable<ABTasksRow>
+		{
+			protected ABTasksDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
+			public ABTasksDataTable() : base("ABTasks")
+			{
+				AddColumn("DocID", typeof(long));
+				AddColumn("DueDate", typeof(DateTime));
+				AddColumn("OriginalDueDate", typeof(DateTime));
+			}
+		}
+
+		public class ABTasksRow : TypedDataRow
+		{
+			internal ABTasksRow(DataRowBuilder builder) : base(builder)
+			{
+			}
+		}
+
+		[Serializable]
+		public class ABMeetingsDataTable : TypedDataTable<ABMeetingsRow>
+		{
+			protected ABMeetingsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
+			public ABMeetingsDataTable() : base("ABMeetings")
+			{
+				AddColumn("DocID", typeof(long));
+				AddColumn("DueDate", typeof(DateTime));
+				AddColumn("EndDate", typeof(DateTime));
+				AddColumn("MinutedBy", typeof(long));
+				AddColumn("Agenda", typeof(string));
+				AddColumn("Scratchpad", typeof(string));
+			}
+		}
+
+		public class ABMeetingsRow : TypedDataRow
+		{
+			internal ABMeetingsRow(DataRowBuilder builder) : base(builder)
 			{
 			}
 		}

@@ -45,7 +45,7 @@ namespace SelraNia.Common.DataSets
 				AddColumn("FolderID", typeof(long));
 				AddColumn("TStamp", typeof(int));
 				AddColumn("Name", typeof(string));
-				AddColumn("ParentFolder", typeof(long));
+				AddColumn("ParentFolderID", typeof(long));
 				AddColumn("PrincipalID", typeof(long));
 				SetKey("FolderID");
 			}
@@ -89,7 +89,7 @@ namespace SelraNia.Common.DataSets
 			public string Name { get { return GetValue<string>("Name", null); } set { this["Name"] = value; } }
 			public bool IsNameNull() { return IsNull("Name"); }
 
-			public long ParentFolder { get { return GetValue<long>("ParentFolder"); } set { this["ParentFolder"] = value; } }
+			public long ParentFolderID { get { return GetValue<long>("ParentFolderID"); } set { this["ParentFolderID"] = value; } }
 
 			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
 		}

@@ -4,7 +4,8 @@ using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
-	/// <summary>Cache data set of one principal (user or group): the ABPrincipals record, its e-mail addresses, group members, delegates and folders; every table keyed by PrincipalID for the entity reader.</summary>
+	/// <summary>Cache data set of one principal (user or group): the ABPrincipals record, its e-mail addresses (ABEmails) and folders; every table keyed by PrincipalID for the entity reader.
+	/// A group's members and a user's delegates are keyed otherwise: the entities read them through GroupCommands and PrincipalCommands.</summary>
 	[Serializable]
 	public partial class PrincipalDataSet : DataSet
 	{
@@ -26,9 +27,7 @@ namespace SelraNia.Common.DataSets
 		{
 			DataSetName = "PrincipalDataSet";
 			Tables.Add(new ABPrincipalsDataTable());
-			Tables.Add(new ABPrincipalEmailsDataTable());
-			Tables.Add(new ABGroupMembersDataTable());
-			Tables.Add(new ABUserDelegatesDataTable());
+			Tables.Add(new ABEmailsDataTable());
 			Tables.Add(new ABFoldersDataTable());
 		}
 
@@ -37,19 +36,9 @@ namespace SelraNia.Common.DataSets
 			get { return (ABPrincipalsDataTable)Tables["ABPrincipals"]; }
 		}
 
-		public ABPrincipalEmailsDataTable ABPrincipalEmails
+		public ABEmailsDataTable ABEmails
 		{
-			get { return (ABPrincipalEmailsDataTable)Tables["ABPrincipalEmails"]; }
-		}
-
-		public ABGroupMembersDataTable ABGroupMembers
-		{
-			get { return (ABGroupMembersDataTable)Tables["ABGroupMembers"]; }
-		}
-
-		public ABUserDelegatesDataTable ABUserDelegates
-		{
-			get { return (ABUserDelegatesDataTable)Tables["ABUserDelegates"]; }
+			get { return (ABEmailsDataTable)Tables["ABEmails"]; }
 		}
 
 		public ABFoldersDataTable ABFolders
@@ -70,7 +59,7 @@ namespace SelraNia.Common.DataSets
 				AddColumn("TStamp", typeof(int));
 				AddColumn("PrincipalType", typeof(int));
 				AddColumn("PrincipalName", typeof(string));
-				AddColumn("EmailPrimary", typeof(string));
+				AddColumn("PrimaryEmail", typeof(string));
 				AddColumn("Owner", typeof(long));
 				AddColumn("InheritsFrom", typeof(long));
 				AddColumn("CreatedOn", typeof(DateTime));
@@ -132,7 +121,7 @@ namespace SelraNia.Common.DataSets
 			public string PrincipalName { get { return GetValue<string>("PrincipalName", null); } set { this["PrincipalName"] = value; } }
 			public bool IsPrincipalNameNull() { return IsNull("PrincipalName"); }
 
-			public string EmailPrimary { get { return GetValue<string>("EmailPrimary", null); } set { this["EmailPrimary"] = value; } }
+			public string PrimaryEmail { get { return GetValue<string>("PrimaryEmail", null); } set { this["PrimaryEmail"] = value; } }
 
 			public long Owner { get { return GetValue<long>("Owner"); } set { this["Owner"] = value; } }
 
@@ -177,13 +166,13 @@ namespace SelraNia.Common.DataSets
 		}
 
 		[Serializable]
-		public class ABPrincipalEmailsDataTable : TypedDataTable<ABPrincipalEmailsRow>
+		public class ABEmailsDataTable : TypedDataTable<ABEmailsRow>
 		{
-			protected ABPrincipalEmailsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			protected ABEmailsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
 			{
 			}
 
-			public ABPrincipalEmailsDataTable() : base("ABPrincipalEmails")
+			public ABEmailsDataTable() : base("ABEmails")
 			{
 				AddColumn("PrincipalID", typeof(long));
 				AddColumn("Email", typeof(string));
@@ -192,115 +181,31 @@ namespace SelraNia.Common.DataSets
 			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
 			public DataColumn EmailColumn { get { return Columns["Email"]; } }
 
-			public void AddABPrincipalEmailsRow(ABPrincipalEmailsRow row)
+			public void AddABEmailsRow(ABEmailsRow row)
 			{
 				Rows.Add(row);
 			}
 
-			public ABPrincipalEmailsRow NewABPrincipalEmailsRow()
+			public ABEmailsRow NewABEmailsRow()
 			{
-				return (ABPrincipalEmailsRow)NewRow();
+				return (ABEmailsRow)NewRow();
 			}
 
-			public void RemoveABPrincipalEmailsRow(ABPrincipalEmailsRow row)
+			public void RemoveABEmailsRow(ABEmailsRow row)
 			{
 				Rows.Remove(row);
 			}
 		}
 
-		public class ABPrincipalEmailsRow : TypedDataRow
+		public class ABEmailsRow : TypedDataRow
 		{
-			internal ABPrincipalEmailsRow(DataRowBuilder builder) : base(builder)
+			internal ABEmailsRow(DataRowBuilder builder) : base(builder)
 			{
 			}
 
 			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
 
 			public string Email { get { return GetValue<string>("Email", null); } set { this["Email"] = value; } }
-		}
-
-		[Serializable]
-		public class ABGroupMembersDataTable : TypedDataTable<ABGroupMembersRow>
-		{
-			protected ABGroupMembersDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
-			{
-			}
-
-			public ABGroupMembersDataTable() : base("ABGroupMembers")
-			{
-				AddColumn("PrincipalID", typeof(long));
-				AddColumn("MemberID", typeof(long));
-			}
-
-			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
-
-			public void AddABGroupMembersRow(ABGroupMembersRow row)
-			{
-				Rows.Add(row);
-			}
-
-			public ABGroupMembersRow NewABGroupMembersRow()
-			{
-				return (ABGroupMembersRow)NewRow();
-			}
-
-			public void RemoveABGroupMembersRow(ABGroupMembersRow row)
-			{
-				Rows.Remove(row);
-			}
-		}
-
-		public class ABGroupMembersRow : TypedDataRow
-		{
-			internal ABGroupMembersRow(DataRowBuilder builder) : base(builder)
-			{
-			}
-
-			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
-
-			public long MemberID { get { return GetValue<long>("MemberID"); } set { this["MemberID"] = value; } }
-		}
-
-		[Serializable]
-		public class ABUserDelegatesDataTable : TypedDataTable<ABUserDelegatesRow>
-		{
-			protected ABUserDelegatesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
-			{
-			}
-
-			public ABUserDelegatesDataTable() : base("ABUserDelegates")
-			{
-				AddColumn("PrincipalID", typeof(long));
-				AddColumn("DelegateID", typeof(long));
-			}
-
-			public DataColumn PrincipalIDColumn { get { return Columns["PrincipalID"]; } }
-
-			public void AddABUserDelegatesRow(ABUserDelegatesRow row)
-			{
-				Rows.Add(row);
-			}
-
-			public ABUserDelegatesRow NewABUserDelegatesRow()
-			{
-				return (ABUserDelegatesRow)NewRow();
-			}
-
-			public void RemoveABUserDelegatesRow(ABUserDelegatesRow row)
-			{
-				Rows.Remove(row);
-			}
-		}
-
-		public class ABUserDelegatesRow : TypedDataRow
-		{
-			internal ABUserDelegatesRow(DataRowBuilder builder) : base(builder)
-			{
-			}
-
-			public long PrincipalID { get { return GetValue<long>("PrincipalID"); } set { this["PrincipalID"] = value; } }
-
-			public long DelegateID { get { return GetValue<long>("DelegateID"); } set { this["DelegateID"] = value; } }
 		}
 
 		[Serializable]

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
-	/// <summary>Cache data set of one template: the ABTemplates record, its fields, field defaults, rights, attachments and best practices; every table keyed by TemplateID for the entity reader.</summary>
+	/// <summary>Cache data set of one template: the ABTemplates record, its fields, field defaults (ABFieldsDefaults), rights and attachments; every table keyed by TemplateID for the entity reader.</summary>
 	[Serializable]
 	public partial class TemplateDataSet : DataSet
 	{
@@ -27,10 +27,9 @@ namespace SelraNia.Common.DataSets
 			DataSetName = "TemplateDataSet";
 			Tables.Add(new ABTemplatesDataTable());
 			Tables.Add(new ABTemplateFieldsDataTable());
-			Tables.Add(new ABTemplateFieldDefaultsDataTable());
+			Tables.Add(new ABFieldsDefaultsDataTable());
 			Tables.Add(new ABTemplateRightsDataTable());
 			Tables.Add(new ABTemplateAttachmentsDataTable());
-			Tables.Add(new ABTemplatePracticesDataTable());
 		}
 
 		public ABTemplatesDataTable ABTemplates
@@ -43,9 +42,9 @@ namespace SelraNia.Common.DataSets
 			get { return (ABTemplateFieldsDataTable)Tables["ABTemplateFields"]; }
 		}
 
-		public ABTemplateFieldDefaultsDataTable ABTemplateFieldDefaults
+		public ABFieldsDefaultsDataTable ABFieldsDefaults
 		{
-			get { return (ABTemplateFieldDefaultsDataTable)Tables["ABTemplateFieldDefaults"]; }
+			get { return (ABFieldsDefaultsDataTable)Tables["ABFieldsDefaults"]; }
 		}
 
 		public ABTemplateRightsDataTable ABTemplateRights
@@ -56,11 +55,6 @@ namespace SelraNia.Common.DataSets
 		public ABTemplateAttachmentsDataTable ABTemplateAttachments
 		{
 			get { return (ABTemplateAttachmentsDataTable)Tables["ABTemplateAttachments"]; }
-		}
-
-		public ABTemplatePracticesDataTable ABTemplatePractices
-		{
-			get { return (ABTemplatePracticesDataTable)Tables["ABTemplatePractices"]; }
 		}
 
 		[Serializable]
@@ -245,13 +239,13 @@ namespace SelraNia.Common.DataSets
 		}
 
 		[Serializable]
-		public class ABTemplateFieldDefaultsDataTable : TypedDataTable<ABTemplateFieldDefaultsRow>
+		public class ABFieldsDefaultsDataTable : TypedDataTable<ABFieldsDefaultsRow>
 		{
-			protected ABTemplateFieldDefaultsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			protected ABFieldsDefaultsDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
 			{
 			}
 
-			public ABTemplateFieldDefaultsDataTable() : base("ABTemplateFieldDefaults")
+			public ABFieldsDefaultsDataTable() : base("ABFieldsDefaults")
 			{
 				AddColumn("TemplateID", typeof(long));
 				AddColumn("ID", typeof(long));
@@ -266,25 +260,25 @@ namespace SelraNia.Common.DataSets
 			public DataColumn NameColumn { get { return Columns["Name"]; } }
 			public DataColumn ValueColumn { get { return Columns["Value"]; } }
 
-			public void AddABTemplateFieldDefaultsRow(ABTemplateFieldDefaultsRow row)
+			public void AddABFieldsDefaultsRow(ABFieldsDefaultsRow row)
 			{
 				Rows.Add(row);
 			}
 
-			public ABTemplateFieldDefaultsRow NewABTemplateFieldDefaultsRow()
+			public ABFieldsDefaultsRow NewABFieldsDefaultsRow()
 			{
-				return (ABTemplateFieldDefaultsRow)NewRow();
+				return (ABFieldsDefaultsRow)NewRow();
 			}
 
-			public void RemoveABTemplateFieldDefaultsRow(ABTemplateFieldDefaultsRow row)
+			public void RemoveABFieldsDefaultsRow(ABFieldsDefaultsRow row)
 			{
 				Rows.Remove(row);
 			}
 		}
 
-		public class ABTemplateFieldDefaultsRow : TypedDataRow
+		public class ABFieldsDefaultsRow : TypedDataRow
 		{
-			internal ABTemplateFieldDefaultsRow(DataRowBuilder builder) : base(builder)
+			internal ABFieldsDefaultsRow(DataRowBuilder builder) : base(builder)
 			{
 			}
 
@@ -396,59 +390,6 @@ namespace SelraNia.Common.DataSets
 			public long TemplateID { get { return GetValue<long>("TemplateID"); } set { this["TemplateID"] = value; } }
 
 			public long AttachID { get { return GetValue<long>("AttachID"); } set { this["AttachID"] = value; } }
-		}
-
-		[Serializable]
-		public class ABTemplatePracticesDataTable : TypedDataTable<ABTemplatePracticesRow>
-		{
-			protected ABTemplatePracticesDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
-			{
-			}
-
-			public ABTemplatePracticesDataTable() : base("ABTemplatePractices")
-			{
-				AddColumn("TemplateID", typeof(long));
-				AddColumn("PracticeID", typeof(long));
-				AddColumn("PracticeType", typeof(int));
-				AddColumn("Name", typeof(string));
-				AddColumn("HTML", typeof(string));
-			}
-
-			public DataColumn NameColumn { get { return Columns["Name"]; } }
-
-			public void AddABTemplatePracticesRow(ABTemplatePracticesRow row)
-			{
-				Rows.Add(row);
-			}
-
-			public ABTemplatePracticesRow NewABTemplatePracticesRow()
-			{
-				return (ABTemplatePracticesRow)NewRow();
-			}
-
-			public void RemoveABTemplatePracticesRow(ABTemplatePracticesRow row)
-			{
-				Rows.Remove(row);
-			}
-		}
-
-		public class ABTemplatePracticesRow : TypedDataRow
-		{
-			internal ABTemplatePracticesRow(DataRowBuilder builder) : base(builder)
-			{
-			}
-
-			public long TemplateID { get { return GetValue<long>("TemplateID"); } set { this["TemplateID"] = value; } }
-
-			public long PracticeID { get { return GetValue<long>("PracticeID"); } set { this["PracticeID"] = value; } }
-
-			public int PracticeType { get { return GetValue<int>("PracticeType"); } set { this["PracticeType"] = value; } }
-			public bool IsPracticeTypeNull() { return IsNull("PracticeType"); }
-
-			public string Name { get { return GetValue<string>("Name", null); } set { this["Name"] = value; } }
-			public bool IsNameNull() { return IsNull("Name"); }
-
-			public string HTML { get { return GetValue<string>("HTML", null); } set { this["HTML"] = value; } }
 		}
 	}
 }

@@ -45,6 +45,17 @@ namespace SelraNia.Common.Entities
 			get { return (DocDataSet)Data; }
 		}
 
+		/// <summary>A value ABDocs doesn't hold (a task's or meeting's DueDate, Agenda, ...) is in its ABTasks or ABMeetings record.</summary>
+		protected override DataRow RowOf(string name)
+		{
+			DataRow row = Row;
+			if (DocData != null && (row == null || !row.Table.Columns.Contains(name)))
+				foreach (DataTable details in new DataTable[] { DocData.ABTasks, DocData.ABMeetings })
+					if (details.Rows.Count > 0 && details.Columns.Contains(name))
+						return details.Rows[0];
+			return row;
+		}
+
 		protected static long CurrentAccountID
 		{
 			get

@@ -108,11 +108,17 @@ namespace SelraNia.Common.Entities
 			set { Set("CreatedOn", value); }
 		}
 
+		/// <summary>The record that holds the named value: the entity's own.</summary>
+		protected virtual DataRow RowOf(string name)
+		{
+			return Row;
+		}
+
 		/// <summary>Reads a value from the entity's record (by column name), else from the values kept aside.</summary>
 		protected T Get<T>(string name, T defaultValue)
 		{
 			object value;
-			DataRow row = Row;
+			DataRow row = RowOf(name);
 			if (row != null && row.Table.Columns.Contains(name))
 				value = row[name];
 			else if (!values.TryGetValue(name, out value))
@@ -131,7 +137,7 @@ namespace SelraNia.Common.Entities
 
 		protected void Set(string name, object value)
 		{
-			DataRow row = Row;
+			DataRow row = RowOf(name);
 			if (row != null && row.Table.Columns.Contains(name))
 			{
 				Type colType = row.Table.Columns[name].DataType;

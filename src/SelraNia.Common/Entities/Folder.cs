@@ -19,7 +19,7 @@ namespace SelraNia.Common.Entities
 		}
 
 		public string Name { get { return Get("Name", string.Empty); } set { Set("Name", value); } }
-		public long ParentFolder { get { return Get("ParentFolder", 0L); } set { Set("ParentFolder", value); } }
+		public long ParentFolder { get { return Get("ParentFolderID", 0L); } set { Set("ParentFolderID", value); } }
 		public long PrincipalID { get { return Get("PrincipalID", 0L); } set { Set("PrincipalID", value); } }
 	}
 }

@@ -27,9 +27,12 @@ namespace SelraNia.Common.Entities
 			get { return SystemGroupID + 1; }
 		}
 
+		private long[] memberIDs;
+
+		/// <summary>The group's members, read once per cached group (ABGroupMembers is keyed by GroupID: dbo.GroupGetMembers).</summary>
 		public long[] MemberIDs
 		{
-			get { return PrincipalData == null ? new long[0] : PrincipalData.ABGroupMembers.Select(r => r.MemberID).ToArray(); }
+			get { return memberIDs ?? (memberIDs = Entity.GetEntityIDs(SelraNia.Server.Data.GroupCommands.GetMembers(EntityID))); }
 		}
 
 		public List<Principal> Members

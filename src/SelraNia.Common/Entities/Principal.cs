@@ -111,7 +111,7 @@ namespace SelraNia.Common.Entities
 		{
 			get
 			{
-				string email = Get("EmailPrimary", (string)null);
+				string email = Get("PrimaryEmail", (string)null);
 				if (string.IsNullOrEmpty(email))
 				{
 					string[] emails = Emails;
@@ -119,7 +119,7 @@ namespace SelraNia.Common.Entities
 				}
 				return email;
 			}
-			set { Set("EmailPrimary", value); }
+			set { Set("PrimaryEmail", value); }
 		}
 
 		public string[] Emails
@@ -128,10 +128,10 @@ namespace SelraNia.Common.Entities
 			{
 				List<string> emails = new List<string>();
 				if (PrincipalData != null)
-					foreach (DataRow row in PrincipalData.ABPrincipalEmails.Rows)
+					foreach (DataRow row in PrincipalData.ABEmails.Rows)
 						if (row.RowState != DataRowState.Deleted && !row.IsNull("Email"))
 							emails.Add((string)row["Email"]);
-				string primary = Get("EmailPrimary", (string)null);
+				string primary = Get("PrimaryEmail", (string)null);
 				if (!string.IsNullOrEmpty(primary) && !emails.Contains(primary))
 					emails.Insert(0, primary);
 				return emails.ToArray();

@@ -125,32 +125,17 @@ namespace SelraNia.Common.Entities
 			{
 				List<TemplateFieldDefaults> defaults = new List<TemplateFieldDefaults>();
 				if (TemplateData != null)
-					foreach (DataRow row in TemplateData.ABTemplateFieldDefaults.Rows)
+					foreach (DataRow row in TemplateData.ABFieldsDefaults.Rows)
 						if (row.RowState != DataRowState.Deleted)
 							defaults.Add(new TemplateFieldDefaults(row));
 				return defaults;
 			}
 		}
 
-		/// <summary>The template's best practices (its ABTemplatePractices records).</summary>
+		/// <summary>The template's best practices: none read, the first commit names no table they are kept in (only its Add/UpdateTemplatePractice procedures).</summary>
 		public List<TemplatePractice> GetBestPractice()
 		{
-			List<TemplatePractice> practices = new List<TemplatePractice>();
-			if (TemplateData == null)
-				return practices;
-			foreach (TemplateDataSet.ABTemplatePracticesRow row in TemplateData.ABTemplatePractices)
-			{
-				if (row.RowState == DataRowState.Deleted)
-					continue;
-				practices.Add(new TemplatePractice
-				{
-					PracticeID = row.PracticeID,
-					Type = row.IsPracticeTypeNull() ? 0 : row.PracticeType,
-					Name = row.Name,
-					Html = row.HTML
-				});
-			}
-			return practices;
+			return new List<TemplatePractice>();
 		}
 
 		public List<Attachment> Attachments

@@ -3,12 +3,12 @@ using System.Data;
 
 namespace SelraNia.Common.Entities
 {
-	/// <summary>A default value a template gives a field (its ABTemplateFieldDefaults record).</summary>
+	/// <summary>A default value a template gives a field (its ABFieldsDefaults record).</summary>
 	public class TemplateFieldDefaults
 	{
 		public TemplateFieldDefaults(DataRow row)
 		{
-			ID = Convert.ToInt64(row["ID"]);
+			ID = row.IsNull("ID") ? 0 : Convert.ToInt64(row["ID"]);
 			TemplateID = Convert.ToInt64(row["TemplateID"]);
 			FieldID = row.IsNull("FieldID") ? 0 : Convert.ToInt64(row["FieldID"]);
 			CustomFieldID = row.IsNull("CustomFieldID") ? 0 : Convert.ToInt64(row["CustomFieldID"]);

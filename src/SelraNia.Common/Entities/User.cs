@@ -27,15 +27,12 @@ namespace SelraNia.Common.Entities
 		public bool CanImpersonate { get { return Get("CanImpersonate", false); } set { Set("CanImpersonate", value); } }
 		public bool HasWebAccess { get { return Get("HasWebAccess", true); } set { Set("HasWebAccess", value); } }
 
-		/// <summary>The principals this user delegates to.</summary>
+		private long[] delegateIDs;
+
+		/// <summary>The principals this user delegates to, read once per cached user (dbo.PrincipalGetDelegates).</summary>
 		public List<Principal> Delegates
 		{
-			get
-			{
-				if (PrincipalData == null)
-					return new List<Principal>();
-				return PrincipalCache.GetPrincipals(PrincipalData.ABUserDelegates.Select(r => r.DelegateID).ToArray());
-			}
+			get { return PrincipalCache.GetPrincipals(delegateIDs ?? (delegateIDs = Entity.GetEntityIDs(SelraNia.Server.Data.PrincipalCommands.GetDelegates(EntityID)))); }
 		}
 	}
 }
