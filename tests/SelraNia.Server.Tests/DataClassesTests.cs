@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using NPOI.XSSF.UserModel;
+using SelraNia.Server.AdminConsole;
+using Xunit;
+
+namespace SelraNia.Server.Tests
+{
+	// Jobs that throw before the database when a data class doesn't fit what the first commit's callers do with it (issue 26).
+	[Collection("Application")]
+	public class DataClassesTests
+	{
+		// the handler with no current HttpContext: Mono's System.Web can't read the configuration (XML readers', MemoryCache's) under one made here
+		private static Action<HttpContext> Outside(Action<HttpContext> handler)
+		{
+			return context => { HttpContext.Current = null; handler(context); };
+		}
+
+		// SaveTemplate always writes the creator's right beside the given ones: ABTemplateRights gets TemplateID, PrincipalID,
+		// AccessRight only, as the first commit's insert names them (the save goes on to the principal cache, which needs SQL Server).
+		[Fact]
+		public void SaveTemplate_WritesItsRightsWithTheThreeColumns()
+		{
+			DashboardCall call = new DashboardCall { Role = "Admin" };
+			call.Db.Answer(FakeDb.Rows("TemplateID"));
+
+			Record.Exception(() => call.Run(Outside(DashboardCall.Handler("SaveTemplate")), "Key=SaveTemplate&PrincipalID=5&Template=" + Uri.EscapeDataString(
+				"{\"TemplateID\":-1,\"Name\":\"Order\",\"DocType\":1,\"Active\":true,\"Workflow\":{\"WfField\":0},\"TemplateRights\":[{\"PrincipalID\":7,\"PrincipalName\":\"Bob\",\"AccessRight\":2,\"IsNew\":true}]}"),
+				"EnableFeatureUsage", "False", "FeatureUsageIdleThreads", "10", "FeatureUsageQueueLength", "100", "FeatureUsageTimerPeriod", "60000"));
+
+			Assert.Equal(new[] { "([AccessRight],[PrincipalID],[TemplateID]) VALUES (2,7,0)", "([AccessRight],[PrincipalID],[TemplateID]) VALUES (1,5,0)" },
+				call.Db.Commands.Where(c => c.StartsWith("INSERT INTO [ABTemplateRights] ")).Select(c => c.Substring(31)));
+		}
+
+		// The form designer imports a list's values from a workbook's one column (a title row, then the values).
+		[Fact]
+		public void ImportValuesFromExcel_ReadsTheWorkbooksValues()
+		{
+			XSSFWorkbook workbook = new XSSFWorkbook();
+			string[] cells = { "Colour", "Red", "Blue", "" };
+			NPOI.SS.UserModel.ISheet sheet = workbook.CreateSheet();
+			for (int i = 0; i < cells.Length; i++)
+				sheet.CreateRow(i).CreateCell(0).SetCellValue(cells[i]);
+			MemoryStream file = new MemoryStream();
+			workbook.Write(file);
+			byte[] bytes = file.ToArray();
+			string buffer = "{" + string.Join(",", bytes.Select((b, i) => "\"" + i + "\":" + b)) + "}";
+			DashboardCall call = new DashboardCall();
+			FieldInfo import = typeof(AdminModal).GetField("_importLogic", BindingFlags.NonPublic | BindingFlags.Static);
+			object before = import.GetValue(null);
+			import.SetValue(null, new Import(call.Db));
+			string answer;
+			try
+			{
+				answer = call.Run(Outside(DashboardCall.Handler("ImportValuesFromExcel")), "Key=ImportValuesFromExcel&fieldID=12&fileName=colours.xlsx&allowedFileExtensions="
+					+ Uri.EscapeDataString("[\".xlsx\"]") + "&arrayBuffer=" + Uri.EscapeDataString(buffer));
+			}
+			finally
+			{
+				import.SetValue(null, before);
+			}
+
+			Assert.Equal("SELECT * FROM ABLookupValues WHERE FieldID = 12", Assert.Single(call.Db.Commands));
+			Assert.Contains("\"FieldID\":12,\"GridValue\":\"Red\"", answer);
+			Assert.Contains("\"FieldID\":12,\"GridValue\":\"Blue\"", answer);
+			Assert.Contains("\"Message\":\"\"", answer);
+		}
+
+		private class Import : ImportLogic
+		{
+			private readonly FakeDb db;
+			public Import(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
+		}
+
+		// A dispatcher's countdown comes as a number and goes on to DashSaveDispatcherSettings (DispatcherModal's own SqlConnection,
+		// which stops here without a database).
+		[Fact]
+		public void SaveDispatcherSettings_TakesTheCountdown()
+		{
+			DashboardCall call = new DashboardCall();
+
+			Exception error = Record.Exception(() => call.Run(DashboardCall.Handler("SaveDispatcherSettings"), "Key=SaveDispatcherSettings&Settings="
+				+ Uri.EscapeDataString("{\"AutoRefreshRate\":30,\"NumberOfButtons\":4,\"VerificationCountdownTime\":10}")));
+
+			Assert.Contains("ServerWebModal.GetConn", error.StackTrace);
+		}
+
+		// A "create from template" button's preset field values are read as FieldValue (their HTML decoded), then saved on
+		// DispatcherModal's own SqlConnection.
+		[Fact]
+		public void SaveDispatcherButtons_WithPresetFieldValues()
+		{
+			DashboardCall call = new DashboardCall();
+
+			Exception error = Record.Exception(() => call.Run(DashboardCall.Handler("SaveDispatcherButtons"), "Key=SaveDispatcherButtons&Buttons="
+				+ Uri.EscapeDataString("[{\"ButtonIndex\":1,\"ButtonText\":\"New order\",\"ActionItem\":{\"TemplateID\":8,\"FieldsValues\":[{\"FieldID\":12,\"Value\":\"a &amp; b\"}]}}]")));
+
+			Assert.Contains("ServerWebModal.GetConn", error.StackTrace);
+		}
+	}
+}
