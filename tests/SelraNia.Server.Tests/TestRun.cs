@@ -1,9 +1,13 @@
+using System.Collections.Generic;
+using System.Linq;
 using SelraNia.Server.Jobs;
 using Xunit;
+using Xunit.Abstractions;
 
 // The tests run one at a time: Mono 6.8 now and then crashes when several threads load the server assembly's classes
 // at once, and the log file and the application settings are one for the whole process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("SelraNia.Server.Tests.ApplicationFirst", "SelraNia.Server.Tests")]
 
 namespace SelraNia.Server.Tests
 {
@@ -19,6 +23,15 @@ namespace SelraNia.Server.Tests
 			{
 				new RecurrentItemJob().InitServer();
 			}
+		}
+	}
+
+	// The "Application" collection runs first, before any other test has handled a request.
+	public class ApplicationFirst : ITestCollectionOrderer
+	{
+		public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+		{
+			return testCollections.OrderBy(c => c.DisplayName == "Application" ? 0 : 1).ThenBy(c => c.UniqueID);
 		}
 	}
 }
