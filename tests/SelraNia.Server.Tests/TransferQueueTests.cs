@@ -13,8 +13,8 @@ namespace SelraNia.Server.Tests
 		{
 			DashboardCall call = new DashboardCall();
 			call.Db.Answer(FakeDb.Rows("TransferID", new object[] { 900001 }));
-			// ByTopic (2): a transfer the worker can't carry out, failed at once
-			call.Db.Answer(FakeDb.Rows("TransferID,TransferType,SourceUser,TargetUser,CreatedBy,Status", new object[] { 900001, 2, 7, 8, 5, 0 }));
+			// ByDates: a transfer the worker can't carry out, failed at once
+			call.Db.Answer(FakeDb.Rows("TransferID,TransferType,SourceUser,TargetUser,CreatedBy,Status", new object[] { 900001, (int)SelraNia.Shared.Web.Common.Entities.Enums.TransferTypeEnum.ByDates, 7, 8, 5, 0 }));
 			// its creator, source and target users (not found), then no queued transfer after it
 			call.Db.Answer(new System.Data.DataTable());
 			call.Db.Answer(new System.Data.DataTable());
