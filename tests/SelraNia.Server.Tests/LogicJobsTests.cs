@@ -19,7 +19,7 @@ namespace SelraNia.Server.Tests
 	public class LogicJobsTests
 	{
 		// [ABR_11_7]: field 11 is a link field naming the related items (ext|docID||...); 7 is read from each of them.
-		[Fact(Skip = "Item.Copy(false, false) drops the field values of every item GetItem serves from the item cache (GetItemInner); runs once Item.Copy keeps them")]
+		[Fact]
 		public void CalculatedField_SumsARelatedItemsFieldThroughALinkField()
 		{
 			Item order = new Item(10) { DocID = 100 };

@@ -209,18 +209,14 @@ namespace SelraNia.Shared.Web.Common.Entities
 			return Copy(true, true);
 		}
 
-		// A deep copy; without sub items unless withSubItems, without field values unless withFieldsValues.
-		public Item Copy(bool withSubItems, bool withFieldsValues = true)
+		// A deep copy (field values included); without sub items unless withSubItems. The first commit's callers don't show
+		// what the second argument asks (cached items, split saves and exit points all pass false and need the field values).
+		public Item Copy(bool withSubItems, bool second = true)
 		{
 			List<Item> subItems = SubItems;
-			List<FieldValue> values = FieldsValues;
 			if (!withSubItems)
 			{
 				SubItems = null;
-			}
-			if (!withFieldsValues)
-			{
-				FieldsValues = null;
 			}
 			try
 			{
@@ -239,7 +235,6 @@ namespace SelraNia.Shared.Web.Common.Entities
 			finally
 			{
 				SubItems = subItems;
-				FieldsValues = values;
 			}
 		}
 
