@@ -98,6 +98,7 @@ namespace SelraNia.Server.Tests
 
 			Assert.Equal("", result);
 			Assert.Equal("TRUNCATE TABLE ABManagerEmployeeImport", call.Db.Commands[1]);
+			Assert.StartsWith("INSERT INTO [ABManagerEmployeeImport] (", call.Db.Commands[2]);
 			Assert.Contains("boss@example.com", call.Db.Commands[2]);
 			Assert.Contains("bob@example.com", call.Db.Commands[2]);
 			Assert.Equal("EXEC ImportManagerEmployee", call.Db.Commands[3]);

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
+	// ImportLogic truncates ABManagerEmployeeImport and InsertBulk's the file's rows into it; no first-commit SQL names its columns.
+	[TableName("ABManagerEmployeeImport")]
 	public class ManagerEmployee
 	{
 		public string EmployeeEmail { get; set; }
