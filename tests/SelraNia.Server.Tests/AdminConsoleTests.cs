@@ -46,18 +46,19 @@ namespace SelraNia.Server.Tests
 		{
 			DashboardCall call = new DashboardCall { AdminLicence = true };
 			call.Db.Answer(FakeDb.Rows("PrincipalID", new object[] { 7 }));
+			call.Db.Answer(FakeDb.Rows("SubDomainID", new object[] { 3L }));
 			DirectoryObject ad = new DirectoryObject { LoginName = "CORP\\bob", DisplayName = "Bob Smith", EmailAddress = "bob@example.com", Department = "Sales", Title = "Clerk", Enabled = true, SmtpAddresses = new List<string> { "bob.smith@example.com" } };
 
 			call.Run(context => AdminModal.UsersLogic.CreateUserOrGroup(ad.GetUser(), true, false), "Key=SyncAllUsersOrGroupsAD");
 
 			Assert.EndsWith("AND (P.LoginName = CORP\\bob OR P.PrincipalID IN (SELECT PrincipalID FROM ABEmails WHERE Email IN (bob@example.com,bob.smith@example.com)))", call.Db.Commands[0]);
-			Assert.Equal("UPDATE ABPrincipals SET PrincipalName = Bob Smith, LoginName = CORP\\bob, PrimaryEmail = bob@example.com WHERE PrincipalID = 7", call.Db.Commands[1]);
-			Assert.StartsWith("UPDATE ABUsers SET Department = Sales, JobTitle = Clerk,", call.Db.Commands[2]);
+			Assert.Equal("UPDATE ABPrincipals SET PrincipalName = Bob Smith, LoginName = CORP\\bob, PrimaryEmail = bob@example.com WHERE PrincipalID = 7", call.Db.Commands[2]);
+			Assert.StartsWith("UPDATE ABUsers SET Department = Sales, JobTitle = Clerk, SubDomainID = NULLIF(NULLIF(3, -1),", call.Db.Commands[3]);
 			Assert.Equal(new[] {
 				"DELETE FROM ABEmails WHERE PrincipalID = 7",
 				"INSERT INTO ABEmails (PrincipalID, Email, IsPrimary) VALUES (7, bob@example.com, 1)",
 				"INSERT INTO ABEmails (PrincipalID, Email, IsPrimary) VALUES (7, bob.smith@example.com, 0)"
-			}, call.Db.Commands.GetRange(3, 3));
+			}, call.Db.Commands.GetRange(4, 3));
 		}
 
 		// B6: TransferUserHendler queues the transfer as it builds it from its request (here TransferType=ByIDs&DocIDs=11,12) for the

@@ -8,6 +8,8 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 		public User()
 		{
 			Emails = new List<EmailItem>();
+			// -1 is "no sub domain" to every caller (GetPrincipalIDs, SaveAdObjectsHandler.CreateUsers, NULLIF(@3, -1))
+			SubDomainID = -1;
 		}
 
 		// A principal of the admin console as a user to save.
