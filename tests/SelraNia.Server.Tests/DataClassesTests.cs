@@ -4,8 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web;
+using System.Web.Hosting;
 using NPOI.XSSF.UserModel;
 using SelraNia.Server.AdminConsole;
+using SelraNia.Server.Data.Dashboard.BusinessLogic;
+using SelraNia.Server.HttpHandlers.Dashboard;
 using Xunit;
 
 namespace SelraNia.Server.Tests
@@ -101,6 +104,54 @@ namespace SelraNia.Server.Tests
 				+ Uri.EscapeDataString("[{\"ButtonIndex\":1,\"ButtonText\":\"New order\",\"ActionItem\":{\"TemplateID\":8,\"FieldsValues\":[{\"FieldID\":12,\"Value\":\"a &amp; b\"}]}}]")));
 
 			Assert.Contains("ServerWebModal.GetConn", error.StackTrace);
+		}
+
+		// A browser's login cookie names a principal the database no longer has: DataHandler, handed the request as the web
+		// server hands it (the dashboard at /AB/Dashboard), reads the principal as not found and goes on as for the anonymous
+		// user, up to the licence check (in force); GetAllData, the handler it calls next, answers the anonymous user's data.
+		[Fact]
+		public void StaleLoginCookie_AnswersAsTheAnonymousUser()
+		{
+			DashboardCall call = new DashboardCall { AdminLicence = true };
+			for (int i = 0; i < 4; i++)
+			{
+				call.Db.Answer(FakeDb.Rows("PrincipalID"));
+				call.Db.Answer(FakeDb.Rows("Interface"));
+			}
+			StringWriter answer = new StringWriter();
+			try
+			{
+				call.Run(context =>
+				{
+					string code = (string)typeof(PrincipalInfo).GetMethod("GetCode", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+					HttpContext.Current = null;
+					HttpContext host = new HttpContext(new HostRequest("Key=GetAllData", answer));
+					host.Request.Cookies.Add(new HttpCookie("L", SelraNia.Mobile.WebLogic.Crypto.EncryptStringAES("7|||", code)));
+					AppDomain.CurrentDomain.SetData(".appVPath", "/AB/Dashboard");
+					HttpContext.Current = host;
+					new DataHandler().ProcessRequest(host);
+					host.Response.Write("\n");
+					DashboardCall.Handler("GetAllData")(host);
+					host.Response.Flush();
+				}, "", "UseIpEncryption", "False", "UseSessionTokens", "False", "MaxCountGridItems", "200");
+			}
+			finally
+			{
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+				SelraNia.Server.Common.StaticFields.StaticFields.ServerStaticFields.UserDic.Remove(7);
+			}
+
+			Assert.EndsWith("WHERE P.PrincipalID = 7 AND U.UserType = 10", call.Db.Commands[0].TrimEnd());
+			string[] answers = answer.ToString().Split('\n');
+			Assert.Equal("{\"Result\":\"License not valid\"}", answers[0]);
+			Assert.Contains("\"PrincipalID\":-10", answers[1]);
+		}
+
+		// the request as the web server hands it to the dashboard application
+		private class HostRequest : SimpleWorkerRequest
+		{
+			public HostRequest(string query, TextWriter output) : base("/AB/Dashboard", AppDomain.CurrentDomain.BaseDirectory, "DataHandler/DataHandler.ashx", query, output) { }
+			public override string MapPath(string virtualPath) { return Path.Combine(GetAppPathTranslated(), virtualPath.Substring(GetAppPath().Length).TrimStart('/')); }
 		}
 	}
 }

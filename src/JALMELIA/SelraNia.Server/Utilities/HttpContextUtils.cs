@@ -115,8 +115,10 @@ namespace SelraNia.Server.Utilities
                 if (HttpContext.Current.Server != null)
                 {
                     contextParams.Add("MappedPathTilde", HttpContext.Current.Server.MapPath("~"));
-                    contextParams.Add("MappedPathPrev", HttpContext.Current.Server.MapPath(".."));
-                    contextParams.Add("MappedPathPrevLogs", HttpContext.Current.Server.MapPath("../Logs"));
+                    // Mono maps no virtual path above the application (MapPath("..") throws there): the parent of its folder
+                    string prev = System.IO.Path.GetDirectoryName(HttpContext.Current.Server.MapPath("~").TrimEnd('\\', '/'));
+                    contextParams.Add("MappedPathPrev", prev);
+                    contextParams.Add("MappedPathPrevLogs", System.IO.Path.Combine(prev, "Logs"));
                     contextParams.Add("MappedPathDownload", HttpContext.Current.Server.MapPath("Downloads.xml"));
                 }
 
