@@ -1,14 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web;
 using System.Web.Hosting;
 using NPOI.XSSF.UserModel;
+using SelraNia.Common.Cache;
+using SelraNia.Common.DataSets;
+using SelraNia.Common.Entities;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
+using SelraNia.Shared.Web.Common.Entities;
 using Xunit;
 
 namespace SelraNia.Server.Tests
@@ -145,6 +150,45 @@ namespace SelraNia.Server.Tests
 			string[] answers = answer.ToString().Split('\n');
 			Assert.Equal("{\"Result\":\"License not valid\"}", answers[0]);
 			Assert.Contains("\"PrincipalID\":-10", answers[1]);
+		}
+
+		// SaveItem keeps each recipient PrincipalCache finds, as given; only one it doesn't know is made a user (CreateUser). The
+		// principal cache is the one CacheLogic builds (stamps validated), over principal 7 as EntityReader would read it.
+		[Fact]
+		public void SaveItem_KeepsARecipientFoundThroughPrincipalCache()
+		{
+			DashboardCall call = new DashboardCall();
+			FieldInfo cache = typeof(EntityCacheWrapper<PrincipalDataSet, Principal>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
+			object before = cache.GetValue(PrincipalCache.Wrapper);
+			cache.SetValue(PrincipalCache.Wrapper, new Lazy<EntityCache<PrincipalDataSet>>(() => new EntityCache<PrincipalDataSet>(0, 1000, 5, 10, new Principals(), null, new NullCacheStorage(), true)));
+			List<IDNameItemWithStatus> to = null;
+			try
+			{
+				call.Run(context => to = new SelraNia.Server.Data.Dashboard.BusinessLogic.PublishItem().CreateUsersIfNotExsits(new List<IDNameItemWithStatus> { new IDNameItemWithStatus(7, "Bob") }, DashboardCall.UserID), "Key=SaveItem");
+			}
+			finally
+			{
+				cache.SetValue(PrincipalCache.Wrapper, before);
+			}
+
+			Assert.Equal(7, Assert.Single(to).ID);
+			Assert.Empty(call.Db.Commands);
+		}
+
+		// ABPrincipals as EntityReader reads it: the user asked for, stamp 1
+		private class Principals : IEntityReader
+		{
+			public void GetEntities(long accountID, long[] ids, DataSet ds)
+			{
+				ds.Tables[0].Rows.Add(ids[0], 1, 1, "Bob");
+			}
+
+			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
+			{
+				EntityIDDataSet stamps = new EntityIDDataSet();
+				stamps.IDS.AddIDSRow(ids[0], 1);
+				return stamps;
+			}
 		}
 
 		// the request as the web server hands it to the dashboard application
