@@ -124,6 +124,7 @@ namespace SelraNia.Server.Tests
 				call.Db.Answer(FakeDb.Rows("Interface"));
 			}
 			StringWriter answer = new StringWriter();
+			object appPath = AppDomain.CurrentDomain.GetData(".appVPath");
 			try
 			{
 				call.Run(context =>
@@ -142,7 +143,7 @@ namespace SelraNia.Server.Tests
 			}
 			finally
 			{
-				AppDomain.CurrentDomain.SetData(".appVPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", appPath);
 				SelraNia.Server.Common.StaticFields.StaticFields.ServerStaticFields.UserDic.Remove(7);
 			}
 
