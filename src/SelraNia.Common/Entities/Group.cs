@@ -29,7 +29,7 @@ namespace SelraNia.Common.Entities
 
 		private long[] memberIDs;
 
-		/// <summary>The group's members, read once per cached group (ABGroupMembers is keyed by GroupID: dbo.GroupGetMembers).</summary>
+		/// <summary>The group's members, read once per group entity read from the cache (ABGroupMembers is keyed by GroupID: dbo.GroupGetMembers).</summary>
 		public long[] MemberIDs
 		{
 			get { return memberIDs ?? (memberIDs = Entity.GetEntityIDs(SelraNia.Server.Data.GroupCommands.GetMembers(EntityID))); }

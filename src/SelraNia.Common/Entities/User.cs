@@ -29,7 +29,7 @@ namespace SelraNia.Common.Entities
 
 		private long[] delegateIDs;
 
-		/// <summary>The principals this user delegates to, read once per cached user (dbo.PrincipalGetDelegates).</summary>
+		/// <summary>The principals this user delegates to, read once per user entity read from the cache (dbo.PrincipalGetDelegates).</summary>
 		public List<Principal> Delegates
 		{
 			get { return PrincipalCache.GetPrincipals(delegateIDs ?? (delegateIDs = Entity.GetEntityIDs(SelraNia.Server.Data.PrincipalCommands.GetDelegates(EntityID)))); }

@@ -604,7 +604,13 @@ WHERE P.PrincipalID = @0", principalID);
 			db.Execute("UPDATE ABUsers SET Department = @1, JobTitle = @2, SubDomainID = NULLIF(NULLIF(@3, -1), @5), UserType = CASE WHEN @4 = 0 THEN UserType ELSE @4 END WHERE PrincipalID = @0",
 				user.PrincipalID, user.Department ?? "", user.JobTitle ?? "", user.SubDomainID, user.IsDisabled ? UserTypeDisabled : (int)user.Type,
 				// the main domain stays NULL, as SaveUserOrGroup keeps it
-				AdminModal.LicenseLogic.License == null ? -1 : AdminModal.LicenseLogic.License.SubDomainID);
+				MainSubDomainID);
+		}
+
+		// the main licence's SubDomainID, -1 where none is loaded
+		private static long MainSubDomainID
+		{
+			get { return AdminModal.LicenseLogic.License == null ? -1 : AdminModal.LicenseLogic.License.SubDomainID; }
 		}
 
 		private static List<string> EmailsOf(User user)
@@ -659,7 +665,7 @@ WHERE P.PrincipalID = @0", principalID);
 					principal.PrincipalID, principal.Department ?? "", principal.JobTitle ?? "", principal.SubDomainID, principal.IsExternal, principal.IsVirtual,
 					principal.IsWeb ? (int)ClientType.Web : (int)ClientType.Project, principal.IsDisabled ? 1 : 0, UserTypeDisabled, UserType.User, (int)ClientType.Web,
 					// the main licence's SubDomainID (GetFullPrincipal gives it to a main-domain user) stays the main domain's NULL
-					AdminModal.LicenseLogic.License == null ? -1 : AdminModal.LicenseLogic.License.SubDomainID);
+					MainSubDomainID);
 				if (principal.Role == "Group")
 				{
 					SaveGroupMembers(db, principal.PrincipalID, (principal.Members ?? new List<Members>()).ConvertAll(i => i.ID));
