@@ -53,7 +53,7 @@ namespace SelraNia.Server.Tests
 
 			Assert.EndsWith("AND (P.LoginName = CORP\\bob OR P.PrincipalID IN (SELECT PrincipalID FROM ABEmails WHERE Email IN (bob@example.com,bob.smith@example.com)))", call.Db.Commands[0]);
 			Assert.Equal("UPDATE ABPrincipals SET PrincipalName = Bob Smith, LoginName = CORP\\bob, PrimaryEmail = bob@example.com WHERE PrincipalID = 7", call.Db.Commands[2]);
-			Assert.StartsWith("UPDATE ABUsers SET Department = Sales, JobTitle = Clerk, SubDomainID = NULLIF(NULLIF(3, -1),", call.Db.Commands[3]);
+			Assert.Equal("UPDATE ABUsers SET Department = Sales, JobTitle = Clerk, SubDomainID = NULLIF(NULLIF(3, -1), 1), UserType = CASE WHEN 0 = 0 THEN UserType ELSE 0 END WHERE PrincipalID = 7", call.Db.Commands[3]);
 			Assert.Equal(new[] {
 				"DELETE FROM ABEmails WHERE PrincipalID = 7",
 				"INSERT INTO ABEmails (PrincipalID, Email, IsPrimary) VALUES (7, bob@example.com, 1)",

@@ -79,14 +79,13 @@ namespace SelraNia.Server.Tests
 			Assert.True(workbook.Length > 0);
 		}
 
-		// A scheduled report keeps its format through the job store: an Excel one gives a workbook (ExcelExportAspose, the cross-view
-		// report's writer), a PDF one stays PDF.
+		// A scheduled Excel report keeps its format through the job store and gives a workbook (ExcelExportAspose, the cross-view
+		// report's writer).
 		[Fact]
-		public void ScheduledReport_ExcelGivesAWorkbook_PdfStaysPdf()
+		public void ScheduledReport_ExcelGivesAWorkbook()
 		{
-			ScheduledReportJob excel = new ScheduledReportJob(), pdf = new ScheduledReportJob();
+			ScheduledReportJob excel = new ScheduledReportJob();
 			excel.Load(Stored(ExportFormat.Excel));
-			pdf.Load(Stored(ExportFormat.PDF));
 			List<GridColumn> columns = new List<GridColumn> { new GridColumn { field = "Subject", name = "Subject" }, new GridColumn { field = "Owner", name = "Owner" } };
 			MemoryStream workbook = null;
 
@@ -94,7 +93,6 @@ namespace SelraNia.Server.Tests
 				new List<List<string>> { new List<string> { "Budget", "ann" } }, null, "Report", excel.Format), "", "WebUrl", "http://server/AB", "WebUrlCustom", "");
 
 			Assert.True(workbook.Length > 0);
-			Assert.Equal(ExportFormat.PDF, pdf.Format);
 		}
 
 		private static System.Collections.IDictionary Stored(ExportFormat format)

@@ -68,5 +68,15 @@ namespace SelraNia.Server.Tests
 			Assert.Contains("INNER JOIN #Items Temp ON Temp.DocID = DRS.ParentID", sql);
 			Assert.Contains(",CASE WHEN I.GridParentID IS NULL THEN NEWID() END AS ProcessID", sql);
 		}
+
+		// G5: an item ends for the user (EndDate) with his status 8 or 19, as the first commit's DPEnd join reads them.
+		[Fact]
+		public void EndDate_TakesStatuses8And19()
+		{
+			ViewItem view = new ViewItem();
+			view.Query.Conditions.Add(new Condition { Field = "EndDate", Operator = ">", Values = new List<string> { "2024-01-01" } });
+
+			Assert.Contains("CASE WHEN XP.UserStatus IN (8, 19) THEN XP.StatusDate ELSE NULL END", Query(view));
+		}
 	}
 }

@@ -6,18 +6,17 @@ using Xunit;
 namespace SelraNia.Server.Tests
 {
 	// The jobs host's start (JobsHost.Start's "ServerJob.InitServer", and each job before it runs; the collection's fixture
-	// is that start) marks the process as the server and loads the plug-ins of ABServerPlugIns.
+	// is that start) marks the process as the server; its plug-in load is PluginLoaderTests'.
 	[Collection("Application")]
 	public class JobHostTests
 	{
 		[Fact]
-		public void InitServer_PreparesTheServerAndLoadsThePlugins()
+		public void InitServer_PreparesTheServer()
 		{
 			new RecurrentItemJob().InitServer();
 
 			Assert.True(GlobalSettings.IsServer);
 			Assert.True(ServerSetup.IsReady);
-			Assert.Equal(1, PluginProbe.Loads);
 		}
 	}
 }

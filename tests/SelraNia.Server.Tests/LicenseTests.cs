@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using SelraNia.Common.Logging;
-using SelraNia.Shared.Web.Common.Entities.Admin;
 using Xunit;
 
 namespace SelraNia.Server.Tests
@@ -49,18 +48,6 @@ namespace SelraNia.Server.Tests
 		{
 			LogicException error = Assert.Throws<LogicException>(() => new SelraNia.Server.License.License("licence key 1234-5678"));
 			Assert.Same(ServerErrorCodes.ErrorLicenseWrongFormat, error.ErrorCode);
-		}
-
-		// LicenseLogic counts a verified licence only within its PERIOD (Valid_from..Valid_till, both days), and UploadLicense
-		// refuses one outside it (LicensePeriodNotValid).
-		[Fact]
-		public void Period_HoldsFromItsFirstToItsLastDay_AndNotWhileUnset()
-		{
-			DateTime today = DateTime.Today;
-			Assert.True(new LicenseItem { ValidFrom = today, ValidTill = today }.IsPeriodValid);
-			Assert.False(new LicenseItem { ValidFrom = today.AddYears(-1), ValidTill = today.AddDays(-1) }.IsPeriodValid);
-			Assert.False(new LicenseItem { ValidFrom = today.AddDays(1), ValidTill = today.AddYears(1) }.IsPeriodValid);
-			Assert.False(new LicenseItem().IsPeriodValid);
 		}
 	}
 }

@@ -8,6 +8,7 @@ using SelraNia.Common.DataSets;
 using SelraNia.Common.Search;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data;
+using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using Xunit;
@@ -112,6 +113,21 @@ namespace SelraNia.Server.Tests
 				EntityBaseCache<PrincipalItem>.RemoveItem("1234");
 				EntityBaseCache<PrincipalItem>.RemoveItem(1234L);
 			}
+		}
+
+		// A view's copy (DuplicateViewLogic.DuplicateItem) is a new item whose Reference is a GUID without dashes, as PublishItem makes them.
+		[Fact]
+		public void DuplicatedItem_HasADashlessGuidReference()
+		{
+			EntityBaseCache<Item>.SaveItem(300L, new Item(10) { DocID = 300, Reference = "R-300", ItemUserInfo = new List<ItemUserInfo> { new ItemUserInfo { PrincipalID = 5 } } });
+			Item copy = null;
+			List<DuplicateViewLogic.DuplicateLog> logs = null;
+			Dictionary<long, long> itemsDic = null;
+			WithTemplates(() => new DashboardCall().Run(c => copy = DuplicateViewLogic.Modal.DuplicateItem(new SelraNia.Shared.Web.Common.Entities.TopSql.ABQueue { CreatedBy = 5, CreatedByDelegate = 5 },
+				new SelraNia.Shared.Web.Common.Entities.Views.CopyViewInfo(), 300, ref logs, ref itemsDic, -1, false, null), "", Settings));
+			EntityBaseCache<Item>.RemoveItem(300L);
+
+			Assert.Matches("^[0-9a-f]{32}$", copy.Reference);
 		}
 
 		private static readonly string[] Settings = { "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1" };

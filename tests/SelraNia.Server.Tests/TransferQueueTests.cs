@@ -1,3 +1,4 @@
+using System.Reflection;
 using SelraNia.Jobs;
 using Xunit;
 
@@ -21,7 +22,16 @@ namespace SelraNia.Server.Tests
 			call.Db.Answer(new System.Data.DataTable());
 			call.Db.Answer(FakeDb.Rows("TransferID"));
 
-			call.Run(context => { TransferQueueWorker.ProcessNew(); TransferQueueWorker.ProcessNew(); }, "", "IsNLBNotStickySession", "True");
+			FieldInfo last = typeof(TransferQueueWorker).GetField("lastTransferID", BindingFlags.NonPublic | BindingFlags.Static);
+			object lastBefore = last.GetValue(null);
+			try
+			{
+				call.Run(context => { TransferQueueWorker.ProcessNew(); TransferQueueWorker.ProcessNew(); }, "", "IsNLBNotStickySession", "True");
+			}
+			finally
+			{
+				last.SetValue(null, lastBefore);
+			}
 
 			Assert.EndsWith("AND TransferID > 0 ORDER BY TransferID", call.Db.Commands[0]);
 			Assert.Equal("SELECT * FROM ABTransferQueue WHERE TransferID = 900001", call.Db.Commands[1]);
