@@ -96,6 +96,18 @@ namespace SelraNia.Server.Tests
 			Assert.Equal(2, db.Reads);
 		}
 
+		// A save from another request drops the entry while its stamp is checked (UncacheTransactionEntities): the read answers what it took.
+		[Fact]
+		public void CachedTemplate_DroppedDuringItsTStampCheck_IsStillAnswered()
+		{
+			TemplatesTable db = new TemplatesTable();
+			EntityCache<TemplateDataSet> cache = new EntityCache<TemplateDataSet>(0, 1000, 5, 10, db, null, new NullCacheStorage(), true);
+			cache.GetEntities(new long[] { 7 });
+			db.Validating = () => cache.Remove(7);
+
+			Assert.Equal("Form 1", cache.GetEntities(new long[] { 7 }).Tables[0].Rows[0]["Name"]);
+		}
+
 		// DashboardLogic saves a principal under its login name and under its ID.
 		[Fact]
 		public void PrincipalCachedUnderALoginOfDigits_AndAnotherUnderThatID_AreKeptApart()
@@ -150,6 +162,7 @@ namespace SelraNia.Server.Tests
 		private class TemplatesTable : IEntityReader
 		{
 			public int TStamp = 1, Reads;
+			public System.Action Validating = () => { };
 
 			public void GetEntities(long accountID, long[] ids, DataSet ds)
 			{
@@ -159,6 +172,7 @@ namespace SelraNia.Server.Tests
 
 			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
 			{
+				Validating();
 				EntityIDDataSet stamps = new EntityIDDataSet();
 				stamps.IDS.AddIDSRow(ids[0], TStamp);
 				return stamps;

@@ -74,7 +74,7 @@ namespace SelraNia.Common.Cache
 				return result;
 			}
 			List<long> missing = new List<long>();
-			List<long> cached = new List<long>();
+			Dictionary<long, TDataSet> cached = new Dictionary<long, TDataSet>();
 			DateTime now = DateTime.UtcNow;
 			lock (syncRoot)
 			{
@@ -85,7 +85,7 @@ namespace SelraNia.Common.Cache
 					if (items.TryGetValue(id, out item) && now - item.Read < timeout)
 					{
 						item.LastUsed = now;
-						cached.Add(id);
+						cached.Add(id, item.Data);
 						Measure(p => p.IncHit());
 					}
 					else
@@ -101,15 +101,15 @@ namespace SelraNia.Common.Cache
 				Dictionary<long, string> stale = new Dictionary<long, string>();
 				lock (syncRoot)
 				{
-					foreach (long id in cached)
+					foreach (KeyValuePair<long, TDataSet> entry in cached)
 					{
-						check.Merge(items[id].Data);
-						stale[id] = Stamp(items[id].Data);
+						check.Merge(entry.Value);
+						stale[entry.Key] = Stamp(entry.Value);
 					}
 				}
 				// ValidateTimeStamps answers the entities that still exist, with their stamps: those and only those whose stamp is
 				// the cached one's stay; the others were changed or deleted
-				EntityIDDataSet current = reader.ValidateTimeStamps(cached.ToArray(), check);
+				EntityIDDataSet current = reader.ValidateTimeStamps(cached.Keys.ToArray(), check);
 				foreach (DataRow row in current == null ? new DataRow[0] : current.IDS.Select())
 				{
 					long id = Convert.ToInt64(row["EntityID"]);
@@ -127,9 +127,9 @@ namespace SelraNia.Common.Cache
 			}
 			lock (syncRoot)
 			{
-				foreach (long id in cached)
+				foreach (TDataSet data in cached.Values)
 				{
-					result.Merge(items[id].Data);
+					result.Merge(data);
 				}
 			}
 			if (missing.Count > 0)
