@@ -20,7 +20,7 @@ namespace SelraNia.Common.Entities
 		public EntityCacheWrapper(Type cacheType, Func<TData, TEntity> create)
 		{
 			this.create = create;
-			accountCache = new Lazy<EntityCache<TData>>(() => (EntityCache<TData>)new SelraNia.Server.Logic.CacheLogic().CreateCache(0, cacheType));
+			accountCache = new Lazy<EntityCache<TData>>(() => (EntityCache<TData>)new SelraNia.Server.Logic.CacheLogic().CreateCache(0, cacheType), System.Threading.LazyThreadSafetyMode.PublicationOnly);
 		}
 
 		public EntityCache<TData> AccountCache
