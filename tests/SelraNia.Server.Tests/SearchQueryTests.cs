@@ -41,6 +41,16 @@ namespace SelraNia.Server.Tests
 			Assert.Throws<FormatException>(() => new QueryParser("Doc.DocID IN (SEARCHID8)", CrossDataSearch.None, null, subs).Parse());
 		}
 
+		// A Frontier search crosses the users' permissions but reads StatusDate from the searching user's own row (SearchLogic writes #UserID).
+		[Fact]
+		public void FrontierSearch_ReadsStatusDateFromTheUsersRow()
+		{
+			string sql = new QueryParser("#UserID(5)\r\nDoc.StatusDate < '2024-01-01'", CrossDataSearch.Frontier, null).Parse();
+
+			Assert.Equal("SELECT DISTINCT D0.DocID AS EntityID FROM dbo.ABDocs D0 LEFT JOIN dbo.ABDocPrincipals DPU0 ON DPU0.DocID = D0.DocID AND DPU0.PrincipalID = 5"
+				+ " WHERE (DPU0.StatusDate < '2024-01-01')", sql);
+		}
+
 		[Theory]
 		[InlineData("Doc.Subject = 'a'; DELETE FROM dbo.ABDocs --")]
 		[InlineData("Doc.Subject = 'a' UNION SELECT PrincipalID FROM dbo.ABPrincipals")]

@@ -47,6 +47,7 @@ namespace SelraNia.Common.ABQL
         {
             public int Depth;
             public bool HasUser;
+            public long? UserID;
             public readonly List<string> Joins = new List<string>();
             public readonly HashSet<string> Aliases = new HashSet<string>();
 
@@ -165,6 +166,7 @@ namespace SelraNia.Common.ABQL
             // Frontier searches cross the data: no user's permissions, folders or deletions apply.
             bool applyUser = userID.HasValue && m_crossData != CrossDataSearch.Frontier;
             scope.HasUser = applyUser;
+            scope.UserID = userID;
 
             string where = expression.Length > 0 ? TranslateExpression(expression, scope, context) : null;
 
@@ -424,9 +426,16 @@ namespace SelraNia.Common.ABQL
                 bool status = string.Equals(name, "StatusDate", StringComparison.OrdinalIgnoreCase), end = string.Equals(name, "EndDate", StringComparison.OrdinalIgnoreCase);
                 if (status || end || string.Equals(name, "ScheduledTo", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!scope.HasUser)
+                    if (!scope.UserID.HasValue)
                     {
                         throw new FormatException(string.Format("ABQL: field '{0}' is the user's own and needs #UserID.", path));
+                    }
+
+                    if (!scope.HasUser)
+                    {
+                        // a Frontier search reads the dates from the user's own row, whatever his permissions
+                        scope.AddJoin(user, "LEFT JOIN dbo.ABDocPrincipals " + user + " ON " + user + ".DocID = " + doc + ".DocID AND " + user + ".PrincipalID = "
+                            + scope.UserID.Value.ToString(CultureInfo.InvariantCulture));
                     }
 
                     if (status || end)
