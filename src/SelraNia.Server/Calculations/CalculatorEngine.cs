@@ -153,15 +153,14 @@ namespace SelraNia.Server.Calculations
 			return result;
 		}
 
-		/// <summary>Whether a calculated field of the parent's template reads the child's fields through [ABC_…] or [ABR_childTemplate_…].</summary>
+		/// <summary>Whether a calculated field of the parent's template reads the child's fields through [ABC_…].</summary>
 		private bool AffectsParent(Item child, Item parent)
 		{
 			if (parent.Template == null || child.Template == null || templates.CalculatedFieldsRelations == null)
 			{
 				return false;
 			}
-			string related = "ABR_" + child.Template.ID;
-			return templates.CalculatedFieldsRelations.Any(r => r.TemplateID == parent.Template.ID && (r.Relation == "ABC" || r.Relation == related));
+			return templates.CalculatedFieldsRelations.Any(r => r.TemplateID == parent.Template.ID && r.Relation == "ABC");
 		}
 
 		private bool ReadsParent(Item item)
