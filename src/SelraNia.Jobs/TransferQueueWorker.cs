@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Dapper;
 using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Server.AdminConsole;
@@ -71,15 +72,21 @@ namespace SelraNia.Jobs
 					break;
 
 				case TransferTypeEnum.ByTopic:
-					// the view of ExtraInfo and its items as the source user sees them (GetDocIDsByView as the first commit's
-					// queue takes a view's items), then as ByIDs
+					// the view of ExtraInfo and its items as the source user sees them (GetDocIDsByView's query, as the first commit's queue
+					// takes a view's items, without its caller check: the jobs host may act as the application administrator), then as ByIDs
 					CommonSessionInfo.SetThreadSession(new CommonSessionInfo(transfer.SourceUser));
 					ViewItem view = DashboardModal.Modal.GetView(transfer.SourceUser, long.Parse(transfer.ExtraInfo ?? "0"));
 					if (view == null || view.ViewID <= 0)
 					{
 						throw new InvalidOperationException("Transfer view " + transfer.ExtraInfo + " not found");
 					}
-					long[] viewDocIDs = GridLogic.Modal.GetDocIDsByView(transfer.SourceUser, view, -1, false, -1, null, 0, 0).ToArray();
+					DynamicParameters parameters;
+					string sql = GridLogic.Modal.GetDataQuery(transfer.SourceUser, transfer.SourceUser, view, out parameters, isDisctinct: true, isColumnsDataNeeded: false);
+					long[] viewDocIDs;
+					using (var reader = GridLogic.Modal.GetConn().QueryMultiple(sql, parameters))
+					{
+						viewDocIDs = reader.Read<long>().ToArray();
+					}
 					SetStatus(transferID, TransferQueueStatusEnum.InProgress, "");
 					AdminCommands.TransferDocs(transfer.CreatedBy, jobTitle, transfer.SourceUser, sourceJobTitle, transfer.TargetUser, targetJobTitle, viewDocIDs);
 					break;
