@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Reflection;
 using System.Web;
 using SelraNia.Common.ABQL;
 using SelraNia.Common.Cache;
@@ -8,6 +9,7 @@ using SelraNia.Common.DataSets;
 using SelraNia.Common.Search;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data;
+using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using Xunit;
@@ -106,6 +108,19 @@ namespace SelraNia.Server.Tests
 			db.Validating = () => cache.Remove(7);
 
 			Assert.Equal("Form 1", cache.GetEntities(new long[] { 7 }).Tables[0].Rows[0]["Name"]);
+		}
+
+		// A back-office book's sub item (not its first) is reset to Saved unless a parent sub item of it is in progress.
+		[Fact]
+		public void BackOfficeSubItem_UnderAnInProgressParent_KeepsItsStatus()
+		{
+			Item parent = new Item(10) { Reference = "P", Status = ItemStatus.InProgress };
+			Item child = new Item(10) { Reference = "C", Status = ItemStatus.InProgress, ParentItems = new List<ParentItem> { new ParentItem(parent) } };
+
+			new DashboardCall().Run(c => typeof(ServerWebModal).GetMethod("SetSubItemsStatus", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(WebModal.Modal, new object[] { new List<Item> { new Item(10) { Reference = "A" }, parent, child }, child }), "");
+
+			Assert.Equal(ItemStatus.InProgress, child.Status);
 		}
 
 		// DashboardLogic saves a principal under its login name and under its ID.

@@ -14,8 +14,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public const int InProgress = 6;
 		public const int InitializingDraft = 1;
 		public const int New = 17;
-		public const int Saved = 9;
-		public const int Sent = 10;
+		// Saved and Sent below 0, Sent under Saved, as WebModal reads them: "> 0 || == Sent || == Saved" and in progress "> Saved && < Completed".
+		public const int Saved = -1;
+		public const int Sent = -2;
 		public const int TemplateActiveUpdate = 18;
 	}
 }
