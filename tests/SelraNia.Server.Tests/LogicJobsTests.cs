@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Reflection;
 using System.Web;
 using SelraNia.Common.ABQL;
 using SelraNia.Common.Cache;
@@ -97,6 +98,31 @@ namespace SelraNia.Server.Tests
 			Assert.Equal(2, db.Reads);
 		}
 
+		// A save from another request drops the entry while its stamp is checked (UncacheTransactionEntities): the read answers what it took.
+		[Fact]
+		public void CachedTemplate_DroppedDuringItsTStampCheck_IsStillAnswered()
+		{
+			TemplatesTable db = new TemplatesTable();
+			EntityCache<TemplateDataSet> cache = new EntityCache<TemplateDataSet>(0, 1000, 5, 10, db, null, new NullCacheStorage(), true);
+			cache.GetEntities(new long[] { 7 });
+			db.Validating = () => cache.Remove(7);
+
+			Assert.Equal("Form 1", cache.GetEntities(new long[] { 7 }).Tables[0].Rows[0]["Name"]);
+		}
+
+		// A back-office book's sub item (not its first) is reset to Saved unless a parent sub item of it is in progress.
+		[Fact]
+		public void BackOfficeSubItem_UnderAnInProgressParent_KeepsItsStatus()
+		{
+			Item parent = new Item(10) { Reference = "P", Status = ItemStatus.InProgress };
+			Item child = new Item(10) { Reference = "C", Status = ItemStatus.InProgress, ParentItems = new List<ParentItem> { new ParentItem(parent) } };
+
+			new DashboardCall().Run(c => typeof(ServerWebModal).GetMethod("SetSubItemsStatus", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(WebModal.Modal, new object[] { new List<Item> { new Item(10) { Reference = "A" }, parent, child }, child }), "");
+
+			Assert.Equal(ItemStatus.InProgress, child.Status);
+		}
+
 		// DashboardLogic saves a principal under its login name and under its ID.
 		[Fact]
 		public void PrincipalCachedUnderALoginOfDigits_AndAnotherUnderThatID_AreKeptApart()
@@ -166,6 +192,7 @@ namespace SelraNia.Server.Tests
 		private class TemplatesTable : IEntityReader
 		{
 			public int TStamp = 1, Reads;
+			public System.Action Validating = () => { };
 
 			public void GetEntities(long accountID, long[] ids, DataSet ds)
 			{
@@ -175,6 +202,7 @@ namespace SelraNia.Server.Tests
 
 			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
 			{
+				Validating();
 				EntityIDDataSet stamps = new EntityIDDataSet();
 				stamps.IDS.AddIDSRow(ids[0], TStamp);
 				return stamps;
