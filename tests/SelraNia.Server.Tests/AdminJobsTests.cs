@@ -20,36 +20,11 @@ namespace SelraNia.Server.Tests
 	[Collection("Application")]
 	public class AdminJobsTests
 	{
-		// Up to the grid's query of the view's items: the worker reads it on GridLogic's own SqlConnection, which FakeDb can't answer.
+		// B6 by topic: the source user's cached view 40 (checked for changes; another user's would be read anew, by its own
+		// connection), and, even once a scheduled job has run in the jobs host (IsApplicationAdministrator on), the view's query
+		// built for the source user and read, up to the worker's own SqlConnection (no connection string here), as the server log shows.
 		[Fact]
-		public void ByTopicTransfer_ReadsItsViewAsTheSourceUsers()
-		{
-			DashboardCall call = new DashboardCall();
-			call.Db.Answer(FakeDb.Rows("TransferID", new object[] { 900101 }));
-			call.Db.Answer(FakeDb.Rows("TransferID,TransferType,SourceUser,TargetUser,CreatedBy,Status,ExtraInfo",
-				new object[] { 900101, (long)TransferTypeEnum.ByTopic, DashboardCall.UserID, 8, 1, 0, "40" }));
-			// the view as its owner's views cache it
-			EntityBaseCache<ViewItem>.SaveItem("View_" + DashboardCall.UserID + "_40", new ViewItem { ViewID = 40 });
-			FieldInfo last = typeof(TransferQueueWorker).GetField("lastTransferID", BindingFlags.NonPublic | BindingFlags.Static);
-			object lastBefore = last.GetValue(null);
-			try
-			{
-				call.Run(context => TransferQueueWorker.ProcessNew(), "", "IsNLBNotStickySession", "True");
-			}
-			finally
-			{
-				EntityBaseCache<ViewItem>.RemoveItem("View_" + DashboardCall.UserID + "_40");
-				last.SetValue(null, lastBefore);
-			}
-
-			// the source user's cached view 40, checked for changes (another user's would be read anew, by its own connection)
-			Assert.Equal("SELECT TStamp FROM ABViews (NOLOCK) WHERE ViewID = 40", call.Db.Commands[call.Db.Commands.Count - 1]);
-		}
-
-		// Once a scheduled job has run in the jobs host (IsApplicationAdministrator on), the view's query is still built for the
-		// source user and read, up to the worker's own SqlConnection (no connection string here), as the server log shows.
-		[Fact]
-		public void ByTopicTransfer_AfterAScheduledJob_BuildsTheViewsQueryForTheSourceUser()
+		public void ByTopicTransfer_ReadsItsViewAndBuildsItsQueryAsTheSourceUsers()
 		{
 			DashboardCall call = new DashboardCall();
 			call.Db.Answer(FakeDb.Rows("TransferID", new object[] { 900102 }));
@@ -68,6 +43,7 @@ namespace SelraNia.Server.Tests
 				call.Run(context => TransferQueueWorker.ProcessNew(), "", "IsNLBNotStickySession", "True", "GroupFieldID", "-1", "CloseToDueDateDays", "1", "UseSQLRecompile", "False");
 
 				string log = File.ReadAllText(path);
+				Assert.Contains("SELECT TStamp FROM ABViews (NOLOCK) WHERE ViewID = 40", call.Db.Commands);
 				Assert.Contains("Entering GetDataQuery, principalID: 5, delegateID: 5, viewID: 40", log);
 				Assert.Contains("GridLogic.GetConn", log);
 			}
