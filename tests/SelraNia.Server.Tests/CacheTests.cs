@@ -4,8 +4,10 @@ using System.Reflection;
 using System.Threading;
 using SelraNia.Common.AccessControl;
 using SelraNia.Common.Utilities;
+using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Logic.AccessControl;
 using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Templates;
 using Xunit;
 
 namespace SelraNia.Server.Tests
@@ -48,6 +50,33 @@ namespace SelraNia.Server.Tests
 			Assert.Null(EntityBaseCache<Item>.GetItem(docID));
 			Assert.Equal(docID, EntityBaseCache<Item>.GetItem("LightItem_" + docID).DocID);
 			EntityBaseCache<Item>.RemoveItem("LightItem_" + docID);
+		}
+
+		// GetSubItems (the database counting one child) reads an item's sub items from GetItemInner, which serves the cached item,
+		// its TStamp and its sub item's unchanged, with them (template 10 and the system's templates as TemplateModal caches them).
+		[Fact]
+		public void GetSubItems_ServesTheCachedItemsSubItems()
+		{
+			Item order = new Item(10) { DocID = 300, ItemUserInfo = new List<ItemUserInfo> { new ItemUserInfo { PrincipalID = DashboardCall.UserID } } };
+			order.SubItems.Add(new Item(10) { DocID = 301, ItemUserInfo = order.ItemUserInfo });
+			EntityBaseCache<Item>.SaveItem(300L, order);
+			EntityBaseCache<TemplatesFields>.SaveItem("1_-1_-1", new TemplatesFields());
+			EntityBaseCache<FullTemplate>.SaveItem(10L, new FullTemplate());
+			DashboardCall call = new DashboardCall();
+			call.Db.Answer(FakeDb.Rows("Count", new object[] { 1 }));
+			List<Item> subItems = null;
+			try
+			{
+				call.Run(context => subItems = WebModal.Modal.GetSubItems(DashboardCall.UserID, new Item { DocID = 300 }), "", "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1");
+			}
+			finally
+			{
+				EntityBaseCache<Item>.RemoveItem(300L);
+				EntityBaseCache<TemplatesFields>.RemoveItem("1_-1_-1");
+				EntityBaseCache<FullTemplate>.RemoveItem(10L);
+			}
+
+			Assert.Equal(301, Assert.Single(subItems).DocID);
 		}
 	}
 }

@@ -209,33 +209,22 @@ namespace SelraNia.Shared.Web.Common.Entities
 			return Copy(true, true);
 		}
 
-		// A deep copy (field values included); without sub items unless withSubItems. The first commit's callers don't show
-		// what the second argument asks (cached items, split saves and exit points all pass false and need the field values).
-		public Item Copy(bool withSubItems, bool second = true)
+		// A deep copy (field values and sub items included). The first commit's callers don't show what the arguments ask: cached
+		// items, split saves and exit points pass false and need the field values; GetItemInner serves the cached copy's sub items
+		// to its showSubItems callers (clearing them itself otherwise), and SaveQuickDocSubItems caches Copy(false) after setting them.
+		public Item Copy(bool first, bool second = true)
 		{
-			List<Item> subItems = SubItems;
-			if (!withSubItems)
+			JsonSerializerSettings settings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
+			Item copy = (Item)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(this, settings), GetType(), settings);
+			if (copy.SubItems == null)
 			{
-				SubItems = null;
+				copy.SubItems = new List<Item>();
 			}
-			try
+			if (copy.FieldsValues == null)
 			{
-				JsonSerializerSettings settings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
-				Item copy = (Item)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(this, settings), GetType(), settings);
-				if (copy.SubItems == null)
-				{
-					copy.SubItems = new List<Item>();
-				}
-				if (copy.FieldsValues == null)
-				{
-					copy.FieldsValues = new List<FieldValue>();
-				}
-				return copy;
+				copy.FieldsValues = new List<FieldValue>();
 			}
-			finally
-			{
-				SubItems = subItems;
-			}
+			return copy;
 		}
 
 		public void CopyDataFromItem(Item source)
