@@ -13,6 +13,7 @@ using SelraNia.Common.Entities;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
+using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using Xunit;
 
@@ -153,6 +154,28 @@ namespace SelraNia.Server.Tests
 			Assert.Contains("\"PrincipalID\":-10", answers[1]);
 		}
 
+		// SendLogs falls back to the logs in MappedPathPrevLogs, which DataHandler takes from its request as the first commit's
+		// MapPath("../Logs") names them: for DataHandler/DataHandler.ashx, the Logs of the application's own folder.
+		[Fact]
+		public void SendLogsFallback_IsTheApplicationsLogs()
+		{
+			object appPath = AppDomain.CurrentDomain.GetData(".appVPath");
+			Dictionary<string, object> contextParams = null;
+			try
+			{
+				AppDomain.CurrentDomain.SetData(".appVPath", "/AB/Dashboard");
+				HttpContext.Current = new HttpContext(new HostRequest("Key=SendLogs", TextWriter.Null));
+				CachedSettings.With(() => contextParams = HttpContextUtils.CreateContextParamsFromHttpContextCurrent(), "LoginHeader", "");
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appVPath", appPath);
+			}
+
+			Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs"), contextParams["MappedPathPrevLogs"]);
+		}
+
 		// SaveItem keeps each recipient PrincipalCache finds, as given; only one it doesn't know is made a user (CreateUser). The
 		// principal cache is the one CacheLogic builds (stamps validated), over principal 7 as EntityReader would read it.
 		[Fact]
@@ -192,10 +215,12 @@ namespace SelraNia.Server.Tests
 			}
 		}
 
-		// the request as the web server hands it to the dashboard application
+		// the request as the web server hands it to the dashboard application (the handler's path whole, no path info)
 		private class HostRequest : SimpleWorkerRequest
 		{
 			public HostRequest(string query, TextWriter output) : base("/AB/Dashboard", AppDomain.CurrentDomain.BaseDirectory, "DataHandler/DataHandler.ashx", query, output) { }
+			public override string GetFilePath() { return "/AB/Dashboard/DataHandler/DataHandler.ashx"; }
+			public override string GetPathInfo() { return ""; }
 			public override string MapPath(string virtualPath) { return Path.Combine(GetAppPathTranslated(), virtualPath.Substring(GetAppPath().Length).TrimStart('/')); }
 		}
 	}

@@ -115,8 +115,9 @@ namespace SelraNia.Server.Utilities
                 if (HttpContext.Current.Server != null)
                 {
                     contextParams.Add("MappedPathTilde", HttpContext.Current.Server.MapPath("~"));
-                    // Mono maps no virtual path above the application (MapPath("..") throws there): the parent of its folder
-                    string prev = System.IO.Path.GetDirectoryName(HttpContext.Current.Server.MapPath("~").TrimEnd('\\', '/'));
+                    // the first commit's MapPath("..") and MapPath("../Logs"): the folder above the request's (for DataHandler/DataHandler.ashx
+                    // the application's own) and its Logs; taken as the parent of MapPath("./"), which Mono maps at any depth
+                    string prev = System.IO.Path.GetDirectoryName(HttpContext.Current.Server.MapPath("./").TrimEnd('\\', '/'));
                     contextParams.Add("MappedPathPrev", prev);
                     contextParams.Add("MappedPathPrevLogs", System.IO.Path.Combine(prev, "Logs"));
                     contextParams.Add("MappedPathDownload", HttpContext.Current.Server.MapPath("Downloads.xml"));
