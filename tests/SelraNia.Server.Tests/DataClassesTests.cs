@@ -8,6 +8,7 @@ using System.Web;
 using System.Web.Hosting;
 using NPOI.XSSF.UserModel;
 using SelraNia.Common.Cache;
+using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Server.AdminConsole;
@@ -199,12 +200,35 @@ namespace SelraNia.Server.Tests
 			Assert.Empty(call.Db.Commands);
 		}
 
-		// ABPrincipals as EntityReader reads it: the user asked for, stamp 1
+		// A document's sender (From) gets a Users row with the job title of the user PrincipalCache finds (principal
+		// 7 as EntityReader would read it), which is in the user's ABUsers record.
+		[Fact]
+		public void SetFromUser_GivesTheCachedUsersJobTitle()
+		{
+			FieldInfo cache = typeof(EntityCacheWrapper<PrincipalDataSet, Principal>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
+			object before = cache.GetValue(PrincipalCache.Wrapper);
+			cache.SetValue(PrincipalCache.Wrapper, new Lazy<EntityCache<PrincipalDataSet>>(() => new EntityCache<PrincipalDataSet>(0, 1000, 5, 10, new Principals(), null, new NullCacheStorage(), true)));
+			CDocDataSet cDoc = new CDocDataSet();
+			try
+			{
+				SelraNia.Common.Helpers.CDocHelper.SetFromUser(cDoc, 7);
+			}
+			finally
+			{
+				cache.SetValue(PrincipalCache.Wrapper, before);
+			}
+
+			Assert.Equal("Buyer", cDoc.Users.FindByPrincipalID(7).JobTitle);
+		}
+
+		// ABPrincipals (and ABUsers, when the data set reads it) as EntityReader reads them: the user asked for, stamp 1
 		private class Principals : IEntityReader
 		{
 			public void GetEntities(long accountID, long[] ids, DataSet ds)
 			{
 				ds.Tables[0].Rows.Add(ids[0], 1, 1, "Bob");
+				if (ds.Tables.Contains("ABUsers"))
+					ds.Tables["ABUsers"].Rows.Add(ids[0], 10, 2, "Buyer", "Purchasing");
 			}
 
 			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace SelraNia.Common.DataSets
 {
-	/// <summary>Cache data set of one principal (user or group): the ABPrincipals record, its e-mail addresses (ABEmails) and folders; every table keyed by PrincipalID for the entity reader.
+	/// <summary>Cache data set of one principal (user or group): the ABPrincipals record, a user's ABUsers record, its e-mail addresses (ABEmails) and folders; every table keyed by PrincipalID for the entity reader.
 	/// A group's members and a user's delegates are keyed otherwise: the entities read them through GroupCommands and PrincipalCommands.</summary>
 	[Serializable]
 	public partial class PrincipalDataSet : DataSet
@@ -27,6 +27,7 @@ namespace SelraNia.Common.DataSets
 		{
 			DataSetName = "PrincipalDataSet";
 			Tables.Add(new ABPrincipalsDataTable());
+			Tables.Add(new ABUsersDataTable());
 			Tables.Add(new ABEmailsDataTable());
 			Tables.Add(new ABFoldersDataTable());
 		}
@@ -34,6 +35,11 @@ namespace SelraNia.Common.DataSets
 		public ABPrincipalsDataTable ABPrincipals
 		{
 			get { return (ABPrincipalsDataTable)Tables["ABPrincipals"]; }
+		}
+
+		public ABUsersDataTable ABUsers
+		{
+			get { return (ABUsersDataTable)Tables["ABUsers"]; }
 		}
 
 		public ABEmailsDataTable ABEmails
@@ -69,10 +75,6 @@ namespace SelraNia.Common.DataSets
 				AddColumn("DateFormat", typeof(string));
 				AddColumn("Signature", typeof(string));
 				AddColumn("Properties", typeof(string));
-				AddColumn("UserType", typeof(int));
-				AddColumn("UserClient", typeof(int));
-				AddColumn("JobTitle", typeof(string));
-				AddColumn("Department", typeof(string));
 				AddColumn("ExchangeAddress", typeof(string));
 				AddColumn("MailNickname", typeof(string));
 				AddColumn("Authentication", typeof(int));
@@ -141,17 +143,6 @@ namespace SelraNia.Common.DataSets
 
 			public string Properties { get { return GetValue<string>("Properties", null); } set { this["Properties"] = value; } }
 
-			public int UserType { get { return GetValue<int>("UserType"); } set { this["UserType"] = value; } }
-			public bool IsUserTypeNull() { return IsNull("UserType"); }
-
-			public int UserClient { get { return GetValue<int>("UserClient"); } set { this["UserClient"] = value; } }
-
-			public string JobTitle { get { return GetValue<string>("JobTitle", null); } set { this["JobTitle"] = value; } }
-			public bool IsJobTitleNull() { return IsNull("JobTitle"); }
-
-			public string Department { get { return GetValue<string>("Department", null); } set { this["Department"] = value; } }
-			public bool IsDepartmentNull() { return IsNull("Department"); }
-
 			public string ExchangeAddress { get { return GetValue<string>("ExchangeAddress", null); } set { this["ExchangeAddress"] = value; } }
 			public bool IsExchangeAddressNull() { return IsNull("ExchangeAddress"); }
 
@@ -163,6 +154,30 @@ namespace SelraNia.Common.DataSets
 			public bool CanImpersonate { get { return GetValue<bool>("CanImpersonate"); } set { this["CanImpersonate"] = value; } }
 
 			public bool HasWebAccess { get { return GetValue<bool>("HasWebAccess"); } set { this["HasWebAccess"] = value; } }
+		}
+
+		[Serializable]
+		public class ABUsersDataTable : TypedDataTable<ABUsersRow>
+		{
+			protected ABUsersDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
+			{
+			}
+
+			public ABUsersDataTable() : base("ABUsers")
+			{
+				AddColumn("PrincipalID", typeof(long));
+				AddColumn("UserType", typeof(int));
+				AddColumn("ClientType", typeof(int));
+				AddColumn("JobTitle", typeof(string));
+				AddColumn("Department", typeof(string));
+			}
+		}
+
+		public class ABUsersRow : TypedDataRow
+		{
+			internal ABUsersRow(DataRowBuilder builder) : base(builder)
+			{
+			}
 		}
 
 		[Serializable]

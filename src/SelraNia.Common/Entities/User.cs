@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Types;
@@ -18,8 +19,16 @@ namespace SelraNia.Common.Entities
 			get { return EntityID; }
 		}
 
+		/// <summary>UserType, ClientType, JobTitle and Department are in the user's ABUsers record.</summary>
+		protected override DataRow RowOf(string name)
+		{
+			if (PrincipalData != null && PrincipalData.ABUsers.Rows.Count > 0 && PrincipalData.ABUsers.Columns.Contains(name))
+				return PrincipalData.ABUsers.Rows[0];
+			return base.RowOf(name);
+		}
+
 		public UserTypesEnum UserType { get { return Get("UserType", default(UserTypesEnum)); } set { Set("UserType", value); } }
-		public ClientType UserClient { get { return Get("UserClient", default(ClientType)); } set { Set("UserClient", value); } }
+		public ClientType UserClient { get { return Get("ClientType", default(ClientType)); } set { Set("ClientType", value); } }
 		public string JobTitle { get { return Get("JobTitle", (string)null); } set { Set("JobTitle", value); } }
 		public string Department { get { return Get("Department", (string)null); } set { Set("Department", value); } }
 		public string ExchangeAddress { get { return Get("ExchangeAddress", (string)null); } set { Set("ExchangeAddress", value); } }
