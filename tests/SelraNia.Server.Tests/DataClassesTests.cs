@@ -11,6 +11,7 @@ using SelraNia.Common.Cache;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
+using SelraNia.Common.Types;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
@@ -219,6 +220,52 @@ namespace SelraNia.Server.Tests
 			}
 
 			Assert.Equal("Buyer", cDoc.Users.FindByPrincipalID(7).JobTitle);
+		}
+
+		// An item with settings rows (ABDocSettings' UserID and AccountID, as the first commit's SQL reads them): the current account's
+		// settings and ScheduledTo are its own row's (UserID = AccountID), not its delegate's (the doc cache as CacheLogic builds it).
+		[Fact]
+		public void CachedItem_GivesTheCurrentAccountsSettingsAndSchedule()
+		{
+			FieldInfo cache = typeof(EntityCacheWrapper<DocDataSet, Doc>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
+			object before = cache.GetValue(DocCache.Wrapper);
+			cache.SetValue(DocCache.Wrapper, new Lazy<EntityCache<DocDataSet>>(() => new EntityCache<DocDataSet>(0, 1000, 5, 10, new Docs(), null, new NullCacheStorage(), true)));
+			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(5, 5));
+			DocSetting settings;
+			DateTime scheduledTo;
+			try
+			{
+				Doc doc = DocCache.GetDoc(400);
+				settings = doc.DocSettings.CurrentUserSettings;
+				scheduledTo = doc.ScheduledToUtc;
+			}
+			finally
+			{
+				CommonSessionInfo.SetThreadSession(null);
+				cache.SetValue(DocCache.Wrapper, before);
+			}
+
+			Assert.True(settings.IsDirty);
+			Assert.Equal(new DateTime(2027, 1, 4, 9, 0, 0), scheduledTo);
+		}
+
+		// ABDocs and ABDocSettings as EntityReader reads them (each table's SELECT *, by column name): the item asked for, stamp 1,
+		// with account 5's own settings row and its delegate 6's
+		private class Docs : IEntityReader
+		{
+			public void GetEntities(long accountID, long[] ids, DataSet ds)
+			{
+				ds.Tables["ABDocs"].Load(FakeDb.Rows("DocID,TStamp", new object[] { ids[0], 1 }).CreateDataReader());
+				ds.Tables["ABDocSettings"].Load(FakeDb.Rows("DocID,UserID,AccountID,IsDirty,ScheduledTo",
+					new object[] { ids[0], 5, 5, true, "2027-01-04T09:00:00" }, new object[] { ids[0], 6, 5, false, "2027-02-01T09:00:00" }).CreateDataReader());
+			}
+
+			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
+			{
+				EntityIDDataSet stamps = new EntityIDDataSet();
+				stamps.IDS.AddIDSRow(ids[0], 1);
+				return stamps;
+			}
 		}
 
 		// ABPrincipals (and ABUsers, when the data set reads it) as EntityReader reads them: the user asked for, stamp 1

@@ -302,7 +302,8 @@ namespace SelraNia.Common.DataSets
 			public ABDocSettingsDataTable() : base("ABDocSettings")
 			{
 				AddColumn("DocID", typeof(long));
-				AddColumn("PrincipalID", typeof(long));
+				AddColumn("UserID", typeof(long));
+				AddColumn("AccountID", typeof(long));
 				AddColumn("NotifyModified", typeof(int));
 				AddColumn("NotifyClosed", typeof(int));
 				AddColumn("NotifyClosedByOtherRecipients", typeof(int));

@@ -90,7 +90,7 @@ namespace SelraNia.Common.Entities
 		public DocFlags Flags { get { return Get("Flags", default(DocFlags)); } set { Set("Flags", value); } }
 		public bool HideFromAncestors { get { return Get("HideFromAncestors", false); } set { Set("HideFromAncestors", value); } }
 		public bool HideFromParentRecipient { get { return Get("HideFromParentRecipient", false); } set { Set("HideFromParentRecipient", value); } }
-		public DateTime ScheduledToUtc { get { return Get("ScheduledTo", NULL_DATE); } set { Set("ScheduledTo", value); } }
+		public DateTime ScheduledToUtc { get { DocSetting setting = DocSettings.CurrentUserSettings; return setting == null ? NULL_DATE : setting.ScheduledTo; } }
 		public string CalendarReference { get { return Get("CalendarReference", (string)null); } set { Set("CalendarReference", value); } }
 
 		public int AttachmentCount

@@ -4,12 +4,13 @@ using SelraNia.Common.Types;
 
 namespace SelraNia.Common.Entities
 {
-	/// <summary>A principal's notification settings on an item (its ABDocSettings record).</summary>
+	/// <summary>A principal's notification settings on an item (its ABDocSettings record: AccountID the principal's, UserID who acts for it, the principal itself in its own row).</summary>
 	public class DocSetting
 	{
 		public DocSetting(DataRow row)
 		{
-			PrincipalID = Convert.ToInt64(row["PrincipalID"]);
+			PrincipalID = row.IsNull("AccountID") ? 0 : Convert.ToInt64(row["AccountID"]);
+			UserID = row.IsNull("UserID") ? 0 : Convert.ToInt64(row["UserID"]);
 			NotifyModified = ToTriState(row["NotifyModified"]);
 			NotifyClosed = ToTriState(row["NotifyClosed"]);
 			NotifyClosedByOtherRecipients = ToTriState(row["NotifyClosedByOtherRecipients"]);
@@ -24,6 +25,7 @@ namespace SelraNia.Common.Entities
 		}
 
 		public long PrincipalID { get; private set; }
+		public long UserID { get; private set; }
 		public TriStateBool NotifyModified { get; set; }
 		public TriStateBool NotifyClosed { get; set; }
 		public TriStateBool NotifyClosedByOtherRecipients { get; set; }

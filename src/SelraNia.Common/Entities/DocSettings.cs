@@ -4,14 +4,15 @@ using SelraNia.Common.Types;
 
 namespace SelraNia.Common.Entities
 {
-	/// <summary>The per-principal settings of an item.</summary>
+	/// <summary>The per-principal settings of an item: each principal's own row (UserID = AccountID).</summary>
 	public class DocSettings
 	{
 		private readonly Dictionary<long, DocSetting> settings = new Dictionary<long, DocSetting>();
 
 		public void Add(DocSetting setting)
 		{
-			settings[setting.PrincipalID] = setting;
+			if (setting.UserID == setting.PrincipalID)
+				settings[setting.PrincipalID] = setting;
 		}
 
 		public DocSetting this[long principalID]
