@@ -8,11 +8,14 @@ using System.Web;
 using System.Web.Hosting;
 using NPOI.XSSF.UserModel;
 using SelraNia.Common.Cache;
+using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
+using SelraNia.Common.Types;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
+using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using Xunit;
 
@@ -153,6 +156,28 @@ namespace SelraNia.Server.Tests
 			Assert.Contains("\"PrincipalID\":-10", answers[1]);
 		}
 
+		// SendLogs falls back to the logs in MappedPathPrevLogs, which DataHandler takes from its request as the first commit's
+		// MapPath("../Logs") names them: for DataHandler/DataHandler.ashx, the Logs of the application's own folder.
+		[Fact]
+		public void SendLogsFallback_IsTheApplicationsLogs()
+		{
+			object appPath = AppDomain.CurrentDomain.GetData(".appVPath");
+			Dictionary<string, object> contextParams = null;
+			try
+			{
+				AppDomain.CurrentDomain.SetData(".appVPath", "/AB/Dashboard");
+				HttpContext.Current = new HttpContext(new HostRequest("Key=SendLogs", TextWriter.Null));
+				CachedSettings.With(() => contextParams = HttpContextUtils.CreateContextParamsFromHttpContextCurrent(), "LoginHeader", "");
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appVPath", appPath);
+			}
+
+			Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs"), contextParams["MappedPathPrevLogs"]);
+		}
+
 		// SaveItem keeps each recipient PrincipalCache finds, as given; only one it doesn't know is made a user (CreateUser). The
 		// principal cache is the one CacheLogic builds (stamps validated), over principal 7 as EntityReader would read it.
 		[Fact]
@@ -176,12 +201,63 @@ namespace SelraNia.Server.Tests
 			Assert.Empty(call.Db.Commands);
 		}
 
-		// ABPrincipals as EntityReader reads it: the user asked for, stamp 1
-		private class Principals : IEntityReader
+		// A document's sender (From) gets a Users row with the job title of the user PrincipalCache finds (principal
+		// 7 as EntityReader would read it), which is in the user's ABUsers record.
+		[Fact]
+		public void SetFromUser_GivesTheCachedUsersJobTitle()
+		{
+			FieldInfo cache = typeof(EntityCacheWrapper<PrincipalDataSet, Principal>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
+			object before = cache.GetValue(PrincipalCache.Wrapper);
+			cache.SetValue(PrincipalCache.Wrapper, new Lazy<EntityCache<PrincipalDataSet>>(() => new EntityCache<PrincipalDataSet>(0, 1000, 5, 10, new Principals(), null, new NullCacheStorage(), true)));
+			CDocDataSet cDoc = new CDocDataSet();
+			try
+			{
+				SelraNia.Common.Helpers.CDocHelper.SetFromUser(cDoc, 7);
+			}
+			finally
+			{
+				cache.SetValue(PrincipalCache.Wrapper, before);
+			}
+
+			Assert.Equal("Buyer", cDoc.Users.FindByPrincipalID(7).JobTitle);
+		}
+
+		// An item with settings rows (ABDocSettings' UserID and AccountID, as the first commit's SQL reads them): the current account's
+		// settings and ScheduledTo are its own row's (UserID = AccountID), not its delegate's (the doc cache as CacheLogic builds it).
+		[Fact]
+		public void CachedItem_GivesTheCurrentAccountsSettingsAndSchedule()
+		{
+			FieldInfo cache = typeof(EntityCacheWrapper<DocDataSet, Doc>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
+			object before = cache.GetValue(DocCache.Wrapper);
+			cache.SetValue(DocCache.Wrapper, new Lazy<EntityCache<DocDataSet>>(() => new EntityCache<DocDataSet>(0, 1000, 5, 10, new Docs(), null, new NullCacheStorage(), true)));
+			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(5, 5));
+			DocSetting settings;
+			DateTime scheduledTo;
+			try
+			{
+				Doc doc = DocCache.GetDoc(400);
+				settings = doc.DocSettings.CurrentUserSettings;
+				scheduledTo = doc.ScheduledToUtc;
+			}
+			finally
+			{
+				CommonSessionInfo.SetThreadSession(null);
+				cache.SetValue(DocCache.Wrapper, before);
+			}
+
+			Assert.True(settings.IsDirty);
+			Assert.Equal(new DateTime(2027, 1, 4, 9, 0, 0), scheduledTo);
+		}
+
+		// ABDocs and ABDocSettings as EntityReader reads them (each table's SELECT *, by column name): the item asked for, stamp 1,
+		// with account 5's own settings row and its delegate 6's
+		private class Docs : IEntityReader
 		{
 			public void GetEntities(long accountID, long[] ids, DataSet ds)
 			{
-				ds.Tables[0].Rows.Add(ids[0], 1, 1, "Bob");
+				ds.Tables["ABDocs"].Load(FakeDb.Rows("DocID,TStamp", new object[] { ids[0], 1 }).CreateDataReader());
+				ds.Tables["ABDocSettings"].Load(FakeDb.Rows("DocID,UserID,AccountID,IsDirty,ScheduledTo",
+					new object[] { ids[0], 5, 5, true, "2027-01-04T09:00:00" }, new object[] { ids[0], 6, 5, false, "2027-02-01T09:00:00" }).CreateDataReader());
 			}
 
 			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
@@ -192,10 +268,30 @@ namespace SelraNia.Server.Tests
 			}
 		}
 
-		// the request as the web server hands it to the dashboard application
+		// ABPrincipals (and ABUsers, when the data set reads it) as EntityReader reads them: the user asked for, stamp 1
+		private class Principals : IEntityReader
+		{
+			public void GetEntities(long accountID, long[] ids, DataSet ds)
+			{
+				ds.Tables[0].Rows.Add(ids[0], 1, 1, "Bob");
+				if (ds.Tables.Contains("ABUsers"))
+					ds.Tables["ABUsers"].Rows.Add(ids[0], 10, 2, "Buyer", "Purchasing");
+			}
+
+			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
+			{
+				EntityIDDataSet stamps = new EntityIDDataSet();
+				stamps.IDS.AddIDSRow(ids[0], 1);
+				return stamps;
+			}
+		}
+
+		// the request as the web server hands it to the dashboard application (the handler's path whole, no path info)
 		private class HostRequest : SimpleWorkerRequest
 		{
 			public HostRequest(string query, TextWriter output) : base("/AB/Dashboard", AppDomain.CurrentDomain.BaseDirectory, "DataHandler/DataHandler.ashx", query, output) { }
+			public override string GetFilePath() { return "/AB/Dashboard/DataHandler/DataHandler.ashx"; }
+			public override string GetPathInfo() { return ""; }
 			public override string MapPath(string virtualPath) { return Path.Combine(GetAppPathTranslated(), virtualPath.Substring(GetAppPath().Length).TrimStart('/')); }
 		}
 	}
