@@ -184,18 +184,9 @@ namespace SelraNia.Server.Tests
 		public void SaveItem_KeepsARecipientFoundThroughPrincipalCache()
 		{
 			DashboardCall call = new DashboardCall();
-			FieldInfo cache = typeof(EntityCacheWrapper<PrincipalDataSet, Principal>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
-			object before = cache.GetValue(PrincipalCache.Wrapper);
-			cache.SetValue(PrincipalCache.Wrapper, new Lazy<EntityCache<PrincipalDataSet>>(() => new EntityCache<PrincipalDataSet>(0, 1000, 5, 10, new Principals(), null, new NullCacheStorage(), true)));
 			List<IDNameItemWithStatus> to = null;
-			try
-			{
-				call.Run(context => to = new SelraNia.Server.Data.Dashboard.BusinessLogic.PublishItem().CreateUsersIfNotExsits(new List<IDNameItemWithStatus> { new IDNameItemWithStatus(7, "Bob") }, DashboardCall.UserID), "Key=SaveItem");
-			}
-			finally
-			{
-				cache.SetValue(PrincipalCache.Wrapper, before);
-			}
+			OverReader(PrincipalCache.Wrapper, new Principals(), () =>
+				call.Run(context => to = new SelraNia.Server.Data.Dashboard.BusinessLogic.PublishItem().CreateUsersIfNotExsits(new List<IDNameItemWithStatus> { new IDNameItemWithStatus(7, "Bob") }, DashboardCall.UserID), "Key=SaveItem"));
 
 			Assert.Equal(7, Assert.Single(to).ID);
 			Assert.Empty(call.Db.Commands);
@@ -206,18 +197,8 @@ namespace SelraNia.Server.Tests
 		[Fact]
 		public void SetFromUser_GivesTheCachedUsersJobTitle()
 		{
-			FieldInfo cache = typeof(EntityCacheWrapper<PrincipalDataSet, Principal>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
-			object before = cache.GetValue(PrincipalCache.Wrapper);
-			cache.SetValue(PrincipalCache.Wrapper, new Lazy<EntityCache<PrincipalDataSet>>(() => new EntityCache<PrincipalDataSet>(0, 1000, 5, 10, new Principals(), null, new NullCacheStorage(), true)));
 			CDocDataSet cDoc = new CDocDataSet();
-			try
-			{
-				SelraNia.Common.Helpers.CDocHelper.SetFromUser(cDoc, 7);
-			}
-			finally
-			{
-				cache.SetValue(PrincipalCache.Wrapper, before);
-			}
+			OverReader(PrincipalCache.Wrapper, new Principals(), () => SelraNia.Common.Helpers.CDocHelper.SetFromUser(cDoc, 7));
 
 			Assert.Equal("Buyer", cDoc.Users.FindByPrincipalID(7).JobTitle);
 		}
@@ -227,26 +208,41 @@ namespace SelraNia.Server.Tests
 		[Fact]
 		public void CachedItem_GivesTheCurrentAccountsSettingsAndSchedule()
 		{
-			FieldInfo cache = typeof(EntityCacheWrapper<DocDataSet, Doc>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
-			object before = cache.GetValue(DocCache.Wrapper);
-			cache.SetValue(DocCache.Wrapper, new Lazy<EntityCache<DocDataSet>>(() => new EntityCache<DocDataSet>(0, 1000, 5, 10, new Docs(), null, new NullCacheStorage(), true)));
 			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(5, 5));
-			DocSetting settings;
-			DateTime scheduledTo;
+			DocSetting settings = null;
+			DateTime scheduledTo = default(DateTime);
 			try
 			{
-				Doc doc = DocCache.GetDoc(400);
-				settings = doc.DocSettings.CurrentUserSettings;
-				scheduledTo = doc.ScheduledToUtc;
+				OverReader(DocCache.Wrapper, new Docs(), () =>
+				{
+					Doc doc = DocCache.GetDoc(400);
+					settings = doc.DocSettings.CurrentUserSettings;
+					scheduledTo = doc.ScheduledToUtc;
+				});
 			}
 			finally
 			{
 				CommonSessionInfo.SetThreadSession(null);
-				cache.SetValue(DocCache.Wrapper, before);
 			}
 
 			Assert.True(settings.IsDirty);
 			Assert.Equal(new DateTime(2027, 1, 4, 9, 0, 0), scheduledTo);
+		}
+
+		// the wrapper's cache as CacheLogic builds it (stamps validated), over reader, while call runs; put back after
+		private static void OverReader<TData, TEntity>(EntityCacheWrapper<TData, TEntity> wrapper, IEntityReader reader, Action call) where TData : DataSet, new() where TEntity : Entity
+		{
+			FieldInfo cache = typeof(EntityCacheWrapper<TData, TEntity>).GetField("accountCache", BindingFlags.NonPublic | BindingFlags.Instance);
+			object before = cache.GetValue(wrapper);
+			cache.SetValue(wrapper, new Lazy<EntityCache<TData>>(() => new EntityCache<TData>(0, 1000, 5, 10, reader, null, new NullCacheStorage(), true)));
+			try
+			{
+				call();
+			}
+			finally
+			{
+				cache.SetValue(wrapper, before);
+			}
 		}
 
 		// ABDocs and ABDocSettings as EntityReader reads them (each table's SELECT *, by column name): the item asked for, stamp 1,
