@@ -7,10 +7,12 @@ using SelraNia.Common.Cache;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.DataSets;
 using SelraNia.Common.Search;
+using SelraNia.Common.Types;
 using SelraNia.Server.Calculations;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Enums;
 using SelraNia.Shared.Web.Common.Entities.Templates;
 using Xunit;
 
@@ -121,6 +123,22 @@ namespace SelraNia.Server.Tests
 				.Invoke(WebModal.Modal, new object[] { new List<Item> { new Item(10) { Reference = "A" }, parent, child }, child }), "");
 
 			Assert.Equal(ItemStatus.InProgress, child.Status);
+		}
+
+		// Saving a sent item split to its recipients (A6): an added recipient gets his own split copy (ServerWebModal's "active item").
+		[Fact]
+		public void SentItemSplitToRecipients_SplitsToAnAddedRecipient()
+		{
+			List<ItemUserInfo> users = new List<ItemUserInfo> { new ItemUserInfo { PrincipalID = 5 } };
+			EntityBaseCache<Item>.SaveItem(300L, new Item(10) { DocID = 300, Status = ItemStatus.Sent, ItemUserInfo = users, TO = new List<IDNameItemWithStatus> { new IDNameItemWithStatus { ID = 7 } } });
+			Item item = new Item(10) { DocID = 300, Status = ItemStatus.Sent, ItemUserInfo = users, TO = new List<IDNameItemWithStatus> { new IDNameItemWithStatus { ID = 7 }, new IDNameItemWithStatus { ID = 8 } } };
+			item.SetProperty(ItemPropertiesEnum.SplitType, SplitItem.ItemToRecipients.ToString());
+			object[] args = { 5L, item, new List<Item>(), new TemplatesFields(), null, -1L };
+			WithTemplates(() => new DashboardCall().Run(c => typeof(ServerWebModal).GetMethod("HandleSpliltToRecipients", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(WebModal.Modal, args), "", "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1", "OrganizationalUnitFieldID", "-1"));
+			EntityBaseCache<Item>.RemoveItem(300L);
+
+			Assert.Equal(8, Assert.Single(Assert.Single((List<Item>)args[2]).TO).ID);
 		}
 
 		// DashboardLogic saves a principal under its login name and under its ID.

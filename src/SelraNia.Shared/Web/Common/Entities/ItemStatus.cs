@@ -14,9 +14,9 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public const int InProgress = 6;
 		public const int InitializingDraft = 1;
 		public const int New = 17;
-		// Saved and Sent below 0, Sent under Saved, as WebModal reads them: "> 0 || == Sent || == Saved" and in progress "> Saved && < Completed".
-		public const int Saved = -1;
-		public const int Sent = -2;
+		// Saved and Sent above 0 (WebModal.cs:78, ServerWebModal.cs:120), Sent under Saved under InProgress (WebModal.cs:416).
+		public const int Saved = 3;
+		public const int Sent = 2;
 		public const int TemplateActiveUpdate = 18;
 	}
 }
