@@ -135,7 +135,7 @@ namespace SelraNia.Server.Tests
 			item.SetProperty(ItemPropertiesEnum.SplitType, SplitItem.ItemToRecipients.ToString());
 			object[] args = { 5L, item, new List<Item>(), new TemplatesFields(), null, -1L };
 			WithTemplates(() => new DashboardCall().Run(c => typeof(ServerWebModal).GetMethod("HandleSpliltToRecipients", BindingFlags.NonPublic | BindingFlags.Instance)
-				.Invoke(WebModal.Modal, args), "", "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1", "OrganizationalUnitFieldID", "-1"));
+				.Invoke(WebModal.Modal, args), "", Settings));
 			EntityBaseCache<Item>.RemoveItem(300L);
 
 			Assert.Equal(8, Assert.Single(Assert.Single((List<Item>)args[2]).TO).ID);
@@ -174,7 +174,7 @@ namespace SelraNia.Server.Tests
 			Assert.Matches("^[0-9a-f]{32}$", copy.Reference);
 		}
 
-		private static readonly string[] Settings = { "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1" };
+		private static readonly string[] Settings = { "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1", "OrganizationalUnitFieldID", "-1" };
 
 		// the templates the user (5) and the system (1) see and template 10, as TemplateModal caches them
 		private static void WithTemplates(System.Action call)
