@@ -109,6 +109,7 @@ namespace SelraNia.Server.Logic
 			_maxQueueLength = Modal.GetServerSettings("FeatureUsageQueueLength", 100);
 			_period = Modal.GetServerSettings("FeatureUsageTimerPeriod", 60000);
 			System.Security.Principal.WindowsIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+			_timer = new Timer(TimerProc, identity, _period, _period);
 		}
 
 		public void LogFeatureUsage(FeatureInfo info)
@@ -285,7 +286,7 @@ namespace SelraNia.Server.Logic
 			return ((_queue.Count > _maxQueueLength) ? ReadyState.QueueLimit : ReadyState.None);
 		}
 
-		private async void LogFeatureUsage()
+		private void LogFeatureUsage()
 		{
 			ReadyState state = GetReadyState();
 			bool logFeatureUsage = state != ReadyState.None;
