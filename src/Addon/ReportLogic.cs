@@ -454,6 +454,11 @@ namespace SelraNia.Server.Logic
 
             foreach (ReportDataSet reportDS in reportDataSets)
             {
+                bool isDeleted = reportDS.ABReports[0].RowState == DataRowState.Deleted;
+                if (isDeleted)
+                {
+                    reportDS.ABReports[0].RejectChanges();
+                }
                 CheckOrganizationReport(accountID, reportDS);
                 
                 if (reportDS.ABReports[0].ReportID < 0)
@@ -474,12 +479,16 @@ namespace SelraNia.Server.Logic
                     {
                         report.Add(CreateReport(reportDS, true));
                     }
-                    else if (reportDS.ABReports[0].RowState == DataRowState.Deleted)
+                    else if (isDeleted)
                     {
                         DeleteReports(new long[] { reportDS.ABReports[0].ReportID });
                     }
                     else
                     {
+                        if (!cached.CanEdit)
+                        {
+                            throw new Exception("User has insufficient rights to update report with ID " + reportDS.ABReports[0].ReportID);
+                        }
                         updateReportDetails(reportDS);
                         updateReportUsers(accountID, reportDS);
 
