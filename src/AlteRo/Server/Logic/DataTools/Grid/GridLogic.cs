@@ -531,7 +531,7 @@ namespace SelraNia.Server.Logic
 
             if (fieldIDStr.Contains("_"))
             {   
-                List<string> strs = groupBy.Grouping.Split(new string[] { "_" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                List<string> strs = fieldIDStr.Split(new string[] { "_" }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 if (strs.Count == 2)
                 {
                     long fieldID = 0;
