@@ -67,6 +67,7 @@ namespace SelraNia.Server.Logic
 						beforeUpdateHistoryDocs.ForEach(x => x.ParentDocs.TrimExcess());
 
 						ArrayList docList = new ArrayList();
+						List<TaskComplete> docParams = new List<TaskComplete>();
 						HybridDictionary subDocsToCompleteMap = new HybridDictionary();
 
 						if (taskIDs.Length == 0 || taskCompleteParam.Length == 0 || taskIDs.Length != taskCompleteParam.Length)
@@ -118,7 +119,10 @@ namespace SelraNia.Server.Logic
 							else
 							{
 								if (!docList.Contains(task0))
+								{
 									docList.Add(task0);
+									docParams.Add(taskCompleteParam[i]);
+								}
 
 								bool isSplitMulti = task0.GetSplitItem() == SplitItem.Multi;
 								Template currTemplate = TemplateCache.GetTemplate(task0.CustomTemplateID);
@@ -163,10 +167,12 @@ namespace SelraNia.Server.Logic
 						}
 
 						DistributionCollection distCol = ConnectionContext.GetDistributionCollection();
+						taskCompleteParam = docParams.ToArray();
 						for (int i = 0; i < docList.Count; i++)
 						{
 
 							Task task = (Task)docList[i];
+							task0 = task;
 							long taskID = task.EntityID;
 							if (!handledTasks.Contains(taskID))
 							{
