@@ -309,9 +309,11 @@ namespace SelraNia.Server.Logic
             var sqlString = Modal.GetDataQuery(principalID, delegateID, view, out param, groupID: groupID, ItemIds: ids, tableItems: tableItems);
 
             var commandTimeout = SettingsModal.Modal.GetServerSettings("DefaultCommandTimeout", 600);
-            var con = GetConn();
+            using (var con = GetConn())
+            {
             con.Open();
-            var tran = con.BeginTransaction();
+            using (var tran = con.BeginTransaction())
+            {
             Modal.InsertIdsBulkCopy(ids, con, tran);
             using (var reader = con.QueryMultiple(sqlString, param, tran, commandTimeout))
             {
@@ -335,6 +337,8 @@ namespace SelraNia.Server.Logic
                 SetItemInfo(delegateID, items, itemProp, fieldValues, lookupValues, parentFieldInfo, parentFieldValues, docRight, uniqueValues, addData);
                 result = items;
                 tran.Rollback();
+            }
+            }
             }
 
             try
