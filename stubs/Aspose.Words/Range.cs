@@ -77,7 +77,11 @@ namespace Aspose.Words
 			{
 				expression = @"\b" + expression + @"\b";
 			}
-			Regex pattern = new Regex(expression, isMatchCase ? RegexOptions.None : RegexOptions.IgnoreCase);
+			return Replace(new Regex(expression, isMatchCase ? RegexOptions.None : RegexOptions.IgnoreCase), newValue);
+		}
+
+		public int Replace(Regex pattern, string newValue)
+		{
 			int count = 0;
 			foreach (Paragraph paragraph in Paragraphs())
 			{

@@ -351,9 +351,10 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             }
             else
             {
-                //Remove attachments bookmarks if there are no attachments.
+                //Remove the item attachments bookmark if there are no attachments.
                 ReplaceBookmark("[AB_Attachments]", "");
-                ReplaceBookmark("[ABP_Attachments]", "");
+                AsposeReplaceHelper replacer = new AsposeReplaceHelper(PreviewDocument);
+                replacer.Replace("[ABP_Attachments]", GetAttachments(PreviewParentItem));
             }
         }
         public override void ReplaceRedundantBookmarks()
@@ -378,15 +379,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             lstParagraphText.ForEach(item =>
             {
                 var parent = item.Key as Paragraph;
-                var newParagraph = new Paragraph(PreviewDocument);
-
-                newParagraph.Runs.Add(new Run(PreviewDocument, item.Value));
-                parent.ParentNode.InsertBefore(newParagraph, parent);
-                newParagraph.ParagraphFormat.Bidi = parent.ParagraphFormat.Bidi;
-                newParagraph.ParagraphFormat.Alignment = parent.ParagraphFormat.Alignment;
-
-                Node paragraphToDelete = item.Key as Node;
-                paragraphToDelete.Remove();
+                parent.Range.Replace(new Regex(@"\[AB(.+?)\]|\[ab(.+?)\]|\[Ab(.+?)\]"), "");
             });
 
         }
