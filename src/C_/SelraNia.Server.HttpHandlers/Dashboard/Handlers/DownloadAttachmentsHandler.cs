@@ -81,6 +81,10 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                                 if (!string.IsNullOrEmpty(aID))
                                 {
                                     var att = Modal.GetAttachment(delegateID, fv.DocID, long.Parse(aID), ignoreSecurity: false);
+                                    if (att == null)
+                                    {
+                                        return;
+                                    }
                                     var extension = att != null ? Path.GetExtension(att.Name.Replace("\"", "")) : "";
                                     string fileName;
                                     if (string.IsNullOrEmpty(exportFormat))
@@ -91,6 +95,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                                     {
                                         fileName = ItemNumeratorHelper.Instance.ReplaceBookmarkValues(exportFormat, viewItems[i], null);
                                     }
+                                    fileName = Path.GetFileName(fileName)?.Trim('.');
                                     fileName = !string.IsNullOrEmpty(fileName) ? fileName : fv.DocID.ToString();
                                     var outputFile = Path.Combine(tempFolderPath, fileName);
 
@@ -114,6 +119,8 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 FastZip fastZip = new FastZip();
                 fastZip.CreateZip(archivePath, tempFolderPath, true, string.Empty);
                 var bytes = File.ReadAllBytes(archivePath);
+                File.Delete(archivePath);
+                Directory.Delete(tempFolderPath, true);
                 var ms = new MemoryStream(bytes);
                 archiveName = "DownloadAttachments.zip";
                 context.Response.Clear();
