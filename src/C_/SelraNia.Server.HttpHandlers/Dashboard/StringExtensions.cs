@@ -11,7 +11,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
                 return defaultValue;
 
             string res = obj as string;
-            return res;
+            return res ?? (obj is DBNull ? defaultValue : obj.ToString());
         }
 
         public static int GetValue(this Object obj, int defaultValue)
