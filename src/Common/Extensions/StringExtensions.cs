@@ -10,7 +10,7 @@ namespace SelraNia.Server.Common.Extensions
         public static string GetValue(this object obj, string defaultValue)
         {
             if (obj == null) return defaultValue;
-            return obj as string;
+            return obj as string ?? obj.ToString();
         }
 
         public static int GetValue(this object obj, int defaultValue)
@@ -60,7 +60,8 @@ namespace SelraNia.Server.Common.Extensions
                     var ret = defaultValue;
                     if (!DateTime.TryParseExact(obj.ToString(), "dd/MM/yyyy", null, DateTimeStyles.None, out ret))
                     {
-                        DateTime.TryParseExact(obj.ToString(), "dd/MM/yyyy HH:mm:ss", null, DateTimeStyles.None, out ret);
+                        if (!DateTime.TryParseExact(obj.ToString(), "dd/MM/yyyy HH:mm:ss", null, DateTimeStyles.None, out ret))
+                            return defaultValue;
                     }
                     return ret;
                 }
