@@ -274,7 +274,7 @@ namespace SelraNia.Server.Common.Helpers
             //add title
             Log.ServerLog.Debug(string.Format("Adding title '{0}' to excel file", reportTitle));
 
-            dataSheet.Cells.Merge(startRow, startColumn, startRow, columnsCount / 2);
+            dataSheet.Cells.Merge(startRow, startColumn, 1, columnsCount / 2 - startColumn + 1);
             Cell titleRange = dataSheet.Cells[startRow, startColumn];
             Style cellStyle = titleRange.GetStyle();
 
@@ -291,7 +291,7 @@ namespace SelraNia.Server.Common.Helpers
 
         public static void AddLogoImageToExcel(Worksheet dataSheet, int columnsCount, int startColumn, int startRow)
         {
-            dataSheet.Cells.Merge(startRow, columnsCount / 2 + 1, startRow, columnsCount / 2);
+            dataSheet.Cells.Merge(startRow, columnsCount / 2 + 1, 1, columnsCount - columnsCount / 2);
             Cell titleRange2 = dataSheet.Cells[startRow, columnsCount / 2 + 1];
             var imagesPath = GetImagePath();
 
