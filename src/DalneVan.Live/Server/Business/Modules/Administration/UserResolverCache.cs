@@ -53,20 +53,25 @@ namespace SelraNia.Server.Logic.UserResolver
 
         public UserInfo[] GetUsers(int startIndex, int endIndex, out int totalCount)
         {
-            EnsureCacheConcurrency();
+            List<UserInfo> cachedList;
+            lock (_cacheLock)
+            {
+                EnsureCacheConcurrency();
+                cachedList = _cachedList;
+            }
 
-            totalCount = _cachedList.Count;
+            totalCount = cachedList.Count;
             if (endIndex > totalCount) {
                 endIndex = totalCount;
             }
 
             int count = endIndex - startIndex + 1;
-            if (startIndex + count > _cachedList.Count) {
-                count = _cachedList.Count - startIndex;
+            if (startIndex + count > cachedList.Count) {
+                count = cachedList.Count - startIndex;
             }
             
             UserInfo[] instances = new UserInfo[count];
-            _cachedList.CopyTo(startIndex, instances, 0, instances.Length);
+            cachedList.CopyTo(startIndex, instances, 0, instances.Length);
 
             return instances;
         }
