@@ -208,6 +208,9 @@ INNER JOIN ABPrincipals P ON P.PrincipalID = PM.PrincipalID
 							toHour = timeOfDueDate;
 						}
 						TimeSpan work = toHour - fromHour;
+						if (work < TimeSpan.Zero) {
+							work = TimeSpan.Zero;
+						}
 						result = result + (float)work.TotalHours;
 					}
 				}
@@ -243,6 +246,9 @@ INNER JOIN ABPrincipals P ON P.PrincipalID = PM.PrincipalID
 						}
 					}
 					TimeSpan work = toHour - timeOfStartDate;
+					if (work < TimeSpan.Zero) {
+						work = TimeSpan.Zero;
+					}
 					result = result + (float)work.TotalHours;
 				}
 			}
