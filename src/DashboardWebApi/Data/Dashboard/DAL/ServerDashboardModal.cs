@@ -408,6 +408,10 @@ WHERE S.IsPublic = 1 AND S.Active = 1");
 			{
 				throw new LogicException(Strings.SameNameView_Error, ServerErrorCodes.SameNameView_Error);
 			}
+			if (principalID == -1)
+			{
+				principalID = currentPrincipal.PrincipalID;
+			}
 			var delegateItem = DashboardModal.Modal.GetPrincipal(principalID);
 
 			if (!delegateItem.IsAdmin)
