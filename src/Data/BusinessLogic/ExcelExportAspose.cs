@@ -145,9 +145,9 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
                         failed = true;
                     }
 
-                    if (column.DataType == 3 && float.TryParse(itm, out float value))
+                    if (column.DataType == 3 && double.TryParse(itm, out double value))
                     {
-                        cell.PutValue((double)value);
+                        cell.PutValue(value);
                     }
 
                     if (indexItems == 0)
@@ -366,9 +366,9 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
                     {
                         value += spliter + appearsInDocIdArr[1];
                         spliter = ", ";
-                        if (!string.IsNullOrEmpty(appearsInDocIdArr[appearsInDocIdIndex]) && sheet.Hyperlinks.Count < MAX_HYPERLINKS_LENGTH)
+                        if (!string.IsNullOrEmpty(appearsInDocIdArr[0]) && sheet.Hyperlinks.Count < MAX_HYPERLINKS_LENGTH)
                         {
-                            string link = $@"{BaseUrl}?p=Item&DocID={appearsInDocIdArr[appearsInDocIdIndex]}&UserID={DelegateID}";
+                            string link = $@"{BaseUrl}?p=Item&DocID={appearsInDocIdArr[0]}&UserID={DelegateID}";
                             sheet.Hyperlinks.Add(cell.Name, cell.Name, link, value, "");
                         }
                         break;
