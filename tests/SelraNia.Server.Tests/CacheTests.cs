@@ -53,7 +53,7 @@ namespace SelraNia.Server.Tests
 		}
 
 		// GetSubItems (the database counting one child) reads an item's sub items from GetItemInner, which serves the cached item,
-		// its TStamp and its sub item's unchanged, with them (template 10 and the system's templates as TemplateModal caches them).
+		// its TStamp and its sub item's unchanged, with them (template 10 with the user's right on it and the system's templates as TemplateModal caches them).
 		[Fact]
 		public void GetSubItems_ServesTheCachedItemsSubItems()
 		{
@@ -61,7 +61,7 @@ namespace SelraNia.Server.Tests
 			order.SubItems.Add(new Item(10) { DocID = 301, ItemUserInfo = order.ItemUserInfo });
 			EntityBaseCache<Item>.SaveItem(300L, order);
 			EntityBaseCache<TemplatesFields>.SaveItem("1_-1_-1", new TemplatesFields());
-			EntityBaseCache<FullTemplate>.SaveItem(10L, new FullTemplate());
+			EntityBaseCache<FullTemplate>.SaveItem(10L, new FullTemplate { TemplateRights = { new TemplateRight { PrincipalID = DashboardCall.UserID } } });
 			DashboardCall call = new DashboardCall();
 			call.Db.Answer(FakeDb.Rows("Count", new object[] { 1 }));
 			List<Item> subItems = null;

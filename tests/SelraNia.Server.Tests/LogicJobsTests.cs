@@ -176,14 +176,14 @@ namespace SelraNia.Server.Tests
 
 		private static readonly string[] Settings = { "ItemsCachingTime", "720", "UseDateTime", "False", "GroupFieldID", "-1", "OrganizationalUnitFieldID", "-1" };
 
-		// the templates the user (5) and the system (1) see and template 10, as TemplateModal caches them
+		// the templates the user (5) and the system (1) see and template 10 with the user's right on it, as TemplateModal caches them
 		private static void WithTemplates(System.Action call)
 		{
 			TemplatesFields system = new TemplatesFields();
 			system.FieldsDic[7] = new Field { FieldID = 7 };
 			EntityBaseCache<TemplatesFields>.SaveItem("1_-1_-1", system);
 			EntityBaseCache<TemplatesFields>.SaveItem("5_-1_-1", new TemplatesFields());
-			EntityBaseCache<FullTemplate>.SaveItem(10L, new FullTemplate());
+			EntityBaseCache<FullTemplate>.SaveItem(10L, new FullTemplate { TemplateRights = { new TemplateRight { PrincipalID = 5 } } });
 			try
 			{
 				call();

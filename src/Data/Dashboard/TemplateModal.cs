@@ -271,13 +271,25 @@ FROM ABTemplateExistingSubTypes
                 }
                 else
                 {
-                    foreach (var templateRights in item.TemplateRights)
+                    if (delegateID == -1) { delegateID = principal.PrincipalID; }
+                    if (!(PrincipalInfo.IsApplicationAdministrator || principal.IsAdmin || !DashboardModal.Modal.IsDelegate(delegateID) || DashboardModal.Modal.IsMyDelegate(delegateID) || DashboardModal.Modal.IsMyPerformingDelegate(delegateID) || dispatcherSubItem))
+                    {
+                        return null;
+                    }
+                    var cachedTemplate = item;
+                    item = null;
+                    foreach (var templateRights in cachedTemplate.TemplateRights)
                     {
                         if (templateRights.PrincipalID == delegateID)
                         {
+                            item = JSONHelper.ToObject<FullTemplate>(JSONHelper.ToJSON(cachedTemplate));
                             item.AccessRight = templateRights.AccessRight;
                             break;
                         }
+                    }
+                    if (item == null)
+                    {
+                        item = GetTemplateFromDB(principal, delegateID, templateID, dispatcherSubItem);
                     }
                 }
             }
