@@ -105,7 +105,7 @@ namespace SelraNia.Server.Data.Dashboard.SignalR
             {
                 if (Connection.State == ConnectionState.Disconnected)
                 {
-                    Connection.Start();
+                    Connection.Start().Wait();
                 }
 
                 if (Proxy != null)
