@@ -296,7 +296,10 @@ namespace SelraNia.Server.Logic
 					Doc newChild = DocCache.GetDoc(childID, true);
 
 					DistributionCollection distributions = ConnectionContext.GetDistributionCollection();
-					distributions.Add(oldParentID, DistributionEventTypeEnum.ChangeParent, oldParent.Status);
+					if (oldParent != null)
+					{
+						distributions.Add(oldParentID, DistributionEventTypeEnum.ChangeParent, oldParent.Status);
+					}
 					distributions.Add(newParentID, DistributionEventTypeEnum.ChangeParent, newParent.Status);
 					distributions.Add(childID, DistributionEventTypeEnum.ChangeParent, child.Status);
 
@@ -489,7 +492,7 @@ namespace SelraNia.Server.Logic
 						Dictionary<long, EntityState> children = new Dictionary<long, EntityState>();
 						List<long> notToPublishChildrenList = new List<long>();
 
-						foreach (Doc child in oldDoc.ChildDocs)
+						foreach (Doc child in oldDoc.ChildDocs ?? new List<Doc>())
 						{
 							if (subItemsNewList != null && !subItemsNewList.Contains(child.EntityID))
 							{
