@@ -219,6 +219,7 @@ namespace SelraNia.Server.Logic
                     ArrayList oldValsUnsorted = new ArrayList();
                     ArrayList oldValsForJs = new ArrayList();
                     ArrayList newValsJS = new ArrayList();
+                    List<long> captionFieldIDs = new List<long>();
 
                     List<long> allFieldsForAppendDocCustomFields = new List<long>();
                     for (index = 0; index < cfValsTemp.Count; ++index)
@@ -277,6 +278,7 @@ namespace SelraNia.Server.Logic
                                 }
                                 newValsJS.Add(cf.StringValue);
                                 customDataJS.fldCaption.Add(Activity.CreateFieldCaption(fld));
+                                captionFieldIDs.Add(cf.FieldID);
                                 cf.Unchanged = false;
                                 break;
 
@@ -294,7 +296,7 @@ namespace SelraNia.Server.Logic
                                     if ((docCstFld.StringValue.Equals(cf.StringValue) || cf.StringValue == null) && !forceUpdateCalcField)
                                         continue;
 
-                                    if (!cf.StringValue.Equals(string.Empty))
+                                    if (!string.IsNullOrEmpty(cf.StringValue))
                                     {
                                         string multiLookUpValuesString = cf.StringValue;
                                         if (multiLookUpValuesString.EndsWith(","))
@@ -319,6 +321,7 @@ namespace SelraNia.Server.Logic
                                 }
                                 newValsJS.Add(GetMultiLookupValuesForActivity(fldGet, cf.FieldID, cf.StringValue));
                                 customDataJS.fldCaption.Add(Activity.CreateFieldCaption(fld));
+                                captionFieldIDs.Add(cf.FieldID);
                                 cf.Unchanged = false;
                                 break;
 
@@ -345,6 +348,7 @@ namespace SelraNia.Server.Logic
                                 }
                                 newValsJS.Add(ConvertIDsToEmails(cf.StringValue));
                                 customDataJS.fldCaption.Add(Activity.CreateFieldCaption(fld));
+                                captionFieldIDs.Add(cf.FieldID);
                                 cf.Unchanged = false;
                                 break;
 
@@ -367,6 +371,7 @@ namespace SelraNia.Server.Logic
                                 }
                                 newValsJS.Add(newValForActivityBoolField);
                                 customDataJS.fldCaption.Add(Activity.CreateFieldCaption(fld));
+                                captionFieldIDs.Add(cf.FieldID);
                                 cf.Unchanged = false;
                                 break;
 
@@ -399,6 +404,7 @@ namespace SelraNia.Server.Logic
 
                                 newValsJS.Add(GetLookupValuesForActivity(flg, cf.FieldID, cf.IntValue));
                                 customDataJS.fldCaption.Add(Activity.CreateFieldCaption(fld));
+                                captionFieldIDs.Add(cf.FieldID);
                                 cf.Unchanged = false;
                                 break;
 
@@ -420,6 +426,7 @@ namespace SelraNia.Server.Logic
                                 }
                                 newValsJS.Add(cf.FloatValue.ToString());
                                 customDataJS.fldCaption.Add(Activity.CreateFieldCaption(fld));
+                                captionFieldIDs.Add(cf.FieldID);
                                 cf.Unchanged = false;
                                 break;
 
@@ -442,6 +449,7 @@ namespace SelraNia.Server.Logic
                                 }
                                 newValsJS.Add(Activity.DateToString(cf.DateValue, !useDateTime));
                                 customDataJS.fldCaption.Add(Activity.CreateFieldCaption(fld));
+                                captionFieldIDs.Add(cf.FieldID);
                                 cf.Unchanged = false;
                                 break;
                         }
@@ -502,7 +510,7 @@ namespace SelraNia.Server.Logic
                         List<CustomFieldStruct> nonReadOnlyCfValsTempJava = nonReadOnlyCustomFieldsOld.ToList();
                         for (int fldCapsIndex = 0; fldCapsIndex < customDataJS.fldCaption.Count; ++fldCapsIndex)
                         {
-                            CustomFieldStruct cf = nonReadOnlyCfValsTempJava.Find(cfTemp => cfTemp.FieldID == allFieldsForAppendDocCustomFields[fldCapsIndex]);
+                            CustomFieldStruct cf = nonReadOnlyCfValsTempJava.Find(cfTemp => cfTemp.FieldID == captionFieldIDs[fldCapsIndex]);
 
                             if (cf != null)
                             {
