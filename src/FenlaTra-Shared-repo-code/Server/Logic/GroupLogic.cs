@@ -277,7 +277,7 @@ namespace SelraNia.Server.Logic
                 }
                 catch (SqlException e)
                 {
-                    if (e.Message.IndexOf(@"Group name already exist for owner") > 0)
+                    if (e.Message.IndexOf(@"Group name already exist for owner") >= 0)
                     {
                         throw new LogicException(Errors.ErrorGroupDuplicateName, ServerErrorCodes.GroupNameDuplicate); ;
                     }
