@@ -230,6 +230,7 @@ namespace SelraNia.Server.Logic
 			PreviousStatus = (StatusEnum)info.GetInt32(SER_PREVIOUS_STATUS);
 			Mode = (DistributionModeEnum)info.GetInt32(SER_MODE);
 			PrincipalsToSend = (long[])info.GetValue(SER_PRINCIPALS, typeof(long[]));
+			ExtendedProperties = info.GetString(SER_EXTENDED_PROPERTIES);
 			EventTimestamp = info.GetInt64(SER_EVENT_TIMESTAMP);
 		}
 
