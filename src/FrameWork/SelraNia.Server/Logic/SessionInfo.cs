@@ -81,11 +81,13 @@ namespace SelraNia.Server.Logic
 
 			using (ABWebIdentity web = ABWebIdentity.FromHttpRequest(request))
 			{
-				if (!web.IsAuthenticated && web.HasCookie && string.IsNullOrEmpty(web.Name) && 
+				if (!web.IsAuthenticated && web.HasCookie && string.IsNullOrEmpty(web.Password) && 
 					!cacheValidateUser.ContainsKey(web.Name))
 					LogAndThrow(string.Format("Login failed for {0}. Provide user name and password.", web.Name));
 
 				authUser = web.Name;
+				if (!web.IsAuthenticated && !web.HasCookie)
+					UncacheUser(authUser);
 
 			}
 			if (BypassCache)
