@@ -115,7 +115,7 @@ namespace SelraNia.Server.Data.Dashboard
                     Item item = GetItem(delegateID, docID, false);
                     foreach (Attachment att in item.Attachments)
                     {
-                        if (att.AttachType != AttachmentTypeEnum.Text)
+                        if (att.AttachType != AttachmentTypeEnum.Text && att.AttachID != attachID)
                         {
                             attachments.Add(WebModal.Modal.GetAttachment(delegateID, docID, att.AttachID, false));
                         }
@@ -204,7 +204,7 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 SelraNia.Common.Config.GlobalSettings.Logic.StandAloneLogic.AddDocActivity(docID,
                ActivityTypeEnum.EmailSent,
-               "", "", new object[] { string.Join(",", to2), string.Join(",", cc2), string.Join(",", attachments.ConvertAll(i => i.Name)) });
+               "", "", new object[] { string.Join(",", to2), string.Join(",", cc2), string.Join(",", attachments.Where(i => i != null).Select(i => i.Name)) });
             }
             Log.Debug("Exiting SendAttachmentEmail");
         }
@@ -273,7 +273,10 @@ namespace SelraNia.Server.Data.Dashboard
             TimeSpan newest = stopwatch.Elapsed;
             CDocDataSet[] docsArr = GetDocs(docIDs);
             TimeSpan newest2 = stopwatch.Elapsed;
-            var updatedDoc = SelraNia.Common.Config.GlobalSettings.Logic.DocLogic.StartItem(userID, docsArr.First());
+            foreach (var docSet in docsArr)
+            {
+                var updatedDoc = SelraNia.Common.Config.GlobalSettings.Logic.DocLogic.StartItem(userID, docSet);
+            }
             TimeSpan newest3 = stopwatch.Elapsed;
             List<Item> ret = new List<Item>();
             docsArr.ToList().ForEach(d =>
