@@ -387,12 +387,27 @@ namespace SelraNia.Server.Logic
 
 		public List<LookupValue> SetSortOrder( long fieldID, long[] lookupIDs, int[] sortIndexes )
 		{
+			CommonSessionInfo threadSession = CommonSessionInfo.GetThreadSession();
+			Field field = FieldLogic.GetValidField( fieldID );
+			Principal account = PrincipalCache.GetPrincipal( threadSession.AccountID, true );
+			FieldLogic.ValidateAccountCanUpdate( account, field );
+
 			LookupValueCommands.SetSort( fieldID, lookupIDs, sortIndexes );
 			return LookupValueCache.GetLookupValues( lookupIDs, true );
 		}
 
 		public List<LookupValue> SetLookupValues( long fieldID, long[] lookupIDs, string[] values )
 		{
+			CommonSessionInfo threadSession = CommonSessionInfo.GetThreadSession();
+			Field field = FieldLogic.GetValidField( fieldID );
+			Principal account = PrincipalCache.GetPrincipal( threadSession.AccountID, true );
+			FieldLogic.ValidateAccountCanUpdate( account, field );
+
+			for( int i = 0; values != null && i < values.Length; i++ )
+			{
+				Validation.CheckExceedMaxLength( values[i], 255, "LookupValueName" );
+			}
+
 			LookupValueCommands.SetValues( fieldID, lookupIDs, values );
 			return LookupValueCache.GetLookupValues( lookupIDs, true );
 		}
