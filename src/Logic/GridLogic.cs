@@ -118,7 +118,7 @@ namespace SelraNia.Server.Logic
 				ids = "-1";
 			}
 
-			string sql = "; " + GetItemActivitiesSql(ids, "", activityType);
+			string sql = "; " + GetItemActivitiesSql(ids, archiveDatabaseName, activityType);
 			Database DB = GetDB();
 			List<Activity> activities = DB.Fetch<Activity>(sql);
 
@@ -314,7 +314,6 @@ DROP TABLE #RES";
 					if (userStatusDic.ContainsKey(p.DocID))
 					{
 						List<UserStatus> union = new List<UserStatus>(userStatusDic[p.DocID]);
-						union.AddRange(userStatusDic[p.DocID]);
 						if (!p.Fields.ContainsKey("UsersStatus"))
 						{
 							string user = "";
@@ -553,7 +552,7 @@ DROP TABLE #RES";
 						activitiesLimit = Math.Max(limitComments, limitActivities);
 					}
 				}
-				AddItemActivities(principalItem, delegateID, items, items.Select(x => x.DocID).ToArray(), activityType, activitiesLimit);
+				AddItemActivities(principalItem, delegateID, items, items.Select(x => x.DocID).ToArray(), activityType, activitiesLimit, archiveDB);
 			}
 
 			items.ForEach(i =>
