@@ -398,6 +398,9 @@ namespace SelraNia.Server.Logic
                         break;
                 }
 
+                if (principal.WorkWeek.WorkHours.Count == 0)
+                    return Date;
+
                 string time = principal.WorkWeek.WorkHours[(int)Date.DayOfWeek].FromHour;
                 if (!String.IsNullOrEmpty(time))
                 {
