@@ -11,6 +11,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SelraNia.Server.AdminConsole
 {
@@ -110,8 +111,7 @@ namespace SelraNia.Server.AdminConsole
                     var newFieldID = fieldIDsDic[fieldID];
 
                     Log.GetLog().Debug($"replacing fieldID: {fieldID} with: {newFieldID} in formula of field {templateField.FieldID}");
-                    templateField.Formula = templateField.Formula.ToUpper().Replace($"AB_{fieldID}", $"AB_{newFieldID}");
-                    templateField.Formula = templateField.Formula.ToUpper().Replace($"ABC_{fieldID}", $"ABC_{newFieldID}");
+
 
                 }
                 else
@@ -120,6 +120,12 @@ namespace SelraNia.Server.AdminConsole
                 }
 
             }
+
+            templateField.Formula = Regex.Replace(templateField.Formula, @"\[(ABC?)_(\d+)\]",
+                m => long.TryParse(m.Groups[2].Value, out long oldID) && fieldIDsDic.ContainsKey(oldID)
+                    ? $"[{m.Groups[1].Value}_{fieldIDsDic[oldID]}]"
+                    : m.Value,
+                RegexOptions.IgnoreCase);
 
             templateField.Formula = this.ReplaceABRBookmark(templateField.Formula, fieldIDsDic);
 
