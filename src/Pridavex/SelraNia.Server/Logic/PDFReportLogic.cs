@@ -243,7 +243,7 @@ namespace SelraNia.Server.Logic
                     enStr = value;
                     if (enStr != null && enStr.Length > MAX_CHAR_LENGTH)
                     {
-                        enStr = FixHtml(enStr).Substring(0, MAX_CHAR_LENGTH);
+                        enStr = FixHtml(enStr).Substring(0, Math.Min(FixHtml(enStr).Length, MAX_CHAR_LENGTH));
                     }
                 }
                 enStr = FixHtml(enStr);
@@ -262,7 +262,7 @@ namespace SelraNia.Server.Logic
                     enStr = value;
                     if (enStr != null && enStr.Length > MAX_CHAR_LENGTH)
                     {
-                        enStr = FixHtml(enStr).Substring(0, MAX_CHAR_LENGTH);
+                        enStr = FixHtml(enStr).Substring(0, Math.Min(FixHtml(enStr).Length, MAX_CHAR_LENGTH));
                     }
                 }
                 CreateCellPDF(row, enStr);
@@ -421,6 +421,7 @@ namespace SelraNia.Server.Logic
                             catch (Exception e)
                             {
                                 Log.ServerLog.Error("Error in formater cell:, DocID: " + item.DocID + ", ColumnName: " + column.Name, e);
+                                CreateCellPDF(newrow, "");
                             }
                         }
                     }
@@ -824,7 +825,7 @@ namespace SelraNia.Server.Logic
                 if (item.ParentItems[0].Fields.ContainsKey(column.FieldID.ToString()))
                 {
                     var field = item.ParentItems[0].Fields[column.FieldID.ToString()];
-                    str = Strings.ResourceManager.GetString($"YesNo{field}", Strings.Culture);
+                    str = Strings.ResourceManager.GetString($"YesNo{field.Value}", Strings.Culture);
                 }
             }
             if (string.IsNullOrEmpty(str))
@@ -1052,7 +1053,7 @@ namespace SelraNia.Server.Logic
             }
             if (str != null && str.Length > MAX_CHAR_LENGTH)
             {
-                str = FixHtml(str).Substring(0, MAX_CHAR_LENGTH);
+                str = FixHtml(str).Substring(0, Math.Min(FixHtml(str).Length, MAX_CHAR_LENGTH));
             }
 
             CreateCellPDF(row, str);
@@ -1706,7 +1707,7 @@ namespace SelraNia.Server.Logic
             {
                 if (str.Length > MAX_CHAR_LENGTH)
                 {
-                    str = FixHtml(str).Substring(0, MAX_CHAR_LENGTH);
+                    str = FixHtml(str).Substring(0, Math.Min(FixHtml(str).Length, MAX_CHAR_LENGTH));
                 }
                 str = FixUsersNames(str);
                 str = FixHtml(str);
