@@ -473,14 +473,14 @@ namespace SelraNia.Common.ABQL
                 {
                     context.UsesAncestors = true;
                     string anc = scope.Alias("ANC");
-                    scope.AddJoin(anc, "INNER JOIN ABQLAncestors " + anc + " ON " + anc + ".ChildID = " + doc + ".DocID");
+                    scope.AddJoin(anc, "LEFT JOIN ABQLAncestors " + anc + " ON " + anc + ".ChildID = " + doc + ".DocID");
                     return anc + ".ParentID";
                 }
 
                 if (string.Equals(entity, "Parent", StringComparison.OrdinalIgnoreCase) && string.Equals(member, "ID", StringComparison.OrdinalIgnoreCase))
                 {
                     string par = scope.Alias("PAR");
-                    scope.AddJoin(par, "INNER JOIN dbo.ABDocChildren " + par + " ON " + par + ".ChildID = " + doc + ".DocID");
+                    scope.AddJoin(par, "LEFT JOIN dbo.ABDocChildren " + par + " ON " + par + ".ChildID = " + doc + ".DocID");
                     return par + ".ParentID";
                 }
 
