@@ -122,6 +122,7 @@ namespace SelraNia.Common.Cache
 				{
 					cached.Remove(id);
 					missing.Add(id);
+					storage.Remove(id);
 					Measure(p => p.IncInvalid());
 				}
 			}
