@@ -370,7 +370,7 @@ namespace SelraNia.Common.Entities
 
 			if (UserTextTypes.Contains(ActivityType))
 			{
-				SysText = RichDescription ?? Description ?? string.Empty;
+				SysText = RichDescription ?? (plainText ? Description : HttpUtility.HtmlEncode(Description)) ?? string.Empty;
 				return;
 			}
 
