@@ -395,7 +395,7 @@ namespace SelraNia.Common.Entities
 			{
 				if (DocData == null)
 					return new List<Attachment>();
-				return AttachmentCache.GetAttachments(DocData.ABAttachments.Select(r => Convert.ToInt64(r["AttachID"])).ToArray());
+				return AttachmentCache.GetAttachments(DocData.ABAttachments.Where(r => r.RowState != DataRowState.Deleted).Select(r => Convert.ToInt64(r["AttachID"])).ToArray());
 			}
 		}
 
