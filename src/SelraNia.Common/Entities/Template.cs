@@ -144,7 +144,7 @@ namespace SelraNia.Common.Entities
 			{
 				if (TemplateData == null)
 					return new List<Attachment>();
-				return AttachmentCache.GetAttachments(TemplateData.ABTemplateAttachments.Select(r => r.AttachID).ToArray());
+				return AttachmentCache.GetAttachments(TemplateData.ABTemplateAttachments.Where(r => r.RowState != DataRowState.Deleted).Select(r => r.AttachID).ToArray());
 			}
 		}
 
