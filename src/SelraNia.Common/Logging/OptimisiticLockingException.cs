@@ -28,6 +28,27 @@ namespace SelraNia.Common.Logging
 		protected OptimisiticLockingException(SerializationInfo info, StreamingContext context)
 			: base(info, context)
 		{
+			EntityID = info.GetInt64("EntityID");
+			Timestamp = info.GetInt32("Timestamp");
+			UpdateTimestamp = info.GetInt32("UpdateTimestamp");
+			DetailsTimestamp = info.GetInt32("DetailsTimestamp");
+			CreatedBy = info.GetInt64("CreatedBy");
+			CreatedByName = info.GetString("CreatedByName");
+			ModifiedBy = info.GetInt64("ModifiedBy");
+			ModifiedByName = info.GetString("ModifiedByName");
+		}
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("EntityID", EntityID);
+			info.AddValue("Timestamp", Timestamp);
+			info.AddValue("UpdateTimestamp", UpdateTimestamp);
+			info.AddValue("DetailsTimestamp", DetailsTimestamp);
+			info.AddValue("CreatedBy", CreatedBy);
+			info.AddValue("CreatedByName", CreatedByName);
+			info.AddValue("ModifiedBy", ModifiedBy);
+			info.AddValue("ModifiedByName", ModifiedByName);
 		}
 
 		public long EntityID { get; private set; }
