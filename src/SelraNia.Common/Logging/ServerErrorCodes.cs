@@ -311,22 +311,31 @@ namespace SelraNia.Common.Logging
 		public static readonly ServerErrorCodes Validation = new ServerErrorCodes("Validation");
 		public static readonly ServerErrorCodes ValidationFailure = new ServerErrorCodes("ValidationFailure");
 
+		private static readonly ServerErrorCodes DocCancelByLogic = new ServerErrorCodes("Doc.CancelByLogic");
+		private static readonly ServerErrorCodes DocInvalidOperation = new ServerErrorCodes("Doc.InvalidOperation");
+		private static readonly ServerErrorCodes DocNoDraft = new ServerErrorCodes("Doc.NoDraft");
+		private static readonly ServerErrorCodes DocNoExecutePermission = new ServerErrorCodes("Doc.NoExecutePermission");
+		private static readonly ServerErrorCodes DocNotExists = new ServerErrorCodes("Doc.NotExists");
+		private static readonly ServerErrorCodes DocSameFolder = new ServerErrorCodes("Doc.SameFolder");
+		private static readonly ServerErrorCodes DocUpdatePermissions = new ServerErrorCodes("Doc.UpdatePermissions");
+		private static readonly ServerErrorCodes ParentDocDontExists = new ServerErrorCodes("ParentDoc.DontExists");
+
 		/// <summary>Codes of errors about a document.</summary>
 		public static class Doc
 		{
-			public static readonly ServerErrorCodes CancelByLogic = new ServerErrorCodes("Doc.CancelByLogic");
-			public static readonly ServerErrorCodes InvalidOperation = new ServerErrorCodes("Doc.InvalidOperation");
-			public static readonly ServerErrorCodes NoDraft = new ServerErrorCodes("Doc.NoDraft");
-			public static readonly ServerErrorCodes NoExecutePermission = new ServerErrorCodes("Doc.NoExecutePermission");
-			public static readonly ServerErrorCodes NotExists = new ServerErrorCodes("Doc.NotExists");
-			public static readonly ServerErrorCodes SameFolder = new ServerErrorCodes("Doc.SameFolder");
-			public static readonly ServerErrorCodes UpdatePermissions = new ServerErrorCodes("Doc.UpdatePermissions");
+			public static readonly ServerErrorCodes CancelByLogic = DocCancelByLogic;
+			public static readonly ServerErrorCodes InvalidOperation = DocInvalidOperation;
+			public static readonly ServerErrorCodes NoDraft = DocNoDraft;
+			public static readonly ServerErrorCodes NoExecutePermission = DocNoExecutePermission;
+			public static readonly ServerErrorCodes NotExists = DocNotExists;
+			public static readonly ServerErrorCodes SameFolder = DocSameFolder;
+			public static readonly ServerErrorCodes UpdatePermissions = DocUpdatePermissions;
 		}
 
 		/// <summary>Codes of errors about a parent document.</summary>
 		public static class ParentDoc
 		{
-			public static readonly ServerErrorCodes DontExists = new ServerErrorCodes("ParentDoc.DontExists");
+			public static readonly ServerErrorCodes DontExists = ParentDocDontExists;
 		}
 	}
 }
