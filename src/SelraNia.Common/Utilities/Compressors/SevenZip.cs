@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using SelraNia.Common.Config;
 
 namespace SelraNia.Common.Utilities.Compressors
@@ -49,13 +50,15 @@ namespace SelraNia.Common.Utilities.Compressors
 			start.WorkingDirectory = directory;
 			using (Process process = Process.Start(start))
 			{
-				string output = process.StandardOutput.ReadToEnd();
-				string error = process.StandardError.ReadToEnd();
+				Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
+				Task<string> errorTask = process.StandardError.ReadToEndAsync();
 				if (!process.WaitForExit(TimeoutMilliseconds))
 				{
 					process.Kill();
 					throw new TimeoutException("7-Zip did not finish: " + arguments);
 				}
+				string output = outputTask.Result;
+				string error = errorTask.Result;
 				if (process.ExitCode != 0)
 				{
 					throw new InvalidOperationException(string.Format("7-Zip failed ({0}): {1} {2}", process.ExitCode, error, output).Trim());
