@@ -49,7 +49,7 @@ namespace SelraNia.Server.Logic
 		#region Public Members
 		public System.Globalization.CultureInfo Culture
 		{
-			get { return m_info.Culture; }
+			get { return (m_info ?? (SessionInfo)HttpContext.Current.Session[SESSION_KEY]).Culture; }
 		}
 		#endregion
 
