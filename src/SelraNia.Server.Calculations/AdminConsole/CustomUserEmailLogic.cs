@@ -8,6 +8,7 @@ using SelraNia.Shared.Web.Common.Entities.Admin;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using User = SelraNia.Shared.Web.Common.Entities.Admin.User;
@@ -56,6 +57,11 @@ namespace SelraNia.Server.AdminConsole
             if (admUser != null)
             {
                 var user = new User(admUser);
+                if (user.Emails == null || !user.Emails.Any())
+                {
+                    Log.ServerLog.Error("SendPasswordEmail no email address for PrincipalID: " + principalID);
+                    return;
+                }
                 user.Password = GeneratePassword();
                 UpdateUserOrGroupInfo(user);
                 AdminModal.CustomUserEmailLogic.SendEmail(user);
