@@ -1121,6 +1121,12 @@ namespace SelraNia.Common.ClientDataSets
 				Rights.SortIndexColumn.ColumnName);
 		}
 
+		/// <summary>The rights rows of the item's CC viewers.</summary>
+		public RightsRow[] GetCCUsersRows()
+		{
+			return (RightsRow[])Rights.Select(string.Format("{0} = {1}", Rights.RightColumn.ColumnName, (int)DocRightsEnum.CC), Rights.SortIndexColumn.ColumnName);
+		}
+
 		public int GetUsersCountWithRight(DocRightsEnum right)
 		{
 			return Rights.GetRowsByRight(right).Length;

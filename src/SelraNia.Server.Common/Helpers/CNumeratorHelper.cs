@@ -297,7 +297,7 @@ namespace SelraNia.Server.Common.Helpers
             string deli = string.Empty;
             if (docDS != null)
             {
-                foreach (var item in docDS.GetTOUsersRows())
+                foreach (var item in docDS.GetCCUsersRows())
                 {
                     retVal += (deli + item.PrincipalName);
                     deli = ", ";
