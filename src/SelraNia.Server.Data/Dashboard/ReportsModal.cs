@@ -791,7 +791,7 @@ WHERE A.AttachType = 11 OR A.AttachType = 12", par);
                 Log.Debug($"Getting Excel Report byte array for user: {userID}");
                 string reportSubject = Common.Resources.Strings.AddSubItemsToViewSubject + " - " + Common.Resources.Strings.PersonalReport;
                 var defaultReportDesign = new ReportDesign(PageOrientationEnum.Landscape, 0, 0);
-                MemoryStream ms = ExportReport(reportSubject, principalID, userID, docIds.ToArray(), new List<ColumnItem>(columns), new List<FieldProperties>(), new List<GroupingItem>() { new GroupingItem(false, "NoGrouping") },
+                MemoryStream ms = ExportReport(reportSubject, principalID, userID, items, new List<ColumnItem>(columns), new List<FieldProperties>(), new List<GroupingItem>() { new GroupingItem(false, "NoGrouping") },
                   "NoSort", -1, defaultReportDesign, format, true);
                 Log.Debug("Done creating file");
                 var byteArray = ms.ToArray();
