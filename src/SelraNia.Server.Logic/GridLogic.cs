@@ -23,21 +23,21 @@ DECLARE @SolutionID BIGINT = " + FormatSqlInteger(parameters.SolutionID) +
 @"
 DECLARE @DocType INT = " + FormatSqlInteger(parameters.DocType) +
 @"
-DECLARE @StartDate DATETIME = " + (parameters.StartDate is DBNull || parameters.StartDate == null ? "NULL" : "CAST('" + ((DateTime)parameters.StartDate).ToString("yyyy-MM-dd HH:mm") + "' AS DATETIME)") +
+DECLARE @StartDate DATETIME = " + (parameters.StartDate is DBNull || parameters.StartDate == null ? "NULL" : "CAST('" + ((DateTime)parameters.StartDate).ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) + "' AS DATETIME)") +
 "            " + @"
-DECLARE @EndDate DATETIME = " + (parameters.EndDate is DBNull || parameters.EndDate == null ? "NULL" : "CAST('" + ((DateTime)parameters.EndDate).ToString("yyyy-MM-dd HH:mm") + "' AS DATETIME)") +
+DECLARE @EndDate DATETIME = " + (parameters.EndDate is DBNull || parameters.EndDate == null ? "NULL" : "CAST('" + ((DateTime)parameters.EndDate).ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) + "' AS DATETIME)") +
 @"
-DECLARE @TemplateID NVARCHAR(MAX) = " + (parameters.TemplateID == null ? "NULL" : "'" + EscapeSqlLiteral(parameters.TemplateID) + "'") +
+DECLARE @TemplateID NVARCHAR(MAX) = " + (parameters.TemplateID == null ? "NULL" : "N'" + EscapeSqlLiteral(parameters.TemplateID) + "'") +
 @"
-DECLARE @StatusIDs NVARCHAR(MAX) = " + (parameters.StatusIDs == null ? "NULL" : "'" + EscapeSqlLiteral(parameters.StatusIDs) + "'") +
+DECLARE @StatusIDs NVARCHAR(MAX) = " + (parameters.StatusIDs == null ? "NULL" : "N'" + EscapeSqlLiteral(parameters.StatusIDs) + "'") +
 @"
-DECLARE @UserRole NVARCHAR(MAX) = " + (parameters.UserRole == null ? "NULL" : "'" + EscapeSqlLiteral(parameters.UserRole) + "'") +
+DECLARE @UserRole NVARCHAR(MAX) = " + (parameters.UserRole == null ? "NULL" : "N'" + EscapeSqlLiteral(parameters.UserRole) + "'") +
 @"
 DECLARE @ShowArchived BIT = " + (parameters.ShowArchived ? "1" : "0") +
 @"
 DECLARE @DateField NVARCHAR(100) = " + (parameters.DateField == null ? "NULL" : "'" + EscapeSqlLiteral(parameters.DateField) + "'") +
 @"
-DECLARE @SearchStr NVARCHAR(MAX) = " + (parameters.SearchStr == null ? "NULL" : "'" + EscapeSqlLiteral(parameters.SearchStr) + "'") +
+DECLARE @SearchStr NVARCHAR(MAX) = " + (parameters.SearchStr == null ? "NULL" : "N'" + EscapeSqlLiteral(parameters.SearchStr) + "'") +
 @"
 DECLARE @UseDateTime NVARCHAR(100) = '" + EscapeSqlLiteral(parameters.UseDateTime) + @"'";
             } catch (Exception)
