@@ -179,10 +179,12 @@ namespace SelraNia.Server.Data.Dashboard
 
             TimeSpan timerAfterBuildingSQL = stopwatch.Elapsed;
 
-            var conn = GetConn();
+            using (var conn = GetConn())
+            {
             conn.Open();
 
-            SqlTransaction transaction = conn.BeginTransaction();
+            using (SqlTransaction transaction = conn.BeginTransaction())
+            {
 
             GridLogic.Modal.InsertIdsBulkCopy(ids, conn, transaction);
 
@@ -223,6 +225,8 @@ namespace SelraNia.Server.Data.Dashboard
                 docs.AddRange(docsList);
 
                 transaction.Rollback();
+            }
+            }
             }
 
             GridLogic.Modal.AddExtraColumnInfoToItems(principalID, delegateID, ref docs, viewItem);
@@ -509,7 +513,7 @@ namespace SelraNia.Server.Data.Dashboard
                 {
                     defaultSolutionID = -2; // Give me the last solution I had rights
                 }
-                else
+                else if (defaultSolutionID <= 0)
                 {
                     defaultSolutionID = -1;
                 }
