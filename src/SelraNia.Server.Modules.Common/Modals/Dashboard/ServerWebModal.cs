@@ -239,7 +239,7 @@ namespace SelraNia.Server.Data.Dashboard
                     && (item.Status != ItemStatus.Draft || !(item.Status == ItemStatus.InitializingDraft));//from draft to new book
                 }
 
-                if (IsItemLocked(existingItem.Template.ID, existingItem.Status, templatesFields) &&
+                if (existingItem != null && IsItemLocked(existingItem.Template.ID, existingItem.Status, templatesFields) &&
                     !IsItemLocked(item.Template.ID, item.Status, templatesFields))
                 {
                     string updateRecalcQueueSql = @"
