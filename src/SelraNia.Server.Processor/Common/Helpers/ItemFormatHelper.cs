@@ -26,7 +26,9 @@ namespace SelraNia.Server.Common.Helpers
         delegate string GetSystemFieldFormat(Item item);
         delegate string GetCustomFieldFormat(Item item, long delegateID, ColumnItem column);
 
+        [ThreadStatic]
         static bool UseDateTime = false;
+        [ThreadStatic]
         static long DelegateID = -1;
 
         static Dictionary<string, GetSystemFieldFormat> SystemFieldsFormattersDic = new Dictionary<string, GetSystemFieldFormat>();
@@ -497,7 +499,7 @@ namespace SelraNia.Server.Common.Helpers
 
         private static string LateTimeFormatter(Item item)
         {
-            if (item.Status != (int)StatusEnum.Completed && item.Status != (int)StatusEnum.UnPerformed)
+            if (item.DueDate.HasValue && item.Status != (int)StatusEnum.Completed && item.Status != (int)StatusEnum.UnPerformed)
             {
                 int lateDays = System.Convert.ToInt32(DateTime.UtcNow.Date.Subtract((DateTime)item.DueDate).TotalDays);
 
@@ -535,8 +537,8 @@ namespace SelraNia.Server.Common.Helpers
             string fieldValue = item.GetCustomFieldValue(fieldID, DelegateID);
             DateTime tmpDate = DateTime.MinValue;
 
-            DateTime.TryParseExact(fieldValue, Config.JSONDate, null, DateTimeStyles.None, out tmpDate);
-            fieldValue = GetDateOrDateTimeFormat(tmpDate);
+            fieldValue = DateTime.TryParseExact(fieldValue, Config.JSONDate, null, DateTimeStyles.None, out tmpDate)
+                ? GetDateOrDateTimeFormat(tmpDate) : "";
 
             return fieldValue;
         }
