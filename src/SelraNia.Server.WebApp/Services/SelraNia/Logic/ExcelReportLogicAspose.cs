@@ -1999,7 +1999,7 @@ namespace SelraNia.Server.Logic
         {
             string text = "";
 
-            if (item.Status != (int)SelraNia.Common.Types.StatusEnum.Closed && item.Status != (int)SelraNia.Common.Types.StatusEnum.Canceled)
+            if (item.DueDate.HasValue && item.Status != (int)SelraNia.Common.Types.StatusEnum.Closed && item.Status != (int)SelraNia.Common.Types.StatusEnum.Canceled)
             {
                 DateTime DueDate = item.DueDate.Value;
                 int Latetime = Convert.ToInt32((DateTime.UtcNow.Date - DueDate).TotalDays);
@@ -2343,7 +2343,8 @@ namespace SelraNia.Server.Logic
 
                         if (value.Length > MAX_CHAR_LENGTH)
                         {
-                            value = (isHTML ? FixHtml(value) : value).Substring(0, MAX_CHAR_LENGTH);
+                            value = isHTML ? FixHtml(value) : value;
+                            value = value.Substring(0, Math.Min(value.Length, MAX_CHAR_LENGTH));
                         }
 
                         value = FixUsersNames(value);
@@ -2514,7 +2515,8 @@ namespace SelraNia.Server.Logic
                         value = val;
                         if (value != null && value.Length > MAX_CHAR_LENGTH)
                         {
-                            value = FixHtml(value).Substring(0, MAX_CHAR_LENGTH);
+                            value = FixHtml(value);
+                            value = value.Substring(0, Math.Min(value.Length, MAX_CHAR_LENGTH));
                         }
                     }
                 }
@@ -2540,7 +2542,8 @@ namespace SelraNia.Server.Logic
                             value = val;
                             if (value != null && value.Length > MAX_CHAR_LENGTH)
                             {
-                                value = FixHtml(value).Substring(0, MAX_CHAR_LENGTH);
+                                value = FixHtml(value);
+                                value = value.Substring(0, Math.Min(value.Length, MAX_CHAR_LENGTH));
                             }
                         }
                     }
@@ -2569,7 +2572,8 @@ namespace SelraNia.Server.Logic
 
                     if (value != null && value.Length > MAX_CHAR_LENGTH)
                     {
-                        value = FixHtml(value).Substring(0, MAX_CHAR_LENGTH);
+                        value = FixHtml(value);
+                        value = value.Substring(0, Math.Min(value.Length, MAX_CHAR_LENGTH));
                     }
                 }
             }
@@ -2586,7 +2590,7 @@ namespace SelraNia.Server.Logic
                 if (item.ParentItems[0].Fields.ContainsKey(column.FieldID.ToString()))
                 {
                     ParentFieldValue val = item.ParentItems[0].Fields[column.FieldID.ToString()];
-                    value = Strings.ResourceManager.GetString("YesNo" + val, Strings.Culture);
+                    value = Strings.ResourceManager.GetString("YesNo" + val.Value, Strings.Culture);
                 }
             }
             if (string.IsNullOrEmpty(value))
