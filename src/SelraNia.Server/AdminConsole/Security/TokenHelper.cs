@@ -18,7 +18,16 @@ namespace SelraNia.Server.AdminConsole.Security
 
 		public static string GenerateToken(DateTime date)
 		{
-			string secret = SettingsModal.Modal.GetServerSettings("AdminTokenSecret", "SelraNia");
+			string secret = SettingsModal.Modal.GetServerSettings("AdminTokenSecret", string.Empty);
+			if (string.IsNullOrEmpty(secret))
+			{
+				byte[] random = new byte[32];
+				using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+				{
+					rng.GetBytes(random);
+				}
+				secret = Convert.ToBase64String(random);
+			}
 			string source = date.ToString("yyyyMMdd") + "|" + secret;
 			using (SHA256 sha = SHA256.Create())
 			{
