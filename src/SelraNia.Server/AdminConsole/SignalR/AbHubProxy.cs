@@ -99,7 +99,7 @@ namespace SelraNia.Server.AdminConsole.SignalR
             {
                 if (Connection.State == ConnectionState.Disconnected)
                 {
-                    Connection.Start();
+                    Connection.Start().Wait();
                 }
                 Proxy?.Invoke(methodEnum.ToString(), myParams);
             }
