@@ -426,7 +426,9 @@ WHERE P.PrincipalID = @0", principalID);
 
 		public string GetDataJSON(PrincipalItem principal, List<long> roles, bool showDisabled)
 		{
-			var data = new AdminData { Principals = AdminGetUsersData(roles, showDisabled, new List<long>()) };
+			var data = principal == null || !principal.IsAdminConsoleAllowed
+				? new AdminData()
+				: new AdminData { Principals = AdminGetUsersData(roles, showDisabled, new List<long>()) };
 			return JSONHelper.ToJSONReadOnly(new ClientSuccess<AdminData>(data), true);
 		}
 
@@ -500,6 +502,10 @@ WHERE P.PrincipalID = @0", principalID);
 			user = CreateUserOrGroup(user, false, true);
 			if (user.ErrorEnum != ErrorEnum.Exists && user.ErrorEnum != ErrorEnum.MoreThenOne)
 			{
+				if (!string.IsNullOrEmpty(password))
+				{
+					GetDB(false).Execute("UPDATE ABPrincipals SET PIN = @1 WHERE PrincipalID = @0", user.PrincipalID, SaltedHash.ComputeHash(password));
+				}
 				AssignUserToRole(user, false);
 			}
 			return user;
@@ -697,11 +703,16 @@ WHERE P.PrincipalID = @0", principalID);
 			var db = GetDB(false);
 			using (var tr = db.GetTransaction())
 			{
-				UpdatePrincipal(db, user);
 				var emails = EmailsOf(user);
+				string primaryEmail = emails.Count > 0 ? null : db.ExecuteScalar<string>("SELECT ISNULL(PrimaryEmail, '') FROM ABPrincipals WHERE PrincipalID = @0", user.PrincipalID);
+				UpdatePrincipal(db, user);
 				if (emails.Count > 0)
 				{
 					SaveEmails(db, user.PrincipalID, emails);
+				}
+				else
+				{
+					db.Execute("UPDATE ABPrincipals SET PrimaryEmail = @1 WHERE PrincipalID = @0", user.PrincipalID, primaryEmail ?? "");
 				}
 				if (!string.IsNullOrEmpty(user.Password))
 				{
