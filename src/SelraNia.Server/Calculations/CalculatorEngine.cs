@@ -153,14 +153,15 @@ namespace SelraNia.Server.Calculations
 			return result;
 		}
 
-		/// <summary>Whether a calculated field of the parent's template reads the child's fields through [ABC_…].</summary>
+		/// <summary>Whether a calculated field of the parent's template reads the child's fields through [ABC_…] or [ABR_…].</summary>
 		private bool AffectsParent(Item child, Item parent)
 		{
 			if (parent.Template == null || child.Template == null || templates.CalculatedFieldsRelations == null)
 			{
 				return false;
 			}
-			return templates.CalculatedFieldsRelations.Any(r => r.TemplateID == parent.Template.ID && r.Relation == "ABC");
+			return templates.CalculatedFieldsRelations.Any(r => r.TemplateID == parent.Template.ID && (r.Relation == "ABC" || (r.Relation != null && r.Relation.StartsWith("ABR_", StringComparison.Ordinal))) &&
+				templates.FieldsRelationsDic.ContainsKey(child.Template.ID + "_" + r.AffectingField));
 		}
 
 		private bool ReadsParent(Item item)
