@@ -352,7 +352,7 @@ namespace SelraNia.Server.Calculations
 		private static object Subtract(object left, object right)
 		{
 			DateTime ld, rd;
-			if (left is DateTime && TryDate(left, out ld))
+			if ((left is DateTime || left is string) && TryDate(left, out ld))
 			{
 				if (right is DateTime || (right is string && TryDate(right, out rd)))
 				{
@@ -639,7 +639,15 @@ namespace SelraNia.Server.Calculations
 		private static double RoundWith(double value, int digits, Func<double, double> round)
 		{
 			double factor = Math.Pow(10, digits);
-			return round(value * factor) / factor;
+			double scaled = Math.Abs(value) * factor;
+			try
+			{
+				scaled = (double)((decimal)Math.Abs(value) * (decimal)factor);
+			}
+			catch (OverflowException)
+			{
+			}
+			return (value < 0 ? -round(scaled) : round(scaled)) / factor;
 		}
 
 		private static List<object> Numbers(List<object> args)
