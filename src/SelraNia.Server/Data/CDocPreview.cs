@@ -153,7 +153,7 @@ namespace SelraNia.Server.Data
 				List<DataRow> activities = new List<DataRow>();
 				foreach (DataRow activity in data.Tables[ActivitiesTable].Rows)
 				{
-					if (activity.RowState != DataRowState.Deleted && (primary || BelongsTo(activity, docID)))
+					if (activity.RowState != DataRowState.Deleted && BelongsTo(activity, docID))
 					{
 						activities.Add(activity);
 					}
