@@ -584,7 +584,9 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
                 if (WebModal.ScheduledItemsModal.UpdateScheduledItemIfneeded(doc, false, createRetroactiveRecurrentItem))
                 {
                     EntityBaseCache<Item>.RemoveItem(item.DocID);
+                    var submittedAttachments = item.Attachments;
                     item = WebModal.Modal.GetItem(delegateID, item.DocID, true, -1);
+                    item.Attachments = submittedAttachments;
                 }
             }
 
@@ -1120,7 +1122,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             taskDetails.Subject = item.Subject;
             taskDetails.TemplateID = item.Template.ID;
 
-            Reminder rm = item.Reminders != null ? item.Reminders.FirstOrDefault(x => x.AccountID == item.From.ID) : null;
+            Reminder rm = item.Reminders != null ? item.Reminders.FirstOrDefault(x => x.AccountID == from) : null;
             taskDetails.ReminderForMe = (rm != null && rm.ReminderDate != null) ? ((DateTime)rm.ReminderDate).ToUniversalTime() : Entity.NULL_DATE;
 
             rm = item.Reminders != null ? item.Reminders.FirstOrDefault(x => x.AccountID == 0 && x.UserID == 0 && x.CustomFieldId == 2) : null;
