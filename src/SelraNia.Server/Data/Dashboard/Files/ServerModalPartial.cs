@@ -306,7 +306,8 @@ namespace SelraNia.Server.Data.Dashboard
             Log.Debug("Old DocRecipientIDs:" + string.Join(", ", oldDocRecipientIDs)
                     + " new docRecipientIDs:" + string.Join(", ", docRecipientIDs));
 
-            if (oldDocRecipientIDs.Count != docRecipientIDs.Count())
+            if (oldDocRecipientIDs.Count != docRecipientIDs.Count()
+                || docRecipientIDs.Keys.Any(k => !oldDocRecipientIDs.ContainsKey(k)))
             {
                 List<long> newDocRecipientsToSplit = new List<long>();
                 HashSet<string> subItemsRecipientsSet = new HashSet<string>();
@@ -378,7 +379,8 @@ namespace SelraNia.Server.Data.Dashboard
             Log.Debug("Old DocRecipientIDs:" + string.Join(", ", oldDocRecipientIDs)
                     + " new docRecipientIDs:" + string.Join(", ", docRecipientIDs));
 
-            if (oldDocRecipientIDs.Count != docRecipientIDs.Count())
+            if (oldDocRecipientIDs.Count != docRecipientIDs.Count()
+                || docRecipientIDs.Keys.Any(k => !oldDocRecipientIDs.ContainsKey(k)))
             {
                 var newDocRecipientsToSplit = docRecipientIDs.Keys.Where(k => !oldDocRecipientIDs.ContainsKey(k));
                 Log.Debug("New DocRecipient to split:" + string.Join(", ", newDocRecipientsToSplit));
