@@ -182,7 +182,9 @@ namespace SelraNia.Server.Data.Dashboard
                                     doc.Save(docStream, imageSaveOptions);
                                     if (rotationAngle != 0)
                                     {
-                                        var jpegImage = System.Drawing.Image.FromStream(docStream);
+                                        using (MemoryStream rotatedStream = new MemoryStream())
+                                        using (var jpegImage = System.Drawing.Image.FromStream(docStream))
+                                        {
                                         switch (rotationAngle)
                                         {
                                             case -270:
@@ -198,8 +200,10 @@ namespace SelraNia.Server.Data.Dashboard
                                                 jpegImage.RotateFlip(RotateFlipType.Rotate270FlipNone);
                                                 break;
                                         }
-                                        docStream.Position = 0;
-                                        jpegImage.Save(docStream, ImageFormat.Jpeg);
+                                        jpegImage.Save(rotatedStream, ImageFormat.Jpeg);
+                                        docStream.SetLength(0);
+                                        rotatedStream.WriteTo(docStream);
+                                        }
                                     }
                                     base64List.Add(Convert.ToBase64String(docStream.ToArray()));
                                 }
@@ -547,16 +551,16 @@ namespace SelraNia.Server.Data.Dashboard
                         else
                         {
                             System.Drawing.Bitmap bitMap = null;
-                            int resultInt = (300 / horizontalResolution * tiffImage.Width) / ((300 / verticalResolution) * tiffImage.Height);
+                            double resultInt = (300.0 / horizontalResolution * tiffImage.Width) / ((300.0 / verticalResolution) * tiffImage.Height);
 
                             if (resultInt < 1)
                             {
-                                bitMap = new System.Drawing.Bitmap(tiffImage, new Size(300 / horizontalResolution * tiffImage.Width, Convert.ToInt32((300 / horizontalResolution * tiffImage.Width) * Math.Sqrt(2))));
+                                using (bitMap = new System.Drawing.Bitmap(tiffImage, new Size(Convert.ToInt32(300.0 / horizontalResolution * tiffImage.Width), Convert.ToInt32((300.0 / horizontalResolution * tiffImage.Width) * Math.Sqrt(2)))))
                                 bitMap.Save(tiffStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                             }
                             else
                             {
-                                bitMap = new System.Drawing.Bitmap(tiffImage, Convert.ToInt32((300 / verticalResolution * tiffImage.Height) * Math.Sqrt(2)), 300 / verticalResolution * tiffImage.Height);
+                                using (bitMap = new System.Drawing.Bitmap(tiffImage, Convert.ToInt32((300.0 / verticalResolution * tiffImage.Height) * Math.Sqrt(2)), Convert.ToInt32(300.0 / verticalResolution * tiffImage.Height)))
                                 bitMap.Save(tiffStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                             }
                         }
@@ -665,6 +669,7 @@ namespace SelraNia.Server.Data.Dashboard
             using (MemoryStream excelStream = new MemoryStream())
             {
                 workbook.SaveAs(excelStream, ExcelSaveType.SaveAsXLS);
+                excelStream.Position = 0;
                 AsposeWorkbook = new Aspose.Cells.Workbook(excelStream);
             }
             return AsposeWorkbook;
