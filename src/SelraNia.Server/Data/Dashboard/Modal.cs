@@ -26,6 +26,7 @@ namespace SelraNia.Server.Data.Dashboard
             List<long> usersIdsDistnictFromTO = new List<long>();
             foreach (Item meeting in gridItems)
             {
+                usersIdsDistnictFromTO = new List<long>();
                 if (meeting.TO != null)
                 {
                     usersIdsDistnictFromTO = meeting.TO.Select(x => x.ID).ToList();
