@@ -79,7 +79,7 @@ namespace SelraNia.Server.Data.Dashboard
                     var docPublish = Shared.Web.Common.Entities.EntityBaseCache<SelraNia.Shared.Web.Common.Entities.TopSql.ABDocPublish>.GetItem(guid);
 
                     // the item sent could have get to the DB, but the client doesn't know it yet and asking for DocPublish status
-                    if (docPublish != null)
+                    if (docPublish != null && (docPublish.PrincipalID == principal.PrincipalID || docPublish.PrincipalID == -1))
                     {
                         sentGUIDHash.Add(guid);
                         // only bring this doc publish if it failed
@@ -182,8 +182,8 @@ namespace SelraNia.Server.Data.Dashboard
             if (docPublish != null)
             {
                 docPublish.Active = false;
+                db.Save(docPublish);
             }
-            db.Save(docPublish);
             Log.Debug("Exiting DisableDocPublish");
             return guid;
         }
