@@ -920,7 +920,7 @@ namespace SelraNia.Server.Data.Dashboard
                     long docID = 0;
                     if (long.TryParse(strs[0], out docID))
                     {
-                        html += "<a href='" + GetLink(docID) + "'>" + strs[1] + "</a>";
+                        html += "<a href='" + GetLink(docID) + "'>" + (strs.Count > 1 ? strs[1] : "") + "</a>";
                     }
                 });
             }
