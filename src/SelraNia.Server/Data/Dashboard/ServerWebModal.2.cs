@@ -27,7 +27,7 @@ namespace SelraNia.Server.Data.Dashboard
 
         public void AddToParents(long delegateID, List<AddToParentData> addToParents)
         {
-            Log.DebugFormat("Entering AddToParents, data: [{0}]", string.Join(",", addToParents.Select(x => "{ Parent: " + x.ParentItem.DocID + ", Child: " + x.SubItem.DocID + ", Distribute: " + x.Distribute.ToString() + " }")));
+            Log.DebugFormat("Entering AddToParents, data: [{0}]", string.Join(",", addToParents.Select(x => "{ Parent: " + (x.ParentItem != null ? x.ParentItem.DocID.ToString() : "null") + ", Child: " + (x.SubItem != null ? x.SubItem.DocID.ToString() : "null") + ", Distribute: " + x.Distribute.ToString() + " }")));
             try
             {
                 var docLogic = (DocLogic)GlobalSettings.Logic.DocLogic;
@@ -95,7 +95,7 @@ namespace SelraNia.Server.Data.Dashboard
 
         public void RemoveFromParents(long delegateID, List<AddToParentData> removeList)
         {
-            Log.DebugFormat("Entering RemoveFromParents, data: [{0}]", string.Join(",", removeList.Select(x => "{ Parent: " + x.ParentItem.DocID + ", Child: " + x.SubItem.DocID + ", Distribute: " + x.Distribute.ToString() + " }")));
+            Log.DebugFormat("Entering RemoveFromParents, data: [{0}]", string.Join(",", removeList.Select(x => "{ Parent: " + (x.ParentItem != null ? x.ParentItem.DocID.ToString() : "null") + ", Child: " + (x.SubItem != null ? x.SubItem.DocID.ToString() : "null") + ", Distribute: " + x.Distribute.ToString() + " }")));
             try
             {
                 var docLogic = (DocLogic)GlobalSettings.Logic.DocLogic;
@@ -196,7 +196,7 @@ namespace SelraNia.Server.Data.Dashboard
                 }
                 newItem.TO = toList;
                 List<IDNameItem> from = new List<IDNameItem>();
-                if (string.IsNullOrEmpty(fromIds))
+                if (string.IsNullOrEmpty(fromIds) && newItem.TO.Count > 0)
                 {
                     from.Add(
                        new IDNameItem()
@@ -206,7 +206,7 @@ namespace SelraNia.Server.Data.Dashboard
                        }
                    );
                 }
-                else
+                else if (!string.IsNullOrEmpty(fromIds))
                 {
                     var fromIdsArr = fromIds.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var idStr in fromIdsArr)
@@ -225,11 +225,11 @@ namespace SelraNia.Server.Data.Dashboard
                 }
 
                 newItem.From = from.FirstOrDefault();
-                newItem.CreatedBy = new IDNameItem()
+                newItem.CreatedBy = newItem.TO.Count > 0 ? new IDNameItem()
                 {
                     ID = newItem.TO[0].ID,
                     Name = newItem.TO[0].Name
-                };
+                } : null;
                 if (templateID == 0)
                 {
                     newItem.DocType = (int)DocTypeEnum.ExternalDocument;
