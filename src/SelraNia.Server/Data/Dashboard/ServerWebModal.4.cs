@@ -82,7 +82,7 @@ namespace SelraNia.Server.Data.Dashboard
             }
 
             TemplatesFields templates = TemplateModal.Modal.GetTemplates(delegateID, false);
-            Template template = templates.Templates.Find(t => t.TemplateID == item.Template.ID);
+            Template template = item == null ? null : templates.Templates.Find(t => t.TemplateID == item.Template.ID);
             if (template != null && templates.FieldsLabels != null && templates.FieldsLabels.Count > 0)
             {
                 PrincipalItem principal = PrincipalInfo.GetPrincipal();
@@ -454,7 +454,7 @@ WHERE A.AttachType = @AttachType
                             {
                                 Log.Debug("Fetching token from DB");
                                 Database db = GetDB();
-                                ti = db.SingleById<ABSessionToken>(sessionID);
+                                ti = db.SingleOrDefaultById<ABSessionToken>(sessionID);
                                 EntityBaseCache<ABSessionToken>.SaveItem(sessionID, ti);
                             }
 
