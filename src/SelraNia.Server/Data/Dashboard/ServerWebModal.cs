@@ -209,6 +209,10 @@ namespace SelraNia.Server.Data.Dashboard
                                 if (r.UserID == reminderItem.From.ID &&
                                     r.AccountID == reminderItem.From.ID)
                                 {
+                                    if (reminderItem.Reminders == null)
+                                    {
+                                        reminderItem.Reminders = new List<SelraNia.Common.Types.Reminder>();
+                                    }
                                     reminderItem.Reminders.Add(r);
                                 }
                             }
@@ -298,7 +302,7 @@ namespace SelraNia.Server.Data.Dashboard
                 SaveItem(delegateID, item, templatesFields, out serField);
             }
 
-            if (fieldsValues != null)
+            if (item != null && fieldsValues != null)
             {
                 Dictionary<string, int> dictionary = new Dictionary<string, int>();
 
@@ -422,7 +426,7 @@ namespace SelraNia.Server.Data.Dashboard
                     {
                         doc = SelraNia.Shared.Web.Common.Converters.CDocDataSetConverter.FromItem(item, templatesFields);
 
-                        for (int j = 0; j < subItems.Count; j++)
+                        for (int j = 1; j < subItems.Count; j++)
                         {
                             var docSub = SelraNia.Shared.Web.Common.Converters.CDocDataSetConverter.FromItem(subItems[j], templatesFields); ;
                             doc.AddDocChild(docSub);
