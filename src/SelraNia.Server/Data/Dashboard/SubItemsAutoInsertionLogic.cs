@@ -255,7 +255,7 @@ namespace SelraNia.Server.Data.Dashboard
                                 item.SubItems = subItems;
                             }
                         }
-                        if (item.ParentItems.Count() > 0)
+                        if (item.ParentItems != null && item.ParentItems.Count() > 0)
                         {
                             ParentItem parentItem = item.ParentItems.FirstOrDefault();
                             ServerLog.Debug("SubItems Attachment: Load PrintPreview for TemplateID: " + item.Template.ID);
@@ -528,7 +528,7 @@ namespace SelraNia.Server.Data.Dashboard
         private static List<IDNameItemWithStatus> GetAutoInsertionRecipient(long delegateID, Item item, Item subItem, AutoInsertionData autoInsertionData, FullTemplate template, List<IDNameItemWithStatus> to)
         {
             ServerLog.Debug("Entering GetAutoInsertionRecipient, item: " + item.DocID + ", template: " + template.TemplateID 
-                + ", AutoInsertionData: " + JSONHelper.ToJSONReadOnly(template.AutoInsertion.AutoInsertionData, true));
+                + ", AutoInsertionData: " + JSONHelper.ToJSONReadOnly(autoInsertionData, true));
             List<IDNameItemWithStatus> res = to;
             try
             {
