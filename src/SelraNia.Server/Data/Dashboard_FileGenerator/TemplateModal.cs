@@ -218,6 +218,7 @@ WHERE G.PrincipalID  IN (" + templateRightIds + @") AND PrincipalType = 2 AND U.
 
         while (pendingSubTypesDic.Keys.Count > 0)
         {
+            int pendingCount = pendingSubTypesDic.Keys.Count;
             template.SubTypes.ForEach(i => {
                 if (i.SubTemplateID != -1 && i.ViewID > 0 && pendingSubTypesDic.ContainsKey(i.TableName))
                 {
@@ -228,6 +229,10 @@ WHERE G.PrincipalID  IN (" + templateRightIds + @") AND PrincipalType = 2 AND U.
                     }
                 }
             });
+            if (pendingSubTypesDic.Keys.Count == pendingCount)
+            {
+                break;
+            }
         }
 
         db.Execute(@"
@@ -250,6 +255,7 @@ WHERE G.PrincipalID  IN (" + templateRightIds + @") AND PrincipalType = 2 AND U.
         catch (Exception ex)
         {
             Log.ServerLog.Error("Error in Saving Template sub types", ex);
+            throw;
         }
 
         /************** Save Existing SubTypes ****************/
