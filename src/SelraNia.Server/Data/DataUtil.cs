@@ -439,7 +439,7 @@ namespace SelraNia.Server.Data
 						existsInTable.Add(dp.PrincipalID, true);
 
 						ABPrincipal principal = context.SingleById<ABPrincipal>(dp.PrincipalID);
-						ret += "<td class=\"cell2 FieldPrincipalName \" style=\"width: auto\">" + principal.PrincipalName + "</td>";
+						ret += "<td class=\"cell2 FieldPrincipalName \" style=\"width: auto\">" + HttpUtility.HtmlEncode(principal.PrincipalName) + "</td>";
 						ret += "<td class=\"cell2 FieldUserActualWorkDuration \" style=\"width: auto\">" + ((dp.ActualWorkDuration != null && dp.ActualWorkDuration != Entity.NULL_FLOAT) ? convertActualWorkDurationToDays(dp.ActualWorkDuration).ToString() : "") + "</td>";
 						ret += "</tr>";
 					}
@@ -1716,7 +1716,8 @@ namespace SelraNia.Server.Data
 				if (long.TryParse(users[i], out userID))
 				{
 					Principal user = PrincipalCache.GetPrincipal(userID);
-					users[i] = user.EmailPrimary;
+					if (user != null)
+						users[i] = user.EmailPrimary;
 				}
 			}
 			return users;
