@@ -140,6 +140,7 @@ namespace SelraNia.Server.Data
 				m_SqlCommand.Parameters.Add(new SqlParameter("@removeFromParent", SqlDbType.Bit, 1));
 				m_SqlCommand.Parameters.Add(new SqlParameter("@isWorkWithLowerPermissions", SqlDbType.Bit, 0));
 				m_SqlCommand.Parameters.Add(new SqlParameter("@actualWorkDuration", SqlDbType.Float));
+				m_SqlCommand.Parameters.Add(new SqlParameter("@forceSkipPendingApproval", SqlDbType.Bit, 1));
 
 				poolCompleteTask = new CommandPool("TaskComplete", m_SqlCommand);
 			}
@@ -163,12 +164,13 @@ namespace SelraNia.Server.Data
 							isOwnerCanClose ? 1 : 0,
 							removeFromParent ? 1 : 0,
 							isWorkWithLowerPermissions ? 1 : 0,
-							null);
+							null,
+							false);
 					}
 
 					if (!string.IsNullOrEmpty(comment))
 					{
-						activityID = StandAloneCommands.AddActivity(taskID, accountID, delegateID, ActivityTypeEnum.Comment, string.Empty, string.Empty, string.Empty);
+						activityID = StandAloneCommands.AddActivity(taskID, accountID, delegateID, ActivityTypeEnum.Comment, comment, string.Empty, string.Empty);
 					}
 
 					Log.GetLog().Debug("Adding Completed activity");
@@ -539,7 +541,7 @@ namespace SelraNia.Server.Data
 				htDocOwnerUp.Add("@NotifyClosed", details.NotifyClosed);
 
 			if ((details.DetailMask & TaskDetailsValidFields.NotifyClosedByOtherRecipient) != 0)
-				htDocOwnerUp.Add("@NotifyClosedByOtherRecipient", details.NotifyClosedByOtherRecipient);
+				htDocOwnerUp.Add("@NotifyClosedByOtherRecipients", details.NotifyClosedByOtherRecipient);
 
 			if ((details.DetailMask & TaskDetailsValidFields.NotifyTypes) != 0)
 				htDocOwnerUp.Add("@NotifyTypes", details.NotifyTypes);
