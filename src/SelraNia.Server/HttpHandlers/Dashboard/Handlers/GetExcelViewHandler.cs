@@ -86,8 +86,8 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
 
 				var file = WebModal.ReportsModal.ExportReport(reportName, principal.PrincipalID, userId, items.Select(i => i.DocID).ToArray(),
-					view.Columns, view.Query.FieldsProperties, view.Query.Grouping, view.Query.Sort[0],
-					view.Query.SortOrder, reportDesign, ExportFormat.EXCEL, false, (viewId > 0) ? viewId : 0, "", viewId > 0, false, -1L);
+					view.Columns, view.Query?.FieldsProperties ?? new List<FieldProperties>(), view.Query != null ? view.Query.Grouping : new List<GroupingItem>() { new GroupingItem(false, "NoGrouping") }, view.Query?.Sort[0] ?? "NoSort",
+					view.Query != null ? view.Query.SortOrder : default, reportDesign, ExportFormat.EXCEL, false, (viewId > 0) ? viewId : 0, "", viewId > 0, false, -1L);
 
 				var data = file.ToArray();
 
