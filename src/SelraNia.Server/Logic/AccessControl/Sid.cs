@@ -60,7 +60,12 @@ namespace SelraNia.Server.Logic.AccessControl
 
         private string GetStringValue(byte[] bytes)
         {
-            long id = System.BitConverter.ToInt64(this.binaryValue, 0);
+            byte[] ordered = (byte[])bytes.Clone();
+            if (System.BitConverter.IsLittleEndian)
+            {
+                System.Array.Reverse(ordered);
+            }
+            long id = System.BitConverter.ToInt64(ordered, 0);
             string result = GetStringValue(id);
             return result;
         }
