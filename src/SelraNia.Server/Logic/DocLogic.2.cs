@@ -54,7 +54,7 @@ namespace SelraNia.Server.Logic
                     ctx.Commit();
                     FeatureLogic.Instance.LogFeatureUsage(FeatureCode.BULK_CHANGE_DOC_RECURRENCE, accountID, JSONHelper.ToJSON(data));
 
-                    return DataUtil.ConvertToClientDocDataSet(oldDocs);
+                    return DataUtil.ConvertToClientDocDataSet(DocCache.GetDocs(ids));
 
                 }
                 catch (Exception ex)
