@@ -215,7 +215,7 @@ namespace SelraNia.Server.Logic
 											break;
 										case (int)TemplateFieldDataTypeEnum.MULTIPLELIST:
 											string[] newValues = newCustomField.StringValue == null ? new string[] { } : newCustomField.StringValue.Split(',');
-											string[] oldValues = currentCustomField.StringValue.Split(',');
+											string[] oldValues = currentCustomField.StringValue == null ? new string[] { } : currentCustomField.StringValue.Split(',');
 											IEnumerable<string> addedVauels = newValues.Where(x => !oldValues.Contains(x));
 											foreach (var value in addedVauels)
 											{
@@ -330,7 +330,10 @@ namespace SelraNia.Server.Logic
 					}
 				}
 				bool userHasStoredManageRight = doc.DocUsers(DocRightsEnum.Manage).Contains(session.AccountID);
-				if (cds[i].HasChanges() && !doc.HasAnyRight && !userHasStoredManageRight && !AreActivitiesDirty(cds[i]) && !AreAttachmentsDirty(cds[i]) && !AreSubitemsDirty(cds[i]))
+				if (cds[i].HasChanges() && !doc.HasAnyRight && !userHasStoredManageRight
+					&& ((!AreActivitiesDirty(cds[i]) && !AreAttachmentsDirty(cds[i]) && !AreSubitemsDirty(cds[i]))
+						|| docData.RowState == DataRowState.Modified
+						|| cds[i].CustomFields.GetChanges() != null))
 				{
 					if (doc.CustomTemplateID == 0 || !DashboardModal.Modal.IsProcessManager(session.AccountID, doc.CustomTemplateID))
 					{
@@ -438,7 +441,8 @@ namespace SelraNia.Server.Logic
 						{
 							DocPrincipal dp = doc.DocPrincipalForUser(session.AccountID);
 
-							if (dp == null && UserHaveManageR)
+							if (dp == null && UserHaveManageR
+								&& (doc.HasAnyRight || (doc.CustomTemplateID > 0 && DashboardModal.Modal.IsProcessManager(session.AccountID, doc.CustomTemplateID))))
 							{
 								AddUsers(doc.EntityID, new long[] { session.AccountID }, DocRightsEnum.Manage, UserHaveManageR);
 							}
