@@ -232,7 +232,7 @@ namespace SelraNia.Server.Logic
             {
                 try
                 {
-                    EntityIDDataSet docIDs = DocCommands.GetSubDocs(docID);
+                    EntityIDDataSet docIDs = GetSubDocs(docID);
                     docs = DocCache.GetDocs(docIDs);
                 }
                 catch (LogicException)
@@ -335,8 +335,8 @@ namespace SelraNia.Server.Logic
 
                     DocCommands.AddToParent(session.AccountID, session.UserID, parentID, childID, copyFromParent);
 
-                    Doc oldParent = DocCache.GetDoc(parentID);
-                    Doc newChild = DocCache.GetDoc(childID);
+                    Doc oldParent = DocCache.GetDoc(parentID, true);
+                    Doc newChild = DocCache.GetDoc(childID, true);
 
                     FixNumeratorParentDocIDBookmark(session.AccountID, parentID, childID, oldChild.CustomTemplateID);
 
