@@ -169,6 +169,8 @@ END");
             }
 
             SqlBuilder columnsSql = GetColumnsSql(view, true, ids != null, isTreeView);
+            string orderBySql = GetOrderBySql(view, archiveDB, orderByColumnDataType);
+            int orderByDirection = orderBySql.LastIndexOf(' ');
 
             sql.AppendLine("SELECT " + (isDisctinct ? "DISTINCT " : "") + topSql + @"
     I.DocID
@@ -180,12 +182,12 @@ END");
     ,D.TStamp
     ,ISNULL(D.CustomTemplateID, 0) AS TemplateID
     ,D.CreatedOn
-    ,D.ModifiedOn" + columnsSql.ColumnsSql + @"
+    ,D.ModifiedOn" + (isDisctinct ? "\r\n    ," + orderBySql.Substring(0, orderByDirection) + " AS OrderByValue" : "") + columnsSql.ColumnsSql + @"
 FROM #Items I
 INNER JOIN " + archiveDB + @"dbo.ABDocs (NOLOCK) D ON D.DocID = I.DocID
 LEFT JOIN " + archiveDB + @"dbo.ABTasks (NOLOCK) T ON T.DocID = D.DocID
 LEFT JOIN " + archiveDB + @"dbo.ABMeetings (NOLOCK) M ON M.DocID = D.DocID" + columnsSql.FromSql + @"
-ORDER BY " + GetOrderBySql(view, archiveDB, orderByColumnDataType) + @", D.ModifiedOn DESC
+ORDER BY " + (isDisctinct ? "OrderByValue" + orderBySql.Substring(orderByDirection) : orderBySql) + @", D.ModifiedOn DESC
 
 SELECT
     DP.PrincipalID AS DelegateID
@@ -612,9 +614,12 @@ WHERE EXISTS (SELECT TOP (1) 1 FROM " + archiveDB + @"dbo.ABDocRights (NOLOCK) D
                 if (field.Equals("FolderName", StringComparison.OrdinalIgnoreCase) && (op == "ISEMPTY" || op == "ISNOTEMPTY"))
                 {
                     // no folder is the inbox, 100
-                    return "EXISTS (SELECT TOP (1) 1" + SystemFieldFromSql(column, archiveDB, docRef) + " AND " + column + (op == "ISEMPTY" ? " = 100" : " <> 100") + ")";
+                    sql = "EXISTS (SELECT TOP (1) 1" + SystemFieldFromSql(column, archiveDB, docRef) + " AND " + column + (op == "ISEMPTY" ? " = 100" : " <> 100") + ")";
                 }
-                sql = GetValueCompareSql(SystemFieldFromSql(column, archiveDB, docRef).Substring(1), column, op, values, DateConditionFields.Contains(field) ? condition : null);
+                else
+                {
+                    sql = GetValueCompareSql(SystemFieldFromSql(column, archiveDB, docRef).Substring(1), column, op, values, DateConditionFields.Contains(field) ? condition : null);
+                }
             }
             if (condition.ParentItem)
             {
