@@ -815,7 +815,7 @@ DROP TABLE #Principals
                             items.Reverse();
                         }
 
-                        Log.DebugFormat("After SordItems return TOP: {0} items", view.Query.TOPX);
+                        Log.DebugFormat("After SordItems return TOP: {0} items", topx);
                         var topInt = int.Parse(topx.ToString());
                         if (topInt > 0 && topInt < items.Count)
                         {
