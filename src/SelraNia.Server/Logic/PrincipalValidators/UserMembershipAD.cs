@@ -97,12 +97,16 @@ namespace SelraNia.Server.Logic.PrincipalValidators
             using (DirectoryEntry rootEntry = new DirectoryEntry(AzManValidator.ExpandAdsiProvider(AzManValidator.GetDomainName())))
             {
                 String query = String.Format("(|(|(mail={0})(proxyAddresses=smtp:{0}))(legacyExchangeDN={0}))", EscapeSearchFilter(email));
-                DirectorySearcher rootSearcher = new DirectorySearcher(rootEntry, query, new string[] { "Is-Member-Of-DL" });
-
-                foreach (SearchResult result in rootSearcher.FindAll())
+                using (DirectorySearcher rootSearcher = new DirectorySearcher(rootEntry, query, new string[] { "Is-Member-Of-DL" }))
+                using (SearchResultCollection rootResults = rootSearcher.FindAll())
                 {
-                    DirectoryEntry entry = result.GetDirectoryEntry();
-                    GetMembership(entry, ref resultsGroup);
+                    foreach (SearchResult result in rootResults)
+                    {
+                        using (DirectoryEntry entry = result.GetDirectoryEntry())
+                        {
+                            GetMembership(entry, ref resultsGroup);
+                        }
+                    }
                 }
             }
            
@@ -121,16 +125,20 @@ namespace SelraNia.Server.Logic.PrincipalValidators
                 using (DirectoryEntry entryGroup = new DirectoryEntry(AzManValidator.ExpandAdsiProvider(AzManValidator.GetDomainName())))
                 {
                     string query = string.Format("(distinguishedName={0})", EscapeSearchFilter(membership.ToString()));
-                    DirectorySearcher groupSearcher = new DirectorySearcher(entryGroup, query, new string[] { "distinguishedName" });
-
-                    foreach (SearchResult result in groupSearcher.FindAll())
+                    using (DirectorySearcher groupSearcher = new DirectorySearcher(entryGroup, query, new string[] { "distinguishedName" }))
+                    using (SearchResultCollection groupResults = groupSearcher.FindAll())
                     {
-                        DirectoryEntry entryNested = result.GetDirectoryEntry();
-                        string objSID = entryNested.Guid.ToString();
-                        if (!array.Contains(objSID))
+                        foreach (SearchResult result in groupResults)
                         {
-                            array.Add(objSID);
-                            GetMembership(entryNested, ref array);
+                            using (DirectoryEntry entryNested = result.GetDirectoryEntry())
+                            {
+                                string objSID = entryNested.Guid.ToString();
+                                if (!array.Contains(objSID))
+                                {
+                                    array.Add(objSID);
+                                    GetMembership(entryNested, ref array);
+                                }
+                            }
                         }
                     }
                 }
