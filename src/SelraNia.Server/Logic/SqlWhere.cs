@@ -53,7 +53,7 @@ namespace SelraNia.Server.Logic
             if (value == null || value is DBNull) return "NULL";
             if (value is bool) return (bool)value ? "1" : "0";
             if (value is DateTime) return "'" + ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
-            if (value is IFormattable && !(value is string)) return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
+            if (value is IFormattable && SqlType(value) != "NVARCHAR(MAX)") return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
             return "N'" + Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
         }
     }
