@@ -421,7 +421,7 @@ namespace SelraNia.Server.Logic
                     }
 
                     if ((taskDetails.DetailMask & DetailMask.UpdateReminderForRecipients) != DetailMask.None &&
-                        task.IsOwner)
+                        (task.IsOwner || UsersLogic.IsUserDispatcherRights(sessionInfo.AccountID)))
                     {
                         if (taskDetails.RemindersExtra != null && taskDetails.RemindersExtra.Count > 0)
                         {
