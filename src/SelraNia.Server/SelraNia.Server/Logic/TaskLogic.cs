@@ -172,7 +172,7 @@ namespace SelraNia.Server.Logic
             if (IsStatusDoneCancelledFrozen(task.UserStatus(accountID)))
                 return Errors.ErrorTaskIsFinalized;
 
-            if (task.IsOriginator | hasPermissions)
+            if (task.IsOriginator && !hasPermissions)
                 return Errors.ErrorTaskCreatorCannotReject;
 
             if (task.HasRight(accountID, DocRightsEnum.Recipient) && !((task.Flags & OptionsFlags.AllowReject) > 0) || !task.HasRight(accountID, DocRightsEnum.Recipient)) return Errors.ErrorTaskNoPermissionReject;
