@@ -65,7 +65,10 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
                 var ms = new MemoryStream(reportFile);
                 Guid memoryGuid = Guid.NewGuid();
-                ReportFiles.Add(memoryGuid, ms);
+                lock (ReportFiles)
+                {
+                    ReportFiles.Add(memoryGuid, ms);
+                }
 
                 var result = new { Guid = memoryGuid.ToString(), Format = exportType.ToString(), ReportName= reportName };
                 string finalResponse = JSONHelper.ToJSON(result);
@@ -76,10 +79,14 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
         public void SendFileToClient(HttpContext context, string sGuid, ExportFormat exportType, string reportName)
         {
             Guid memoryGuid = new Guid(sGuid);
-            if (ReportFiles.ContainsKey(memoryGuid))
+            MemoryStream result = null;
+            lock (ReportFiles)
             {
-                MemoryStream result = ReportFiles[memoryGuid];
-                ReportFiles.Remove(memoryGuid);
+                if (ReportFiles.TryGetValue(memoryGuid, out result))
+                    ReportFiles.Remove(memoryGuid);
+            }
+            if (result != null)
+            {
 
                 if (result != null)
                 {
