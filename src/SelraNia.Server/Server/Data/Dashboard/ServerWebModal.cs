@@ -47,7 +47,7 @@ namespace SelraNia.Server.Data.Dashboard
                             {
                                 Log.Debug("Fetching token from DB");
                                 Database db = GetDB(false);
-                                token = db.SingleById<ABSessionToken>(sessionID);
+                                token = db.SingleOrDefaultById<ABSessionToken>(sessionID);
 
                                 //We refresh the cache with one from the DB
                                 EntityBaseCache<ABSessionToken>.SaveItem(sessionID, token);
@@ -282,7 +282,7 @@ namespace SelraNia.Server.Data.Dashboard
                             {
                                 Log.Debug("Fetching token from DB");
                                 Database db = GetDB(false);
-                                token = db.SingleById<ABSessionToken>(sessionID);
+                                token = db.SingleOrDefaultById<ABSessionToken>(sessionID);
 
                                 //We refresh the cache with one from the DB
                                 EntityBaseCache<ABSessionToken>.SaveItem(sessionID, token);
@@ -351,7 +351,7 @@ namespace SelraNia.Server.Data.Dashboard
                             {
                                 Log.Debug("Fetching token from DB");
                                 Database db = GetDB(false);
-                                token = db.SingleById<ABSessionToken>(sessionID);
+                                token = db.SingleOrDefaultById<ABSessionToken>(sessionID);
 
                                 //We refresh the cache with one from the DB
                                 EntityBaseCache<ABSessionToken>.SaveItem(sessionID, token);
@@ -443,7 +443,7 @@ namespace SelraNia.Server.Data.Dashboard
             try
             {
 
-                string sql = "SELECT * from ABQueue where Type = 3 and Status NOT IN (-1,3) AND Info Like '%\"DocID\":" + docID + "%'";
+                string sql = "SELECT * from ABQueue where Type = 3 and Status NOT IN (-1,3) AND Info Like '%\"DocID\":" + docID + "[^0-9]%'";
 
                 Database db = GetDB(false);
 
@@ -651,12 +651,9 @@ namespace SelraNia.Server.Data.Dashboard
 
                 foreach (Int64 docId in docIDs)
                 {
-                    if (!isInArciveDB.HasValue)
-                    {
-                        isInArciveDB = ArchiveLogic.Modal.IsInArchiveDB(docId);
-                    }
+                    bool isDocInArchive = isInArciveDB.HasValue ? isInArciveDB.Value : ArchiveLogic.Modal.IsInArchiveDB(docId);
 
-                    if (isInArciveDB.Value)
+                    if (isDocInArchive)
                     {
                         docIDsArchive.Add(docId);
                     }
@@ -675,7 +672,7 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 sqlItem = GetItemsBaseSql(principal, userID, docIDsArchive, selected, out parameters, dbName);
 
-                res.AddRange(GetItemsFromSql(sqlItem, parameters, docIDsArchive, userID, principal, ignoreDelegationPermissions, isInArciveDB, dbName));
+                res.AddRange(GetItemsFromSql(sqlItem, parameters, docIDsArchive, userID, principal, ignoreDelegationPermissions, true, dbName));
             }
 
             Log.Debug("Exiting GetItemsFromDB for docIDs: " + String.Join(",", docIDs));
