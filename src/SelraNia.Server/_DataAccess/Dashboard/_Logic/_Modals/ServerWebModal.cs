@@ -332,7 +332,7 @@ namespace SelraNia.Server.Data.Dashboard
                 }
                 if (members.Count > 0)
                 {
-                    dic.Add(kvp, members[0]);
+                    dic.Add(kvp, string.Join(",", members));
                 }
             }
             if (toThrowException && dic.Count < 2)
