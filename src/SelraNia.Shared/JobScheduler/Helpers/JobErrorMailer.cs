@@ -47,11 +47,11 @@ namespace SelraNia.Shared.JobScheduler.Helpers
             string body;
             try
             {
-                body = string.Format(text ?? string.Empty, subject, error);
+                body = string.Format(text ?? string.Empty, System.Net.WebUtility.HtmlEncode(subject), System.Net.WebUtility.HtmlEncode(error));
             }
             catch (FormatException)
             {
-                body = (text ?? string.Empty) + Environment.NewLine + subject + Environment.NewLine + error;
+                body = (text ?? string.Empty) + Environment.NewLine + System.Net.WebUtility.HtmlEncode(subject) + Environment.NewLine + System.Net.WebUtility.HtmlEncode(error);
             }
 
             if (!string.IsNullOrEmpty(details))
