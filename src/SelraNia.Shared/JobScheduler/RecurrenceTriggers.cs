@@ -189,13 +189,20 @@ namespace SelraNia.Shared.JobScheduler
                 else if (weekday.HasValue)
                 {
                     string dayOfWeek = weekday.Value.ToString().Substring(0, 3).ToUpperInvariant();
-                    string cron = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} ? {3} {4}",
-                        recurrence.StartTime.Seconds, recurrence.StartTime.Minutes, recurrence.StartTime.Hours,
-                        recurrence.RepeatEvery == 1 ? "*" : first.Month + "/" + recurrence.RepeatEvery,
-                        dayNumber >= 5 ? dayOfWeek + "L" : dayOfWeek + "#" + Math.Max(dayNumber, 1));
-                    triggers.Add(Begin(jobKey, group, 0, Later(first, DateTime.Now), endAt)
-                        .WithCronSchedule(cron, x => x.InTimeZone(zone).WithMisfireHandlingInstructionFireAndProceed())
-                        .Build());
+                    int step = recurrence.RepeatEvery;
+                    int years = step / Gcd(step, 12);
+                    IEnumerable<int> fires = Enumerable.Range(0, 12 / Gcd(step, 12)).Select(k => first.Month - 1 + k * step);
+                    foreach (IGrouping<int, int> part in fires.GroupBy(m => step == 1 ? 0 : m / 12))
+                    {
+                        string cron = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} ? {3} {4} {5}",
+                            recurrence.StartTime.Seconds, recurrence.StartTime.Minutes, recurrence.StartTime.Hours,
+                            step == 1 ? "*" : string.Join(",", part.Select(m => m % 12 + 1).OrderBy(m => m)),
+                            dayNumber >= 5 ? dayOfWeek + "L" : dayOfWeek + "#" + Math.Max(dayNumber, 1),
+                            step == 1 ? "*" : (first.Year + part.Key).ToString(CultureInfo.InvariantCulture) + "/" + years);
+                        triggers.Add(Begin(jobKey, group, triggers.Count, Later(first, DateTime.Now), endAt)
+                            .WithCronSchedule(cron, x => x.InTimeZone(zone).WithMisfireHandlingInstructionFireAndProceed())
+                            .Build());
+                    }
                 }
                 else if (dayNumber > 28 && 12 % recurrence.RepeatEvery == 0)
                 {
@@ -222,7 +229,7 @@ namespace SelraNia.Shared.JobScheduler
                 }
             }
 
-            return triggers;
+            return triggers.Where(t => !t.EndTimeUtc.HasValue || t.StartTimeUtc <= endAt).ToList();
         }
 
         /// <summary>
@@ -282,7 +289,7 @@ namespace SelraNia.Shared.JobScheduler
                 .StartAt(ToOffset(startLocal));
             if (endAt.HasValue)
             {
-                builder = builder.EndAt(endAt);
+                builder = builder.EndAt(endAt.Value < ToOffset(startLocal) ? ToOffset(startLocal) : endAt.Value);
             }
 
             return builder;
@@ -293,6 +300,18 @@ namespace SelraNia.Shared.JobScheduler
             return Begin(jobKey, group, index, startLocal, null)
                 .WithSimpleSchedule(x => x.WithRepeatCount(0).WithMisfireHandlingInstructionFireNow())
                 .Build();
+        }
+
+        private static int Gcd(int a, int b)
+        {
+            while (b != 0)
+            {
+                int t = b;
+                b = a % b;
+                a = t;
+            }
+
+            return a;
         }
 
         private static DateTime Later(DateTime a, DateTime b)
