@@ -169,10 +169,10 @@ namespace SelraNia.Server.Data.Dashboard
         {
             Log.Debug("Entering GetGroups parameters are: " + "principalID: " + principalID + ", refresh: " + refresh + ", managerOnly: " + managerOnly);
 
-            Dictionary<long, string> groups = EntityBaseCache<Dictionary<long, string>>.GetItem("Groups");
+            Dictionary<long, string> groups = EntityBaseCache<Dictionary<long, string>>.GetItem("Groups_" + principalID + "_" + managerOnly);
             if (refresh || groups == null)
             {
-                EntityBaseCache<Dictionary<long, string>>.RemoveItem("Groups");
+                EntityBaseCache<Dictionary<long, string>>.RemoveItem("Groups_" + principalID + "_" + managerOnly);
 
                 List<DelegateItem> d = Server.Data.Dashboard.WebModal.Modal.GetGroups(principalID, managerOnly).GroupNames;
                 groups = new Dictionary<long, string>();
@@ -185,7 +185,7 @@ namespace SelraNia.Server.Data.Dashboard
                     }
 
                 });
-                EntityBaseCache<Dictionary<long, string>>.SaveItem("Groups", groups);
+                EntityBaseCache<Dictionary<long, string>>.SaveItem("Groups_" + principalID + "_" + managerOnly, groups);
             }
             Log.Debug("Exiting GetGroups groupIDs: " + string.Join(", ", groups.Select(x => x.Key.ToString()).ToArray()));
             return groups;
@@ -359,7 +359,7 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 principalItem = PrincipalInfo.GetPrincipal(false, false);
             }
-            bool result = (principalItem).Role == UserRoleEnum.admin.ToString() || IsMyDelegateOrEmployee(principalID);
+            bool result = (principalItem).Role == UserRoleEnum.admin.ToString() || IsMyDelegateOrEmployee(principalID, principalItem);
 
             Log.Debug("Entering IsAuthorized parameters are: " + "principalID: " + principalID + ", return: " + result.ToString());
 
