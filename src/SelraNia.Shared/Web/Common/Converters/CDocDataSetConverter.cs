@@ -154,7 +154,7 @@ namespace SelraNia.Shared.Web.Common.Converters
             if (item.FieldsValues != null)
             {
                 foreach (CDocDataSet.CustomFieldsRow old in cdoc.CustomFields.Rows.Cast<CDocDataSet.CustomFieldsRow>()
-                    .Where(r => r.RowState != DataRowState.Deleted && (r.IsNull("DocID") || r.DocID == doc.DocID)).ToList())
+                    .Where(r => r.RowState != DataRowState.Deleted && (r.IsNull("DocID") || r.DocID == doc.DocID || r.DocID <= 0)).ToList())
                 {
                     old.Delete();
                 }
