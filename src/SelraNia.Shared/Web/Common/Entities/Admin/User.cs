@@ -34,7 +34,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 					AddEmail(email);
 				}
 			}
-			else
+			if (Emails.Count == 0)
 			{
 				AddEmail(principal.Email);
 			}
