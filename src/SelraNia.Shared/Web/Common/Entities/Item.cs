@@ -123,6 +123,10 @@ namespace SelraNia.Shared.Web.Common.Entities
 				}
 				if (type.IsPrimitive || type == typeof(decimal) || type == typeof(DateTime))
 				{
+					if (type == typeof(DateTime) && value.StartsWith("\"", StringComparison.Ordinal))
+					{
+						return JsonConvert.DeserializeObject<T>(value);
+					}
 					return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 				}
 				return JsonConvert.DeserializeObject<T>(value);
