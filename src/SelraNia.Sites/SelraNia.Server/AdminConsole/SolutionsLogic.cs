@@ -282,7 +282,7 @@ namespace SelraNia.Server.AdminConsole
                                             Log.GetLog().Debug("heat map field id " + id2 + " in statistic " + statistic.StatisticID + " exists in fieldsDic (new value: " + fieldsDic[id2] + ", changing before insert");
                                             heatMap.Field = fieldsDic[id2].ToString();
                                             Log.GetLog().Debug("Getting field " + id2);
-                                            Field field = TemplateModal.Modal.GetField(id2, db);
+                                            Field field = TemplateModal.Modal.GetField(fieldsDic[id2], db);
 
                                             if (field != null)
                                             {
