@@ -668,6 +668,11 @@ namespace SelraNia.Server.Logic
 
 		public Template UpdateTemplateFieldsDetails(long templateID, FieldDetailsForTemplate[] fields)
 		{
+			if (fields.Length > 0)
+			{
+				validateAccountCanUpdate(getValidTemplate(templateID), PrincipalCache.GetPrincipal(CommonSessionInfo.GetThreadSession().AccountID));
+			}
+
 			//Extract fields from array of CDataFieldDetails
 			long[] fieldIDs = new long[fields.Length];
 			bool[] isRequired = new bool[fields.Length];
