@@ -293,9 +293,16 @@ namespace SelraNia.Server.Jobs
                 Log.GetLog().Error("Error in Replacing Numerator bookmarks for Doc " + data.PrimaryDoc.Subject, ex);
             }
 
+            long docID;
             PrincipalInfo.IsApplicationAdministrator = true;
-            logic.CreateDoc(UserId, data, out long docID, false);
-            PrincipalInfo.IsApplicationAdministrator = false;
+            try
+            {
+                logic.CreateDoc(UserId, data, out docID, false);
+            }
+            finally
+            {
+                PrincipalInfo.IsApplicationAdministrator = false;
+            }
 
             Log.GetLog().Info("Created item # " + docID);
 
