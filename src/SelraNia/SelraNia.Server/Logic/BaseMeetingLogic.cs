@@ -854,7 +854,7 @@ namespace SelraNia.Server.Logic
 
                     if ((((int)FormDetailsMask.DateStart) & (int)meetingDetails.DetailMask) != 0)
                     {
-                        if (oldMeeting.StartDate.Date != meetingDetails.DateStart)
+                        if (oldMeeting.StartDate.Date != meetingDetails.DateStart.Date)
                         {
                             dateStartPast = "DATE_START";
                             oldDateStart = Activity.DateToString(oldMeeting.StartDate, true);
@@ -1405,8 +1405,8 @@ namespace SelraNia.Server.Logic
                         string[] toArr = string.IsNullOrEmpty(to) ? new string[0] : to.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string toUser in toArr)
                         {
-                            accountID = PrincipalLogic.GetAccountIDByName(toUser);
-                            CDocHelper.SetAsToUser(mainDocCDoc, accountID);
+                            long toAccountID = PrincipalLogic.GetAccountIDByName(toUser);
+                            CDocHelper.SetAsToUser(mainDocCDoc, toAccountID);
                         }
                     }
 
@@ -1849,7 +1849,7 @@ namespace SelraNia.Server.Logic
 
                     if (!saveAsDraft && ((meetingStatus.HasValue && meetingStatus.Value == StatusEnum.Draft) || !meetingStatus.HasValue))
                     {
-                        meeting = PublishDocs(newID, new CDocDataSet[] { meeting }, false)[0];
+                        meeting = PublishDocs(accountID, new CDocDataSet[] { meeting }, false)[0];
                         meeting.AcceptChanges();
                     }
                     else if (meetingStatus.HasValue)
@@ -2024,7 +2024,9 @@ namespace SelraNia.Server.Logic
                         }
 
                         xmlSerializer.Serialize(stringWriter, ids);
-                        cachedDataHostItem.CachedData[cachedMember].Xml = stringBuilder.ToString();
+                        StringBuilder wrappedBuilder = new StringBuilder();
+                        new XmlSerializer(typeof(string)).Serialize(new StringWriter(wrappedBuilder), stringBuilder.ToString());
+                        cachedDataHostItem.CachedData[cachedMember].Xml = wrappedBuilder.ToString();
 
                         cachedMember = WordDocumentCachedMembersEnum.MeetingDocID.ToString();
 
@@ -2067,13 +2069,17 @@ namespace SelraNia.Server.Logic
                         stringWriter = new StringWriter(stringBuilder);
                         xmlSerializer = new XmlSerializer(typeof(List<string>));
                         xmlSerializer.Serialize(stringWriter, tempGuidToDocId.Keys);
-                        cachedDataHostItem.CachedData[cachedMember].Xml = stringBuilder.ToString();
+                        wrappedBuilder = new StringBuilder();
+                        new XmlSerializer(typeof(string)).Serialize(new StringWriter(wrappedBuilder), stringBuilder.ToString());
+                        cachedDataHostItem.CachedData[cachedMember].Xml = wrappedBuilder.ToString();
                         cachedMember = WordDocumentCachedMembersEnum.DocIDsOrder.ToString();
                         stringBuilder = new StringBuilder();
                         stringWriter = new StringWriter(stringBuilder);
                         xmlSerializer = new XmlSerializer(typeof(List<long>));
                         xmlSerializer.Serialize(stringWriter, tempGuidToDocId.Values);
-                        cachedDataHostItem.CachedData[cachedMember].Xml = stringBuilder.ToString();
+                        wrappedBuilder = new StringBuilder();
+                        new XmlSerializer(typeof(string)).Serialize(new StringWriter(wrappedBuilder), stringBuilder.ToString());
+                        cachedDataHostItem.CachedData[cachedMember].Xml = wrappedBuilder.ToString();
                         // end of template functionality 
 
                         serverDocument.Save();
