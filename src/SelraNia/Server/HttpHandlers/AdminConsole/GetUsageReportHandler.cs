@@ -40,7 +40,10 @@ namespace SelraNia.Server.HttpHandlers.AdminConsole
 
             System.Guid guid = System.Guid.NewGuid();
 
-            UsageReportFiles.Add(guid, ms);
+            lock (UsageReportFiles)
+            {
+                UsageReportFiles.Add(guid, ms);
+            }
             var oResult = new
             {
                 Guid = guid.ToString(),
@@ -58,10 +61,17 @@ namespace SelraNia.Server.HttpHandlers.AdminConsole
         {
             var guid = new System.Guid(sGuid);
 
-            if (UsageReportFiles.ContainsKey(guid))
+            MemoryStream fileTosend = null;
+            bool found;
+            lock (UsageReportFiles)
             {
-                var fileTosend = UsageReportFiles[guid];
-                UsageReportFiles.Remove(guid);
+                found = UsageReportFiles.TryGetValue(guid, out fileTosend);
+                if (found)
+                    UsageReportFiles.Remove(guid);
+            }
+
+            if (found)
+            {
 
                 if (fileTosend != null)
                 {
