@@ -356,6 +356,11 @@ WHERE FieldID = " + recurrenceIntervalID;
             {
                 stage.CreatedBy = principal.PrincipalID;
                 stage.CreatedOn = DateTime.Now;
+                if (!solutionsIDsDic.ContainsKey(stage.SolutionID))
+                {
+                    Log.GetLog().Debug("Stage " + stage.StageID + " belongs to solution " + stage.SolutionID + " which was not added, skipping stage");
+                    continue;
+                }
                 Log.GetLog().Debug("Stage previous solutionID is: " + stage.SolutionID + ", new solutionID is: " + solutionsIDsDic[stage.SolutionID]);
                 stage.SolutionID = solutionsIDsDic[stage.SolutionID];
                 Log.GetLog().Debug("Inserting stage: " + stage.StageID + " to DB");
