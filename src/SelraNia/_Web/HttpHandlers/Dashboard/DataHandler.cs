@@ -295,6 +295,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
 				key = context.GetValue<string>("Key", "");
 
 				Run(context, key);
+				Timeouts = 0;
 			}
 			catch (System.Data.SqlClient.SqlException ex)
 			{
@@ -314,7 +315,8 @@ namespace SelraNia.Server.HttpHandlers.Dashboard
 				}
 				try
 				{
-					Timeouts++;
+					if (ex.Number == -2)
+						Timeouts++;
 					if (Timeouts > 21)
 					{
 						long.TryParse(DashboardModal.Modal.DispatcherTypeID(), out long dispatcherType);
