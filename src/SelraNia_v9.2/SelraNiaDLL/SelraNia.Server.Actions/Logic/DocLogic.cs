@@ -461,6 +461,11 @@ namespace SelraNia.Server.Logic
 			// we couldnt use constraintes while updating users and their relative rows since we can have
 			// multiple rows with user id -1 in the same collection so after we covered we will reapply if
 			item.EnforceConstraints = false;
+			long nextID = -1;
+			foreach (CDocDataSet.UsersRow u in item.Users)
+			{
+				nextID = Math.Min(nextID, u.PrincipalID - 1);
+			}
 			// set user's new id according to his email id if exists (!= -1)...
 			foreach (CDocDataSet.UsersRow userRow in item.Users)
 			{
@@ -471,6 +476,7 @@ namespace SelraNia.Server.Logic
 				// since this is done before saving
 				if (principalID < 0)
 				{
+					principalID = nextID--;
 					// getting all child rows by PK of users and setting them also to not found
 					foreach (DataRelation r in item.Relations)
 					{
