@@ -86,6 +86,7 @@ namespace SelraNia.Common.ClientDataSets
 				SetKey("SearchID");
 			}
 
+			public DataColumn SearchIDColumn { get { return Columns["SearchID"]; } }
 			public DataColumn NameColumn { get { return Columns["Name"]; } }
 			public DataColumn CrossDataColumn { get { return Columns["CrossData"]; } }
 			public DataColumn TStampColumn { get { return Columns["TStamp"]; } }

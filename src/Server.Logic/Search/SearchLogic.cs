@@ -1822,8 +1822,6 @@ namespace SelraNia.Server.Logic
 
 			foreach (CSearchDataSet searchCDS in searchDataSets)
 			{
-				Search search = SearchCache.GetSearch(searchCDS.Search[0].SearchID);
-				ValidateTimestampForUpdate(search, searchCDS.Search[0].TStamp);
 			
 				if (searchCDS.Search[0].RowState == DataRowState.Added)
 				{
@@ -1831,10 +1829,12 @@ namespace SelraNia.Server.Logic
 				}
 				else if (searchCDS.Search[0].RowState == DataRowState.Deleted)
 				{
-					DeleteSearches(accountID, new long[] { searchCDS.Search[0].SearchID });
+					DeleteSearches(accountID, new long[] { (long)searchCDS.Search[0][searchCDS.Search.SearchIDColumn, DataRowVersion.Original] });
 				}
 				else
 				{
+					Search search = SearchCache.GetSearch(searchCDS.Search[0].SearchID);
+					ValidateTimestampForUpdate(search, searchCDS.Search[0].TStamp);
 					updateSearchDetails(accountID, searchCDS);
 					updateSearchUsers(accountID, searchCDS);
 					updateDirectives(accountID, searchCDS);
@@ -2072,16 +2072,10 @@ namespace SelraNia.Server.Logic
 		private void updateDirectives(long accountID, CSearchDataSet ds)
 		{
 			string defaultFolders = "#Folders=100";
-			if (ds.FolderFilter.GetChanges() != null)
+			if (ds.FolderFilter.GetChanges() != null || ds.HierarchyFilter.GetChanges() != null)
 			{
-				string folders = GetFoldersDirective(ds);
-				SetUserDirectives(accountID, ds.Search[0].SearchID, String.IsNullOrEmpty(folders) ? defaultFolders : folders);
-			}
-
-			if (ds.HierarchyFilter.GetChanges() != null)
-			{
-				string employees = GetEmployeesDirective(ds);
-				SetUserDirectives(accountID, ds.Search[0].SearchID, String.IsNullOrEmpty(employees) ? defaultFolders : employees);
+				string directives = GetFoldersDirective(ds) + GetEmployeesDirective(ds);
+				SetUserDirectives(accountID, ds.Search[0].SearchID, String.IsNullOrEmpty(directives) ? defaultFolders : directives);
 			}
 		}
 
@@ -2476,6 +2470,7 @@ namespace SelraNia.Server.Logic
 				{
 					throw new LogicException(SelraNia.Shared.Resources.Messages.Errors.CircularSearchReference, ServerErrorCodes.CircularReferenceFound);
 				}
+				throw;
 			}
 			return subSearches.Count > 0;
 		}
