@@ -233,6 +233,11 @@ namespace SelraNia.Server.Data
                         }
                         cntx.Commit();
                     }
+                    else
+                    {
+                        cntx.Rollback();
+                        throw new DBConcurrencyException("The meeting has been modified since it was loaded.");
+                    }
                 }
                 catch (SqlException)
                 {
