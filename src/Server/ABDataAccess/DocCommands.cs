@@ -127,7 +127,7 @@ namespace SelraNia.Server.Data
       var dataset = new List<long>();
       string sqlScript = string.Format("SELECT D.DocID AS [EntityID] FROM ABDocs D " +
                                             "INNER JOIN ABCustomFields CF ON CF.DocID = D.DocID AND CF.FieldID = {0} " +
-                                            "WHERE CustomTemplateID = {1} AND (CF.StringValue LIKE '%|{2}%' OR CF.StringValue LIKE '%|{2}||%')", linkedFieldID, templateID, docID);
+                                            "WHERE CustomTemplateID = {1} AND (CF.StringValue LIKE '%|{2}' OR CF.StringValue LIKE '%|{2}||%')", linkedFieldID, templateID, docID);
       Log.GetLog().Debug("GetLinkedDocIDsByItem - SQL:" + sqlScript);
       command.CommandText = sqlScript;
       command.CommandType = CommandType.Text;
@@ -2056,7 +2056,7 @@ namespace SelraNia.Server.Data
       SqlCommand command = CustomSqlCommand();
       command.CommandText = sql;
       command.Parameters.Add(new SqlParameter("@Reference", SqlDbType.NVarChar, -1)).Value = itemreference ?? string.Empty;
-      poolDeleteAttachmentsList = new CommandPool("poolDeleteAttachmentsList", command);
+      CommandPool deleteAttachmentsListPool = new CommandPool("poolDeleteAttachmentsList", command);
 
       using (ConnectionContext context = ConnectionContext.Current)
       {
@@ -2064,7 +2064,7 @@ namespace SelraNia.Server.Data
         {
           context.Open();
           context.BeginTransaction();
-          using (PooledCommand listCommand = poolDeleteAttachmentsList.GetCommand())
+          using (PooledCommand listCommand = deleteAttachmentsListPool.GetCommand())
           {
             DataTable table = new DataTable();
             CommandUtils.ExecuteQuery(listCommand, table);
