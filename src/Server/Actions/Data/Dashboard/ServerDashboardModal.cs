@@ -275,6 +275,7 @@ namespace SelraNia.Server.Data.Dashboard
         }
         public void SaveSolutionRights(long solutionID, int accessRight, List<SolutionRight> solutionRights)
         {
+            solutionRights = solutionRights ?? new List<SolutionRight>();
             Log.Debug("Entering SaveSolutionRights parameters are: PrincipalIDs: " + String.Join(", ", solutionRights.Select(s => s.PrincipalID.ToString())));
 
             NPoco.Database db = WebModal.Modal.GetDB(false);
