@@ -146,10 +146,9 @@ namespace SelraNia.Server.AdminConsole
 		public static void ValidateFileExtension(HttpPostedFile file, List<string> allowedExtensions)
 		{
 			Log.ServerLog.Debug(string.Format("Entering ValidateFileExtension, file name: {0}, allowedExtensions {1}", file.FileName, string.Join(",", allowedExtensions.ToArray())));
-			string extension = Path.GetExtension(file.FileName);
-			foreach (string allowedExtension in allowedExtensions)
+			string extension = Path.GetExtension(file.FileName).TrimStart('.');
 			{
-				if (extension == allowedExtension)
+				if (!allowedExtensions.Any(allowedExtension => string.Equals(extension, allowedExtension, StringComparison.OrdinalIgnoreCase)))
 				{
 					throw new Exception(string.Format(Strings.ErrorWithFileType, extension, string.Join(",", allowedExtensions.ToArray())));
 				}
