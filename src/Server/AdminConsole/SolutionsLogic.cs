@@ -53,6 +53,7 @@ namespace SelraNia.Server.AdminConsole
                 {
                     Log.GetLog().DebugFormat("Changing field label: TemplateID: {0}, FieldID: {1}", tmpFieldsLabel.TemplateID, tmpFieldsLabel.FieldID);
                     tmpFieldsLabel.TemplateID = GetNewTemplateID(tmpFieldsLabel.TemplateID, templatesDic);
+                    long origFieldId = tmpFieldsLabel.FieldID;
                     tmpFieldsLabel.FieldID = GetNewFieldID(tmpFieldsLabel.FieldID, fieldsDic);
 
                     if (!string.IsNullOrEmpty(tmpFieldsLabel.ValuesLabels))
@@ -68,7 +69,7 @@ namespace SelraNia.Server.AdminConsole
                                 Log.GetLog().DebugFormat("parsing value id {0}", key);
                                 if (long.TryParse(key, out tmpLookupID))
                                 {
-                                    long newLookupId = GetNewID(tmpLookupID, fieldListSet.Contains(tmpFieldsLabel.FieldID) ? listValuesDic : lookupValuesDic, "LookupValue", fieldListSet.Contains(tmpFieldsLabel.FieldID) ? "listValuesDic" : "lookupValuesDic");
+                                    long newLookupId = GetNewID(tmpLookupID, fieldListSet.Contains(origFieldId) ? listValuesDic : lookupValuesDic, "LookupValue", fieldListSet.Contains(origFieldId) ? "listValuesDic" : "lookupValuesDic");
                                     newValuesLabels[newLookupId.ToString()] = valuesLabels[key];
                                 }
                                 else
