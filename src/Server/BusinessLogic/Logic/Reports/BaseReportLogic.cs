@@ -236,7 +236,7 @@ namespace SelraNia.Server.Logic
                                 }
                                 else
                                 {
-                                    columns.Insert(i, column);
+                                    columns.Insert(newPos, column);
                                 }
                                 colsDic = GetColumnsPosDic(columns);
                             }
@@ -602,7 +602,7 @@ namespace SelraNia.Server.Logic
 
                 if (columnName.StartsWith("ParentItem_"))
                 {
-                    fieldIDString = columnName.Split('_')[1];
+                    fieldIDString = columnName.Split('_').Last();
                     if (item.ParentItems != null && item.ParentItems.Count > 0 &&
                         item.ParentItems[0] != null && item.ParentItems[0].Fields != null)
                     {
