@@ -114,9 +114,9 @@ DistributionEventTypeEnum distributionEventType, StatusEnum previousStatus, bool
 
                 if (fromChild && distributionEventType == DistributionEventTypeEnum.Update)
                 {
-                    User princ = (User)PrincipalCache.GetPrincipal(docRight.PrincipalID);
+                    User princ = PrincipalCache.GetPrincipal(docRight.PrincipalID) as User;
 
-                    if (princ.UserType != UserTypesEnum.Server)
+                    if (princ == null || princ.UserType != UserTypesEnum.Server)
                     {
                         continue;
                     }
