@@ -24,15 +24,15 @@ namespace SelraNia.Server.Data
         /// <returns>Sql Command object</returns>
         internal static SqlCommand GetCommand(StoredProcedure procedure)
         {
-            if (!commands.ContainsKey(procedure))
+            lock (syncRoot)
             {
-                lock (syncRoot)
+                if (!commands.ContainsKey(procedure))
                 {
                     // Retrieves the command in case that the key is not exists in dictionary.
                     commands[procedure] = GetCommand(GetProcedureName(procedure));
                 }
+                return commands[procedure].Clone();
             }
-            return commands[procedure];
         }
 
 
