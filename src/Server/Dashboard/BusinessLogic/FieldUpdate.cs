@@ -457,6 +457,8 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 
         private void FilUpdateFieldDic()
         {
+            lock (UpdateFieldDic)
+            {
             if (UpdateFieldDic.Count < 1)
             {
                 UpdateFieldDic.Add("DueDate", new UpdateField(UpdateDueDate));
@@ -468,10 +470,13 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
                 UpdateFieldDic.Add("Priority", new UpdateField(UpdatePriority));
                 UpdateFieldDic.Add("Duration", new UpdateField(UpdateDuration));
             }
+            }
         }
 
         private void FilUpdateCustomFieldDic()
         {
+            lock (UpdateCustomFieldDic)
+            {
             if (UpdateCustomFieldDic.Count < 1)
             {
                 UpdateCustomFieldDic.Add(FieldDataTypeEnum.BOOLEAN, new UpdateCustomField(UpdateBool));
@@ -482,6 +487,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
                 UpdateCustomFieldDic.Add(FieldDataTypeEnum.TEXT, new UpdateCustomField(UpdateText));
                 UpdateCustomFieldDic.Add(FieldDataTypeEnum.USER, new UpdateCustomField(UpdateUser));
                 UpdateCustomFieldDic.Add(FieldDataTypeEnum.UID, new UpdateCustomField(UpdateAttachment));
+            }
             }
         }
 
