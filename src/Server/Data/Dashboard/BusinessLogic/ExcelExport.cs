@@ -21,7 +21,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
         private delegate void GetFormat(IWorksheet sheet, IRange cell, List<ItemForOldExcelLogic> item, int row, int line, List<GridColumn> columns);
 
 
-        private static Dictionary<string, GetFormat> GetFormatDic = null;
+        private Dictionary<string, GetFormat> GetFormatDic = null;
         #endregion delegate
 
         private readonly int MAX_CHAR_LENGTH = 32000;
@@ -391,7 +391,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 
                         appearsIn = appearsIn + separator + appearsInDocPair[1]; // title 
                         separator = ", ";
-                        var appearsInDocID = appearsInDocPair[appearsInDocIdColumnIndex];
+                        var appearsInDocID = appearsInDocPair[0];
                         if (string.IsNullOrEmpty(appearsInDocID))
                         {
                             break;
