@@ -39,7 +39,7 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 var template = SelraNia.Common.Entities.TemplateCache.GetTemplate(doc.CustomTemplateID);
 
-                if (template.IsRecurrent)
+                if (template != null && template.IsRecurrent)
                 {
                     try
                     {
@@ -72,7 +72,7 @@ namespace SelraNia.Server.Data.Dashboard
 			{
 				var template = SelraNia.Common.Entities.TemplateCache.GetTemplate(doc.Template.ID);
 
-				if (template.IsRecurrent)
+				if (template != null && template.IsRecurrent)
 				{
                     try
                     {
