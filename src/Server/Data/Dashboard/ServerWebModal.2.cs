@@ -314,10 +314,10 @@ where d.Status = 1 and LoginName = @0 and d.DocID IN(" + string.Join(",", docIDs
                 SetExternalFormData(out externalFormPrincipalID);
                 if (externalFormPrincipalID > 0)
                 {
-                    var sql = @"select Count(*) from ABExternalDraftItems edi inner join ABDocs d on edi.DocID = d.DocID
+                    var sql = @"select Count(distinct d.DocID) from ABExternalDraftItems edi inner join ABDocs d on edi.DocID = d.DocID
 where d.Status = 1 and LoginName = @0 and d.DocID IN(" + string.Join(",", docIDs) + ")";
                     int numberOfIdenticDraftItems = db.ExecuteScalar<int>(sql, loginName);
-                    if (numberOfIdenticDraftItems == 0)
+                    if (numberOfIdenticDraftItems == 0 || numberOfIdenticDraftItems < docIDs.Distinct().Count())
                         throw new LogicException(Strings.DeleteExternalDraftItemError, ServerErrorCodes.DeleteExternalDraftItemError);
                     Log.Debug("ArchiveItem - External form Changed principalID to " + externalFormPrincipalID);
                     accountID = userID = externalFormPrincipalID;
