@@ -208,7 +208,7 @@ namespace SelraNia.Server.Data.Dashboard
             (delegateID == 0 && docID == 0) ||
             global::SelraNia.Server.Common.StaticFields.StaticFields.ServerStaticFields.IsApplicationAdministrator) || isDispatcherItem || ignoreSecurity))
             {
-                attachment = EntityBaseCache<Attachment>.GetItem(delegateID + "_" + attachID);
+                attachment = EntityBaseCache<Attachment>.GetItem((delegateID == -1 ? PrincipalInfo.GetPrincipal().PrincipalID : delegateID) + "_" + attachID);
                 if (attachment != null)
                 {
                     var db = GetDB();
@@ -320,7 +320,7 @@ namespace SelraNia.Server.Data.Dashboard
                     }
                 }
                 if (attachment != null)
-                    EntityBaseCache<Attachment>.SaveItem(delegateID + "_" + attachID, attachment);
+                    EntityBaseCache<Attachment>.SaveItem((delegateID == -1 ? principalItem.PrincipalID : delegateID) + "_" + attachID, attachment);
             }
 
             Log.Debug("Exiting GetAttachment " +
@@ -500,7 +500,7 @@ where AL.AttachID = @AttachID";
                 throw new LogicException(Strings.NoPermissionToPerformActionsOnItem, ServerErrorCodes.PermissionDenied);
             }
 
-            if (attachment.Lock == null)
+            if (attachment == null || attachment.Lock == null)
             {
                 throw new LogicException(Strings.AttachmentNotLocked, ServerErrorCodes.AttachmentAlreadyLocked);
             }
@@ -514,6 +514,12 @@ where AL.AttachID = @AttachID";
                 attachment.Lock.PrincipalID == principalID)))
             {
                 Database db = GetDB();
+
+                var attachmentLock = db.SingleOrDefaultById<ABAttachmentLock>(lockID);
+                if (attachmentLock == null || attachmentLock.AttachID != attachID)
+                {
+                    throw new LogicException(Strings.NoPermissionToPerformActionsOnItem, ServerErrorCodes.PermissionDenied);
+                }
 
                 db.Delete<ABAttachmentLock>(lockID);
 
