@@ -117,7 +117,7 @@ INNER JOIN ABPrincipals M ON M.PrincipalID = GM.MemberID";
 	SET NOCOUNT ON
 	SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED
 
-    DECLARE @SystemUseDateTime BIT = CASE WHEN (SELECT TOP (1) SettingValue FROM ABSettings WHERE SettingKey = 'UseDateTime') = 'true' THEN 2 ELSE 1 END
+    DECLARE @SystemUseDateTime INT = CASE WHEN (SELECT TOP (1) SettingValue FROM ABSettings WHERE SettingKey = 'UseDateTime') = 'true' THEN 2 ELSE 1 END
     SELECT @DocID AS DocID, -1 AS SortOrder INTO #DocIDs	
 
     DECLARE @ItemStatus INT = (SELECT TOP (1) Status FROM ABDocs WHERE DocID = @DocID)
