@@ -136,7 +136,7 @@ namespace SelraNia.Server.Data
                 command.CommandText = "dbo.[DeleteActivities]";
                 command.CommandType = System.Data.CommandType.StoredProcedure;
                 command.Parameters.Add(new SqlParameter("@RETURN_VALUE", System.Data.SqlDbType.Int, 4, System.Data.ParameterDirection.ReturnValue, false, ((byte)(0)), ((byte)(0)), string.Empty, System.Data.DataRowVersion.Current, null));
-                command.Parameters.Add(new SqlParameter("@activityIDs", System.Data.SqlDbType.NVarChar, 255, System.Data.ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), string.Empty, System.Data.DataRowVersion.Current, null));
+                command.Parameters.Add(new SqlParameter("@activityIDs", System.Data.SqlDbType.NVarChar, -1, System.Data.ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), string.Empty, System.Data.DataRowVersion.Current, null));
                 poolDeleteActivities = new CommandPool("DeleteActivities", command);
             }
 
