@@ -166,8 +166,8 @@ namespace SelraNia.Server.AdminConsole
                     {
                         long newValue = fieldIDsDic[fieldID];
                         Log.GetLog().Debug("replacing fieldID: " + fieldID + " with: " + newValue + " in format of field " + field.FieldID + " (new value: " + fieldIDsDic[field.FieldID] + ")");
-                        field.Format = field.Format.Replace("AB_" + fieldID, "AB_" + newValue);
-                        field.Format = field.Format.Replace("ABP_" + fieldID, "ABP_" + newValue);
+                        field.Format = field.Format.Replace("[AB_" + fieldID + "]", "[AB_\u0001" + newValue + "]");
+                        field.Format = field.Format.Replace("[ABP_" + fieldID + "]", "[ABP_\u0001" + newValue + "]");
                     }
                     else
                     {
@@ -175,6 +175,7 @@ namespace SelraNia.Server.AdminConsole
                     }
                 }
 
+                field.Format = field.Format.Replace("_\u0001", "_");
                 field.Format = ReplaceLinkedFieldIDs(field.Format, fieldIDsDic);
 
                 sql += "UPDATE ABFields SET Format = N'" + field.Format.Replace("'", "''") + "' WHERE FieldID = " + fieldIDsDic[field.FieldID] + "\r\n";
@@ -263,8 +264,8 @@ namespace SelraNia.Server.AdminConsole
                     {
                         long newValue = fieldIDsDic[fieldID];
                         Log.GetLog().Debug("replacing fieldID: " + fieldID + " with: " + newValue + " in formula of field " + templateField.FieldID + " (new value: " + fieldIDsDic[templateField.FieldID] + ")");
-                        templateField.Formula = templateField.Formula.ToUpper().Replace("AB_" + fieldID, "AB_" + newValue);
-                        templateField.Formula = templateField.Formula.ToUpper().Replace("ABC_" + fieldID, "ABC_" + newValue);
+                        templateField.Formula = templateField.Formula.ToUpper().Replace("[AB_" + fieldID + "]", "[AB_\u0001" + newValue + "]");
+                        templateField.Formula = templateField.Formula.ToUpper().Replace("[ABC_" + fieldID + "]", "[ABC_\u0001" + newValue + "]");
                     }
                     else
                     {
@@ -272,6 +273,7 @@ namespace SelraNia.Server.AdminConsole
                     }
                 }
 
+                templateField.Formula = templateField.Formula.Replace("_\u0001", "_");
                 templateField.Formula = ReplaceABRBookmark(templateField.Formula, fieldIDsDic);
                 templateField.Formula = ReplaceCountFormula(templateField.Formula, fieldIDsDic);
                 templateField.Formula = ReplaceCountValueFormula(templateField.Formula, fieldIDsDic);
@@ -408,7 +410,7 @@ namespace SelraNia.Server.AdminConsole
                         {
                             for (int partNum3 = 1; partNum3 < formulaClosingBracketParts.Count; partNum3++)
                             {
-                                newFormula += formulaClosingBracketParts[partNum3];
+                                newFormula += (partNum3 > (lastFuncExists ? 2 : 1) ? ")" : "") + formulaClosingBracketParts[partNum3];
                             }
                         }
 
@@ -544,7 +546,7 @@ namespace SelraNia.Server.AdminConsole
                         {
                             for (int partNum3 = 1; partNum3 < formulaClosingBracketParts.Count; partNum3++)
                             {
-                                newFormula += formulaClosingBracketParts[partNum3];
+                                newFormula += (partNum3 > (lastFuncExists ? 2 : 1) ? ")" : "") + formulaClosingBracketParts[partNum3];
                             }
                         }
 
