@@ -726,11 +726,12 @@ namespace SelraNia.Server.Logic
                     ServerErrorCodes.InsufficientRights);
             }
 
-            long userID = settings.UserDetails[0].PrincipalID;
+            long userID = info.AccountID;
 
             if ((settings.Documents[0].RowState != DataRowState.Modified) &&
                 (settings.UI[0].RowState != DataRowState.Modified) &&
-                (!DataUtil.HasDirtyRow(settings.StatusFilter)))
+                (!DataUtil.HasDirtyRow(settings.StatusFilter)) &&
+                (!DataUtil.HasDirtyRow(settings.MyDelegates)))
             {
                 return null;
             }
