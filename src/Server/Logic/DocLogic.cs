@@ -94,7 +94,8 @@ namespace SelraNia.Server.Logic
 							descriptionHTML = string.Join("<div", descriptionHtmlArr);
 						}
 
-						builder.InsertHtml(descriptionHTML);
+						if (descriptionHTML != null)
+							builder.InsertHtml(descriptionHTML);
 
 						using (MemoryStream mspdf = new MemoryStream())
 						{
