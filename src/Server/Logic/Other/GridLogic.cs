@@ -59,7 +59,7 @@ namespace SelraNia.Server.Logic
                                     ELSE 0
 		                        END AS ChartType
 		                        ,CASE
-				                        WHEN (DR.IsCC = 3 OR DR.IsAdmin = 1) THEN DS.GridStatus
+				                        WHEN (DR.IsCC = 1 OR DR.IsAdmin = 1) THEN DS.GridStatus
 				                        ELSE ISNULL(US.GridStatus,D.Status)
 			                        END AS Status
 		                        ,ISNULL(DP.FolderID,100) AS FolderID
