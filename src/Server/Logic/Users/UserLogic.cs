@@ -316,7 +316,7 @@ For further assistance please contact the SelraNia helpdesk at [REPLY_EMAIL].";
 			{
 				userDetails.SetIfDirty(UserDetailsValidFields.UserType, userEntity.UserType, (UserTypesEnum)row.UserType);
 			}
-			if (row.UserType == (int)UserTypesEnum.SharedMailbox)
+			if (!row.IsUserTypeNull() && row.UserType == (int)UserTypesEnum.SharedMailbox)
 			{
 				long[] userDelegates;
 				bool needsDelegatesUpdate = updateUserDelegates(userID, ds, out userDelegates);
