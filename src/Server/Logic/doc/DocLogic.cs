@@ -702,6 +702,8 @@ namespace SelraNia.Server.Logic
                 const long principalID = 1;
                 var session = CommonSessionInfo.GetThreadSession();
                 PrincipalInfo.SetThreadSession(1, 1);
+                try
+                {
 
                 var templates = SelraNia.Server.Data.Dashboard.TemplateModal.Modal.GetTemplates(principalID, false, false);
                 foreach (var item in otherItems)
@@ -722,7 +724,18 @@ namespace SelraNia.Server.Logic
                     }
                 }
 
-                PrincipalInfo.SetThreadSession(session.AccountID, session.UserID);
+                }
+                finally
+                {
+                    if (session != null)
+                    {
+                        PrincipalInfo.SetThreadSession(session.AccountID, session.UserID);
+                    }
+                    else
+                    {
+                        CommonSessionInfo.SetThreadSession(null);
+                    }
+                }
             }
         }
 
