@@ -401,7 +401,7 @@ namespace SelraNia.Server.Data.Dashboard
             }
             else if (field.DataType == (int)FieldDataTypeEnum.Multiples)
             {
-                string[] ids = fieldValue.Key.Split(',');
+                string[] ids = (fieldValue.Key ?? string.Empty).Split(',');
                 foreach (string id in ids)
                 {
                     long lookupID = 0;
