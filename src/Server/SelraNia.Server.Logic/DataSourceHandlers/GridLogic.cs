@@ -52,7 +52,7 @@ namespace SelraNia.Server.Logic
 
                         if (String.IsNullOrEmpty(value2))
                         {
-                            return 1;
+                            return String.IsNullOrEmpty(value1) ? 0 : 1;
                         }
                         if (String.IsNullOrEmpty(value1))
                         {
@@ -254,7 +254,7 @@ namespace SelraNia.Server.Logic
 
                         if (String.IsNullOrEmpty(value2))
                         {
-                            return 1;
+                            return String.IsNullOrEmpty(value1) ? 0 : 1;
                         }
                         if (String.IsNullOrEmpty(value1))
                         {
@@ -372,7 +372,7 @@ namespace SelraNia.Server.Logic
         {
             if (string.IsNullOrEmpty(value2))
             {
-                return 1;
+                return string.IsNullOrEmpty(value1) ? 0 : 1;
             }
             if (string.IsNullOrEmpty(value1))
             {
@@ -414,7 +414,7 @@ namespace SelraNia.Server.Logic
 
             if (String.IsNullOrEmpty(value22))
             {
-                return 1;
+                return String.IsNullOrEmpty(value11) ? 0 : 1;
             }
             if (String.IsNullOrEmpty(value11))
             {
@@ -455,7 +455,7 @@ namespace SelraNia.Server.Logic
 
             if (String.IsNullOrEmpty(value22))
             {
-                return 1;
+                return String.IsNullOrEmpty(value11) ? 0 : 1;
             }
             if (String.IsNullOrEmpty(value11))
             {
