@@ -660,7 +660,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
                 {
                     authHeader = authHeader.Substring("Basic".Length).Trim();
                     byte[] credentialBuffer = Convert.FromBase64String(authHeader);
-                    authHeader = System.Text.Encoding.UTF7.GetString(credentialBuffer);
+                    authHeader = System.Text.Encoding.UTF8.GetString(credentialBuffer);
                     var username = authHeader.Split(':')[0];
                     var password = authHeader.Split(new[] { ':' }, 2)[1];
                     return new User(username, password);
