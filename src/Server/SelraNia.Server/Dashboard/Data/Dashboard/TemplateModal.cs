@@ -264,7 +264,7 @@ WHERE A.AttachType = 10", query);
 			    AND NA.DocType = @DocType
 			    AND NA.Interface = @Interface
                 ";
-                ABNotificationAttachment notificationAttachment = db.SingleOrDefault<ABNotificationAttachment>(notificationqueryText, query);
+                ABNotificationAttachment notificationAttachment = db.FirstOrDefault<ABNotificationAttachment>(notificationqueryText, query);
                 if (notificationAttachment != null)
                 {
                     attach = db.SingleOrDefaultById<ABAttachment>(notificationAttachment.AttachID);
