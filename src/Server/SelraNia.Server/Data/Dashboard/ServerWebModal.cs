@@ -57,7 +57,7 @@ namespace SelraNia.Server.Data.Dashboard
 	SET NOCOUNT ON
 	SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED
 
-    DECLARE @SystemUseDateTime BIT = CASE WHEN (SELECT TOP (1) SettingValue FROM ABSettings WHERE SettingKey = 'UseDateTime') = 'true' THEN 2 ELSE 1 END
+    DECLARE @SystemUseDateTime INT = CASE WHEN (SELECT TOP (1) SettingValue FROM ABSettings WHERE SettingKey = 'UseDateTime') = 'true' THEN 2 ELSE 1 END
 	
     SELECT Value AS DocID
 	INTO #MainDocIDs
@@ -348,7 +348,7 @@ DECLARE @PrincipalID BigInt = {p.Get<long>("PrincipalID")}" : "");
 
                 List<UserRoleEnum?> allowedRoles = new List<UserRoleEnum?> { UserRoleEnum.Moderator, UserRoleEnum.Operator, UserRoleEnum.User };
                 PrincipalItem principal = DashboardModal.Modal.GetPrincipal(form.CreateBy.ID, true, false);
-                if (principal == null || allowedRoles.Find(r => r.ToString() == principal.Role) != null)
+                if (principal == null || allowedRoles.Find(r => r.ToString() == principal.Role) == null)
                 {
                     throw new LogicException(Strings.InvalidRoleInitiator, ServerErrorCodes.MissingMendatoryField);
                 }
@@ -401,13 +401,20 @@ DECLARE @PrincipalID BigInt = {p.Get<long>("PrincipalID")}" : "");
                 {
                     if (isDuplicated)
                     {
-                        ABAttachment attach = db.SingleById<ABAttachment>(form.Header.ID);
-                        attach.AttachID = -1;
-                        f.HeaderID = Convert.ToInt64(db.Insert(attach));
+                        ABAttachment attach = null;
+                        if (form.Header.ID > -1)
+                        {
+                            attach = db.SingleById<ABAttachment>(form.Header.ID);
+                            attach.AttachID = -1;
+                            f.HeaderID = Convert.ToInt64(db.Insert(attach));
+                        }
 
-                        attach = db.SingleById<ABAttachment>(form.Footer.ID);
-                        attach.AttachID = -1;
-                        f.FooterID = Convert.ToInt64(db.Insert(attach));
+                        if (form.Footer.ID > -1)
+                        {
+                            attach = db.SingleById<ABAttachment>(form.Footer.ID);
+                            attach.AttachID = -1;
+                            f.FooterID = Convert.ToInt64(db.Insert(attach));
+                        }
                     }
                     form.FormID = Convert.ToInt64(db.Insert(f));
                 }
