@@ -228,8 +228,15 @@ namespace SelraNia.Server.Data.Dashboard
                         }
                         else
                         {
-                            flabel.TemplateID = templateID;
-                            db.Insert(flabel);
+                            var newFieldLabel = new ABFieldsLabel()
+                            {
+                                FieldID = flabel.FieldID,
+                                Name = flabel.Name,
+                                Labels = flabel.Labels,
+                                ValuesLabels = flabel.ValuesLabels,
+                                TemplateID = templateID
+                            };
+                            db.Insert(newFieldLabel);
                         }
                     }
                 }
@@ -401,6 +408,11 @@ namespace SelraNia.Server.Data.Dashboard
                     {
                         nextChildFields.Add(f);
                     }
+                }
+                if (nextChildFields.Count == childFields.Count)
+                {
+                    sortedFields.AddRange(nextChildFields);
+                    break;
                 }
                 childFields = new List<Field>(nextChildFields);
             }
