@@ -87,6 +87,7 @@ namespace SelraNia.Server.Logic
 	            if (childProcessItems.Count > 0)
 	            {
 	                List<ProcessItem> recursiveRetItems = GetProcessItems(childItem, direction, linkType, ref level);
+	                level -= direction;
 	                retItems.AddRange(recursiveRetItems);
 	            }
 	        }
