@@ -105,6 +105,10 @@ namespace SelraNia.Server.Logic
 						}
 					}
 					Principal owner = PrincipalLogic.GetValidPrincipal(details.OwnerID);
+					if (details.InheritsFrom == 0)
+					{
+						validateAccountRightOnOwner(owner, account);
+					}
 
 					if (details.DataType != types.FieldDataTypeEnum.Lookup && details.LookupParentID != 0)
 					{
@@ -226,6 +230,7 @@ namespace SelraNia.Server.Logic
 							throw new logs.LogicException(SelraNia.Shared.Resources.Messages.Errors.ErrorFieldChangeOwnerInherits, logs.ServerErrorCodes.InvalidFieldChange); //"Cannot change a field's owner if it has InheritsFrom property set to a template."
 						}
 						Principal newOwner = PrincipalLogic.GetValidPrincipal(details.OwnerID);
+						validateAccountRightOnOwner(newOwner, account);
 						
 					}
 
@@ -313,7 +318,7 @@ namespace SelraNia.Server.Logic
 
 						if (accessRights[i] == types.FieldAccessRightsEnum.None)
 						{
-							if (!field.HasRight(principalIDs[i], types.FieldAccessRightsEnum.Delete))
+							if (!field.HasRight(account, types.FieldAccessRightsEnum.Delete))
 							{
 								throw new logs.LogicException(string.Format(SelraNia.Shared.Resources.Messages.Errors.ErrorFieldNoRightForRemove, principalID), logs.ServerErrorCodes.InsufficientRights); //Account has no right to remove access rights for account {0}.
 							}
@@ -502,6 +507,8 @@ namespace SelraNia.Server.Logic
 		public void SetFieldDefaultLookups(long fieldID, long[] lookupIDs, bool[] isDefault)
 		{
 			Field field = GetValidField(fieldID);
+			types.CommonSessionInfo sessionInfo = types.CommonSessionInfo.GetThreadSession();
+			ValidateAccountCanUpdate(PrincipalCache.GetPrincipal(sessionInfo.AccountID), field);
 			switch (field.DataType)
 			{
 				case SelraNia.Common.Types.FieldDataTypeEnum.Lookup:
@@ -661,7 +668,7 @@ namespace SelraNia.Server.Logic
 				#endregion
 
 				#region Min Value
-				if (hasDefault && numSettings["AB_Numeric_MinValue"] != null)
+				if (numSettings["AB_Numeric_MinValue"] != null)
 				{
 					try
 					{
@@ -679,7 +686,7 @@ namespace SelraNia.Server.Logic
 				}
 				#endregion
 				#region Max Value
-				if (hasDefault && numSettings["AB_Numeric_MaxValue"] != null)
+				if (numSettings["AB_Numeric_MaxValue"] != null)
 				{
 					try
 					{
@@ -701,7 +708,7 @@ namespace SelraNia.Server.Logic
 				#endregion
 
 				#region Decimal Digits
-				if (hasDefault && numSettings["AB_Numeric_DecimalDigits"] != null)
+				if (numSettings["AB_Numeric_DecimalDigits"] != null)
 				{
 					try
 					{
