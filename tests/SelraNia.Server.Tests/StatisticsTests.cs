@@ -13,6 +13,8 @@ namespace SelraNia.Server.Tests
 		public void DeleteStatistic_TurnsTheUsersStatisticOff()
 		{
 			DashboardCall call = new DashboardCall();
+			// the statistics' cache, which the delete updates, is made outside the request (Mono's System.Web can't make it in one)
+			EntityBaseCache<Statistic>.RemoveItem(12);
 			call.Db.Answer(FakeDb.Rows("StatisticID,Active,CreatedBy,Name", new object[] { 12, true, 5, "Open by month" }));
 
 			string answer = call.Run(new DeleteStatisticHandler().HandleRequest, "Key=DeleteStatistic&StatisticID=12");

@@ -414,6 +414,12 @@ AND
                 var statistic = db.SingleById<ABStatistic>(statisticID);
                 statistic.Active = false;
                 db.Save(statistic);
+                EntityBaseCache<Shared.Web.Common.Entities.Statistic>.SaveItem(statisticID, null);
+                var cachedStats = EntityBaseCache<Shared.Web.Common.Entities.Statistic>.GetItems(delegateID);
+                if (cachedStats is object)
+                {
+                    EntityBaseCache<Shared.Web.Common.Entities.Statistic>.SaveItems(delegateID, cachedStats.Where(x => x.StatisticID != statisticID).ToList());
+                }
             }
             Log.Debug("Exiting DeleteStatistic");
             return statisticID;
