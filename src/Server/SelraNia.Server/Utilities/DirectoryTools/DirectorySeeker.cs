@@ -45,7 +45,7 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                 if (exact)
                     searcher.SearchScope = SearchScope.Subtree;
                 searcher.SizeLimit = maxResults;
-                SearchResultCollection results = searcher.FindAll();
+                using (searcher) using (SearchResultCollection results = searcher.FindAll())
                 foreach (SearchResult result in results)
                     using (DirectoryEntry entry = result.GetDirectoryEntry())
                         if (DirectoryHelper.IsEntryUser(entry) || DirectoryHelper.IsEntryGroup(entry))
@@ -90,7 +90,7 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                 if (exact)
                     searcher.SearchScope = SearchScope.Subtree;
                 searcher.SizeLimit = maxResults;
-                SearchResultCollection results = searcher.FindAll();
+                using (searcher) using (SearchResultCollection results = searcher.FindAll())
                 foreach (SearchResult result in results)
                     using (DirectoryEntry entry = result.GetDirectoryEntry())
                         if (DirectoryHelper.IsEntryUser(entry) || DirectoryHelper.IsEntryGroup(entry))
@@ -98,7 +98,7 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                             DirectoryObject directoryObject = new DirectoryObject(entry);
                             if (directoryObject.IsGroup)
                                 directoryObject.Members.AddRange(EnumerateGroupMembers(entry, new List<string>() { entry.NativeGuid }));
-                            if (!exact || (directoryObject.AccountName == query || directoryObject.EmailAddress == query))
+                            if (!exact || (string.Equals(directoryObject.AccountName, query, StringComparison.OrdinalIgnoreCase) || string.Equals(directoryObject.EmailAddress, query, StringComparison.OrdinalIgnoreCase)))
                                 directoryObjectsList.Add(directoryObject);
                         }
 
@@ -135,6 +135,9 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                     case ')':
                         builder.Append("\\29");
                         break;
+                    case '*':
+                        builder.Append("\\2a");
+                        break;
                     case '\0':
                         builder.Append("\\00");
                         break;
@@ -169,7 +172,7 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                 DirectorySearcher searcher = new DirectorySearcher(root, filter);
                 searcher.SearchScope = SearchScope.Subtree;
                 searcher.SizeLimit = maxResults;
-                SearchResultCollection results = searcher.FindAll();
+                using (searcher) using (SearchResultCollection results = searcher.FindAll())
                 foreach (SearchResult result in results)
                     using (DirectoryEntry entry = result.GetDirectoryEntry())
                         if (DirectoryHelper.IsEntryUser(entry) || DirectoryHelper.IsEntryGroup(entry))
@@ -354,7 +357,7 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                 searcher.PropertiesToLoad.AddRange(PropertyNames.ADProperties.Values.ToArray());
             }
             searcher.PageSize = 1000; // fetch 1000 rows each time, without this we can't get more than 1000
-            SearchResultCollection results = searcher.FindAll();
+            using (root) using (searcher) using (SearchResultCollection results = searcher.FindAll())
             foreach (SearchResult result in results)
             {
                 ResultPropertyValueCollection samVal = result.Properties["sAMAccountType"];
