@@ -114,8 +114,10 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                     return;
                 }
                 string[] propertiesToLoad = new string[] { "lockouttime", "userAccountControl" };
-                DirectorySearcher search = new DirectorySearcher(userDomain.GetDirectoryEntry(), "(SAMAccountName=" + DirectorySeeker.EscapeFilterValue(currentUserName) + ")", propertiesToLoad);
-                SearchResultCollection results = search.FindAll();
+                using (DirectoryEntry domainEntry = userDomain.GetDirectoryEntry())
+                using (DirectorySearcher search = new DirectorySearcher(domainEntry, "(SAMAccountName=" + DirectorySeeker.EscapeFilterValue(currentUserName) + ")", propertiesToLoad))
+                using (SearchResultCollection results = search.FindAll())
+                {
                 if (results.Count == 0)
                 {
                     Log.Error($"user {currentUserName} doesnt exist in domain {userDomain.Name}, Exiting IsUserLocked");
@@ -153,6 +155,7 @@ namespace SelraNia.Server.Utilities.DirectoryTools
                                 break;
                         }
                     }
+                }
                 }
             }
             catch (Exception ex)
