@@ -334,7 +334,7 @@ namespace SelraNia.Server.Common.Helpers
 		{
             string value = "";
 
-            if (item.ModifiedOn.HasValue && item.Status == (long)StatusEnum.Completed)
+            if (item.ModifiedOn.HasValue && (item.Status == (long)StatusEnum.Completed || item.Status == (long)StatusEnum.CompletedAfterDueDate))
 		    {
 		        value = GetDateString(item.ModifiedOn);
             }
@@ -370,7 +370,7 @@ namespace SelraNia.Server.Common.Helpers
 		{
 		    string value = "";
 
-            if (!string.IsNullOrWhiteSpace(value))
+            if (!string.IsNullOrWhiteSpace(item.AppearsIn))
             {
                 string[] apprArr = item.AppearsIn.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
                 string s1 = "";
@@ -484,7 +484,7 @@ namespace SelraNia.Server.Common.Helpers
         private string LateTimeFormatter(Item item, ColumnItem column)
         {
             string value = "";
-            if (item.Status != (int)StatusEnum.Completed && item.Status != (int)StatusEnum.CompletedAfterDueDate)
+            if (item.DueDate.HasValue && item.Status != (int)StatusEnum.Completed && item.Status != (int)StatusEnum.CompletedAfterDueDate)
             {
                 var dDueDate = item.DueDate.Value;
                 var lateTime = Convert.ToInt32((DateTime.UtcNow.Date - dDueDate).TotalDays);
@@ -540,7 +540,7 @@ namespace SelraNia.Server.Common.Helpers
             {
                 //! fix html for rich fields:
                 if (value.Length > MAX_CHAR_LENGTH)
-                    value = FixHtml(value).Substring(0, MAX_CHAR_LENGTH);
+                    value = FixHtml(value).Substring(0, Math.Min(FixHtml(value).Length, MAX_CHAR_LENGTH));
                 value = FixUsersNames(value);
                 value = FixHtml(value);
             }
@@ -592,7 +592,7 @@ namespace SelraNia.Server.Common.Helpers
                             var val = item.ParentItems[0].Fields[column.FieldID.ToString()].Value;
                             value = val;
                             if (value != null && value.Length > MAX_CHAR_LENGTH)
-                                value = FixHtml(value).Substring(0, MAX_CHAR_LENGTH);
+                                value = FixHtml(value).Substring(0, Math.Min(FixHtml(value).Length, MAX_CHAR_LENGTH));
                         }
                     }
                     value = FixHtml(value);
@@ -613,7 +613,7 @@ namespace SelraNia.Server.Common.Helpers
                             var val = item.ParentItems[0].Fields[column.Name].Value;
                             value = val;
                             if (value != null && value.Length > MAX_CHAR_LENGTH)
-                                value = FixHtml(value).Substring(0, MAX_CHAR_LENGTH);
+                                value = FixHtml(value).Substring(0, Math.Min(FixHtml(value).Length, MAX_CHAR_LENGTH));
                         }
                     }
                     value = FixHtml(value);
@@ -632,7 +632,7 @@ namespace SelraNia.Server.Common.Helpers
                     var val = item.ParentItems[0].Fields[column.Name].Value;
                     value = val;
                     if (value != null && value.Length > MAX_CHAR_LENGTH)
-                        value = FixHtml(value).Substring(0, MAX_CHAR_LENGTH);
+                        value = FixHtml(value).Substring(0, Math.Min(FixHtml(value).Length, MAX_CHAR_LENGTH));
                 }
             }
             value = FixHtml(value);
@@ -647,7 +647,7 @@ namespace SelraNia.Server.Common.Helpers
                  if (item.ParentItems[0].Fields.ContainsKey(column.FieldID.ToString()))
                  {
                      ParentFieldValue val = item.ParentItems[0].Fields[column.FieldID.ToString()];
-                    value = Server.Common.Resources.Strings.ResourceManager.GetString("YesNo" + val, Server.Common.Resources.Strings.Culture);
+                    value = Server.Common.Resources.Strings.ResourceManager.GetString("YesNo" + val.Value, Server.Common.Resources.Strings.Culture);
                 }
             }
 
