@@ -28,19 +28,23 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             private const int minutesToCache = 10;
 
             static Dictionary<string, FieldsCacheValue> fieldsDic = new Dictionary<string, FieldsCacheValue>();
+            private static readonly object cacheLock = new object();
             /// <summary>
             /// Gets the fields from the cache
             /// </summary>
             public static List<string> Get(string key)
             {
                 List<string> retVal = null;
-                if (fieldsDic.ContainsKey(key))
+                lock (cacheLock)
                 {
-                    FieldsCacheValue fieldsCacheValue = fieldsDic[key];
-                    if (fieldsCacheValue.CacheTime.AddMinutes(minutesToCache) > DateTime.Now)
-                        retVal = fieldsCacheValue.Fields;
-                    else
-                        fieldsDic.Remove(key);
+                    if (fieldsDic.ContainsKey(key))
+                    {
+                        FieldsCacheValue fieldsCacheValue = fieldsDic[key];
+                        if (fieldsCacheValue.CacheTime.AddMinutes(minutesToCache) > DateTime.Now)
+                            retVal = fieldsCacheValue.Fields;
+                        else
+                            fieldsDic.Remove(key);
+                    }
                 }
                 return retVal;
             }
@@ -50,7 +54,10 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             /// </summary>
             public static void Add(string key, List<string> fields)
             {
-                fieldsDic[key] = new FieldsCacheValue() { CacheTime = DateTime.Now, Fields = fields };
+                lock (cacheLock)
+                {
+                    fieldsDic[key] = new FieldsCacheValue() { CacheTime = DateTime.Now, Fields = fields };
+                }
             }
 
             /// <summary>
@@ -59,12 +66,15 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             public static void Flush()
             {
 
-                List<string> keysArr = new List<string>(fieldsDic.Keys);
-                foreach (string key in keysArr)
+                lock (cacheLock)
                 {
-                    if (fieldsDic[key].CacheTime.AddMinutes(minutesToCache) < DateTime.Now)
+                    List<string> keysArr = new List<string>(fieldsDic.Keys);
+                    foreach (string key in keysArr)
                     {
-                        fieldsDic.Remove(key);
+                        if (fieldsDic[key].CacheTime.AddMinutes(minutesToCache) < DateTime.Now)
+                        {
+                            fieldsDic.Remove(key);
+                        }
                     }
                 }
             }
@@ -1305,7 +1315,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
             if (field != null && field.Key != null)
             {
                 users = field.Key.Split(new string[] {","}, StringSplitOptions.RemoveEmptyEntries);
-                if (!long.TryParse(users[0], out longID))
+                if (users.Length > 0 && !long.TryParse(users[0], out longID))
                 {
                     //users is a list of user emails...convert it to a list of user IDs...
                     users = AdminConsole.AdminModal.UsersLogic.UsersIdsByStrEmails(string.Join(",",users)).ConvertAll<string>(x => x.ToString()).ToArray();
