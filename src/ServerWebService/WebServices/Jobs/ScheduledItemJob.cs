@@ -377,6 +377,10 @@ namespace SelraNia.Server.Jobs
             {
                 long userId = item.From.ID;
                 item = WebModal.Modal.SaveItem(userId, item, out String errorMessage);
+                if (item == null || !String.IsNullOrEmpty(errorMessage))
+                {
+                    throw new Exception(String.Format("Saving scheduled item for parent {0} failed: {1}", parentDocID, errorMessage));
+                }
             }
 
             Log.GetLog().Debug(string.Format("Exiting CreateItem, DocID: {0}",item.DocID));
