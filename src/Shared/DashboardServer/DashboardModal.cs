@@ -165,9 +165,11 @@ namespace SelraNia.Server.Data.Dashboard
                         }
                     }
 
-                    if (dashboardType == ModuleTypeEnum.Group && groupID == -1 && groups.GroupNames.Count > 0)
+                    if (dashboardType == ModuleTypeEnum.Group && groupID == -1)
                     {
-                        groupID = groups.GroupNames.First().ID;
+                        var defaultGroups = groups ?? WebModal.Modal.GetGroups(delegateID);
+                        if (defaultGroups != null && defaultGroups.GroupNames.Count > 0)
+                            groupID = defaultGroups.GroupNames.First().ID;
                     }
                     if (dashboardType != ModuleTypeEnum.Group)
                     {
