@@ -176,7 +176,7 @@ namespace SelraNia.Server.Data.Dashboard.Converters
                 switch (field.DataType)
                 {
                     case DbType.Int:
-                        customField.IntValue = (i.Key == "1") ? 1 : 0;
+                        customField.IntValue = GetInt(i.Key);
                         customField.FieldDisplayString = customField.IntValue.ToString();
                         break;
                     case DbType.Date:
