@@ -280,8 +280,10 @@ namespace SelraNia.Server.Logic {
                     long intValue;
                     if (Int64.TryParse(value, out intValue))
                         fldNewValues.Add(DocHelper.TranslateLookupValue(field, intValue));
-                    else
+                    else {
+                        fldOldValues.RemoveAt(fldOldValues.Count - 1);
                         return false;
+                    }
                     break;
             }
             fldCaption.Add(Activity.CreateFieldCaption(field));
@@ -333,7 +335,7 @@ namespace SelraNia.Server.Logic {
                             if (!isNew) {
                                 fldCaption.Add("TO_RECIPIENTS");
                                 fldNewValues.Add(GetUserNameList(doc.DocUsers(DocRightsEnum.drTo)));
-                                fldOldValues.Add(GetUserNameList(csvString.Split(new[] { ',' }).Select(u => long.Parse(u)).ToArray()));
+                                fldOldValues.Add(GetUserNameList(csvString.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(u => long.Parse(u)).ToArray()));
                             }
                             valueChanged = true;
 
@@ -371,7 +373,7 @@ namespace SelraNia.Server.Logic {
                             if (!isNew) {
                                 fldCaption.Add("CC_RECIPIENTS");
                                 fldNewValues.Add(GetUserNameList(doc.DocUsers(DocRightsEnum.drCC)));
-                                fldOldValues.Add(GetUserNameList(csvString.Split(new[] { ',' }).Select(u => long.Parse(u)).ToArray()));
+                                fldOldValues.Add(GetUserNameList(csvString.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(u => long.Parse(u)).ToArray()));
                             }
                             valueChanged = true;
 
@@ -406,8 +408,8 @@ namespace SelraNia.Server.Logic {
                         //if duration was changed, also log this under the activity
                         if (!isNew) {
                             fldCaption.Add("DURATION");
-                            fldNewValues.Add(duraStr);
-                            fldOldValues.Add(fieldValue);
+                            fldOldValues.Add(duraStr);
+                            fldNewValues.Add(fieldValue);
                         }
                         valueChanged = true;
                         string stype = hourDisplay ? "HOUR" : "DAY";
@@ -434,17 +436,17 @@ namespace SelraNia.Server.Logic {
                         if (DateTime.TryParseExact(fieldValue, Config.JSONDate, null, DateTimeStyles.None, out recurDate) && doc.StartDate != recurDate) {
                             if (!isNew) {
                                 fldCaption.Add("DATE_START");
-                                fldOldValues.Add(Activity.DateToString(recurDate, !useDateTime));
-                                fldNewValues.Add(Activity.DateToString(doc.StartDate, !useDateTime));
+                                fldNewValues.Add(Activity.DateToString(recurDate, !useDateTime));
+                                fldOldValues.Add(Activity.DateToString(doc.StartDate, !useDateTime));
                             }
                             valueChanged = true;
                             string stype = useDateTime ? "HOUR" : "DAY";
 
                             sql = "\r\nUPDATE ABTasks\r\nSET DueDate = DATEADD(" + stype + ",\r\n" +
                                   "(\r\n\tSELECT DATEDIFF(" + stype + ", StartDate, DueDate)\r\n\tFROM ABTasks t INNER JOIN ABDocs d ON t.DocID = " + docID + " AND t.DocID = d.DocID\r\n)\r\n," +
-                                  "N'" + recurDate + "')\r\n" +
+                                  "N'" + recurDate.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "')\r\n" +
                                   "WHERE DocID = " + docID + "\r\n\r\n" +
-                                  "UPDATE ABDocs\r\nSET StartDate = N'" + recurDate + "'\r\nWHERE DocID = " + docID + "\r\n\r\n";
+                                  "UPDATE ABDocs\r\nSET StartDate = N'" + recurDate.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "'\r\nWHERE DocID = " + docID + "\r\n\r\n";
                         }
                     }
                     break;
