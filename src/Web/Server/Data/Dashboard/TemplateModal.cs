@@ -335,7 +335,7 @@ else
 
 			template.Fields.ForEach(i =>
 			{
-				FieldRight currentFr = template.FieldsRights.Find(fr => fr.FieldID == i.FieldID && fr.PrincipalID == i.CreatedBy);
+				FieldRight currentFr = template.FieldsRights.Find(fr => (fr.FieldID == i.FieldID || (fr.FieldID < 0 && dic.ContainsKey(fr.FieldID) && dic[fr.FieldID] == i.FieldID)) && fr.PrincipalID == i.CreatedBy);
 				if (currentFr == null && dicIsNewField.ContainsKey(i.FieldID) && dicIsNewField[i.FieldID])
 				{
 					template.FieldsRights.Add(new FieldRight()
@@ -376,7 +376,7 @@ else
 					foreach (TemplateRight templateRight in template.TemplateRights)
 					{
 						if (templateRight.PrincipalID > 1 &&
-							template.FieldsRights.Find(fr => fr.FieldID == i.FieldID && fr.PrincipalID == templateRight.PrincipalID) == null)
+							template.FieldsRights.Find(fr => (fr.FieldID == i.FieldID || (fr.FieldID < 0 && dic.ContainsKey(fr.FieldID) && dic[fr.FieldID] == i.FieldID)) && fr.PrincipalID == templateRight.PrincipalID) == null)
 						{
 							template.FieldsRights.Add(new FieldRight()
 							{
