@@ -299,6 +299,7 @@ namespace SelraNia.Server.Logic
 						{
 							if (f.PrincipalID > 0)
 							{
+								string rawValue = f.Value;
 								string displayValue = f.PrincipalName + ": " + f.Value;
 								f.Value = displayValue;
 								i.Fields.Add(f.FieldID.ToString(), f);
@@ -308,11 +309,11 @@ namespace SelraNia.Server.Logic
 								}
 								if (i.ResponseFields[f.FieldID.ToString()].ContainsKey(f.PrincipalName))
 								{
-									i.ResponseFields[f.FieldID.ToString()][f.PrincipalName] = f.Value;
+									i.ResponseFields[f.FieldID.ToString()][f.PrincipalName] = rawValue;
 								}
 								else
 								{
-									i.ResponseFields[f.FieldID.ToString()].Add(f.PrincipalName, f.Value);
+									i.ResponseFields[f.FieldID.ToString()].Add(f.PrincipalName, rawValue);
 								}
 							}
 							else
