@@ -339,7 +339,7 @@ namespace SelraNia.Server.Common.Helpers
         {
             Log.GetLog().Debug("Replacing bookmark to Creation Date");
             string res = string.Empty;
-            if (item != null && item.From != null && item.From.ID > 0)
+            if (item != null && item.CreatedOn != null && item.From != null && item.From.ID > 0)
             {
                 PrincipalItem currPrincipal = DashboardModal.Modal.GetPrincipal(item.From.ID, false, false);
                 bool useDateTime = DashboardModal.Modal.UseDateTime(item.Template.ID);
