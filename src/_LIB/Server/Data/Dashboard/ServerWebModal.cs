@@ -141,7 +141,7 @@ namespace SelraNia.Server.Data.Dashboard
                         if (DashboardModal.Modal.IsMyEmployee(iui.PrincipalID, user) || DashboardModal.Modal.IsMyIndirectEmployee(iui.PrincipalID, user))
                         {
                             var sbrd = DashboardModal.Modal.GetPrincipal(iui.PrincipalID, false);
-                            delegates.Add(new DelegateItem { ID = user.PrincipalID, Name = sbrd.PrincipalName != null ? sbrd.PrincipalName : iui.Name, UserType = 1 });
+                            delegates.Add(new DelegateItem { ID = iui.PrincipalID, Name = sbrd.PrincipalName != null ? sbrd.PrincipalName : iui.Name, UserType = 1 });
                         }
                     }
                     item.SetProperty(ItemPropertiesEnum.SubordinateDelegatesOnActionItem, JSONHelper.ToJSON(delegates));
@@ -279,6 +279,7 @@ namespace SelraNia.Server.Data.Dashboard
             catch (Exception er)
             {
                 Log.Error($"GetUserAttachments Failed. PrincipalID:{userID}DocID{item.DocID}+", er);
+                item.Attachments = new List<Attachment>();
             }
         }
         /// <summary>
