@@ -105,7 +105,7 @@ namespace SelraNia.Server.Logic
 				{
 					if (TemplateExtra == AffectedUsersEnum.to_users.ToString())
 					{
-						if (oldDoc == null || toRecipients != null)
+						if (toRecipients != null)
 						{
 							principalIDs.AddRange(toRecipients);
 						}
@@ -118,7 +118,7 @@ namespace SelraNia.Server.Logic
 					}
 					else if (TemplateExtra == AffectedUsersEnum.cc_users.ToString())
 					{
-						if (oldDoc == null || ccRecipients != null)
+						if (ccRecipients != null)
 						{
 							principalIDs.AddRange(ccRecipients);
 						}
