@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using SelraNia.Common.Cache;
 
@@ -21,6 +22,14 @@ namespace SelraNia.Server.Data
 		public CachePerformance(string instanceName)
 		{
 			this.instanceName = instanceName;
+			try
+			{
+				initCounters();
+			}
+			catch (Exception)
+			{
+				// the counters' category is not installed on this machine
+			}
 		}
 
 		private void initCounters()
