@@ -198,7 +198,7 @@ namespace SelraNia.Server.Data
 			 
 			for (int i = 0; i < paramValues.Length; i++)
 			{
-				cmd.Parameters[i + 1].Value = paramValues[i];
+				cmd.Parameters[i + 1].Value = paramValues[i] == null ? DBNull.Value : paramValues[i];
 			}
 			ExecuteQuery(cmd, table);
 		}
@@ -207,7 +207,7 @@ namespace SelraNia.Server.Data
 			
 			for (int i = 0; i < paramValues.Length; i++)
 			{
-				cmd.Parameters[i + 1].Value = paramValues[i];
+				cmd.Parameters[i + 1].Value = paramValues[i] == null ? DBNull.Value : paramValues[i];
 			}
 			ExecuteQuery(cmd.Command, table);
 		}
