@@ -64,7 +64,7 @@ namespace SelraNia.Server.Data
 			get
 			{
 				ConnectionContext context;
-				threadContext.TryGetValue(Thread.CurrentThread, out context);
+				lock(syncRoot) threadContext.TryGetValue(Thread.CurrentThread, out context);
 
 				if(context != null)
 				{
@@ -195,7 +195,7 @@ namespace SelraNia.Server.Data
 			if(transaction != null)
 			{
 				transactionCount--;
-				if (drop)
+				if (drop && transactionCount == 0)
 				{
 					transaction.Dispose();
 					transaction = null;
@@ -307,7 +307,7 @@ namespace SelraNia.Server.Data
 		{
 			ConnectionContext context;
 
-			threadContext.TryGetValue(Thread.CurrentThread, out context);
+			lock(syncRoot) threadContext.TryGetValue(Thread.CurrentThread, out context);
 
 			if(context == null)
 				context = ConnectionContext.Current;
