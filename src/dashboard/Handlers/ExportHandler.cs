@@ -59,7 +59,10 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                 
                 // save it for future use
                 Guid guid = Guid.NewGuid();
-                ExcelFiles.Add(guid, msExcelData);
+                lock (ExcelFiles)
+                {
+                    ExcelFiles.Add(guid, msExcelData);
+                }
                    
                 // return id to client
                 var res = new StringJson<string>(guid.ToString());  
@@ -124,7 +127,10 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
 
             // save it for future use
             Guid guid2 = Guid.NewGuid();
-            ExcelFiles.Add(guid2, ms);
+            lock (ExcelFiles)
+            {
+                ExcelFiles.Add(guid2, ms);
+            }
 
             // return id to client
             var res2 = new Item2<string, string>(guid2.ToString(), exportType.ToString());
@@ -139,10 +145,15 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             Log.GetLog().Debug($"Sending {exportType.ToString()} report to client, GUID: {sGuid}");
 
             // retrieve file and send to client
-            if (ExcelFiles.ContainsKey(guid))
+            MemoryStream ms;
+            bool found;
+            lock (ExcelFiles)
             {
-                MemoryStream ms = ExcelFiles[guid];
+                found = ExcelFiles.TryGetValue(guid, out ms);
                 ExcelFiles.Remove(guid);
+            }
+            if (found)
+            {
                 
                 if (ms != null)
                 {
