@@ -263,7 +263,7 @@ namespace SelraNia.Server.Logic
                             throw new LogicException(Errors.ErrorDecisionNoPermissions, ServerErrorCodes.ActiontDocNotOwner);
                     }
                     
-                    if (doc.HasRight(ssn.AccountID, DocRightsEnum.ToRecipients))
+                    if (!doc.IsOwner && doc.HasRight(ssn.AccountID, DocRightsEnum.ToRecipients) && (doc.Flags & DocFlagsEnum.AllowUpdateCcRecipients) == 0)
                         throw new LogicException(Errors.ErrorDecisionNoPermissions, ServerErrorCodes.ActiontDocNotOwner);
 
                     String strUsers = CheckUserExist(toRecipients);
@@ -606,8 +606,9 @@ namespace SelraNia.Server.Logic
 
                     decDetails.ToRecipients = originalDecision.DocUsers(DocRightsEnum.ToRecipients);
                     decDetails.CcRecipients = originalDecision.DocUsers(DocRightsEnum.CcRecipients);
-                    decDetails.DateStart = originalDecision.StartDate > DateTime.Now ? originalDecision.StartDate : DateTime.Now;
-                    decDetails.DateDecision = originalDecision.DecidedOn > DateTime.Now ? originalDecision.DecidedOn : DateTime.Now;
+                    DateTime now = DateTime.Now;
+                    decDetails.DateStart = originalDecision.StartDate > now ? originalDecision.StartDate : now;
+                    decDetails.DateDecision = originalDecision.DecidedOn > now ? originalDecision.DecidedOn : now;
                     decDetails.DescriptionText = originalDecision.DescriptionText;
                     decDetails.DescriptionHtml = originalDecision.DescriptionHtml;
                     decDetails.Subject = originalDecision.Subject;
@@ -786,7 +787,8 @@ namespace SelraNia.Server.Logic
                             strErrors += Errors.ErrorDecisionMissingDeleteParam;
                             continue;
                         }
-                        string strResult = CanDelete(decision, ssn.AccountID, decisionDeleteParam[i]);
+                        DecisionDelete deleteParam = decisionDeleteParam == null ? null : decisionDeleteParam[i];
+                        string strResult = CanDelete(decision, ssn.AccountID, deleteParam);
                         if (!strResult.Equals(""))
                         {
                             strErrors += strResult;
@@ -796,7 +798,7 @@ namespace SelraNia.Server.Logic
                         if (!arrDeletedDecisions.Contains(decision))
                         {
                             arrDeletedDecisions.Add(decision);
-                            lstDecisionDeleteParam.Add(decisionDeleteParam[i]);
+                            lstDecisionDeleteParam.Add(deleteParam);
                         }
                     }
 
@@ -1192,7 +1194,8 @@ namespace SelraNia.Server.Logic
                         {
                             throw new LogicException(string.Format(Errors.ErrorDecisionCannotReopen, arrUnfrozenDecisions[i].EntityID), ServerErrorCodes.ActiontDocFreeze);
                         }
-                        DecisionCommands.UnfreezeDecision(arrUnfrozenDecisions[i], reopenParams[i].Comment, reopenParams[i].RichComment);
+                        int paramIndex = Array.IndexOf(decisionIDs, arrUnfrozenDecisions[i].EntityID);
+                        DecisionCommands.UnfreezeDecision(arrUnfrozenDecisions[i], reopenParams[paramIndex].Comment, reopenParams[paramIndex].RichComment);
                         dc.Add(arrUnfrozenDecisions[i].EntityID, DistributionEventTypeEnum.UpdateDetails, arrUnfrozenDecisions[i].Status);
                     }
 
@@ -1506,7 +1509,7 @@ namespace SelraNia.Server.Logic
             {
                 return string.Format(Errors.ErrorDecisionNoPermissions, decision.EntityID);
             }
-            if (decisionDeleteParam.ChangeStatusToCancel && decision.HasRight(accountID, DocRightsEnum.ToRecipients) && !decision.IsOwner)
+            if (decisionDeleteParam != null && decisionDeleteParam.ChangeStatusToCancel && decision.HasRight(accountID, DocRightsEnum.ToRecipients) && !decision.IsOwner)
             {
                 return string.Format(Errors.ErrorDecisionNoPermissions, decision.EntityID);
             }
