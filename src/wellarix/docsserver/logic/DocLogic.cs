@@ -613,8 +613,8 @@ namespace SelraNia.Server.Logic
                             continue;
 
                         DataRow[] rows = rel.ChildTable.Select(string.Format("{0}={1}", rel.ChildColumns[0].ColumnName, u.EntityID));
-                        if (rows.Length > 0)
-                            rows[0][0] = result.IDS[0].EntityID;
+                        foreach (DataRow childRow in rows)
+                            childRow[rel.ChildColumns[0]] = result.IDS[0].EntityID;
                     }
                 }
             }
