@@ -203,6 +203,64 @@ namespace SelraNia.Server.Tests
 			Assert.Equal("Buyer", cDoc.Users.FindByPrincipalID(7).JobTitle);
 		}
 
+		// A sub item's update goes on to its parent task's server users (DistributionCollection, as DistributeParents adds it): a
+		// group among the parent's owners (principal 20; 30 is a server user) is passed over, not taken for a user.
+		[Fact]
+		public void ChildUpdate_OfATaskSharedWithAGroup_IsDistributedToItsServerUser()
+		{
+			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(5, 5));
+			SelraNia.Server.Logic.DistributionCollection distribution = new SelraNia.Server.Logic.DistributionCollection();
+			try
+			{
+				OverReader(PrincipalCache.Wrapper, new GroupAndServer(), () => OverReader(DocCache.Wrapper, new TaskOfGroupAndServer(), () =>
+					distribution.Add(500, DistributionEventTypeEnum.Update, StatusEnum.InProgress, true)));
+			}
+			finally
+			{
+				CommonSessionInfo.SetThreadSession(null);
+			}
+
+			IDictionary<KeyValuePair<long, long>, SelraNia.Server.Logic.DistributionEventArgs> added = (IDictionary<KeyValuePair<long, long>, SelraNia.Server.Logic.DistributionEventArgs>)
+				typeof(SelraNia.Server.Logic.DistributionCollection).GetField("dictionary", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(distribution);
+			Assert.Equal(30, Assert.Single(added.Keys).Value);
+		}
+
+		// task 500 as EntityReader reads it, owned by group 20 and by user 30
+		private class TaskOfGroupAndServer : IEntityReader
+		{
+			public void GetEntities(long accountID, long[] ids, DataSet ds)
+			{
+				ds.Tables["ABDocs"].Load(FakeDb.Rows("DocID,DocType,TStamp", new object[] { ids[0], (int)DocTypeEnum.Task, 1 }).CreateDataReader());
+				ds.Tables["ABDocRights"].Load(FakeDb.Rows("DocID,PrincipalID,AccessRight", new object[] { ids[0], 20, (int)DocRightsEnum.Owner },
+					new object[] { ids[0], 30, (int)DocRightsEnum.Owner }).CreateDataReader());
+			}
+
+			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
+			{
+				EntityIDDataSet stamps = new EntityIDDataSet();
+				stamps.IDS.AddIDSRow(ids[0], 1);
+				return stamps;
+			}
+		}
+
+		// ABPrincipals and ABUsers as EntityReader reads them: 20 a group, any other a server user
+		private class GroupAndServer : IEntityReader
+		{
+			public void GetEntities(long accountID, long[] ids, DataSet ds)
+			{
+				ds.Tables[0].Rows.Add(ids[0], 1, ids[0] == 20 ? (int)PrincipalTypeEnum.Group : (int)PrincipalTypeEnum.User, "Principal " + ids[0]);
+				if (ids[0] != 20)
+					ds.Tables["ABUsers"].Rows.Add(ids[0], (int)UserTypesEnum.Server);
+			}
+
+			public EntityIDDataSet ValidateTimeStamps(long[] ids, DataSet ds)
+			{
+				EntityIDDataSet stamps = new EntityIDDataSet();
+				stamps.IDS.AddIDSRow(ids[0], 1);
+				return stamps;
+			}
+		}
+
 		// An item with settings rows (ABDocSettings' UserID and AccountID, as the first commit's SQL reads them): the current account's
 		// settings and ScheduledTo are its own row's (UserID = AccountID), not its delegate's (the doc cache as CacheLogic builds it).
 		[Fact]
