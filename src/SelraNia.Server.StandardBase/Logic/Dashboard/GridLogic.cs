@@ -71,7 +71,7 @@ FROM dbo.GetNewLongArrayEx(@TemplateID,',')
 		END") + @" AS ChartType
 		" + (viewItem.Query.IgnorePermissions ? ",S.GridStatus" :
                 @",CASE
-				WHEN (DR.IsCC = 3 OR DR.IsAdmin = 1) THEN DS.GridStatus
+				WHEN (DR.IsCC = 1 OR DR.IsAdmin = 1) THEN DS.GridStatus
 				ELSE US.GridStatus
 			END") + @" AS Status
 		,D.StartDate
