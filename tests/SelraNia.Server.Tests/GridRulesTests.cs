@@ -54,6 +54,17 @@ namespace SelraNia.Server.Tests
 			Assert.Contains(") AS I WHERE I.DocID IN (11,12)", sql);
 		}
 
+		// A view's condition that the parent item's folder is empty (the inbox) reads the parent through the item's ABDocChildren row.
+		[Fact]
+		public void ParentItemFolderIsEmpty_ReadsTheParentThroughTheItemsChildrenRow()
+		{
+			ViewItem view = new ViewItem();
+			view.Query.Conditions.Add(new Condition { Field = "FolderName", Operator = "ISEMPTY", ParentItem = true });
+			string sql = Query(view);
+
+			Assert.Contains("EXISTS (SELECT TOP (1) 1 FROM dbo.ABDocChildren (NOLOCK) DC WHERE DC.ChildID = I.DocID AND EXISTS (SELECT TOP (1) 1 FROM dbo.ABDocs (NOLOCK) X", sql);
+		}
+
 		// A5 (GetDocHierarchy): the item (DocID = 40), then each level's sub items with their parent, until no new one comes; the
 		// item itself has a ProcessID, by which SetItemInfo gives the others their parents.
 		[Fact]
