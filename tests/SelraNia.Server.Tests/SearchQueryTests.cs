@@ -27,6 +27,16 @@ namespace SelraNia.Server.Tests
 			Assert.EndsWith("DPU0.DeletionDate IS NULL", sql);
 		}
 
+		// Criteria on the parent or an ancestor in an OR keep the items without one that the other branch matches.
+		[Fact]
+		public void ParentAndAncestorConditions_KeepTheItemsWithoutThem()
+		{
+			string sql = Sql("Doc.Parent.ID = 9 Or Doc.Ancestor.ID = 9 Or Doc.DocType = 1");
+
+			Assert.Contains("LEFT JOIN dbo.ABDocChildren PAR0 ON PAR0.ChildID = D0.DocID", sql);
+			Assert.Contains("LEFT JOIN ABQLAncestors ANC0 ON ANC0.ChildID = D0.DocID", sql);
+		}
+
 		// A saved search that uses another one (SEARCHID) takes that one's query as a sub query.
 		[Fact]
 		public void SubSearch_IsNestedAndAMissingOneIsRefused()
