@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using SelraNia.Server.HttpHandlers.Dashboard.Handlers;
 using SelraNia.Shared.Web.Common.Entities;
 using Xunit;
@@ -24,6 +25,28 @@ namespace SelraNia.Server.Tests
 			Assert.Contains("[Name] = Open by month", call.Db.Commands[1]);
 			Assert.EndsWith("WHERE [StatisticID] = 12", call.Db.Commands[1]);
 			Assert.Equal("12", answer);
+		}
+
+		// A deleted chart leaves the statistics' cache: GetStatistic and GetStatistics (without refresh) no longer serve it.
+		[Fact]
+		public void DeleteStatistic_TakesTheStatisticOutOfTheCache()
+		{
+			DashboardCall call = new DashboardCall();
+			EntityBaseCache<Statistic>.SaveItem(12, new Statistic { StatisticID = 12 });
+			EntityBaseCache<Statistic>.SaveItems(DashboardCall.UserID, new List<Statistic> { new Statistic { StatisticID = 12 }, new Statistic { StatisticID = 13 } });
+			call.Db.Answer(FakeDb.Rows("StatisticID,Active,CreatedBy,Name", new object[] { 12, true, 5, "Open by month" }));
+			try
+			{
+				call.Run(new DeleteStatisticHandler().HandleRequest, "Key=DeleteStatistic&StatisticID=12");
+
+				Assert.Null(EntityBaseCache<Statistic>.GetItem(12));
+				Assert.Equal(13, Assert.Single(EntityBaseCache<Statistic>.GetItems(DashboardCall.UserID)).StatisticID);
+			}
+			finally
+			{
+				EntityBaseCache<Statistic>.RemoveItem(12);
+				EntityBaseCache<Statistic>.RemoveItems(DashboardCall.UserID);
+			}
 		}
 
 		// The chart's sort and properties come as objects and go to ABStatistics' Sort and Properties as their JSON, once.
