@@ -52,6 +52,27 @@ namespace SelraNia.Server.Tests
 			EntityBaseCache<Item>.RemoveItem("LightItem_" + docID);
 		}
 
+		// GetTemplate serves the cached template (its TStamp unchanged) to a user with his right on it as his own copy with that
+		// right: the cached template keeps the right it was read with, which the next user's call would otherwise change.
+		[Fact]
+		public void CachedTemplate_IsServedWithTheUsersRight_AsACopy()
+		{
+			FullTemplate cached = new FullTemplate { TemplateID = 10, AccessRight = 2, TemplateRights = { new TemplateRight { PrincipalID = DashboardCall.UserID, AccessRight = 1 } } };
+			EntityBaseCache<FullTemplate>.SaveItem(10L, cached);
+			FullTemplate template = null;
+			try
+			{
+				new DashboardCall().Run(context => template = TemplateModal.Modal.GetTemplate(DashboardCall.UserID, 10), "", "ItemsCachingTime", "720");
+			}
+			finally
+			{
+				EntityBaseCache<FullTemplate>.RemoveItem(10L);
+			}
+
+			Assert.Equal(1, template.AccessRight);
+			Assert.Equal(2, cached.AccessRight);
+		}
+
 		// GetSubItems (the database counting one child) reads an item's sub items from GetItemInner, which serves the cached item,
 		// its TStamp and its sub item's unchanged, with them (template 10 with the user's right on it and the system's templates as TemplateModal caches them).
 		[Fact]
