@@ -141,6 +141,19 @@ namespace SelraNia.Server.Tests
 			Assert.Equal(8, Assert.Single(Assert.Single((List<Item>)args[2]).TO).ID);
 		}
 
+		// A template rule on a user field (RulesHelper.RuleApplies, as GetHiddenFields and ApplyRequiredFieldsRules ask it): IsEmpty
+		// holds for the field's value with an empty key.
+		[Fact]
+		public void UserFieldRule_IsEmpty_HoldsForAnEmptyKey()
+		{
+			Item item = new Item(10) { DocID = 300 };
+			item.FieldsValues.Add(new FieldValue { FieldID = 7, Key = "" });
+			FullTemplate template = new FullTemplate { TemplateID = 10, Fields = { new Field { FieldID = 7, DataType = 7 } } };
+			SelraNia.Shared.Web.Common.Entities.Views.Rule rule = new SelraNia.Shared.Web.Common.Entities.Views.Rule { Field = "7", Operator = "IsEmpty" };
+
+			Assert.True(SelraNia.Server.Data.Dashboard.BusinessLogic.RulesHelper.Instance.RuleApplies(rule, 5, item, template));
+		}
+
 		// DashboardLogic saves a principal under its login name and under its ID.
 		[Fact]
 		public void PrincipalCachedUnderALoginOfDigits_AndAnotherUnderThatID_AreKeptApart()
