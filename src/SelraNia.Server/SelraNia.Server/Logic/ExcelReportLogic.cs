@@ -3211,7 +3211,7 @@ namespace SelraNia.Server.Logic
                 if (item.ParentItems[0].Fields.ContainsKey(column.FieldID.ToString()))
                 {
                     Shared.Web.Common.Entities.Templates.ParentFieldValue field = item.ParentItems[0].Fields[column.FieldID.ToString()];
-                    text = Common.Resources.Strings.ResourceManager.GetString("YesNo" + field, Common.Resources.Strings.Culture);
+                    text = Common.Resources.Strings.ResourceManager.GetString("YesNo" + field.Value, Common.Resources.Strings.Culture);
                 }
             }
 
