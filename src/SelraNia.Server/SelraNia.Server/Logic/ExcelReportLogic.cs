@@ -2939,7 +2939,8 @@ namespace SelraNia.Server.Logic
                     //can't write to excel formatted html - we need truncate - at 512^2 Exception from HRESULT: 0x800A03EC
                     if (value.Length > MAX_CHAR_LENGTH)
                     {
-                        value = (isExtra ? FixHtml(value) : value).Substring(0, MAX_CHAR_LENGTH);
+                        value = isExtra ? FixHtml(value) : value;
+                        value = value.Substring(0, Math.Min(value.Length, MAX_CHAR_LENGTH));
                     }
 
                     value = FixUsersNames(value);
@@ -3125,7 +3126,7 @@ namespace SelraNia.Server.Logic
                         text = field;
                         if (text != null && text.Length > MAX_CHAR_LENGTH)
                         {
-                            text = FixHtml(text).Substring(0, MAX_CHAR_LENGTH);
+                            text = FixHtml(text).Substring(0, Math.Min(FixHtml(text).Length, MAX_CHAR_LENGTH));
                         }
                     }
                     cell.Text = FixHtml(text);
@@ -3149,7 +3150,7 @@ namespace SelraNia.Server.Logic
 
                             if (text != null && text.Length > MAX_CHAR_LENGTH)
                             {
-                                text = FixHtml(text).Substring(0, MAX_CHAR_LENGTH);
+                                text = FixHtml(text).Substring(0, Math.Min(FixHtml(text).Length, MAX_CHAR_LENGTH));
                             }
                         }
 
@@ -3185,7 +3186,7 @@ namespace SelraNia.Server.Logic
 
                 if (text != null && text.Length > MAX_CHAR_LENGTH)
                 {
-                    text = FixHtml(text).Substring(0, MAX_CHAR_LENGTH);
+                    text = FixHtml(text).Substring(0, Math.Min(FixHtml(text).Length, MAX_CHAR_LENGTH));
                 }
             }
 
