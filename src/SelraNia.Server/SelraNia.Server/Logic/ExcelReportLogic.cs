@@ -2597,7 +2597,7 @@ namespace SelraNia.Server.Logic
         {
             string days = "";
 
-            if (item.Status != (int)StatusEnum.Completed && item.Status != (int)StatusEnum.Canceled)
+            if (item.DueDate.HasValue && item.Status != (int)StatusEnum.Completed && item.Status != (int)StatusEnum.Canceled)
             {
                 DateTime dueDateTime = item.DueDate.Value;
                 int daysInProcess = Convert.ToInt32((DateTime.UtcNow.Date - dueDateTime).TotalDays);
