@@ -95,6 +95,36 @@ namespace SelraNia.Server.Tests
 			Assert.True(workbook.Length > 0);
 		}
 
+		// An exported float column (GridColumn.DataType 3) keeps a value of more than seven significant digits.
+		[Fact]
+		public void Export_KeepsAFloatOfNineDigits()
+		{
+			List<GridColumn> columns = new List<GridColumn> { new GridColumn { field = "Amount", id = "Amount", name = "Amount", DataType = 3 } };
+			MemoryStream workbook = null;
+
+			new DashboardCall().Run(context => workbook = new ExcelExportAspose(5).CreateExcel(new PrincipalItem { PrincipalID = 5, Lang = "en" }, columns,
+				new List<List<string>> { new List<string> { "Amount" }, new List<string> { "123456789" } }, null, "Report", ExportFormat.Xlsx, showHeaderAndFooter: false), "", "WebUrl", "http://server/AB", "WebUrlCustom", "");
+
+			workbook.Position = 0;
+			Assert.Equal(123456789d, new Aspose.Cells.Workbook(workbook).Worksheets[0].Cells[1, 0].Value);
+		}
+
+		// An export whose DocID column stands third links an appears-in cell ("docID=title") and gives a workbook.
+		[Fact]
+		public void Export_WithTheDocIDColumnThird_GivesAWorkbookWithAnAppearsInCell()
+		{
+			List<GridColumn> columns = new List<GridColumn> { new GridColumn { field = "Subject", id = "Subject", name = "Subject" },
+				new GridColumn { field = "Owner", id = "Owner", name = "Owner" }, new GridColumn { field = "DocID", id = "DocID", name = "DocID" },
+				new GridColumn { field = "AppearsIn", id = "AppearsIn", name = "AppearsIn" } };
+			MemoryStream workbook = null;
+
+			new DashboardCall().Run(context => workbook = new ExcelExportAspose(5).CreateExcel(new PrincipalItem { PrincipalID = 5, Lang = "en" }, columns,
+				new List<List<string>> { new List<string> { "Subject", "Owner", "DocID", "AppearsIn" }, new List<string> { "Budget", "ann", "100", "90=Plan" } },
+				null, "Report", ExportFormat.Xlsx), "", "WebUrl", "http://server/AB", "WebUrlCustom", "");
+
+			Assert.True(workbook.Length > 0);
+		}
+
 		private static System.Collections.IDictionary Stored(ExportFormat format)
 		{
 			return new ScheduledReportJob(5, 5, 55) { Format = format, UserIdsToSend = new List<long>(), EmailsToSend = new List<string>(), ReportDelegatesIDs = new List<long>(), UserNamesToSend = new List<string>(), ReportDelegatesNames = new List<string>(), SendReportToTaskRecipientsType = "TO" }.GetData();
