@@ -118,6 +118,21 @@ namespace SelraNia.Server.Tests
 			Assert.Equal("application/x-zip-compressed", call.Context.Response.ContentType);
 		}
 
+		// ImportSolutions gives a template field's formula the new IDs of its fields: each reference once, whole IDs only,
+		// and keeps the brackets that follow a COUNT.
+		[Fact]
+		public void ImportSolutions_MapsEachFieldOfAFormulaOnce()
+		{
+			MethodInfo updateFormula = typeof(SolutionsLogic).GetMethod("UpdateFieldsFormula", BindingFlags.NonPublic | BindingFlags.Instance);
+			Dictionary<long, long> fieldsDic = new Dictionary<long, long> { { 1, 12 }, { 12, 30 } };
+
+			string formula = (string)updateFormula.Invoke(AdminModal.SolutionsLogic, new object[] { new ABTemplateField { FieldID = 20, TemplateID = 4, Formula = "[AB_1]+[AB_12]*2" }, fieldsDic });
+			string count = (string)updateFormula.Invoke(AdminModal.SolutionsLogic, new object[] { new ABTemplateField { FieldID = 20, TemplateID = 4, Formula = "COUNT(1) * (2+3) + 4" }, fieldsDic });
+
+			Assert.Equal("[AB_12]+[AB_30]*2", formula);
+			Assert.Equal("COUNT(12) * (2+3) + 4", count);
+		}
+
 		// the system fields' settings ExportSolutions exports
 		private static string[] FieldSettings()
 		{
