@@ -482,10 +482,10 @@ namespace SelraNia.Server.AdminConsole
 								" in value of field default ",
 								current.CustomFieldID
 							}));
-							current.Value = current.Value.Replace("[AB_" + current2 + "]", "[AB_" + num2 + "]");
-							current.Value = current.Value.Replace("[ab_" + current2 + "]", "[ab_" + num2 + "]");
-							current.Value = current.Value.Replace("[ABP_" + current2 + "]", "[ABP_" + num2 + "]");
-							current.Value = current.Value.Replace("[abp_" + current2 + "]", "[abp_" + num2 + "]");
+							current.Value = current.Value.Replace("[AB_" + current2 + "]", "[AB_\u0001" + num2 + "]");
+							current.Value = current.Value.Replace("[ab_" + current2 + "]", "[ab_\u0001" + num2 + "]");
+							current.Value = current.Value.Replace("[ABP_" + current2 + "]", "[ABP_\u0001" + num2 + "]");
+							current.Value = current.Value.Replace("[abp_" + current2 + "]", "[abp_\u0001" + num2 + "]");
 						}
 						else
 						{
@@ -498,6 +498,7 @@ namespace SelraNia.Server.AdminConsole
 							}));
 						}
 					}
+					current.Value = current.Value.Replace("_\u0001", "_");
 				}
 				if (current.CustomFieldID > 0L)
 				{
