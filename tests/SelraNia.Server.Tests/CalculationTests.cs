@@ -64,6 +64,21 @@ namespace SelraNia.Server.Tests
 			Assert.Equal(new long[] { 100, 101, 102 }, changed.ConvertAll(i => i.DocID));
 		}
 
+		// ROUNDUP and ROUNDDOWN round the value asked, not its binary error, and away from or toward zero.
+		[Fact]
+		public void FieldLogic_RoundsUpAndDownToTheDigitsAsked()
+		{
+			Item item = NewItem(100, Order);
+			HashSet<long> calcFieldsSet = null;
+			bool hasExternalOperand = false;
+
+			string value = new CalculatedFieldsLogic(new TemplatesFields(), null, null, false, null).GetCalculatedValue(1, 5, item,
+				"ROUNDUP(1.1, 2) & ' ' & ROUNDDOWN(2.3, 2) & ' ' & ROUNDUP(-1.11, 1)", new Dictionary<long, Field>(),
+				new Dictionary<string, FieldsRelation>(), ref calcFieldsSet, new Dictionary<long, Item>(), ref hasExternalOperand);
+
+			Assert.Equal("1.1 2.3 -1.2", value);
+		}
+
 		[Fact]
 		public void FieldLogic_ReadsTheParentAndCalculatesAnotherCalculatedFieldFirst()
 		{
