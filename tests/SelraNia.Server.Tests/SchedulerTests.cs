@@ -88,6 +88,44 @@ namespace SelraNia.Server.Tests
 			Assert.Equal(new[] { first, first.AddDays(2), first.AddDays(14), first.AddDays(16) }, times);
 		}
 
+		// A monthly schedule on a weekday every 3 months from October goes on into the next year: October, January, April, July.
+		[Fact]
+		public void EveryThreeMonthsOnTheFirstMondayFromOctober_FiresEveryThirdMonthAcrossTheYear()
+		{
+			int year = DateTime.Today.Year + 1;
+			MonthlyRecurrence recurrence = new MonthlyRecurrence
+			{
+				Weekday = DayOfWeek.Monday,
+				DayNumber = 1,
+				RepeatEvery = 3,
+				StartDate = new DateTime(year, 10, 1),
+				StartTime = new TimeSpan(8, 0, 0)
+			};
+
+			List<ITrigger> triggers = RecurrenceTriggers.Build(new JobKey("quarterly", "group"), recurrence);
+			List<DateTime> times = RecurrenceTriggers.GetFireTimes(triggers, 4).Select(t => t.Value.LocalDateTime).ToList();
+
+			Func<int, int, DateTime> firstMonday = (y, m) => Enumerable.Range(1, 7).Select(d => new DateTime(y, m, d, 8, 0, 0))
+				.First(d => d.DayOfWeek == DayOfWeek.Monday);
+			Assert.Equal(new[] { firstMonday(year, 10), firstMonday(year + 1, 1), firstMonday(year + 1, 4), firstMonday(year + 1, 7) }, times);
+		}
+
+		// A weekly schedule whose end date has passed never fires again: no trigger, and no error.
+		[Fact]
+		public void WeeklyScheduleEndedInThePast_HasNoTrigger()
+		{
+			WeeklyRecurrence recurrence = new WeeklyRecurrence
+			{
+				Weekdays = new List<DayOfWeek> { DayOfWeek.Monday },
+				RepeatEvery = 1,
+				StartDate = DateTime.Today.AddDays(-30),
+				EndDate = DateTime.Today.AddDays(-10),
+				StartTime = new TimeSpan(9, 0, 0)
+			};
+
+			Assert.Null(RecurrenceTriggers.BuildOne(new JobKey("weekly", "group"), recurrence));
+		}
+
 		// ScheduledItemsModal's "Monthly": the start's day of the month, each month; a short month gives its last day.
 		[Fact]
 		public void MonthlyOnThe31st_FiresOnEachMonthsLastDayWhenShorter()
