@@ -723,7 +723,7 @@ namespace SelraNia.Server.Data.Dashboard
 	                TOP 1 * 
                 FROM ABQueue (NOLOCK) Q
                 WHERE Q.Type = 3 AND 
-                    Q.Info LIKE '%""DocID"":" + entityID + @"%' AND Q.Status < 3";
+                    Q.Info LIKE '%""DocID"":" + entityID + @"[^0-9]%' AND Q.Status < 3";
                 ABQueue item = db.FirstOrDefault<ABQueue>(sql);
                 result = item != null;
             }
