@@ -652,7 +652,7 @@ namespace SelraNia.Server.Logic
 				}
 				catch (System.Data.SqlClient.SqlException ex)
 				{
-					if (ex.Message.IndexOf("Private field already attached to template") > 0)
+					if (ex.Message.IndexOf("Private field already attached to template") >= 0)
 					{
 						throw new LogicException(SelraNia.Shared.Resources.Messages.Errors.ErrorTemplateFieldPrivateAttached, ServerErrorCodes.TemplateFieldPrivateAttached);
 					}
