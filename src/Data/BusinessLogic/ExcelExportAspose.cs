@@ -342,18 +342,6 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
 
             if (!string.IsNullOrWhiteSpace(value))
             {
-                int appearsInDocIdIndex = 0;
-                try
-                {
-                    appearsInDocIdIndex = columns.FindIndex(c => c.id == "DocID");
-                    appearsInDocIdIndex = appearsInDocIdIndex > 0 ? appearsInDocIdIndex : 0;
-                }
-                catch (Exception)
-                {
-                    Log.ServerLog.Error("Export Excel could not find appearsInDocID column!!!");
-                    appearsInDocIdIndex = 0;
-                }
-
                 string[] appearsInArr = value.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
 
                 value = "";

@@ -221,13 +221,6 @@ namespace SelraNia.Server.Logic
                     ArrayList newValsJS = new ArrayList();
                     List<long> captionFieldIDs = new List<long>();
 
-                    List<long> allFieldsForAppendDocCustomFields = new List<long>();
-                    for (index = 0; index < cfValsTemp.Count; ++index)
-                    {
-                        CustomFieldStruct cf = (CustomFieldStruct)cfValsTemp[index];
-                        allFieldsForAppendDocCustomFields.Add(cf.FieldID);
-                    }
-
                     for (index = 0; index < cfValsTemp.Count; ++index)
                     {
                         CustomFieldStruct cf = (CustomFieldStruct)cfValsTemp[index];

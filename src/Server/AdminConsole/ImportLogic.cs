@@ -147,11 +147,9 @@ namespace SelraNia.Server.AdminConsole
 		{
 			Log.ServerLog.Debug(string.Format("Entering ValidateFileExtension, file name: {0}, allowedExtensions {1}", file.FileName, string.Join(",", allowedExtensions.ToArray())));
 			string extension = Path.GetExtension(file.FileName).TrimStart('.');
+			if (!allowedExtensions.Any(allowedExtension => string.Equals(extension, allowedExtension, StringComparison.OrdinalIgnoreCase)))
 			{
-				if (!allowedExtensions.Any(allowedExtension => string.Equals(extension, allowedExtension, StringComparison.OrdinalIgnoreCase)))
-				{
-					throw new Exception(string.Format(Strings.ErrorWithFileType, extension, string.Join(",", allowedExtensions.ToArray())));
-				}
+				throw new Exception(string.Format(Strings.ErrorWithFileType, extension, string.Join(",", allowedExtensions.ToArray())));
 			}
 			SelraNia.Common.Logging.Log.ServerLog.Debug("Exiting ValidateFileExtension");
 		}
