@@ -21,7 +21,7 @@ using Xunit;
 
 namespace SelraNia.Server.Tests
 {
-	// Jobs that throw before the database when a data class doesn't fit what the first commit's callers do with it (issue 26).
+	// Jobs that throw before the database when a data class doesn't fit what the first commit's callers do with it.
 	[Collection("Application")]
 	public class DataClassesTests
 	{
