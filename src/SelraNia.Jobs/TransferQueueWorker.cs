@@ -16,10 +16,10 @@ namespace SelraNia.Jobs
 {
 	// Carries out the user transfers the admin console queues (TransferUserHendler -> UsersLogic.AddToTransferQueue): the
 	// oldest New row of ABTransferQueue a call (each row once: the rows after the last one taken). Its status goes the
-	// first commit's one way, to the admin console's hub (AbHubProxy.UpdateTransferQueueStatus -> AbHub, which writes it
+	// one way there is, to the admin console's hub (AbHubProxy.UpdateTransferQueueStatus -> AbHub, which writes it
 	// in the row through UsersLogic.UpdateTransferQueueStatus and broadcasts it): in progress before the transfer, done
 	// or failed after it (in progress only for a transfer that reaches its stored procedure, so that a row failing at once
-	// gets one report, not two the hub could take in either order). Like the first commit's proxy, a report the hub does
+	// gets one report, not two the hub could take in either order). As with AbHubProxy, a report the hub does
 	// not get is logged, not kept. A user's items go through the TransferUser stored procedure and their
 	// scheduled reports through ReportsModal.TrandferUserScheduledReports; chosen items (ByIDs) and a view's items
 	// (ByTopic) through TransferDocs.
@@ -72,7 +72,7 @@ namespace SelraNia.Jobs
 					break;
 
 				case TransferTypeEnum.ByTopic:
-					// the view of ExtraInfo and its items as the source user sees them (GetDocIDsByView's query, as the first commit's queue
+					// the view of ExtraInfo and its items as the source user sees them (GetDocIDsByView's query, as the existing queue
 					// takes a view's items, without its caller check: the jobs host may act as the application administrator), then as ByIDs
 					CommonSessionInfo.SetThreadSession(new CommonSessionInfo(transfer.SourceUser));
 					ViewItem view = DashboardModal.Modal.GetView(transfer.SourceUser, long.Parse(transfer.ExtraInfo ?? "0"));
@@ -92,7 +92,7 @@ namespace SelraNia.Jobs
 					break;
 
 				default:
-					// ByDates (ExtraInfo: from|to): the first commit names no query for a user's items by date
+					// ByDates (ExtraInfo: from|to): no known query reads a user's items by date
 					throw new NotSupportedException("Transfer type " + (TransferTypeEnum)transfer.TransferType + " is not carried out: the first commit gives no source for its items");
 			}
 		}

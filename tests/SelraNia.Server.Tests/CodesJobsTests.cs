@@ -20,7 +20,7 @@ using Xunit;
 
 namespace SelraNia.Server.Tests
 {
-	// The jobs that read a code the first commit compares, casts or ORs: field types as ABFields.DataType holds them (1 yes/no,
+	// The jobs that read a code the server compares, casts or ORs: field types as ABFields.DataType holds them (1 yes/no,
 	// 3 float), the export formats' spellings, a group manager's role (1).
 	[Collection("Application")]
 	public class CodesJobsTests

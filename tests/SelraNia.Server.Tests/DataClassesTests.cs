@@ -21,7 +21,7 @@ using Xunit;
 
 namespace SelraNia.Server.Tests
 {
-	// Jobs that throw before the database when a data class doesn't fit what the first commit's callers do with it.
+	// Jobs that throw before the database when a data class doesn't fit what its callers do with it.
 	[Collection("Application")]
 	public class DataClassesTests
 	{
@@ -32,7 +32,7 @@ namespace SelraNia.Server.Tests
 		}
 
 		// SaveTemplate always writes the creator's right beside the given ones: ABTemplateRights gets TemplateID, PrincipalID,
-		// AccessRight only, as the first commit's insert names them (the save goes on to the principal cache, which needs SQL Server).
+		// AccessRight only, as the insert names them (the save goes on to the principal cache, which needs SQL Server).
 		[Fact]
 		public void SaveTemplate_WritesItsRightsWithTheThreeColumns()
 		{
@@ -156,7 +156,7 @@ namespace SelraNia.Server.Tests
 			Assert.Contains("\"PrincipalID\":-10", answers[1]);
 		}
 
-		// SendLogs falls back to the logs in MappedPathPrevLogs, which DataHandler takes from its request as the first commit's
+		// SendLogs falls back to the logs in MappedPathPrevLogs, which DataHandler takes from its request as
 		// MapPath("../Logs") names them: for DataHandler/DataHandler.ashx, the Logs of the application's own folder.
 		[Fact]
 		public void SendLogsFallback_IsTheApplicationsLogs()
@@ -261,7 +261,7 @@ namespace SelraNia.Server.Tests
 			}
 		}
 
-		// An item with settings rows (ABDocSettings' UserID and AccountID, as the first commit's SQL reads them): the current account's
+		// An item with settings rows (ABDocSettings' UserID and AccountID, as the SQL reads them): the current account's
 		// settings and ScheduledTo are its own row's (UserID = AccountID), not its delegate's (the doc cache as CacheLogic builds it).
 		[Fact]
 		public void CachedItem_GivesTheCurrentAccountsSettingsAndSchedule()

@@ -80,7 +80,7 @@ namespace SelraNia.Server.Tests
 			Assert.Contains(",CASE WHEN I.GridParentID IS NULL THEN NEWID() END AS ProcessID", sql);
 		}
 
-		// G5: an item ends for the user (EndDate) with his status 8 or 19, as the first commit's DPEnd join reads them.
+		// G5: an item ends for the user (EndDate) with his status 8 or 19, as the DPEnd join reads them.
 		[Fact]
 		public void EndDate_TakesStatuses8And19()
 		{

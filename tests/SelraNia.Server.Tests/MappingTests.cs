@@ -7,10 +7,10 @@ using Xunit;
 namespace SelraNia.Server.Tests
 {
 	// The modals read and write the TopSql classes through NPoco (BaseModal.GetDB): each class must map to the table and key
-	// the first commit's SQL names for it (ServerWebModal, ServerDashboardModal, ReportsModal, QueueLogic, SettingsModal, ...).
+	// the SQL names for it (ServerWebModal, ServerDashboardModal, ReportsModal, QueueLogic, SettingsModal, ...).
 	public class MappingTests
 	{
-		// class table key ("-": not named by the first commit's SQL)
+		// class table key ("-": not named by any known SQL)
 		private const string Expected = @"
 ABPrincipal ABPrincipals PrincipalID
 ABDocRight ABDocRights -

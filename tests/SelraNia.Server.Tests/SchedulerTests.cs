@@ -58,7 +58,7 @@ namespace SelraNia.Server.Tests
 			}
 		}
 
-		// The first commit's SQL keeps one NEXT_FIRE_TIME per job (ScheduledItemsModal), so a report every other week on Monday
+		// The SQL keeps one NEXT_FIRE_TIME per job (ScheduledItemsModal), so a report every other week on Monday
 		// and Wednesday, four times in all, is one trigger named as the job, moved on after each run (QuartzJobRunner).
 		[Fact]
 		public void EveryOtherWeekOnTwoDays_IsOneTriggerMovedOnAfterEachRun_UntilItsOccurrences()

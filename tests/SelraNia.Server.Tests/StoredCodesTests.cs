@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SelraNia.Server.Tests
 {
-	// The codes the database stores and the first commit's SQL compares: PrincipalType (users 1, groups 2), ABDocRights.AccessRight
+	// The codes the database stores and the SQL compares: PrincipalType (users 1, groups 2), ABDocRights.AccessRight
 	// (sender 1, TO 2, CC 3), AttachType (preview 9, notification 10, export templates 11, 12), ABFields.DataType (1-7, 10),
 	// DocType (task 1, meeting 2), ABQueue.Status (not done yet: under 3; done 3, failed -1), ABDocPublish.Status (-1 with the error text),
 	// ABPrincipalMonitor status (above 0); the field type codes under their other names, the drafts (1, 11), priorities (2 normal),

@@ -407,7 +407,7 @@ namespace SelraNia.Common.ABQL
                     return scope.HasUser ? scope.Alias("DPU") + ".UserStatus" : doc + ".Status";
                 }
 
-                // the dates and people ABDocs doesn't hold, read where the first commit's SQL reads them (GridLogic, DashboardLogic.Grid)
+                // the dates and people ABDocs doesn't hold, read where the existing SQL reads them (GridLogic, DashboardLogic.Grid)
                 string task = scope.Alias("T");
                 if (string.Equals(name, "DueDate", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "OriginalDueDate", StringComparison.OrdinalIgnoreCase))
                 {

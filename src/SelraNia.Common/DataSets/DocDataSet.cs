@@ -7,7 +7,7 @@ namespace SelraNia.Common.DataSets
 	/// <summary>
 	/// Cache data set of one item, filled by the entity reader with "SELECT * FROM [table] WHERE DocID IN (...)" per table:
 	/// the item record (ABDocs), its principals, rights, custom field values, parents, children, settings, activities and attachments,
-	/// and a task's or a meeting's own record (ABTasks, ABMeetings: the due dates, as the first commit's item SQL joins them).
+	/// and a task's or a meeting's own record (ABTasks, ABMeetings: the due dates, as the item SQL joins them).
 	/// </summary>
 	[Serializable]
 	public partial class DocDataSet : DataSet

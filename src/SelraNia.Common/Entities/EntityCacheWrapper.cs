@@ -8,7 +8,7 @@ using SelraNia.Common.Types;
 namespace SelraNia.Common.Entities
 {
 	/// <summary>
-	/// Reads entities of one kind through the entity cache the first commit's CacheLogic builds for their cache type (one a type,
+	/// Reads entities of one kind through the entity cache CacheLogic builds for their cache type (one a type,
 	/// in AccountCache): the entity reader, the TStamp check of what it holds, and the transaction manager that drops what a
 	/// transaction cached when it ends.
 	/// </summary>

@@ -132,7 +132,7 @@ namespace SelraNia.Common.Entities
 			}
 		}
 
-		/// <summary>The template's best practices: none read, the first commit names no table they are kept in (only its Add/UpdateTemplatePractice procedures).</summary>
+		/// <summary>The template's best practices: none read, no known table keeps them (only the Add/UpdateTemplatePractice procedures are known).</summary>
 		public List<TemplatePractice> GetBestPractice()
 		{
 			return new List<TemplatePractice>();

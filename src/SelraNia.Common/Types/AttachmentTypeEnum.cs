@@ -2,12 +2,12 @@ namespace SelraNia.Common.Types
 {
 	public enum AttachmentTypeEnum
 	{
-		// ABAttachments.AttachType as the first commit's SQL selects it (TemplateModal, ReportsModal, ExcelReportLogicAspose).
+		// ABAttachments.AttachType as the SQL selects it (TemplateModal, ReportsModal, ExcelReportLogicAspose).
 		PreviewAttachment = 9,
 		NotificationAttachment = 10,
 		ExportTemplateExcel = 11,
 		ExportTemplateWord = 12,
-		// The first commit gives no code for the names below; they are numbered after the known codes.
+		// No stored code is known for the names below; they are numbered after the known codes.
 		AttachToEmail = 13,
 		Attachment,
 		Email,

@@ -3,7 +3,7 @@ namespace SelraNia.Common.Types
 	public enum DocRightsEnum
 	{
 		None = 0,
-		// ABDocRights.AccessRight as the first commit's SQL pivots on it (GridLogic: 1 sender/owner, 2 TO, 3 CC; see DBCommon).
+		// ABDocRights.AccessRight as the SQL pivots on it (GridLogic: 1 sender/owner, 2 TO, 3 CC; see DBCommon).
 		Owner = 1,
 		From = 1,
 		DocOwner = 1,
@@ -21,7 +21,7 @@ namespace SelraNia.Common.Types
 		drCC = 3,
 		// BaseMeetingLogic keeps a meeting's CC recipients (CC_RECIPIENTS) under FromUser.
 		FromUser = 3,
-		// The first commit gives no code for the names below; they are numbered apart from the known codes.
+		// No stored code is known for the names below; they are numbered apart from the known codes.
 		Absent = 100,
 		AddObserver,
 		AddSubDoc,

@@ -3,13 +3,13 @@ namespace SelraNia.Common.Types
 	public enum DocTypeEnum
 	{
 		Unknown = 0,
-		// ABDocs.DocType as the first commit's SQL and code compare it: 1 task, 2 meeting (CrossViewReportHelper's Tasks where the others read 1).
+		// ABDocs.DocType as the SQL and code compare it: 1 task, 2 meeting (CrossViewReportHelper's Tasks where the others read 1).
 		Task = 1,
 		TASK = 1,
 		Tasks = 1,
 		Meeting = 2,
 		MEETING = 2,
-		// The first commit gives no code for the names below (its SQL names 42 too, without a name); numbered after the known codes.
+		// No stored code is known for the names below (the SQL names 42 too, without a name); numbered after the known codes.
 		Action = 3,
 		ActionItem,
 		Announcement,

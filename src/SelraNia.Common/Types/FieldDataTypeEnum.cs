@@ -4,7 +4,7 @@ namespace SelraNia.Common.Types
 	/// The data types of custom fields. The kinds stored in ABFields.DataType have its codes, as the SQL in the code
 	/// shows them: 1 int/bool, 2 date, 3 float, 4 string, 5 lookup, 6 multi-lookup, 7 multi-user, 10 attachment.
 	/// MultiList (6) and Principal (7) as DataUtil's required-field check reads their columns. Names the code uses for
-	/// other kinds get codes of their own (100 and up): the first commit gives them none.
+	/// other kinds get codes of their own (100 and up): no stored code is known for them.
 	/// </summary>
 	public enum FieldDataTypeEnum
 	{
@@ -49,7 +49,7 @@ namespace SelraNia.Common.Types
 		FixedListType = 112,
 		Folder = 113,
 		HTML = 114,
-		// Integer: DataUtil reads it as the int column (1), but the first commit's _SHELL DocLogic switches on Bool (1) and Integer apart.
+		// Integer: DataUtil reads it as the int column (1), but the _SHELL DocLogic switches on Bool (1) and Integer apart.
 		Integer = 115,
 		LABEL = 116,
 		LIST = 5,

@@ -2,10 +2,10 @@ namespace SelraNia.Common.Types
 {
 	public enum FieldUsageEnum
 	{
-		// ABTemplateFields.Usage 3 is the response field in the first commit's ExcelReportLogic (no required star, "response field").
+		// ABTemplateFields.Usage 3 is the response field in ExcelReportLogic (no required star, "response field").
 		RecipientResponse = 3,
 		TaskResponse = 3,
-		// The first commit gives no code for the names below (its SQL also reads Usage 1 and 2, unnamed); numbered after the known code.
+		// No stored code is known for the names below (the SQL also reads Usage 1 and 2, unnamed); numbered after the known code.
 		ByDocCreator = 4,
 		ByDocCreatorReadOnly,
 		CC,

@@ -1,6 +1,6 @@
 namespace SelraNia.Common.Types
 {
-	// The first commit ORs and masks these (LicenseHelper 8111, DataUtil, CanExcel) but gives no bit of any member; values kept as they were.
+	// The code ORs and masks these (LicenseHelper 8111, DataUtil, CanExcel) but no member's bit is known; values kept as they were.
 	public enum LicenseSettingsEnum
 	{
 		CatalogModule,

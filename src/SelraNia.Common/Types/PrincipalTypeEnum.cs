@@ -4,7 +4,7 @@ namespace SelraNia.Common.Types
 	{
 		User = 1,
 		Group = 2,
-		// Person and Role: the first commit gives no stored code for these (DatabaseValidator writes them).
+		// Person and Role: no stored code is known for these (DatabaseValidator writes them).
 		Person,
 		Role,
 	}

@@ -2,7 +2,7 @@ namespace SelraNia.Common.Types
 {
 	public enum StatusEnum
 	{
-		// ABDocs.Status / ABDocPrincipals.UserStatus as the first commit's SQL and its parallel copies compare them:
+		// ABDocs.Status / ABDocPrincipals.UserStatus as the SQL and its parallel copies compare them:
 		// 0 no status (BaseMeetingLogic beside the drafts), 1 a task draft (GridLogic NOT IN (1, 11), DocLogic's "> TaskDraft",
 		// DeleteExternalDraftItem), 2 Save (ExcelReportLogic's new line where ExcelReportLogicAspose writes 2), 8 and 19 the ends
 		// (ItemFormatHelper Completed/UnPerformed, ExcelReportLogicAspose Closed/Canceled, PDFReportLogic 8/19), 11 a meeting
@@ -18,7 +18,7 @@ namespace SelraNia.Common.Types
 		UnPerformed = 19,
 		Canceled = 19,
 		MeetingClosed = 22,
-		// The first commit gives no code for the names below; they are numbered apart from the known codes.
+		// No stored code is known for the names below; they are numbered apart from the known codes.
 		Accepted = 100,
 		Active,
 		Approved,

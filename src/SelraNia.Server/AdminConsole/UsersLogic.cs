@@ -67,7 +67,7 @@ namespace SelraNia.Server.AdminConsole
 		#region Roles
 
 		/// <summary>
-		/// The roles of the authorization store in their sort order (the role's attribute, as the first commit's users count orders them;
+		/// The roles of the authorization store in their sort order (the role's attribute, as the users count orders them;
 		/// LicenseLogic's cascading takes each role's parent from this order), plus NotifyOnly (-2), loaded once.
 		/// </summary>
 		public List<IDNameItem> UserRoles
@@ -129,7 +129,7 @@ WHERE I.ItemType = 0", roleID);
 			return result;
 		}
 
-		// Role names as the first commit holds them: the administrators of the licence's domain (Administrator in its SQL
+		// Role names as the server holds them: the administrators of the licence's domain (Administrator in its SQL
 		// and admin handlers, Admin in SecurityHelper), the administrators of a sub domain (LocalAdministrator in its SQL;
 		// Super, SubDomainAdmin and ADOActionUser in its admin handlers), and the roles whose holders may manage a template
 		// (GridLogic's process-manager roles: Administrator, Power, Pro, LocalAdministrator; Power alone builds lists from views).
@@ -778,7 +778,7 @@ WHERE P.PrincipalID = @0", principalID);
 		}
 
 		/// <summary>
-		/// Recalculates the rights that come from group membership (ABGroupMembersRelations) through the first commit's
+		/// Recalculates the rights that come from group membership (ABGroupMembersRelations) through the stored procedure
 		/// UpdateGroupMembersRelationsForGroup: of the group, or of the groups the principal is a member of (-1: of every group).
 		/// </summary>
 		public void UpdateGroupMemmbersRight(long principalID)

@@ -176,7 +176,7 @@ namespace SelraNia.Server.Calculations
 			return item.SubItems.Where(s => s != null && (templateID < 0 || (s.Template != null && s.Template.ID == templateID))).ToList();
 		}
 
-		/// <summary>The items the item's link field names ("ext|docID||ext|docID"), read as the first commit's PublishItem.ReturnIdsABR reads them.</summary>
+		/// <summary>The items the item's link field names ("ext|docID||ext|docID"), read as PublishItem.ReturnIdsABR reads them.</summary>
 		private static List<Item> RelatedItems(Item item, long linkFieldID)
 		{
 			List<Item> items = new List<Item>();

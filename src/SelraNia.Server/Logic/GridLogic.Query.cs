@@ -24,7 +24,7 @@ namespace SelraNia.Server.Logic
     public partial class GridLogic
     {
         private const int OnTimeStatusClose = 8;
-        // the user statuses that end an item for him (its EndDate), as the first commit's DPEnd join reads them
+        // the user statuses that end an item for him (its EndDate), as the DPEnd join reads them
         private const string EndUserStatuses = "8, 19";
 
         [ThreadStatic]
@@ -138,7 +138,7 @@ namespace SelraNia.Server.Logic
 
             var sql = new StringBuilder();
             sql.AppendLine("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED");
-            // a view's EndDate range (GetMainFilter, DateFieldDic) reads @@Close, as the first commit's managers query declares it
+            // a view's EndDate range (GetMainFilter, DateFieldDic) reads @@Close, as the managers query declares it
             sql.AppendLine("DECLARE @@Close BIGINT SET @@Close = " + OnTimeStatusClose);
             sql.AppendLine(GetDelegatesAndProcessManagersSql(archiveDB));
             if (affectedDocID != null && affectedDocID.Count > 0)

@@ -115,7 +115,7 @@ namespace SelraNia.Server.Utilities
                 if (HttpContext.Current.Server != null)
                 {
                     contextParams.Add("MappedPathTilde", HttpContext.Current.Server.MapPath("~"));
-                    // the first commit's MapPath("..") and MapPath("../Logs"): the folder above the request's (for DataHandler/DataHandler.ashx
+                    // what MapPath("..") and MapPath("../Logs") name: the folder above the request's (for DataHandler/DataHandler.ashx
                     // the application's own) and its Logs; taken as the parent of MapPath("./"), which Mono maps at any depth
                     string prev = System.IO.Path.GetDirectoryName(HttpContext.Current.Server.MapPath("./").TrimEnd('\\', '/'));
                     contextParams.Add("MappedPathPrev", prev);

@@ -40,7 +40,7 @@ namespace SelraNia.Shared.JobScheduler
         }
 
         /// <summary>
-        /// The one trigger a job is stored with: the first commit's SQL reads and sets NEXT_FIRE_TIME per JOB_NAME as one
+        /// The one trigger a job is stored with: the SQL reads and sets NEXT_FIRE_TIME per JOB_NAME as one
         /// value (ScheduledItemsModal). A schedule that needs several triggers (weekly every n weeks on several days,
         /// monthly on a day that some months lack) is stored as a one-time trigger, named as the job, at its next fire
         /// time and ending where the schedule ends; Next moves it on after each run. Null when it never fires.

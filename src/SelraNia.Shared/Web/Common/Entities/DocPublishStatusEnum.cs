@@ -5,11 +5,11 @@ namespace SelraNia.Shared.Web.Common.Entities
 	{
 		// SetDocPublishError writes -1 with the exception text, which ParseDocPublish reads under this code.
 		COMPILATION_FAILED = -1,
-		// No first-commit writer gives this failure a code; kept apart from the written ones.
+		// No known writer gives this failure a code; kept apart from the written ones.
 		GENERAL_FAILURE = -2,
-		// Written by InsertToPublishQueue; the first commit gives no number, only that it is none of the failures.
+		// Written by InsertToPublishQueue; no number is known, only that it is none of the failures.
 		PUBLISHING = 0,
-		// Written by SetDocPublishCompleted (as DocPublishState.Completed); the first commit gives no number.
+		// Written by SetDocPublishCompleted (as DocPublishState.Completed); no number is known.
 		COMPLETED = 1,
 	}
 }

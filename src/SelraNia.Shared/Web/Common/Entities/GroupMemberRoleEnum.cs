@@ -2,7 +2,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public enum GroupMemberRoleEnum
 	{
-		// The first commit's codes: a group's manager GM.AccessRight = 1, a plain member COALESCE(GR.AccessRight, 4).
+		// The stored codes: a group's manager GM.AccessRight = 1, a plain member COALESCE(GR.AccessRight, 4).
 		Manager = 1,
 		User = 4,
 	}

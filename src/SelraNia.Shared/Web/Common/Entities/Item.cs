@@ -213,7 +213,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 			return Copy(true, true);
 		}
 
-		// A deep copy (field values and sub items included). The first commit's callers don't show what the arguments ask: cached
+		// A deep copy (field values and sub items included). The callers don't show what the arguments ask: cached
 		// items, split saves and exit points pass false and need the field values; GetItemInner serves the cached copy's sub items
 		// to its showSubItems callers (clearing them itself otherwise), and SaveQuickDocSubItems caches Copy(false) after setting them.
 		public Item Copy(bool first, bool second = true)

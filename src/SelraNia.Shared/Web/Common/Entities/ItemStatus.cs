@@ -1,8 +1,8 @@
 namespace SelraNia.Shared.Web.Common.Entities
 {
 	// An item's status as the int ItemBase.Status holds and the code compares it with.
-	// One code per status with ItemStatusEnum, the same field: the first commit's drafts 1 and 11 and StatusEnum's Completed 8;
-	// Active 0 as ItemStatusEnum. The others have no first-commit number: kept, or moved to a free code where they met one of these.
+	// One code per status with ItemStatusEnum, the same field: the stored drafts 1 and 11 and StatusEnum's Completed 8;
+	// Active 0 as ItemStatusEnum. The others have no known stored number: kept, or moved to a free code where they met one of these.
 	public static class ItemStatus
 	{
 		public const int ActionRequired = 14;

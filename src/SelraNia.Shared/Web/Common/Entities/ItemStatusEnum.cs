@@ -2,8 +2,8 @@ namespace SelraNia.Shared.Web.Common.Entities
 {
 	public enum ItemStatusEnum
 	{
-		// One code per status with ItemStatus: the first commit's drafts 1 and 11, StatusEnum's Completed/Closed 8 and Canceled 19.
-		// The others have no first-commit number: kept, or moved to a free code where they met one of these:
+		// One code per status with ItemStatus: the stored drafts 1 and 11, StatusEnum's Completed/Closed 8 and Canceled 19.
+		// The others have no known stored number: kept, or moved to a free code where they met one of these:
 		// Important to 4 (the draft 1), Action and Document to 9 and 10 (ItemStatus' Sent 2 and Saved 3).
 		Active = 0,
 		Important = 4,

@@ -10,7 +10,7 @@ namespace SelraNia.Shared.Web.Common.Entities
 		public PrincipalItem()
 		{
 			PrincipalID = -1;
-			// DataHandler takes new CultureInfo(Lang) on every call: until read, the language the first commit's ItemNumeratorHelper gives a principal without one
+			// DataHandler takes new CultureInfo(Lang) on every call: until read, the language ItemNumeratorHelper gives a principal without one
 			Lang = "he-IL";
 			DelegatesOf = new List<DelegateItem>();
 			MyDelegates = new List<DelegateItem>();

@@ -18,7 +18,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Admin
 		public string DomainName { get; set; }
 		public List<string> Domains { get; set; }
 		public List<string> EmailDomains { get; set; }
-		// Today within ValidFrom..ValidTill, both days counted (the first commit's ServerLicense.CheckLicensePeriod); false while unset.
+		// Today within ValidFrom..ValidTill, both days counted (as ServerLicense.CheckLicensePeriod checks it); false while unset.
 		public bool IsPeriodValid { get { return ValidFrom != default(DateTime) && DateTime.Today >= ValidFrom && DateTime.Today <= ValidTill; } }
 		public bool IsSubDomain { get; set; }
 		public bool IsValid { get; set; }

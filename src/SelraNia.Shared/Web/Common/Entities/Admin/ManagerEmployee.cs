@@ -4,7 +4,7 @@ using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.Admin
 {
-	// ImportLogic truncates ABManagerEmployeeImport and InsertBulk's the file's rows into it; no first-commit SQL names its columns.
+	// ImportLogic truncates ABManagerEmployeeImport and InsertBulk's the file's rows into it; no known SQL names its columns.
 	[TableName("ABManagerEmployeeImport")]
 	public class ManagerEmployee
 	{

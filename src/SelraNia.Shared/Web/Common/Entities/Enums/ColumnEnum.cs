@@ -20,7 +20,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 		ParentItem,
 		ParentItemColumn,
 		RegularColumn,
-		// One system column under three names; the first commit shows no number for it, so SYSTEM's value stays.
+		// One system column under three names; no stored number is known for it, so SYSTEM's value stays.
 		SYSTEM,
 		System = SYSTEM,
 		SystemField = SYSTEM,

@@ -3,7 +3,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 	public enum DataType
 	{
 		// ABFields.DataType codes where the callers compare them: 1 yes/no, 2 date, 5 lookup, 6 multi-lookup, 7 users.
-		// BOOLEAN, INT, LINK, RichText and TEXT keep their values: the first commit shows none for them.
+		// BOOLEAN, INT, LINK, RichText and TEXT keep their values: no stored value is known for them.
 		BOOLEAN = 0,
 		DATE = 2,
 		Date = 2,

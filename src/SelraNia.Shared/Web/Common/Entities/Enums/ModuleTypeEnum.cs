@@ -2,12 +2,12 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 {
 	public enum ModuleTypeEnum
 	{
-		// Selected.ModuleKey and screen.Type as the first commit compares them: ModuleKey = 0 where another copy has (int)Dashboard, screen.Type == 2 for statistics.
+		// Selected.ModuleKey and screen.Type as the code compares them: ModuleKey = 0 where another copy has (int)Dashboard, screen.Type == 2 for statistics.
 		Dashboard = 0,
 		Statistics = 2,
 		// One module with Dashboard: GetOldAllData defaults to Dashboard, SaveCookie to dashboard.
 		dashboard = Dashboard,
-		// The first commit gives no code for the names below; they are numbered after the known codes.
+		// No stored code is known for the names below; they are numbered after the known codes.
 		ByManagers = 3,
 		Calendar,
 		ClaimDashboard,

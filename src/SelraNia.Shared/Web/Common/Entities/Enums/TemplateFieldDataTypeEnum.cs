@@ -9,7 +9,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
 		MIXED = 5,
 		MULTIPLELIST = 6,
 		STRING = 4,
-		// TEXTLIST: the first commit shows no number; a string-valued code the switch doesn't otherwise name (7, kept as text).
+		// TEXTLIST: no stored number is known; a string-valued code the switch doesn't otherwise name (7, kept as text).
 		TEXTLIST = 7,
 	}
 }

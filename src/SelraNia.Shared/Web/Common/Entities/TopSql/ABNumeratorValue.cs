@@ -4,7 +4,7 @@ using NPoco;
 
 namespace SelraNia.Shared.Web.Common.Entities.TopSql
 {
-	// the first commit's ABNumeratorValuesBrokerClient names the table beside ABNumerators
+	// ABNumeratorValuesBrokerClient names the table beside ABNumerators
 	[TableName("ABNumeratorValues")]
 	public class ABNumeratorValue
 	{

@@ -5,7 +5,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Views
 {
 	public class ViewItem
 	{
-		// A new view has its columns and a query with a period: the first commit's callers write new ViewItem() and then
+		// A new view has its columns and a query with a period: its callers write new ViewItem() and then
 		// view.Query.DateRange.RecalcDates(), view.Query.ShowArchived = …, view.Columns.Count.
 		public ViewItem()
 		{
