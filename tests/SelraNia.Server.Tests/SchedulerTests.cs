@@ -2,11 +2,15 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using Quartz;
 using SelraNia.Common.JobScheduler;
+using SelraNia.Reporting.Server.Logic;
 using SelraNia.Server.Jobs;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Shared.JobScheduler.Recurrences;
+using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Enums;
 using Xunit;
 
@@ -54,6 +58,56 @@ namespace SelraNia.Server.Tests
 			finally
 			{
 				scheduler.RemoveEntityJobs<ScheduledReportJob>(3, 55);
+				scheduler.Stop();
+			}
+		}
+
+		// SaveScheduledReport as ReportSchedulerLogic takes it (over the in-memory scheduler: the tests have no connection string):
+		// user 5 schedules a report for himself and for 7, whom he acts for as a full manager, not for another user (8); a call of no
+		// user (the jobs host's transfer queue, TrandferUserScheduledReports) for any user.
+		[Fact]
+		public void ScheduledReport_IsAddedForTheUserAndWhomHeActsFor_NotForAnotherUser()
+		{
+			Scheduler scheduler = SchedulerFactory.CreateScheduler(null, SchedulerType.Reports);
+			ReportSchedulerLogic logic = (ReportSchedulerLogic)FormatterServices.GetUninitializedObject(typeof(ReportSchedulerLogic));
+			typeof(ReportSchedulerLogic).GetField("_scheduler", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(logic, scheduler);
+			Func<long, ReportDetails> details = userId => new ReportDetails
+			{
+				ReportJob = new ScheduledReportJob(userId, userId, 56) 
+				{
+					UserIdsToSend = new List<long>(), EmailsToSend = new List<string>(), ReportDelegatesIDs = new List<long>(),
+					UserNamesToSend = new List<string>(), ReportDelegatesNames = new List<string>(), SendReportToTaskRecipientsType = "TO"
+				},
+				Recurrence = new WeeklyRecurrence { Weekdays = new List<DayOfWeek> { DayOfWeek.Monday }, RepeatEvery = 1, StartDate = DateTime.Today.AddDays(1), StartTime = new TimeSpan(6, 0, 0) }
+			};
+			DashboardCall call = new DashboardCall();
+			call.Delegates.Add(new DelegateItem { ID = 7, UserType = 1 });
+			Exception refused = null, refusedLoad = null;
+			try
+			{
+				call.Run(context =>
+				{
+					logic.Add(details(DashboardCall.UserID));
+					logic.Add(details(7));
+					refused = Record.Exception(() => logic.Add(details(8)));
+					refusedLoad = Record.Exception(() => logic.LoadAllUserReportJobs(8));
+				}, "Key=SaveScheduledReport");
+
+				Assert.Equal("Insufficient permissions.", refused?.Message);
+				Assert.Equal("Insufficient permissions.", refusedLoad?.Message);
+				Assert.Single(scheduler.LoadEntityJobs<ScheduledReportJob>(DashboardCall.UserID, 56));
+				Assert.Single(scheduler.LoadEntityJobs<ScheduledReportJob>(7, 56));
+				Assert.Empty(scheduler.LoadEntityJobs<ScheduledReportJob>(8, 56));
+
+				logic.Add(details(8));
+				Assert.Single(scheduler.LoadEntityJobs<ScheduledReportJob>(8, 56));
+			}
+			finally
+			{
+				foreach (long userId in new long[] { DashboardCall.UserID, 7, 8 })
+				{
+					scheduler.RemoveEntityJobs<ScheduledReportJob>(userId, 56);
+				}
 				scheduler.Stop();
 			}
 		}

@@ -5,6 +5,7 @@ using SelraNia.Common.Config;
 using SelraNia.Shared.JobScheduler;
 using SelraNia.Common.Logging;
 using SelraNia.Server.Logic;
+using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Jobs;
 using SelraNia.Common.Types;
 using SelraNia.Shared.Resources;
@@ -74,6 +75,7 @@ namespace SelraNia.Reporting.Server.Logic
         public ScheduledReportJobWrapper LoadAllUserReportJobs(long userId)
         {
             Log.GetLog().Debug(string.Format("Entering LoadAllUserReportJobs, userID: {0}", userId));            
+            CheckReadPermissions(userId, 0);
             var jobs = _scheduler.LoadEntityJobs<ScheduledReportJob>(userId);
             var result = new ScheduledReportJobWrapper { Recurrences = new List<Recurrence>(), ReportJobs = new List<ScheduledReportJob>()};
             foreach (var job in jobs)
@@ -174,8 +176,16 @@ namespace SelraNia.Reporting.Server.Logic
 
 
 
+        // A call of no user (the jobs host's transfer queue) or an impersonating one works on any user's jobs; a user
+        // only on his own, or on those of one he acts for as a full manager (as GetReports lets him read their reports).
         private void CheckReadPermissions(long userId, long reportId)
         {
+            CommonSessionInfo sessionInfo = CommonSessionInfo.GetThreadSession();
+            if (sessionInfo != null && !sessionInfo.Impersonate
+                && DashboardModal.Modal.IsDelegate(userId) && !DashboardModal.Modal.IsMyDelegate(userId))
+            {
+                ThrowInsufficientPermissionsException();
+            }
         }
 
         private void CheckAdminPermissions()
