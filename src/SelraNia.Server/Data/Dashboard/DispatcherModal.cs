@@ -548,6 +548,11 @@ SELECT * FROM ABDispatcherButtons WHERE PrincipalID = -1";
 		{
 			Log.Debug("Entering SaveItemsQueues parameteters are: delegateID: " + delegateID);
 
+			if (!(PrincipalInfo.GetPrincipal().IsAdmin || !DashboardModal.Modal.IsDelegate(delegateID) || DashboardModal.Modal.IsMyDelegate(delegateID) || DashboardModal.Modal.IsMyEmployee(delegateID) || DashboardModal.Modal.IsMyIndirectEmployee(delegateID)))
+			{
+				return itemsQueues;
+			}
+
 			var str = new StringBuilder();
 			var param = new DynamicParameters();
 
