@@ -39,5 +39,32 @@ namespace SelraNia.Server.Tests
 				"IF NOT EXISTS (SELECT 1 FROM ABPrincipalRights WHERE PrincipalID = 5 AND PrincipalIDWithRights = 7) INSERT INTO ABPrincipalRights (PrincipalID, PrincipalIDWithRights) VALUES (5, 7)"
 			}, call.Db.Commands);
 		}
+
+		// The dispatcher's items queues are saved for the user himself or one he acts for, as its settings and buttons are: for
+		// another principal they are answered back unsaved, while his own go on to DispatcherModal's SqlConnection (none here).
+		[Fact]
+		public void SaveItemsQueues_ForAnotherPrincipal_AreNotSaved()
+		{
+			DashboardCall call = new DashboardCall();
+			EntityBaseCache<EmployeeItem>.SaveItems(DashboardCall.UserID, new List<EmployeeItem>());
+			EntityBaseCache<EmployeeItem>.SaveItems("HierarchyEmployees_" + DashboardCall.UserID, new List<EmployeeItem>());
+			string queues = System.Uri.EscapeDataString("[{\"ViewID\":3,\"Settings\":{\"Size\":10}}]");
+			string answer = null;
+			System.Exception other, own;
+			try
+			{
+				other = Record.Exception(() => answer = call.Run(DashboardCall.Handler("SaveItemsQueues"), "Key=SaveItemsQueues&DelegateID=9&ItemsQueues=" + queues));
+				own = Record.Exception(() => call.Run(DashboardCall.Handler("SaveItemsQueues"), "Key=SaveItemsQueues&ItemsQueues=" + queues));
+			}
+			finally
+			{
+				EntityBaseCache<EmployeeItem>.RemoveItems(DashboardCall.UserID);
+				EntityBaseCache<EmployeeItem>.RemoveItems("HierarchyEmployees_" + DashboardCall.UserID);
+			}
+
+			Assert.Null(other);
+			Assert.Contains("\"ViewID\":3", answer);
+			Assert.Contains("ServerWebModal.GetConn", own.StackTrace);
+		}
 	}
 }
