@@ -1,4 +1,5 @@
 using static SelraNia.Server.AdminConsole.AdminModal;
+using SelraNia.Server.AdminConsole.Security;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Utilities;
@@ -12,6 +13,7 @@ namespace SelraNia.Server.HttpHandlers.AdminConsole
     {
         public override void HandleRequest(System.Web.HttpContext context)
         {
+            SecurityHelper.RestrictAccessToAllAdministrators();
             var guid = context.GetValue("GUID", "");
             var currentPrincipal = PrincipalInfo.GetPrincipal();
             var subDomainID = currentPrincipal.SubDomainID;
