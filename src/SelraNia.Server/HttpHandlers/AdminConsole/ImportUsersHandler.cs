@@ -18,6 +18,7 @@ namespace SelraNia.Server.HttpHandlers.AdminConsole
     {
         public override void HandleRequest(HttpContext context)
         {
+            SecurityHelper.RestrictAccessToAllAdministrators();
             string sResult = "";
             string log = "";
             ImportUserTypeEnum importType = context.GetValue("ImportType", ImportUserTypeEnum.Active_Directory);
