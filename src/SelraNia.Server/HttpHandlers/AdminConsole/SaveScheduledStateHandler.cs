@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using SelraNia.Common.Logging;
+using SelraNia.Server.AdminConsole.Security;
 using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Logic;
@@ -17,6 +18,7 @@ namespace SelraNia.Server.HttpHandlers.AdminConsole
     {
         public override void HandleRequest(HttpContext context)
         {
+            SecurityHelper.RestrictAccessToAdministratorOnly();
             string scheduledWaiting = context.GetValue<string>("scheduledWaiting", "[]");
             List<string> schedJobIDsWaiting = JSONHelper.ToObject<List<string>>(scheduledWaiting);
 
