@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
+using SelraNia.Server.AdminConsole.Security;
 using static SelraNia.Server.Data.Dashboard.WebModal;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Utilities;
@@ -20,6 +21,7 @@ namespace SelraNia.Server.HttpHandlers.AdminConsole
     {
         public override void HandleRequest(HttpContext context)
         {
+            SecurityHelper.RestrictAccessToAdministratorOnly();
             int type = context.GetValue("Type", 0);
             string tablename = "QRTZ_RT_TRIGGERS";
             if (type != 0)
