@@ -149,7 +149,7 @@ namespace SelraNia.Server.Tests
 		[Fact]
 		public void GetUsageReport_MakesTheReportAndKeepsItForItsDownload()
 		{
-			DashboardCall call = new DashboardCall();
+			DashboardCall call = new DashboardCall { Role = "Admin" };
 			// NPOI's xlsx types start outside the call: under a context made here, Mono's System.Web can't give their XML settings
 			new ExcelEngine().Excel.Workbooks.Create(1);
 			call.Db.Answer(FakeDb.Rows("Year,Month,Meetings,Tasks,Activities", new object[] { "2024", "5", "2", "7", "11" }));

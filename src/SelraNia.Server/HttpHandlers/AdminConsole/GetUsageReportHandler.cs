@@ -19,6 +19,7 @@ namespace SelraNia.Server.HttpHandlers.AdminConsole
 
         public override void HandleRequest(HttpContext context)
         {
+            SecurityHelper.RestrictAccessToAdministratorOnly();
             string sGuid = context.GetValue("Guid", "");
             string reportName = context.GetValue("ReportName", "");
             ExportFormat exportType = context.GetValue("Format", ExportFormat.XLS);
