@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Security;
 using System.Web;
 using SelraNia.Server.AdminConsole;
 using SelraNia.Server.HttpHandlers.AdminConsole;
@@ -105,6 +106,18 @@ namespace SelraNia.Server.Tests
 			Assert.Equal("EXEC ImportManagerEmployee", call.Db.Commands[3]);
 		}
 
+		// B7: ImportUsers and ExportUsers are for the console's administrators: a user who is none is refused before his
+		// file is read or a row written (here the licence, which can't be verified, refuses too).
+		[Fact]
+		public void ImportAndExportUsers_RefuseAUserWhoIsNoAdministrator()
+		{
+			DashboardCall call = new DashboardCall { AdminLicence = true };
+
+			Assert.Throws<SecurityException>(() => call.Run(new ImportUsersHandler().HandleRequest, "Key=ImportUsers&ImportType=ManagerEmployee"));
+			Assert.Throws<SecurityException>(() => call.Run(new ExportUsersHandler().HandleRequest, "Key=ExportUsers&ImportType=ExternalUsers"));
+			Assert.Empty(call.Db.Commands);
+		}
+
 		// B8: ExportSolutions (for an administrator, no licence check) reads each table of the solutions' entities and answers them zipped.
 		[Fact]
 		public void ExportSolutions_AnswersTheSolutionsZip()
@@ -163,6 +176,23 @@ namespace SelraNia.Server.Tests
 			Assert.Equal("EXEC [dbo].[UsageSystemOverall] 05/01/2024 00:00:00, 05/31/2024 00:00:00, Sales, ", Assert.Single(call.Db.Commands));
 			Assert.EndsWith("\"Format\":\"" + ExportFormat.Excel2007 + "\",\"ReportName\":\"SystemOverall\"}", answer);
 			Assert.Equal("PK", System.Text.Encoding.ASCII.GetString(report.ToArray(), 0, 2));
+		}
+
+		// B12: the usage report is the administrator's: a user who is none, where the licence counts more than three users,
+		// is refused before it is made.
+		[Fact]
+		public void GetUsageReport_RefusesAUserWhoIsNoAdministrator()
+		{
+			DashboardCall call = new DashboardCall { AdminLicence = true };
+
+			SecurityException refused = Assert.Throws<SecurityException>(() => call.Run(context =>
+			{
+				AdminModal.LicenseLogic.License.Roles.Add(new RoleLicense { Name = "User", ExistingCount = 10 });
+				new GetUsageReportHandler().HandleRequest(context);
+			}, "Key=GetUsageReport&Format=Excel2007&UsageReportProperties=" + Uri.EscapeDataString("{\"ReportType\":2,\"FromDate\":\"2024-05-01T00:00:00\",\"ToDate\":\"2024-05-31T00:00:00\",\"Department\":\"Sales\"}")));
+
+			Assert.Equal("Not Administrator", refused.Message);
+			Assert.Empty(call.Db.Commands);
 		}
 	}
 }
