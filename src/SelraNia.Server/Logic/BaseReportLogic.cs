@@ -229,7 +229,7 @@ namespace SelraNia.Server.Logic
                             if (colsDic.ContainsKey(column.FieldID) && colsDic[column.FieldID] < colsDic[field.ParentID])
                             {
                                 columns.RemoveAt(i);
-                                int newPos = colsDic[field.ParentID] + 1;
+                                int newPos = colsDic[field.ParentID]; // the parent moved up one place with the removal: this is the place after it
                                 if (newPos >= columns.Count)
                                 {
                                     columns.Add(column);
