@@ -125,6 +125,40 @@ namespace SelraNia.Server.Tests
 			Assert.True(workbook.Length > 0);
 		}
 
+		// A second exporter (the old logic's ExcelExport) links an appears-in cell for its own delegate, not the first one's.
+		[Fact]
+		public void Export_BySecondExporter_LinksItsOwnDelegate()
+		{
+			List<GridColumn> columns = new List<GridColumn> { new GridColumn { field = "AppearsIn", id = "AppearsIn", name = "AppearsIn" } };
+			MemoryStream workbook = null;
+
+			new DashboardCall().Run(context =>
+			{
+				new ExcelExport(5);
+				workbook = new ExcelExport(7).CreateExcel(new PrincipalItem { PrincipalID = 7, Lang = "en" }, columns,
+					new List<List<string>> { new List<string> { "AppearsIn" }, new List<string> { "90=Plan" } }, null, "Report", showHeaderAndFooter: false);
+			}, "", "WebUrl", "http://server/AB", "WebUrlCustom", "");
+
+			workbook.Position = 0;
+			Assert.EndsWith("&UserID=7", new NPOI.XSSF.UserModel.XSSFWorkbook(workbook).GetSheetAt(0).GetRow(1).GetCell(0).Hyperlink.Address);
+		}
+
+		// An exported subject (the old logic's ExcelExport) links to its item by the DocID column's value.
+		[Fact]
+		public void Export_LinksASubjectToItsDocID()
+		{
+			List<GridColumn> columns = new List<GridColumn> { new GridColumn { field = "DocID", id = "DocID", name = "DocID" },
+				new GridColumn { field = "Subject", id = "Subject", name = "Subject" } };
+			MemoryStream workbook = null;
+
+			new DashboardCall().Run(context => workbook = new ExcelExport(5).CreateExcel(new PrincipalItem { PrincipalID = 5, Lang = "en" }, columns,
+				new List<List<string>> { new List<string> { "DocID", "Subject" }, new List<string> { "100", "Budget" } }, null, "Report", showHeaderAndFooter: false),
+				"", "WebUrl", "http://server/AB", "WebUrlCustom", "");
+
+			workbook.Position = 0;
+			Assert.Contains("\"DocID\":100}", System.Uri.UnescapeDataString(new NPOI.XSSF.UserModel.XSSFWorkbook(workbook).GetSheetAt(0).GetRow(1).GetCell(1).Hyperlink.Address));
+		}
+
 		private static System.Collections.IDictionary Stored(ExportFormat format)
 		{
 			return new ScheduledReportJob(5, 5, 55) { Format = format, UserIdsToSend = new List<long>(), EmailsToSend = new List<string>(), ReportDelegatesIDs = new List<long>(), UserNamesToSend = new List<string>(), ReportDelegatesNames = new List<string>(), SendReportToTaskRecipientsType = "TO" }.GetData();

@@ -9,6 +9,7 @@ using SelraNia.Common.DataSets;
 using SelraNia.Common.Search;
 using SelraNia.Common.Types;
 using SelraNia.Server.Calculations;
+using SelraNia.Server.Common.Helpers;
 using SelraNia.Server.Data;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Shared.Web.Common.Entities;
@@ -75,6 +76,26 @@ namespace SelraNia.Server.Tests
 
 			Assert.Contains("</th><td>Dana</td>", html);
 			Assert.Contains("</th><td>Eli</td>", html);
+		}
+
+		// A recurring item's numerator (RecurrentItemJob) with the [AB_CC] bookmark takes the item's CC viewers (Right 3).
+		[Fact]
+		public void Numerator_CCBookmarkTakesTheCCViewers()
+		{
+			CTemplateDataset template = new CTemplateDataset();
+			template.Tables["Fields"].Rows.Add(Row(template.Tables["Fields"], "FieldID", 11L, "IsNumerator", true));
+			CDocDataSet data = new CDocDataSet();
+			data.EnforceConstraints = false;
+			data.Tables["Docs"].Rows.Add(Row(data.Tables["Docs"], "DocID", 100L, "Subject", "Budget"));
+			data.Tables["Users"].Rows.Add(Row(data.Tables["Users"], "PrincipalID", 7L, "PrincipalName", "Dana"));
+			data.Tables["Users"].Rows.Add(Row(data.Tables["Users"], "PrincipalID", 8L, "PrincipalName", "Eli"));
+			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 7L, "Right", 2));
+			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 8L, "Right", 3));
+			data.Tables["CustomFields"].Rows.Add(Row(data.Tables["CustomFields"], "DocID", 100L, "FieldID", 11L, "FieldDataType", 100, "StringValue", "[AB_CC]-[NUMERATOR]"));
+
+			CNumeratorHelper.Instance.ReplaceDocNumeratorBookmarks(ref data, null, template);
+
+			Assert.Equal("Eli-[NUMERATOR]", data.CustomFields[0].StringValue);
 		}
 
 		[Fact]
