@@ -18,5 +18,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Reports
 
 		public bool HasBorderEnd { get; set; }
 		public string Value { get; set; }
+
+		// ExcelExport writes a cell into a link's address as its text
+		public override string ToString()
+		{
+			return Value;
+		}
 	}
 }
