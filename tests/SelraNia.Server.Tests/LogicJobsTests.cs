@@ -64,13 +64,7 @@ namespace SelraNia.Server.Tests
 		[Fact]
 		public void TaskPreview_NamesItsRecipientsFromItsRights()
 		{
-			CDocDataSet data = new CDocDataSet();
-			data.EnforceConstraints = false;
-			data.Tables["Docs"].Rows.Add(Row(data.Tables["Docs"], "DocID", 100L, "Subject", "Budget"));
-			data.Tables["Users"].Rows.Add(Row(data.Tables["Users"], "PrincipalID", 7L, "PrincipalName", "Dana"));
-			data.Tables["Users"].Rows.Add(Row(data.Tables["Users"], "PrincipalID", 8L, "PrincipalName", "Eli"));
-			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 7L, "Right", 2));
-			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 8L, "Right", 3));
+			CDocDataSet data = TaskToDanaCCEli();
 
 			string html = new CDocPreview().GetHtml(data);
 
@@ -84,6 +78,17 @@ namespace SelraNia.Server.Tests
 		{
 			CTemplateDataset template = new CTemplateDataset();
 			template.Tables["Fields"].Rows.Add(Row(template.Tables["Fields"], "FieldID", 11L, "IsNumerator", true));
+			CDocDataSet data = TaskToDanaCCEli();
+			data.Tables["CustomFields"].Rows.Add(Row(data.Tables["CustomFields"], "DocID", 100L, "FieldID", 11L, "FieldDataType", 100, "StringValue", "[AB_CC]-[NUMERATOR]"));
+
+			CNumeratorHelper.Instance.ReplaceDocNumeratorBookmarks(ref data, null, template);
+
+			Assert.Equal("Eli-[NUMERATOR]", data.CustomFields[0].StringValue);
+		}
+
+		// task 100 "Budget" with Dana (7) as its TO recipient (Right 2) and Eli (8) as its CC viewer (Right 3)
+		private static CDocDataSet TaskToDanaCCEli()
+		{
 			CDocDataSet data = new CDocDataSet();
 			data.EnforceConstraints = false;
 			data.Tables["Docs"].Rows.Add(Row(data.Tables["Docs"], "DocID", 100L, "Subject", "Budget"));
@@ -91,11 +96,7 @@ namespace SelraNia.Server.Tests
 			data.Tables["Users"].Rows.Add(Row(data.Tables["Users"], "PrincipalID", 8L, "PrincipalName", "Eli"));
 			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 7L, "Right", 2));
 			data.Tables["Rights"].Rows.Add(Row(data.Tables["Rights"], "PrincipalID", 8L, "Right", 3));
-			data.Tables["CustomFields"].Rows.Add(Row(data.Tables["CustomFields"], "DocID", 100L, "FieldID", 11L, "FieldDataType", 100, "StringValue", "[AB_CC]-[NUMERATOR]"));
-
-			CNumeratorHelper.Instance.ReplaceDocNumeratorBookmarks(ref data, null, template);
-
-			Assert.Equal("Eli-[NUMERATOR]", data.CustomFields[0].StringValue);
+			return data;
 		}
 
 		[Fact]
