@@ -50,6 +50,11 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
             }
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(cultureName);
 
+            if (docID <= 0 && !String.IsNullOrEmpty(reference))
+            {
+                docID = WebModal.Modal.GetDocIDByReference(reference);
+            }
+
             if (lockItem)
             {
                 if (prevDocID != -1)
@@ -69,11 +74,6 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                     context.Write(JSONHelper.ToJSON((object)("Locked_" + lockedBy)));
                     return;
                 }
-            }
-
-            if (docID <= 0 && !String.IsNullOrEmpty(reference))
-            {
-                docID = WebModal.Modal.GetDocIDByReference(reference);
             }
 
             Item item = WebModal.Modal.GetItem(delegateID, docID, true, employeeID, dispatcherItem, selected, isInArchiveDB, true);
