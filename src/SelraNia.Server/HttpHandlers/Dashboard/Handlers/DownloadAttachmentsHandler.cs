@@ -89,7 +89,7 @@ namespace SelraNia.Server.HttpHandlers.Dashboard.Handlers
                                     string fileName;
                                     if (string.IsNullOrEmpty(exportFormat))
                                     {
-                                        fileName = string.Format("{0}_{1}", fv.DocID.ToString(), att.Name.Replace(extension, ""));
+                                        fileName = string.Format("{0}_{1}", fv.DocID.ToString(), extension.Length > 0 ? att.Name.Replace(extension, "") : att.Name);
                                     }
                                     else
                                     {
