@@ -87,10 +87,11 @@ namespace SelraNia.Server.Data.Dashboard
                 {
                     Item newSubItem = null;
                     DuplicateItemsForSplitToRecipients(ref newSubItem, item, ref lastDocID, item.SubItems, delegateID, templatesFields, isFirstRecipients, false, dicIDs, dicRefernces);
+                    var copyParents = newSubItem.ParentItems;
                     newSubItem.ParentItems = new List<ParentItem>();
-                    if (item.ParentItems != null)
+                    if (copyParents != null)
                     {
-                        var dicParents = item.ParentItems.ToDictionary(x => x.DocID);
+                        var dicParents = copyParents.ToDictionary(x => x.DocID);
                         foreach (var key in dicIDs.Keys)
                         {
                             if (dicParents.ContainsKey(key))
@@ -106,10 +107,11 @@ namespace SelraNia.Server.Data.Dashboard
             }
             if (isParent && duplicateItem.ParentItems != null)
             {
+                var copyParents = newItem.ParentItems;
                 newItem.ParentItems = new List<ParentItem>();
-                if (duplicateItem.ParentItems != null)
+                if (copyParents != null)
                 {
-                    var dicParents = duplicateItem.ParentItems.ToDictionary(x => x.DocID);
+                    var dicParents = copyParents.ToDictionary(x => x.DocID);
                     var dicNewItemParents = newItem.ParentItems.ToDictionary(x => x.DocID);
                     foreach (var key in dicIDs.Keys)
                     {
