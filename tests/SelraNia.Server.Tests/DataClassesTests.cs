@@ -13,10 +13,13 @@ using SelraNia.Common.DataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
 using SelraNia.Server.AdminConsole;
+using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Server.HttpHandlers.Dashboard;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
+using SelraNia.Shared.Web.Common.Entities.Enums;
+using SelraNia.Shared.Web.Common.Entities.Templates;
 using Xunit;
 
 namespace SelraNia.Server.Tests
@@ -190,6 +193,33 @@ namespace SelraNia.Server.Tests
 
 			Assert.Equal(7, Assert.Single(to).ID);
 			Assert.Empty(call.Db.Commands);
+		}
+
+		// Saving a new item split to its recipients (A6, HandleSpliltToRecipients): each recipient's copy of a sub item names that
+		// recipient's copy as its parent (recipients 7 and 8 as PrincipalCache finds them, template 10 cached with the user's right).
+		[Fact]
+		public void NewItemSplitToRecipients_EachCopysSubItemNamesItsOwnCopy()
+		{
+			Item item = new Item(10) { DocID = -1, Reference = "P", Status = ItemStatus.Sent, TO = new List<IDNameItemWithStatus> { new IDNameItemWithStatus(7, "Bob"), new IDNameItemWithStatus(8, "Dan") } };
+			item.SetProperty(ItemPropertiesEnum.SplitType, SplitItem.ItemToRecipients.ToString());
+			Item subItem = new Item(10) { DocID = -2, Reference = "S", Status = ItemStatus.Sent, ParentItems = new List<ParentItem> { new ParentItem(item) } };
+			object[] args = { 5L, item, new List<Item> { subItem }, new TemplatesFields(), null, -1L };
+			EntityBaseCache<FullTemplate>.SaveItem(10L, new FullTemplate { TemplateRights = { new TemplateRight { PrincipalID = 5 } } });
+			try
+			{
+				OverReader(PrincipalCache.Wrapper, new Principals(), () =>
+					new DashboardCall().Run(c => typeof(ServerWebModal).GetMethod("HandleSpliltToRecipients", BindingFlags.NonPublic | BindingFlags.Instance)
+						.Invoke(WebModal.Modal, args), "Key=SaveItem", "ItemsCachingTime", "720", "OrganizationalUnitFieldID", "-1"));
+			}
+			finally
+			{
+				EntityBaseCache<FullTemplate>.RemoveItem(10L);
+			}
+
+			List<Item> copies = (List<Item>)args[2];
+			Assert.Equal(2, copies.Count);
+			foreach (Item copy in copies)
+				Assert.Equal(copy.DocID, Assert.Single(Assert.Single(copy.SubItems).ParentItems).DocID);
 		}
 
 		// A document's sender (From) gets a Users row with the job title of the user PrincipalCache finds (principal
