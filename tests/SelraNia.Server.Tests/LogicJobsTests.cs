@@ -163,6 +163,20 @@ namespace SelraNia.Server.Tests
 			Assert.Equal(8, Assert.Single(Assert.Single((List<Item>)args[2]).TO).ID);
 		}
 
+		// A sub item added under a view's item (A8, C13: AddSubItemsToViewLogic's CreateNewItem, from the user, TO as the form names
+		// it): under a parent without recipients and with no TO named, it is made from the user with no recipients.
+		[Fact]
+		public void NewSubItem_UnderAParentWithoutRecipients_IsMadeFromTheUser()
+		{
+			EntityBaseCache<Item>.SaveItem(300L, new Item(10) { DocID = 300, Status = ItemStatus.Sent, ItemUserInfo = new List<ItemUserInfo> { new ItemUserInfo { PrincipalID = 5 } } });
+			Item newItem = null;
+			WithTemplates(() => new DashboardCall().Run(c => newItem = WebModal.Modal.CreateNewItem(5, 300, 10, fromIds: "5", toIds: ""), "", Settings));
+			EntityBaseCache<Item>.RemoveItem(300L);
+
+			Assert.Empty(newItem.TO);
+			Assert.Equal(5, newItem.From.ID);
+		}
+
 		// A template rule on a user field (RulesHelper.RuleApplies, as GetHiddenFields and ApplyRequiredFieldsRules ask it): IsEmpty
 		// holds for the field's value with an empty key.
 		[Fact]
