@@ -60,6 +60,31 @@ namespace SelraNia.Server.Tests
 			Assert.Equal("\"Budget 2024\"", answer);
 		}
 
+		// A new item's calculated field (A6) with [AB_CreationDate]: the item is not yet created, so the bookmark reads as empty.
+		[Fact]
+		public void CalculateFieldValue_CreationDateOfANewItem_IsEmpty()
+		{
+			string query = "Item=" + HttpUtility.UrlEncode("{\"DocID\":-1,\"Subject\":\"Budget\",\"From\":{\"ID\":9,\"Name\":\"Dana\"},\"Template\":{\"ID\":10}}") + "&FieldID=9"
+				+ "&CalculatedFieldsDic=" + HttpUtility.UrlEncode("[{\"FieldID\":9}]")
+				+ "&CalculatedFieldRelations=" + HttpUtility.UrlEncode("[{\"TemplateID\":10,\"FieldID\":9,\"Formula\":\"[AB_Subject] & [AB_CreationDate]\"}]");
+			// its creator Dana (9), as GetPrincipal caches her, with her date format and no delegates
+			EntityBaseCache<PrincipalItem>.SaveItem(9L, new PrincipalItem { PrincipalID = 9, DateFormat = "dd/MM/yyyy" });
+			EntityBaseCache<DelegateItem>.SaveItems(9L, new List<DelegateItem>());
+
+			string answer = null;
+			try
+			{
+				WithTemplates(() => answer = new DashboardCall().Run(DashboardCall.Handler("CalculateFieldValue"), query, Settings));
+			}
+			finally
+			{
+				EntityBaseCache<PrincipalItem>.RemoveItem(9L);
+				EntityBaseCache<DelegateItem>.RemoveItems(9L);
+			}
+
+			Assert.Equal("\"Budget\"", answer);
+		}
+
 		// The Docs columns Recipients and CCList are filled for meetings only: a task's TO and CC are its Rights rows.
 		[Fact]
 		public void TaskPreview_NamesItsRecipientsFromItsRights()
