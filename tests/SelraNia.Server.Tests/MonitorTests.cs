@@ -21,5 +21,23 @@ namespace SelraNia.Server.Tests
 			Assert.EndsWith("FROM [ABPrincipalMonitor] WHERE [PrincipalID] = 5", call.Db.Commands[1]);
 			Assert.Equal("1", answer);
 		}
+
+		// The user-activity report (GetUserActivityReportData) counts work hours (Sun-Thu, 8:00-17:00): an item started on Monday
+		// after the day's work end and acted on Tuesday at 10:00 takes two hours (Monday none), and is due in four (Tuesday 12:00).
+		[Fact]
+		public void UserActivityReport_ItemStartedAfterTheWorkDay_CountsNoHoursThatDay()
+		{
+			DashboardCall call = new DashboardCall { Role = "Admin" };
+			string day = "{\"FromHour\":\"8:00\",\"ToHour\":\"17:00\"}";
+			string week = "{\"WorkDays\":\"Sun-Thu\",\"WorkHours\":[" + string.Join(",", System.Linq.Enumerable.Repeat(day, 7)) + "]}";
+			call.Db.Answer(FakeDb.Rows("DocID,DueDate,StartDate,Subject,TemplateID", new object[] { 100, "2024-05-07 12:00", "2024-05-06 18:00", "Budget", 10 }),
+				FakeDb.Rows("ActionData,ActionName,ButtonID,CreatedOn,DelegateID,DocID,PrincipalID,PrincipalName,WorkWeekJSON",
+					new object[] { null, "Done", 1, "2024-05-07 10:00", 5, 100, 5, "ann", week }));
+
+			string answer = call.Run(DashboardCall.Handler("GetUserActivityReportData"), "Key=GetUserActivityReportData&PrincipalID=5", "MonitorUserActivity", "True");
+
+			Assert.Contains("\"Duration\":2.0,", answer);
+			Assert.Contains("\"SLA\":4.0,", answer);
+		}
 	}
 }
