@@ -17,7 +17,7 @@ namespace SelraNia.Server.Tests
 {
 	// A dashboard or admin console call as DataHandler hands it to the handler of its key, behind its licence and token checks:
 	// the thread's session is the token's user (5, "ann" as the web server authenticated him, in the principal caches, with
-	// his Delegates), and the dashboard, web, user, template and lookup-table modals and the admin console's settings and
+	// his Delegates), and the dashboard, web, dispatcher, user, template and lookup-table modals and the admin console's settings and
 	// users, import, solutions and usage reports logic read and write through Db. What it replaces is put back when the call ends.
 	public class DashboardCall
 	{
@@ -64,6 +64,7 @@ namespace SelraNia.Server.Tests
 			Context = new HttpContext(new HttpRequest("DataHandler.ashx", "http://server/DataHandler/DataHandler.ashx", query), new HttpResponse(output));
 			Put(typeof(DashboardModal), "_modal", new Dashboard(Db));
 			Put(typeof(WebModal), "_modal", new Web(Db));
+			Put(typeof(WebModal), "_dispatcherModal", new Dispatcher(Db));
 			Put(typeof(TemplateModal), "_Modal", new Template(Db));
 			Put(typeof(InfluencingModal), "_Modal", new Influencing(Db));
 			Put(typeof(AdminModal), "_settingsLogic", new Settings(Db));
@@ -143,6 +144,13 @@ namespace SelraNia.Server.Tests
 		{
 			private readonly FakeDb db;
 			public Web(FakeDb db) { this.db = db; }
+			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
+		}
+
+		private class Dispatcher : DispatcherModal
+		{
+			private readonly FakeDb db;
+			public Dispatcher(FakeDb db) { this.db = db; }
 			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
 		}
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using SelraNia.Server.Data.Dashboard;
 using SelraNia.Server.HttpHandlers.Dashboard.Handlers;
 using SelraNia.Shared.Web.Common.Entities;
@@ -37,9 +36,6 @@ namespace SelraNia.Server.Tests
 			call.Db.Answer(FakeDb.Rows("DocID", new object[] { 40 }));
 			call.Db.Answer(FakeDb.Rows("Result", new object[] { "1" }));
 			call.Db.Answer(FakeDb.Rows("TStamp", new object[] { 0 }));
-			FieldInfo dispatcher = typeof(WebModal).GetField("_dispatcherModal", BindingFlags.NonPublic | BindingFlags.Static);
-			object before = dispatcher.GetValue(null);
-			dispatcher.SetValue(null, new Dispatcher(call.Db));
 			string answer;
 			try
 			{
@@ -47,7 +43,6 @@ namespace SelraNia.Server.Tests
 			}
 			finally
 			{
-				dispatcher.SetValue(null, before);
 				EntityBaseCache<Item>.RemoveItem(40L);
 				EntityBaseCache<TemplatesFields>.RemoveItem("1_-1_-1");
 			}
@@ -56,13 +51,6 @@ namespace SelraNia.Server.Tests
 			Assert.Contains("VALUES(40, 5, ", call.Db.Commands[1]);
 			Assert.DoesNotContain(call.Db.Commands, c => c.Contains("DELETE FROM ABDocLocks"));
 			Assert.Contains("\"Reference\":\"R-17\"", answer);
-		}
-
-		private class Dispatcher : DispatcherModal
-		{
-			private readonly FakeDb db;
-			public Dispatcher(FakeDb db) { this.db = db; }
-			public override global::NPoco.Database GetDB(bool isDirtyRead = false, bool isLogEnabled = true) { return db.NPocoDatabase(); }
 		}
 	}
 }
